@@ -1,0 +1,5 @@
+namespace FairyRace;
+
+public static partial class FairySelfTest
+{
+}
