@@ -8,7 +8,7 @@ using static Terminal;
 
 namespace FairyRace;
 
-public static class PelmezoOwlbear
+public static class FefOwlbear
 {
     private static Mesh s_mesh;
     private static Texture2D s_tex;
@@ -27,7 +27,7 @@ public static class PelmezoOwlbear
         s_tried = true;
         try
         {
-            var asm = typeof(PelmezoOwlbear).Assembly;
+            var asm = typeof(FefOwlbear).Assembly;
             string res = null;
             foreach (var n in asm.GetManifestResourceNames())
                 if (n.EndsWith("owlbear_head.bin")) res = n;
@@ -131,7 +131,7 @@ public static class PelmezoOwlbear
         // Stores the head's rotation relative to the prefab root, so the follower can undo the
         // bone's bind pose.
         var restRot = Quaternion.Inverse(head.rotation) * prefab.transform.rotation;
-        var follow = holder.AddComponent<PelmezoOwlHeadFollow>();
+        var follow = holder.AddComponent<FefOwlHeadFollow>();
         follow.HeadPath = PathFrom(visual, head);
         follow.RestRotation = restRot;
 
@@ -166,10 +166,10 @@ public static class PelmezoOwlbear
         var visual = root != null ? root.transform.Find("Visual") : null;
         var holder = visual != null ? visual.Find("pelmezo_owl_head") : null;
         if (holder == null) return false;
-        if (holder.GetComponent<PelmezoOwlHeadFollow>() != null) return true;
+        if (holder.GetComponent<FefOwlHeadFollow>() != null) return true;
         var head = FindHeadBone(visual);
         if (head == null) return false;
-        var follow = holder.gameObject.AddComponent<PelmezoOwlHeadFollow>();
+        var follow = holder.gameObject.AddComponent<FefOwlHeadFollow>();
         follow.HeadPath = PathFrom(visual, head);
         follow.RestRotation = Quaternion.Inverse(head.rotation) * root.transform.rotation;
         return true;
@@ -192,7 +192,7 @@ public static class PelmezoOwlbear
 
 /// Places the owlbear head on the head bone every frame, using the bone's
 /// rotation, the rest rotation and the configured offset, euler and size.
-public class PelmezoOwlHeadFollow : MonoBehaviour
+public class FefOwlHeadFollow : MonoBehaviour
 {
     public string HeadPath;
     public Quaternion RestRotation = Quaternion.identity;
@@ -210,10 +210,10 @@ public class PelmezoOwlHeadFollow : MonoBehaviour
         // Uniform parent scale is assumed, using only x; the offset grows with it while the
         // holder's local scale already inherits it.
         float pscale = transform.parent.lossyScale.x;
-        var rot = _head.rotation * RestRotation * Quaternion.Euler(PelmezoOwlbear.Euler);
+        var rot = _head.rotation * RestRotation * Quaternion.Euler(FefOwlbear.Euler);
         transform.SetPositionAndRotation(
-            _head.position + rot * (PelmezoOwlbear.Offset * PelmezoOwlbear.HeadSize * pscale), rot);
-        transform.localScale = Vector3.one * PelmezoOwlbear.HeadSize;
+            _head.position + rot * (FefOwlbear.Offset * FefOwlbear.HeadSize * pscale), rot);
+        transform.localScale = Vector3.one * FefOwlbear.HeadSize;
         // Shrinking the bone hides the original head.
         _head.localScale = Vector3.one * 0.001f;
     }

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using ItemManager;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;

@@ -4,7 +4,7 @@ namespace FairyRace;
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class FefDevLoop
+public static partial class FefDevLoop
 {
     public static string ClearPhotoWeather(Player p)
     {

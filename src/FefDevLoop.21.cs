@@ -17,9 +17,9 @@ namespace FairyRace
     //                        the OBJ must share the original mesh's vertex
     //                        ORDER and count (bone weights are copied across);
     //                        unskinned parts take any OBJ.
-    public static class FefDevLoop
+    public static partial class FefDevLoop
     {
-        public static GameObject LastSpawn;
+
         private static IEnumerator SwapMesh(string[] a, List<string> res)
         {
             var go = LastSpawn;

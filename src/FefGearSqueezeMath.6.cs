@@ -315,17 +315,7 @@ namespace FairyRace {
       int i = Mathf.Clamp(Mathf.FloorToInt((t + Wmin) / Wmin), 0, ProfBins - 1);
       return pr[i];
     }
-    internal struct GirthRing { public Vector3 Centre; public float R, Wl, Wd; public int N; public float Lo, Hi; }
-    internal struct GirthPair {
-      public Vector3 Axis, U, W;        // race bone axis, its plane basis
-      public GirthRing Race, Van;
-      public float S, Sl, Sd;           // radius, width and depth ratios, blended by GirthMix
-      public bool Aniso;
-      public Vector3 VanCentre;         // vanilla ring centre: flare-follow anchor
-      public Vector3 D;                 // race centreline position relative to vanilla centreline at bind rest
-      public Vector3 VHead, VAxis; public float VLen;  // vanilla bone
-      public float[] RProf, VProf;      // 0.1-bin median radii; null -> station-wide circle
-    }
+
     // Cross-section ring of one segment's vertices within the bone's middle slab.
     internal static GirthRing RingOf(Vector3[] V, string[] names, string seg, GirthBone gb, Vector3 u, Vector3 w) {
       var t = new List<float>(); var vs = new List<int>();

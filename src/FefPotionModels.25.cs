@@ -271,14 +271,6 @@ namespace FairyRace
             KeratinSpike(m,s); return true;
         }
 
-        // A hide outline: an ellipse whose radius is raised by Gaussian lobes
-        // and roughened along the edge, optionally with a flattened fold.
-        struct HideSpec
-        {
-            public float A,B,Rough;
-            public (float,float,float)[] Lobes;
-            public bool Fold;
-        }
         static float HideR(HideSpec h,float th)
         {
             // Polar radius of an ellipse: A at 0 and π, B at π/2.

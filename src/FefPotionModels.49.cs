@@ -18,7 +18,6 @@ namespace FairyRace
 
     private struct LockSpec { public float L, Wave, Rad, Fan, Turns, TipFrac, TipGlow, Wob, Taper; public int N, Seed; public bool Braid; public Color Body, Body2, Tip, Band; public float Smooth; }
 
-    private struct OrbSpec { public float R, Tear, Smooth, ShellGlow, CoreGlow, CoreR, ChunkSize, Metal; public Color Shell, Core, Chunk, Flame, Arc, Accent; public int Chunks, Flames, Arcs, Seed; public bool Bale, Chain, Ripple, Moss, Collar; }
 
     private struct PlateSpec { public float L, W, H, RidgeAmp, Thick, Glow, Smooth; public int Sides, Ridges, Seams, Seed; public Color Col, Edge, SeamCol; }
 

@@ -8,17 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace FairyRace
 {
-    [HarmonyPatch(typeof(Character), "Damage")]
-    public static class FefTimeStop_Damage_Patch
-    {
-        private static void Prefix(Character __instance, HitData hit)
-        {
-            // Nothing happens unless a time stop is set and the hit exists. Any failure is
-            // swallowed, so the damage itself still goes ahead.
-            if (FairyTraits.TimeStopUntil <= 0f || hit == null) return;
-            try { FairyTraits.TimeStopHit(__instance, hit.GetAttacker()); } catch { }
-        }
-    }
+
 
     /// <summary>A flash in the school's colour and the first cast sound this build has.</summary>
     public static class FefSpell22Fx

@@ -13,7 +13,7 @@ namespace FairyRace
     /// Racial traits: darkvision, stonecunning, dragonborn breath, race-granted
     /// spells, the light cantrip, and the darkness measure behind the darkvision sense.
     /// </summary>
-    public static class FefRaceTraits
+    public static partial class FefRaceTraits
     {
         public static ConfigEntry<bool> Darkvision;
         public static ConfigEntry<bool> Stonecunning;

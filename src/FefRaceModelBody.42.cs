@@ -14,7 +14,7 @@ namespace FairyRace
 {
     public partial class FefRaceModelBody : MonoBehaviour
     {
-        private VisEquipment m_vis;
+
 
         // One race body measured with FefSliceMath over the welded, weighted
         // bind-pose skin. Vanilla reads the game's source mesh.

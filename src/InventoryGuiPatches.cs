@@ -7,26 +7,7 @@ using UnityEngine.UI;
 
 namespace FairyRace
 {
-    // Resets the character sheet when InventoryGui.Hide closes an inventory that was visible.
-    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Hide))]
-    public static class InventoryGui_Hide_ResetCharacterSheet_Patch
-    {
-        /// <summary>
-        /// The animator's "visible" flag is read before Hide runs because Hide clears it; reading
-        /// it in the Postfix would always see false.
-        /// </summary>
-        static void Prefix(InventoryGui __instance, out bool __state)
-        {
-            __state = __instance.m_animator != null && __instance.m_animator.GetBool("visible");
-        }
 
-        static void Postfix(bool __state)
-        {
-            // Resets only when this Hide closed a visible inventory, so repeated Hide calls on a
-            // closed inventory do nothing.
-            if (__state) FairyCharacterSheetPanel.ResetOnInventoryClose();
-        }
-    }
 
     public static class FairyCharacterSheetTabInstaller
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 namespace FairyRace
 {
-    public static partial class PelmezoArmoryModels
+    public static partial class FefArmoryModels
     {
         // ---- Lane B relics ----
         private static void Sickle(GearMesh m) {
@@ -231,7 +231,7 @@ namespace FairyRace
             return new GearMat(mat.C, mat.Metal, Mathf.Min(0.7f, mat.Smooth + 0.1f), 0f, "blade");
         }
         private static void GripB(GearMesh m, float y0, float y1, float r, GearMat wrap) {
-            PelmezoRelicGrip.Record(m, y0, y1, r);
+            FefRelicGrip.Record(m, y0, y1, r);
             // Wrapped grip with raised bands.
             m.Tube(new Vector3(0, y0, 0), new Vector3(0, y1, 0), r, r * 0.92f, new GearMat(wrap.C, 0, 0.3f, 0f, "wrap"), 12, true);
             // Bands start 0.012 above y0 and repeat every 0.016 while below y1. A grip shorter

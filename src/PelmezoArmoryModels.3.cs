@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace FairyRace
 {
-    public static partial class PelmezoArmoryModels
+    public static partial class FefArmoryModels
     {
         public static void RobeWorn(GearDesign d, GearBody b, CapeSpec s)
         {

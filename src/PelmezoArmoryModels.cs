@@ -5,7 +5,7 @@ using UnityEngine;
 namespace FairyRace
 {
     /// <summary>Shields: heater / tower / round / relic shields with heraldic emblems.</summary>
-    public static partial class PelmezoArmoryModels
+    public static partial class FefArmoryModels
     {
         public static GearMesh Shield(string id, int emblem)
         {

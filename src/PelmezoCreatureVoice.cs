@@ -11,7 +11,7 @@ namespace FairyRace
     /// Idle animations named in the definition are removed from RandomAnimation, and their
     /// clips are overridden with a plain idle clip.
     /// </summary>
-    public static class PelmezoCreatureVoice
+    public static class FefCreatureVoice
     {
         // Record of what happened per monster, readable in BepInEx/LogOutput.log.
         public static readonly List<string> Log = new List<string>();
@@ -72,7 +72,7 @@ namespace FairyRace
                 }
         }
 
-        public static void Apply(GameObject prefab, PelmezoMonsterDef d)
+        public static void Apply(GameObject prefab, FefMonsterDef d)
         {
             if (prefab == null || d == null)
                 return;
@@ -87,7 +87,7 @@ namespace FairyRace
                 Jotunn.Logger.LogInfo("CreatureVoice: " + x);
         }
 
-        private static void ApplyVoice(GameObject prefab, PelmezoMonsterDef d)
+        private static void ApplyVoice(GameObject prefab, FefMonsterDef d)
         {
             // Names are trimmed, and unknown names are skipped without notice. The order is kept
             // for Pick.
@@ -141,7 +141,7 @@ namespace FairyRace
         }
 
         /// <summary> Clone one item for this monster and give the clone the donors' attack sounds; counts changed items in n. </summary>
-        private static GameObject OwnAttack(GameObject it, PelmezoMonsterDef d, List<ItemDrop.ItemData.SharedData> dAtk, ref int n)
+        private static GameObject OwnAttack(GameObject it, FefMonsterDef d, List<ItemDrop.ItemData.SharedData> dAtk, ref int n)
         {
             ItemDrop idrop = it?.GetComponent<ItemDrop>();
             if (idrop == null)
@@ -211,7 +211,7 @@ namespace FairyRace
             return true;
         }
 
-        private static void ApplyIdles(GameObject prefab, PelmezoMonsterDef d)
+        private static void ApplyIdles(GameObject prefab, FefMonsterDef d)
         {
             // Runs before the RandomAnimation check, so clips are overridden even on a prefab
             // without one.
@@ -243,7 +243,7 @@ namespace FairyRace
         /// <summary>
         /// Drop the clips (override them to a kept idle clip) and leave the state machine untouched.
         /// </summary>
-        private static void DropClips(GameObject prefab, PelmezoMonsterDef d)
+        private static void DropClips(GameObject prefab, FefMonsterDef d)
         {
             Animator anim = prefab.GetComponentInChildren<Animator>(true);
             RuntimeAnimatorController baseCtrl = anim != null ? anim.runtimeAnimatorController : null;

@@ -1,7 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
-using FairyRace.PelmezoCreatures;
-using FairyRace.PelmezoInventory;
+using FairyRace.FefCreatures;
+using FairyRace.FefInventory;
 using Jotunn;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -21,10 +21,9 @@ using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.UI;
 
-#if PELMEZO_DEVLOOP
 namespace FairyRace
 {
-	public static partial class PelmezoDevLoop
+	public static partial class FefDevLoop
 	{
 		private static readonly string[][] ArmDumpChain = new string[][]
 		{
@@ -75,10 +74,6 @@ namespace FairyRace
 
 		private static string s_playState = "";
 
-		private static readonly string[] s_gameDrivers = new string[]
-		{
-			"Character", "Humanoid", "MonsterAI", "BaseAI", "AnimalAI", "ZSyncAnimation", "CharacterAnimEvent", "PelmezoHippogriffFlight", "VisEquipment"
-		};
 
 		public static float SoleFloorY = float.NaN;
 		public static readonly Vector3 StagePos = new Vector3(0f, 3000f, 0f);
@@ -185,7 +180,7 @@ namespace FairyRace
 
 		public static string WingFoldCmd(string[] a, Player p)
 		{
-			PelmezoRaceModelBody body = p != null ? p.GetComponent<PelmezoRaceModelBody>() : null;
+			FefRaceModelBody body = p != null ? p.GetComponent<FefRaceModelBody>() : null;
 			if (body == null || body.WingBoneCount == 0)
 			{
 				return "FAIL wingfold: the worn race body has no wing bones";
@@ -207,7 +202,7 @@ namespace FairyRace
 			return "ok wingfold " + body.RefreshFoldFix();
 		}
 
-		private static IEnumerator FairyWingsCmd(string[] a, Player p, PelmezoRaceModelBody body, List<string> res)
+		private static IEnumerator FairyWingsCmd(string[] a, Player p, FefRaceModelBody body, List<string> res)
 		{
 			string mode = a.Length > 1 ? a[1] : "fold";
 			string tag = a.Length > 2 ? a[2] : DateTime.Now.ToString("HHmmss");
@@ -238,11 +233,11 @@ namespace FairyRace
 					RaceModel.WingPhaseDeg = 270f;
 					break;
 				case "flutteroff":
-					PelmezoRaceModelBody.FwEnabled = false;
+					FefRaceModelBody.FwEnabled = false;
 					res.Add("ok fairy wing flutter off (rest pose)");
 					yield break;
 				case "flutteron":
-					PelmezoRaceModelBody.FwEnabled = true;
+					FefRaceModelBody.FwEnabled = true;
 					res.Add("ok fairy wing flutter on");
 					yield break;
 				case "follow":
@@ -277,16 +272,16 @@ namespace FairyRace
 			foreach (KeyValuePair<string, Vector3> view in views)
 			{
 				KeyValuePair<string, Vector3> shot = view;
-				PelmezoShotView.AfterPose(p.gameObject, () =>
+				FefShotView.AfterPose(p.gameObject, () =>
 				{
-					PelmezoShotView.Photo(tag + "_" + mode + "_" + shot.Key + ".jpg", at, shot.Value, p.gameObject, 38f, 1024, PhotoDir, false);
+					FefShotView.Photo(tag + "_" + mode + "_" + shot.Key + ".jpg", at, shot.Value, p.gameObject, 38f, 1024, PhotoDir, false);
 				});
 				yield return null;
 				yield return null;
 				yield return null;
 			}
 			res.Add("ok fairy wings " + mode + " open " + body.FairyWingOpen.ToString("0.00", ci)
-				+ " upper-left deg " + PelmezoRaceModelBody.FwLastDeg.ToString("0.0", ci)
+				+ " upper-left deg " + FefRaceModelBody.FwLastDeg.ToString("0.0", ci)
 				+ " photos " + tag + "_" + mode + "_{back,side,threeq}.jpg in " + PhotoDir);
 		}
 
@@ -408,7 +403,7 @@ namespace FairyRace
 
 		private static float HeadFrameValue(float fov, float headH, float headDist)
 		{
-			PelmezoHeadFrame.Compute(0f, headH / 1.3f, fov, 0.15f, headDist, out _, out float value, out _);
+			FefHeadFrame.Compute(0f, headH / 1.3f, fov, 0.15f, headDist, out _, out float value, out _);
 			return value;
 		}
 
@@ -438,11 +433,11 @@ namespace FairyRace
 		internal static float ThinStrengthFor(string full)
 		{
 			float strength;
-			if (PelmezoIconFrame.ThinStrength.TryGetValue(ShortItemName(full), out strength))
+			if (FefIconFrame.ThinStrength.TryGetValue(ShortItemName(full), out strength))
 			{
 				return strength;
 			}
-			if (PelmezoIconFrame.ThinStrength.TryGetValue(full, out strength))
+			if (FefIconFrame.ThinStrength.TryGetValue(full, out strength))
 			{
 				return strength;
 			}
@@ -577,7 +572,7 @@ namespace FairyRace
 			return sm.bones[bi].name;
 		}
 
-		private sealed class PelmezoBoneLines : MonoBehaviour
+		private sealed class FefBoneLines : MonoBehaviour
 		{
 			public readonly List<KeyValuePair<LineRenderer, Transform[]>> Lines = new List<KeyValuePair<LineRenderer, Transform[]>>();
 
@@ -612,4 +607,3 @@ namespace FairyRace
 		}
 	}
 }
-#endif

@@ -10,7 +10,7 @@ namespace FairyRace
     // onto the player's own skeleton. Donor bones that the body lacks get
     // transforms of their own per player. The vanilla body, hair, beard and the
     // helmet's base plates are hidden while the fairy body is shown.
-    public class PelmezoFairyBody : MonoBehaviour
+    public class FefFairyBody : MonoBehaviour
     {
         /// <summary>
         /// These are static and read every frame, so changes take effect at once.
@@ -220,7 +220,7 @@ namespace FairyRace
             foreach (var t in bones) if (t != null && t.name == "Head") { head = t; break; }
             if (head == null || m_player == null) return;
 
-            var src = PelmezoHeadSculpt.SourceOf(body.sharedMesh);
+            var src = FefHeadSculpt.SourceOf(body.sharedMesh);
             var bodyMesh = src ?? body.sharedMesh;
 
             // Same cut as HeadNow.
@@ -766,6 +766,6 @@ namespace FairyRace
             m_fairyR = null; m_measuredOk = false; m_measureTries = 0;
         }
 
-        public PelmezoFairyBody() { }
+        public FefFairyBody() { }
     }
 }

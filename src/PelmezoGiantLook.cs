@@ -18,7 +18,7 @@ namespace FairyRace
     ///  4. Cloth und Magica-Komponenten je nach Einstellung abschalten,
     ///  5. Waffen-Instanzen und Animationsgeschwindigkeit anpassen.
     /// </summary>
-    public class PelmezoGiantLook : MonoBehaviour
+    public class FefGiantLook : MonoBehaviour
     {
         public string Id;
 
@@ -58,7 +58,7 @@ namespace FairyRace
                 {
                     // fehlende Dropprefabs aus der Vanilla-Tabelle nachtragen
                     foreach (ItemDrop.ItemData it in inv2.GetAllItems())
-                        if (it.m_dropPrefab == null && PelmezoGiantBody.Vanilla.TryGetValue(it.m_shared.m_name ?? "", out GameObject vp)) it.m_dropPrefab = vp;
+                        if (it.m_dropPrefab == null && FefGiantBody.Vanilla.TryGetValue(it.m_shared.m_name ?? "", out GameObject vp)) it.m_dropPrefab = vp;
                 }
                 // With a null inventory, or no item that qualifies, stick is null and nothing is
                 // equipped. Items still lacking a drop prefab after the fill-in above are never
@@ -73,14 +73,14 @@ namespace FairyRace
                 }
             }
 
-            if (m_applied == PelmezoGiantBody.Version) return;
-            PelmezoGiantBody.Look l = PelmezoGiantBody.Get(Id);
+            if (m_applied == FefGiantBody.Version) return;
+            FefGiantBody.Look l = FefGiantBody.Get(Id);
             // A missing look or an invalid view leaves m_applied unchanged, so the apply is
             // retried every frame.
             if (l == null || m_nview == null || !m_nview.IsValid()) return;
             // This is set before applying, so an exception further down stops the same version
             // from being retried. Non-owners also reach the bone setup below.
-            m_applied = PelmezoGiantBody.Version;
+            m_applied = FefGiantBody.Version;
 
             if (m_nview.IsOwner())
             {
@@ -239,7 +239,7 @@ namespace FairyRace
             // "destroy" entfernt die Magica-Komponenten ganz
             if (Time.frameCount % 30 == 0)
             {
-                PelmezoGiantBody.Look lk = PelmezoGiantBody.Get(Id);
+                FefGiantBody.Look lk = FefGiantBody.Get(Id);
                 // Without a look, cloth counts as "off" and is switched off.
                 string cloth = lk != null ? lk.Cloth : "off";
                 foreach (Cloth c in GetComponentsInChildren<Cloth>())
@@ -257,7 +257,7 @@ namespace FairyRace
             // Waffen-Instanzen mit WScale skalieren
             if (m_vis != null)
             {
-                PelmezoGiantBody.Look lk = PelmezoGiantBody.Get(Id);
+                FefGiantBody.Look lk = FefGiantBody.Get(Id);
                 // Written every frame, which overrides any other scale on the item instances.
                 // Without a look the scale is 1.
                 float ws = lk != null ? lk.WScale : 1f;
@@ -267,7 +267,7 @@ namespace FairyRace
             // Animationsgeschwindigkeit ausserhalb von Angriffen
             if (m_anim != null)
             {
-                PelmezoGiantBody.Look lk = PelmezoGiantBody.Get(Id);
+                FefGiantBody.Look lk = FefGiantBody.Get(Id);
                 float want = lk != null ? lk.Anim : 1f;
                 // Attack animations keep their own speed. The 0.01 tolerance avoids rewriting
                 // speed every frame.
@@ -278,28 +278,28 @@ namespace FairyRace
         private bool m_skinLogged;
         private float m_skinLogT;
 
-        internal static void Dress(VisEquipment vis, PelmezoGiantBody.Look l, bool ragdoll)
+        internal static void Dress(VisEquipment vis, FefGiantBody.Look l, bool ragdoll)
         {
             // unbekannte Prefabs als Warnung melden
             if (ObjectDB.instance != null)
                 foreach (string nm in new[] { l.Hair, l.Beard, l.Chest, l.Legs, l.Helmet, l.Cape, l.Utility })
                     if (!string.IsNullOrEmpty(nm) && nm != "-" && ObjectDB.instance.GetItemPrefab(nm) == null)
                         Jotunn.Logger.LogWarning("Giants: " + l.Id + " unknown item " + nm);
-            vis.SetHairItem(PelmezoGiantBody.Hash(l.Hair));
-            vis.SetBeardItem(PelmezoGiantBody.Hash(l.Beard));
-            vis.SetChestItem(PelmezoGiantBody.Hash(l.Chest));
-            vis.SetLegItem(PelmezoGiantBody.Hash(l.Legs));
-            vis.SetHelmetItem(PelmezoGiantBody.Hash(l.Helmet));
-            vis.SetShoulderItem(PelmezoGiantBody.Hash(l.Cape), 0, 1);
-            vis.SetUtilityItem(PelmezoGiantBody.Hash(l.Utility));
+            vis.SetHairItem(FefGiantBody.Hash(l.Hair));
+            vis.SetBeardItem(FefGiantBody.Hash(l.Beard));
+            vis.SetChestItem(FefGiantBody.Hash(l.Chest));
+            vis.SetLegItem(FefGiantBody.Hash(l.Legs));
+            vis.SetHelmetItem(FefGiantBody.Hash(l.Helmet));
+            vis.SetShoulderItem(FefGiantBody.Hash(l.Cape), 0, 1);
+            vis.SetUtilityItem(FefGiantBody.Hash(l.Utility));
             // linke Hand nur ausserhalb des Ragdolls; im Ragdoll Modell und Farben nachziehen
-            if (!ragdoll && !string.IsNullOrEmpty(l.Left)) vis.SetLeftItem(PelmezoGiantBody.Hash(l.Left), 0, 1);
+            if (!ragdoll && !string.IsNullOrEmpty(l.Left)) vis.SetLeftItem(FefGiantBody.Hash(l.Left), 0, 1);
             if (ragdoll) { vis.SetModel(l.Female ? 1 : 0); vis.SetSkinColor(l.Skin); vis.SetHairColor(l.HairColor); }
         }
     }
 
     [HarmonyLib.HarmonyPatch(typeof(Humanoid), "SetupVisEquipment")]
-    public static class PelmezoGiantLook_Vis_Patch
+    public static class FefGiantLook_Vis_Patch
     {
         /// <summary>
         /// Runs after the game's own setup, so the stored look wins. For a ragdoll this also covers
@@ -308,10 +308,10 @@ namespace FairyRace
         private static void Postfix(Humanoid __instance, VisEquipment visEq, bool isRagdoll)
         {
             if (visEq == null) return;
-            PelmezoGiantLook l = __instance.GetComponent<PelmezoGiantLook>();
+            FefGiantLook l = __instance.GetComponent<FefGiantLook>();
             if (l == null) return;
-            PelmezoGiantBody.Look v = PelmezoGiantBody.Get(l.Id);
-            if (v != null) PelmezoGiantLook.Dress(visEq, v, isRagdoll);
+            FefGiantBody.Look v = FefGiantBody.Get(l.Id);
+            if (v != null) FefGiantLook.Dress(visEq, v, isRagdoll);
         }
     }
 }

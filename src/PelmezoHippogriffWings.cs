@@ -12,7 +12,7 @@ namespace FairyRace
     /// </summary>
     // Runs late so its pose goes over what other components set this frame.
     [DefaultExecutionOrder(3000)]
-    public class PelmezoHippogriffWings : MonoBehaviour
+    public class FefHippogriffWings : MonoBehaviour
     {
         // Diagnostics for the acceptance check: clips actually played, per mode.
         public static int FlapFrames, GlideFrames, OneShots;
@@ -50,7 +50,7 @@ namespace FairyRace
         private Quaternion m_baseRot, m_preRot, m_lastRot;
         private Vector3 m_basePos, m_pivot, m_prePos, m_lastPos;
         private bool m_based, m_wasAir, m_wrote, m_captured;
-        private PelmezoHippoFlight.Mode m_mode;
+        private FefHippoFlight.Mode m_mode;
 
         /// <summary>Frames on which the glide clip's leg tuck was held under the flap clip.</summary>
         public static int LegTuckFrames;
@@ -64,7 +64,7 @@ namespace FairyRace
         private Quaternion m_hipsLeft;
         private bool m_sampled, m_hipsTouched;
 
-        private PelmezoHippoRiderLegs m_riderLegs;
+        private FefHippoRiderLegs m_riderLegs;
         public static int AirAnimatedFrames;
 
         private SkinnedMeshRenderer[] m_smrs;
@@ -249,7 +249,7 @@ namespace FairyRace
             // Only the owning peer decides the mode and publishes it; other peers take the owner's
             // published value.
             bool local = m_c.m_nview != null && m_c.m_nview.IsValid() && m_c.m_nview.IsOwner();
-            bool air = PelmezoHippoFlight.Airborne(m_c);
+            bool air = FefHippoFlight.Airborne(m_c);
 
             // The owner reads the rigidbody directly; other peers use the character's velocity.
             Vector3 v = local && body != null ? body.velocity : m_c.GetVelocity();
@@ -257,7 +257,7 @@ namespace FairyRace
 
             if (local)
             {
-                PelmezoHippoFlight.Mode mode = PelmezoHippoFlight.Mode.Ground;
+                FefHippoFlight.Mode mode = FefHippoFlight.Mode.Ground;
                 if (air)
                 {
                     // Flapping follows the speed's trend: while climbing, speeding up or
@@ -272,13 +272,13 @@ namespace FairyRace
                     // comes and goes.
                     if (gaining) m_holdFlap = 0.4f;         // keeps flapping a beat after gaining stops
                     else m_holdFlap -= dt;
-                    mode = m_holdFlap > 0f ? PelmezoHippoFlight.Mode.Flap : PelmezoHippoFlight.Mode.Glide;
+                    mode = m_holdFlap > 0f ? FefHippoFlight.Mode.Flap : FefHippoFlight.Mode.Glide;
                 }
-                PelmezoHippoFlight.Publish(m_c, mode);
+                FefHippoFlight.Publish(m_c, mode);
                 m_mode = mode;
             }
             else
-                m_mode = PelmezoHippoFlight.RemoteMode(m_c);    // the owner's published mode
+                m_mode = FefHippoFlight.RemoteMode(m_c);    // the owner's published mode
             m_lastHSpeed = hSpeed;
 
             // Each mode sets bit (int)mode, so enum values must stay below 32.
@@ -302,7 +302,7 @@ namespace FairyRace
                     m_captured = true;
                 }
                 m_airTime += dt;
-                float wTarget = m_mode == PelmezoHippoFlight.Mode.Glide ? 1f : 0f;
+                float wTarget = m_mode == FefHippoFlight.Mode.Glide ? 1f : 0f;
                 // Blending between flap and glide takes 0.4 s either way.
                 m_w = Mathf.MoveTowards(m_w, wTarget, dt * 2.5f);
 
@@ -357,7 +357,7 @@ namespace FairyRace
                         // cycle wrapped this frame, so the stretch is (p0, len) plus [0, p1]. With
                         // len 1, p0 0.7 and p1 0.3, both 0.75 and 0.25 sound once.
                         if (p1 < p0 ? (p0 < f || p1 >= f) : (p0 < f && p1 >= f))
-                            PelmezoHippoSounds.WingBeat(m_c);
+                            FefHippoSounds.WingBeat(m_c);
                     }
                     FlapFrames++;
                 }
@@ -432,7 +432,7 @@ namespace FairyRace
             SaddleFold(air, dt);
 
             // The rider's legs.
-            if (m_riderLegs == null) m_riderLegs = new PelmezoHippoRiderLegs(m_c);
+            if (m_riderLegs == null) m_riderLegs = new FefHippoRiderLegs(m_c);
             m_riderLegs.Update(dt);
         }
 

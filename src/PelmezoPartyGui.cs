@@ -10,10 +10,10 @@ namespace FairyRace
     // local player. It reads PelmezoPartyWindow.Cards() four times a second.
     // Each frame only keeps the geometry. The layout is rebuilt only when
     // something that changes it changes.
-    public class PelmezoPartyGui : MonoBehaviour
+    public class FefPartyGui : MonoBehaviour
     {
         private Player _p;
-        private List<PelmezoPartyWindow.Card> _cards = new List<PelmezoPartyWindow.Card>();   // this frame's list
+        private List<FefPartyWindow.Card> _cards = new List<FefPartyWindow.Card>();   // this frame's list
         private readonly List<CardUi> _ui = new List<CardUi>();
         private float _nextMirror;
         private float _nextRead;
@@ -130,27 +130,27 @@ namespace FairyRace
             if (Time.time >= _nextMirror)
             {
                 _nextMirror = Time.time + 0.5f;
-                try { PelmezoPartyWindow.Mirror(_p); } catch { }
+                try { FefPartyWindow.Mirror(_p); } catch { }
             }
-            try { PelmezoPartyFar.Tick(_p); } catch { }
-            KeyCode key = PelmezoPartyWindow.ToggleKey != null ? PelmezoPartyWindow.ToggleKey.Value.MainKey : KeyCode.None;
-            if (key != KeyCode.None && PelmezoKeys.Down(key))
+            try { FefPartyFar.Tick(_p); } catch { }
+            KeyCode key = FefPartyWindow.ToggleKey != null ? FefPartyWindow.ToggleKey.Value.MainKey : KeyCode.None;
+            if (key != KeyCode.None && FefKeys.Down(key))
             {
                 // Shift with the toggle key opens the settings instead, and the normal toggle is
                 // skipped.
                 if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift))
                 {
-                    PelmezoPartyWindowSettings.Toggle();
+                    FefPartyWindowSettings.Toggle();
                     return;
                 }
-                PelmezoPartyWindow.Toggle();
+                FefPartyWindow.Toggle();
             }
         }
 
         private bool Wanted()
         {
-            if (_p == null || _p != Player.m_localPlayer || PelmezoPartyWindow.Enabled == null || !PelmezoPartyWindow.Enabled.Value) return false;
-            if (PelmezoPartyWindow.HideInInventory != null && PelmezoPartyWindow.HideInInventory.Value)
+            if (_p == null || _p != Player.m_localPlayer || FefPartyWindow.Enabled == null || !FefPartyWindow.Enabled.Value) return false;
+            if (FefPartyWindow.HideInInventory != null && FefPartyWindow.HideInInventory.Value)
             {
                 if (InventoryGui.IsVisible() || Minimap.IsOpen()) return false;
             }
@@ -158,7 +158,7 @@ namespace FairyRace
             // A hud moved away from its origin is treated as hidden.
             if (Hud.instance.m_rootObject.transform.localPosition.sqrMagnitude > 1f) return false;
             if (Menu.IsVisible()) return false;
-            if (PelmezoPartyWindow.HideInInventory != null && PelmezoPartyWindow.HideInInventory.Value && PelmezoRibbon.Visible) return false;
+            if (FefPartyWindow.HideInInventory != null && FefPartyWindow.HideInInventory.Value && FefRibbon.Visible) return false;
             return true;
         }
 
@@ -182,9 +182,9 @@ namespace FairyRace
                     _nextRead = Time.time + 0.25f;
                     // On exception the list is emptied; a null result keeps the previous list. The
                     // companion and summon adds then go onto whichever list is held.
-                    try { _cards = PelmezoPartyWindow.Cards(_p) ?? _cards; } catch { _cards.Clear(); }
-                    try { PelmezoPartyWindow.AddCompanionCards(_p, _cards); } catch { }
-                    try { PelmezoPartyWindow.AddSummonCards(_p, _cards); } catch { }
+                    try { _cards = FefPartyWindow.Cards(_p) ?? _cards; } catch { _cards.Clear(); }
+                    try { FefPartyWindow.AddCompanionCards(_p, _cards); } catch { }
+                    try { FefPartyWindow.AddSummonCards(_p, _cards); } catch { }
                     Refreshes++;
                     // This is cleared before Apply so one failure does not hide the card for good.
                     // If Apply throws, the catch sets it again.
@@ -228,11 +228,11 @@ namespace FairyRace
             {
                 UsingUgui = false;
                 LastCardCount = 0;
-                try { PelmezoPartyPortraits.Clear(); } catch { }
+                try { FefPartyPortraits.Clear(); } catch { }
             }
         }
 
-        public static float CardHeight(PelmezoPartyWindow.Card c, float s)
+        public static float CardHeight(FefPartyWindow.Card c, float s)
         {
             float content = ContentHeight(c);
             float pad = c.Summon ? SummonPadY : PadY;
@@ -244,25 +244,25 @@ namespace FairyRace
 
         public static bool CardHasStaminaBar(int i)
         {
-            PelmezoPartyGui gui = Player.m_localPlayer != null ? Player.m_localPlayer.GetComponent<PelmezoPartyGui>() : null;
+            FefPartyGui gui = Player.m_localPlayer != null ? Player.m_localPlayer.GetComponent<FefPartyGui>() : null;
             return gui != null && i >= 0 && i < gui._ui.Count && gui._ui[i].StaBg != null && gui._ui[i].StaBg.gameObject.activeSelf;
         }
 
-        private static bool PortraitsOn => PelmezoPartyWindow.Portraits == null || PelmezoPartyWindow.Portraits.Value;
+        private static bool PortraitsOn => FefPartyWindow.Portraits == null || FefPartyWindow.Portraits.Value;
 
-        private static float ContentHeight(PelmezoPartyWindow.Card c)
+        private static float ContentHeight(FefPartyWindow.Card c)
         {
             if (c.Summon) return 24f;
             float h = 18f;
-            if (PelmezoPartyWindow.ShowLevelClass || PelmezoPartyWindow.ShowArmorClass || PelmezoPartyWindow.ShowDistance) h += 15f;
-            if (PelmezoPartyWindow.ShowHealth) h += 10f;
-            if (PelmezoPartyWindow.ShowStamina && !c.NoStamina) h += 8f;
-            if (PelmezoPartyWindow.ShowEitr && c.EitrMax > 0f) h += 8f;
+            if (FefPartyWindow.ShowLevelClass || FefPartyWindow.ShowArmorClass || FefPartyWindow.ShowDistance) h += 15f;
+            if (FefPartyWindow.ShowHealth) h += 10f;
+            if (FefPartyWindow.ShowStamina && !c.NoStamina) h += 8f;
+            if (FefPartyWindow.ShowEitr && c.EitrMax > 0f) h += 8f;
             if (CondsShown(c)) h += 15f;
             return h;
         }
 
-        private static float Bubble(PelmezoPartyWindow.Card c)
+        private static float Bubble(FefPartyWindow.Card c)
         {
             if (!PortraitsOn) return 0f;
             // The bubble follows the content height, kept between 38 and 52. Summons use a fixed
@@ -332,7 +332,7 @@ namespace FairyRace
         private static Text MakeText(string name, Transform parent, bool bold)
         {
             Text t = Make<Text>(name, parent);
-            t.font = PelmezoLoc.Font(s_font);
+            t.font = FefLoc.Font(s_font);
             t.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
             t.alignment = TextAnchor.UpperLeft;
             t.horizontalOverflow = HorizontalWrapMode.Overflow;
@@ -389,14 +389,14 @@ namespace FairyRace
                 // The mask clips card content, such as long names, to the card's rect.
                 u.Root.gameObject.AddComponent<RectMask2D>();
                 u.Panel = Make<Image>("Board", u.Root);
-                u.Panel.sprite = PelmezoBoardArt.Sprite ?? White();
+                u.Panel.sprite = FefBoardArt.Sprite ?? White();
                 // When no board art is loaded the white sprite stands in, drawn as a flat,
                 // non-sliced dark panel.
                 bool plain = u.Panel.sprite == White();
                 u.Panel.type = plain ? Image.Type.Simple : Image.Type.Sliced;
                 u.Panel.color = plain ? new Color(0.17f, 0.12f, 0.08f, 0.92f) : BoardTint;
                 u.Disc = Make<Image>("Bubble", u.Root);
-                u.Disc.sprite = PelmezoPartyPortraits.Disc();
+                u.Disc.sprite = FefPartyPortraits.Disc();
                 u.Disc.color = BubbleColor;
                 u.Pic = Make<RawImage>("Portrait", u.Root);
                 u.Pic.enabled = false;
@@ -404,10 +404,10 @@ namespace FairyRace
                 u.Initial.alignment = TextAnchor.MiddleCenter;
                 u.Initial.color = InitialColor;
                 u.Ring = Make<Image>("Rim", u.Root);
-                u.Ring.sprite = PelmezoPartyPortraits.Ring();
+                u.Ring.sprite = FefPartyPortraits.Ring();
                 u.Title = MakeText("Name", u.Root, true);
                 u.Sub = MakeText("LevelClass", u.Root, false);
-                u.Sub.color = PelmezoImgui.Dim;
+                u.Sub.color = FefImgui.Dim;
                 u.HpBg = MakeBar("Health", u.Root, out u.HpFill);
                 u.StaBg = MakeBar("Stamina", u.Root, out u.StaFill);
                 u.EiBg = MakeBar("Eitr", u.Root, out u.EiFill);
@@ -425,8 +425,8 @@ namespace FairyRace
             if (c.gameObject.activeSelf != on) c.gameObject.SetActive(on);
         }
 
-        private static bool CondsShown(PelmezoPartyWindow.Card c) =>
-            PelmezoPartyWindow.ShowConditions && (!string.IsNullOrEmpty(c.Conds) || c.Exh > 0);
+        private static bool CondsShown(FefPartyWindow.Card c) =>
+            FefPartyWindow.ShowConditions && (!string.IsNullOrEmpty(c.Conds) || c.Exh > 0);
 
         private int LayoutKey(float k, float s)
         {
@@ -435,17 +435,17 @@ namespace FairyRace
             key = key * 31 + Screen.height;
             key = key * 31 + Mathf.RoundToInt(k * 1000f);
             key = key * 31 + Mathf.RoundToInt(s * 1000f);
-            key = key * 31 + (PelmezoPartyWindow.Position != null && PelmezoPartyWindow.Position.Value != null ? PelmezoPartyWindow.Position.Value.GetHashCode() : 0);
-            int flags = (PelmezoPartyWindow.ShowHealth ? 1 : 0) | (PelmezoPartyWindow.ShowStamina ? 2 : 0) | (PelmezoPartyWindow.ShowEitr ? 4 : 0)
-                | (PelmezoPartyWindow.ShowLevelClass ? 8 : 0) | (PelmezoPartyWindow.ShowArmorClass ? 16 : 0)
-                | (PelmezoPartyWindow.ShowConditions ? 32 : 0) | (PelmezoPartyWindow.ShowDistance ? 64 : 0);
+            key = key * 31 + (FefPartyWindow.Position != null && FefPartyWindow.Position.Value != null ? FefPartyWindow.Position.Value.GetHashCode() : 0);
+            int flags = (FefPartyWindow.ShowHealth ? 1 : 0) | (FefPartyWindow.ShowStamina ? 2 : 0) | (FefPartyWindow.ShowEitr ? 4 : 0)
+                | (FefPartyWindow.ShowLevelClass ? 8 : 0) | (FefPartyWindow.ShowArmorClass ? 16 : 0)
+                | (FefPartyWindow.ShowConditions ? 32 : 0) | (FefPartyWindow.ShowDistance ? 64 : 0);
             key = key * 31 + flags;
             key = key * 31 + _cards.Count;
-            foreach (PelmezoPartyWindow.Card c in _cards)
+            foreach (FefPartyWindow.Card c in _cards)
             {
                 // Each card adds the flags that change its height, so a change in bar or condition
                 // visibility triggers a relayout.
-                key = key * 31 + ((PelmezoPartyWindow.ShowEitr && c.EitrMax > 0f ? 1 : 0) | (CondsShown(c) ? 2 : 0)
+                key = key * 31 + ((FefPartyWindow.ShowEitr && c.EitrMax > 0f ? 1 : 0) | (CondsShown(c) ? 2 : 0)
                     | (c.Summon ? 4 : 0) | (c.NoStamina ? 8 : 0));
             }
             return key;
@@ -460,8 +460,8 @@ namespace FairyRace
                 return;
             }
             EnsureUi();
-            float k = PelmezoImgui.Scale;
-            float s = PelmezoPartyWindow.Scale != null ? PelmezoPartyWindow.Scale.Value : 1f;
+            float k = FefImgui.Scale;
+            float s = FefPartyWindow.Scale != null ? FefPartyWindow.Scale.Value : 1f;
             _topClear = 0f;
             try
             {
@@ -472,7 +472,7 @@ namespace FairyRace
             }
             catch { }
             _ribbonUp = false;
-            try { _ribbonUp = PelmezoRibbon.Visible; } catch { }
+            try { _ribbonUp = FefRibbon.Visible; } catch { }
             // FitCards runs before the key is taken, so a card dropped for lack of room changes
             // _cards.Count and therefore the key.
             try { FitCards(k, s); } catch { }
@@ -485,17 +485,17 @@ namespace FairyRace
                 _layoutKey = key;
                 Layout(k, s);
             }
-            string header = PelmezoPartyWindow.Show != null && PelmezoPartyWindow.Show.Value == "Party" ? "Party" : "Players nearby";
+            string header = FefPartyWindow.Show != null && FefPartyWindow.Show.Value == "Party" ? "Party" : "Players nearby";
             if (_cards[0].Summon) header = "Your summons";
             if (header != _headerText)
             {
                 _headerText = header;
-                _header.text = PelmezoLoc.L(header);
+                _header.text = FefLoc.L(header);
             }
-            bool showInsp = PelmezoPartyWindow.ShowInspiration;
-            bool showLc = PelmezoPartyWindow.ShowLevelClass;
-            bool showAc = PelmezoPartyWindow.ShowArmorClass;
-            bool showDist = PelmezoPartyWindow.ShowDistance;
+            bool showInsp = FefPartyWindow.ShowInspiration;
+            bool showLc = FefPartyWindow.ShowLevelClass;
+            bool showAc = FefPartyWindow.ShowArmorClass;
+            bool showDist = FefPartyWindow.ShowDistance;
             for (int i = 0; i < _cards.Count; i++)
                 Values(UiFor(i), _cards[i], showInsp, showLc, showAc, showDist);
             Portraits();
@@ -506,8 +506,8 @@ namespace FairyRace
         {
             get
             {
-                if (PelmezoPartyWindow.Position == null) return "Top left";
-                return PelmezoPartyWindow.Position.Value ?? "Top left";
+                if (FefPartyWindow.Position == null) return "Top left";
+                return FefPartyWindow.Position.Value ?? "Top left";
             }
         }
 
@@ -523,7 +523,7 @@ namespace FairyRace
             float y;
             if (TopLeft()) y = Mathf.Max(Margin, _topClear);
             else if (Pos.StartsWith("Top", StringComparison.Ordinal)) y = 120f;
-            else y = Mathf.Max(60f, PelmezoImgui.H * 0.32f);
+            else y = Mathf.Max(60f, FefImgui.H * 0.32f);
             // While the ribbon is up, the top position stays at least 44 down.
             if (_ribbonUp) y = Mathf.Max(y, 44f);
             return y;
@@ -536,14 +536,14 @@ namespace FairyRace
             LastTrimmed = 0;
             if (!TopLeft() || _cards.Count <= 1) return;
             float top = TopY();
-            float limit = PelmezoImgui.H - 20f;
+            float limit = FefImgui.H - 20f;
             float right = (Margin + CardWidth(s)) * k;
-            Rect compact = PelmezoCompactHud.LastRect;
+            Rect compact = FefCompactHud.LastRect;
             // The compact hud rect only counts if it was reported within the last 10 frames; an
             // older rect may belong to a hud that is no longer drawn.
-            if (Time.frameCount - PelmezoCompactHud.LastFrame < 10 && compact.height > 4f && compact.xMin < right && compact.yMin > top * k)
+            if (Time.frameCount - FefCompactHud.LastFrame < 10 && compact.height > 4f && compact.xMin < right && compact.yMin > top * k)
                 limit = Mathf.Min(limit, compact.yMin / k - 8f);
-            Rect bar = PelmezoHotbarHud.BarRect;
+            Rect bar = FefHotbarHud.BarRect;
             if (bar.height > 4f && bar.xMin < right && bar.yMin > top * k && bar.yMin < Screen.height)
                 limit = Mathf.Min(limit, bar.yMin / k - 8f);
             // Starts below the 22-unit header, the same offset Layout uses, so the fit test and
@@ -570,12 +570,12 @@ namespace FairyRace
             CardRebuilds++;
             float width = CardWidth(s);
             float total = 22f * s;
-            foreach (PelmezoPartyWindow.Card c in _cards) total += CardHeight(c, s);
-            float x = Right() ? PelmezoImgui.W - width - Margin : Margin;
+            foreach (FefPartyWindow.Card c in _cards) total += CardHeight(c, s);
+            float x = Right() ? FefImgui.W - width - Margin : Margin;
             float y = TopY();
             // When the block would run past the bottom it is pulled up, but never above y=20.
             // Example: H=600 and total=700 give max(20, -120) = 20, so the block still overflows.
-            if (y + total > PelmezoImgui.H - 20f) y = Mathf.Max(20f, PelmezoImgui.H - 20f - total);
+            if (y + total > FefImgui.H - 20f) y = Mathf.Max(20f, FefImgui.H - 20f - total);
             float top = y;
             SetActive(_bg, false);
             int titleSize = Mathf.Max(6, Mathf.RoundToInt(15f * s * k));
@@ -589,15 +589,15 @@ namespace FairyRace
             // border thin on small cards. Example: s=1 and k=1 give 60/12 = 5; the floor of 1 in
             // the divisor caps the value at 60, and the result never drops below 0.5.
             float ppu = Mathf.Max(0.5f, 60f / Mathf.Max(1f, 12f * s * k));
-            bool showHp = PelmezoPartyWindow.ShowHealth;
-            bool showSta = PelmezoPartyWindow.ShowStamina;
-            bool showEitr = PelmezoPartyWindow.ShowEitr;
-            bool showSub = PelmezoPartyWindow.ShowLevelClass || PelmezoPartyWindow.ShowArmorClass || PelmezoPartyWindow.ShowDistance;
+            bool showHp = FefPartyWindow.ShowHealth;
+            bool showSta = FefPartyWindow.ShowStamina;
+            bool showEitr = FefPartyWindow.ShowEitr;
+            bool showSub = FefPartyWindow.ShowLevelClass || FefPartyWindow.ShowArmorClass || FefPartyWindow.ShowDistance;
             LastCardPx.Clear();
             LastBubblePx.Clear();
             for (int i = 0; i < _cards.Count; i++)
             {
-                PelmezoPartyWindow.Card card = _cards[i];
+                FefPartyWindow.Card card = _cards[i];
                 CardUi u = UiFor(i);
                 // CardHeight includes the gap after the card; the drawn panel leaves it out, and y
                 // moves on by h plus Gap further down.
@@ -720,7 +720,7 @@ namespace FairyRace
             LastTex.Clear();
             for (int i = 0; i < _cards.Count && i < _ui.Count; i++)
             {
-                PelmezoPartyWindow.Card card = _cards[i];
+                FefPartyWindow.Card card = _cards[i];
                 CardUi u = _ui[i];
                 LastKeys.Add(card.Key ?? "");
                 if (!u.BubbleOn)
@@ -730,7 +730,7 @@ namespace FairyRace
                     continue;
                 }
                 Texture tex = null;
-                try { tex = PelmezoPartyPortraits.Get(card.Key, card.Who); } catch { }
+                try { tex = FefPartyPortraits.Get(card.Key, card.Who); } catch { }
                 // The picture is reset when the texture changes, and also when Pic.enabled
                 // disagrees with whether a texture exists. The (object) cast compares references
                 // and skips Unity's overloaded null check.
@@ -789,7 +789,7 @@ namespace FairyRace
         {
             if (s_vBar == null)
             {
-                s_vBar = PelmezoHotbarHud.VanillaBar;
+                s_vBar = FefHotbarHud.VanillaBar;
                 // When no bar is found, the hud search is retried at most every 5 seconds, because
                 // GetComponentInChildren over the hud costs too much to run each refresh.
                 if (s_vBar == null && Hud.instance != null && Time.unscaledTime >= s_vBarLook)
@@ -895,7 +895,7 @@ namespace FairyRace
         }
 
         // Writes a card's values into its widgets, touching text only when it changed.
-        private static void Values(CardUi u, PelmezoPartyWindow.Card c, bool showInsp, bool showLc, bool showAc, bool showDist)
+        private static void Values(CardUi u, FefPartyWindow.Card c, bool showInsp, bool showLc, bool showAc, bool showDist)
         {
             bool insp = showInsp && c.Insp;
             // Title text is rebuilt only when a value it shows changes. u.HpCol is reset here so
@@ -910,8 +910,8 @@ namespace FairyRace
                 u.Summon = c.Summon;
                 u.Title.text = c.Summon
                     ? c.Name
-                    : PelmezoLoc.L(c.Name + (c.Self ? " (you)" : "") + (c.Downed == 1 ? "  DOWNED" : c.Downed == 2 ? "  stable" : "") + (insp ? "  *Insp" : ""));
-                u.Title.color = c.Summon ? SummonColor : c.Downed == 1 ? PelmezoImgui.Bad : c.Downed == 2 ? StableColor : PelmezoImgui.Beige;
+                    : FefLoc.L(c.Name + (c.Self ? " (you)" : "") + (c.Downed == 1 ? "  DOWNED" : c.Downed == 2 ? "  stable" : "") + (insp ? "  *Insp" : ""));
+                u.Title.color = c.Summon ? SummonColor : c.Downed == 1 ? FefImgui.Bad : c.Downed == 2 ? StableColor : FefImgui.Beige;
                 u.HpCol = -1;
                 CardRebuilds++;
             }
@@ -930,7 +930,7 @@ namespace FairyRace
                     string text = showLc ? c.LevelClass ?? "" : "";
                     if (showAc) text = (text.Length > 0 ? text + "  " : "") + "AC " + (c.Ac >= 0 ? c.Ac.ToString() : "-");
                     if ((flags & 4) != 0) text = (text.Length > 0 ? text + "  " : "") + dist + " m";
-                    u.Sub.text = PelmezoLoc.L(text);
+                    u.Sub.text = FefLoc.L(text);
                     CardRebuilds++;
                 }
             }
@@ -940,7 +940,7 @@ namespace FairyRace
                 if (col != u.HpCol)
                 {
                     u.HpCol = col;
-                    u.HpFill.color = col == 2 ? SummonHpColor : col == 1 ? PelmezoImgui.Bad : HpColor;
+                    u.HpFill.color = col == 2 ? SummonHpColor : col == 1 ? FefImgui.Bad : HpColor;
                 }
                 // A max of 1 guards against HpMax being zero or below; a negative or over-full Hp
                 // is clamped in Fill.
@@ -965,7 +965,7 @@ namespace FairyRace
             {
                 u.Conds = c.Conds;
                 u.Exh = c.Exh;
-                u.Cond.text = PelmezoLoc.L(c.Conds + (c.Exh > 0 ? (string.IsNullOrEmpty(c.Conds) ? "" : ", ") + "Exhaustion " + c.Exh : ""));
+                u.Cond.text = FefLoc.L(c.Conds + (c.Exh > 0 ? (string.IsNullOrEmpty(c.Conds) ? "" : ", ") + "Exhaustion " + c.Exh : ""));
                 CardRebuilds++;
             }
         }

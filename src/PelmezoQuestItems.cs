@@ -16,7 +16,7 @@ namespace FairyRace
     /// client takes the items and reports back with "taken|id|name|count".
     /// Only items matching the prefab or its shared name are counted and taken.
     /// </summary>
-    public static class PelmezoQuestItems
+    public static class FefQuestItems
     {
         /// <summary>
         /// Stack counts of matching items, split between the inventory and the bag, so the labels
@@ -34,7 +34,7 @@ namespace FairyRace
         /// </summary>
         internal static bool HoldReplies;
 
-        static string Shared(string prefab) { return PelmezoRealmPlus.ItemSharedName(prefab); }
+        static string Shared(string prefab) { return FefRealmPlus.ItemSharedName(prefab); }
 
         /// <summary>
         /// An item matches by its shared name or by its drop prefab's name, so either form of the
@@ -148,15 +148,15 @@ namespace FairyRace
         public static string HandLabel(Have h)
         {
             return h.Bag > 0
-                ? PelmezoLoc.F("Hand over ({0} + {1} in your bag)", h.Inv, h.Bag)
-                : PelmezoLoc.F("Hand over ({0})", h.Inv);
+                ? FefLoc.F("Hand over ({0} + {1} in your bag)", h.Inv, h.Bag)
+                : FefLoc.F("Hand over ({0})", h.Inv);
         }
 
         public static string NeedLine(int need, string item, Have h)
         {
             return h.Bag > 0
-                ? PelmezoLoc.F("You need {0} {1} - you have {2} ({3} more in your bag).", need, item, h.Inv, h.Bag)
-                : PelmezoLoc.F("You need {0} {1} - you have {2}.", need, item, h.Inv);
+                ? FefLoc.F("You need {0} {1} - you have {2} ({3} more in your bag).", need, item, h.Inv, h.Bag)
+                : FefLoc.F("You need {0} {1} - you have {2}.", need, item, h.Inv);
         }
 
         /// Hand-ins sent from the board, with the time they were sent: a second
@@ -190,7 +190,7 @@ namespace FairyRace
             if (Count(p, q.Target) < q.Count) return null;
             // Marked before sending, so a click in the same frame already sees the job in flight.
             s_inFlight[q.Id] = Time.realtimeSinceStartup;
-            PelmezoRealmPlus.Send("turnin|" + q.Id + "|" + p.GetPlayerName() + "|1|" + q.Count);
+            FefRealmPlus.Send("turnin|" + q.Id + "|" + p.GetPlayerName() + "|1|" + q.Count);
             return "\"Just what I needed.\"";
         }
 
@@ -208,7 +208,7 @@ namespace FairyRace
             // nobody to answer for; with a mark, a missing player still answers with 0 taken.
             if (!s_inFlight.Remove(id ?? "") && p == null) return;
             int got = p != null ? Take(p, prefab, count) : 0;
-            PelmezoRealmPlus.Send("taken|" + id + "|" + (p != null ? p.GetPlayerName() : "") + "|" + got);
+            FefRealmPlus.Send("taken|" + id + "|" + (p != null ? p.GetPlayerName() : "") + "|" + got);
         }
 
         /// Stops holding replies and replays the held take requests in order.

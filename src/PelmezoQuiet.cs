@@ -10,7 +10,7 @@ namespace FairyRace
     /// root path contains "ValheimSlots", a pelmezo-studio.flag file sits in it, or
     /// pelmezo-autoselftest.txt there holds anything but "off".
     /// The flag is read once and then kept for the session.
-    public static class PelmezoQuiet
+    public static class FefQuiet
     {
         /// <summary>
         /// -1 until first read, then 0 (audio on) or 1 (muted); read once and kept for the session.
@@ -61,8 +61,8 @@ namespace FairyRace
 
     /// Applies the mute once the audio manager has started.
     [HarmonyPatch(typeof(AudioMan), "Start")]
-    static class PelmezoQuiet_AudioManStart
+    static class FefQuiet_AudioManStart
     {
-        static void Postfix() { PelmezoQuiet.Apply(); }
+        static void Postfix() { FefQuiet.Apply(); }
     }
 }

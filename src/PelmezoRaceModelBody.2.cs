@@ -9,7 +9,7 @@ using static FairyRace.RaceModel;
 
 namespace FairyRace
 {
-    public partial class PelmezoRaceModelBody : MonoBehaviour
+    public partial class FefRaceModelBody : MonoBehaviour
     {
         // Dump the vanilla body's UV layout: one PNG per present UV channel with
         // every triangle's edges drawn in its body region's colour, plus a text

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace FairyRace
 {
-    public partial class PelmezoRaceModelBody : MonoBehaviour
+    public partial class FefRaceModelBody : MonoBehaviour
     {
         /// <summary>
         /// Only the first transform of each chain is destroyed. Both maps are cleared so that no

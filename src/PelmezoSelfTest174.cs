@@ -24,21 +24,21 @@ namespace FairyRace
     //     job with a night shift only ends the current shift.
     //  E. A rock to mine and a greyling right next to it: the pickaxe goes away, a
     //     weapon comes out, and the pickaxe is back once the greyling is gone.
-    public static class PelmezoSelfTest174
+    public static class FefSelfTest174
     {
         private static void E(bool ok, string what)
         {
             if (!ok) throw new Exception(what);
         }
 
-        private static string Pelmezo(string line, Action<string> Log)
+        private static string Fef(string line, Action<string> Log)
         {
-            string r = PelmezoAdmin.RunForTest(line).Trim();
+            string r = FefAdmin.RunForTest(line).Trim();
             Log("  > pelmezo " + line + "\n    " + r.Replace("\n", "\n    "));
             return r;
         }
 
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log)
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log)
         {
             foreach (object s in Steps(player, Step, Log))
                 yield return s;
@@ -71,7 +71,7 @@ namespace FairyRace
 
         private static int Count(Container c, string prefab)
         {
-            string name = PelmezoJobs.SharedName(prefab);
+            string name = FefJobs.SharedName(prefab);
             if (c != null && name != null) return c.GetInventory().CountItems(name);
             return -1;
         }
@@ -89,11 +89,11 @@ namespace FairyRace
             UnityEngine.Object.Destroy(go);
         }
 
-        private static IEnumerable<object> Steps(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log)
+        private static IEnumerable<object> Steps(Player player, FefSelfTest120.StepFn Step, Action<string> Log)
         {
             List<GameObject> placed = new List<GameObject>();
             Vector3 work = new Vector3(-21f, 0f, -24f);
-            PelmezoHireling h = null;
+            FefHireling h = null;
             Container chest = null;
             GameObject pillarStone = null, tableStone = null;
             List<GameObject> cage = new List<GameObject>();
@@ -118,7 +118,7 @@ namespace FairyRace
 
             void DumpTrace()
             {
-                PelmezoNavState nav = h.Nav;
+                FefNavState nav = h.Nav;
                 for (int k = 0; k < nav.Trace.Count; k++)
                     Log("    " + (nav.TraceAt[k] - legT0).ToString("0.0").PadLeft(6) + " s  ("
                         + (nav.TracePos[k].x - work.x).ToString("0.0") + ", " + (nav.TracePos[k].z - work.z).ToString("0.0") + ")  " + nav.Trace[k]);
@@ -131,9 +131,9 @@ namespace FairyRace
 
             yield return Step("v174 the field, a clean slate, a companion", () =>
             {
-                foreach (PelmezoHireling other in PelmezoHire.Mine(player).ToList()) other.Quit("selftest");
-                PelmezoHire.SaveRoster(player, new List<PelmezoHire.RosterEntry>());
-                PelmezoSelfTest145.ClearCourse();
+                foreach (FefHireling other in FefHire.Mine(player).ToList()) other.Quit("selftest");
+                FefHire.SaveRoster(player, new List<FefHire.RosterEntry>());
+                FefSelfTest145.ClearCourse();
                 work.y = Ground(work);
                 player.TeleportTo(work + new Vector3(-4f, 0.5f, -4f), Quaternion.LookRotation(Vector3.forward), true);
             }, 8f);
@@ -147,7 +147,7 @@ namespace FairyRace
                         if (zv != null && zv.IsValid()) { zv.ClaimOwnership(); zv.Destroy(); swept++; }
                     }
                 Log("  swept " + swept + " loose items");
-                string r = Pelmezo("companion spawn male Human Fighter", Log);
+                string r = Fef("companion spawn male Human Fighter", Log);
                 E(r.Contains("joins you"), "spawn failed: " + r);
                 GameObject cgo = Spawn(placed, "piece_chest_wood", new Vector3(work.x, Ground(work), work.z), Log);
                 chest = cgo != null ? cgo.GetComponent<Container>() : null;
@@ -155,18 +155,18 @@ namespace FairyRace
             }, 2f);
             yield return Step("v174 A) two stones it can reach, one in a closed cage", () =>
             {
-                PelmezoSelfTest145.s_solid = LayerMask.NameToLayer("static_solid");
+                FefSelfTest145.s_solid = LayerMask.NameToLayer("static_solid");
                 // the cage: walls 1.5 m out, 3 m tall, closed on top
                 Vector3 c = work + new Vector3(5f, 0f, 4f);
                 c.y = Ground(c);
                 // Each Box takes two opposite corners. The side walls run 1.5 to 1.8 m out from
                 // the stone and the lid spans 3 to 3.3 m, so nothing is left open between walls
                 // and lid. The walls start 0.5 m below ground so no gap is left at uneven terrain.
-                cage.Add(PelmezoSelfTest145.Box(c + new Vector3(-1.8f, -0.5f, -1.8f), c + new Vector3(1.8f, 3f, -1.5f)));
-                cage.Add(PelmezoSelfTest145.Box(c + new Vector3(-1.8f, -0.5f, 1.5f), c + new Vector3(1.8f, 3f, 1.8f)));
-                cage.Add(PelmezoSelfTest145.Box(c + new Vector3(-1.8f, -0.5f, -1.5f), c + new Vector3(-1.5f, 3f, 1.5f)));
-                cage.Add(PelmezoSelfTest145.Box(c + new Vector3(1.5f, -0.5f, -1.5f), c + new Vector3(1.8f, 3f, 1.5f)));
-                cage.Add(PelmezoSelfTest145.Box(c + new Vector3(-1.8f, 3f, -1.8f), c + new Vector3(1.8f, 3.3f, 1.8f)));
+                cage.Add(FefSelfTest145.Box(c + new Vector3(-1.8f, -0.5f, -1.8f), c + new Vector3(1.8f, 3f, -1.5f)));
+                cage.Add(FefSelfTest145.Box(c + new Vector3(-1.8f, -0.5f, 1.5f), c + new Vector3(1.8f, 3f, 1.8f)));
+                cage.Add(FefSelfTest145.Box(c + new Vector3(-1.8f, -0.5f, -1.5f), c + new Vector3(-1.5f, 3f, 1.5f)));
+                cage.Add(FefSelfTest145.Box(c + new Vector3(1.5f, -0.5f, -1.5f), c + new Vector3(1.8f, 3f, 1.5f)));
+                cage.Add(FefSelfTest145.Box(c + new Vector3(-1.8f, 3f, -1.8f), c + new Vector3(1.8f, 3.3f, 1.8f)));
                 // Without this sync, the boxes made this frame are not yet seen by raycasts, so
                 // the planner and the spawned stone would miss the cage.
                 UnityEngine.Physics.SyncTransforms();
@@ -174,7 +174,7 @@ namespace FairyRace
                 // one standing on a 1.5 m block: in arm's reach from the ground
                 Vector3 t = work + new Vector3(-5f, 0f, -2f);
                 t.y = Ground(t);
-                cage.Add(PelmezoSelfTest145.Box(t + new Vector3(-0.6f, -0.5f, -0.6f), t + new Vector3(0.6f, 1.5f, 0.6f)));
+                cage.Add(FefSelfTest145.Box(t + new Vector3(-0.6f, -0.5f, -0.6f), t + new Vector3(0.6f, 1.5f, 0.6f)));
                 UnityEngine.Physics.SyncTransforms();
                 tableStone = Spawn(placed, "Pickable_Stone", t + Vector3.up * 1.5f, Log);
                 // two easy stones by the chest
@@ -184,7 +184,7 @@ namespace FairyRace
                     Spawn(placed, "Pickable_Stone", p, Log);
                 }
 
-                h = PelmezoHire.Mine(player).FirstOrDefault();
+                h = FefHire.Mine(player).FirstOrDefault();
                 E(h != null && h.Worker != null, "no companion / worker");
                 HireSettings s = h.Settings;
                 s.Aggro = HireAggro.Passive;
@@ -202,16 +202,16 @@ namespace FairyRace
                 h.Nav.ResetCounters();
                 legT0 = Time.time;
                 E(h.Working, "not working after the order");
-                watch0 = PelmezoCompanionWatch.Lines;
-                maps0 = PelmezoCompanionWatch.Maps;
-                Log("  " + Pelmezo("companion watch all", Log).Split('\n')[0]);
+                watch0 = FefCompanionWatch.Lines;
+                maps0 = FefCompanionWatch.Maps;
+                Log("  " + Fef("companion watch all", Log).Split('\n')[0]);
             }, 1f);
             for (int i = 1; i <= 30; i++)
             {
                 int q = i;
                 yield return Step("v174 A) at work (" + (i * 5) + " s)", () =>
                 {
-                    PelmezoCompanionWorker w = h.Worker;
+                    FefCompanionWorker w = h.Worker;
                     if (w.HeldBack > 0) sawHeldBack = true;
                     // This records the first 5 s tick at which the caged stone shows a skip, for
                     // example 35 when it is first seen on tick 7. A value of -1 means it was never
@@ -232,7 +232,7 @@ namespace FairyRace
             }
             yield return Step("v174 A) results", () =>
             {
-                PelmezoCompanionWorker w = h.Worker;
+                FefCompanionWorker w = h.Worker;
                 Log("  stone in the cage " + (Alive(pillarStone) && !pillarStone.GetComponent<Pickable>().m_picked ? "still there" : "picked")
                     + ", stone in the chest " + Count(chest, "Stone"));
                 E(Alive(pillarStone) && !pillarStone.GetComponent<Pickable>().m_picked, "it picked the stone inside a closed cage (it got within " + closest.ToString("0.0") + " m) - it reaches what it shouldn't");
@@ -261,7 +261,7 @@ namespace FairyRace
                     inv.AddItem(resin, resin.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
                 // The check goes by whether wood still fits at all, not by the slot count, because
                 // a partly filled stack could still take logs.
-                E(PelmezoJobs.Fit(inv, ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData) == 0, "the chest still has room");
+                E(FefJobs.Fit(inv, ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData) == 0, "the chest still has room");
                 // three logs on the ground to bring in
                 for (int n = 0; n < 3; n++)
                 {
@@ -278,10 +278,10 @@ namespace FairyRace
             int deposited0 = 0;
             for (int i = 1; i <= 8; i++)
                 yield return Step("v174 B) bringing the wood in (" + (i * 5) + " s)",
-                    () => { PelmezoCompanionWorker w = h.Worker; Log("  status: " + w.Status + " [" + w.TaskKind + "], waiting " + w.Waiting + ", wood in its pack " + h.Hum.GetInventory().CountItems(PelmezoJobs.SharedName("Wood"))); Log("    " + WhereAt()); }, 5f);
+                    () => { FefCompanionWorker w = h.Worker; Log("  status: " + w.Status + " [" + w.TaskKind + "], waiting " + w.Waiting + ", wood in its pack " + h.Hum.GetInventory().CountItems(FefJobs.SharedName("Wood"))); Log("    " + WhereAt()); }, 5f);
             yield return Step("v174 B) it waits by the full chest", () =>
             {
-                PelmezoCompanionWorker w = h.Worker;
+                FefCompanionWorker w = h.Worker;
                 E(w.Waiting && w.Status.StartsWith("Chest full"), "not waiting by the full chest: " + w.Status);
                 deposited0 = w.Deposited;
                 // The item list is copied with ToList before removal, because removing while
@@ -292,13 +292,13 @@ namespace FairyRace
             for (int i = 1; i <= 4; i++)
                 yield return Step("v174 B) after the chest was emptied (" + (i * 5) + " s)", () =>
                 {
-                    PelmezoCompanionWorker w = h.Worker;
+                    FefCompanionWorker w = h.Worker;
                     Log("  status: " + w.Status + " [" + w.TaskKind + "], waiting " + w.Waiting + ", resumed " + w.Resumed
                         + ", deposited " + w.Deposited + ", wood in the chest " + Count(chest, "Wood"));
                 }, 5f);
             yield return Step("v174 B) results", () =>
             {
-                PelmezoCompanionWorker w = h.Worker;
+                FefCompanionWorker w = h.Worker;
                 E(w.Resumed >= 1, "it didn't go back to work when the chest had room again");
                 if (Count(chest, "Wood") < 3)
                 {
@@ -325,9 +325,9 @@ namespace FairyRace
                 Vector3[] spots = { new Vector3(10, 0, -4), new Vector3(-8, 0, 8), new Vector3(4, 0, -12) };
                 // a low plank wall the left bush leans on
                 Vector3 lean = work + new Vector3(-6f, 0f, 6f); lean.y = Ground(lean);
-                cage.Add(PelmezoSelfTest145.Box(lean + new Vector3(-2f, -0.5f, -0.2f), lean + new Vector3(2f, 1.3f, 0.2f)));
+                cage.Add(FefSelfTest145.Box(lean + new Vector3(-2f, -0.5f, -0.2f), lean + new Vector3(2f, 1.3f, 0.2f)));
                 // the corner
-                cage.Add(PelmezoSelfTest145.Box(work + new Vector3(-1f, Ground(work) - work.y - 0.5f, -9f), work + new Vector3(9f, Ground(work) - work.y + 2f, -6f)));
+                cage.Add(FefSelfTest145.Box(work + new Vector3(-1f, Ground(work) - work.y - 0.5f, -9f), work + new Vector3(9f, Ground(work) - work.y + 2f, -6f)));
                 UnityEngine.Physics.SyncTransforms();
                 Vector3 pos0 = h.transform.position;
                 foreach (Vector3 o in spots)
@@ -343,8 +343,8 @@ namespace FairyRace
                     Log("  bush at (" + o.x + ", " + o.z + "): colliders " + (cols.Length > 0 ? cols : "none"));
                     // The same route is probed with two clearances, 1.2 m and 1.76 m, and both are
                     // logged to show whether the wider job clearance blocks a bush by the wall.
-                    Log("    plan as it was (1.2 m): " + PelmezoCompanionNav.ProbePlan(h, pos0, p, 1.2f, false));
-                    Log("    plan as a job now (" + 1.7600001f.ToString("0.00") + " m): " + PelmezoCompanionNav.ProbePlan(h, pos0, p, 1.7600001f, true));
+                    Log("    plan as it was (1.2 m): " + FefCompanionNav.ProbePlan(h, pos0, p, 1.2f, false));
+                    Log("    plan as a job now (" + 1.7600001f.ToString("0.00") + " m): " + FefCompanionNav.ProbePlan(h, pos0, p, 1.7600001f, true));
                 }
                 E(bushes.Count == 3, "no BlueberryBush prefab");
 
@@ -362,7 +362,7 @@ namespace FairyRace
                     RaycastHit hit;
                     // The ray starts 1 m above the stair bounds and reaches 3 m past their height.
                     // -9999 marks a miss so that Max picks the other end.
-                    if (!UnityEngine.Physics.Raycast(new Vector3(at.x, sb.max.y + 1f, at.z), Vector3.down, out hit, sb.size.y + 3f, PelmezoCompanionNav.Mask, QueryTriggerInteraction.Ignore))
+                    if (!UnityEngine.Physics.Raycast(new Vector3(at.x, sb.max.y + 1f, at.z), Vector3.down, out hit, sb.size.y + 3f, FefCompanionNav.Mask, QueryTriggerInteraction.Ignore))
                         return -9999f;
                     return hit.point.y;
                 }
@@ -387,7 +387,7 @@ namespace FairyRace
                 Vector3 p1 = end + up * 4f + side * (across + 0.5f);
                 // The platform top is set to the stair's top height, so the stone at sp rests
                 // flush 2.5 m beyond the stair end.
-                cage.Add(PelmezoSelfTest145.Box(new Vector3(Mathf.Min(p0.x, p1.x), Ground(end) - 0.5f, Mathf.Min(p0.z, p1.z)),
+                cage.Add(FefSelfTest145.Box(new Vector3(Mathf.Min(p0.x, p1.x), Ground(end) - 0.5f, Mathf.Min(p0.z, p1.z)),
                     new Vector3(Mathf.Max(p0.x, p1.x), top, Mathf.Max(p0.z, p1.z))));
                 UnityEngine.Physics.SyncTransforms();
                 Vector3 sp = end + up * 2.5f;
@@ -399,7 +399,7 @@ namespace FairyRace
                 string scols = string.Join(", ", stairs.GetComponentsInChildren<Collider>().Where(c => !c.isTrigger).Select(c => c.GetType().Name + " "
                     + c.bounds.size.x.ToString("0.00") + "x" + c.bounds.size.y.ToString("0.00") + "x" + c.bounds.size.z.ToString("0.00")));
                 Log("  wood_stair: " + sb.size.ToString("0.00") + ", up toward " + up + ", top " + (top - ss.y).ToString("0.00") + " m; colliders " + scols);
-                string plan = PelmezoCompanionNav.ProbePlan(h, foot, sp, 1.6f, true);
+                string plan = FefCompanionNav.ProbePlan(h, foot, sp, 1.6f, true);
                 Log("    plan from its foot to the stone on the platform: " + plan);
                 // The planner itself must find a route up the stair, or the picking check in C
                 // would fail for a planning reason.
@@ -411,7 +411,7 @@ namespace FairyRace
                 // not count, even under a roof, so burial is told apart from enclosure.
                 bs.y = Ground(bs) - 2f;
                 buriedStone = Spawn(placed, "Pickable_Stone", bs, Log);
-                E(PelmezoCompanionWorker.IsBuried(bs), "a stone 2 m under the ground doesn't count as buried");
+                E(FefCompanionWorker.IsBuried(bs), "a stone 2 m under the ground doesn't count as buried");
 
                 // a closed room with a roof and a ramp of blocks up its back wall
                 Vector3 rc = work + new Vector3(-0.5f, 0f, 11.5f);
@@ -419,20 +419,20 @@ namespace FairyRace
                 float r = 1.6f, t = 0.4f, ht = 2.5f;
                 // Here r is the inner half-width, t the wall thickness and ht the height. The roof
                 // is 0.3 m thick and sits at the top of the walls.
-                cage.Add(PelmezoSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, rc.z - r - t), new Vector3(rc.x + r + t, rg + ht, rc.z - r)));
-                cage.Add(PelmezoSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, rc.z + r), new Vector3(rc.x + r + t, rg + ht, rc.z + r + t)));
-                cage.Add(PelmezoSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, rc.z - r), new Vector3(rc.x - r, rg + ht, rc.z + r)));
-                cage.Add(PelmezoSelfTest145.Box(new Vector3(rc.x + r, rg - 0.5f, rc.z - r), new Vector3(rc.x + r + t, rg + ht, rc.z + r)));
-                cage.Add(PelmezoSelfTest145.Box(new Vector3(rc.x - r - t, rg + ht - 0.3f, rc.z - r - t), new Vector3(rc.x + r + t, rg + ht, rc.z + r + t)));
+                cage.Add(FefSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, rc.z - r - t), new Vector3(rc.x + r + t, rg + ht, rc.z - r)));
+                cage.Add(FefSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, rc.z + r), new Vector3(rc.x + r + t, rg + ht, rc.z + r + t)));
+                cage.Add(FefSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, rc.z - r), new Vector3(rc.x - r, rg + ht, rc.z + r)));
+                cage.Add(FefSelfTest145.Box(new Vector3(rc.x + r, rg - 0.5f, rc.z - r), new Vector3(rc.x + r + t, rg + ht, rc.z + r)));
+                cage.Add(FefSelfTest145.Box(new Vector3(rc.x - r - t, rg + ht - 0.3f, rc.z - r - t), new Vector3(rc.x + r + t, rg + ht, rc.z + r + t)));
                 float z0 = rc.z + r + t;
                 // Ten blocks, each 0.5 m deep, step down by 0.25 m from just under the roof
                 // height, making a ramp up the back wall so the search can reach the roof.
                 for (int n = 0; n < 10; n++)
-                    cage.Add(PelmezoSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, z0 + n * 0.5f), new Vector3(rc.x + r + t, rg + ht - 0.25f * (n + 1), z0 + 0.5f + n * 0.5f)));
+                    cage.Add(FefSelfTest145.Box(new Vector3(rc.x - r - t, rg - 0.5f, z0 + n * 0.5f), new Vector3(rc.x + r + t, rg + ht - 0.25f * (n + 1), z0 + 0.5f + n * 0.5f)));
                 UnityEngine.Physics.SyncTransforms();
                 blockStone = Spawn(placed, "Pickable_Stone", new Vector3(rc.x, rg + 0.3f, rc.z), Log);
-                E(!PelmezoCompanionWorker.IsBuried(new Vector3(rc.x, rg + 0.3f, rc.z)), "the stone in the hollow room counts as buried");
-                Log("    plan to the stone in the closed room: " + PelmezoCompanionNav.ProbePlan(h, pos0, new Vector3(rc.x, rg + 0.3f, rc.z), 1.6f, true));
+                E(!FefCompanionWorker.IsBuried(new Vector3(rc.x, rg + 0.3f, rc.z)), "the stone in the hollow room counts as buried");
+                Log("    plan to the stone in the closed room: " + FefCompanionNav.ProbePlan(h, pos0, new Vector3(rc.x, rg + 0.3f, rc.z), 1.6f, true));
                 // Baselines are taken before the restart, so the checks count only this leg's
                 // buried and enclosure events.
                 buried0 = h.Worker.BuriedSeen;
@@ -452,7 +452,7 @@ namespace FairyRace
                 int q = i;
                 yield return Step("v174 C) picking (" + (q * 5) + " s)", () =>
                 {
-                    PelmezoCompanionWorker w = h.Worker;
+                    FefCompanionWorker w = h.Worker;
                     if (enclosedAt < 0 && h.Nav.Enclosures > encl0) enclosedAt = q * 5;
                     Log("  status: " + w.Status + " [" + w.TaskKind + "], buried passed over " + (w.BuriedSeen - buried0)
                         + ", inside something " + (h.Nav.Enclosures - encl0) + ", picked " + (w.Picked - picked0)
@@ -601,7 +601,7 @@ namespace FairyRace
                 // neither a tool nor a bow is added only if none is present.
                 if (inv.GetAllItems().All(it => it.m_shared.m_damages.m_pickaxe <= 0f))
                     inv.AddItem("PickaxeAntler", 1, 1, 0, 0L, "", false, false);
-                if (!inv.GetAllItems().Any(it => it.IsWeapon() && !PelmezoCompanionWorker.IsTool(it) && it.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow))
+                if (!inv.GetAllItems().Any(it => it.IsWeapon() && !FefCompanionWorker.IsTool(it) && it.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow))
                     inv.AddItem("SwordBronze", 1, 1, 0, 0L, "", false, false);
                 HireSettings s = h.Settings;
                 s.Aggro = HireAggro.Aggressive;
@@ -659,7 +659,7 @@ namespace FairyRace
                 ItemDrop.ItemData rh = h.Hum.RightItem;
                 Log("  in hand " + (rh != null ? rh.m_shared.m_name : "nothing") + ", armed " + (h.Worker.Armed - armed0) + "x, target "
                     + (h.Ai.m_targetCreature != null ? h.Ai.m_targetCreature.name : "none"));
-                E(rh != null && !PelmezoCompanionWorker.IsTool(rh), "still holding " + (rh != null ? rh.m_shared.m_name : "nothing") + " with a greyling next to it");
+                E(rh != null && !FefCompanionWorker.IsTool(rh), "still holding " + (rh != null ? rh.m_shared.m_name : "nothing") + " with a greyling next to it");
             }, 0.1f);
             yield return Step("v174 E) the greyling dies", () =>
             {
@@ -689,21 +689,21 @@ namespace FairyRace
 
             yield return Step("v174 cleanup", () =>
             {
-                int lines = PelmezoCompanionWatch.Lines - watch0;
-                string m = Pelmezo("companion map", Log);
+                int lines = FefCompanionWatch.Lines - watch0;
+                string m = Fef("companion map", Log);
                 E(m.Contains("written to"), "pelmezo companion map wrote no map: " + m);
-                Pelmezo("companion watch off", Log);
-                Log("  the watch wrote " + lines + " lines to " + PelmezoCompanionWatch.LogPath + " and "
-                    + (PelmezoCompanionWatch.Maps - maps0) + " search maps to " + PelmezoCompanionWatch.MapPath);
-                foreach (PelmezoHireling other in PelmezoHire.Mine(player).ToList()) other.Quit("selftest");
-                PelmezoHire.SaveRoster(player, new List<PelmezoHire.RosterEntry>());
+                Fef("companion watch off", Log);
+                Log("  the watch wrote " + lines + " lines to " + FefCompanionWatch.LogPath + " and "
+                    + (FefCompanionWatch.Maps - maps0) + " search maps to " + FefCompanionWatch.MapPath);
+                foreach (FefHireling other in FefHire.Mine(player).ToList()) other.Quit("selftest");
+                FefHire.SaveRoster(player, new List<FefHire.RosterEntry>());
                 foreach (GameObject g in placed) Kill(g);
                 foreach (GameObject g in cage) { if (g != null) UnityEngine.Object.Destroy(g); }
-                PelmezoSelfTest145.ClearCourse();
+                FefSelfTest145.ClearCourse();
                 // The watch checks come after cleanup, so a failure here still leaves the field
                 // cleared.
-                E(lines >= 5 && File.Exists(PelmezoCompanionWatch.LogPath), "the companion watch wrote nothing");
-                E(PelmezoCompanionWatch.Maps > maps0 && File.Exists(PelmezoCompanionWatch.MapPath), "no map of the caged stone's search");
+                E(lines >= 5 && File.Exists(FefCompanionWatch.LogPath), "the companion watch wrote nothing");
+                E(FefCompanionWatch.Maps > maps0 && File.Exists(FefCompanionWatch.MapPath), "no map of the caged stone's search");
             }, 1f);
         }
     }

@@ -1,4 +1,3 @@
-#if PELMEZO_SELFTEST
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ namespace FairyRace
     /// Then a wand and a staff are carried in turn: the focus has to show in the off-hand, glow and light its tip,
     /// fade again and go when it leaves the pack - and give the hand up to a shield.
     /// </summary>
-    public static class PelmezoSelfTest183
+    public static class FefSelfTest183
     {
         private static void E(bool ok, string what) { if (!ok) throw new Exception(what); }
 
@@ -25,19 +24,19 @@ namespace FairyRace
             get { return Path.Combine(Path.Combine(Paths.BepInExRootPath, "pelmezo-photos"), "potions"); }
         }
 
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log)
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log)
         {
             foreach (var s in Steps(player, Step, Log)) yield return s;
         }
 
-        private static IEnumerable<object> Steps(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log)
+        private static IEnumerable<object> Steps(Player player, FefSelfTest120.StepFn Step, Action<string> Log)
         {
             Directory.CreateDirectory(Dir);
             var tf = player.transform;
             bool dbg0 = EnvMan.instance != null && EnvMan.instance.m_debugTimeOfDay;
             float t0 = EnvMan.instance != null ? EnvMan.instance.m_debugTime : 0.5f;
 
-            var potions = PelmezoSrdItemsData.Items.Where(d => d.Kind == SrdItemKind.Consumable && PelmezoPotionModels.IsPotion(d.Id)).Select(d => d.Id).ToList();
+            var potions = FefSrdItemsData.Items.Where(d => d.Kind == SrdItemKind.Consumable && FefPotionModels.IsPotion(d.Id)).Select(d => d.Id).ToList();
             var scrolls = FairyMagicItems.ScrollSpells.Select(FairyMagicItems.ScrollPrefab).Concat(new[] { FairyMagicItems.RevivifyScroll }).ToList();
 
             var placed = new List<GameObject>();
@@ -65,7 +64,7 @@ namespace FairyRace
                         if (r.enabled && !(r is ParticleSystemRenderer) && r.name != "pelmezo_potion_model")
                             missing.Add(id + " (old " + r.name + " still shows)");
 
-                    if (!PelmezoPotionModels.Icons.TryGetValue(id, out var icon) || icon == null) { missing.Add(id + " (no icon)"); continue; }
+                    if (!FefPotionModels.Icons.TryGetValue(id, out var icon) || icon == null) { missing.Add(id + " (no icon)"); continue; }
                     if (prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0] != icon) missing.Add(id + " (icon not on the item)");
 
                     File.WriteAllBytes(Path.Combine(Dir, "icon_" + id + ".png"), icon.texture.EncodeToPNG());
@@ -74,8 +73,8 @@ namespace FairyRace
                     if (ObjectDB.instance.GetItemPrefab(id) == null) missing.Add(id + " (no prefab)");
                     else if (ObjectDB.instance.GetItemPrefab(id).transform.Find("pelmezo_potion_model") == null) missing.Add(id + " (no model)");
 
-                Log("  " + potions.Count + " potions, " + scrolls.Count + " scrolls; " + PelmezoPotionModels.Applied.Count
-                    + " models, " + PelmezoPotionModels.Icons.Count + "/" + PelmezoPotionModels.IconsQueued + " icons");
+                Log("  " + potions.Count + " potions, " + scrolls.Count + " scrolls; " + FefPotionModels.Applied.Count
+                    + " models, " + FefPotionModels.Icons.Count + "/" + FefPotionModels.IconsQueued + " icons");
                 E(missing.Count == 0, string.Join("; ", missing.Take(20).ToArray()));
             }, 0.1f);
 
@@ -104,10 +103,10 @@ namespace FairyRace
             {
                 Vector3 fwd = tf.forward, right = tf.right, up = Vector3.up;
                 var look = tf.position + fwd * 2.0f + up * 0.1f;
-                PelmezoSelfTest180.Shot("potions_all.jpg", look - fwd * 1.3f + up * 1.1f, look, 48f, 1100, Dir);
+                FefSelfTest180.Shot("potions_all.jpg", look - fwd * 1.3f + up * 1.1f, look, 48f, 1100, Dir);
 
                 var look2 = tf.position + fwd * 1.6f + up * 0.08f;
-                PelmezoSelfTest180.Shot("potions_front_row.jpg", look2 - fwd * 0.75f + up * 0.35f, look2, 40f, 1100, Dir);
+                FefSelfTest180.Shot("potions_front_row.jpg", look2 - fwd * 0.75f + up * 0.35f, look2, 40f, 1100, Dir);
                 foreach (var p in placed) if (p != null) UnityEngine.Object.Destroy(p);
                 placed.Clear();
             }, 0.3f);
@@ -136,7 +135,7 @@ namespace FairyRace
             {
                 Vector3 fwd = tf.forward, up = Vector3.up;
                 var look = tf.position + fwd * 1.95f + up * 0.05f;
-                PelmezoSelfTest180.Shot("scrolls.jpg", look - fwd * 1.1f + up * 1.0f, look, 46f, 1100, Dir);
+                FefSelfTest180.Shot("scrolls.jpg", look - fwd * 1.1f + up * 1.0f, look, 46f, 1100, Dir);
                 foreach (var p in placed) if (p != null) UnityEngine.Object.Destroy(p);
                 placed.Clear();
             }, 0.3f);
@@ -149,41 +148,41 @@ namespace FairyRace
                 {
                     item = player.GetInventory().AddItem("PELMEZO_SRD_" + id, 1, 1, 0, 0L, "", false, false);
                     E(item != null, "couldn't add " + id);
-                    PelmezoFocus.Used(player, item);
+                    FefFocus.Used(player, item);
                 }, 1.3f);
 
                 yield return Step("v183 " + id + " held in the off-hand", () =>
                 {
                     var model = player.m_visEquipment.m_leftHand.Find("pelmezo_focus_model");
                     E(model != null, "nothing in the off-hand");
-                    E(player.m_nview.GetZDO().GetInt(PelmezoFocus.ZFocus, 0) == item.m_dropPrefab.name.GetStableHashCode(), "the ZDO holds a different focus");
+                    E(player.m_nview.GetZDO().GetInt(FefFocus.ZFocus, 0) == item.m_dropPrefab.name.GetStableHashCode(), "the ZDO holds a different focus");
 
                     Vector3 f = tf.forward, r = tf.right, u = Vector3.up;
                     Vector3 s = model.position + model.forward * (id.StartsWith("Staff") ? 0.35f : 0.10f);
-                    PelmezoSelfTest180.Shot(id + "_held.jpg", s + f * 1.2f - r * 0.9f + u * 0.2f, s, 38f, 800, Dir);
+                    FefSelfTest180.Shot(id + "_held.jpg", s + f * 1.2f - r * 0.9f + u * 0.2f, s, 38f, 800, Dir);
 
                     // And in frame with the body, the way the player meets it.
                     var chest = P(player, "Spine1");
-                    PelmezoSelfTest180.Shot(id + "_body.jpg", chest + f * 2.4f - r * 1.1f + u * 0.3f, chest, 42f, 800, Dir);
+                    FefSelfTest180.Shot(id + "_body.jpg", chest + f * 2.4f - r * 1.1f + u * 0.3f, chest, 42f, 800, Dir);
 
-                    PelmezoFocus.Pulse(player);
+                    FefFocus.Pulse(player);
                 }, 0.15f);
 
                 yield return Step("v183 " + id + " tip flares", () =>
                 {
-                    E(PelmezoFocus.LocalGlow > 0.5f, "the glow is " + PelmezoFocus.LocalGlow.ToString("0.00"));
+                    E(FefFocus.LocalGlow > 0.5f, "the glow is " + FefFocus.LocalGlow.ToString("0.00"));
                     var light = player.m_visEquipment.m_leftHand.Find("pelmezo_focus_model").GetComponentInChildren<Light>();
                     E(light != null && light.enabled && light.intensity > 1f, "the tip light isn't on");
 
                     Vector3 f = tf.forward, r = tf.right, u = Vector3.up;
                     var tip = light.transform.position;
-                    PelmezoSelfTest180.Shot(id + "_glow.jpg", tip + f * 0.7f - r * 0.5f + u * 0.1f, tip, 34f, 800, Dir);
-                    Log("  " + id + ": held, glow " + PelmezoFocus.LocalGlow.ToString("0.00") + ", light " + light.intensity.ToString("0.0"));
+                    FefSelfTest180.Shot(id + "_glow.jpg", tip + f * 0.7f - r * 0.5f + u * 0.1f, tip, 34f, 800, Dir);
+                    Log("  " + id + ": held, glow " + FefFocus.LocalGlow.ToString("0.00") + ", light " + light.intensity.ToString("0.0"));
                 }, 1.6f);
 
                 yield return Step("v183 " + id + " glow fades", () =>
                 {
-                    E(PelmezoFocus.LocalGlow < 0.05f, "still glowing " + PelmezoFocus.LocalGlow.ToString("0.00"));
+                    E(FefFocus.LocalGlow < 0.05f, "still glowing " + FefFocus.LocalGlow.ToString("0.00"));
                     player.GetInventory().RemoveItem(item);
                 }, 1.6f);
 
@@ -237,4 +236,3 @@ namespace FairyRace
         }
     }
 }
-#endif

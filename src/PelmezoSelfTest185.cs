@@ -17,12 +17,12 @@ namespace FairyRace
     /// Logs a lighting check of the bird wings and writes photos to
     /// &lt;BepInEx root&gt;/pelmezo-photos/wings. Everything it changes is put back.
     /// </summary>
-    public static class PelmezoSelfTest185
+    public static class FefSelfTest185
     {
         static void E(bool ok, string what) { if (!ok) throw new Exception(what); }
         static string Dir => Path.Combine(Paths.BepInExRootPath, "pelmezo-photos", "wings");
 
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log)
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log)
         {
             foreach (object step in Steps(player, Step, Log)) yield return step;
         }
@@ -42,9 +42,9 @@ namespace FairyRace
             // Distance grows with reach and with the visual scale. For example, reach 1 at scale 1
             // gives 3.6 units, and reach 0.3 (half of Fairy's 0.6) gives 2.48.
             float dist = (2f + 1.6f * reach) * scale;
-            PelmezoSelfTest180.Shot(tag + "_back.jpg",    target + (-fwd * dist + up * 0.25f * scale),                target, 46f, 720, Dir);
-            PelmezoSelfTest180.Shot(tag + "_side.jpg",    target + (right * dist * 0.9f - fwd * 0.15f * scale + up * 0.15f * scale), target, 46f, 720, Dir);
-            PelmezoSelfTest180.Shot(tag + "_front34.jpg", target + ((fwd * 0.75f + right * 0.65f) * dist + up * 0.3f * scale),       target, 46f, 720, Dir);
+            FefSelfTest180.Shot(tag + "_back.jpg",    target + (-fwd * dist + up * 0.25f * scale),                target, 46f, 720, Dir);
+            FefSelfTest180.Shot(tag + "_side.jpg",    target + (right * dist * 0.9f - fwd * 0.15f * scale + up * 0.15f * scale), target, 46f, 720, Dir);
+            FefSelfTest180.Shot(tag + "_front34.jpg", target + ((fwd * 0.75f + right * 0.65f) * dist + up * 0.3f * scale),       target, 46f, 720, Dir);
         }
 
         // Lighting check of the bird wings. It logs the following:
@@ -90,11 +90,11 @@ namespace FairyRace
             Vector3 camFront = chest + t.forward * 3.2f + Vector3.up * 0.4f;
 
             List<Material> wingMats = wings.Select(r => r.sharedMaterial).ToList();
-            PelmezoSelfTest180.Shot("diag_a_asis.jpg", camBehind, chest, 46f, 720, Dir);
-            PelmezoSelfTest180.Shot("diag_a_asis_front.jpg", camFront, chest, 46f, 720, Dir);
+            FefSelfTest180.Shot("diag_a_asis.jpg", camBehind, chest, 46f, 720, Dir);
+            FefSelfTest180.Shot("diag_a_asis_front.jpg", camFront, chest, 46f, 720, Dir);
 
             foreach (MeshRenderer r in wings) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            PelmezoSelfTest180.Shot("diag_b_noshadow.jpg", camBehind, chest, 46f, 720, Dir);
+            FefSelfTest180.Shot("diag_b_noshadow.jpg", camBehind, chest, 46f, 720, Dir);
             // Casting is set back to On, not to its earlier mode, because only one mode is assumed
             // here.
             foreach (MeshRenderer r in wings) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
@@ -103,7 +103,7 @@ namespace FairyRace
             // photo shows the wings lit without bumps.
             Material flat = new Material(m); flat.SetTexture("_BumpMap", null); flat.DisableKeyword("_NORMALMAP");
             foreach (MeshRenderer r in wings) r.sharedMaterial = flat;
-            PelmezoSelfTest180.Shot("diag_c_nonormal.jpg", camBehind, chest, 46f, 720, Dir);
+            FefSelfTest180.Shot("diag_c_nonormal.jpg", camBehind, chest, 46f, 720, Dir);
 
             // The item shader with the wings' texture, put on the wings for one photo.
             if (GearMaterials.Template != null)
@@ -113,7 +113,7 @@ namespace FairyRace
                 // photo uses the whole texture, not the atlas window of the wing material.
                 item.mainTexture = m.mainTexture; item.mainTextureScale = Vector2.one; item.mainTextureOffset = Vector2.zero;
                 foreach (MeshRenderer r in wings) r.sharedMaterial = item;
-                PelmezoSelfTest180.Shot("diag_d_itemshader.jpg", camBehind, chest, 46f, 720, Dir);
+                FefSelfTest180.Shot("diag_d_itemshader.jpg", camBehind, chest, 46f, 720, Dir);
                 Log("  lighting check: item shader " + (item.shader != null ? item.shader.name : "?"));
             }
 
@@ -122,7 +122,7 @@ namespace FairyRace
             for (int i = 0; i < wings.Count; i++) wings[i].sharedMaterial = wingMats[i];
         }
 
-        static IEnumerable<object> Steps(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log)
+        static IEnumerable<object> Steps(Player player, FefSelfTest120.StepFn Step, Action<string> Log)
         {
             Directory.CreateDirectory(Dir);
             string before = Race.Get(player);
@@ -136,7 +136,7 @@ namespace FairyRace
             float t0 = EnvMan.instance != null ? EnvMan.instance.m_debugTime : 0.5f;
             // Counters are recorded as baselines, because they are cumulative across the session.
             // Step 3 checks only the increase made by this run.
-            int wings0 = PelmezoRaceParts.WingsBuilt, failed0 = PelmezoRaceParts.Failed, writes0 = PelmezoWingSync.Writes;
+            int wings0 = FefRaceParts.WingsBuilt, failed0 = FefRaceParts.Failed, writes0 = FefWingSync.Writes;
             List<string> problems = new List<string>();
 
             // 1. midday, own gear off
@@ -147,7 +147,7 @@ namespace FairyRace
                 { kept.Add(it); player.UnequipItem(it, false); }
                 // All test overrides start cleared, so the test does not inherit an open, radiant
                 // or dragon state from earlier.
-                PelmezoWingSync.TestOpen = PelmezoWingSync.TestRevelation = PelmezoWingSync.TestDragon = false;
+                FefWingSync.TestOpen = FefWingSync.TestRevelation = FefWingSync.TestDragon = false;
                 E(player.GetComponent<FairyRaceLooks>() != null, "no FairyRaceLooks on the player");
                 E(player.GetComponent<FairyFlight>() != null, "no FairyFlight on the player");
             }, 0.6f);
@@ -171,11 +171,11 @@ namespace FairyRace
                 float reach = r.reach;
                 yield return Step("v185 wear " + tag, () =>
                 {
-                    PelmezoWingSync.TestOpen = false;
+                    FefWingSync.TestOpen = false;
                     // Only Aesborn sets the radiant override and only DragonWings sets the dragon
                     // override. Each race entry resets both, so no flag leaks into the next one.
-                    PelmezoWingSync.TestRevelation = tag == "Aesborn";
-                    PelmezoWingSync.TestDragon = tag == "DragonWings";
+                    FefWingSync.TestRevelation = tag == "Aesborn";
+                    FefWingSync.TestDragon = tag == "DragonWings";
                     // A null race leaves the player raceless. The DragonWings and FlySpell entries
                     // depend on this to test wings with no race behind them.
                     Race.Set(player, race);
@@ -184,7 +184,7 @@ namespace FairyRace
                 {
                     List<string> report = player.GetComponent<FairyRaceLooks>().FitReport();
                     foreach (string line in report)
-                        if (PelmezoWingModels.IsWing(line.Split(' ')[0])) Log("    " + line);
+                        if (FefWingModels.IsWing(line.Split(' ')[0])) Log("    " + line);
                     // An empty kind means the entry has no built wing mesh to check. This covers
                     // Glidefolk and FlySpell.
                     if (kind != "")
@@ -201,15 +201,15 @@ namespace FairyRace
                     // Bit 1 of the synced wings value means the wings are out, bit 2 means the
                     // wearer has wings of its own, and bit 4 means they are radiant. A folded
                     // wearer must have bit 1 clear before TestOpen is set.
-                    E((PelmezoWingSync.Value(player) & 1) == 0, tag + ": the ZDO says the wings are out before they are");
+                    E((FefWingSync.Value(player) & 1) == 0, tag + ": the ZDO says the wings are out before they are");
                     // Folded wings are framed at half reach, since they take less room than open
                     // ones.
                     Photos(player, tag + "_folded", reach * 0.5f);
                 }, 0.2f);
-                yield return Step("v185 " + tag + " open", () => { PelmezoWingSync.TestOpen = true; }, 1.4f);
+                yield return Step("v185 " + tag + " open", () => { FefWingSync.TestOpen = true; }, 1.4f);
                 yield return Step("v185 " + tag + " open shows", () =>
                 {
-                    int value = PelmezoWingSync.Value(player);
+                    int value = FefWingSync.Value(player);
                     Log("  " + tag + ": pelmezo_wings_open = " + value + " (shows " + ((value & 1) != 0)
                         + ", own wings " + ((value & 2) != 0) + ", radiant " + ((value & 4) != 0) + ")");
                     E((value & 1) != 0, tag + ": the ZDO didn't flip to wings-out (" + value + ")");
@@ -235,22 +235,22 @@ namespace FairyRace
                 }, 0.2f);
                 // The lighting check runs once, on Skyfolk while its bird wings are open.
                 if (tag == "Skyfolk") yield return Step("v185 Skyfolk lighting check", () => Diagnose(player, Log), 0.1f);
-                yield return Step("v185 " + tag + " fold again", () => { PelmezoWingSync.TestOpen = false; }, 1.0f);
+                yield return Step("v185 " + tag + " fold again", () => { FefWingSync.TestOpen = false; }, 1.0f);
                 yield return Step("v185 " + tag + " folded again", () =>
-                    E((PelmezoWingSync.Value(player) & 1) == 0, tag + ": the ZDO didn't flip back"), 0.1f);
+                    E((FefWingSync.Value(player) & 1) == 0, tag + ": the ZDO didn't flip back"), 0.1f);
             }
 
             // 3. everything counted: the new wings were built smooth, nothing fell back
             yield return Step("v185 every wing built smooth", () =>
             {
-                PelmezoWingSync.TestDragon = PelmezoWingSync.TestRevelation = false;
-                Log("  " + (PelmezoRaceParts.WingsBuilt - wings0) + " wings built by PelmezoWingModels ("
-                    + PelmezoWingModels.Built + " wing meshes incl. fold steps), " + (PelmezoRaceParts.Failed - failed0)
-                    + " fell back; " + (PelmezoWingSync.Writes - writes0) + " ZDO writes");
-                E(PelmezoRaceParts.Failed == failed0, (PelmezoRaceParts.Failed - failed0) + " parts failed to build");
+                FefWingSync.TestDragon = FefWingSync.TestRevelation = false;
+                Log("  " + (FefRaceParts.WingsBuilt - wings0) + " wings built by PelmezoWingModels ("
+                    + FefWingModels.Built + " wing meshes incl. fold steps), " + (FefRaceParts.Failed - failed0)
+                    + " fell back; " + (FefWingSync.Writes - writes0) + " ZDO writes");
+                E(FefRaceParts.Failed == failed0, (FefRaceParts.Failed - failed0) + " parts failed to build");
                 // At least one wing must come from the new builder during this run.
-                E(PelmezoRaceParts.WingsBuilt > wings0, "no wing came from the new builder");
-                E(PelmezoWingSync.Writes > writes0, "the flight state never went into the ZDO");
+                E(FefRaceParts.WingsBuilt > wings0, "no wing came from the new builder");
+                E(FefWingSync.Writes > writes0, "the flight state never went into the ZDO");
                 E(problems.Count == 0, string.Join("; ", problems.ToArray()));
             }, 0.1f);
 
@@ -260,13 +260,13 @@ namespace FairyRace
             {
                 // The race is cleared so that only the item's wings are on the player.
                 Race.Set(player, null);
-                wings = player.GetInventory().AddItem(PelmezoSelfTest180.PrefabOf("WingsFlying"), 1, 1, 0, 0, "", false, false);
-                E(wings != null, "couldn't add " + PelmezoSelfTest180.PrefabOf("WingsFlying"));
+                wings = player.GetInventory().AddItem(FefSelfTest180.PrefabOf("WingsFlying"), 1, 1, 0, 0, "", false, false);
+                E(wings != null, "couldn't add " + FefSelfTest180.PrefabOf("WingsFlying"));
                 player.EquipItem(wings, false);
             }, 1.6f);
             yield return Step("v185 Wings of Flying folded", () =>
             {
-                PelmezoWingGearAnim[] pieces = player.GetComponentsInChildren<PelmezoWingGearAnim>(true);
+                FefWingGearAnim[] pieces = player.GetComponentsInChildren<FefWingGearAnim>(true);
                 Log("  " + pieces.Length + " wing pieces, " + pieces.Count(a => a.Built) + " with their fold steps");
                 // The item must give exactly two animated pieces, each with fold steps. The check
                 // also expects them to stay under 0.1 open while on the ground.
@@ -275,17 +275,17 @@ namespace FairyRace
                 E(pieces.All(a => a.OpenAmount < 0.1f), "the wings are open on the ground");
                 Photos(player, "WingsOfFlying_folded", 0.4f);
             }, 0.2f);
-            yield return Step("v185 Wings of Flying open", () => { PelmezoWingSync.TestOpen = true; }, 1.4f);
+            yield return Step("v185 Wings of Flying open", () => { FefWingSync.TestOpen = true; }, 1.4f);
             yield return Step("v185 Wings of Flying open shows", () =>
             {
-                PelmezoWingGearAnim[] pieces = player.GetComponentsInChildren<PelmezoWingGearAnim>(true);
+                FefWingGearAnim[] pieces = player.GetComponentsInChildren<FefWingGearAnim>(true);
                 // The pieces must be more than 0.9 open, and the list of open amounts is logged
                 // when they are not.
                 E(pieces.Length == 2 && pieces.All(a => a.OpenAmount > 0.9f),
                     "the wings didn't open (" + string.Join(", ", pieces.Select(a => a.OpenAmount.ToString("0.00")).ToArray()) + ")");
                 // Mask 3 needs both bits: the item counts as wings out and as wings of its own. A
                 // value of 1 or 2 alone fails here.
-                E((PelmezoWingSync.Value(player) & 3) == 3, "the ZDO doesn't say the Wings of Flying are out (" + PelmezoWingSync.Value(player) + ")");
+                E((FefWingSync.Value(player) & 3) == 3, "the ZDO doesn't say the Wings of Flying are out (" + FefWingSync.Value(player) + ")");
                 Transform light = player.GetComponentsInChildren<Transform>(true)
                     .FirstOrDefault(t => t.name.StartsWith("FairyWingLight"));
                 // The Fly spell's light-wings must be absent or hidden while the item's wings are
@@ -297,7 +297,7 @@ namespace FairyRace
             // 5. back
             yield return Step("v185 restore", () =>
             {
-                PelmezoWingSync.TestOpen = PelmezoWingSync.TestRevelation = PelmezoWingSync.TestDragon = false;
+                FefWingSync.TestOpen = FefWingSync.TestRevelation = FefWingSync.TestDragon = false;
                 // The test item is taken off and removed so it does not stay in the player's
                 // inventory.
                 if (wings != null) { player.UnequipItem(wings, false); player.GetInventory().RemoveItem(wings); }

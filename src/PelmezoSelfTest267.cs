@@ -14,7 +14,7 @@ namespace FairyRace
     /// y toda pieza entra en una receta fabricable que cumple la norma de tiers. La norma y la tabla son
     /// datos (PelmezoCreatureDrops.cs, PelmezoLootRules.cs); esto comprueba lo que el juego tiene cargado. "partaudit".
     /// </summary>
-    public static class PelmezoSelfTest267
+    public static class FefSelfTest267
     {
         /// <summary>
         /// A failed check throws with its message, so nothing after it in the same step runs.
@@ -30,25 +30,25 @@ namespace FairyRace
 
         /// <summary>Tier de una pieza: la más básica de las criaturas que la sueltan; si ninguna, la de su
         /// ficha.</summary>
-        public static int PartTier(SrdItemDef part, List<PelmezoMonsterDef> droppers) =>
-            droppers.Count > 0 ? droppers.Min(PelmezoLootRules.TierOf) : part.Tier;
+        public static int PartTier(SrdItemDef part, List<FefMonsterDef> droppers) =>
+            droppers.Count > 0 ? droppers.Min(FefLootRules.TierOf) : part.Tier;
 
         /// <summary>Tier de un ingrediente por su prefab: SRD por su ficha, material por su tabla, y "0" si
         /// no tiene tier y no entra en la cuenta.</summary>
         public static int ItemTier(string prefab)
         {
             // Tier 0 means "no tier", and the tier rule then skips the ingredient.
-            var srd = PelmezoSrdItems.ByPrefab(prefab);
+            var srd = FefSrdItems.ByPrefab(prefab);
             // A recorded tier of 99 or more counts as no tier.
             if (srd != null) return srd.Tier < 99 ? srd.Tier : 0;
-            return PelmezoLootRules.MaterialTier.TryGetValue(prefab, out var m) ? m : 0;
+            return FefLootRules.MaterialTier.TryGetValue(prefab, out var m) ? m : 0;
         }
 
         public class PartRow
         {
             public SrdItemDef Def;
             public int Tier;
-            public List<PelmezoMonsterDef> Droppers = new List<PelmezoMonsterDef>();
+            public List<FefMonsterDef> Droppers = new List<FefMonsterDef>();
             public List<string> Recipes = new List<string>();
             public List<string> Problems = new List<string>();
         }
@@ -59,14 +59,14 @@ namespace FairyRace
             var recipes = ObjectDB.instance.m_recipes
                 .Where(r => r != null && r.m_item != null).ToList();
             var rows = new List<PartRow>();
-            foreach (var def in PelmezoSrdItemsData.Items.Where(x =>
+            foreach (var def in FefSrdItemsData.Items.Where(x =>
                 x.Kind == SrdKind.Material && Match(x.Id, filter)))
             {
                 var row = new PartRow { Def = def };
                 // Droppers come from the whole bestiary, not the filter, so the tier is the same
                 // in filtered runs.
-                row.Droppers = PelmezoBestiaryData.All
-                    .Where(d => PelmezoCreatureDrops.PartsOf(d).Contains(def.Prefab)).ToList();
+                row.Droppers = FefBestiaryData.All
+                    .Where(d => FefCreatureDrops.PartsOf(d).Contains(def.Prefab)).ToList();
                 row.Tier = PartTier(def, row.Droppers);
                 // An unregistered part gets only this problem and no recipe checks.
                 if (ObjectDB.instance.GetItemPrefab(def.Prefab) == null)
@@ -132,14 +132,14 @@ namespace FairyRace
             return sb.ToString();
         }
 
-        [PelmezoScope("partaudit", "v267",
+        [FefScope("partaudit", "v267",
             Doc = "every bestiary creature drops its own part and trophy; every part is in a craftable, tier-legal recipe; filter = creature/part id text")]
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log, string filter)
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log, string filter)
         {
             // Steps 1 to 3 check only creatures or parts whose id matches the filter. Steps share
             // lines, parts and pending: the report in step 4 uses the rows and count filled in
             // step 2, so the step order matters.
-            var creatures = PelmezoBestiaryData.All.Where(d => Match(d.Id, filter)).ToList();
+            var creatures = FefBestiaryData.All.Where(d => Match(d.Id, filter)).ToList();
             var lines = new List<string>();
             List<PartRow> parts = null;
             var pending = 0;
@@ -148,27 +148,27 @@ namespace FairyRace
             {
                 var w = new List<string>();
                 // Failed registrations stop the step before any creature is checked.
-                E(PelmezoCreatureDrops.TrophyFailed.Count == 0,
-                    "trophies failed to register: " + string.Join(", ", PelmezoCreatureDrops.TrophyFailed));
+                E(FefCreatureDrops.TrophyFailed.Count == 0,
+                    "trophies failed to register: " + string.Join(", ", FefCreatureDrops.TrophyFailed));
                 foreach (var def in creatures)
                 {
                     var prefab = ZNetScene.instance.GetPrefab(def.PrefabName);
                     var cd = prefab != null ? prefab.GetComponent<CharacterDrop>() : null;
                     if (cd == null) { w.Add(def.Id + ": no drop table"); continue; }
                     foreach (var drop in cd.m_drops.Where(x =>
-                        x.m_prefab != null && PelmezoCreatureDrops.IsVanillaTrophy(x.m_prefab.name)))
+                        x.m_prefab != null && FefCreatureDrops.IsVanillaTrophy(x.m_prefab.name)))
                         w.Add(def.Id + ": drops the vanilla " + drop.m_prefab.name);
                     // Exempt creatures are still checked for vanilla trophies above. After that
                     // they must not drop a trophy of their own.
-                    if (PelmezoCreatureDrops.Exempt.Contains(def.Id))
+                    if (FefCreatureDrops.Exempt.Contains(def.Id))
                     {
-                        if (cd.m_drops.Any(x => x.m_prefab != null && PelmezoCreatureDrops.IsOwnTrophy(x.m_prefab.name)))
+                        if (cd.m_drops.Any(x => x.m_prefab != null && FefCreatureDrops.IsOwnTrophy(x.m_prefab.name)))
                             w.Add(def.Id + ": exempt but drops a trophy");
                         continue;
                     }
-                    var tpf = ObjectDB.instance.GetItemPrefab(PelmezoCreatureDrops.TrophyOf(def.Id));
+                    var tpf = ObjectDB.instance.GetItemPrefab(FefCreatureDrops.TrophyOf(def.Id));
                     var ti = tpf != null ? tpf.GetComponent<ItemDrop>() : null;
-                    if (ti == null) { w.Add(def.Id + ": no item " + PelmezoCreatureDrops.TrophyOf(def.Id)); continue; }
+                    if (ti == null) { w.Add(def.Id + ": no item " + FefCreatureDrops.TrophyOf(def.Id)); continue; }
                     if (ti.m_itemData.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Trophy)
                         w.Add(def.Id + ": its trophy is a " + ti.m_itemData.m_shared.m_itemType);
                     var name = Localization.instance.Localize(ti.m_itemData.m_shared.m_name);
@@ -189,14 +189,14 @@ namespace FairyRace
                     "the item stand doesn't take trophies");
                 // Only the first creature whose trophy resolves is checked for an attach point.
                 var model = creatures.Select(d => ObjectDB.instance
-                    .GetItemPrefab(PelmezoCreatureDrops.TrophyOf(d.Id))).FirstOrDefault(x => x != null);
+                    .GetItemPrefab(FefCreatureDrops.TrophyOf(d.Id))).FirstOrDefault(x => x != null);
                 if (model != null)
                     E(model.transform.Find("attach") != null ||
                         model.GetComponentsInChildren<Transform>(true).Any(t => t.name == "attach"),
                         model.name + " has no 'attach' for the item stand");
-                Log("  " + creatures.Count(d => !PelmezoCreatureDrops.Exempt.Contains(d.Id)) + " trophies checked (" +
-                    PelmezoCreatureDrops.TrophiesRegistered + " registered), exempt: " +
-                    string.Join(", ", PelmezoCreatureDrops.Exempt.ToArray()));
+                Log("  " + creatures.Count(d => !FefCreatureDrops.Exempt.Contains(d.Id)) + " trophies checked (" +
+                    FefCreatureDrops.TrophiesRegistered + " registered), exempt: " +
+                    string.Join(", ", FefCreatureDrops.Exempt.ToArray()));
                 // Only the first 15 breaks are logged, but the count covers them all.
                 foreach (var x in w.Take(15)) Log("  BREAK " + x);
                 E(w.Count == 0, w.Count + " trophy problems (see the log)");
@@ -211,39 +211,39 @@ namespace FairyRace
                     var prefab = ZNetScene.instance.GetPrefab(def.PrefabName);
                     var cd = prefab != null ? prefab.GetComponent<CharacterDrop>() : null;
                     var mine = cd != null
-                        ? cd.m_drops.Where(x => x.m_prefab != null && PelmezoCreatureDrops.IsPart(x.m_prefab.name))
+                        ? cd.m_drops.Where(x => x.m_prefab != null && FefCreatureDrops.IsPart(x.m_prefab.name))
                             .Select(x => x.m_prefab.name).ToList()
                         : new List<string>();
-                    var trophy = PelmezoCreatureDrops.TrophyBase.TryGetValue(def.Id, out var t) ? t : "-";
+                    var trophy = FefCreatureDrops.TrophyBase.TryGetValue(def.Id, out var t) ? t : "-";
                     var problems = new List<string>();
-                    if (PelmezoCreatureDrops.Exempt.Contains(def.Id))
+                    if (FefCreatureDrops.Exempt.Contains(def.Id))
                     {
                         // An exempt creature gets a row with no part checks.
-                        lines.Add("| " + def.Name + " | " + PelmezoLootRules.TierOf(def) + " | (exempt) | - | ok |");
+                        lines.Add("| " + def.Name + " | " + FefLootRules.TierOf(def) + " | (exempt) | - | ok |");
                         continue;
                     }
                     // Pending with no part is counted, pending with a part is a break, and no part
                     // without pending is a break.
-                    var pending_ = PelmezoCreatureDrops.PendingParts.Contains(def.Id);
+                    var pending_ = FefCreatureDrops.PendingParts.Contains(def.Id);
                     if (mine.Count == 0 && !pending_) problems.Add("no part of its own");
                     if (mine.Count > 0 && pending_)
                         problems.Add("has a part but is still listed as pending");
                     if (mine.Count == 0 && pending_) pend.Add(def.Id);
-                    foreach (var p in PelmezoCreatureDrops.PartsOf(def))
+                    foreach (var p in FefCreatureDrops.PartsOf(def))
                         if (!mine.Contains(p)) problems.Add(p + " listed but not dropped");
                     // A part drop needs at least a 50% chance (with a 0.001 tolerance) and must
                     // scale with stars. Example: 0.25 with no stars logs "25% without stars".
                     foreach (var drop in cd != null
-                        ? cd.m_drops.Where(x => x.m_prefab != null && PelmezoCreatureDrops.IsPart(x.m_prefab.name))
+                        ? cd.m_drops.Where(x => x.m_prefab != null && FefCreatureDrops.IsPart(x.m_prefab.name))
                         : Enumerable.Empty<CharacterDrop.Drop>())
                         if (drop.m_chance < 0.499f ||
                             !drop.m_levelMultiplier)
                             problems.Add(drop.m_prefab.name + " at " + Mathf.RoundToInt(drop.m_chance * 100) +
                                 "%" + (drop.m_levelMultiplier ? "" : " without stars"));
                     foreach (var x in problems) w.Add(def.Id + ": " + x);
-                    lines.Add("| " + def.Name + " | " + PelmezoLootRules.TierOf(def) + " | " +
+                    lines.Add("| " + def.Name + " | " + FefLootRules.TierOf(def) + " | " +
                         (mine.Count > 0 ? string.Join(", ", mine) : pending_ ? "(pending)" : "-") + " | " +
-                        PelmezoCreatureDrops.TrophyOf(def.Id) + " (" + trophy + ") | " +
+                        FefCreatureDrops.TrophyOf(def.Id) + " (" + trophy + ") | " +
                         (problems.Count > 0 ? "**" + string.Join("; ", problems) + "**" : "ok") + " |");
                 }
                 // pending is set before the check below can throw, so the report gets it either
@@ -260,12 +260,12 @@ namespace FairyRace
                 var bad = new List<string>();
                 var uses = 0;
                 // The filter can match either the creature id or the part id.
-                foreach (var cp in PelmezoSrdItemsData.CreatureParts()
+                foreach (var cp in FefSrdItemsData.CreatureParts()
                     .Where(c => Match(c.Creature, filter) || Match(c.Id, filter)))
                 {
-                    var def = PelmezoBestiaryData.All.FirstOrDefault(x => x.Id == cp.Creature);
+                    var def = FefBestiaryData.All.FirstOrDefault(x => x.Id == cp.Creature);
                     if (def == null) { bad.Add(cp.Id + ": no creature " + cp.Creature); continue; }
-                    if (!PelmezoCreatureDrops.PartsOf(def).Contains(cp.Prefab))
+                    if (!FefCreatureDrops.PartsOf(def).Contains(cp.Prefab))
                         bad.Add(cp.Creature + " doesn't list " + cp.Prefab);
                     // item is the product name without its prefix. Example: RuneBerserker is
                     // looked up as PELMEZO_SRD_RuneBerserker. replaces is the ingredient the part

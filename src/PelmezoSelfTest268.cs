@@ -13,8 +13,8 @@ namespace FairyRace {
     // stage (side, 3q, top, icon, vertex/bounds measurements), then equipped on the body and, for
     // weapons and shields, held in hand. Filter: "<family>[+<text>]".
     // The JSON report and floaters.txt are written to the photo folder (PelmezoDevLoop.PhotoDir).
-    public static class PelmezoSelfTest268 {
-        private class Row : PelmezoSrdItemsData.FamilyRow { }
+    public static class FefSelfTest268 {
+        private class Row : FefSrdItemsData.FamilyRow { }
 
         /// <summary>
         /// This one mesh is reused for every body bake in LagDiagFrames instead of a new mesh each
@@ -31,13 +31,13 @@ namespace FairyRace {
         public static List<SrdItemDef> FamilyDefs(int n) {
             // The method is looked up by name, "AddF" + n: n = 3 gives "AddF3". When no such
             // method exists, the list is returned empty.
-            MethodInfo m = typeof(PelmezoSrdItemsData).GetMethod("AddF" + n, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
+            MethodInfo m = typeof(FefSrdItemsData).GetMethod("AddF" + n, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
             List<SrdItemDef> l = new List<SrdItemDef>(); if (m != null) m.Invoke(null, new object[] { l });
             return l;
         }
 
-        [PelmezoScope("itemphoto", "v268", new string[] { }, Doc = "baseline photos of the code-built items of a family (PelmezoPotionModels*): each item on the studio stage, side / 3q / top; filter = f<n>[+id text]")]
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, System.Action<string> Log, string filter) {
+        [FefScope("itemphoto", "v268", new string[] { }, Doc = "baseline photos of the code-built items of a family (PelmezoPotionModels*): each item on the studio stage, side / 3q / top; filter = f<n>[+id text]")]
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, System.Action<string> Log, string filter) {
             // Filter grammar: "<family>[+<text>]". Families: f<n> (the item families), "parts"
             // (CreatureParts), "vanilla" (SRD names on vanilla items), "extra" (new SRD items),
             // "foods" (SRD aliases of vanilla food prefabs), "runes". Text filters further on item ids.
@@ -55,10 +55,10 @@ namespace FairyRace {
             // empty pieces are dropped.
             foreach (string one in fam.Split(new char[] { ',', '-' }, StringSplitOptions.RemoveEmptyEntries)) {
                 if (one == "parts") {
-                    foreach (PelmezoSrdItemsData.CreaturePart c in PelmezoSrdItemsData.CreatureParts())
+                    foreach (FefSrdItemsData.CreaturePart c in FefSrdItemsData.CreatureParts())
                         defs.Add(new Row { Id = c.Id, Name = c.Name, Prefab = c.Prefab, Kind = "Part" });
                 } else if (one == "foods") {
-                    MethodInfo fd = typeof(PelmezoSrdItemsData).GetMethod("AddFoods", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
+                    MethodInfo fd = typeof(FefSrdItemsData).GetMethod("AddFoods", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
                     List<SrdItemDef> fl = new List<SrdItemDef>();
                     if (fd != null) fd.Invoke(null, new object[] { fl });
                     foreach (SrdItemDef d2 in fl) defs.Add(new Row { Id = d2.Id, Name = d2.Name, Prefab = d2.Prefab, Kind = d2.Kind.ToString() });
@@ -87,7 +87,7 @@ namespace FairyRace {
                         defs.Add(new Row { Id = e[0], Name = e[1], Prefab = e[2], Kind = "Misc" });
                     }
                 } else if (one == "runes") {
-                    foreach (SrdItemDef rr in PelmezoSrdItemsData.Items.Where(x => x.Kind == SrdKind.Rune)) {
+                    foreach (SrdItemDef rr in FefSrdItemsData.Items.Where(x => x.Kind == SrdKind.Rune)) {
                         if (ObjectDB.instance == null || ObjectDB.instance.GetItemPrefab(rr.Prefab) == null) { Log("itemphoto runes: " + rr.Prefab + " not registered; skipped"); continue; }
                         defs.Add(new Row { Id = rr.Id, Name = rr.Name, Prefab = rr.Prefab, Kind = "Misc" });
                     }
@@ -96,40 +96,40 @@ namespace FairyRace {
                     // any step runs.
                     int n = 0; E(one.StartsWith("f") && int.TryParse(one.Substring(1), out n) && n >= 1, "family must be f<n> or parts, got " + one);
                     // Family 15 is listed with its vanilla references included.
-                    PelmezoSrdItemsData.IncludeVanillaRefs = n == 15;
-                    foreach (PelmezoSrdItemsData.FamilyRow r in PelmezoSrdItemsData.FamilyRows(n))
+                    FefSrdItemsData.IncludeVanillaRefs = n == 15;
+                    foreach (FefSrdItemsData.FamilyRow r in FefSrdItemsData.FamilyRows(n))
                         defs.Add(new Row { Id = r.Id, Name = r.Name, Prefab = r.Prefab, Kind = r.Kind });
-                    PelmezoSrdItemsData.IncludeVanillaRefs = false;
+                    FefSrdItemsData.IncludeVanillaRefs = false;
                 }
             }
             // The text is a list of '|'-separated alternatives matched case-insensitively inside
             // the id. "Sword|Bow" keeps ids containing either. Empty alternatives never match, so
             // text "|" keeps nothing and the step at 110 fails.
             defs = defs.Where(d => text == null || text.Split('|').Any(x => x.Length > 0 && d.Id.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
-            string dir = PelmezoDevLoop.PhotoDir;
+            string dir = FefDevLoop.PhotoDir;
             Directory.CreateDirectory(dir);
-            StringBuilder report = new StringBuilder("{\"family\":\"" + fam + "\",\"stage\":" + (PelmezoDevLoop.StageOn ? "true" : "false") + ",\"items\":[");
+            StringBuilder report = new StringBuilder("{\"family\":\"" + fam + "\",\"stage\":" + (FefDevLoop.StageOn ? "true" : "false") + ",\"items\":[");
             int ok = 0;
             // Floater analysis accumulates here: one line per part with its gap.
             try { File.WriteAllText(Path.Combine(dir, "floaters.txt"), "", new UTF8Encoding(false)); } catch { }
             // The item hangs 0.9 m above the stage, or without a stage 3 m ahead of the character
             // and 1.2 m up.
-            Vector3 home = PelmezoDevLoop.StageOn ? PelmezoDevLoop.StagePos + Vector3.up * 0.9f : player.transform.position + player.transform.forward * 3f + Vector3.up * 1.2f;
+            Vector3 home = FefDevLoop.StageOn ? FefDevLoop.StagePos + Vector3.up * 0.9f : player.transform.position + player.transform.forward * 3f + Vector3.up * 1.2f;
             // The stage character's animator must not be culled while it is photographed.
             Animator photoAnim = player != null ? player.GetComponentInChildren<Animator>() : null;
             // The original culling mode is kept so it can be restored at 545.
             AnimatorCullingMode photoAnimCull = photoAnim != null ? photoAnim.cullingMode : AnimatorCullingMode.AlwaysAnimate;
             if (photoAnim != null) { photoAnim.cullingMode = AnimatorCullingMode.AlwaysAnimate; Log("itemphoto: animator cullingMode " + photoAnimCull + " -> AlwaysAnimate for the scope"); }
             yield return Step("itemphoto: inventory emptied and stage floor clear", () => {
-                PelmezoDevLoop.ClearInventoryAndStage(player);
+                FefDevLoop.ClearInventoryAndStage(player);
                 E(player == null || player.GetInventory().GetAllItems().Count == 0, "inventory not empty after clearinv");
-                E(!UnityEngine.Object.FindObjectsOfType<ItemDrop>().Any(d => d != null && (d.transform.position - PelmezoDevLoop.StagePos).magnitude < 10f), "item drops still within 10 m of the stage");
+                E(!UnityEngine.Object.FindObjectsOfType<ItemDrop>().Any(d => d != null && (d.transform.position - FefDevLoop.StagePos).magnitude < 10f), "item drops still within 10 m of the stage");
             }, 0.3f);
             yield return Step("itemphoto: family " + fam + " has items", () => E(defs.Count > 0, "no items in " + fam), 0f);
-            foreach (string fitLine in PelmezoArmory.FitLog) if (fitLine.Contains("RELIC")) Log("itemphoto fit " + fitLine);
+            foreach (string fitLine in FefArmory.FitLog) if (fitLine.Contains("RELIC")) Log("itemphoto fit " + fitLine);
             foreach (Row d in defs) {
                 GameObject go = null;
-                try { PelmezoSelfTest268.ClearMobs(player, Log); } catch (Exception mx) { Log("itemphoto ClearMobs: " + mx.Message); }
+                try { FefSelfTest268.ClearMobs(player, Log); } catch (Exception mx) { Log("itemphoto ClearMobs: " + mx.Message); }
                 // An unregistered prefab records a step that always fails and skips the item. That
                 // makes the final count check fail.
                 if (ObjectDB.instance == null || ObjectDB.instance.GetItemPrefab(d.Prefab) == null) {
@@ -138,7 +138,7 @@ namespace FairyRace {
                 }
                 // go is assigned inside this step and read by the later steps of the same item.
                 yield return Step("itemphoto: " + d.Id + " on the stage", () => {
-                    PelmezoDevLoop.ClearInventoryAndStage(player);
+                    FefDevLoop.ClearInventoryAndStage(player);
                     GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(d.Prefab) : null;
                     E(prefab != null, "no ObjectDB item " + d.Prefab);
                     go = UnityEngine.Object.Instantiate(prefab, home, Quaternion.identity);
@@ -271,10 +271,10 @@ namespace FairyRace {
                     // Per renderer, world vertices are used when WorldVerts can read them.
                     // Otherwise the 8 corners of its bounds are added, with signs taken from bits
                     // 0, 1 and 2 of k.
-                    List<Vector3> pts = new List<Vector3>(); foreach (Renderer r in rs) if (!PelmezoRelicGrip.WorldVerts(r, pts)) { Bounds c = r.bounds; for (int k = 0; k < 8; k++) pts.Add(c.center + Vector3.Scale(c.extents, new Vector3((k & 1) == 0 ? -1f : 1f, (k & 2) == 0 ? -1f : 1f, (k & 4) == 0 ? -1f : 1f))); }
+                    List<Vector3> pts = new List<Vector3>(); foreach (Renderer r in rs) if (!FefRelicGrip.WorldVerts(r, pts)) { Bounds c = r.bounds; for (int k = 0; k < 8; k++) pts.Add(c.center + Vector3.Scale(c.extents, new Vector3((k & 1) == 0 ? -1f : 1f, (k & 2) == 0 ? -1f : 1f, (k & 4) == 0 ? -1f : 1f))); }
                     // The arm model is found by exact name, inactive children included.
                     Transform useArm = go.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "pelmezo_arm_model");
-                    bool useShield = d.Kind == "Shield" || (d.Kind == "Relic" && PelmezoRelics.Find(d.Id) != null && PelmezoRelics.Find(d.Id).Kind == PelmezoRelics.Base.Shield);
+                    bool useShield = d.Kind == "Shield" || (d.Kind == "Relic" && FefRelics.Find(d.Id) != null && FefRelics.Find(d.Id).Kind == FefRelics.Base.Shield);
                     Vector3 useDir = dirs[0], useUp = Vector3.up, use3q = dirs[1], use3qUp = Vector3.up;
                     bool useSideCam = false, backShot = false;
                     if (useArm != null && useShield) {
@@ -303,16 +303,16 @@ namespace FairyRace {
                     Vector3 eye, aim;
                     if (useSideCam) {
                         FitView(pts, useDir, useUp, 0.7f, out eye, out aim);
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_side.jpg", eye, aim, 30f, PelmezoDevLoop.PhotoPx, dir, useUp);
+                        FefSelfTest180.Shot(d.Id + "_itemph_side.jpg", eye, aim, 30f, FefDevLoop.PhotoPx, dir, useUp);
                     } else {
                         // Without a fitted side view, the camera sits `dist` from the bounds
                         // centre, scaled by sideScale (0.78 for long items).
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_side.jpg", b.center + dirs[0] * dist * sideScale, b.center, 30f, PelmezoDevLoop.PhotoPx, dir);
+                        FefSelfTest180.Shot(d.Id + "_itemph_side.jpg", b.center + dirs[0] * dist * sideScale, b.center, 30f, FefDevLoop.PhotoPx, dir);
                     }
                     // The 3q view is always fitted to the vertices. Without an arm model the up
                     // hint is world up.
                     FitView(pts, use3q, use3qUp, 0.7f, out eye, out aim);
-                    PelmezoSelfTest180.Shot(d.Id + "_itemph_3q.jpg", eye, aim, 30f, PelmezoDevLoop.PhotoPx, dir, use3qUp);
+                    FefSelfTest180.Shot(d.Id + "_itemph_3q.jpg", eye, aim, 30f, FefDevLoop.PhotoPx, dir, use3qUp);
                     // Icon straight from the prefab's shared item data.
                     try {
                         // The icon comes from the prefab's shared data. Any missing link in the
@@ -324,13 +324,13 @@ namespace FairyRace {
                     // eye, aim and s_fitDbg all come from the last FitView call, which is the 3q
                     // fit.
                     Log("itemphoto " + d.Id + " framing: " + (useShield ? "shield upright, 3q at 30 deg from the face, side = face square on, back tile" : useSideCam ? "bow side = limb plane (look along model x)" : "standard side") + "; 3q fitted to 70 % from " + pts.Count + " vertices, eye " + eye.ToString("0.00") + " aim " + aim.ToString("0.00") + " " + s_fitDbg);
-                    PelmezoSelfTest180.Shot(d.Id + "_itemph_top.jpg", center + dirs[2] * topD, center, 30f, PelmezoDevLoop.PhotoPx, dir);
+                    FefSelfTest180.Shot(d.Id + "_itemph_top.jpg", center + dirs[2] * topD, center, 30f, FefDevLoop.PhotoPx, dir);
                     // Shields: the back, with the item turned 180 deg about the horizontal.
                     if (backShot) {
                         go.transform.RotateAround(b.center, Vector3.right, 180f);
                         // The vertices are read again because the item has been turned. Renderers
                         // whose mesh WorldVerts cannot read add nothing here.
-                        List<Vector3> ptsFlip = new List<Vector3>(); foreach (Renderer r in rs) PelmezoRelicGrip.WorldVerts(r, ptsFlip);
+                        List<Vector3> ptsFlip = new List<Vector3>(); foreach (Renderer r in rs) FefRelicGrip.WorldVerts(r, ptsFlip);
                         // After the half turn about x, the item's forward and up are both
                         // reversed. The camera direction −flipDir therefore equals the original
                         // face forward, so the camera stays on the side of the face shot and now
@@ -338,7 +338,7 @@ namespace FairyRace {
                         Vector3 flipDir = useArm.TransformDirection(Vector3.forward).normalized;
                         Vector3 flipUp = useArm.TransformDirection(Vector3.up).normalized;
                         FitView(ptsFlip, -flipDir, flipUp, 0.7f, out eye, out aim);
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_back.jpg", eye, aim, 30f, PelmezoDevLoop.PhotoPx, dir, flipUp);
+                        FefSelfTest180.Shot(d.Id + "_itemph_back.jpg", eye, aim, 30f, FefDevLoop.PhotoPx, dir, flipUp);
                         // The second half turn restores the pose the item had for the earlier
                         // shots.
                         go.transform.RotateAround(b.center, Vector3.right, 180f);
@@ -349,13 +349,13 @@ namespace FairyRace {
                         Vector3 amberFwd = useArm.TransformDirection(Vector3.forward).normalized;
                         Vector3 amberSide = useArm.TransformDirection(Vector3.right).normalized;
                         Vector3 amberUp = useArm.TransformDirection(Vector3.up).normalized;
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_closeup.jpg", amber + amberFwd * 0.7f, amber, 30f, PelmezoDevLoop.PhotoPx, dir, amberUp);
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_closeup34.jpg", amber + (amberFwd + amberSide * 0.8f + amberUp * 0.2f).normalized * 0.7f, amber, 30f, PelmezoDevLoop.PhotoPx, dir, amberUp);
+                        FefSelfTest180.Shot(d.Id + "_itemph_closeup.jpg", amber + amberFwd * 0.7f, amber, 30f, FefDevLoop.PhotoPx, dir, amberUp);
+                        FefSelfTest180.Shot(d.Id + "_itemph_closeup34.jpg", amber + (amberFwd + amberSide * 0.8f + amberUp * 0.2f).normalized * 0.7f, amber, 30f, FefDevLoop.PhotoPx, dir, amberUp);
                     }
-                    if (d.Id.EndsWith("Helm")) PelmezoSelfTest180.Shot(d.Id + "_itemph_front.jpg", b.center + (flat + Vector3.up * 0.1f).normalized * dist, b.center, 30f, PelmezoDevLoop.PhotoPx, dir);
+                    if (d.Id.EndsWith("Helm")) FefSelfTest180.Shot(d.Id + "_itemph_front.jpg", b.center + (flat + Vector3.up * 0.1f).normalized * dist, b.center, 30f, FefDevLoop.PhotoPx, dir);
                     if (d.Id.EndsWith("Chest")) {
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_back.jpg", b.center + (-flat + Vector3.up * 0.1f).normalized * dist, b.center, 30f, PelmezoDevLoop.PhotoPx, dir);
-                        PelmezoSelfTest180.Shot(d.Id + "_itemph_backsq.jpg", b.center + (Vector3.back + Vector3.up * 0.1f).normalized * dist, b.center, 30f, PelmezoDevLoop.PhotoPx, dir);
+                        FefSelfTest180.Shot(d.Id + "_itemph_back.jpg", b.center + (-flat + Vector3.up * 0.1f).normalized * dist, b.center, 30f, FefDevLoop.PhotoPx, dir);
+                        FefSelfTest180.Shot(d.Id + "_itemph_backsq.jpg", b.center + (Vector3.back + Vector3.up * 0.1f).normalized * dist, b.center, 30f, FefDevLoop.PhotoPx, dir);
                     }
                     if (d.Id.EndsWith("Chest")) {
                         List<Vector3> body = new List<Vector3>();
@@ -406,10 +406,10 @@ namespace FairyRace {
                         // Unequip errors are ignored.
                         foreach (ItemDrop.ItemData keep in inv.GetAllItems().ToList()) { try { player.UnequipItem(keep, false); } catch { } inv.RemoveItem(keep); }
                         if (d.Kind == "Relic") {
-                            PelmezoRelics.Relic rl = PelmezoRelics.Find(d.Id);
+                            FefRelics.Relic rl = FefRelics.Find(d.Id);
                             E(rl != null, "no relic " + d.Id);
                             // The relic is given at its minimum tier, never below 1.
-                            worn = PelmezoRelics.Give(player, rl, Mathf.Max(1, rl.MinTier), "itemphoto");
+                            worn = FefRelics.Give(player, rl, Mathf.Max(1, rl.MinTier), "itemphoto");
                             // If Give returns an item that is not in the inventory, it is treated
                             // as dropped. worn becomes null, which ends this step without error
                             // and skips the held and shield stages.
@@ -435,7 +435,7 @@ namespace FairyRace {
                         if (d.Kind == "Armour") height = d.Id.EndsWith("Helm") ? 1.55f : d.Id.EndsWith("Legs") ? 0.7f : 1.3f;
                         else if (d.Kind == "Weapon" || d.Kind == "Shield" || d.Kind == "Relic") height = 1f;
                         // For worn gear, the slot table overrides the default height.
-                        if (d.Kind == "Worn" && PelmezoGearModels.Slots.TryGetValue(d.Id, out GearSlot slot)) {
+                        if (d.Kind == "Worn" && FefGearModels.Slots.TryGetValue(d.Id, out GearSlot slot)) {
                             switch (slot) {
                                 case GearSlot.Head: case GearSlot.Ioun: height = 1.55f; break;
                                 case GearSlot.Neck: case GearSlot.Back: case GearSlot.Chest: case GearSlot.Wings: height = 1.3f; break;
@@ -459,10 +459,10 @@ namespace FairyRace {
                             Transform spine = body != null && body.bones != null ? body.bones.FirstOrDefault(t => t != null && t.name == "Spine2") : null;
                             Animator anim = player.GetComponentInChildren<Animator>();
                             Log("itemphoto " + d.Id + " body probe: body Spine2 " + (spine != null ? spine.position.ToString("0.00") + " root " + spine.root.name : "none") + " animator " + (anim != null ? anim.cullingMode + " enabled " + anim.enabled : "none") + " frame " + Time.frameCount);
-                            foreach (PelmezoGearWear w in UnityEngine.Object.FindObjectsByType<PelmezoGearWear>(FindObjectsSortMode.None)) {
+                            foreach (FefGearWear w in UnityEngine.Object.FindObjectsByType<FefGearWear>(FindObjectsSortMode.None)) {
                                 StringBuilder sb = new StringBuilder("itemphoto " + d.Id + " worn probe: " + w.ItemId + " pieces " + w.Pieces + " problem " + (w.Problem ?? "none") + " under " + w.transform.root.name + " at " + w.transform.position.ToString("0.00") + "; player " + player.transform.position.ToString("0.00"));
                                 foreach (Renderer r in w.GetComponentsInChildren<Renderer>(true)) sb.Append("\n   " + r.name + " enabled " + r.enabled + " active " + r.gameObject.activeInHierarchy + " layer " + r.gameObject.layer + " bounds " + r.bounds.center.ToString("0.00") + " size " + r.bounds.size.ToString("0.00"));
-                                foreach (PelmezoGearFollow f in w.GetComponentsInChildren<PelmezoGearFollow>(true)) sb.Append("\n   FOLLOW " + f.name + " bone " + (f.Bone != null ? f.Bone.name + " at " + f.Bone.position.ToString("0.00") + " root " + f.Bone.root.name + " underPlayer " + f.Bone.IsChildOf(player.transform) + " activeBone " + f.Bone.gameObject.activeInHierarchy : "null") + " piece at " + f.transform.position.ToString("0.00") + " frame " + Time.frameCount);
+                                foreach (FefGearFollow f in w.GetComponentsInChildren<FefGearFollow>(true)) sb.Append("\n   FOLLOW " + f.name + " bone " + (f.Bone != null ? f.Bone.name + " at " + f.Bone.position.ToString("0.00") + " root " + f.Bone.root.name + " underPlayer " + f.Bone.IsChildOf(player.transform) + " activeBone " + f.Bone.gameObject.activeInHierarchy : "null") + " piece at " + f.transform.position.ToString("0.00") + " frame " + Time.frameCount);
                                 foreach (MeshRenderer mr in w.GetComponentsInChildren<MeshRenderer>(true)) {
                                     Mesh mesh = mr.GetComponent<MeshFilter>()?.sharedMesh;
                                     if (mesh == null) continue;
@@ -473,7 +473,7 @@ namespace FairyRace {
                                     // the triangle winding.
                                     for (int i = 0; i + 2 < tris.Length; i += 3) vol += Vector3.Dot(vs[tris[i]], Vector3.Cross(vs[tris[i + 1]], vs[tris[i + 2]])) / 6.0;
                                     Matrix4x4 lw = mr.transform.localToWorldMatrix;
-                                    Transform bone = mr.GetComponent<PelmezoGearFollow>()?.Bone;
+                                    Transform bone = mr.GetComponent<FefGearFollow>()?.Bone;
                                     StringBuilder mats = new StringBuilder();
                                     foreach (Material m in mr.sharedMaterials) mats.Append((m != null ? (m.shader != null ? m.shader.name : "?") + " cull " + (m.HasProperty("_Cull") ? m.GetInt("_Cull").ToString() : "n/a") + " mode " + (m.HasProperty("_Mode") ? m.GetFloat("_Mode").ToString() : "n/a") : "null") + "; ");
                                     // A negative determinant means a mirrored transform, which
@@ -485,7 +485,7 @@ namespace FairyRace {
                         } catch (Exception vx) { Log("itemphoto worn probe: " + vx.Message); }
                         // Every follower piece is placed before the shots, so it sits on its bone
                         // in this frame.
-                        foreach (PelmezoGearFollow f in player.GetComponentsInChildren<PelmezoGearFollow>()) f.Place();
+                        foreach (FefGearFollow f in player.GetComponentsInChildren<FefGearFollow>()) f.Place();
                         Vector3 mid = player.transform.position + Vector3.up * height;
                         Vector3 fwd = player.transform.forward, side = player.transform.right;
                         string[] igs = new string[] { "front", "side", "3q" };
@@ -493,7 +493,7 @@ namespace FairyRace {
                         // 3q, which is raised by 0.2.
                         Vector3[] igd = new Vector3[3]; igd[0] = (fwd + side * 0.4f).normalized; igd[1] = side; igd[2] = (fwd + side * 0.7f + Vector3.up * 0.2f).normalized;
                         float dist = 3.2f;
-                        if (PelmezoPotionModels.IsWornFocus(d.Id)) {
+                        if (FefPotionModels.IsWornFocus(d.Id)) {
                             // Reflect across the plane whose normal is `side` negates only the
                             // sideways part of each view. The front, side and 3q shots therefore
                             // come from the character's other side.
@@ -502,12 +502,12 @@ namespace FairyRace {
                             dist = 4f;
                             // Chest-focus items are shot closer, 2.6 m away, at chest height 1.35
                             // m.
-                            if (PelmezoPotionModels.IsChestFocus(d.Id)) { mid = player.transform.position + Vector3.up * 1.35f; dist = 2.6f; }
+                            if (FefPotionModels.IsChestFocus(d.Id)) { mid = player.transform.position + Vector3.up * 1.35f; dist = 2.6f; }
                         }
-                        for (int g = 0; g < 3; g++) PelmezoSelfTest180.Shot(d.Id + "_itemph_eq_" + igs[g] + ".jpg", mid + igd[g] * dist, mid, 30f, PelmezoDevLoop.PhotoPx, dir);
-                        if (d.Id.EndsWith("Chest") || d.Id.EndsWith("Legs") || d.Id.EndsWith("Helm") || d.Id.StartsWith("Robe")) PelmezoSelfTest180.Shot(d.Id + "_itemph_eq_back.jpg", mid - fwd * 3.2f, mid, 30f, PelmezoDevLoop.PhotoPx, dir);
+                        for (int g = 0; g < 3; g++) FefSelfTest180.Shot(d.Id + "_itemph_eq_" + igs[g] + ".jpg", mid + igd[g] * dist, mid, 30f, FefDevLoop.PhotoPx, dir);
+                        if (d.Id.EndsWith("Chest") || d.Id.EndsWith("Legs") || d.Id.EndsWith("Helm") || d.Id.StartsWith("Robe")) FefSelfTest180.Shot(d.Id + "_itemph_eq_back.jpg", mid - fwd * 3.2f, mid, 30f, FefDevLoop.PhotoPx, dir);
                         if (d.Id == "PlateChest") {
-                            try { PelmezoSelfTest268.HipDump(player, m => Log(m)); } catch (Exception hx) { Log("hipdump failed: " + hx.Message); }
+                            try { FefSelfTest268.HipDump(player, m => Log(m)); } catch (Exception hx) { Log("hipdump failed: " + hx.Message); }
                         }
                         // Worn renderers, and the front depth profile of those that belong to the item.
                         try {
@@ -545,7 +545,7 @@ namespace FairyRace {
                         if (height >= 1.5f) {
                             Vector3 midH = player.transform.position + Vector3.up * 1.55f;
                             foreach (Transform tr in player.GetComponentsInChildren<Transform>()) if (tr.name == "Head") { midH = tr.position + Vector3.up * 0.1f; break; }
-                            for (int g = 0; g < 3; g++) PelmezoSelfTest180.Shot(d.Id + "_itemph_eq_headtall_" + igs[g] + ".jpg", midH + igd[g] * 2.2f, midH, 30f, PelmezoDevLoop.PhotoPx, dir);
+                            for (int g = 0; g < 3; g++) FefSelfTest180.Shot(d.Id + "_itemph_eq_headtall_" + igs[g] + ".jpg", midH + igd[g] * 2.2f, midH, 30f, FefDevLoop.PhotoPx, dir);
                         }
                         Log("itemphoto " + d.Id + " equipped views written");
                     }, 0.2f);
@@ -554,7 +554,7 @@ namespace FairyRace {
                         // With lagDiag true, the waits below are replaced by per-frame logging of
                         // the same lengths.
                         bool lagDiag = false;
-                        if (lagDiag) PelmezoSelfTest268.LagDiagHeader(player, Log);
+                        if (lagDiag) FefSelfTest268.LagDiagHeader(player, Log);
                         Animator cheerAnim = player.GetComponentInChildren<Animator>();
                         AnimatorCullingMode cheerCull = cheerAnim != null ? cheerAnim.cullingMode : AnimatorCullingMode.AlwaysAnimate;
                         // The culling mode is forced only for the cheer and restored at 446.
@@ -584,8 +584,8 @@ namespace FairyRace {
                             try {
                                 Vector3 m2 = player.transform.position + Vector3.up * 1.3f;
                                 Vector3 f2 = player.transform.forward, s2 = player.transform.right;
-                                PelmezoSelfTest180.Shot(d.Id + "_itemph_eq_up" + ph + "_front.jpg", m2 + f2 * 3.2f, m2, 30f, PelmezoDevLoop.PhotoPx, dir);
-                                PelmezoSelfTest180.Shot(d.Id + "_itemph_eq_up" + ph + "_3q.jpg", m2 + (f2 + s2 * 0.7f + Vector3.up * 0.2f).normalized * 3.2f, m2, 30f, PelmezoDevLoop.PhotoPx, dir);
+                                FefSelfTest180.Shot(d.Id + "_itemph_eq_up" + ph + "_front.jpg", m2 + f2 * 3.2f, m2, 30f, FefDevLoop.PhotoPx, dir);
+                                FefSelfTest180.Shot(d.Id + "_itemph_eq_up" + ph + "_3q.jpg", m2 + (f2 + s2 * 0.7f + Vector3.up * 0.2f).normalized * 3.2f, m2, 30f, FefDevLoop.PhotoPx, dir);
                             } catch (Exception upx) { upErr = upx.GetType().Name + ": " + upx.Message; }
                             yield return Step("itemphoto: " + d.Id + " arms raised photographed " + ph + " (end of frame)", () => { if (upErr != null) throw new Exception(upErr); }, 0f);
                         }
@@ -627,7 +627,7 @@ namespace FairyRace {
                             Log("itemphoto held " + d.Id + " hand " + (fz ? "LEFT" : "right"));
                             // Hand clearance runs for right-hand items, and for bows and
                             // RelicStormcaller in either hand.
-                            if (!fz || d.Id.IndexOf("Bow", StringComparison.OrdinalIgnoreCase) >= 0 || d.Id == "RelicStormcaller") PelmezoSelfTest268.HandClear(player, d.Id, fz, Log);
+                            if (!fz || d.Id.IndexOf("Bow", StringComparison.OrdinalIgnoreCase) >= 0 || d.Id == "RelicStormcaller") FefSelfTest268.HandClear(player, d.Id, fz, Log);
                             // Distance from the right hand bones of every skin to the item's attach point.
                             try {
                                 VisEquipment hvq = player.m_visEquipment;
@@ -650,7 +650,7 @@ namespace FairyRace {
                             hd[1] = hand;
                             hd[2] = (fwd + hand * 0.7f + Vector3.up * 0.2f).normalized;
                             string[] hg = new string[] { "front", "side", "3q" };
-                            for (int g = 0; g < 3; g++) PelmezoSelfTest180.Shot(d.Id + "_itemph_held_" + hg[g] + ".jpg", mid + hd[g] * (2.4f), mid, 30f, PelmezoDevLoop.PhotoPx, dir);
+                            for (int g = 0; g < 3; g++) FefSelfTest180.Shot(d.Id + "_itemph_held_" + hg[g] + ".jpg", mid + hd[g] * (2.4f), mid, 30f, FefDevLoop.PhotoPx, dir);
                             // The grip point starts 0.3 m to the hand side of the body centre. It
                             // moves to the hand bone when known, then halfway toward the item's
                             // attach parent.
@@ -663,11 +663,11 @@ namespace FairyRace {
                                 GameObject item = fz ? vbv.m_leftItemInstance : vbv.m_rightItemInstance;
                                 if (item != null && item.transform.parent != null) grip = (grip + item.transform.parent.position) * 0.5f;
                             } catch { }
-                            PelmezoSelfTest180.Shot(d.Id + "_itemph_held_grip.jpg", grip + hand * 1f + fwd * 0.1f + Vector3.up * 0.1f, grip, 30f, PelmezoDevLoop.PhotoPx, dir);
+                            FefSelfTest180.Shot(d.Id + "_itemph_held_grip.jpg", grip + hand * 1f + fwd * 0.1f + Vector3.up * 0.1f, grip, 30f, FefDevLoop.PhotoPx, dir);
                             // Bows: both sides, aimed at the held bow's centre.
                             if (d.Id.IndexOf("Bow", StringComparison.OrdinalIgnoreCase) >= 0 || d.Id.IndexOf("Stormcaller", StringComparison.OrdinalIgnoreCase) >= 0) {
-                                PelmezoSelfTest180.Shot(d.Id + "_itemph_held_bowside_r.jpg", ba + side * 1.7f, ba, 30f, PelmezoDevLoop.PhotoPx, dir);
-                                PelmezoSelfTest180.Shot(d.Id + "_itemph_held_bowside_l.jpg", ba - side * 1.7f, ba, 30f, PelmezoDevLoop.PhotoPx, dir);
+                                FefSelfTest180.Shot(d.Id + "_itemph_held_bowside_r.jpg", ba + side * 1.7f, ba, 30f, FefDevLoop.PhotoPx, dir);
+                                FefSelfTest180.Shot(d.Id + "_itemph_held_bowside_l.jpg", ba - side * 1.7f, ba, 30f, FefDevLoop.PhotoPx, dir);
                             }
                             Log("itemphoto " + d.Id + " held views written");
                         } catch (Exception hx) { heldErr = hx.GetType().Name + ": " + hx.Message; }
@@ -696,7 +696,7 @@ namespace FairyRace {
                                 Transform lh = player.m_visEquipment != null ? player.m_visEquipment.m_leftHand : null;
                                 if (lh != null) mid = lh.position;
                             } catch { }
-                            PelmezoSelfTest180.Shot(d.Id + "_itemph_eq_shieldface.jpg", mid + fwd * 1.1f - side * 0.1f + Vector3.up * 0.05f, mid, 30f, PelmezoDevLoop.PhotoPx, dir);
+                            FefSelfTest180.Shot(d.Id + "_itemph_eq_shieldface.jpg", mid + fwd * 1.1f - side * 0.1f + Vector3.up * 0.05f, mid, 30f, FefDevLoop.PhotoPx, dir);
                             Log("itemphoto " + d.Id + " shield face written");
                         }, 0.2f);
                     }
@@ -852,7 +852,7 @@ namespace FairyRace {
         // The bow string: material, mesh channels, and its end points against the limb ends at rest, full draw and the last draw.
         static void HeldBowString(GameObject inst, string id, System.Action<string> Log) {
             try {
-                PelmezoRelicString fs = inst.GetComponentInChildren<PelmezoRelicString>(true);
+                FefRelicString fs = inst.GetComponentInChildren<FefRelicString>(true);
                 if (fs == null) return;
                 MeshRenderer fm = fs.GetComponent<MeshRenderer>();
                 Material fmv = fm != null ? fm.sharedMaterial : null;
@@ -861,11 +861,11 @@ namespace FairyRace {
                 try { ft = fmv != null ? fmv.mainTexture : null; } catch { }
                 Log("itemphoto held " + id + " STRING material " + (fmv != null ? fmv.name + " shader " + fmv.shader.name + " _Color " + (fmv.HasProperty("_Color") ? fmv.GetColor("_Color").ToString("F3") : "-") + " tex " + (ft != null ? ft.name : "-") : "null") + " mesh uv " + sm.uv.Length + " colors " + sm.colors.Length + " tangents " + sm.tangents.Length + " normals " + sm.normals.Length);
                 Log("itemphoto held " + id + " STRING normals length min " + fs.NormalMin.ToString("F3") + " max " + fs.NormalMax.ToString("F3") + " (want about 1); active material path: " + fs.Active);
-                Log("itemphoto held " + id + " STRING ours renderer " + PelmezoRelicString.DescribeRenderer(fm) + " | material " + PelmezoRelicString.Describe(fmv));
+                Log("itemphoto held " + id + " STRING ours renderer " + FefRelicString.DescribeRenderer(fm) + " | material " + FefRelicString.Describe(fmv));
                 foreach (Renderer rx in inst.GetComponentsInChildren<Renderer>(true)) {
                     if (rx is ParticleSystemRenderer) continue;
                     if (rx.name == "pelmezo_arm_model" || rx.name == "pelmezo_bowstring") continue;
-                    Log("itemphoto held " + id + " STRING vanilla renderer " + PelmezoRelicString.DescribeRenderer(rx) + " enabled=" + rx.enabled + " | material " + PelmezoRelicString.Describe(rx.sharedMaterials.Length > 0 ? rx.sharedMaterials[0] : null));
+                    Log("itemphoto held " + id + " STRING vanilla renderer " + FefRelicString.DescribeRenderer(rx) + " enabled=" + rx.enabled + " | material " + FefRelicString.Describe(rx.sharedMaterials.Length > 0 ? rx.sharedMaterials[0] : null));
                 }
                 Func<Vector3, string> pt = v => "(" + (v.x * 100f).ToString("F1") + "," + (v.y * 100f).ToString("F1") + "," + (v.z * 100f).ToString("F1") + ")";
                 float lastD = Mathf.Max(0f, fs.LastDraw);
@@ -938,7 +938,7 @@ namespace FairyRace {
             // Vertices are projected onto the plane square to the axis. Their long axis there is
             // the width direction, and the cross product gives thickness.
             List<Vector3> pl = new List<Vector3>(p0.Count); foreach (Vector3 v in p0) pl.Add(v - ax * Vector3.Dot(v, ax));
-            Vector3 d1 = PelmezoRelicGrip.LongAxis(pl);
+            Vector3 d1 = FefRelicGrip.LongAxis(pl);
             Vector3 d2 = Vector3.Cross(ax, d1).normalized;
             float[] lo1 = new float[40], hi1 = new float[40], lo2 = new float[40], hi2 = new float[40];
             for (int i = 0; i < 40; i++) { lo1[i] = lo2[i] = 1e9f; hi1[i] = hi2[i] = -1e9f; }
@@ -988,11 +988,11 @@ namespace FairyRace {
                 Vector3 attach = inst.transform.parent != null ? inst.transform.parent.position : inst.transform.position;
                 List<Vector3> item = new List<Vector3>();
                 foreach (Renderer r in inst.GetComponentsInChildren<Renderer>(true))
-                    if (!(r is ParticleSystemRenderer) && r.enabled && r.gameObject.activeInHierarchy) PelmezoRelicGrip.WorldVerts(r, item);
+                    if (!(r is ParticleSystemRenderer) && r.enabled && r.gameObject.activeInHierarchy) FefRelicGrip.WorldVerts(r, item);
                 // Fewer than 20 readable vertices are too few for an axis, so no clearance is
                 // measured.
                 if (item.Count < 20) { Log("itemphoto held " + id + " HANDCLEAR item vertices unreadable"); return; }
-                Vector3 ax = PelmezoRelicGrip.LongAxis(item).normalized;
+                Vector3 ax = FefRelicGrip.LongAxis(item).normalized;
                 Vector3 sum = Vector3.zero;
                 foreach (Vector3 v in item) sum += v - attach;
                 // The axis is turned so the item's bulk lies on the positive side; positive
@@ -1009,7 +1009,7 @@ namespace FairyRace {
                     if (vis.m_leftItemInstance != null && smr.transform.IsChildOf(vis.m_leftItemInstance.transform)) continue;
                     if (vis.m_rightItemInstance != null && smr.transform.IsChildOf(vis.m_rightItemInstance.transform)) continue;
                     List<Vector3> sv = new List<Vector3>();
-                    if (!PelmezoRelicGrip.WorldVerts(smr, sv)) continue;
+                    if (!FefRelicGrip.WorldVerts(smr, sv)) continue;
                     baked++;
                     // Body vertices within 30 cm of the attach point are kept (0.09 = 0.3²).
                     foreach (Vector3 v in sv) if ((v - attach).sqrMagnitude < 0.09f) body.Add(v);
@@ -1126,31 +1126,31 @@ namespace FairyRace {
                     List<Vector3> gp = new List<Vector3>();
                     foreach (Renderer rd in armInst.GetComponentsInChildren<Renderer>(true)) {
                         if (rd is ParticleSystemRenderer || !rd.enabled || !rd.gameObject.activeInHierarchy) continue;
-                        if (!PelmezoRelicGrip.WorldVerts(rd, mp)) missed++;
+                        if (!FefRelicGrip.WorldVerts(rd, mp)) missed++;
                         // gp leaves out renderers named "string", so grip and shape ignore the bow
                         // string.
-                        if (!rd.name.ToLowerInvariant().Contains("string")) PelmezoRelicGrip.WorldVerts(rd, gp);
+                        if (!rd.name.ToLowerInvariant().Contains("string")) FefRelicGrip.WorldVerts(rd, gp);
                     }
                     if (mp.Count < 20) { Log("itemphoto held " + id + " GRIP unreadable meshes (" + missed + "), no vertex measure"); }
                     else {
-                        Vector3 ax = PelmezoRelicGrip.LongAxis(mp);
+                        Vector3 ax = FefRelicGrip.LongAxis(mp);
                         // The axis is turned toward +z (on a tie +y), so its sign stays the same
                         // from run to run.
                         if (ax.z < 0f || (ax.z == 0f && ax.y < 0f)) ax = -ax;
                         Vector3 pivot = armInst.transform.position;
-                        bool tapered = PelmezoRelicGrip.Slice(gp, pivot, ax, 0.04f, out float dmax, out float dmin, out int nn);
+                        bool tapered = FefRelicGrip.Slice(gp, pivot, ax, 0.04f, out float dmax, out float dmin, out int nn);
                         Log("itemphoto held " + id + " GRIP AT FIST (slice +-4 cm of the attach point) diameter max " + (dmax * 100f).ToString("F2") + " cm min " + (dmin * 100f).ToString("F2") + " cm, vertices " + nn + (tapered ? "" : " (too few)") + ", long axis " + uv(ax) + ", unreadable renderers " + missed + ", attach-to-hand " + ((pivot - hand.position).magnitude * 100f).ToString("F1") + " cm");
-                        PelmezoRelicGrip.BowStats(mp, ax, out float span, out float depth);
+                        FefRelicGrip.BowStats(mp, ax, out float span, out float depth);
                         // Held shields: the plane of the shield against the hand.
                         if (id.Contains("Shield") || id == "RelicDawnplate" || id == "RelicLastStand" || id == "RelicWyrmscaleAegis") {
-                            Vector3 nm = PelmezoRelicGrip.PlaneNormal(mp);
+                            Vector3 nm = FefRelicGrip.PlaneNormal(mp);
                             // The normal is turned to face the same way as the hand's forward.
                             if (Vector3.Dot(nm, hand.forward) < 0f) nm = -nm;
                             Vector3 c = Vector3.zero;
                             foreach (Vector3 v in mp) c += v; c /= mp.Count;
                             Log("itemphoto held " + id + " SHIELD plane normal " + uv(nm) + " angle to hand forward " + Vector3.Angle(nm, hand.forward).ToString("F0") + " deg, plane stand-off from the hand " + (Mathf.Abs(Vector3.Dot(c - hand.position, nm)) * 100f).ToString("F1") + " cm, centre offset in the plane " + ((c - hand.position - nm * Vector3.Dot(c - hand.position, nm))).magnitude.ToString("F3") + " m");
                         }
-                        if (id.ToLowerInvariant().Contains("bow") || id.Contains("Storm")) Log("itemphoto held " + id + " PROFILE 12 stations tip to tip, centreline offset from the tip line toward the bulge (cm, string excluded): " + PelmezoRelicGrip.Profile(gp, ax, 12));
+                        if (id.ToLowerInvariant().Contains("bow") || id.Contains("Storm")) Log("itemphoto held " + id + " PROFILE 12 stations tip to tip, centreline offset from the tip line toward the bulge (cm, string excluded): " + FefRelicGrip.Profile(gp, ax, 12));
                         if (id.ToLowerInvariant().Contains("bow") || id.Contains("Storm")) HeldBowSide(armInst, hand, gp, ax, Log, id);
                         if (id.StartsWith("Sword") || id == "RelicSunBlade" || id == "RelicWyrmfang" || id == "RelicDefender" || id == "RelicLuckBlade" || id == "RelicScimitarOfSpeed" || id == "RelicTidecaller") HeldBladeProfile(gp, ax, pivot, Log, id);
                         HeldBowString(armInst, id, Log);
@@ -1220,9 +1220,9 @@ namespace FairyRace {
         }
 
         // The follower piece to watch: one under the player, preferably on the left arm.
-        static PelmezoGearFollow LagDiagPiece(Player player) {
-            PelmezoGearFollow best = null;
-            foreach (PelmezoGearFollow f in UnityEngine.Object.FindObjectsOfType<PelmezoGearFollow>()) {
+        static FefGearFollow LagDiagPiece(Player player) {
+            FefGearFollow best = null;
+            foreach (FefGearFollow f in UnityEngine.Object.FindObjectsOfType<FefGearFollow>()) {
                 if (f == null || f.Bone == null || !f.isActiveAndEnabled) continue;
                 if (!f.transform.IsChildOf(player.transform) && !f.Bone.IsChildOf(player.transform)) continue;
                 // Any follower under the character qualifies, but one whose bone name ends in
@@ -1240,7 +1240,7 @@ namespace FairyRace {
 
         static void LagDiagHeader(Player player, System.Action<string> Log) {
             try {
-                PelmezoGearFollow piece = LagDiagPiece(player);
+                FefGearFollow piece = LagDiagPiece(player);
                 Animator[] anims = player.GetComponentsInChildren<Animator>(true);
                 Log("lagdiag header: local=" + (player == Player.m_localPlayer) + " animators=" + anims.Length + " [" + string.Join("; ", anims.Select(a => a.name + " en=" + a.enabled + " act=" + a.gameObject.activeInHierarchy + " cull=" + a.cullingMode + " upd=" + a.updateMode).ToArray()) + "]");
                 if (piece == null) { Log("lagdiag header: no PelmezoGearFollow found under the player"); return; }
@@ -1262,7 +1262,7 @@ namespace FairyRace {
                 // per pass. The loop ends after `secs` of scaled time.
                 yield return new WaitForEndOfFrame();
                 try {
-                    PelmezoGearFollow piece = LagDiagPiece(player);
+                    FefGearFollow piece = LagDiagPiece(player);
                     if (piece == null) continue;
                     StringBuilder sb = new StringBuilder();
                     Vector3 placed = piece.transform.position;

@@ -18,7 +18,7 @@ namespace FairyRace;
 /// is the largest of CapSet. A mesh is aimed at a target size where one is defined, and
 /// otherwise only brought down to the cap.
 /// </summary>
-public static class PelmezoTrophyModels
+public static class FefTrophyModels
 {
     /// <summary>
     /// A placed model is found again by this name for removal and re-placement.
@@ -70,7 +70,7 @@ public static class PelmezoTrophyModels
 
     public static float Largest(Transform root, GameObject sub)
     {
-        var b = PelmezoKitModels.Bounds(root, sub);
+        var b = FefKitModels.Bounds(root, sub);
         var top = Mathf.Max(root.localScale.x, Mathf.Max(root.localScale.y, root.localScale.z));
         // The biggest bound edge times the biggest root scale axis. For example, edges 0.4, 0.6
         // and 0.2 under scale (1, 1.5, 1) give 0.9.
@@ -171,8 +171,8 @@ public static class PelmezoTrophyModels
     /// Ancient dragons look up the adult dragon's asset. The result is null when no trophy entry
     /// with a prefab matches.
     /// </summary>
-    public static PelmezoBundles.ManifestLine Line(string creatureId) =>
-        PelmezoBundles.Index.Manifest.FirstOrDefault(m =>
+    public static FefBundles.ManifestLine Line(string creatureId) =>
+        FefBundles.Index.Manifest.FirstOrDefault(m =>
             m.Name == AssetOf(SourceId(creatureId)) && m.Kind == "trophy"
                 && !string.IsNullOrEmpty(m.Prefab));
 
@@ -252,7 +252,7 @@ public static class PelmezoTrophyModels
         if (prefab == null) return false;
         var line = Line(creatureId);
         if (line == null) return false;
-        var model = PelmezoBundles.Find<GameObject>(line.Prefab, line.Bundle);
+        var model = FefBundles.Find<GameObject>(line.Prefab, line.Bundle);
         if (model == null)
         {
             Failed.Add(creatureId + " (no prefab " + line.Prefab + " in " + line.Bundle + ")");
@@ -329,7 +329,7 @@ public static class PelmezoTrophyModels
         foreach (var c in prefab.GetComponentsInChildren<Collider>(true))
             if (!c.isTrigger) c.enabled = false;
         // The item's box collider is fitted to the bounds of the new model.
-        var bounds = PelmezoKitModels.Bounds(prefab.transform, go);
+        var bounds = FefKitModels.Bounds(prefab.transform, go);
         var extent = bounds.size;
         if (extent.sqrMagnitude > 0f)
         {
@@ -342,7 +342,7 @@ public static class PelmezoTrophyModels
         }
         // An empty offset list leaves the placement to the item's own attach point.
         if (drop != null) drop.m_itemData.m_shared.m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
-        if (drop != null) PelmezoKitIcons.TryApply(drop, AssetOf(SourceId(creatureId)), -1, false);
+        if (drop != null) FefKitIcons.TryApply(drop, AssetOf(SourceId(creatureId)), -1, false);
         Applied[creatureId] = line.Name + " (" + line.Bundle + ")";
         return true;
     }
@@ -391,7 +391,7 @@ public static class PelmezoTrophyModels
         if (ObjectDB.instance == null) return 0;
         foreach (var creatureId in Applied.Keys.ToList())
         {
-            var prefab = ObjectDB.instance.GetItemPrefab(FairyRace.PelmezoCreatureDrops.TrophyOf(creatureId));
+            var prefab = ObjectDB.instance.GetItemPrefab(FairyRace.FefCreatureDrops.TrophyOf(creatureId));
             var bone = prefab != null ? prefab.transform.Find("attach") : null;
             var slot = bone != null ? StandRoot(bone): null;
             var existing = slot != null ? slot.Find(Child) : null;

@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace FairyRace
 {
-    public class PelmezoFolkLook : MonoBehaviour
+    public class FefFolkLook : MonoBehaviour
     {
         public string Id;
         private Humanoid m_hum;
@@ -40,10 +40,10 @@ namespace FairyRace
 
         private void Update()
         {
-            PelmezoFolkBody.Poll();
+            FefFolkBody.Poll();
             // A failed Apply still records the version, so it is retried only when the version
             // changes, not every frame.
-            if (m_applied != PelmezoFolkBody.Version) { try { Apply(); } catch (Exception e) { m_applied = PelmezoFolkBody.Version; Jotunn.Logger.LogWarning("Folk: look of " + Id + ": " + e.Message); } }
+            if (m_applied != FefFolkBody.Version) { try { Apply(); } catch (Exception e) { m_applied = FefFolkBody.Version; Jotunn.Logger.LogWarning("Folk: look of " + Id + ": " + e.Message); } }
         }
 
         /// <summary>
@@ -51,32 +51,32 @@ namespace FairyRace
         /// </summary>
         private static readonly System.Reflection.MethodInfo s_updateNpc = AccessTools.Method(typeof(FairyRaceLooks), "UpdateNpc");
 
-        internal static void Dress(VisEquipment vis, PelmezoFolkBody.Look l, bool ragdoll)
+        internal static void Dress(VisEquipment vis, FefFolkBody.Look l, bool ragdoll)
         {
-            vis.SetHairItem(PelmezoFolkBody.Hash(l.Hair));
-            vis.SetBeardItem(PelmezoFolkBody.Hash(l.Beard));
-            vis.SetChestItem(PelmezoFolkBody.Hash(l.Chest));
-            vis.SetLegItem(PelmezoFolkBody.Hash(l.Legs));
-            vis.SetHelmetItem(PelmezoFolkBody.Hash(l.Helmet));
-            vis.SetShoulderItem(PelmezoFolkBody.Hash(l.Cape), 0, 1);
-            vis.SetUtilityItem(PelmezoFolkBody.Hash(l.Utility));
+            vis.SetHairItem(FefFolkBody.Hash(l.Hair));
+            vis.SetBeardItem(FefFolkBody.Hash(l.Beard));
+            vis.SetChestItem(FefFolkBody.Hash(l.Chest));
+            vis.SetLegItem(FefFolkBody.Hash(l.Legs));
+            vis.SetHelmetItem(FefFolkBody.Hash(l.Helmet));
+            vis.SetShoulderItem(FefFolkBody.Hash(l.Cape), 0, 1);
+            vis.SetUtilityItem(FefFolkBody.Hash(l.Utility));
             // An empty Left leaves the current left item alone, and a ragdoll never gets one.
-            if (!ragdoll && !string.IsNullOrEmpty(l.Left)) vis.SetLeftItem(PelmezoFolkBody.Hash(l.Left), 0, 1);
+            if (!ragdoll && !string.IsNullOrEmpty(l.Left)) vis.SetLeftItem(FefFolkBody.Hash(l.Left), 0, 1);
             // A ragdoll gets model and colours here because Apply sets them only on the live body.
             if (ragdoll) { vis.SetModel(l.Female ? 1 : 0); vis.SetSkinColor(l.Skin); vis.SetHairColor(l.HairColor); }
         }
 
         private void Apply()
         {
-            var me = PelmezoFolkBody.Get(Id);
+            var me = FefFolkBody.Get(Id);
             if (me == null || m_nview == null || !m_nview.IsValid()) return;
-            m_applied = PelmezoFolkBody.Version;
+            m_applied = FefFolkBody.Version;
             // Only the owner writes the ZDO, model, colours and items. Every instance refreshes
             // its visuals.
             if (m_nview.IsOwner())
             {
                 // A null race is stored as an empty string.
-                m_nview.GetZDO().Set(FairyRaceLooks.ZdoRaceKey, PelmezoFolkBody.RaceOf(Id) ?? "");
+                m_nview.GetZDO().Set(FairyRaceLooks.ZdoRaceKey, FefFolkBody.RaceOf(Id) ?? "");
                 if (m_vis != null)
                 {
                     m_vis.SetModel(me.Female ? 1 : 0);
@@ -130,7 +130,7 @@ namespace FairyRace
                 if (m_bones[i].Key != null) m_bones[i].Key.localScale = Vector3.one * m_bones[i].Value;
             if (m_anim != null)
             {
-                var fl = PelmezoFolkBody.Get(Id);
+                var fl = FefFolkBody.Get(Id);
                 float rate = fl != null ? fl.Anim : 1f;
                 // Speed is left alone during attacks. The 0.01 tolerance avoids rewriting it every
                 // frame.
@@ -140,60 +140,60 @@ namespace FairyRace
     }
 
     [HarmonyPatch(typeof(Humanoid), "SetupVisEquipment")]
-    public static class PelmezoFolkLook_Vis_Patch
+    public static class FefFolkLook_Vis_Patch
     {
         private static void Postfix(Humanoid __instance, VisEquipment visEq, bool isRagdoll)
         {
             // This also runs for ragdolls, which get their look here.
             if (visEq == null) return;
-            var look = __instance.GetComponent<PelmezoFolkLook>();
+            var look = __instance.GetComponent<FefFolkLook>();
             if (look == null) return;
-            var l = PelmezoFolkBody.Get(look.Id);
+            var l = FefFolkBody.Get(look.Id);
             if (l == null || visEq.m_bodyModel == null) return;
-            try { PelmezoFolkLook.Dress(visEq, l, isRagdoll); }
+            try { FefFolkLook.Dress(visEq, l, isRagdoll); }
             catch (Exception) { }
         }
     }
 
-    [HarmonyPatch(typeof(PelmezoBestiary), "RegisterCreatures")]
-    public static class PelmezoFolkBody_Register_Patch
+    [HarmonyPatch(typeof(FefBestiary), "RegisterCreatures")]
+    public static class FefFolkBody_Register_Patch
     {
         private static void Prefix()
         {
             // Folk bodies are prepared only before the first registration.
-            try { if (!PelmezoBestiary.Registered) PelmezoFolkBody.Prepare(); }
+            try { if (!FefBestiary.Registered) FefFolkBody.Prepare(); }
             catch (Exception e) { Jotunn.Logger.LogWarning("Folk: prepare: " + e.Message); }
         }
     }
 
-    [HarmonyPatch(typeof(PelmezoBestiary), "Customize")]
-    public static class PelmezoFolkBody_Customize_Patch
+    [HarmonyPatch(typeof(FefBestiary), "Customize")]
+    public static class FefFolkBody_Customize_Patch
     {
-        private static void Postfix(GameObject prefab, PelmezoMonsterDef d)
+        private static void Postfix(GameObject prefab, FefMonsterDef d)
         {
-            if (prefab != null && d != null && prefab.GetComponent<PelmezoFolkLook>() != null) PelmezoFolkBody.Rig(prefab, d);
+            if (prefab != null && d != null && prefab.GetComponent<FefFolkLook>() != null) FefFolkBody.Rig(prefab, d);
         }
     }
 
-    [HarmonyPatch(typeof(PelmezoCreatureParts), "Apply")]
-    public static class PelmezoFolkBody_Parts_Patch
+    [HarmonyPatch(typeof(FefCreatureParts), "Apply")]
+    public static class FefFolkBody_Parts_Patch
     {
         private static bool Prefix(GameObject prefab, ref bool __result)
         {
             // Other prefabs run the original. Folk prefabs skip it, and the call reports false.
-            if (prefab == null || prefab.GetComponent<PelmezoFolkLook>() == null) return true;
+            if (prefab == null || prefab.GetComponent<FefFolkLook>() == null) return true;
             __result = false;
             return false;
         }
     }
 
-    [HarmonyPatch(typeof(PelmezoCreatureModels), "Apply")]
-    public static class PelmezoFolkBody_Models_Patch
+    [HarmonyPatch(typeof(FefCreatureModels), "Apply")]
+    public static class FefFolkBody_Models_Patch
     {
         private static bool Prefix(GameObject prefab, ref bool __result)
         {
             // Other prefabs run the original. Folk prefabs skip it, and the call reports false.
-            if (prefab == null || prefab.GetComponent<PelmezoFolkLook>() == null) return true;
+            if (prefab == null || prefab.GetComponent<FefFolkLook>() == null) return true;
             __result = false;
             return false;
         }
@@ -202,7 +202,7 @@ namespace FairyRace
     // ---------------------------------------------------------- the three-phase clip overlay
 
     [DefaultExecutionOrder(1100)]
-    public class PelmezoFolkFlyClips : MonoBehaviour
+    public class FefFolkFlyClips : MonoBehaviour
     {
         public string Asset;
         public string Bundle;
@@ -286,7 +286,7 @@ namespace FairyRace
             string key = Bundle + "/" + Asset;
             if (!s_sets.TryGetValue(key, out m_set))
             {
-                var ta = PelmezoBundles.Find<TextAsset>(Asset, Bundle);
+                var ta = FefBundles.Find<TextAsset>(Asset, Bundle);
                 if (ta == null) LoadNote = "no TextAsset " + Asset + " in " + Bundle;
                 else
                 {
@@ -365,7 +365,7 @@ namespace FairyRace
 
         public static bool Flaring(Character ch)
         {
-            var f = ch != null ? ch.GetComponent<PelmezoFolkFlyClips>() : null;
+            var f = ch != null ? ch.GetComponent<FefFolkFlyClips>() : null;
             // True only in the land phase while still off the ground.
             return f != null && f.m_set != null && f.Phase == "land" && !ch.IsOnGround();
         }

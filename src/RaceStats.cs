@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using ItemManager;
 using Jotunn.Managers;
 using UnityEngine;
 

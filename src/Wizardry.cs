@@ -1,6 +1,5 @@
 using BepInEx.Configuration;
 using HarmonyLib;
-using ItemManager;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Extensions;

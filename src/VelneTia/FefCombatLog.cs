@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 
-namespace VelneTia;
+namespace FairyRace;
 
 /// <summary>
 /// A shared combat log: everything that happens in the fight, for everyone.

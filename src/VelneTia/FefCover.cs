@@ -1,7 +1,7 @@
 using HarmonyLib;
 using UnityEngine;
 
-namespace VelneTia;
+namespace FairyRace;
 
 /// <summary>
 /// How much cover the target has against the attack coming at it.

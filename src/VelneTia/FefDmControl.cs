@@ -3,7 +3,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 
-namespace VelneTia;
+namespace FairyRace;
 
 /// <summary>
 /// The DM drives a monster or an NPC himself during a fight.

@@ -6,7 +6,7 @@ using System.Text;
 using BepInEx.Configuration;
 using UnityEngine;
 
-namespace VelneTia
+namespace FairyRace
 {
     /// <summary>
     /// DM WINDOW: press the key (F10 by default, hosts and admins only) to run the whole session from one place:

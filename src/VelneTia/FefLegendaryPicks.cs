@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-namespace VelneTia;
+namespace FairyRace;
 
 /// <summary>
 /// Legendary and lair actions, picked from inside the fight.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace VelneTia {
+namespace FairyRace {
 public static partial class FefPotionModels {
     private static void FlatTooth(GearMesh m, float L, float W, Color enamel, Color root, int serr) {
         // shark tooth node 12: wedge footprint running (-W*0.9,-W*0.8) ->

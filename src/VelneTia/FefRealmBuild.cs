@@ -7,7 +7,7 @@ using Jotunn;
 using Jotunn.Managers;
 using UnityEngine;
 
-namespace VelneTia
+namespace FairyRace
 {
     public static partial class FefRealmBuild
     {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-namespace VelneTia
+namespace FairyRace
 {
 // v14.1 - the round's healing stops, a portal table box that shows the
 // campaign on the world map, and a floating 3D die. The pass checks the

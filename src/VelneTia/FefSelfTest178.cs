@@ -16,7 +16,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
-namespace VelneTia
+namespace FairyRace
 {
     /// <summary>
     /// v1.7.8 self-test: the DM's scenes (chase / interrogation / riddle / montage / aftermath /

@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 
-namespace VelneTia
+namespace FairyRace
 {
     /// <summary>
     /// The bows, checked without a hand on the mouse.

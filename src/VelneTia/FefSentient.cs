@@ -3,7 +3,7 @@ using System.Globalization;
 using HarmonyLib;
 using UnityEngine;
 
-namespace VelneTia;
+namespace FairyRace;
 
 /// <summary>Sentient magic items: a named weapon or beacon with alignment, purpose and quirks.
 /// This is the speaking, mood and refusal.</summary>

@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-namespace VelneTia;
+namespace FairyRace;
 
-/// <summary>
-/// Default means the plain target choice with no extra score.
-/// </summary>
-public enum FefTactic { Default, Pack, Brute, Cunning, Archer }
 
 /// <summary>
 /// How a creature picks its target.

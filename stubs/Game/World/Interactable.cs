@@ -1,0 +1,8 @@
+// Stand-in for the game, written for this plug-in: Interactable.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public interface Interactable
+{
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game, written for this plug-in: SaveDataAccess.
+using System;
+using System.Collections.Generic;
+
+namespace Splatform
+{
+    public class SaveDataAccess
+    {
+    }
+}

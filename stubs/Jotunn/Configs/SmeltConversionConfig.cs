@@ -1,0 +1,16 @@
+// Stand-in for Jotunn, written for this plug-in: SmeltConversionConfig.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using BepInEx;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+
+namespace Jotunn.Configs
+{
+    public class SmeltConversionConfig
+    {
+    }
+}

@@ -1,0 +1,19 @@
+// Stand-in for Jotunn, written for this plug-in: RenderManager.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using BepInEx;
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+
+namespace Jotunn.Managers
+{
+    public class RenderManager
+    {
+        public class RenderRequest
+        {
+        }
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine, written for this plug-in: IEventSystemHandler.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    public interface IEventSystemHandler
+    {
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for UnityEngine, written for this plug-in: FontStyles.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public enum FontStyles
+    {
+        Bold,
+        Italic,
+        Normal,
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine, written for this plug-in: FontStyle.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace UnityEngine
+{
+    public enum FontStyle
+    {
+        Bold,
+        Italic,
+        Normal,
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine, written for this plug-in: HorizontalWrapMode.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace UnityEngine
+{
+    public enum HorizontalWrapMode
+    {
+        Overflow,
+        Wrap,
+    }
+}

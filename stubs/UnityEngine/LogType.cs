@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine, written for this plug-in: LogType.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum LogType
+    {
+        Error,
+        Exception,
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine, written for this plug-in: BlendMode.
+using System;
+using UnityEngine.Rendering;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public enum BlendMode
+    {
+    }
+}

@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine, written for this plug-in: FilterMode.
+using System;
+using UnityEngine.Rendering;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum FilterMode
+    {
+        Bilinear,
+        Point,
+        Trilinear,
+    }
+}

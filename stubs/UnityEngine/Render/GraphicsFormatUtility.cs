@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine, written for this plug-in: GraphicsFormatUtility.
+using System;
+using UnityEngine.Rendering;
+using System.Collections.Generic;
+
+namespace UnityEngine.Experimental.Rendering
+{
+    public static class GraphicsFormatUtility
+    {
+    }
+}

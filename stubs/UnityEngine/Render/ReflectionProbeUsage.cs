@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine, written for this plug-in: ReflectionProbeUsage.
+using System;
+using UnityEngine.Rendering;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public enum ReflectionProbeUsage
+    {
+        BlendProbes,
+        Off,
+    }
+}

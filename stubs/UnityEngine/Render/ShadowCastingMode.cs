@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine, written for this plug-in: ShadowCastingMode.
+using System;
+using UnityEngine.Rendering;
+using System.Collections.Generic;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off,
+        On,
+        ShadowsOnly,
+    }
+}

@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine, written for this plug-in: TextureWrapMode.
+using System;
+using UnityEngine.Rendering;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum TextureWrapMode
+    {
+        Clamp,
+        Repeat,
+    }
+}

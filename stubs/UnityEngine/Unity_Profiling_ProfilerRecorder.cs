@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine, written for this plug-in: ProfilerRecorder.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace Unity.Profiling
+{
+    public struct ProfilerRecorder
+    {
+    }
+}

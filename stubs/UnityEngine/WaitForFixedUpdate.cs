@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine, written for this plug-in: WaitForFixedUpdate.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class WaitForFixedUpdate
+    {
+    }
+}
