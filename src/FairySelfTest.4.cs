@@ -32,7 +32,7 @@ namespace FairyRace
                 // Picks the air elemental by its position in the filtered list (challenge 0 to 6,
                 // CrV above 2), so the picker auto-selects it on the next cast; FindIndex gives -1
                 // when it is not in that list.
-                FefPicker.TestAutoPick = FefSummons.Elementals(0f, 6f).Where((SummonOption o) => o.CrV > 2f).ToList().FindIndex((SummonOption o) => o.Prefab == "FEF_AirElemental");
+                FefPicker.TestAutoPick = FefSummons.Elementals(0f, 6f).Where((FefSummons.SummonOption o) => o.CrV > 2f).ToList().FindIndex((FefSummons.SummonOption o) => o.Prefab == "FEF_AirElemental");
                 // Runs only after TestAutoPick is set, so the conjure picker takes that index
                 // instead of waiting for input.
                 tr.DebugCast(FairyAbility.ConjureElemental);
@@ -228,7 +228,7 @@ namespace FairyRace
                 else
                 {
                     cyl(flag, "couldn't consume");
-                    if (d.Kind == SrdKind.Effect)
+                    if (d.Kind == SrdKind.Potion)
                     {
                         cyl(run.player.GetSEMan().HaveStatusEffect(d.SEName.GetStableHashCode()), "no effect");
                     }

@@ -18,7 +18,7 @@ namespace FairyRace
         /// Signature of the step runner the caller supplies: it runs the action under the given
         /// name, then waits the given number of seconds before the next step.
         /// </summary>
-        public delegate IEnumerator StepFn(string name, Action action, float wait);
+        public delegate IEnumerator StepFn(string name, Action action, float wait = 0.1f);
 
         /// <summary>
         /// Assertion helper. A failed check throws, and the message is the only text the caller

@@ -1,11 +1,17 @@
 // Stand-in for BepInEx, written for this plug-in: BepInProcess.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
 
 namespace BepInEx
 {
+    /// <summary>Names the game executable the plug-in is meant for.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
+        public string ProcessName { get; protected set; }
+
+        public BepInProcess(string ProcessName)
+        {
+            this.ProcessName = ProcessName;
+        }
     }
 }

@@ -7,5 +7,6 @@ namespace UnityEngine
 {
     public class Cursor
     {
+        public static bool visible { get; set; } = true;
     }
 }

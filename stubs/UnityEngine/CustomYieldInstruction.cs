@@ -5,7 +5,17 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class CustomYieldInstruction
+    /// <summary>Runs as a nested iterator: the coroutine waits while keepWaiting holds, checked once a frame.</summary>
+    public abstract class CustomYieldInstruction : IEnumerator
     {
+        public abstract bool keepWaiting { get; }
+
+        public object Current { get { return null; } }
+
+        public bool MoveNext() { return keepWaiting; }
+
+        public virtual void Reset()
+        {
+        }
     }
 }

@@ -7,6 +7,9 @@ namespace UnityEngine
 {
     public enum FullScreenMode
     {
-        Windowed,
+        ExclusiveFullScreen = 0,
+        FullScreenWindow = 1,
+        MaximizedWindow = 2,
+        Windowed = 3,
     }
 }

@@ -5,7 +5,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    [Serializable]
     public struct GradientAlphaKey
     {
+        public float alpha;
+        public float time;
+
+        public GradientAlphaKey(float alpha, float time)
+        {
+            this.alpha = alpha;
+            this.time = time;
+        }
     }
 }

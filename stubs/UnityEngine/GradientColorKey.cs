@@ -5,7 +5,16 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    [Serializable]
     public struct GradientColorKey
     {
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color col, float time)
+        {
+            color = col;
+            this.time = time;
+        }
     }
 }

@@ -5,7 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class ImageConversion
+    public static class ImageConversion
     {
+        public static byte[] EncodeToPNG(Texture2D tex)
+        {
+            return tex.EncodeToPNG();
+        }
     }
 }

@@ -7,7 +7,10 @@ namespace UnityEngine
 {
     public enum LogType
     {
-        Error,
-        Exception,
+        Error = 0,
+        Assert = 1,
+        Warning = 2,
+        Log = 3,
+        Exception = 4,
     }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandlerBuffer
+    public class DownloadHandlerBuffer : DownloadHandler
     {
     }
 }

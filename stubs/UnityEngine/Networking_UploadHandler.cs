@@ -5,7 +5,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Networking
 {
-    public class UploadHandler
+    public class UploadHandler : IDisposable
     {
+        public byte[] data { get; protected set; }
+        public string contentType { get; set; }
+
+        public virtual void Dispose()
+        {
+        }
     }
 }

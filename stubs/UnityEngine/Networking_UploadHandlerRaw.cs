@@ -5,7 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Networking
 {
-    public class UploadHandlerRaw
+    public class UploadHandlerRaw : UploadHandler
     {
+        public UploadHandlerRaw(byte[] data)
+        {
+            this.data = data;
+        }
     }
 }

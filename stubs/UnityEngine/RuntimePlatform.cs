@@ -7,6 +7,11 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXPlayer,
+        OSXEditor = 0,
+        OSXPlayer = 1,
+        WindowsPlayer = 2,
+        WindowsEditor = 7,
+        LinuxPlayer = 13,
+        LinuxEditor = 16,
     }
 }

@@ -5,7 +5,27 @@ using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
+    /// <summary>The one loaded scene; every live root object belongs to it.</summary>
     public struct Scene
     {
+        internal int m_Handle;
+
+        public int handle { get { return m_Handle; } }
+        public string name { get { return "main"; } }
+        public int buildIndex { get { return m_Handle != 0 ? 0 : -1; } }
+        public bool isLoaded { get { return m_Handle != 0; } }
+        public bool IsValid() { return m_Handle != 0; }
+        public int rootCount { get { return GetRootGameObjects().Length; } }
+
+        public GameObject[] GetRootGameObjects()
+        {
+            if (m_Handle == 0) return new GameObject[0];
+            List<GameObject> roots = new List<GameObject>();
+            foreach (GameObject go in EngineLoop.LiveGameObjects())
+            {
+                if (go.transform.parent == null) roots.Add(go);
+            }
+            return roots.ToArray();
+        }
     }
 }

@@ -7,5 +7,13 @@ namespace UnityEngine.SceneManagement
 {
     public class SceneManager
     {
+        public static int sceneCount { get { return 1; } }
+
+        public static Scene GetActiveScene()
+        {
+            Scene s = new Scene();
+            s.m_Handle = 1;
+            return s;
+        }
     }
 }

@@ -7,6 +7,8 @@ namespace UnityEngine
 {
     public enum ShadowQuality
     {
-        Disable,
+        Disable = 0,
+        HardOnly = 1,
+        All = 2,
     }
 }

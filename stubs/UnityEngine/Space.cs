@@ -7,5 +7,7 @@ namespace UnityEngine
 {
     public enum Space
     {
+        World = 0,
+        Self = 1,
     }
 }

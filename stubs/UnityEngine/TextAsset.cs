@@ -2,10 +2,31 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Text;
 
 namespace UnityEngine
 {
     public class TextAsset : Object
     {
+        private readonly byte[] m_Bytes;
+
+        public TextAsset() : this("")
+        {
+        }
+
+        public TextAsset(string text)
+        {
+            m_Bytes = Encoding.UTF8.GetBytes(text ?? "");
+        }
+
+        internal TextAsset(byte[] bytes)
+        {
+            m_Bytes = bytes;
+        }
+
+        public string text { get { return Encoding.UTF8.GetString(m_Bytes); } }
+        public byte[] bytes { get { return (byte[])m_Bytes.Clone(); } }
+
+        public override string ToString() { return text; }
     }
 }

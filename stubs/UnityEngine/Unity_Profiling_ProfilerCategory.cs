@@ -7,5 +7,18 @@ namespace Unity.Profiling
 {
     public struct ProfilerCategory
     {
+        private readonly string m_Name;
+
+        public ProfilerCategory(string categoryName)
+        {
+            m_Name = categoryName;
+        }
+
+        public string Name { get { return m_Name; } }
+
+        public static ProfilerCategory Render { get { return new ProfilerCategory("Render"); } }
+        public static ProfilerCategory Memory { get { return new ProfilerCategory("Memory"); } }
+
+        public override string ToString() { return m_Name; }
     }
 }

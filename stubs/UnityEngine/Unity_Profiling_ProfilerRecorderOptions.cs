@@ -5,9 +5,15 @@ using System.Collections.Generic;
 
 namespace Unity.Profiling
 {
+    [Flags]
     public enum ProfilerRecorderOptions
     {
-        SumAllSamplesInFrame,
-        WrapAroundWhenCapacityExceeded,
+        None = 0,
+        StartImmediately = 1,
+        KeepAliveDuringDomainReload = 2,
+        CollectOnlyOnCurrentThread = 4,
+        WrapAroundWhenCapacityExceeded = 8,
+        SumAllSamplesInFrame = 16,
+        Default = WrapAroundWhenCapacityExceeded | SumAllSamplesInFrame | StartImmediately,
     }
 }

@@ -5,7 +5,33 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public struct Vector3Int
+    [Serializable]
+    public struct Vector3Int : IEquatable<Vector3Int>
     {
+        public int x;
+        public int y;
+        public int z;
+
+        public Vector3Int(int x, int y, int z)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+        }
+
+        public static Vector3Int zero { get { return new Vector3Int(0, 0, 0); } }
+        public static Vector3Int one { get { return new Vector3Int(1, 1, 1); } }
+
+        public static Vector3Int operator +(Vector3Int a, Vector3Int b) { return new Vector3Int(a.x + b.x, a.y + b.y, a.z + b.z); }
+        public static Vector3Int operator -(Vector3Int a, Vector3Int b) { return new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z); }
+        public static Vector3Int operator *(Vector3Int a, int d) { return new Vector3Int(a.x * d, a.y * d, a.z * d); }
+        public static bool operator ==(Vector3Int lhs, Vector3Int rhs) { return lhs.x == rhs.x && lhs.y == rhs.y && lhs.z == rhs.z; }
+        public static bool operator !=(Vector3Int lhs, Vector3Int rhs) { return !(lhs == rhs); }
+        public static implicit operator Vector3(Vector3Int v) { return new Vector3(v.x, v.y, v.z); }
+
+        public override bool Equals(object other) { return other is Vector3Int v && Equals(v); }
+        public bool Equals(Vector3Int other) { return this == other; }
+        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 4) ^ (y.GetHashCode() >> 28) ^ (z.GetHashCode() >> 4) ^ (z.GetHashCode() << 28); }
+        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class WaitForEndOfFrame
+    public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }
 }

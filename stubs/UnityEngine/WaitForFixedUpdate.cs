@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class WaitForFixedUpdate
+    public sealed class WaitForFixedUpdate : YieldInstruction
     {
     }
 }

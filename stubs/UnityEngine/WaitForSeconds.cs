@@ -5,7 +5,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class WaitForSeconds
+    /// <summary>Waits on scaled Time.time.</summary>
+    public sealed class WaitForSeconds : YieldInstruction
     {
+        internal float m_Seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            m_Seconds = seconds;
+        }
     }
 }

@@ -5,7 +5,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class WaitUntil
+    public sealed class WaitUntil : CustomYieldInstruction
     {
+        private readonly Func<bool> m_Predicate;
+
+        public WaitUntil(Func<bool> predicate)
+        {
+            m_Predicate = predicate;
+        }
+
+        public override bool keepWaiting { get { return !m_Predicate(); } }
     }
 }

@@ -5,7 +5,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class WaitWhile
+    public sealed class WaitWhile : CustomYieldInstruction
     {
+        private readonly Func<bool> m_Predicate;
+
+        public WaitWhile(Func<bool> predicate)
+        {
+            m_Predicate = predicate;
+        }
+
+        public override bool keepWaiting { get { return m_Predicate(); } }
     }
 }

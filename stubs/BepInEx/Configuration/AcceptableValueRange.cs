@@ -1,11 +1,36 @@
 // Stand-in for BepInEx, written for this plug-in: AcceptableValueRange.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
 
 namespace BepInEx.Configuration
 {
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        public virtual T MinValue { get; }
+        public virtual T MaxValue { get; }
+
+        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        {
+            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
+
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0) return MinValue;
+            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            return value;
+        }
+
+        public override bool IsValid(object value)
+        {
+            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
+        }
+
+        public override string ToDescriptionString()
+        {
+            return "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T))
+                + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
+        }
     }
 }

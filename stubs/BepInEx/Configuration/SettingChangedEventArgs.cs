@@ -1,11 +1,15 @@
 // Stand-in for BepInEx, written for this plug-in: SettingChangedEventArgs.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
 
 namespace BepInEx.Configuration
 {
-    public class SettingChangedEventArgs
+    public class SettingChangedEventArgs : EventArgs
     {
+        public ConfigEntryBase ChangedSetting { get; }
+
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
+        {
+            ChangedSetting = changedSetting;
+        }
     }
 }

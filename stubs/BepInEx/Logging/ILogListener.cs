@@ -1,11 +1,11 @@
 // Stand-in for BepInEx, written for this plug-in: ILogListener.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
 
 namespace BepInEx.Logging
 {
-    public interface ILogListener
+    /// <summary>Receives every event that a log source writes (see Logger.Listeners).</summary>
+    public interface ILogListener : IDisposable
     {
+        void LogEvent(object sender, LogEventArgs eventArgs);
     }
 }

@@ -5,4 +5,33 @@ using UnityEngine;
 
 public class CharacterAnimEvent : MonoBehaviour
 {
+    public Animator m_animator;
+    public Character m_character;
+
+    public void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+        m_animator = GetComponent<Animator>();
+    }
+
+    public void LateUpdate()
+    {
+        if (m_animator != null && m_character != null)
+        {
+            OnAnimatorIK(0);
+        }
+    }
+
+    /// <summary>The inverse-kinematics pass: turns the head toward where the character looks.</summary>
+    public void OnAnimatorIK(int layerIndex)
+    {
+#if A6_FULL
+        if (m_animator == null || m_character == null)
+        {
+            return;
+        }
+        m_animator.SetLookAtPosition(m_character.GetEyePoint() + m_character.GetLookDir() * 10f);
+#else
+#endif
+    }
 }

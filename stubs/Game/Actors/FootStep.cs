@@ -5,4 +5,13 @@ using UnityEngine;
 
 public class FootStep : MonoBehaviour
 {
+    public class StepEffect
+    {
+        public string m_name = "";
+        public GameObject[] m_effectPrefabs = new GameObject[0];
+    }
+
+    public List<StepEffect> m_effects = new List<StepEffect>();
+    public bool m_footlessFootsteps;
+    public float m_footlessTriggerDistance = 1f;
 }

@@ -5,4 +5,5 @@ using UnityEngine;
 
 public interface IEquipmentVisual
 {
+    void Setup(int variant);
 }

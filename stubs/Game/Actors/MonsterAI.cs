@@ -5,4 +5,293 @@ using UnityEngine;
 
 public class MonsterAI : BaseAI
 {
+    public float m_alertRange = 9999f;
+    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
+    public bool m_fleeIfNotAlerted;
+    public float m_fleeIfLowHealth;
+    public bool m_circulateWhileCharging;
+    public bool m_enableHuntPlayer;
+    public bool m_attackPlayerObjects = true;
+    public float m_minAttackInterval;
+    public bool m_sleeping;
+    public EffectList m_wakeupEffects = new EffectList();
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeRange = 2f;
+    public float m_consumeSearchRange = 5f;
+    public float m_consumeSearchInterval = 10f;
+    public float m_consumeSearchTimer;
+    public ItemDrop m_consumeTarget;
+    public Action<ItemDrop> m_onConsumedItem;
+    public Character m_targetCreature;
+    public StaticTarget m_targetStatic;
+    public float m_timeSinceHurt = 99999f;
+    public float m_timeSinceSensedTargetCreature;
+    public float m_updateTargetTimer;
+
+    private GameObject m_follow;
+
+    public override void Awake()
+    {
+#if A6_FULL
+        base.Awake();
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            m_sleeping = zdo.GetBool("sleeping", m_sleeping);
+        }
+#else
+#endif
+    }
+
+    /// <summary>Keeps the target, follows the follow target; attacks only when asked to.</summary>
+    public override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt))
+        {
+            return false;
+        }
+        m_timeSinceHurt += dt;
+        if (m_sleeping)
+        {
+            return true;
+        }
+        Humanoid humanoid = m_character as Humanoid;
+        bool canHear;
+        bool canSee;
+        UpdateTarget(humanoid, dt, out canHear, out canSee);
+        if (m_targetCreature != null && (canHear || canSee))
+        {
+            LookAt(m_targetCreature.GetCenterPoint());
+            return true;
+        }
+        if (m_follow != null)
+        {
+            Follow(m_follow, dt);
+        }
+        return true;
+    }
+
+    /// <summary>Drops a dead or lost target and, when alerted, picks the nearest enemy.</summary>
+    public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
+    {
+        m_updateTargetTimer -= dt;
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_targetCreature)))
+        {
+            m_targetCreature = null;
+        }
+        if (m_updateTargetTimer <= 0f)
+        {
+            m_updateTargetTimer = 2f;
+            if (m_targetCreature == null && (IsAlerted() || (m_enableHuntPlayer && HuntPlayer())))
+            {
+                m_targetCreature = FindEnemy();
+            }
+        }
+        canHearTarget = m_targetCreature != null && CanHearTarget(m_targetCreature);
+        canSeeTarget = m_targetCreature != null && CanSeeTarget(m_targetCreature);
+        if (canHearTarget || canSeeTarget)
+        {
+            m_timeSinceSensedTargetCreature = 0f;
+        }
+        else
+        {
+            m_timeSinceSensedTargetCreature += dt;
+        }
+    }
+
+    internal override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        m_timeSinceHurt = 0f;
+        if (m_sleeping)
+        {
+            Wakeup();
+        }
+        if (attacker != null && m_targetCreature == null && IsEnemy(attacker))
+        {
+            m_targetCreature = attacker;
+        }
+    }
+
+    private void Wakeup()
+    {
+#if A6_FULL
+        m_sleeping = false;
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            zdo.Set("sleeping", false);
+        }
+        if (m_wakeupEffects != null)
+        {
+            m_wakeupEffects.Create(transform.position, transform.rotation, transform);
+        }
+#else
+#endif
+    }
+
+    public override bool IsSleeping()
+    {
+        return m_sleeping;
+    }
+
+    public override Character GetTargetCreature()
+    {
+        return m_targetCreature;
+    }
+
+    public void SetTarget(Character attacker)
+    {
+        if (attacker != null && attacker != m_character)
+        {
+            m_targetCreature = attacker;
+            m_targetStatic = null;
+        }
+    }
+
+    public GameObject GetFollowTarget()
+    {
+        return m_follow;
+    }
+
+    public void SetFollowTarget(GameObject go)
+    {
+        m_follow = go;
+    }
+
+    // ---- fighting ----
+
+    /// <summary>Picks the weapon whose reach suits the distance to the target, and wears it.</summary>
+    public ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt)
+    {
+        if (humanoid == null)
+        {
+            return null;
+        }
+        float dist = m_targetCreature != null ? Vector3.Distance(m_targetCreature.transform.position, transform.position) - m_targetCreature.GetRadius() : 0f;
+        ItemDrop.ItemData best = null;
+        foreach (ItemDrop.ItemData item in humanoid.GetInventory().GetAllItems())
+        {
+            if (!item.IsWeapon() || !CanUseAttack(item))
+            {
+                continue;
+            }
+            if (dist < item.m_shared.m_aiAttackRangeMin)
+            {
+                continue;
+            }
+            if (best == null)
+            {
+                best = item;
+                continue;
+            }
+            bool inRange = dist <= item.m_shared.m_aiAttackRange;
+            bool bestInRange = dist <= best.m_shared.m_aiAttackRange;
+            if (inRange != bestInRange)
+            {
+                if (inRange)
+                {
+                    best = item;
+                }
+            }
+            else if (inRange ? item.m_shared.m_aiAttackRange < best.m_shared.m_aiAttackRange : item.m_shared.m_aiAttackRange > best.m_shared.m_aiAttackRange)
+            {
+                best = item;
+            }
+        }
+        if (best != null && !humanoid.IsItemEquiped(best))
+        {
+            humanoid.EquipItem(best, true);
+        }
+        return best ?? humanoid.GetCurrentWeapon();
+    }
+
+    public bool CanUseAttack(ItemDrop.ItemData item)
+    {
+        if (item == null || m_character == null)
+        {
+            return false;
+        }
+        ItemDrop.ItemData.SharedData shared = item.m_shared;
+        if (m_character.IsFlying() ? !shared.m_aiWhenFlying : m_character.IsSwimming() ? !shared.m_aiWhenSwiming : !shared.m_aiWhenWalking)
+        {
+            return false;
+        }
+        return Time.time - item.m_lastAttackTime >= shared.m_aiAttackInterval;
+    }
+
+    public bool DoAttack(Character target, bool isFriend)
+    {
+        Humanoid humanoid = m_character as Humanoid;
+        ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
+        if (weapon == null || !CanUseAttack(weapon))
+        {
+            return false;
+        }
+        if (!humanoid.StartAttack(target, false))
+        {
+            return false;
+        }
+        weapon.m_lastAttackTime = Time.time;
+        return true;
+    }
+
+    // ---- moving ----
+
+    public bool Flee(float dt, Vector3 from)
+    {
+        Vector3 away = transform.position - from;
+        away.y = 0f;
+        if (away.magnitude < 0.01f)
+        {
+            away = -transform.forward;
+        }
+        MoveTowards(away, true);
+        return true;
+    }
+
+    public void IdleMovement(float dt)
+    {
+        if (m_randomMoveUpdateTimer > m_randomMoveInterval)
+        {
+            m_randomMoveUpdateTimer = 0f;
+            Vector2 offset = UnityEngine.Random.insideUnitCircle * m_randomMoveRange;
+            Vector3 point = m_spawnPoint + new Vector3(offset.x, 0f, offset.y);
+            if (IsValidRandomMovePoint(point))
+            {
+                m_randomMoveTarget = point;
+                m_reachedRandomMoveTarget = false;
+            }
+        }
+        if (!m_reachedRandomMoveTarget)
+        {
+            m_reachedRandomMoveTarget = MoveTo(dt, m_randomMoveTarget, 0.5f, false);
+        }
+    }
+
+    public bool MoveAndAvoid(float dt, Vector3 point, float dist, bool run)
+    {
+        return MoveTo(dt, point, dist, run);
+    }
+
+    public bool HavePath(Vector3 target)
+    {
+        return Pathfinding.instance == null || Pathfinding.instance.HavePath(transform.position, target, m_pathAgentType);
+    }
+
+    public void LookTowards(Vector3 dir)
+    {
+        if (m_character != null)
+        {
+            m_character.SetLookDir(dir, 0f);
+        }
+    }
+
+    public bool IsLookingTowards(Vector3 dir, float maxAngle)
+    {
+        Vector3 forward = transform.forward;
+        forward.y = 0f;
+        dir.y = 0f;
+        return Vector3.Angle(forward, dir) <= maxAngle;
+    }
 }

@@ -3,6 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class MovementDamage
+public class MovementDamage : MonoBehaviour
 {
 }

@@ -5,4 +5,12 @@ using UnityEngine;
 
 public class RandomAnimation : MonoBehaviour
 {
+    public class RandomValue
+    {
+        public string m_name = "";
+        public int m_values;
+        public float m_interval = 5f;
+    }
+
+    public List<RandomValue> m_values = new List<RandomValue>();
 }

@@ -5,4 +5,16 @@ using UnityEngine;
 
 public class RandomEvent
 {
+    public string m_name = "";
+    public bool m_enabled = true;
+    public float m_duration = 60f;
+    public float m_eventRange = 80f;
+    public Heightmap.Biome m_biome;
+    public Vector3 m_pos = Vector3.zero;
+    public float m_time;
+
+    public RandomEvent Clone()
+    {
+        return (RandomEvent)MemberwiseClone();
+    }
 }

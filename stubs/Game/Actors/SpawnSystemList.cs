@@ -5,4 +5,5 @@ using UnityEngine;
 
 public class SpawnSystemList : MonoBehaviour
 {
+    public List<SpawnSystem.SpawnData> m_spawners = new List<SpawnSystem.SpawnData>();
 }

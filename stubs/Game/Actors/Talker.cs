@@ -7,7 +7,8 @@ public class Talker : MonoBehaviour
 {
     public enum Type
     {
-        Shout,
         Whisper,
+        Normal,
+        Shout,
     }
 }

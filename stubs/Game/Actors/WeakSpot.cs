@@ -5,4 +5,11 @@ using UnityEngine;
 
 public class WeakSpot : MonoBehaviour
 {
+    public HitData.DamageModifiers m_damageModifiers;
+    public Collider m_collider;
+
+    public void Awake()
+    {
+        m_collider = GetComponent<Collider>();
+    }
 }

@@ -3,7 +3,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+[Flags]
 public enum DestructibleType
 {
-    Tree,
+    None = 0,
+    Default = 1,
+    Tree = 2,
+    Character = 4,
 }

@@ -5,4 +5,5 @@ using UnityEngine;
 
 public class DropOnDestroyed : MonoBehaviour
 {
+    public DropTable m_dropWhenDestroyed = new DropTable();
 }

@@ -5,49 +5,394 @@ using UnityEngine;
 
 public class HitData
 {
-    public struct DamageModPair
+    public DamageTypes m_damage;
+    public bool m_dodgeable;
+    public bool m_blockable;
+    public bool m_ranged;
+    public bool m_ignorePVP;
+    public short m_toolTier;
+    public short m_itemLevel;
+    public float m_pushForce;
+    public float m_backstabBonus = 1f;
+    public float m_staggerMultiplier = 1f;
+    public Vector3 m_point;
+    public Vector3 m_dir;
+    public Skills.SkillType m_skill;
+    public float m_skillRaiseAmount = 1f;
+    public HitType m_hitType;
+    public Collider m_hitCollider;
+    public ZDOID m_attacker;
+    private Character m_attackerCharacter;
+
+    public void SetAttacker(Character attacker)
     {
+        m_attackerCharacter = attacker;
+        m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     }
-    public enum DamageModifier
+
+    /// <summary>The character whose network id is in m_attacker, or null.</summary>
+    public Character GetAttacker()
     {
-        Ignore,
-        Immune,
-        Normal,
-        Resistant,
-        SlightlyResistant,
-        SlightlyWeak,
-        VeryResistant,
-        VeryWeak,
-        Weak,
+        if (m_attackerCharacter != null && m_attackerCharacter.GetZDOID() == m_attacker)
+        {
+            return m_attackerCharacter;
+        }
+        if (m_attacker.IsNone())
+        {
+            return null;
+        }
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character != null && character.GetZDOID() == m_attacker)
+            {
+                return character;
+            }
+        }
+        return null;
     }
-    public struct DamageModifiers
+
+    public float GetTotalDamage()
     {
+        return m_damage.GetTotalDamage();
     }
+
+    /// <summary>Writes the whole hit; Deserialize reads it back in the same order.</summary>
+    public void Serialize(ZPackage pkg)
+    {
+        m_damage.Serialize(pkg);
+        pkg.Write(m_toolTier);
+        pkg.Write(m_itemLevel);
+        pkg.Write(m_pushForce);
+        pkg.Write(m_backstabBonus);
+        pkg.Write(m_staggerMultiplier);
+        pkg.Write(m_dodgeable);
+        pkg.Write(m_blockable);
+        pkg.Write(m_ranged);
+        pkg.Write(m_ignorePVP);
+        pkg.Write(m_point);
+        pkg.Write(m_dir);
+        pkg.Write((int)m_skill);
+        pkg.Write(m_skillRaiseAmount);
+        pkg.Write((int)m_hitType);
+        pkg.Write(m_attacker);
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        m_damage.Deserialize(pkg);
+        m_toolTier = pkg.ReadShort();
+        m_itemLevel = pkg.ReadShort();
+        m_pushForce = pkg.ReadSingle();
+        m_backstabBonus = pkg.ReadSingle();
+        m_staggerMultiplier = pkg.ReadSingle();
+        m_dodgeable = pkg.ReadBool();
+        m_blockable = pkg.ReadBool();
+        m_ranged = pkg.ReadBool();
+        m_ignorePVP = pkg.ReadBool();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_skill = (Skills.SkillType)pkg.ReadInt();
+        m_skillRaiseAmount = pkg.ReadSingle();
+        m_hitType = (HitType)pkg.ReadInt();
+        m_attacker = pkg.ReadZDOID();
+    }
+
+    public float GetTotalPhysicalDamage()
+    {
+        return m_damage.GetTotalPhysicalDamage();
+    }
+
+    public float GetTotalElementalDamage()
+    {
+        return m_damage.GetTotalElementalDamage();
+    }
+
+    /// <summary>Scales every damage type by the multiplier.</summary>
+    public void ApplyModifier(float multiplier)
+    {
+        m_damage.Modify(multiplier);
+    }
+
+    /// <summary>
+    /// Applies the target's resistances to each damage type and reports the most telling
+    /// modifier met (immune wins, then the strongest weakness or resistance).
+    /// </summary>
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        m_damage.ApplyResistance(modifiers, out significantModifier);
+    }
+
+    [Flags]
     public enum DamageType
     {
-        Blunt,
-        Fire,
-        Frost,
-        Lightning,
-        Pierce,
-        Poison,
-        Slash,
-        Spirit,
+        Blunt = 1,
+        Slash = 2,
+        Pierce = 4,
+        Chop = 8,
+        Pickaxe = 16,
+        Fire = 32,
+        Frost = 64,
+        Lightning = 128,
+        Poison = 256,
+        Spirit = 512,
     }
-    public struct DamageTypes
+
+    public enum DamageModifier
     {
+        Normal,
+        Resistant,
+        Weak,
+        Immune,
+        Ignore,
+        VeryResistant,
+        VeryWeak,
+        SlightlyResistant,
+        SlightlyWeak,
     }
+
     public enum HitType
     {
-        Burning,
-        Drowning,
+        Undefined,
         EnemyHit,
-        Fall,
-        Freezing,
-        Impact,
         PlayerHit,
+        Fall,
+        Drowning,
+        Burning,
+        Freezing,
         Poisoned,
         Self,
-        Undefined,
+        Impact,
+    }
+
+    [Serializable]
+    public struct DamageModPair
+    {
+        public DamageType m_type;
+        public DamageModifier m_modifier;
+    }
+
+    [Serializable]
+    public struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_chop;
+        public DamageModifier m_pickaxe;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+
+        public DamageModifier GetModifier(DamageType type)
+        {
+            switch (type)
+            {
+                case DamageType.Blunt: return m_blunt;
+                case DamageType.Slash: return m_slash;
+                case DamageType.Pierce: return m_pierce;
+                case DamageType.Chop: return m_chop;
+                case DamageType.Pickaxe: return m_pickaxe;
+                case DamageType.Fire: return m_fire;
+                case DamageType.Frost: return m_frost;
+                case DamageType.Lightning: return m_lightning;
+                case DamageType.Poison: return m_poison;
+                case DamageType.Spirit: return m_spirit;
+                default: return DamageModifier.Normal;
+            }
+        }
+
+        /// <summary>Lays the pairs over these modifiers: each named type takes the pair's modifier, but an immunity or an ignored type stays.</summary>
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            foreach (DamageModPair pair in modifiers)
+            {
+                foreach (DamageType type in Enum.GetValues(typeof(DamageType)))
+                {
+                    if ((pair.m_type & type) != 0)
+                    {
+                        Set(type, Combine(GetModifier(type), pair.m_modifier));
+                    }
+                }
+            }
+        }
+
+        private static DamageModifier Combine(DamageModifier current, DamageModifier incoming)
+        {
+            if (current == DamageModifier.Ignore || incoming == DamageModifier.Ignore)
+            {
+                return current == DamageModifier.Ignore ? current : incoming;
+            }
+            if (current == DamageModifier.Immune)
+            {
+                return current;
+            }
+            return incoming;
+        }
+
+        private void Set(DamageType type, DamageModifier modifier)
+        {
+            switch (type)
+            {
+                case DamageType.Blunt: m_blunt = modifier; break;
+                case DamageType.Slash: m_slash = modifier; break;
+                case DamageType.Pierce: m_pierce = modifier; break;
+                case DamageType.Chop: m_chop = modifier; break;
+                case DamageType.Pickaxe: m_pickaxe = modifier; break;
+                case DamageType.Fire: m_fire = modifier; break;
+                case DamageType.Frost: m_frost = modifier; break;
+                case DamageType.Lightning: m_lightning = modifier; break;
+                case DamageType.Poison: m_poison = modifier; break;
+                case DamageType.Spirit: m_spirit = modifier; break;
+            }
+        }
+
+        /// <summary>The damage factor the modifier stands for.</summary>
+        public static float Factor(DamageModifier modifier)
+        {
+            switch (modifier)
+            {
+                case DamageModifier.Resistant: return 0.5f;
+                case DamageModifier.VeryResistant: return 0.25f;
+                case DamageModifier.SlightlyResistant: return 0.75f;
+                case DamageModifier.Weak: return 1.5f;
+                case DamageModifier.VeryWeak: return 2f;
+                case DamageModifier.SlightlyWeak: return 1.25f;
+                case DamageModifier.Immune:
+                case DamageModifier.Ignore: return 0f;
+                default: return 1f;
+            }
+        }
+    }
+
+    [Serializable]
+    public struct DamageTypes
+    {
+        public float m_damage;
+        public float m_blunt;
+        public float m_slash;
+        public float m_pierce;
+        public float m_chop;
+        public float m_pickaxe;
+        public float m_fire;
+        public float m_frost;
+        public float m_lightning;
+        public float m_poison;
+        public float m_spirit;
+
+        public DamageTypes Clone()
+        {
+            return this;
+        }
+
+        public void Serialize(ZPackage pkg)
+        {
+            pkg.Write(m_damage);
+            pkg.Write(m_blunt);
+            pkg.Write(m_slash);
+            pkg.Write(m_pierce);
+            pkg.Write(m_chop);
+            pkg.Write(m_pickaxe);
+            pkg.Write(m_fire);
+            pkg.Write(m_frost);
+            pkg.Write(m_lightning);
+            pkg.Write(m_poison);
+            pkg.Write(m_spirit);
+        }
+
+        public void Deserialize(ZPackage pkg)
+        {
+            m_damage = pkg.ReadSingle();
+            m_blunt = pkg.ReadSingle();
+            m_slash = pkg.ReadSingle();
+            m_pierce = pkg.ReadSingle();
+            m_chop = pkg.ReadSingle();
+            m_pickaxe = pkg.ReadSingle();
+            m_fire = pkg.ReadSingle();
+            m_frost = pkg.ReadSingle();
+            m_lightning = pkg.ReadSingle();
+            m_poison = pkg.ReadSingle();
+            m_spirit = pkg.ReadSingle();
+        }
+
+        public void Add(DamageTypes other, int multiplier = 1)
+        {
+            m_damage += other.m_damage * multiplier;
+            m_blunt += other.m_blunt * multiplier;
+            m_slash += other.m_slash * multiplier;
+            m_pierce += other.m_pierce * multiplier;
+            m_chop += other.m_chop * multiplier;
+            m_pickaxe += other.m_pickaxe * multiplier;
+            m_fire += other.m_fire * multiplier;
+            m_frost += other.m_frost * multiplier;
+            m_lightning += other.m_lightning * multiplier;
+            m_poison += other.m_poison * multiplier;
+            m_spirit += other.m_spirit * multiplier;
+        }
+
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier;
+            m_blunt *= multiplier;
+            m_slash *= multiplier;
+            m_pierce *= multiplier;
+            m_chop *= multiplier;
+            m_pickaxe *= multiplier;
+            m_fire *= multiplier;
+            m_frost *= multiplier;
+            m_lightning *= multiplier;
+            m_poison *= multiplier;
+            m_spirit *= multiplier;
+        }
+
+        public float GetTotalPhysicalDamage()
+        {
+            return m_blunt + m_slash + m_pierce;
+        }
+
+        public float GetTotalElementalDamage()
+        {
+            return m_fire + m_frost + m_lightning;
+        }
+
+        /// <summary>Every damage type together.</summary>
+        public float GetTotalDamage()
+        {
+            return m_damage + GetTotalPhysicalDamage() + GetTotalElementalDamage() + m_chop + m_pickaxe + m_poison + m_spirit;
+        }
+
+        public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+        {
+            significantModifier = DamageModifier.Normal;
+            m_blunt = Resist(m_blunt, modifiers.m_blunt, ref significantModifier);
+            m_slash = Resist(m_slash, modifiers.m_slash, ref significantModifier);
+            m_pierce = Resist(m_pierce, modifiers.m_pierce, ref significantModifier);
+            m_chop = Resist(m_chop, modifiers.m_chop, ref significantModifier);
+            m_pickaxe = Resist(m_pickaxe, modifiers.m_pickaxe, ref significantModifier);
+            m_fire = Resist(m_fire, modifiers.m_fire, ref significantModifier);
+            m_frost = Resist(m_frost, modifiers.m_frost, ref significantModifier);
+            m_lightning = Resist(m_lightning, modifiers.m_lightning, ref significantModifier);
+            m_poison = Resist(m_poison, modifiers.m_poison, ref significantModifier);
+            m_spirit = Resist(m_spirit, modifiers.m_spirit, ref significantModifier);
+        }
+
+        private static float Resist(float damage, DamageModifier modifier, ref DamageModifier significant)
+        {
+            if (damage <= 0f)
+            {
+                return damage;
+            }
+            if (modifier != DamageModifier.Ignore && Strength(modifier) > Strength(significant))
+            {
+                significant = modifier;
+            }
+            return damage * DamageModifiers.Factor(modifier);
+        }
+
+        private static float Strength(DamageModifier modifier)
+        {
+            return modifier == DamageModifier.Immune ? 10f : Mathf.Abs(DamageModifiers.Factor(modifier) - 1f);
+        }
     }
 }

@@ -5,4 +5,5 @@ using UnityEngine;
 
 public interface IDestructible
 {
+    void Damage(HitData hit);
 }

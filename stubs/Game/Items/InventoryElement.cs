@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class InventoryElement
+/// <summary>One cell of an inventory grid on screen.</summary>
+public class InventoryElement : MonoBehaviour
 {
+    public UITooltip m_tooltip;
 }

@@ -3,6 +3,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ItemStyle
+public class ItemStyle : MonoBehaviour
 {
 }

@@ -5,4 +5,5 @@ using UnityEngine;
 
 public class SE_Demister : StatusEffect
 {
+    public GameObject m_ballPrefab;
 }

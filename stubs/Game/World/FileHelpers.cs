@@ -5,9 +5,21 @@ using UnityEngine;
 
 public class FileHelpers
 {
+    public static bool CloudStorageSupported = false;
+
+    public static bool Mount(Splatform.SaveDataAccess access)
+    {
+        return true;
+    }
+
+    public static void Unmount(Splatform.UnmountMode mode)
+    {
+    }
+
     public enum FileSource
     {
         Legacy,
         Local,
+        Cloud,
     }
 }

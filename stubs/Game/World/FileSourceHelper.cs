@@ -5,4 +5,13 @@ using UnityEngine;
 
 public class FileSourceHelper
 {
+    public static bool IsCloud(FileHelpers.FileSource source)
+    {
+        return source == FileHelpers.FileSource.Cloud;
+    }
+
+    public static bool IsLocal(FileHelpers.FileSource source)
+    {
+        return source == FileHelpers.FileSource.Local;
+    }
 }

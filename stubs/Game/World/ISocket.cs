@@ -5,4 +5,5 @@ using UnityEngine;
 
 public interface ISocket
 {
+    string GetHostName();
 }

@@ -4,7 +4,8 @@ using System.Collections.Generic;
 
 namespace Splatform
 {
-    public class SaveDataAccess
+    public enum SaveDataAccess
     {
+        Local,
     }
 }

@@ -1,16 +1,12 @@
 // Stand-in for Jotunn, written for this plug-in: CookingConversionConfig.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-
 namespace Jotunn.Configs
 {
+    /// <summary>One cooking station conversion: FromItem becomes ToItem after CookTime seconds.</summary>
     public class CookingConversionConfig
     {
+        public string Station = "piece_cookingstation";
+        public string FromItem;
+        public string ToItem;
+        public float CookTime = 10f;
     }
 }

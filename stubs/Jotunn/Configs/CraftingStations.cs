@@ -1,16 +1,10 @@
 // Stand-in for Jotunn, written for this plug-in: CraftingStations.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-
 namespace Jotunn.Configs
 {
-    public class CraftingStations
+    /// <summary>Prefab names of the game's crafting stations, for ItemConfig.CraftingStation.</summary>
+    public static class CraftingStations
     {
+        public const string Workbench = "piece_workbench";
+        public const string Forge = "forge";
     }
 }

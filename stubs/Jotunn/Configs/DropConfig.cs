@@ -1,16 +1,14 @@
 // Stand-in for Jotunn, written for this plug-in: DropConfig.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-
 namespace Jotunn.Configs
 {
+    /// <summary>One drop of a custom creature; Chance is a percentage (0-100).</summary>
     public class DropConfig
     {
+        public string Item;
+        public int MinAmount = 1;
+        public int MaxAmount = 1;
+        public float Chance = 100f;
+        public bool OnePerPlayer;
+        public bool LevelMultiplier = true;
     }
 }

@@ -1,16 +1,15 @@
 // Stand-in for Jotunn, written for this plug-in: SkillConfig.
-using System;
-using System.Collections.Generic;
 using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 
 namespace Jotunn.Configs
 {
+    /// <summary>A custom skill; its SkillType is the stable hash of Identifier.</summary>
     public class SkillConfig
     {
+        public string Identifier;
+        public string Name;
+        public string Description;
+        public Sprite Icon;
+        public float IncreaseStep = 1f;
     }
 }

@@ -1,16 +1,16 @@
 // Stand-in for Jotunn, written for this plug-in: CustomItemConversion.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
 using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 
 namespace Jotunn.Entities
 {
+    /// <summary>A conversion a station performs; lands in the station once the game's prefabs are there.</summary>
     public class CustomItemConversion
     {
+        public CookingConversionConfig Config { get; }
+
+        public CustomItemConversion(CookingConversionConfig config)
+        {
+            Config = config;
+        }
     }
 }

@@ -1,16 +1,18 @@
 // Stand-in for Jotunn, written for this plug-in: CustomPrefab.
-using System;
-using System.Collections.Generic;
 using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 
 namespace Jotunn.Entities
 {
+    /// <summary>A mod's prefab for the game's ZNetScene (PrefabManager.AddPrefab).</summary>
     public class CustomPrefab
     {
+        public GameObject Prefab { get; }
+        public bool FixReference { get; set; }
+
+        public CustomPrefab(GameObject prefab, bool fixReference)
+        {
+            Prefab = prefab;
+            FixReference = fixReference;
+        }
     }
 }

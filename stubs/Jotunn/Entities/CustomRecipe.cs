@@ -1,16 +1,26 @@
 // Stand-in for Jotunn, written for this plug-in: CustomRecipe.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
 using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 
 namespace Jotunn.Entities
 {
+    /// <summary>
+    /// A recipe for the game's ObjectDB. Its crafting station and ingredients are named by prefab
+    /// and looked up when the recipe lands in ObjectDB.
+    /// </summary>
     public class CustomRecipe
     {
+        public Recipe Recipe { get; }
+        public bool FixReference { get; set; }
+        public bool FixRequirementReferences { get; set; }
+
+        internal string CraftingStation;
+        internal RequirementConfig[] Requirements = new RequirementConfig[0];
+
+        public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
+        {
+            Recipe = recipe;
+            FixReference = fixReference;
+            FixRequirementReferences = fixRequirementReferences;
+        }
     }
 }

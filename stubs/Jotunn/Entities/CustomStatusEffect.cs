@@ -1,16 +1,16 @@
 // Stand-in for Jotunn, written for this plug-in: CustomStatusEffect.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-
 namespace Jotunn.Entities
 {
+    /// <summary>A mod's status effect for the game's ObjectDB (ItemManager.AddStatusEffect).</summary>
     public class CustomStatusEffect
     {
+        public StatusEffect StatusEffect { get; }
+        public bool FixReference { get; set; }
+
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
+        {
+            StatusEffect = statusEffect;
+            FixReference = fixReference;
+        }
     }
 }

@@ -1,17 +1,10 @@
 // Stand-in for Jotunn, written for this plug-in: AdminOnlyStrictness.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-
 namespace Jotunn.Utils
 {
+    /// <summary>When a mod's admin-only settings are locked for players who are not admins.</summary>
     public enum AdminOnlyStrictness
     {
-        Always,
+        IfOnServer = 0,
+        Always = 1,
     }
 }

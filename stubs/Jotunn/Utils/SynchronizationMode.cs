@@ -1,16 +1,17 @@
 // Stand-in for Jotunn, written for this plug-in: SynchronizationMode.
 using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
 
 namespace Jotunn.Utils
 {
+    /// <summary>Marks how strictly a plug-in's admin-only settings are enforced.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class SynchronizationMode : Attribute
     {
+        public AdminOnlyStrictness EnforceAdminOnly { get; }
+
+        public SynchronizationMode(AdminOnlyStrictness enforceAdminOnly)
+        {
+            EnforceAdminOnly = enforceAdminOnly;
+        }
     }
 }

@@ -10,5 +10,8 @@ namespace UnityEngine.EventSystems
 {
     public class BaseEventData
     {
+        public BaseEventData(EventSystem eventSystem)
+        {
+        }
     }
 }

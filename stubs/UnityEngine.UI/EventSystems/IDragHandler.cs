@@ -8,7 +8,8 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IDragHandler
+    public interface IDragHandler : IEventSystemHandler
     {
+        void OnDrag(PointerEventData eventData);
     }
 }

@@ -8,7 +8,8 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IPointerClickHandler
+    public interface IPointerClickHandler : IEventSystemHandler
     {
+        void OnPointerClick(PointerEventData eventData);
     }
 }

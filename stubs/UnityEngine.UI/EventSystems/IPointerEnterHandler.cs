@@ -8,7 +8,8 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IPointerEnterHandler
+    public interface IPointerEnterHandler : IEventSystemHandler
     {
+        void OnPointerEnter(PointerEventData eventData);
     }
 }

@@ -8,7 +8,8 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IPointerExitHandler
+    public interface IPointerExitHandler : IEventSystemHandler
     {
+        void OnPointerExit(PointerEventData eventData);
     }
 }

@@ -8,7 +8,8 @@ using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IScrollHandler
+    public interface IScrollHandler : IEventSystemHandler
     {
+        void OnScroll(PointerEventData eventData);
     }
 }

@@ -10,8 +10,8 @@ namespace TMPro
 {
     public enum FontStyles
     {
-        Bold,
-        Italic,
-        Normal,
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
     }
 }

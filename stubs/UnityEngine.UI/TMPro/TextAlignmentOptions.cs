@@ -10,12 +10,12 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        Center,
-        Midline,
-        MidlineLeft,
-        MidlineRight,
-        Top,
-        TopLeft,
-        TopRight,
+        TopLeft = 257,
+        Top = 258,
+        TopRight = 260,
+        Center = 514,
+        MidlineLeft = 4097,
+        Midline = 4098,
+        MidlineRight = 4100,
     }
 }

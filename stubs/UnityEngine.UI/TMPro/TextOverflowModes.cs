@@ -10,8 +10,8 @@ namespace TMPro
 {
     public enum TextOverflowModes
     {
-        Ellipsis,
-        Linked,
-        Overflow,
+        Overflow = 0,
+        Ellipsis = 1,
+        Linked = 6,
     }
 }

@@ -10,8 +10,12 @@ namespace UnityEngine.UI
 {
     public class Button : Selectable
     {
-        public class ButtonClickedEvent
+        /// <summary>The button's click event; the host clicks a button by invoking it.</summary>
+        [Serializable]
+        public class ButtonClickedEvent : UnityEvent
         {
         }
+
+        [field: SerializeField] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 }

@@ -10,5 +10,6 @@ namespace UnityEngine.UI
 {
     public class LayoutGroup : UIBehaviour
     {
+        [field: SerializeField] public RectOffset padding { get; set; } = new RectOffset();
     }
 }

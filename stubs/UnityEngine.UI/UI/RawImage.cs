@@ -10,5 +10,6 @@ namespace UnityEngine.UI
 {
     public class RawImage : MaskableGraphic
     {
+        [field: SerializeField] public Texture texture { get; set; }
     }
 }

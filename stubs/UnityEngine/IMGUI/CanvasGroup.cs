@@ -7,5 +7,9 @@ namespace UnityEngine
 {
     public class CanvasGroup : Behaviour
     {
+        public float alpha = 1f;
+        public bool interactable = true;
+        public bool blocksRaycasts = true;
+        public bool ignoreParentGroups;
     }
 }

@@ -7,11 +7,12 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        KeyDown,
-        Layout,
-        MouseDown,
-        MouseDrag,
-        MouseUp,
-        Repaint,
+        MouseDown = 0,
+        MouseUp = 1,
+        MouseDrag = 3,
+        KeyDown = 4,
+        Repaint = 7,
+        Layout = 8,
+        Used = 12,
     }
 }

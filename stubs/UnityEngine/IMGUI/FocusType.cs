@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum FocusType
     {
-        Passive,
+        Passive = 2,
     }
 }

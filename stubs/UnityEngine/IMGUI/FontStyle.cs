@@ -7,8 +7,8 @@ namespace UnityEngine
 {
     public enum FontStyle
     {
-        Bold,
-        Italic,
-        Normal,
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
     }
 }

@@ -7,5 +7,25 @@ namespace UnityEngine
 {
     public class GUILayoutOption
     {
+        internal enum Type
+        {
+            Width,
+            Height,
+            MinWidth,
+            MaxWidth,
+            MinHeight,
+            MaxHeight,
+            ExpandWidth,
+            ExpandHeight,
+        }
+
+        internal readonly Type type;
+        internal readonly float value;
+
+        internal GUILayoutOption(Type type, float value)
+        {
+            this.type = type;
+            this.value = value;
+        }
     }
 }

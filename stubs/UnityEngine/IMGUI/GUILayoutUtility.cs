@@ -7,5 +7,15 @@ namespace UnityEngine
 {
     public static class GUILayoutUtility
     {
+        public static Rect GetLastRect()
+        {
+            return GUILayout.LastRect;
+        }
+
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options)
+        {
+            GUILayout.ApplyOptions(options, ref width, ref height);
+            return GUILayout.Place(width, height, new RectOffset());
+        }
     }
 }

@@ -5,7 +5,12 @@ using UnityEngine;
 
 namespace UnityEngine
 {
+    [Serializable]
     public class GUIStyleState
     {
+        public Texture2D background;
+        public Color textColor = Color.black;
+
+        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
     }
 }

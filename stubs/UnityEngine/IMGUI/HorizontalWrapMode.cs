@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum HorizontalWrapMode
     {
-        Overflow,
-        Wrap,
+        Wrap = 0,
+        Overflow = 1,
     }
 }

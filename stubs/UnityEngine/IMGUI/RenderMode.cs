@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
+        ScreenSpaceOverlay = 0,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum ScaleMode
     {
-        ScaleToFit,
-        StretchToFill,
+        StretchToFill = 0,
+        ScaleToFit = 2,
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum TextAlignment
     {
-        Center,
+        Center = 1,
     }
 }

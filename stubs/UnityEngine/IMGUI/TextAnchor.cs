@@ -7,13 +7,13 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        LowerCenter,
-        LowerRight,
-        MiddleCenter,
-        MiddleLeft,
-        MiddleRight,
-        UpperCenter,
-        UpperLeft,
-        UpperRight,
+        UpperLeft = 0,
+        UpperCenter = 1,
+        UpperRight = 2,
+        MiddleLeft = 3,
+        MiddleCenter = 4,
+        MiddleRight = 5,
+        LowerCenter = 7,
+        LowerRight = 8,
     }
 }

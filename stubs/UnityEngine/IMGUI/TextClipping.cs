@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum TextClipping
     {
-        Clip,
-        Overflow,
+        Overflow = 0,
+        Clip = 1,
     }
 }

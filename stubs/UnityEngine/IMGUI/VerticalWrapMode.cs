@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum VerticalWrapMode
     {
-        Overflow,
+        Overflow = 1,
     }
 }

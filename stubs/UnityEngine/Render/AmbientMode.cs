@@ -7,6 +7,6 @@ namespace UnityEngine.Rendering
 {
     public enum AmbientMode
     {
-        Flat,
+        Flat = 3,
     }
 }

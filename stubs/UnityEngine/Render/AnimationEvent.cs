@@ -5,7 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public struct AnimationEvent
+    public class AnimationEvent
     {
+        public string functionName { get; set; } = "";
+        public string stringParameter { get; set; } = "";
+        public float time { get; set; }
     }
 }

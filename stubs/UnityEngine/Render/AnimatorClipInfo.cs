@@ -7,5 +7,7 @@ namespace UnityEngine
 {
     public struct AnimatorClipInfo
     {
+        public AnimationClip clip { get; internal set; }
+        public float weight { get; internal set; }
     }
 }

@@ -5,7 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public struct AnimatorControllerParameter
+    public class AnimatorControllerParameter
     {
+        public string name { get; set; } = "";
+        public AnimatorControllerParameterType type { get; set; }
     }
 }

@@ -7,9 +7,9 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType
     {
-        Bool,
-        Float,
-        Int,
-        Trigger,
+        Float = 1,
+        Int = 3,
+        Bool = 4,
+        Trigger = 9,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate,
-        CullUpdateTransforms,
+        AlwaysAnimate = 0,
+        CullUpdateTransforms = 1,
     }
 }

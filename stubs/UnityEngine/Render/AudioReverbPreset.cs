@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum AudioReverbPreset
     {
-        User,
+        User = 27,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum CameraClearFlags
     {
-        Skybox,
-        SolidColor,
+        Skybox = 1,
+        SolidColor = 2,
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum CollisionDetectionMode
     {
-        ContinuousSpeculative,
+        ContinuousSpeculative = 3,
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine.Rendering
 {
     public enum CompareFunction
     {
-        Always,
+        Always = 8,
     }
 }

@@ -7,7 +7,8 @@ namespace UnityEngine
 {
     public enum ConfigurableJointMotion
     {
-        Limited,
-        Locked,
+        Locked = 0,
+        Limited = 1,
+        Free = 2,
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine.Rendering
 {
     public enum CullMode
     {
-        Off,
+        Off = 0,
     }
 }

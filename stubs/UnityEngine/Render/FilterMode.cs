@@ -7,8 +7,8 @@ namespace UnityEngine
 {
     public enum FilterMode
     {
-        Bilinear,
-        Point,
-        Trilinear,
+        Point = 0,
+        Bilinear = 1,
+        Trilinear = 2,
     }
 }

@@ -7,6 +7,9 @@ namespace UnityEngine
 {
     public enum ForceMode
     {
-        VelocityChange,
+        Force = 0,
+        Impulse = 1,
+        VelocityChange = 2,
+        Acceleration = 5,
     }
 }

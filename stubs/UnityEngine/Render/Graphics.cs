@@ -5,7 +5,35 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    /// <summary>Blits copy pixels between textures; drawing draws nothing.</summary>
     public class Graphics : Object
     {
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            Blit(source, dest, (Material)null);
+        }
+
+        /// <summary>Copies (resampled) the source pixels into dest; the material's shader is not run.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Material mat)
+        {
+            if (dest == null) return;
+            Color[] src = source != null ? source.ReadablePixels() : null;
+            Color[] r = Texture.Resample(src, source != null ? source.width : 0, source != null ? source.height : 0, dest.width, dest.height);
+            Array.Copy(r, dest.ReadablePixels(), r.Length);
+            RenderTexture.active = dest;
+        }
+
+        public static void DrawTexture(Rect screenRect, Texture texture)
+        {
+        }
+
+        public static void DrawTexture(Rect screenRect, Texture texture, Material mat)
+        {
+        }
+
+        public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face)
+        {
+            RenderTexture.active = rt;
+        }
     }
 }

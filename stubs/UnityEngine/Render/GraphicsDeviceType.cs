@@ -7,6 +7,6 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType
     {
-        Null,
+        Null = 4,
     }
 }

@@ -7,5 +7,9 @@ namespace UnityEngine.Experimental.Rendering
 {
     public static class GraphicsFormatUtility
     {
+        public static bool IsSRGBFormat(GraphicsFormat format)
+        {
+            return format.ToString().EndsWith("_SRGB", StringComparison.Ordinal);
+        }
     }
 }

@@ -7,14 +7,14 @@ namespace UnityEngine
 {
     public enum HumanBodyBones
     {
-        Hips,
-        LeftFoot,
-        LeftLowerLeg,
-        LeftToes,
-        LeftUpperLeg,
-        RightFoot,
-        RightLowerLeg,
-        RightToes,
-        RightUpperLeg,
+        Hips = 0,
+        LeftUpperLeg = 1,
+        RightUpperLeg = 2,
+        LeftLowerLeg = 3,
+        RightLowerLeg = 4,
+        LeftFoot = 5,
+        RightFoot = 6,
+        LeftToes = 19,
+        RightToes = 20,
     }
 }

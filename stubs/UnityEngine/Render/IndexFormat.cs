@@ -7,6 +7,7 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat
     {
-        UInt32,
+        UInt16 = 0,
+        UInt32 = 1,
     }
 }

@@ -7,5 +7,10 @@ namespace UnityEngine
 {
     public class Joint : Component
     {
+        public Rigidbody connectedBody;
+        public Vector3 anchor;
+        public Vector3 axis = new Vector3(1f, 0f, 0f);
+        public bool enableCollision;
+        public bool enablePreprocessing = true;
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum JointProjectionMode
     {
-        PositionAndRotation,
+        PositionAndRotation = 1,
     }
 }

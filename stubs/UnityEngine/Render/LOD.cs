@@ -7,5 +7,8 @@ namespace UnityEngine
 {
     public struct LOD
     {
+        public float screenRelativeTransitionHeight { get; set; }
+        public float fadeTransitionWidth { get; set; }
+        public Renderer[] renderers { get; set; }
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine.Rendering
 {
     public enum LightProbeUsage
     {
-        BlendProbes,
-        Off,
+        Off = 0,
+        BlendProbes = 1,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum LightShadows
     {
-        None,
-        Soft,
+        None = 0,
+        Soft = 2,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum LightType
     {
-        Directional,
-        Point,
+        Directional = 1,
+        Point = 2,
     }
 }

@@ -7,5 +7,6 @@ namespace UnityEngine
 {
     public class LightmapSettings : Object
     {
+        public static LightProbes lightProbes;
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum LineAlignment
     {
-        View,
+        View = 0,
     }
 }

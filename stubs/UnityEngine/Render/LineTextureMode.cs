@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum LineTextureMode
     {
-        Stretch,
+        Stretch = 0,
     }
 }

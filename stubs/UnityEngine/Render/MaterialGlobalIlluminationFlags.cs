@@ -5,9 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None,
-        RealtimeEmissive,
+        None = 0,
+        RealtimeEmissive = 1,
     }
 }

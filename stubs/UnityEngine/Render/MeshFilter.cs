@@ -7,5 +7,6 @@ namespace UnityEngine
 {
     public class MeshFilter : Component
     {
+        public Mesh sharedMesh { get; set; }
     }
 }

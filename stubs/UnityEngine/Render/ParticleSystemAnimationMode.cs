@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum ParticleSystemAnimationMode
     {
-        Grid,
+        Grid = 0,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemGradientMode
     {
-        Gradient,
-        TwoColors,
+        Gradient = 1,
+        TwoColors = 2,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemRenderMode
     {
-        Billboard,
-        Stretch,
+        Billboard = 0,
+        Stretch = 1,
     }
 }

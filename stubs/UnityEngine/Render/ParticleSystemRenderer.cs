@@ -7,5 +7,8 @@ namespace UnityEngine
 {
     public class ParticleSystemRenderer : Renderer
     {
+        public ParticleSystemRenderMode renderMode;
+        public float lengthScale = 2f;
+        public float velocityScale;
     }
 }

@@ -7,7 +7,8 @@ namespace UnityEngine
 {
     public enum ParticleSystemScalingMode
     {
-        Hierarchy,
-        Shape,
+        Hierarchy = 0,
+        Local = 1,
+        Shape = 2,
     }
 }

@@ -7,10 +7,10 @@ namespace UnityEngine
 {
     public enum ParticleSystemShapeType
     {
-        Box,
-        Circle,
-        Cone,
-        Hemisphere,
-        Sphere,
+        Sphere = 0,
+        Hemisphere = 2,
+        Cone = 4,
+        Box = 5,
+        Circle = 10,
     }
 }

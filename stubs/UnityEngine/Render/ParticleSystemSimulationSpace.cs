@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace
     {
-        Local,
-        World,
+        Local = 0,
+        World = 1,
     }
 }

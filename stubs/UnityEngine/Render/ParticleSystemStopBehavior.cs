@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior
     {
-        StopEmitting,
-        StopEmittingAndClear,
+        StopEmittingAndClear = 0,
+        StopEmitting = 1,
     }
 }

@@ -7,5 +7,13 @@ namespace UnityEngine
 {
     public class PhysicsMaterial : Object
     {
+        public float dynamicFriction = 0.6f;
+        public float staticFriction = 0.6f;
+        public PhysicsMaterialCombine frictionCombine;
+
+        public PhysicsMaterial(string name)
+        {
+            this.name = name;
+        }
     }
 }

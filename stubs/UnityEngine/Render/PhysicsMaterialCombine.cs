@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum PhysicsMaterialCombine
     {
-        Minimum,
+        Minimum = 2,
     }
 }

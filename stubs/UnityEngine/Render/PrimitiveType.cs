@@ -7,10 +7,10 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Capsule,
-        Cube,
-        Cylinder,
-        Quad,
-        Sphere,
+        Sphere = 0,
+        Capsule = 1,
+        Cylinder = 2,
+        Cube = 3,
+        Quad = 5,
     }
 }

@@ -7,7 +7,8 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction
     {
-        Collide,
-        Ignore,
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2,
     }
 }

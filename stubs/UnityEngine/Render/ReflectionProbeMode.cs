@@ -7,6 +7,6 @@ namespace UnityEngine.Rendering
 {
     public enum ReflectionProbeMode
     {
-        Custom,
+        Custom = 2,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine.Rendering
 {
     public enum ReflectionProbeUsage
     {
-        BlendProbes,
-        Off,
+        Off = 0,
+        BlendProbes = 1,
     }
 }

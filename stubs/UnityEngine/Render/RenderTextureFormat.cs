@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum RenderTextureFormat
     {
-        ARGB32,
-        ARGBHalf,
+        ARGB32 = 0,
+        ARGBHalf = 2,
     }
 }

@@ -7,7 +7,8 @@ namespace UnityEngine
 {
     public enum RenderTextureReadWrite
     {
-        Linear,
-        sRGB,
+        Default = 0,
+        Linear = 1,
+        sRGB = 2,
     }
 }

@@ -7,6 +7,7 @@ namespace UnityEngine
 {
     public enum RenderingPath
     {
-        Forward,
+        UsePlayerSettings = -1,
+        Forward = 1,
     }
 }

@@ -5,7 +5,72 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    /// <summary>Keeps its body values; nothing simulates it. Its pose is its transform's.</summary>
     public class Rigidbody : Component
     {
+        public float mass { get; set; } = 1f;
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+        public RigidbodyConstraints constraints { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public float maxDepenetrationVelocity = 1e32f;
+        public float maxLinearVelocity = 1e16f;
+        public float sleepThreshold = 0.005f;
+        public int solverIterations = 6;
+        public int solverVelocityIterations = 1;
+
+        public Vector3 velocity
+        {
+            get { return linearVelocity; }
+            set { linearVelocity = value; }
+        }
+
+        public float drag
+        {
+            get { return linearDamping; }
+            set { linearDamping = value; }
+        }
+
+        public Vector3 position
+        {
+            get { return transform.position; }
+            set { transform.position = value; }
+        }
+
+        public Quaternion rotation
+        {
+            get { return transform.rotation; }
+            set { transform.rotation = value; }
+        }
+
+        /// <summary>A body at rest (kinetic energy per mass under the threshold), or a kinematic one, sleeps.</summary>
+        public bool IsSleeping()
+        {
+            return isKinematic || 0.5f * (linearVelocity.sqrMagnitude + angularVelocity.sqrMagnitude) < sleepThreshold;
+        }
+
+        public void AddForce(Vector3 force)
+        {
+            AddForce(force, ForceMode.Force);
+        }
+
+        /// <summary>Changes the velocity as one physics step of the force would.</summary>
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return;
+            float m = mass > 0f ? mass : 1f;
+            float dt = Time.fixedDeltaTime;
+            switch (mode)
+            {
+                case ForceMode.VelocityChange: linearVelocity += force; break;
+                case ForceMode.Impulse: linearVelocity += force / m; break;
+                case ForceMode.Acceleration: linearVelocity += force * dt; break;
+                default: linearVelocity += force / m * dt; break;
+            }
+        }
     }
 }

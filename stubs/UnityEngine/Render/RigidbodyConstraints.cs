@@ -5,9 +5,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    [Flags]
     public enum RigidbodyConstraints
     {
-        FreezeAll,
-        None,
+        None = 0,
+        FreezeAll = 126,
     }
 }

@@ -7,10 +7,10 @@ namespace UnityEngine.Rendering
 {
     public enum ShaderPropertyType
     {
-        Color,
-        Float,
-        Range,
-        Texture,
-        Vector,
+        Color = 0,
+        Vector = 1,
+        Float = 2,
+        Range = 3,
+        Texture = 4,
     }
 }

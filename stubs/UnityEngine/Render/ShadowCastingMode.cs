@@ -7,8 +7,8 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off,
-        On,
-        ShadowsOnly,
+        Off = 0,
+        On = 1,
+        ShadowsOnly = 3,
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum SkinWeights
     {
-        FourBones,
+        FourBones = 4,
     }
 }

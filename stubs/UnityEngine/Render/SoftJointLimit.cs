@@ -7,5 +7,6 @@ namespace UnityEngine
 {
     public struct SoftJointLimit
     {
+        public float limit { get; set; }
     }
 }

@@ -7,6 +7,6 @@ namespace UnityEngine
 {
     public enum SpriteMeshType
     {
-        FullRect,
+        FullRect = 0,
     }
 }

@@ -7,5 +7,7 @@ namespace UnityEngine
 {
     public class SpriteRenderer : Renderer
     {
+        public Sprite sprite;
+        public Color color = new Color(1f, 1f, 1f, 1f);
     }
 }

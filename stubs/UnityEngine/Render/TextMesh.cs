@@ -7,5 +7,13 @@ namespace UnityEngine
 {
     public class TextMesh : Behaviour
     {
+        public string text = "";
+        public Font font;
+        public int fontSize;
+        public FontStyle fontStyle;
+        public float characterSize = 1f;
+        public TextAnchor anchor;
+        public TextAlignment alignment;
+        public Color color = new Color(1f, 1f, 1f, 1f);
     }
 }

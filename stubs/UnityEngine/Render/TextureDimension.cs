@@ -7,6 +7,6 @@ namespace UnityEngine.Rendering
 {
     public enum TextureDimension
     {
-        Cube,
+        Cube = 4,
     }
 }

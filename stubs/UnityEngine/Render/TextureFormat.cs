@@ -7,9 +7,9 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        ARGB32,
-        RGB24,
-        RGBA32,
-        RGBAHalf,
+        RGB24 = 3,
+        RGBA32 = 4,
+        ARGB32 = 5,
+        RGBAHalf = 17,
     }
 }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum TextureWrapMode
     {
-        Clamp,
-        Repeat,
+        Repeat = 0,
+        Clamp = 1,
     }
 }

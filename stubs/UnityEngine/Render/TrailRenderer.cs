@@ -7,5 +7,7 @@ namespace UnityEngine
 {
     public class TrailRenderer : Renderer
     {
+        public Color startColor = new Color(1f, 1f, 1f, 1f);
+        public Color endColor = new Color(1f, 1f, 1f, 1f);
     }
 }

@@ -7,13 +7,13 @@ namespace UnityEngine.Rendering
 {
     public enum VertexAttribute
     {
-        Color,
-        Normal,
-        Position,
-        Tangent,
-        TexCoord0,
-        TexCoord1,
-        TexCoord2,
-        TexCoord3,
+        Position = 0,
+        Normal = 1,
+        Tangent = 2,
+        Color = 3,
+        TexCoord0 = 4,
+        TexCoord1 = 5,
+        TexCoord2 = 6,
+        TexCoord3 = 7,
     }
 }

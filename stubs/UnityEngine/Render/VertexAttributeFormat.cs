@@ -7,15 +7,15 @@ namespace UnityEngine.Rendering
 {
     public enum VertexAttributeFormat
     {
-        Float16,
-        Float32,
-        SInt16,
-        SInt32,
-        SNorm16,
-        SNorm8,
-        UInt16,
-        UInt32,
-        UNorm16,
-        UNorm8,
+        Float32 = 0,
+        Float16 = 1,
+        UNorm8 = 2,
+        SNorm8 = 3,
+        UNorm16 = 4,
+        SNorm16 = 5,
+        UInt16 = 8,
+        SInt16 = 9,
+        UInt32 = 10,
+        SInt32 = 11,
     }
 }
