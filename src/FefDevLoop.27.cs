@@ -25,6 +25,17 @@ namespace FairyRace
             VisEquipment v = p.GetComponent<VisEquipment>();
             SkinnedMeshRenderer body_model = v != null ? v.m_bodyModel : null;
             if (body_model == null) { res.Add("FAIL no body model"); yield break; }
+            Transform HandBone(string bn) => FindBone(p, x => BoneByName(body_model, x), bn);
+            // The palm centre: halfway from the Hand bone to the mean of the finger roots.
+            Vector3 PalmCentre(string side)
+            {
+                Transform h = HandBone(side + "Hand");
+                Transform[] roots = new[] { "Index1", "Middle1", "Ring1", "Pinky1" }.Select(f => HandBone(side + "Hand" + f)).Where(t => t != null).ToArray();
+                if (h == null) return Vector3.zero;
+                return roots.Length == 0 ? h.position : (h.position + roots.Aggregate(Vector3.zero, (acc, t) => acc + t.position) / roots.Length) * 0.5f;
+            }
+            string Mm(float metres) => CmText(metres);
+            float SpineLineDistance(Vector3 q, ref Vector3 axis, ref Vector3 centre) => DistanceFromAxis(q, centre, axis);
             foreach (string g_side in new[] { "Right", "Left" })
             {
                 Transform g_sock = g_side == "Right" ? v.m_rightHand : v.m_leftHand;
@@ -58,6 +69,8 @@ namespace FairyRace
             // to x, then y. For example, extents (0.05, 0.6, 0.04) give up with length 1.2.
             Vector3 g_axis = g_extents.x >= g_extents.y && g_extents.x >= g_extents.z ? Vector3.right : g_extents.y >= g_extents.z ? Vector3.up : Vector3.forward;
             float g_len = Mathf.Max(g_extents.x, g_extents.y, g_extents.z) * 2f;
+            float GripLineDistance(Vector3 q) => DistanceFromAxis(q, g_bnd.center, g_axis);
+            float FromCentre(Vector3 q) => Vector3.Dot(q - g_bnd.center, g_axis) / g_len;
             res.Add("grip item " + g_attached.name + ": bounds centre " + g_bnd.center.ToString("F3") + " long axis length " + Mm(g_len) + " cm; right palm to the item's long axis " + Mm(GripLineDistance(PalmCentre("Right"))) + " cm (at " + FromCentre(PalmCentre("Right")).ToString("0.00", CultureInfo.InvariantCulture) + " of its length from the centre); left palm to the long axis " + Mm(GripLineDistance(PalmCentre("Left"))) + " cm (at " + FromCentre(PalmCentre("Left")).ToString("0.00", CultureInfo.InvariantCulture) + ")");
             yield break;
         }
@@ -75,6 +88,7 @@ namespace FairyRace
             GameObject attached = side == "Right" ? v.m_rightItemInstance : v.m_leftItemInstance;
             Transform attached_socket = side == "Right" ? v.m_rightHand : v.m_leftHand;
             Transform[] model_bones = body_model.bones;
+            Transform HandBone(string bn) => FindBone(p, x => BoneByName(body_model, x), bn);
             // Positions are printed in whole millimetres, so 0.1234 m shows as 123.
             Func<Vector3, string> fmt = v2 => "(" + (v2.x * 1000f).ToString("0", CultureInfo.InvariantCulture) + "," + (v2.y * 1000f).ToString("0", CultureInfo.InvariantCulture) + "," + (v2.z * 1000f).ToString("0", CultureInfo.InvariantCulture) + ")";
             Transform hand_check = HandBone(side + "Hand");

@@ -24,6 +24,8 @@ public static partial class FefDevLoop
         if (p == null) { res.Add("FAIL no local player"); yield break; }
         var ci = CultureInfo.InvariantCulture;
         var path = a.Length > 1 ? a[1] : "visdump.txt";
+        string V(Vector3 v) => NumVec(v, ci);
+        string G(float f) => Num(f, ci);
         // The pose is read after this frame's animation has run.
         yield return new WaitForEndOfFrame();
         var sb = new StringBuilder();
@@ -173,6 +175,7 @@ public static partial class FefDevLoop
         ch.SetLookDir(dir, 0f);
         yield return new WaitForSeconds(0.5f);
         var smr = DrawnBody(target);
+        Transform Bone(string nm) => BoneByName(smr, nm);
         var hips = Bone("Hips");
         var tLh = Bone("LeftHand"); var tRh = Bone("RightHand"); var tLf = Bone("LeftFoot"); var tRf = Bone("RightFoot");
         var tLt = Bone("LeftToeBase"); var tRt = Bone("RightToeBase");
@@ -235,6 +238,9 @@ public static partial class FefDevLoop
                 var off = target.transform.position;
                 // The subject's flat forward and right frame the camera.
                 var fwd = target.transform.forward; fwd.y = 0f; fwd.Normalize();
+                // Hand ahead of the hips along fwd in cm, and the lower of two bones above the floor in cm.
+                string AheadOfHips(Transform t) => t == null || hips == null ? "-" : (Vector3.Dot(t.position - hips.position, fwd) * 100f).ToString("0", ci);
+                string FootLow(Transform b1, Transform b2) { float y = Mathf.Min(b1 != null ? b1.position.y : 9999f, b2 != null ? b2.position.y : 9999f); return y > 9000f ? "-" : ((y - floor) * 100f).ToString("0.0", ci); }
                 // Crossing up with forward gives the subject's right; for forward (0,0,1) this is
                 // (1,0,0).
                 var camRight = Vector3.Cross(Vector3.up, fwd);

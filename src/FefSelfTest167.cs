@@ -61,7 +61,7 @@ public static class FefSelfTest167
 			E(SpellAccess.ClassesFor(FairyAbility.SpiritualWeapon).Contains("Cleric"), "clerics can't learn Spiritual Weapon");
 			E(FefRevive.RevivifyWindow != null && FefRevive.RaiseDeadWindow != null,
 				"Revivify/Raise Dead on real deaths not set up");
-		}, hold: 0.2f);
+		}, 0.2f);
 
 		// --- 1. Dancing Lights: the Wisplight's own lights ------------------
 
@@ -82,7 +82,7 @@ public static class FefSelfTest167
 				"a light without a light or particles");
 			E(lights.Lights.All(l => l.GetComponentInChildren<ZNetView>(true) == null),
 				"a light kept its ZNetView (it'd make a ZDO)");
-		}, hold: 2f);
+		}, 2f);
 
 		yield return Step("v167 Dancing Lights follow you, then a second cast puts them out", () =>
 		{
@@ -99,12 +99,12 @@ public static class FefSelfTest167
 			// ToggleDancingLights returns true when it lit the lights and false when it put them
 			// out.
 			E(!FefSpellFx167.ToggleDancingLights(player), "the second cast lit them again");
-		}, hold: 0.3f);
+		}, 0.3f);
 
 		yield return Step("v167 Dancing Lights are out", () =>
 		{
 			E(FefSpellFx167.LightsOf(player) == null, "the lights are still there");
-		}, hold: 0.1f);
+		}, 0.1f);
 
 		// --- 2. Explosions: the vanilla effect, scaled to the radius --------
 
@@ -128,7 +128,7 @@ public static class FefSelfTest167
 				E(FefSpellFx167.LastBurstObjects > 0, "the cold burst made nothing");
 			}
 			else Log("  (no cold hit effect resolved)");
-		}, hold: 0.5f);
+		}, 0.5f);
 
 		// --- 3. A bolt lands on the ground / at the end of its range --------
 
@@ -166,7 +166,7 @@ public static class FefSelfTest167
 				Color.white, default, null, null, 0f, 1f);
 			E(b != null, "no bolt");
 			b.OnLand = p => { rangeLandings++; rangeAt = p; };
-		}, hold: 2.5f);
+		}, 2.5f);
 
 		yield return Step("v167 both bolts landed once, where they should", () =>
 		{
@@ -200,7 +200,7 @@ public static class FefSelfTest167
 			Log("  model: " + (sw.HasModel ? "yes" : "light only"));
 			E(sw.HasModel, "no weapon model (Iron Mace / Bronze Mace / Club not found)");
 			E(sw.GetComponentInChildren<ZNetView>(true) == null, "the weapon kept a ZNetView");
-		}, hold: 0.8f);
+		}, 0.8f);
 
 		Vector3 swRest = Vector3.zero;
 		// The next step's 0.12 s hold is short, so the weapon is measured mid-swoop and must be
@@ -210,19 +210,19 @@ public static class FefSelfTest167
 			swRest = sw.transform.position;
 			E(Vector3.Distance(swRest, player.transform.position) < 4f, "the weapon isn't at your side");
 			sw.Strike(player.transform.position + player.transform.forward * 5f);
-		}, hold: 0.12f);
+		}, 0.12f);
 
 		yield return Step("v167 ... and goes when it ends", () =>
 		{
 			Log("  moved " + Vector3.Distance(sw.transform.position, swRest).ToString("0.0") + " m on the strike");
 			E(Vector3.Distance(sw.transform.position, swRest) > 1f, "the weapon didn't move on the strike");
 			FefSpellFx167.EndSpiritualWeapon(player);
-		}, hold: 0.1f);
+		}, 0.1f);
 
 		yield return Step("v167 Spiritual Weapon gone", () =>
 		{
 			E(FefSpellFx167.SpiritualWeaponOf(player) == null, "still there");
-		}, hold: 0.1f);
+		}, 0.1f);
 
 		// --- 5. Parrying Blade: a reaction you have with the feat -----------
 

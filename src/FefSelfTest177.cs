@@ -260,7 +260,7 @@ namespace FairyRace
                 E(known != null && (known.Contains("Acrobatics check (DC ")
                     || FefDmPersona.LastImprov.Contains("swing from the chandelier (Acrobatics")),
                     "a known stunt asks for the skill's check: " + known);
-            }, postWait: 2.5f);
+            }, 2.5f);
 
             yield return Step("v177 the improvised roll lands; an unknown approach asks how", () =>
             {
@@ -287,7 +287,7 @@ namespace FairyRace
                 E(Ask(me, "where do we go now?", Log) == null, "'where' must stay with the 1.5.1 Director");
                 E(Ask(me, "I search the room", Log) == null, "'I search the room' must stay a check");
                 E(Ask(me, "help", Log) == null, "'help' must stay the help line");
-            }, postWait: 2.5f);
+            }, 2.5f);
 
             yield return Step("v177 rulings, \"what am I missing?\", the late joiner", () =>
             {
@@ -361,7 +361,7 @@ namespace FairyRace
                 E(!failed && said.Contains(me), "spotlight tool: " + said);
                 FefDmPersona.SpotlightTool("Nobody At All", out failed);
                 E(failed, "a spotlight on nobody should fail");
-            }, postWait: 2.5f);
+            }, 2.5f);
 
             yield return Step("v177 AI brain: the new tools are strict, the state knows the table", () =>
             {
@@ -414,7 +414,7 @@ namespace FairyRace
                 // A last fresh session drops the test's counters, moments and awards from the live
                 // table.
                 FefDmPersona.OnSessionStart(true);
-            }, postWait: 0.5f);
+            }, 0.5f);
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using static FefSelfTest120;
+using static FairyRace.FefSelfTest120;
 
 namespace FairyRace;
 

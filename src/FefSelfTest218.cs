@@ -6,7 +6,7 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using static ItemDrop;
-using static FefSelfTest120;
+using static FairyRace.FefSelfTest120;
 
 namespace FairyRace;
 

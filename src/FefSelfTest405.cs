@@ -55,7 +55,7 @@ namespace FairyRace
                         E(threw, "File.Copy over a mapped file did not raise the " +
                             "sharing/mapped-section error");
                     }
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("mappedcopy: FefSafeCopy.Copy waits out a holder that " +
                 "lets go and then writes the new bytes", () =>
@@ -95,7 +95,7 @@ namespace FairyRace
                     E(logged != null && logged.Contains("holders:"),
                         "no holder line was logged on the first violation: " + logged);
                     Log("mappedcopy: copy needed " + attempts + " attempts; " + logged);
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("mappedcopy: the copy takes the stub folder's build " +
                 "mutex (live-slot.ps1's name), so it waits for a dotnet build and " +
@@ -133,7 +133,7 @@ namespace FairyRace
                     holder.Join();
                     E((DateTime.UtcNow - t0).TotalMilliseconds >= 500,
                         "the copy ran while the build mutex was held");
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("mappedcopy: a holder that never lets go ends in the " +
                 "sharing error after the bound, not a hang", () =>
@@ -149,7 +149,7 @@ namespace FairyRace
                         catch (IOException) { threw = true; }
                         E(threw, "a permanent holder did not surface the IOException");
                     }
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("mappedcopy: an unrelated IOException (missing source) " +
                 "is not retried", () =>
@@ -166,7 +166,7 @@ namespace FairyRace
                     // Errors are swallowed so a lingering handle cannot fail a step whose checks
                     // passed.
                     try { Directory.Delete(dir, true); } catch { }
-                }, pacing: 0.1f);
+                }, 0.1f);
         }
     }
 }

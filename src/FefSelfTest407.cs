@@ -77,7 +77,7 @@ namespace FairyRace
                     // A bundle with no readable part must not pass vacuously.
                     E(seen > 0, "no readable FEF_Part_ mesh checked (skipped " + skippedReadable + ")");
                     E(problems.Count == 0, string.Join("; ", problems));
-                }, pacing: 0.1f);
+                }, 0.1f);
         }
     }
 }

@@ -120,7 +120,7 @@ namespace FairyRace
                     if (bad.Count > 0)
                         throw new Exception("wolf sounds: " + string.Join(", ",
                             bad.Select(kv => kv.Key + "=" + kv.Value)));
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("chimeravoice: the head driver reads the Chimera's " +
                 "drive table (dragon rest pitch -20)", () =>
@@ -170,7 +170,7 @@ namespace FairyRace
                             throw new Exception("table not applied: " + info);
                     }
                     finally { UnityEngine.Object.Destroy(holder); }
-                }, pacing: 0.1f);
+                }, 0.1f);
         }
     }
 }

@@ -82,7 +82,7 @@ namespace FairyRace
             {
                 if (items.Count == 0)
                     throw new Exception("no vanilla item prefab carries a MagicaCloth");
-            }, pacing: 0.1f);
+            }, 0.1f);
 
             foreach (string itemName in items)
             {
@@ -108,7 +108,7 @@ namespace FairyRace
                     bool ok = it.IsEquipable() && player.EquipItem(it, false);
                     if (!ok)
                         throw new Exception("not equipped (dlc \"" + it.m_shared.m_dlc + "\", durability " + it.m_durability + ", useDurability " + it.m_shared.m_useDurability + ", inAttack " + player.InAttack() + ")");
-                }, pacing: 5.0f);
+                }, 5.0f);
                 yield return Step("racecloth: " + n + " player alive, race body kept", () =>
                 {
                     if (player == null || player.IsDead()) throw new Exception("player gone");
@@ -123,7 +123,7 @@ namespace FairyRace
                         if (player.IsItemEquiped(it)) player.UnequipItem(it, false);
                         player.GetInventory().RemoveItem(it);
                     }
-                }, pacing: 0.5f);
+                }, 0.5f);
             }
         }
     }

@@ -40,7 +40,7 @@ namespace FairyRace
                     // left part of the same triangle (x < 0.2)
                     float half = RaceModel.VanillaPaintShare(a, b, c, uv => uv.x < 0.2f);
                     E(half > 0.2f && half < 0.8f, "split triangle share " + half);
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("shellaudit: row tail says yes at >= 0.5, no below, " +
                 "na with no known area", () =>
@@ -54,7 +54,7 @@ namespace FairyRace
                     E(y.Length == 4 && nn.Length == 4 && n.Length == 4, "tail must have 4 columns");
                     E(y[0] == "yes" && y[1] == "0.800" && nn[0] == "no" && n[0] == "na",
                         "tail values " + string.Join("|", y) + " / " + string.Join("|", nn) + " / " + string.Join("|", n));
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("shellaudit: eleven named columns, the original " +
                 "seven first and in place", () =>
@@ -65,7 +65,7 @@ namespace FairyRace
                     E(cols[3] == "region" && cols[4] == "reason" && cols[5] == "triangles" &&
                         cols[6] == "area_cm2" && cols[7] == "vanilla_painted",
                         "column order " + string.Join(",", cols));
-                }, pacing: 0.1f);
+                }, 0.1f);
 
             yield return Step("shellaudit: feet audit names 27 columns (race and " +
                 "vanilla foot box, toe bones, boot coverage)", () =>
@@ -76,7 +76,7 @@ namespace FairyRace
                     E(cols.Length == 27 && cols[3] == "side" && cols[4] == "race_len_cm" &&
                         cols[19] == "paint_where_none_cm2" && cols[26] == "mid_height_ratio",
                         "feet columns " + cols.Length);
-                }, pacing: 0.1f);
+                }, 0.1f);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace FairyRace
             yield return Step("Kraken: table sinks the body", () =>
             {
                 E(FefCreatureModels.SinkOf("Kraken") > 0.3f, "Kraken Entry.Sink not set");
-            }, waitBefore: 0.1f);
+            }, 0.1f);
 
             Character mon = null;
             yield return Step("Kraken: spawned body sits in the water line", () =>
@@ -63,13 +63,13 @@ namespace FairyRace
                 E(ai != null, "no MonsterAI");
                 Log($"  kraken AI: alertRange {ai.m_alertRange} viewRange {ai.m_viewRange}");
                 E(ai.m_alertRange >= 40f && ai.m_alertRange <= ai.m_viewRange, "alert range " + ai.m_alertRange + " not grown with the body (want 40 .. view range " + ai.m_viewRange + ")");
-            }, waitBefore: 0.3f);
+            }, 0.3f);
 
             yield return Step("Kraken: cleanup", () =>
             {
                 // mon stays null if the spawn step threw before assigning it.
                 if (mon != null) Object.Destroy(mon.gameObject);
-            }, waitBefore: 0.1f);
+            }, 0.1f);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace FairyRace
                 E(!g1, "god still on after plmortal");
                 E(!gh1, "ghost still on after plmortal");
                 E(Mathf.Approximately(h, mx), "health " + h + " is not max " + mx);
-            }, waitBefore: 0.2f);
+            }, 0.2f);
 
             yield return Step("plmax 5000 holds when the game re-derives max health (SetMaxHealth 300), plhp lists a status effect", () =>
             {
@@ -73,7 +73,7 @@ namespace FairyRace
                     player.SetHealth(baseMax);
                     player.GetSEMan().RemoveStatusEffect("Wet".GetStableHashCode(), false);
                 }
-            }, waitBefore: 0.2f);
+            }, 0.2f);
 
             // --- command scripts ---
             var outp2 = new System.Collections.Generic.List<string>();
@@ -89,7 +89,7 @@ namespace FairyRace
                 Object.DestroyImmediate(dead);
                 FefDevLoop.LastSpawn = dead;
                 FairyRacePlugin.Instance.StartCoroutine(FefDevLoop.Run(new System.Collections.Generic.List<string> { "cshot dd side", "plhp" }, outp2));
-            }, waitBefore: 3f);
+            }, 3f);
             yield return Step("cshot on a destroyed subject answers FAIL cshot, the next command still runs, the list finishes", () =>
             {
                 FefDevLoop.LastSpawn = keep2;
@@ -99,7 +99,7 @@ namespace FairyRace
                 // Two commands with one failure shows the list went on past the failed cshot and
                 // reached its end.
                 E(outp2.Any(l => l.StartsWith("done 2 commands, 1 failed")), "list did not finish: " + string.Join(" | ", outp2));
-            }, waitBefore: 0.2f);
+            }, 0.2f);
 
             // --- plmortal keepsaves ---
             yield return Step("plmortal keepsaves leaves death saves on, plmortal alone turns them off for the session", () =>
@@ -119,7 +119,7 @@ namespace FairyRace
                     E(FifthEdCombat.SessionNoDeathSaves, "plmortal did not turn the session death saves off: " + def);
                 }
                 finally { FifthEdCombat.SessionNoDeathSaves = was; }
-            }, waitBefore: 0.2f);
+            }, 0.2f);
 
             // --- FaceSpawn: race-body creatures ---
             string[] ids = (string.IsNullOrEmpty(filter) ? "Troll,Yeti,Ogre,Goblin" : filter)
@@ -153,7 +153,7 @@ namespace FairyRace
                     E(ai != null, id + " has no MonsterAI");
                     ai.enabled = false;
                     FefDevLoop.FaceSpawn(go, rot);
-                }, waitBefore: 2.5f);
+                }, 2.5f);
                 yield return Step(id + ": facing within 45 degrees of the player after 2.5 s, then AI on: target is the player and alerted within 8 s", () =>
                 {
                     E(go != null, "no spawn");
@@ -163,13 +163,13 @@ namespace FairyRace
                     Log("  " + id + ": angle to the player " + ang.ToString("0") + " deg, dist " + Vector3.Distance(player.transform.position, go.transform.position).ToString("0.0"));
                     E(ang < 45f, id + " turned away from the player: " + ang.ToString("0") + " deg");
                     ai.enabled = true;
-                }, waitBefore: 8f);
+                }, 8f);
                 yield return Step(id + ": took the player as target and is alerted", () =>
                 {
                     E(ai != null && ai.m_targetCreature == player, id + ": target " + (ai != null && ai.m_targetCreature != null ? ai.m_targetCreature.name : "none") + " (view " + ai.m_viewRange + "/" + ai.m_viewAngle + ", enemy " + BaseAI.IsEnemy(ai.GetComponent<Character>(), player) + ")");
                     E(ai.IsAlerted(), id + ": target set but not alerted");
                     Log("  " + id + ": target " + ai.m_targetCreature.name + " alerted " + ai.IsAlerted());
-                }, waitBefore: 0.2f);
+                }, 0.2f);
                 if (go != null) Object.Destroy(go);
             }
         }

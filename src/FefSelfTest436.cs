@@ -36,7 +36,7 @@ namespace FairyRace
                     var ai = mon.GetComponent<BaseAI>();
                     if (ai != null) { ai.enabled = true; ai.m_randomMoveUpdateTimer = 0f; }
                     E(mon.m_flying, id + ": prefab m_flying is off");
-                }, waitBefore: 4f);
+                }, 4f);
                 yield return Step(id + ": airborne and moving", () =>
                 {
                     // Unity's == reports a destroyed creature as null, for example one killed
@@ -55,11 +55,11 @@ namespace FairyRace
                     E(!mon.IsOnGround(), id + ": on the ground");
                     E(gap > 0.3f, id + ": only " + gap.ToString("0.00") + " m over the ground");
                     E(moved > 0.5f, id + ": did not move (" + moved.ToString("0.00") + " m)");
-                }, waitBefore: 0.1f);
+                }, 0.1f);
                 yield return Step(id + ": cleanup", () =>
                 {
                     if (mon != null) Object.Destroy(mon.gameObject);
-                }, waitBefore: 0.3f);
+                }, 0.3f);
             }
 
             // the gliders: target the player, alerted, attacking from the air.
@@ -93,7 +93,7 @@ namespace FairyRace
                     // creature senses the player.
                     ai.m_targetCreature = player;
                     ai.SetAlerted(true);
-                }, waitBefore: 0.5f);
+                }, 0.5f);
                 // Twelve probes, each waiting 1 s, make the 12 s window named by the final check.
                 for (int sec = 0; sec < 12; sec++)
                 {
@@ -116,7 +116,7 @@ namespace FairyRace
                             + " inAttack " + mon.InAttack() + " alerted " + (ai != null && ai.IsAlerted())
                             + " sinceHurt " + (ai != null ? ai.m_timeSinceHurt.ToString("0.0") : "-")
                             + " flying " + mon.IsFlying() + " hp " + player.GetHealth().ToString("0"));
-                    }, waitBefore: 1f);
+                    }, 1f);
                 }
                 yield return Step(id + ": player took damage", () =>
                 {
@@ -130,7 +130,7 @@ namespace FairyRace
                     if (mon != null) Object.Destroy(mon.gameObject);
                     E(hp1 < hp0, id + ": no damage landed on the player in 12 s");
                     E(!lostFlight, id + ": left the air during the chase");
-                }, waitBefore: 0.3f);
+                }, 0.3f);
             }
         }
     }

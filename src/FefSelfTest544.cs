@@ -78,7 +78,7 @@ namespace FairyRace
                 ch.TakeOff();
                 w.AssistClimbTo = 5f;
                 w.Assist = FlyAssist.Climb;
-            }, timeout: 8f);
+            }, 8f);
 
             yield return Step("Chimera: flying, spread wings shown, fold hidden, wings wider than the body, in a fly state", delegate
             {
@@ -100,7 +100,7 @@ namespace FairyRace
                 E(ws > 1.2f * bs, "Chimera: spread wings " + ws.ToString("0.00") + " m are not clearly wider than the body " +
                     bs.ToString("0.00") + " m");
                 E(w.InFlyState(), "Chimera: the animator is not in a fly state while flying");
-            }, timeout: 0.05f);
+            }, 0.05f);
 
             // Twelve samples at 0.11 s steps span about 1.3 s, which must include enough of a flap
             // to move the tip.
@@ -123,12 +123,12 @@ namespace FairyRace
                         // samples.
                         E(hi - lo >= 0.4f, "Chimera: the wing tip only moved " + (hi - lo).ToString("0.00") + " m relative to the body (no flap)");
                     }
-                }, timeout: 0.11f);
+                }, 0.11f);
             }
 
             // The 20 s timeout here is the time the next step allows for the descent to reach the
             // ground.
-            yield return Step("Chimera: descend", delegate { w.Assist = FlyAssist.Descend; }, timeout: 20f);
+            yield return Step("Chimera: descend", delegate { w.Assist = FlyAssist.Descend; }, 20f);
             yield return Step("Chimera: landed, not flying, fold shown, ground state", delegate
             {
                 Log("  Chimera: " + w.Status());
@@ -139,7 +139,7 @@ namespace FairyRace
                 wings.Snap();
                 E(wings.FoldShown && !wings.SpreadShown, "Chimera: after landing the fold must show again (fold " +
                     wings.FoldShown + ", spread " + wings.SpreadShown + ")");
-            }, timeout: 0.2f);
+            }, 0.2f);
 
             if (go != null) UnityEngine.Object.Destroy(go);
         }

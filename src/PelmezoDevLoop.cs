@@ -419,11 +419,11 @@ namespace FairyRace
 
 		internal static string ShortItemName(string full)
 		{
-			if (full.StartsWith("PELMEZO_SRD_", StringComparison.Ordinal) || full.StartsWith("PELMEZO_ARM_", StringComparison.Ordinal))
+			if (full.StartsWith("FEF_SRD_", StringComparison.Ordinal) || full.StartsWith("FEF_ARM_", StringComparison.Ordinal))
 			{
 				return full.Substring(8);
 			}
-			if (full.StartsWith("PELMEZO_", StringComparison.Ordinal))
+			if (full.StartsWith("FEF_", StringComparison.Ordinal))
 			{
 				return full.Substring(4);
 			}

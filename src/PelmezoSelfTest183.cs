@@ -36,7 +36,7 @@ namespace FairyRace
             bool dbg0 = EnvMan.instance != null && EnvMan.instance.m_debugTimeOfDay;
             float t0 = EnvMan.instance != null ? EnvMan.instance.m_debugTime : 0.5f;
 
-            var potions = FefSrdItemsData.Items.Where(d => d.Kind == SrdItemKind.Consumable && FefPotionModels.IsPotion(d.Id)).Select(d => d.Id).ToList();
+            var potions = FefSrdItemsData.Items.Where(d => d.Kind == SrdKind.Consumable && FefPotionModels.IsPotion(d.Id)).Select(d => d.Id).ToList();
             var scrolls = FairyMagicItems.ScrollSpells.Select(FairyMagicItems.ScrollPrefab).Concat(new[] { FairyMagicItems.RevivifyScroll }).ToList();
 
             var placed = new List<GameObject>();

@@ -38,15 +38,9 @@ namespace UnityEngine
         public static string dataPath { get { return Sub("Game_Data"); } }
         public static string persistentDataPath { get { return Sub("persistent"); } }
         public static string temporaryCachePath { get { return Sub("cache"); } }
-        public static string streamingAssetsPath { get { return Path.Combine(dataPath, "StreamingAssets"); } }
-
         public static string unityVersion { get { return "2022.3.62f1"; } }
         public static string version { get { return "1.0"; } }
-        public static string productName { get { return "Game"; } }
         public static bool isBatchMode { get { return true; } }
-        public static bool isEditor { get { return false; } }
-        public static bool isPlaying { get { return true; } }
-        public static bool isFocused { get { return true; } }
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 

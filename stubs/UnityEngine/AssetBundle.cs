@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace UnityEngine
@@ -57,13 +56,9 @@ namespace UnityEngine
         }
 
         public string[] GetAllAssetNames() { return new string[0]; }
-        public Object LoadAsset(string name) { return null; }
         public T LoadAsset<T>(string name) where T : Object { return null; }
         public Object LoadAsset(string name, Type type) { return null; }
-        public Object[] LoadAllAssets() { return new Object[0]; }
         public T[] LoadAllAssets<T>() where T : Object { return new T[0]; }
-        public Object[] LoadAllAssets(Type type) { return new Object[0]; }
-
         public void Unload(bool unloadAllLoadedObjects)
         {
             DestroyImmediate(this);

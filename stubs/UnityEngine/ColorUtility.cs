@@ -14,12 +14,6 @@ namespace UnityEngine
             return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2");
         }
 
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return c.r.ToString("X2") + c.g.ToString("X2") + c.b.ToString("X2") + c.a.ToString("X2");
-        }
-
         /// <summary>Reads #RGB, #RGBA, #RRGGBB, #RRGGBBAA or a colour name (red, cyan, ...).</summary>
         public static bool TryParseHtmlString(string htmlString, out Color color)
         {

@@ -101,7 +101,14 @@ namespace UnityEngine
                 RunInvokes();
                 SendAll(Msg.LateUpdate);
                 PollPending();
-                GUI.BeginFrame();
+                try
+                {
+                    GUI.BeginFrame();
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
                 SendAll(Msg.OnGUI);
                 ResumeCoroutines(Coroutine.Wait.EndOfFrame);
 
@@ -599,15 +606,6 @@ namespace UnityEngine
             {
                 if (e.Owner == owner && (methodName == null || e.Name == methodName)) e.Cancelled = true;
             }
-        }
-
-        internal static bool IsInvoking(MonoBehaviour owner, string methodName)
-        {
-            foreach (InvokeEntry e in s_Invokes)
-            {
-                if (!e.Cancelled && e.Owner == owner && (methodName == null || e.Name == methodName)) return true;
-            }
-            return false;
         }
 
         private static void RunInvokes()

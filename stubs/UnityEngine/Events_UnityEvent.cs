@@ -29,16 +29,6 @@ namespace UnityEngine.Events
             m_Calls += call;
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            m_Calls -= call;
-        }
-
-        public void RemoveAllListeners()
-        {
-            m_Calls = null;
-        }
-
         /// <summary>Stand-in for the editor's wiring: the call's target must be an engine object.</summary>
         public void AddPersistentListener(UnityAction call)
         {
@@ -56,11 +46,6 @@ namespace UnityEngine.Events
         public string GetPersistentMethodName(int index)
         {
             return m_PersistentCalls[index].methodName;
-        }
-
-        public Object GetPersistentTarget(int index)
-        {
-            return m_PersistentCalls[index].target;
         }
 
         public void Invoke()

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -77,7 +76,11 @@ namespace UnityEngine
         public int layer
         {
             get { return m_Layer; }
-            set { m_Layer = value; }
+            set
+            {
+                if (value < 0 || value > 31) Debug.LogError("A game object can only be in one layer. The layer needs to be in the range [0...31]");
+                else m_Layer = value;
+            }
         }
 
         public string tag
@@ -117,30 +120,6 @@ namespace UnityEngine
         public static GameObject Find(string name)
         {
             return EngineLoop.FindGameObject(name);
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            return FindGameObjectWithTag(tag);
-        }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in EngineLoop.LiveGameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy) return go;
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> list = new List<GameObject>();
-            foreach (GameObject go in EngineLoop.LiveGameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy) list.Add(go);
-            }
-            return list.ToArray();
         }
 
         // ---- components ----

@@ -93,8 +93,6 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index) { return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]); }
         public Vector4 GetRow(int index) { return new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]); }
-        public Vector3 GetPosition() { return new Vector3(m03, m13, m23); }
-
         public void SetColumn(int index, Vector4 column)
         {
             this[0, index] = column.x;
@@ -102,16 +100,6 @@ namespace UnityEngine
             this[2, index] = column.z;
             this[3, index] = column.w;
         }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
 
         public Vector3 MultiplyPoint(Vector3 point)
         {
@@ -224,24 +212,6 @@ namespace UnityEngine
             return m;
         }
 
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = 2f / (right - left);
-            m.m11 = 2f / (top - bottom);
-            m.m22 = -2f / (zFar - zNear);
-            m.m03 = -(right + left) / (right - left);
-            m.m13 = -(top + bottom) / (top - bottom);
-            m.m23 = -(zFar + zNear) / (zFar - zNear);
-            return m;
-        }
-
-        public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
-        {
-            Quaternion q = Quaternion.LookRotation(to - from, up);
-            return TRS(from, q, Vector3.one);
-        }
-
         public Matrix4x4 transpose
         {
             get
@@ -298,9 +268,6 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 Inverse(Matrix4x4 m) { return m.inverse; }
-        public static Matrix4x4 Transpose(Matrix4x4 m) { return m.transpose; }
-
         public Vector3 lossyScale
         {
             get
@@ -320,11 +287,6 @@ namespace UnityEngine
                 if (Vector3.Dot(Vector3.Cross(c0, c1), c2) < 0f) c0 = -c0;
                 return Quaternion.FromBasis(c0.normalized, c1.normalized, c2.normalized);
             }
-        }
-
-        public bool ValidTRS()
-        {
-            return determinant != 0f && m30 == 0f && m31 == 0f && m32 == 0f && m33 == 1f;
         }
 
         public override bool Equals(object other) { return other is Matrix4x4 m && Equals(m); }

@@ -88,14 +88,5 @@ namespace UnityEngine
             EngineLoop.CancelInvoke(this, methodName);
         }
 
-        public bool IsInvoking()
-        {
-            return EngineLoop.IsInvoking(this, null);
-        }
-
-        public bool IsInvoking(string methodName)
-        {
-            return EngineLoop.IsInvoking(this, methodName);
-        }
     }
 }

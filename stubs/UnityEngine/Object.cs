@@ -67,9 +67,6 @@ namespace UnityEngine
             return name + " (" + GetType().FullName + ")";
         }
 
-        /// <summary>True while the object exists (not destroyed).</summary>
-        internal bool IsAlive { get { return !m_Destroyed; } }
-
         private static bool CompareBaseObjects(Object lhs, Object rhs)
         {
             bool lhsNull = (object)lhs == null;
@@ -225,14 +222,5 @@ namespace UnityEngine
             return (T)EngineLoop.FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
         }
 
-        public static T FindAnyObjectByType<T>() where T : Object
-        {
-            return (T)EngineLoop.FindFirst(typeof(T), false);
-        }
-
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return (T)EngineLoop.FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        }
     }
 }

@@ -46,12 +46,11 @@ namespace UnityEngine
             {
                 if (worldPositionStays)
                 {
-                    t.m_LocalPosition = st.position;
-                    t.m_LocalRotation = st.rotation;
-                    t.m_LocalScale = st.lossyScale;
                     Attach(t, parent);
-                    t.SetParent(null, true);
-                    t.SetParent(parent, true);
+                    t.rotation = st.rotation;
+                    t.position = st.position;
+                    Vector3 ws = st.lossyScale, ps = parent.lossyScale;
+                    t.m_LocalScale = new Vector3(ps.x != 0f ? ws.x / ps.x : 0f, ps.y != 0f ? ws.y / ps.y : 0f, ps.z != 0f ? ws.z / ps.z : 0f);
                 }
                 else
                 {
@@ -63,6 +62,8 @@ namespace UnityEngine
             {
                 t.m_LocalPosition = st.position;
                 t.m_LocalRotation = st.rotation;
+                t.m_LocalScale = st.lossyScale;
+                t.LocalPositionChanged();
             }
 
             foreach (GameObject go in created)

@@ -17,10 +17,5 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-
-        public static Pose identity { get { return new Pose(Vector3.zero, Quaternion.identity); } }
     }
 }

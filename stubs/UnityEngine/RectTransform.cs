@@ -80,12 +80,6 @@ namespace UnityEngine
             set { m_AnchoredPosition = value; Relayout(); }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get { return new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z); }
-            set { m_LocalPosition.z = value.z; anchoredPosition = value; }
-        }
-
         public Vector2 offsetMin
         {
             get { return m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot); }
@@ -138,14 +132,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             Matrix4x4 m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) fourCornersArray[i] = m.MultiplyPoint3x4(fourCornersArray[i]);
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            int i = (int)axis;
-            Vector2 sd = m_SizeDelta;
-            sd[i] = size - ParentRect().size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            sizeDelta = sd;
         }
 
         private Rect ParentRect()

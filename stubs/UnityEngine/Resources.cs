@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
@@ -51,19 +50,5 @@ namespace UnityEngine
             return o;
         }
 
-        public static T Load<T>(string path) where T : Object
-        {
-            return null;
-        }
-
-        public static Object Load(string path)
-        {
-            return null;
-        }
-
-        public static Object Load(string path, Type systemTypeInstance)
-        {
-            return null;
-        }
     }
 }

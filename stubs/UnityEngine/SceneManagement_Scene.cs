@@ -10,13 +10,8 @@ namespace UnityEngine.SceneManagement
     {
         internal int m_Handle;
 
-        public int handle { get { return m_Handle; } }
         public string name { get { return "main"; } }
-        public int buildIndex { get { return m_Handle != 0 ? 0 : -1; } }
-        public bool isLoaded { get { return m_Handle != 0; } }
         public bool IsValid() { return m_Handle != 0; }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
-
         public GameObject[] GetRootGameObjects()
         {
             if (m_Handle == 0) return new GameObject[0];

@@ -7,8 +7,6 @@ namespace UnityEngine.SceneManagement
 {
     public class SceneManager
     {
-        public static int sceneCount { get { return 1; } }
-
         public static Scene GetActiveScene()
         {
             Scene s = new Scene();

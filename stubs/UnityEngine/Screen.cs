@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi { get { return 96f; } }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
 
         public static bool fullScreen

@@ -16,20 +16,16 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble { get { return realtimeSinceStartup; } }
         public static float timeSinceLevelLoad { get; private set; }
-        public static float fixedTime { get; private set; }
         public static int frameCount { get; private set; }
         public static bool inFixedTimeStep { get; private set; }
+        /// <summary>When above 0, each frame lasts 1/captureFramerate seconds whatever the host passes to RunFrame.</summary>
         public static int captureFramerate { get; set; }
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static float smoothDeltaTime { get { return s_deltaTime; } }
-        public static double timeAsDouble { get { return time; } }
 
         /// <summary>The frame's scaled step; inside FixedUpdate it is the fixed step, as in the engine.</summary>
         public static float deltaTime { get { return inFixedTimeStep ? s_fixedDeltaTime : s_deltaTime; } }
         public static float fixedDeltaTime { get { return s_fixedDeltaTime; } set { s_fixedDeltaTime = Math.Max(0.0001f, value); } }
-        public static float fixedUnscaledDeltaTime { get { return s_fixedDeltaTime; } }
 
         public static float timeScale
         {
@@ -39,6 +35,7 @@ namespace UnityEngine
 
         internal static void BeginFrame(float dt)
         {
+            if (captureFramerate > 0) dt = 1f / captureFramerate;
             if (dt < 0f) dt = 0f;
             unscaledDeltaTime = dt;
             s_deltaTime = Math.Min(dt, maximumDeltaTime) * s_timeScale;
@@ -52,7 +49,6 @@ namespace UnityEngine
         internal static void EnterFixedStep()
         {
             inFixedTimeStep = true;
-            fixedTime += s_fixedDeltaTime;
         }
 
         internal static void LeaveFixedStep()

@@ -46,8 +46,6 @@ namespace UnityEngine
         {
         }
 
-        public bool hasChanged { get; set; }
-
         public Vector3 localPosition
         {
             get { return m_LocalPosition; }
@@ -147,12 +145,6 @@ namespace UnityEngine
         {
             this.localRotation = localRotation;
             this.localPosition = localPosition;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
         }
 
         public void Translate(Vector3 translation) { Translate(translation, Space.Self); }
@@ -270,11 +262,6 @@ namespace UnityEngine
             }
             else ParentChanged();
             if (go != null && go.activeInHierarchy != wasActive) EngineLoop.ActiveChanged(go, !wasActive);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
         }
 
         public Transform GetChild(int index)

@@ -25,8 +25,6 @@ namespace Unity.Profiling
 
         public bool Valid { get { return m_Valid; } }
 
-        public long CurrentValue { get { return LastValue; } }
-
         public long LastValue
         {
             get

@@ -67,6 +67,21 @@ namespace BepInEx.Configuration
             lock (m_ioLock) return Entries.ContainsKey(key);
         }
 
+        /// <summary>The bound entry of that section and key when it holds a T.</summary>
+        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
+        {
+            lock (m_ioLock)
+            {
+                entry = Entries.TryGetValue(configDefinition, out ConfigEntryBase found) ? found as ConfigEntry<T> : null;
+                return entry != null;
+            }
+        }
+
+        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
+        {
+            return TryGetEntry(new ConfigDefinition(section, key), out entry);
+        }
+
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))

@@ -41,6 +41,7 @@ public class Attack
     public float m_drawDurationMin;
     public string m_drawAnimationState = "";
     public string m_reloadAnimation = "";
+    public bool m_requiresReload;
     public float m_reloadTime = 2f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
@@ -62,11 +63,6 @@ public class Attack
     public Attack Clone()
     {
         return (Attack)MemberwiseClone();
-    }
-
-    internal bool RequiresReload
-    {
-        get { return m_reloadTime > 0f && !string.IsNullOrEmpty(m_reloadAnimation); }
     }
 
     public float GetAttackStamina()
@@ -102,7 +98,7 @@ public class Attack
         m_weapon = weapon;
         m_attackDrawPercentage = attackDrawPercentage;
         Player player = character as Player;
-        if (RequiresReload && player != null && !player.IsWeaponLoaded())
+        if (m_requiresReload && player != null && !player.IsWeaponLoaded())
         {
             return false;
         }
@@ -144,7 +140,7 @@ public class Attack
         {
             m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
         }
-        if (RequiresReload && player != null)
+        if (m_requiresReload && player != null)
         {
             player.ResetLoadedWeapon();
         }
@@ -232,6 +228,11 @@ public class Attack
         hit.m_skillRaiseAmount = m_raiseSkillAmount;
         hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
         hit.SetAttacker(m_character);
+        SEMan seman = m_character.GetSEMan();
+        if (seman != null)
+        {
+            seman.ModifyAttack(m_weapon.m_shared.m_skillType, ref hit);
+        }
         return hit;
     }
 

@@ -54,7 +54,6 @@ public class BaseAI : MonoBehaviour
 
     public virtual void Awake()
     {
-#if A6_FULL
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         m_spawnPoint = transform.position;
@@ -67,29 +66,20 @@ public class BaseAI : MonoBehaviour
             m_patrol = zdo.GetBool("patrol", false);
             m_patrolPoint = zdo.GetVec3("patrolPoint", m_spawnPoint);
         }
-#else
-#endif
     }
 
     public virtual void FixedUpdate()
     {
-#if A6_FULL
         if (m_character == null || m_character.IsDead() || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()))
         {
             return;
         }
         UpdateAI(Time.fixedDeltaTime);
-#else
-#endif
     }
 
     protected ZDO GetZDO()
     {
-#if A6_FULL
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-#else
-        return default(ZDO);
-#endif
     }
 
     /// <summary>One step of thinking; the creatures override it.</summary>
@@ -121,7 +111,6 @@ public class BaseAI : MonoBehaviour
 
     public void SetAlerted(bool alert)
     {
-#if A6_FULL
         if (m_alerted == alert)
         {
             return;
@@ -136,8 +125,6 @@ public class BaseAI : MonoBehaviour
         {
             m_alertedEffects.Create(transform.position, Quaternion.identity, transform);
         }
-#else
-#endif
     }
 
     public void Alert()
@@ -152,15 +139,12 @@ public class BaseAI : MonoBehaviour
 
     public void SetHuntPlayer(bool hunt)
     {
-#if A6_FULL
         m_huntPlayer = hunt;
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("huntplayer", hunt);
         }
-#else
-#endif
     }
 
     public virtual bool IsSleeping()
@@ -219,6 +203,11 @@ public class BaseAI : MonoBehaviour
     /// <summary>The nearest living enemy this creature can sense.</summary>
     public Character FindEnemy()
     {
+        Humanoid self = m_character as Humanoid;
+        if (self != null && self.m_aiCannotTargetOthers)
+        {
+            return null;
+        }
         Character best = null;
         float bestDist = float.MaxValue;
         foreach (Character c in Character.GetAllCharacters())
@@ -397,7 +386,6 @@ public class BaseAI : MonoBehaviour
 
     public void SetPatrolPoint()
     {
-#if A6_FULL
         m_patrol = true;
         m_patrolPoint = transform.position;
         ZDO zdo = GetZDO();
@@ -406,21 +394,16 @@ public class BaseAI : MonoBehaviour
             zdo.Set("patrol", true);
             zdo.Set("patrolPoint", m_patrolPoint);
         }
-#else
-#endif
     }
 
     public void ResetPatrolPoint()
     {
-#if A6_FULL
         m_patrol = false;
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("patrol", false);
         }
-#else
-#endif
     }
 
     public bool GetPatrolPoint(out Vector3 point)

@@ -59,7 +59,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_acceleration = 1f;
     public float m_jumpForce = 8f;
     public float m_jumpForceForward = 2f;
-    public float m_staggerDamageFactor;
+    public float m_staggerDamageFactor = 0.5f;
     public bool m_staggerWhenBlocked = true;
     public GroundTiltType m_groundTilt;
     public Transform m_eye;
@@ -101,6 +101,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected BaseAI m_baseAI;
     protected SEMan m_seman;
     protected float m_staggerTimer;
+    protected float m_staggerDamage;
     protected float m_timeSinceLastAttack = 99999f;
     private int m_level = 1;
     private float m_hp = -1f;
@@ -112,7 +113,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     /// <summary>Registers the character and picks up its own components.</summary>
     public virtual void Awake()
     {
-#if A6_FULL
         if (!s_characters.Contains(this))
         {
             s_characters.Add(this);
@@ -136,12 +136,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             m_level = zdo.GetInt("level", m_level);
             m_isTamed = zdo.GetBool("tamed", m_isTamed);
         }
-        if (GetMaxHealthStored() < 0f)
-        {
-            SetupMaxHealth();
-        }
-#else
-#endif
     }
 
     public virtual void OnDestroy()
@@ -166,6 +160,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_staggerTimer = Mathf.Max(0f, m_staggerTimer - dt);
         }
+        m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * 0.1f * dt);
         if (m_seman != null)
         {
             m_seman.Update(dt);
@@ -178,15 +173,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected ZDO GetZDO()
     {
-#if A6_FULL
         if (m_nview != null && m_nview.IsValid())
         {
             return m_nview.GetZDO();
         }
         return null;
-#else
-        return default(ZDO);
-#endif
     }
 
     public static List<Character> GetAllCharacters()
@@ -209,12 +200,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     private float GetMaxHealthStored()
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         return zdo != null ? zdo.GetFloat("max_health", m_maxHp) : m_maxHp;
-#else
-        return default(float);
-#endif
     }
 
     protected virtual void SetupMaxHealth()
@@ -227,15 +214,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_health;
     }
 
+    /// <summary>The set maximum; until one is set, the base health times the level.</summary>
     public float GetMaxHealth()
     {
         float max = GetMaxHealthStored();
-        return max < 0f ? m_health : max;
+        return max < 0f ? m_health * Mathf.Max(1, m_level) : max;
     }
 
     public virtual void SetMaxHealth(float health)
     {
-#if A6_FULL
         m_maxHp = health;
         ZDO zdo = GetZDO();
         if (zdo != null)
@@ -246,24 +233,17 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             SetHealth(health);
         }
-#else
-#endif
     }
 
     public float GetHealth()
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         float hp = zdo != null ? zdo.GetFloat("health", m_hp) : m_hp;
         return hp < 0f ? GetMaxHealth() : hp;
-#else
-        return default(float);
-#endif
     }
 
     public void SetHealth(float health)
     {
-#if A6_FULL
         health = Mathf.Min(health, GetMaxHealth());
         if (health < 0f)
         {
@@ -275,8 +255,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             zdo.Set("health", health);
         }
-#else
-#endif
     }
 
     public float GetHealthPercentage()
@@ -339,6 +317,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         ApplyResistance(hit, GetDamageModifiers(weakSpot), out mod);
         ApplyArmor(hit);
         ApplyPushback(hit.m_dir, hit.m_pushForce);
+        m_staggerDamage += hit.GetTotalDamage() * hit.m_staggerMultiplier;
+        if (m_staggerDamageFactor > 0f && m_staggerDamage >= GetMaxHealth() * m_staggerDamageFactor)
+        {
+            m_staggerDamage = 0f;
+            Stagger(hit.m_dir);
+        }
         ApplyDamage(hit, true, true, mod);
         if (m_baseAI != null && !IsDead())
         {
@@ -367,6 +351,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         hit.m_damage.m_blunt = Resist(hit.m_damage.m_blunt, mods.GetModifier(HitData.DamageType.Blunt), ref significant);
         hit.m_damage.m_slash = Resist(hit.m_damage.m_slash, mods.GetModifier(HitData.DamageType.Slash), ref significant);
         hit.m_damage.m_pierce = Resist(hit.m_damage.m_pierce, mods.GetModifier(HitData.DamageType.Pierce), ref significant);
+        hit.m_damage.m_chop = Resist(hit.m_damage.m_chop, mods.GetModifier(HitData.DamageType.Chop), ref significant);
+        hit.m_damage.m_pickaxe = Resist(hit.m_damage.m_pickaxe, mods.GetModifier(HitData.DamageType.Pickaxe), ref significant);
         hit.m_damage.m_fire = Resist(hit.m_damage.m_fire, mods.GetModifier(HitData.DamageType.Fire), ref significant);
         hit.m_damage.m_frost = Resist(hit.m_damage.m_frost, mods.GetModifier(HitData.DamageType.Frost), ref significant);
         hit.m_damage.m_lightning = Resist(hit.m_damage.m_lightning, mods.GetModifier(HitData.DamageType.Lightning), ref significant);
@@ -455,7 +441,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual void RemoveAfterDeath()
     {
-#if A6_FULL
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.Destroy();
@@ -464,21 +449,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             UnityEngine.Object.Destroy(gameObject);
         }
-#else
-#endif
     }
 
     protected void SetDead(bool dead)
     {
-#if A6_FULL
         m_dead = dead;
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("dead", dead);
         }
-#else
-#endif
     }
 
     public bool IsDead()
@@ -504,16 +484,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
-#if A6_FULL
         HitData.DamageModifiers mods = weakspot != null ? weakspot.m_damageModifiers : m_damageModifiers;
         if (m_seman != null)
         {
             m_seman.ApplyDamageMods(ref mods);
         }
         return mods;
-#else
-        return default(HitData.DamageModifiers);
-#endif
     }
 
     public void ApplyPushback(Vector3 dir, float pushForce)
@@ -617,7 +593,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public void SetLevel(int level)
     {
-#if A6_FULL
         if (level < 1)
         {
             return;
@@ -635,8 +610,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             effects.SetupLevelVisualization(level);
         }
-#else
-#endif
     }
 
     public bool IsTamed()
@@ -646,7 +619,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public void SetTamed(bool tamed)
     {
-#if A6_FULL
         m_isTamed = tamed;
         ZDO zdo = GetZDO();
         if (zdo != null)
@@ -657,27 +629,17 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_baseAI.SetAlerted(false);
         }
-#else
-#endif
     }
 
     public bool IsOwner()
     {
-#if A6_FULL
         return m_nview == null || !m_nview.IsValid() || m_nview.IsOwner();
-#else
-        return default(bool);
-#endif
     }
 
     public ZDOID GetZDOID()
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         return zdo != null ? zdo.m_uid : ZDOID.None;
-#else
-        return default(ZDOID);
-#endif
     }
 
     public BaseAI GetBaseAI()
@@ -700,7 +662,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return GetHoverName();
     }
 
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
     {
     }
 
@@ -800,6 +762,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_run && !m_walk && m_moveDir.magnitude > 0.1f;
     }
 
+    public bool IsWalking()
+    {
+        return m_walk && m_moveDir.magnitude > 0.1f;
+    }
+
     public bool CanMove()
     {
         return !IsDead() && !IsStaggering() && !IsAttached();
@@ -869,8 +836,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             UpdateSwimming(dt);
             return;
         }
-        float speed = IsFlying() ? (m_run ? m_flyFastSpeed : m_flySlowSpeed) : m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
-        Move(m_moveDir * (speed * SpeedFactor(m_run)), dt);
+        float baseSpeed = IsFlying() ? (m_run ? m_flyFastSpeed : m_flySlowSpeed) : m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
+        float speed = baseSpeed * SpeedFactor(m_run);
+        if (m_seman != null)
+        {
+            m_seman.ModifySpeed(baseSpeed, ref speed, m_moveDir);
+        }
+        Move(m_moveDir * speed, dt);
         UpdateRotation(m_run ? m_runTurnSpeed : m_turnSpeed, dt, true);
     }
 
@@ -960,7 +932,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public bool InInterior()
     {
-        return transform.position.y > 3000f;
+        return InInterior(transform.position);
+    }
+
+    /// <summary>The dungeons and other interiors sit high above the world.</summary>
+    public static bool InInterior(Vector3 position)
+    {
+        return position.y > 3000f;
     }
 
     public virtual bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

@@ -22,16 +22,13 @@ public class CharacterAnimEvent : MonoBehaviour
         }
     }
 
-    /// <summary>The inverse-kinematics pass: turns the head toward where the character looks.</summary>
+    /// <summary>The inverse-kinematics pass: a living character's head follows where it looks.</summary>
     public void OnAnimatorIK(int layerIndex)
     {
-#if A6_FULL
         if (m_animator == null || m_character == null)
         {
             return;
         }
-        m_animator.SetLookAtPosition(m_character.GetEyePoint() + m_character.GetLookDir() * 10f);
-#else
-#endif
+        m_animator.SetLookAtWeight(m_character.IsDead() ? 0f : 1f);
     }
 }

@@ -28,7 +28,6 @@ public class EggGrow : MonoBehaviour
     /// <summary>Hatches into the grown prefab once the egg is old enough.</summary>
     public void GrowUpdate()
     {
-#if A6_FULL
         if (m_grownPrefab == null || m_age < m_growTime)
         {
             return;
@@ -48,7 +47,5 @@ public class EggGrow : MonoBehaviour
         {
             UnityEngine.Object.Destroy(gameObject);
         }
-#else
-#endif
     }
 }

@@ -18,6 +18,7 @@ public class Humanoid : Character
     public ItemSet[] m_randomSets = new ItemSet[0];
     public ItemDrop m_unarmedWeapon;
     public bool m_aiSkipTarget;
+    public bool m_aiCannotTargetOthers;
 
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
@@ -32,13 +33,9 @@ public class Humanoid : Character
     public bool m_blocking;
     public float m_attackDrawTime = -1f;
 
-#if A6_FULL
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-#else
-    protected Inventory m_inventory;
-#endif
     protected ItemDrop.ItemData m_hiddenRightItem;
-    protected ItemDrop.ItemData m_hiddenLeftItem;
+    public ItemDrop.ItemData m_hiddenLeftItem;
     protected Attack m_currentAttack;
     protected Attack m_previousAttack;
 
@@ -54,7 +51,6 @@ public class Humanoid : Character
 
     public virtual void Start()
     {
-#if A6_FULL
         if (!IsPlayer() && IsOwner())
         {
             ZDO zdo = GetZDO();
@@ -67,8 +63,6 @@ public class Humanoid : Character
                 }
             }
         }
-#else
-#endif
     }
 
     /// <summary>Puts the default and one of each random item list into the inventory and wears them.</summary>
@@ -496,7 +490,6 @@ public class Humanoid : Character
     /// <summary>Picks up a dropped item into the inventory.</summary>
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
-#if A6_FULL
         ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
         if (drop == null || IsDead() || !drop.CanPickup(autoPickupDelay))
         {
@@ -522,9 +515,6 @@ public class Humanoid : Character
         }
         Message(MessageHud.MessageType.TopLeft, "$msg_added " + item.m_shared.m_name, item.m_stack, null);
         return true;
-#else
-        return default(bool);
-#endif
     }
 
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)

@@ -32,15 +32,12 @@ public class MonsterAI : BaseAI
 
     public override void Awake()
     {
-#if A6_FULL
         base.Awake();
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             m_sleeping = zdo.GetBool("sleeping", m_sleeping);
         }
-#else
-#endif
     }
 
     /// <summary>Keeps the target, follows the follow target; attacks only when asked to.</summary>
@@ -61,7 +58,15 @@ public class MonsterAI : BaseAI
         UpdateTarget(humanoid, dt, out canHear, out canSee);
         if (m_targetCreature != null && (canHear || canSee))
         {
+            if (humanoid != null)
+            {
+                SelectBestAttack(humanoid, dt);
+            }
             LookAt(m_targetCreature.GetCenterPoint());
+            return true;
+        }
+        if (UpdateConsumeItem(dt))
+        {
             return true;
         }
         if (m_follow != null)
@@ -69,6 +74,81 @@ public class MonsterAI : BaseAI
             Follow(m_follow, dt);
         }
         return true;
+    }
+
+    /// <summary>A hungry creature walks to food it likes that lies near, and eats it.</summary>
+    private bool UpdateConsumeItem(float dt)
+    {
+        if (m_consumeItems == null || m_consumeItems.Count == 0)
+        {
+            return false;
+        }
+        Tameable tameable = GetComponent<Tameable>();
+        if (tameable != null && !tameable.IsHungry())
+        {
+            m_consumeTarget = null;
+            return false;
+        }
+        m_consumeSearchTimer += dt;
+        if (m_consumeSearchTimer > m_consumeSearchInterval)
+        {
+            m_consumeSearchTimer = 0f;
+            m_consumeTarget = FindClosestConsumableItem(m_consumeSearchRange);
+        }
+        if (m_consumeTarget == null)
+        {
+            return false;
+        }
+        if (MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false))
+        {
+            ItemDrop eaten = m_consumeTarget;
+            m_consumeTarget = null;
+            if (eaten.m_itemData.m_stack > 1)
+            {
+                eaten.SetStack(eaten.m_itemData.m_stack - 1);
+            }
+            else
+            {
+                UnityEngine.Object.Destroy(eaten.gameObject);
+            }
+            if (m_onConsumedItem != null)
+            {
+                m_onConsumedItem(eaten);
+            }
+        }
+        return true;
+    }
+
+    private ItemDrop FindClosestConsumableItem(float maxRange)
+    {
+        ItemDrop best = null;
+        float bestDist = maxRange;
+        foreach (ItemDrop drop in ItemDrop.s_instances)
+        {
+            if (drop == null || !IsConsumable(drop))
+            {
+                continue;
+            }
+            float d = Vector3.Distance(drop.transform.position, transform.position);
+            if (d < bestDist)
+            {
+                best = drop;
+                bestDist = d;
+            }
+        }
+        return best;
+    }
+
+    private bool IsConsumable(ItemDrop drop)
+    {
+        foreach (ItemDrop food in m_consumeItems)
+        {
+            if (food != null && food.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     /// <summary>Drops a dead or lost target and, when alerted, picks the nearest enemy.</summary>
@@ -115,7 +195,6 @@ public class MonsterAI : BaseAI
 
     private void Wakeup()
     {
-#if A6_FULL
         m_sleeping = false;
         ZDO zdo = GetZDO();
         if (zdo != null)
@@ -126,8 +205,6 @@ public class MonsterAI : BaseAI
         {
             m_wakeupEffects.Create(transform.position, transform.rotation, transform);
         }
-#else
-#endif
     }
 
     public override bool IsSleeping()

@@ -80,7 +80,7 @@ public class Player : Humanoid
     public float m_lookPitch;
     public float m_guardianPowerCooldown;
     public StatusEffect m_guardianSE;
-    public float m_teleportCooldown;
+    public float m_teleportCooldown = 1000f;
     public bool m_teleporting;
     public float m_teleportTimer;
     public bool m_attached;
@@ -191,7 +191,6 @@ public class Player : Humanoid
     /// <summary>Names the player; the host calls it when it spawns one.</summary>
     public void SetPlayerID(long playerID, string name)
     {
-#if A6_FULL
         m_playerID = playerID;
         m_playerName = name;
         ZDO zdo = GetZDO();
@@ -200,8 +199,6 @@ public class Player : Humanoid
             zdo.Set("playerID", playerID);
             zdo.Set("playerName", name);
         }
-#else
-#endif
     }
 
     public long GetPlayerID()
@@ -224,7 +221,7 @@ public class Player : Humanoid
         return true;
     }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
     {
         if (this == m_localPlayer && MessageHud.instance != null)
         {
@@ -234,7 +231,6 @@ public class Player : Humanoid
 
     public void OnSpawned(bool spawnValkyrie)
     {
-        m_teleportCooldown = 0f;
         UpdateKnownRecipesList();
         UpdateAvailablePiecesList();
     }
@@ -258,6 +254,23 @@ public class Player : Humanoid
         UpdateActionQueue(dt);
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
+        AutoPickup();
+    }
+
+    /// <summary>Picks up the loose items lying within two metres.</summary>
+    private void AutoPickup()
+    {
+        if (!m_enableAutoPickup || IsDead() || IsTeleporting() || InPlaceMode())
+        {
+            return;
+        }
+        foreach (ItemDrop drop in new List<ItemDrop>(ItemDrop.s_instances))
+        {
+            if (drop != null && drop.m_autoPickup && Vector3.Distance(drop.transform.position, transform.position + Vector3.up) < 2f && drop.CanPickup(true))
+            {
+                Pickup(drop.gameObject, true, true);
+            }
+        }
     }
 
     public override void CustomFixedUpdate(float dt)
@@ -287,10 +300,12 @@ public class Player : Humanoid
         }
         float staminaMul = 1f;
         float healthMul = 1f;
+        float eitrMul = 1f;
         if (m_seman != null)
         {
             m_seman.ModifyStaminaRegen(ref staminaMul);
             m_seman.ModifyHealthRegen(ref healthMul);
+            m_seman.ModifyEitrRegen(ref eitrMul);
         }
         m_staminaRegenTimer -= dt;
         if (m_staminaRegenTimer <= 0f && m_stamina < m_maxStamina)
@@ -300,7 +315,7 @@ public class Player : Humanoid
         m_eitrRegenTimer -= dt;
         if (m_eitrRegenTimer <= 0f && m_eitr < m_maxEitr)
         {
-            m_eitr = Mathf.Min(m_maxEitr, m_eitr + 2f * dt);
+            m_eitr = Mathf.Min(m_maxEitr, m_eitr + 2f * eitrMul * dt);
         }
         m_foodRegenTimer += dt;
         if (m_foodRegenTimer >= 10f)
@@ -323,11 +338,8 @@ public class Player : Humanoid
 
     public void UpdateStealth(float dt)
     {
-#if A6_FULL
-        float target = IsCrouching() ? Mathf.Lerp(0.5f, 0.2f, GetSkillFactor(Skills.SkillType.Sneak)) : 1f;
+        float target = IsCrouching() ? 0.5f : 1f;
         m_stealthFactor = Mathf.MoveTowards(m_stealthFactor, target, dt);
-#else
-#endif
     }
 
     public void UpdateDodge(float dt)
@@ -363,7 +375,12 @@ public class Player : Humanoid
     {
         if (targetVel.magnitude > 0.1f)
         {
-            UseStamina(5f * dt);
+            float use = 5f * dt;
+            if (m_seman != null)
+            {
+                m_seman.ModifySwimStaminaUsage(5f * dt, ref use);
+            }
+            UseStamina(use);
         }
         if (GetStamina() <= 0f)
         {
@@ -471,7 +488,14 @@ public class Player : Humanoid
         }
         else if (attack)
         {
-            StartAttack(null, false);
+            if (weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_requiresReload && !m_weaponLoaded)
+            {
+                QueueReloadAction();
+            }
+            else
+            {
+                StartAttack(null, false);
+            }
         }
         if (secondaryAttack && weapon != null && weapon.HaveSecondaryAttack())
         {
@@ -566,11 +590,7 @@ public class Player : Humanoid
 
     public float GetRunSpeedFactor()
     {
-#if A6_FULL
-        return (1f + GetEquipmentMovementModifier()) * (1f + GetSkillFactor(Skills.SkillType.Run) * 0.25f);
-#else
-        return default(float);
-#endif
+        return 1f + GetEquipmentMovementModifier();
     }
 
     protected override float SpeedFactor(bool run)
@@ -919,7 +939,7 @@ public class Player : Humanoid
             string name = req.m_resItem.m_itemData.m_shared.m_name;
             if (discover)
             {
-                if (req.m_amount > 0 && !m_knownMaterial.Contains(name))
+                if (req.m_amount > 0 && !IsKnownMaterial(name))
                 {
                     return false;
                 }
@@ -1084,7 +1104,6 @@ public class Player : Humanoid
     /// <summary>Builds the piece at the spot: a copy of its prefab, owned by this player.</summary>
     public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool doEffects)
     {
-#if A6_FULL
         if (piece == null)
         {
             return;
@@ -1093,14 +1112,12 @@ public class Player : Humanoid
         Piece placed = go.GetComponent<Piece>();
         if (placed != null)
         {
-            placed.SetCreator(GetPlayerID());
+            placed.SetCreator(GetPlayerID(), default(Splatform.PlatformUserID));
         }
         if (doAttack && m_zanim != null)
         {
             m_zanim.SetTrigger("swing_hammer");
         }
-#else
-#endif
     }
 
     public float GetPlaceDurability(ItemDrop.ItemData tool)
@@ -1178,7 +1195,12 @@ public class Player : Humanoid
 
     public float GetMaxCarryWeight()
     {
-        return m_maxCarryWeight;
+        float limit = m_maxCarryWeight;
+        if (m_seman != null)
+        {
+            m_seman.ModifyMaxCarryWeight(m_maxCarryWeight, ref limit);
+        }
+        return limit;
     }
 
     public override bool IsEncumbered()
@@ -1186,8 +1208,12 @@ public class Player : Humanoid
         return m_inventory.GetTotalWeight() > GetMaxCarryWeight();
     }
 
-    public bool IsTeleportable()
+    public bool IsTeleportable(bool teleportAll = false)
     {
+        if (teleportAll)
+        {
+            return true;
+        }
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
             if (!item.m_shared.m_teleportable)
@@ -1202,7 +1228,6 @@ public class Player : Humanoid
 
     public void QueueReloadAction()
     {
-#if A6_FULL
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null || weapon.m_shared.m_attack == null || !weapon.m_shared.m_attack.m_requiresReload || m_weaponLoaded || IsReloadActionQueued())
         {
@@ -1218,8 +1243,6 @@ public class Player : Humanoid
         {
             m_zanim.SetBool(weapon.m_shared.m_attack.m_reloadAnimation, true);
         }
-#else
-#endif
     }
 
     public bool IsReloadActionQueued()
@@ -1257,7 +1280,6 @@ public class Player : Humanoid
 
     public bool ActivateGuardianPower()
     {
-#if A6_FULL
         if (m_guardianPowerCooldown > 0f || m_guardianSE == null || m_seman == null)
         {
             return false;
@@ -1265,9 +1287,6 @@ public class Player : Humanoid
         m_seman.AddStatusEffect(m_guardianSE, true);
         m_guardianPowerCooldown = m_guardianSE.m_cooldown;
         return true;
-#else
-        return default(bool);
-#endif
     }
 
     // ---- looks ----
@@ -1366,12 +1385,8 @@ public class Player : Humanoid
 
     public bool IsPVPEnabled()
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         return zdo != null && zdo.GetBool("pvp", false);
-#else
-        return default(bool);
-#endif
     }
 
     public override bool InCutscene()
@@ -1444,11 +1459,7 @@ public class Player : Humanoid
 
     public Heightmap.Biome GetCurrentBiome()
     {
-#if A6_FULL
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(transform.position) : Heightmap.Biome.Meadows;
-#else
-        return default(Heightmap.Biome);
-#endif
     }
 
     /// <summary>The nearest living character in front of the eyes, within five metres.</summary>
@@ -1476,7 +1487,6 @@ public class Player : Humanoid
 
     public void Interact(GameObject go, bool hold, bool alt)
     {
-#if A6_FULL
         if (go == null || InAttack() || InDodge())
         {
             return;
@@ -1486,8 +1496,6 @@ public class Player : Humanoid
         {
             interactable.Interact(this, hold, alt);
         }
-#else
-#endif
     }
 
     // ---- attaching and riding ----
@@ -1628,7 +1636,6 @@ public class Player : Humanoid
     /// <summary>Writes what the player keeps between sessions.</summary>
     public void Save(ZPackage pkg)
     {
-#if A6_FULL
         pkg.Write(1);
         pkg.Write(GetMaxHealth());
         pkg.Write(GetHealth());
@@ -1664,18 +1671,19 @@ public class Player : Humanoid
         pkg.Write(m_hairColor);
         pkg.Write(m_modelIndex);
         m_inventory.Save(pkg);
-        if (m_skills != null)
+        List<Skills.Skill> skills = m_skills != null ? m_skills.GetSkillList() : new List<Skills.Skill>();
+        pkg.Write(skills.Count);
+        foreach (Skills.Skill skill in skills)
         {
-            m_skills.Save(pkg);
+            pkg.Write((int)skill.m_info.m_skill);
+            pkg.Write(skill.m_level);
+            pkg.Write(skill.m_accumulator);
         }
-#else
-#endif
     }
 
     /// <summary>Reads back what Save wrote.</summary>
     public void Load(ZPackage pkg)
     {
-#if A6_FULL
         pkg.ReadInt();
         float maxHealth = pkg.ReadSingle();
         float health = pkg.ReadSingle();
@@ -1721,9 +1729,18 @@ public class Player : Humanoid
         m_hairColor = pkg.ReadVector3();
         m_modelIndex = pkg.ReadInt();
         m_inventory.Load(pkg);
-        if (m_skills != null)
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
         {
-            m_skills.Load(pkg);
+            Skills.SkillType type = (Skills.SkillType)pkg.ReadInt();
+            float level = pkg.ReadSingle();
+            float accumulator = pkg.ReadSingle();
+            Skills.Skill skill = m_skills != null ? m_skills.GetSkill(type) : null;
+            if (skill != null)
+            {
+                skill.m_level = level;
+                skill.m_accumulator = accumulator;
+            }
         }
         UpdateFood(0f, true);
         SetMaxHealth(maxHealth);
@@ -1732,7 +1749,5 @@ public class Player : Humanoid
         m_eitr = Mathf.Min(eitr, m_maxEitr);
         EquipInventoryItems();
         DropInvalidItems();
-#else
-#endif
     }
 }

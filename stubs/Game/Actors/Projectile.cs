@@ -112,7 +112,6 @@ public class Projectile : MonoBehaviour
 
     private void Remove()
     {
-#if A6_FULL
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.Destroy();
@@ -121,7 +120,5 @@ public class Projectile : MonoBehaviour
         {
             UnityEngine.Object.Destroy(gameObject);
         }
-#else
-#endif
     }
 }

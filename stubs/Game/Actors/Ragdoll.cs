@@ -75,7 +75,6 @@ public class Ragdoll : MonoBehaviour
     /// <summary>Removes the body now, with its effect, and leaves the drops where it lay.</summary>
     public void DestroyNow()
     {
-#if A6_FULL
         if (m_removed)
         {
             return;
@@ -98,7 +97,5 @@ public class Ragdoll : MonoBehaviour
         {
             UnityEngine.Object.Destroy(gameObject);
         }
-#else
-#endif
     }
 }

@@ -54,11 +54,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable
 
     private ZDO GetZDO()
     {
-#if A6_FULL
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-#else
-        return default(ZDO);
-#endif
     }
 
     public Character GetCharacter()
@@ -68,49 +64,35 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable
 
     public float GetStamina()
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         float stamina = zdo != null ? zdo.GetFloat("stamina", m_stamina) : m_stamina;
         return stamina < 0f ? m_maxStamina : stamina;
-#else
-        return default(float);
-#endif
     }
 
     public void SetStamina(float stamina)
     {
-#if A6_FULL
         m_stamina = Mathf.Clamp(stamina, 0f, m_maxStamina);
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("stamina", m_stamina);
         }
-#else
-#endif
     }
 
     public long GetUser()
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         return zdo != null ? zdo.GetLong("user", m_user) : m_user;
-#else
-        return default(long);
-#endif
     }
 
     private void SetUser(long user)
     {
-#if A6_FULL
         m_user = user;
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("user", user);
         }
-#else
-#endif
     }
 
     public bool HaveValidUser()

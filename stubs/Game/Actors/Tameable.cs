@@ -23,7 +23,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     public void Awake()
     {
-#if A6_FULL
         m_nview = GetComponent<ZNetView>();
         m_character = GetComponent<Character>();
         m_monsterAI = GetComponent<MonsterAI>();
@@ -41,8 +40,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         {
             m_saddle.gameObject.SetActive(m_haveSaddle);
         }
-#else
-#endif
     }
 
     public void Update()
@@ -57,11 +54,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     private ZDO GetZDO()
     {
-#if A6_FULL
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-#else
-        return default(ZDO);
-#endif
     }
 
     /// <summary>Brings a fed, calm creature closer to tame; it is tamed when the time runs out.</summary>
@@ -132,7 +125,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     public void SetSaddle(bool enabled)
     {
-#if A6_FULL
         m_haveSaddle = enabled;
         ZDO zdo = GetZDO();
         if (zdo != null)
@@ -143,8 +135,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         {
             m_saddle.gameObject.SetActive(enabled);
         }
-#else
-#endif
     }
 
     public string GetStatusString()
@@ -172,15 +162,12 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     public void SetText(string text)
     {
-#if A6_FULL
         m_name = text ?? "";
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("TamedName", m_name);
         }
-#else
-#endif
     }
 
     public string GetText()

@@ -90,23 +90,16 @@ public class VisEquipment : MonoBehaviour
 
     private ZDO GetZDO()
     {
-#if A6_FULL
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
-#else
-        return default(ZDO);
-#endif
     }
 
     private void SetZdoInt(string key, int value)
     {
-#if A6_FULL
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set(key, value);
         }
-#else
-#endif
     }
 
     public void SetLeftItem(int itemHash, int variant, int quality)
@@ -175,28 +168,22 @@ public class VisEquipment : MonoBehaviour
 
     public void SetSkinColor(Vector3 color)
     {
-#if A6_FULL
         m_skinColor = color;
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("SkinColor", color);
         }
-#else
-#endif
     }
 
     public void SetHairColor(Vector3 color)
     {
-#if A6_FULL
         m_hairColor = color;
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
             zdo.Set("HairColor", color);
         }
-#else
-#endif
     }
 
     public void SetModel(int index)
@@ -369,20 +356,17 @@ public class VisEquipment : MonoBehaviour
         return made;
     }
 
-    /// <summary>Hands the wearer's cloth colliders to the cloth of an attached item.</summary>
+    /// <summary>Switches on the cloth of an attached item.</summary>
     public void SetupCloth(GameObject item)
     {
-#if A6_FULL
         if (item == null)
         {
             return;
         }
         foreach (Cloth cloth in item.GetComponentsInChildren<Cloth>())
         {
-            cloth.capsuleColliders = m_clothColliders;
+            cloth.enabled = true;
         }
-#else
-#endif
     }
 
     private static Transform FindChild(Transform parent, string name)

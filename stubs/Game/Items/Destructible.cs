@@ -35,6 +35,13 @@ public class Destructible : MonoBehaviour, IDestructible
     public void DestroyNow()
     {
         m_health = 0f;
-        UnityEngine.Object.Destroy(gameObject);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Destroy();
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
     }
 }

@@ -237,6 +237,70 @@ public class Inventory
         return true;
     }
 
+    /// <summary>Puts that many of the item into slot (x, y) when it is empty; with merge also onto a stack of the same kind there.</summary>
+    public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y, bool merge)
+    {
+        if (item == null || amount <= 0 || x < 0 || y < 0 || x >= m_width || y >= m_height || m_inventory.Contains(item))
+        {
+            return false;
+        }
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there == null)
+        {
+            item.m_stack = amount;
+            item.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(item);
+        }
+        else if (merge && there.IsSameType(item) && there.m_stack + amount <= there.m_shared.m_maxStackSize)
+        {
+            there.m_stack += amount;
+        }
+        else
+        {
+            return false;
+        }
+        Changed();
+        return true;
+    }
+
+    /// <summary>
+    /// Adds a loaded item: its kind and drop prefab come from the prefab ObjectDB knows by that name
+    /// hash. With keepPosition it stays in its saved slot when that is inside the grid and free;
+    /// otherwise it takes an empty slot.
+    /// </summary>
+    public bool AddItem(int prefabHash, ItemDrop.ItemData item, bool keepPosition)
+    {
+        if (!AddLoaded(prefabHash, item, keepPosition))
+        {
+            return false;
+        }
+        Changed();
+        return true;
+    }
+
+    private bool AddLoaded(int prefabHash, ItemDrop.ItemData item, bool keepPosition)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabHash) : null;
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null || item == null || m_inventory.Contains(item))
+        {
+            return false;
+        }
+        item.m_shared = drop.m_itemData.m_shared;
+        item.m_dropPrefab = prefab;
+        Vector2i pos = item.m_gridPos;
+        if (!keepPosition || pos.x < 0 || pos.y < 0 || pos.x >= m_width || pos.y >= m_height || GetItemAt(pos.x, pos.y) != null)
+        {
+            item.m_gridPos = FindEmptySlot(TopFirst(item));
+            if (item.m_gridPos.x < 0)
+            {
+                return false;
+            }
+        }
+        m_inventory.Add(item);
+        return true;
+    }
+
     /// <summary>Adds that many fresh items of the prefab, in stacks of at most its max stack size, when they all fit.</summary>
     public bool AddItem(GameObject prefab, int amount)
     {
@@ -287,7 +351,7 @@ public class Inventory
             item.m_durability = item.GetMaxDurability();
             if (worldLevelBased)
             {
-                item.m_worldLevel = 0;
+                item.m_worldLevel = Game.m_worldLevel;
             }
             stack -= item.m_stack;
             if (atPosition)
@@ -434,7 +498,7 @@ public class Inventory
 
     private static bool Matches(ItemDrop.ItemData item, string name, int quality, bool matchWorldLevel)
     {
-        return item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality);
+        return item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality) && (!matchWorldLevel || item.m_worldLevel >= Game.m_worldLevel);
     }
 
     /// <summary>Moves the whole item over from the other inventory, when it fits here.</summary>
@@ -584,24 +648,7 @@ public class Inventory
         for (int i = 0; i < count; i++)
         {
             (int prefabHash, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(pkg, (Version.Item)version);
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabHash) : null;
-            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (drop == null)
-            {
-                continue;
-            }
-            item.m_shared = drop.m_itemData.m_shared;
-            item.m_dropPrefab = prefab;
-            Vector2i pos = item.m_gridPos;
-            if (pos.x < 0 || pos.y < 0 || pos.x >= m_width || pos.y >= m_height || GetItemAt(pos.x, pos.y) != null)
-            {
-                item.m_gridPos = FindEmptySlot(TopFirst(item));
-                if (item.m_gridPos.x < 0)
-                {
-                    continue;
-                }
-            }
-            m_inventory.Add(item);
+            AddLoaded(prefabHash, item, true);
         }
         Changed();
     }

@@ -5,9 +5,10 @@ using System.Text;
 using UnityEngine;
 
 /// <summary>An item lying in the world; its ItemData is what goes into an inventory.</summary>
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     public static List<ItemDrop> s_instances = new List<ItemDrop>();
+    private static readonly int s_itemDataKey = "itemdata".GetStableHashCode();
 
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
@@ -20,10 +21,13 @@ public class ItemDrop : MonoBehaviour
         s_instances.Add(this);
         m_spawnTime = Time.time;
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+        // A copy made from the prefab points at itself (the reference followed the copy); its drop prefab is the prefab ObjectDB knows.
+        bool copy = gameObject.name.Contains("(Clone)");
+        if (ObjectDB.instance != null && (m_itemData.m_dropPrefab == null || (copy && m_itemData.m_dropPrefab == gameObject)))
         {
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(PrefabName(gameObject));
         }
+        Load();
     }
 
     public void OnDestroy()
@@ -40,13 +44,43 @@ public class ItemDrop : MonoBehaviour
         }
     }
 
-    /// <summary>Once a second: an emptied stack leaves the world.</summary>
+    /// <summary>Once a second: an emptied stack leaves the world, otherwise the owner keeps the network object in step with the item.</summary>
     public void SlowUpdate()
     {
         if (m_itemData.m_stack <= 0)
         {
             UnityEngine.Object.Destroy(gameObject);
         }
+        else if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
+        {
+            Save();
+        }
+    }
+
+    /// <summary>Writes the item into the drop's network object, so it outlives this object.</summary>
+    public void Save()
+    {
+        if (m_nview == null || !m_nview.IsValid())
+        {
+            return;
+        }
+        ZPackage pkg = new ZPackage();
+        m_itemData.Save(pkg);
+        m_nview.GetZDO().Set(s_itemDataKey, pkg.GetArray());
+    }
+
+    /// <summary>Takes the item saved in the network object, if there is one; the kind stays the prefab's.</summary>
+    private void Load()
+    {
+        byte[] data = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetByteArray(s_itemDataKey) : null;
+        if (data == null)
+        {
+            return;
+        }
+        ItemData item = ItemData.Load(new ZPackage(data), Version.Item.Current).Item2;
+        item.m_shared = m_itemData.m_shared;
+        item.m_dropPrefab = m_itemData.m_dropPrefab;
+        m_itemData = item;
     }
 
     private static string PrefabName(GameObject go)
@@ -85,6 +119,12 @@ public class ItemDrop : MonoBehaviour
         return character.Pickup(gameObject, true, false);
     }
 
+    /// <summary>Nothing happens when an item is used on a drop.</summary>
+    public bool UseItem(Humanoid user, ItemData item)
+    {
+        return false;
+    }
+
     /// <summary>Whether the item may be picked up now; with autoPickupDelay a fresh drop waits half a second.</summary>
     public bool CanPickup(bool autoPickupDelay = true)
     {
@@ -93,12 +133,16 @@ public class ItemDrop : MonoBehaviour
 
     public void RequestOwn()
     {
-
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        {
+            m_nview.ClaimOwnership();
+        }
     }
 
     public void SetStack(int stack)
     {
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
+        Save();
     }
 
     /// <summary>Throws the item into the world at the spot as a new drop of that many.</summary>
@@ -121,6 +165,7 @@ public class ItemDrop : MonoBehaviour
         {
             drop.m_itemData.m_stack = amount;
         }
+        drop.Save();
         return drop;
     }
 
@@ -139,8 +184,9 @@ public class ItemDrop : MonoBehaviour
         item.m_itemData.m_durability = item.m_itemData.GetMaxDurability();
         if (worldLevelBased)
         {
-            item.m_itemData.m_worldLevel = 0;
+            item.m_itemData.m_worldLevel = Game.m_worldLevel;
         }
+        item.Save();
     }
 
     [Serializable]
@@ -469,10 +515,10 @@ public class ItemDrop : MonoBehaviour
             public Material m_armorMaterial;
             public HelmetHairType m_helmetHideHair;
             public HelmetHairType m_helmetHideBeard;
-            public float m_armor = 10f;
-            public float m_armorPerLevel = 1f;
+            public float m_armor;
+            public float m_armorPerLevel;
             public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
-            public float m_blockPower = 10f;
+            public float m_blockPower;
             public float m_blockPowerPerLevel;
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Pickable : MonoBehaviour
+public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
@@ -41,6 +41,17 @@ public class Pickable : MonoBehaviour
         return drop != null ? drop.m_itemData.m_shared.m_name : name;
     }
 
+    public string GetHoverText()
+    {
+        return m_picked ? GetHoverName() : GetHoverName() + "\n[E] Pick";
+    }
+
+    /// <summary>Nothing happens when an item is used on a pickable.</summary>
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
     public bool GetPicked()
     {
         return m_picked;
@@ -64,7 +75,14 @@ public class Pickable : MonoBehaviour
         SetPicked(true);
         if (m_respawnTimeMinutes <= 0f)
         {
-            UnityEngine.Object.Destroy(gameObject);
+            if (m_nview != null && m_nview.IsValid())
+            {
+                m_nview.Destroy();
+            }
+            else
+            {
+                UnityEngine.Object.Destroy(gameObject);
+            }
         }
         return true;
     }

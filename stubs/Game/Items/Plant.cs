@@ -45,7 +45,14 @@ public class Plant : MonoBehaviour
         GameObject grown = UnityEngine.Object.Instantiate(prefab, transform.position, transform.rotation);
         float scale = UnityEngine.Random.Range(m_minScale, m_maxScale);
         grown.transform.localScale = new Vector3(scale, scale, scale);
-        UnityEngine.Object.Destroy(gameObject);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Destroy();
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
         return grown;
     }
 }

@@ -14,6 +14,7 @@ public class StatusEffect : ScriptableObject
     public Sprite m_icon;
     public string m_tooltip = "";
     public float m_ttl;
+    public float m_cooldown;
     public EffectList m_startEffects = new EffectList();
     public float m_time;
     public Character m_character;

@@ -34,6 +34,13 @@ public class TreeBase : MonoBehaviour, IDestructible
     private void DestroyNow()
     {
         m_health = 0f;
-        UnityEngine.Object.Destroy(gameObject);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Destroy();
+        }
+        else
+        {
+            UnityEngine.Object.Destroy(gameObject);
+        }
     }
 }

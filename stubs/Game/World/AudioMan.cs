@@ -5,4 +5,14 @@ using UnityEngine;
 
 public class AudioMan : MonoBehaviour
 {
+    public static AudioMan instance;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public void Start()
+    {
+    }
 }

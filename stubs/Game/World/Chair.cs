@@ -5,4 +5,5 @@ using UnityEngine;
 
 public class Chair : MonoBehaviour
 {
+    public Transform m_attachPoint;
 }

@@ -5,4 +5,6 @@ using UnityEngine;
 
 public class CircleProjector : MonoBehaviour
 {
+    public float m_radius = 5f;
+    public int m_nrOfSegments = 20;
 }

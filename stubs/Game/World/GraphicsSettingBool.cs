@@ -3,6 +3,16 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class GraphicsSettingBool
+public enum GraphicsSettingBool
 {
+    ReflectionPlanarEnable,
+    ReflectionPlanarRoughEnable,
+    ReflectionPlanarRtEnable,
+    ReflectionPlanarRoughRtEnable,
+    ReflectionCubemapEnable,
+    ReflectionCubemapRoughEnable,
+    ReflectionCubemapRtEnable,
+    ReflectionCubemapRtLightingEnable,
+    ReflectionScreenspaceEnable,
+    ReflectionScreenspaceMipRayMarchEnable,
 }

@@ -3,6 +3,15 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class GraphicsSettingInt
+public enum GraphicsSettingInt
 {
+    GrassAmountPercent,
+    GrassDistancePercent,
+    DetailDistancePercent,
+    LodDistancePercent,
+    WindAndLeafDistancePercent,
+    ParticlesMaxEmitterCount,
+    ParticlesMinEmitterCount,
+    ParticlesEffectDistancePercent,
+    PixelPerfectUIHeight,
 }

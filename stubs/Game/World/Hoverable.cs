@@ -5,4 +5,7 @@ using UnityEngine;
 
 public interface Hoverable
 {
+    string GetHoverText();
+
+    string GetHoverName();
 }

@@ -5,4 +5,7 @@ using UnityEngine;
 
 public interface Interactable
 {
+    bool Interact(Humanoid user, bool hold, bool alt);
+
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public enum LiquidType
 {
-    All,
-    Tar,
     Water,
+    Tar,
+    All = 10,
 }

@@ -6,5 +6,16 @@ namespace Splatform
 {
     public struct PlatformUserID
     {
+        public string m_userID;
+
+        public PlatformUserID(string userID)
+        {
+            m_userID = userID;
+        }
+
+        public override string ToString()
+        {
+            return m_userID ?? "";
+        }
     }
 }

@@ -3,6 +3,46 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+/// <summary>The trader's window: the open trader and the list of items on sale.</summary>
 public class StoreGui : MonoBehaviour
 {
+    public static StoreGui instance;
+
+    public GameObject m_rootPanel;
+    public Trader m_trader;
+    public List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    public static bool IsVisible()
+    {
+        return instance != null && instance.m_trader != null;
+    }
+
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        if (m_rootPanel != null)
+        {
+            m_rootPanel.SetActive(true);
+        }
+        FillList();
+    }
+
+    public void Hide()
+    {
+        m_trader = null;
+        if (m_rootPanel != null)
+        {
+            m_rootPanel.SetActive(false);
+        }
+    }
+
+    private void FillList()
+    {
+        m_itemList = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
+    }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+/// <summary>A part of a station that takes an item (fuel, ore).</summary>
 public class Switch : MonoBehaviour
 {
 }

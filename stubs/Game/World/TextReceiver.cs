@@ -5,4 +5,7 @@ using UnityEngine;
 
 public interface TextReceiver
 {
+    string GetText();
+
+    void SetText(string text);
 }

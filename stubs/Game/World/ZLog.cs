@@ -5,4 +5,8 @@ using UnityEngine;
 
 public class ZLog
 {
+    public static void Log(object o)
+    {
+        Debug.Log(o);
+    }
 }

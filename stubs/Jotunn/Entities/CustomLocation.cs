@@ -1,16 +1,25 @@
 // Stand-in for Jotunn, written for this plug-in: CustomLocation.
-using System;
-using System.Collections.Generic;
-using UnityEngine;
-using BepInEx;
-using BepInEx.Configuration;
 using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
+using UnityEngine;
 
 namespace Jotunn.Entities
 {
+    /// <summary>A mod's location for the world generator (ZoneManager.AddCustomLocation).</summary>
     public class CustomLocation
     {
+        public GameObject Prefab { get; }
+        public Location Location { get; }
+        public bool FixReference { get; set; }
+
+        internal LocationConfig Config;
+
+        public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
+        {
+            Prefab = exteriorPrefab;
+            FixReference = fixReference;
+            Config = locationConfig ?? new LocationConfig();
+            Location = exteriorPrefab.GetComponent<Location>();
+            if (Location == null) Location = exteriorPrefab.AddComponent<Location>();
+        }
     }
 }

@@ -10,5 +10,6 @@ namespace UnityEngine.UI
 {
     public class LayoutElement : UIBehaviour
     {
+        [field: SerializeField] public bool ignoreLayout { get; set; }
     }
 }

@@ -17,6 +17,7 @@ namespace UnityEngine.UI
         [field: SerializeField] public TextAnchor alignment { get; set; }
         [field: SerializeField] public HorizontalWrapMode horizontalOverflow { get; set; }
         [field: SerializeField] public VerticalWrapMode verticalOverflow { get; set; }
+        [field: SerializeField] public bool resizeTextForBestFit { get; set; }
         [field: SerializeField] public bool supportRichText { get; set; } = true;
     }
 }

@@ -99,6 +99,11 @@ namespace UnityEngine
             s_nextName = null;
             GUILayout.BeginFrame();
             GUIUtility.BeginFrame();
+            // Each frame's GUI starts from the built-in skin and the neutral state, as each OnGUI does in the engine.
+            s_skin = DefaultSkin;
+            color = backgroundColor = contentColor = Color.white;
+            enabled = true;
+            matrix = Matrix4x4.identity;
             tooltip = "";
             var e = new Event();
             e.shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);

@@ -16,17 +16,24 @@ namespace UnityEngine
         public bool bypassListenerEffects;
         public bool bypassReverbZones;
         public bool ignoreListenerPause;
-        /// <summary>Set by Play and Stop; nothing is heard.</summary>
-        public bool isPlaying;
+        private bool m_playing;
+        private float m_started;
+
+        /// <summary>From Play until Stop or the clip's length has gone by (a looping clip plays on); nothing is heard.</summary>
+        public bool isPlaying
+        {
+            get { return m_playing && clip != null && (loop || Time.unscaledTime - m_started < clip.length); }
+        }
 
         public void Play()
         {
-            isPlaying = clip != null;
+            m_playing = true;
+            m_started = Time.unscaledTime;
         }
 
         public void Stop()
         {
-            isPlaying = false;
+            m_playing = false;
         }
     }
 }
