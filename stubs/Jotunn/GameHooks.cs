@@ -60,9 +60,9 @@ namespace Jotunn
             if (!__instance.m_spawnLists.Contains(list)) __instance.m_spawnLists.Add(list);
         }
 
-        public static void GetSkillDef(Skills.SkillType type, ref Skills.SkillDef __result)
+        public static void SkillsAwake(Skills __instance)
         {
-            if (__result == null) __result = SkillManager.Instance.GetSkillDef(type);
+            SkillManager.Instance.AddSkillDefs(__instance);
         }
 
         public static void SetLanguage()

@@ -23,28 +23,28 @@ namespace Jotunn
         public static void LogInfo(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Info, data); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogMessage(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Message, data); }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LogWarning(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Warning, data); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void LogError(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Error, data); }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogFatal(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Fatal, data); }
 
         private static void Log(Assembly caller, LogLevel level, object data)
         {
             ManualLogSource source;
             lock (s_sources)
             {
-                if (!s_sources.TryGetValue(caller, out source))
+                string assemblyName = caller.GetName().Name;
+                if (!s_sources.TryGetValue(caller, out source) || source.SourceName == assemblyName)
                 {
                     // The mod's plug-in name once the loader knows it; the assembly name before that.
                     BepInEx.PluginInfo info = Chainloader.PluginInfos.Values.FirstOrDefault(p => p.Instance != null && p.Instance.GetType().Assembly == caller);
-                    source = BepInEx.Logging.Logger.CreateLogSource(info?.Metadata.Name ?? caller.GetName().Name);
-                    if (info != null) s_sources[caller] = source;
+                    string name = info?.Metadata.Name ?? assemblyName;
+                    if (source == null || source.SourceName != name)
+                    {
+                        source?.Dispose();
+                        source = BepInEx.Logging.Logger.CreateLogSource(name);
+                        s_sources[caller] = source;
+                    }
                 }
             }
             source.Log(level, data);

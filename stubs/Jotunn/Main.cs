@@ -8,7 +8,7 @@ namespace Jotunn
 {
     /// <summary>
     /// Jotunn's plug-in component. Its Awake hooks the game's wake-ups (Harmony postfixes on
-    /// ObjectDB.Awake, ZNetScene.Awake, ZoneSystem.Awake, SpawnSystem.Awake, Skills.GetSkillDef,
+    /// ObjectDB.Awake, ZNetScene.Awake, ZoneSystem.Awake, SpawnSystem.Awake, Skills.Awake,
     /// Localization.SetLanguage and Player.TakeInput) through which the managers raise their
     /// events and put the mods' content into the game; its Update answers render requests.
     /// </summary>
@@ -32,7 +32,7 @@ namespace Jotunn
                 Postfix(typeof(ZNetScene), "Awake", nameof(GameHooks.ZNetSceneAwake));
                 Postfix(typeof(ZoneSystem), "Awake", nameof(GameHooks.ZoneSystemAwake));
                 Postfix(typeof(SpawnSystem), "Awake", nameof(GameHooks.SpawnSystemAwake));
-                Postfix(typeof(Skills), "GetSkillDef", nameof(GameHooks.GetSkillDef));
+                Postfix(typeof(Skills), "Awake", nameof(GameHooks.SkillsAwake));
                 Postfix(typeof(Localization), "SetLanguage", nameof(GameHooks.SetLanguage));
                 Postfix(typeof(Player), "TakeInput", nameof(GameHooks.TakeInput));
             }

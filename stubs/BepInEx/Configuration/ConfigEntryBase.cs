@@ -58,7 +58,7 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>The comment block the .cfg file has above the value.</summary>
-        public void WriteDescription(StreamWriter writer)
+        internal void WriteDescription(StreamWriter writer)
         {
             if (!string.IsNullOrEmpty(Description.Description))
                 writer.WriteLine("## " + Description.Description.Replace("\n", "\n## "));

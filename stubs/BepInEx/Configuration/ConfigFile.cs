@@ -47,19 +47,9 @@ namespace BepInEx.Configuration
             get { lock (m_ioLock) return Entries.Keys.ToList(); }
         }
 
-        public int Count
-        {
-            get { lock (m_ioLock) return Entries.Count; }
-        }
-
         public ConfigEntryBase this[ConfigDefinition key]
         {
             get { lock (m_ioLock) return Entries[key]; }
-        }
-
-        public ConfigEntryBase this[string section, string key]
-        {
-            get { return this[new ConfigDefinition(section, key)]; }
         }
 
         public bool ContainsKey(ConfigDefinition key)

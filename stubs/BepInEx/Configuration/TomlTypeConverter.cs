@@ -41,7 +41,7 @@ namespace BepInEx.Configuration
             return Find(type) != null;
         }
 
-        public static IEnumerable<Type> GetSupportedTypes()
+        internal static IEnumerable<Type> GetSupportedTypes()
         {
             return s_converters.Keys;
         }
@@ -56,16 +56,6 @@ namespace BepInEx.Configuration
         {
             var converter = Find(valueType) ?? throw new InvalidOperationException("Cannot convert to type " + valueType.Name);
             return converter.ToValue(value, valueType);
-        }
-
-        public static T ConvertToValue<T>(string value)
-        {
-            return (T)ConvertToValue(value, typeof(T));
-        }
-
-        public static string ConvertToString<T>(T value)
-        {
-            return ConvertToString(value, typeof(T));
         }
 
         private static (Func<object, Type, string> ToText, Func<string, Type, object> ToValue)? Find(Type type)

@@ -92,6 +92,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_waterLevel = -10000f;
 
     private float m_fallTimer;
+    private float m_airTimer;
     private float m_swimTimer;
     private LODGroup m_lodGroup;
     private bool m_lodVisible = true;
@@ -441,13 +442,20 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     protected virtual void RemoveAfterDeath()
     {
-        if (m_nview != null && m_nview.IsValid())
+        RemoveFromWorld(gameObject);
+    }
+
+    /// <summary>Destroys a networked object through the scene (so its ZDO goes too), any other directly.</summary>
+    internal static void RemoveFromWorld(GameObject go)
+    {
+        ZNetView nview = go.GetComponent<ZNetView>();
+        if (nview != null && nview.IsValid() && ZNetScene.instance != null)
         {
-            m_nview.Destroy();
+            nview.Destroy();
         }
         else
         {
-            UnityEngine.Object.Destroy(gameObject);
+            UnityEngine.Object.Destroy(go);
         }
     }
 
@@ -715,9 +723,10 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_head != null ? m_head.position : GetEyePoint();
     }
 
+    /// <summary>The walking velocity plus what the body carries (jumps, pushes).</summary>
     public Vector3 GetVelocity()
     {
-        return m_body != null ? m_body.velocity : m_currentVel;
+        return m_body != null ? m_currentVel + m_body.velocity : m_currentVel;
     }
 
     public Vector3 GetLookDir()
@@ -791,7 +800,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_body.velocity = vel;
         }
-        m_currentVel = vel;
+        else
+        {
+            m_currentVel = vel;
+        }
+        m_airTimer = Mathf.Max(0.2f, 2f * vel.y / 9.81f);
         if (resetFallTimer)
         {
             m_fallTimer = 0f;
@@ -799,14 +812,23 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
+    /// <summary>On the ground unless flying, swimming, attached or in the air after a jump; a body on the ground slows to a stop.</summary>
     public void UpdateGroundContact(float dt)
     {
-        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached();
+        if (m_airTimer > 0f)
+        {
+            m_airTimer -= dt;
+        }
+        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f;
         if (grounded)
         {
             m_lastGroundTouch = 0f;
             m_fallTimer = 0f;
             m_maxAirAltitude = transform.position.y;
+            if (m_body != null)
+            {
+                m_body.velocity = m_body.velocity * Mathf.Max(0f, 1f - 10f * dt);
+            }
         }
         else
         {

@@ -25,7 +25,7 @@ public class CharacterDrop : MonoBehaviour
         m_character = GetComponent<Character>();
         if (m_character != null)
         {
-            m_character.m_onDeath = (Action)Delegate.Combine(m_character.m_onDeath, new Action(OnDeath));
+            m_character.m_onDeath += OnDeath;
         }
     }
 

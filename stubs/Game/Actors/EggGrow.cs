@@ -38,14 +38,6 @@ public class EggGrow : MonoBehaviour
         {
             character.SetTamed(true);
         }
-        ZNetView nview = GetComponent<ZNetView>();
-        if (nview != null && nview.IsValid())
-        {
-            nview.Destroy();
-        }
-        else
-        {
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        Character.RemoveFromWorld(gameObject);
     }
 }

@@ -500,15 +500,7 @@ public class Humanoid : Character
         {
             return false;
         }
-        ZNetView nview = go.GetComponent<ZNetView>();
-        if (nview != null && nview.IsValid())
-        {
-            nview.Destroy();
-        }
-        else
-        {
-            UnityEngine.Object.Destroy(go);
-        }
+        Character.RemoveFromWorld(go);
         if (autoequip && item.IsWeapon() && GetCurrentWeapon() == (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null))
         {
             EquipItem(item, true);

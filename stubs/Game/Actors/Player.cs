@@ -566,10 +566,13 @@ public class Player : Humanoid
 
     public void SetVelocity(Vector3 velocity)
     {
-        m_currentVel = velocity;
         if (m_body != null)
         {
             m_body.velocity = velocity;
+        }
+        else
+        {
+            m_currentVel = velocity;
         }
     }
 
@@ -1579,6 +1582,16 @@ public class Player : Humanoid
     public override bool IsRiding()
     {
         return m_doodadController is Sadle;
+    }
+
+    public override Ship GetStandingOnShip()
+    {
+        Ship ship = GetComponentInParent<Ship>();
+        if (ship != null)
+        {
+            return ship;
+        }
+        return this == m_localPlayer ? Ship.GetLocalShip() : null;
     }
 
     public Ship GetControlledShip()

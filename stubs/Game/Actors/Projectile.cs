@@ -112,13 +112,6 @@ public class Projectile : MonoBehaviour
 
     private void Remove()
     {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.Destroy();
-        }
-        else
-        {
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        Character.RemoveFromWorld(gameObject);
     }
 }

@@ -11,14 +11,12 @@ public class Ragdoll : MonoBehaviour
     public Renderer m_mainModel;
 
     private Rigidbody[] m_bodies = new Rigidbody[0];
-    private ZNetView m_nview;
     private List<KeyValuePair<GameObject, int>> m_drops;
     private float m_age;
     private bool m_removed;
 
     public void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         m_bodies = GetComponentsInChildren<Rigidbody>();
     }
 
@@ -89,13 +87,6 @@ public class Ragdoll : MonoBehaviour
         {
             CharacterDrop.DropItems(m_drops, pos + Vector3.up * 0.75f, 0.5f);
         }
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.Destroy();
-        }
-        else
-        {
-            UnityEngine.Object.Destroy(gameObject);
-        }
+        Character.RemoveFromWorld(gameObject);
     }
 }

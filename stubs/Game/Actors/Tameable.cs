@@ -28,7 +28,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         m_monsterAI = GetComponent<MonsterAI>();
         if (m_monsterAI != null)
         {
-            m_monsterAI.m_onConsumedItem = (Action<ItemDrop>)Delegate.Combine(m_monsterAI.m_onConsumedItem, new Action<ItemDrop>(OnConsumedItem));
+            m_monsterAI.m_onConsumedItem += OnConsumedItem;
         }
         ZDO zdo = GetZDO();
         if (zdo != null)

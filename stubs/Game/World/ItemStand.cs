@@ -27,6 +27,7 @@ public class ItemStand : MonoBehaviour
         m_visualItem.transform.SetParent(attach);
     }
 
+    [Serializable]
     public class OrientationSettings
     {
         public ItemDrop m_item;

@@ -60,6 +60,7 @@ public class Terminal : MonoBehaviour
     /// <summary>Runs a typed line: the command's name, then its arguments.</summary>
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
+        text = text.Trim();
         string[] words = text.Split(' ');
         if (words.Length == 0 || words[0].Length == 0)
         {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+[Serializable]
 public struct Vector2i : IEquatable<Vector2i>
 {
     public int x;

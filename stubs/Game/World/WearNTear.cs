@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>A building piece's health, kept in its ZDO; it is removed when the health runs out.</summary>
-public class WearNTear : MonoBehaviour
+public class WearNTear : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     public float m_healthPercentage = 1f;

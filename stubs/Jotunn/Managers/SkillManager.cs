@@ -7,7 +7,7 @@ namespace Jotunn.Managers
 {
     /// <summary>
     /// Mods' skills: each gets the SkillType of its identifier's stable hash, and its definition
-    /// joins the game's skill definitions when a Skills component wakes.
+    /// joins the skill definitions of each Skills component that wakes.
     /// </summary>
     public class SkillManager
     {
@@ -25,11 +25,14 @@ namespace Jotunn.Managers
             return type;
         }
 
-        /// <summary>The game's definition of a mod's skill; null for the game's own skills.</summary>
-        internal Skills.SkillDef GetSkillDef(Skills.SkillType type)
+        /// <summary>Adds the definitions of the mods' skills to a waking Skills component.</summary>
+        internal void AddSkillDefs(Skills skills)
         {
-            if (!CustomSkills.TryGetValue(type, out SkillConfig config)) return null;
-            return new Skills.SkillDef { m_skill = type, m_increseStep = config.IncreaseStep };
+            foreach (KeyValuePair<Skills.SkillType, SkillConfig> custom in CustomSkills)
+            {
+                if (skills.m_skills.Exists(d => d.m_skill == custom.Key)) continue;
+                skills.m_skills.Add(new Skills.SkillDef { m_skill = custom.Key, m_increseStep = custom.Value.IncreaseStep });
+            }
         }
     }
 }

@@ -12,11 +12,6 @@ namespace UnityEngine
         public int m_size;
         public string[] m_fontNames = new string[0];
 
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-        {
-            return CreateDynamicFontFromOSFont(new string[] { fontname }, size);
-        }
-
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
         {
             Font f = new Font();

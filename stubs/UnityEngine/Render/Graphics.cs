@@ -8,13 +8,8 @@ namespace UnityEngine
     /// <summary>Blits copy pixels between textures; drawing draws nothing.</summary>
     public class Graphics : Object
     {
+        /// <summary>Copies (resampled) the source pixels into dest.</summary>
         public static void Blit(Texture source, RenderTexture dest)
-        {
-            Blit(source, dest, (Material)null);
-        }
-
-        /// <summary>Copies (resampled) the source pixels into dest; the material's shader is not run.</summary>
-        public static void Blit(Texture source, RenderTexture dest, Material mat)
         {
             if (dest == null) return;
             Color[] src = source != null ? source.ReadablePixels() : null;

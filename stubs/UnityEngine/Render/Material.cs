@@ -146,7 +146,7 @@ namespace UnityEngine
             SetColor(Shader.PropertyToID(name), value);
         }
 
-        public void SetColor(int nameID, Color value)
+        private void SetColor(int nameID, Color value)
         {
             Put(nameID, ShaderPropertyType.Color, new Vector4(value.r, value.g, value.b, value.a));
         }
@@ -156,30 +156,15 @@ namespace UnityEngine
             return GetColor(Shader.PropertyToID(name));
         }
 
-        public Color GetColor(int nameID)
+        private Color GetColor(int nameID)
         {
             Vector4 v = Value(nameID);
             return new Color(v.x, v.y, v.z, v.w);
         }
 
-        public void SetVector(string name, Vector4 value)
-        {
-            SetVector(Shader.PropertyToID(name), value);
-        }
-
-        public void SetVector(int nameID, Vector4 value)
-        {
-            Put(nameID, ShaderPropertyType.Vector, value);
-        }
-
         public Vector4 GetVector(string name)
         {
             return Value(Shader.PropertyToID(name));
-        }
-
-        public Vector4 GetVector(int nameID)
-        {
-            return Value(nameID);
         }
 
         public void SetFloat(string name, float value)
@@ -207,19 +192,9 @@ namespace UnityEngine
             SetFloat(name, value);
         }
 
-        public void SetInt(int nameID, int value)
-        {
-            SetFloat(nameID, value);
-        }
-
         public int GetInt(string name)
         {
             return (int)GetFloat(name);
-        }
-
-        public int GetInt(int nameID)
-        {
-            return (int)GetFloat(nameID);
         }
 
         public void SetFloatArray(string name, float[] values)
@@ -227,17 +202,12 @@ namespace UnityEngine
             m_arrays[Shader.PropertyToID(name)] = values != null ? (float[])values.Clone() : new float[0];
         }
 
-        public void SetFloatArray(string name, List<float> values)
-        {
-            SetFloatArray(name, values != null ? values.ToArray() : null);
-        }
-
         public void SetTexture(string name, Texture value)
         {
             SetTexture(Shader.PropertyToID(name), value);
         }
 
-        public void SetTexture(int nameID, Texture value)
+        private void SetTexture(int nameID, Texture value)
         {
             m_textures[nameID] = value;
             if (m_shader != null) m_shader.Declare(Shader.IDToName(nameID), ShaderPropertyType.Texture, new Vector4(0f, 0f, 0f, 0f));
@@ -280,7 +250,7 @@ namespace UnityEngine
             m_scaleOffsets[Shader.PropertyToID(name)] = new Vector4(so.x, so.y, value.x, value.y);
         }
 
-        public Vector2 GetTextureOffset(string name)
+        private Vector2 GetTextureOffset(string name)
         {
             Vector4 so = ScaleOffset(name);
             return new Vector2(so.z, so.w);

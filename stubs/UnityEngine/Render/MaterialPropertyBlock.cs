@@ -51,7 +51,7 @@ namespace UnityEngine
             return GetColor(Shader.PropertyToID(name));
         }
 
-        public Color GetColor(int nameID)
+        private Color GetColor(int nameID)
         {
             Vector4 v;
             m_values.TryGetValue(nameID, out v);
@@ -63,7 +63,7 @@ namespace UnityEngine
             return HasColor(Shader.PropertyToID(name));
         }
 
-        public bool HasColor(int nameID)
+        private bool HasColor(int nameID)
         {
             return m_colors.Contains(nameID);
         }
@@ -84,7 +84,7 @@ namespace UnityEngine
             return GetFloat(Shader.PropertyToID(name));
         }
 
-        public float GetFloat(int nameID)
+        private float GetFloat(int nameID)
         {
             Vector4 v;
             m_values.TryGetValue(nameID, out v);
@@ -96,7 +96,7 @@ namespace UnityEngine
             return HasFloat(Shader.PropertyToID(name));
         }
 
-        public bool HasFloat(int nameID)
+        private bool HasFloat(int nameID)
         {
             return m_floats.Contains(nameID);
         }

@@ -203,11 +203,6 @@ namespace UnityEngine
             m_vertices = inVertices != null ? inVertices.ToArray() : new Vector3[0];
         }
 
-        public void SetVertices(Vector3[] inVertices)
-        {
-            vertices = inVertices;
-        }
-
         public void GetVertices(List<Vector3> vertices)
         {
             vertices.Clear();
@@ -217,11 +212,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals)
         {
             m_normals = inNormals != null ? inNormals.ToArray() : new Vector3[0];
-        }
-
-        public void SetNormals(Vector3[] inNormals)
-        {
-            normals = inNormals;
         }
 
         public void GetNormals(List<Vector3> normals)
@@ -235,19 +225,9 @@ namespace UnityEngine
             m_colors = inColors != null ? inColors.ToArray() : new Color[0];
         }
 
-        public void SetColors(Color[] inColors)
-        {
-            colors = inColors;
-        }
-
         public void SetColors(List<Color32> inColors)
         {
             colors32 = inColors != null ? inColors.ToArray() : null;
-        }
-
-        public void SetColors(Color32[] inColors)
-        {
-            colors32 = inColors;
         }
 
         public void SetUVs(int channel, List<Vector2> uvs)
@@ -260,18 +240,7 @@ namespace UnityEngine
             SetUV2(channel, uvs);
         }
 
-        public void SetUVs(int channel, List<Vector3> uvs)
-        {
-            Vector4[] r = null;
-            if (uvs != null)
-            {
-                r = new Vector4[uvs.Count];
-                for (int i = 0; i < r.Length; i++) r[i] = new Vector4(uvs[i].x, uvs[i].y, uvs[i].z, 0f);
-            }
-            SetUVChannel(channel, r, 3);
-        }
-
-        public void SetUVs(int channel, List<Vector4> uvs)
+        internal void SetUVs(int channel, List<Vector4> uvs)
         {
             SetUVChannel(channel, uvs != null ? uvs.ToArray() : null, 4);
         }
@@ -282,15 +251,7 @@ namespace UnityEngine
             uvs.AddRange(GetUV2(channel));
         }
 
-        public void GetUVs(int channel, List<Vector3> uvs)
-        {
-            uvs.Clear();
-            Vector4[] c = m_uvs[channel];
-            if (c == null) return;
-            foreach (Vector4 v in c) uvs.Add(new Vector3(v.x, v.y, v.z));
-        }
-
-        public void GetUVs(int channel, List<Vector4> uvs)
+        internal void GetUVs(int channel, List<Vector4> uvs)
         {
             uvs.Clear();
             if (m_uvs[channel] != null) uvs.AddRange(m_uvs[channel]);
@@ -325,37 +286,22 @@ namespace UnityEngine
 
         public void SetTriangles(int[] triangles, int submesh)
         {
-            SetTriangles(triangles, submesh, true, 0);
+            SetIndices(triangles, MeshTopology.Triangles, submesh, true);
         }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
         {
-            SetTriangles(triangles, submesh, calculateBounds, 0);
-        }
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex)
-        {
-            int[] idx = triangles != null ? (int[])triangles.Clone() : new int[0];
-            if (baseVertex != 0)
-            {
-                for (int i = 0; i < idx.Length; i++) idx[i] += baseVertex;
-            }
-            SetIndices(idx, MeshTopology.Triangles, submesh, calculateBounds);
+            SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         }
 
         public void SetTriangles(List<int> triangles, int submesh)
         {
-            SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, true, 0);
+            SetIndices(triangles != null ? triangles.ToArray() : null, MeshTopology.Triangles, submesh, true);
         }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds)
         {
-            SetTriangles(triangles != null ? triangles.ToArray() : null, submesh, calculateBounds, 0);
-        }
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
-        {
-            SetIndices(indices, topology, submesh, true);
+            SetIndices(triangles != null ? triangles.ToArray() : null, MeshTopology.Triangles, submesh, calculateBounds);
         }
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
@@ -383,12 +329,6 @@ namespace UnityEngine
         {
             SubMesh s = GetSub(submesh);
             return s.topology == MeshTopology.Triangles ? (int[])s.indices.Clone() : new int[0];
-        }
-
-        public void GetTriangles(List<int> triangles, int submesh)
-        {
-            triangles.Clear();
-            triangles.AddRange(GetTriangles(submesh));
         }
 
         public int[] GetIndices(int submesh)

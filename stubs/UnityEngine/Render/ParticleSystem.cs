@@ -112,13 +112,8 @@ namespace UnityEngine
 
         public void Play()
         {
-            Play(true);
-        }
-
-        public void Play(bool withChildren)
-        {
             m_playing = true;
-            if (withChildren) ForChildren(p => p.Play(false));
+            ForChildren(p => p.m_playing = true);
         }
 
         public void Pause()
@@ -131,11 +126,6 @@ namespace UnityEngine
             Stop(true, ParticleSystemStopBehavior.StopEmitting);
         }
 
-        public void Stop(bool withChildren)
-        {
-            Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
-        }
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             m_playing = false;
@@ -146,11 +136,6 @@ namespace UnityEngine
         public void Emit(int count)
         {
             m_particleCount = Math.Max(0, Math.Min(m_values.maxParticles, m_particleCount + count));
-        }
-
-        public bool IsAlive()
-        {
-            return IsAlive(true);
         }
 
         public bool IsAlive(bool withChildren)

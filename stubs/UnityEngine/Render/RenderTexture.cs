@@ -16,7 +16,6 @@ namespace UnityEngine
         public int antiAliasing = 1;
         public bool useMipMap;
         public TextureDimension dimension;
-        private bool m_created;
 
         public RenderTexture(int width, int height, int depth)
             : this(width, height, depth, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default)
@@ -28,7 +27,7 @@ namespace UnityEngine
         {
         }
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+        private RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
             m_width = width;
             m_height = height;
@@ -53,19 +52,12 @@ namespace UnityEngine
 
         public bool Create()
         {
-            m_created = true;
             ReadablePixels();
             return true;
         }
 
-        public bool IsCreated()
-        {
-            return m_created;
-        }
-
         public void Release()
         {
-            m_created = false;
             m_pixels = null;
         }
 
@@ -76,30 +68,14 @@ namespace UnityEngine
             return m_pixels;
         }
 
-        public static RenderTexture GetTemporary(int width, int height)
-        {
-            return GetTemporary(width, height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 1);
-        }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
-        {
-            return GetTemporary(width, height, depthBuffer, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Default, 1);
-        }
-
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
-            return GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default, 1);
+            return GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
         {
-            return GetTemporary(width, height, depthBuffer, format, readWrite, 1);
-        }
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing)
-        {
             RenderTexture rt = new RenderTexture(width, height, depthBuffer, format, readWrite);
-            rt.antiAliasing = antiAliasing;
             rt.name = "TempBuffer " + width + "x" + height;
             rt.Create();
             return rt;

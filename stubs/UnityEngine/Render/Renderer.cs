@@ -107,20 +107,10 @@ namespace UnityEngine
             m_block.CopyFrom(properties);
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
-        {
-            SetPropertyBlock(properties);
-        }
-
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             if (m_block == null) dest.Clear();
             else dest.CopyFrom(m_block);
-        }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
-        {
-            GetPropertyBlock(dest);
         }
 
         /// <summary>Bounds in the renderer's own space (settable on skinned renderers).</summary>

@@ -53,11 +53,6 @@ namespace UnityEngine
             return isKinematic || 0.5f * (linearVelocity.sqrMagnitude + angularVelocity.sqrMagnitude) < sleepThreshold;
         }
 
-        public void AddForce(Vector3 force)
-        {
-            AddForce(force, ForceMode.Force);
-        }
-
         /// <summary>Changes the velocity as one physics step of the force would.</summary>
         public void AddForce(Vector3 force, ForceMode mode)
         {

@@ -10,7 +10,6 @@ namespace UnityEngine
         public Texture2D texture;
         public Rect rect;
         public Rect textureRect;
-        public Vector2 pivot;
         public float pixelsPerUnit = 100f;
         public Vector4 border;
 
@@ -31,7 +30,6 @@ namespace UnityEngine
             s.texture = texture;
             s.rect = rect;
             s.textureRect = rect;
-            s.pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height);
             s.pixelsPerUnit = pixelsPerUnit;
             s.border = border;
             return s;

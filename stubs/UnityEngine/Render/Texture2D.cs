@@ -130,11 +130,6 @@ namespace UnityEngine
             return m_pixels[Wrap(y, m_height, rep) * m_width + Wrap(x, m_width, rep)];
         }
 
-        public Color GetPixel(int x, int y, int mipLevel)
-        {
-            return GetPixel(x, y);
-        }
-
         public Color GetPixelBilinear(float u, float v)
         {
             CheckReadable();
@@ -147,33 +142,12 @@ namespace UnityEngine
             return (Color[])m_pixels.Clone();
         }
 
-        public Color[] GetPixels(int miplevel)
-        {
-            return GetPixels();
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            Color[] r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-            {
-                Array.Copy(m_pixels, (y + j) * m_width + x, r, j * blockWidth, blockWidth);
-            }
-            return r;
-        }
-
         public Color32[] GetPixels32()
         {
             CheckReadable();
             Color32[] r = new Color32[m_pixels.Length];
             for (int i = 0; i < r.Length; i++) r[i] = m_pixels[i];
             return r;
-        }
-
-        public Color32[] GetPixels32(int miplevel)
-        {
-            return GetPixels32();
         }
 
         public void SetPixel(int x, int y, Color color)
@@ -183,22 +157,12 @@ namespace UnityEngine
             m_pixels[y * m_width + x] = Store(color);
         }
 
-        public void SetPixel(int x, int y, Color color, int mipLevel)
-        {
-            if (mipLevel == 0) SetPixel(x, y, color);
-        }
-
         public void SetPixels(Color[] colors)
         {
             SetPixels(0, 0, m_width, m_height, colors);
         }
 
-        public void SetPixels(Color[] colors, int miplevel)
-        {
-            if (miplevel == 0) SetPixels(colors);
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        private void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
             CheckReadable();
             if (colors == null || colors.Length < blockWidth * blockHeight)
@@ -214,22 +178,12 @@ namespace UnityEngine
             }
         }
 
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel)
-        {
-            if (miplevel == 0) SetPixels(x, y, blockWidth, blockHeight, colors);
-        }
-
         public void SetPixels32(Color32[] colors)
         {
             SetPixels32(0, 0, m_width, m_height, colors);
         }
 
-        public void SetPixels32(Color32[] colors, int miplevel)
-        {
-            if (miplevel == 0) SetPixels32(colors);
-        }
-
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
+        private void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
             CheckReadable();
             if (colors == null || colors.Length < blockWidth * blockHeight)
@@ -331,11 +285,6 @@ namespace UnityEngine
             }
         }
 
-        public byte[] EncodeToJPG()
-        {
-            return EncodeToJPG(75);
-        }
-
         public byte[] EncodeToJPG(int quality)
         {
             byte[] rows = TopDown(false);
@@ -348,11 +297,6 @@ namespace UnityEngine
 
         /// <summary>Decodes a PNG or JPG into this texture, which takes the image's size (RGBA32, or RGB24 without alpha).</summary>
         public bool LoadImage(byte[] data)
-        {
-            return LoadImage(data, false);
-        }
-
-        public bool LoadImage(byte[] data, bool markNonReadable)
         {
             if (data == null || data.Length == 0) return false;
             StbImageSharp.ImageResult img;
@@ -378,7 +322,7 @@ namespace UnityEngine
                     m_pixels[y * m_width + x] = new Color32(img.Data[o], img.Data[o + 1], img.Data[o + 2], alpha ? img.Data[o + 3] : (byte)255);
                 }
             }
-            m_readable = !markNonReadable;
+            m_readable = true;
             return true;
         }
 
