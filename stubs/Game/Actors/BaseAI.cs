@@ -61,6 +61,8 @@ public class BaseAI : MonoBehaviour
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
+            m_spawnPoint = zdo.GetVec3("spawnpoint", m_spawnPoint);
+            zdo.Set("spawnpoint", m_spawnPoint);
             m_alerted = zdo.GetBool("alert", false);
             m_huntPlayer = zdo.GetBool("huntplayer", false);
             m_patrol = zdo.GetBool("patrol", false);

@@ -93,6 +93,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     private float m_fallTimer;
     private float m_airTimer;
+    private WaterVolume m_waterVolume;
+    protected float m_tarLevel = -10000f;
     private float m_swimTimer;
     private LODGroup m_lodGroup;
     private bool m_lodVisible = true;
@@ -166,6 +168,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_seman.Update(dt);
         }
+        UpdateWater();
         UpdateGroundContact(dt);
         UpdateGroundTilt(dt);
         UpdateMotion(dt);
@@ -930,6 +933,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         {
             m_flyingNow = false;
         }
+    }
+
+    /// <summary>Reads the water surface at the character from the world.</summary>
+    private void UpdateWater()
+    {
+        m_waterLevel = Floating.GetWaterLevel(transform.position, ref m_waterVolume);
+        m_liquidLevel = Mathf.Max(m_waterLevel, m_tarLevel);
     }
 
     public virtual float GetLiquidLevel()

@@ -615,8 +615,14 @@ public class Humanoid : Character
         return false;
     }
 
+    /// <summary>The player's roll grows with skill; a creature's factor is the one stored with it.</summary>
     public float GetRandomSkillFactor(Skills.SkillType skill)
     {
+        if (!IsPlayer())
+        {
+            ZDO zdo = GetZDO();
+            return zdo != null ? zdo.GetFloat("RandomSkillFactor", 1f) : 1f;
+        }
         float f = GetSkillFactor(skill);
         return UnityEngine.Random.Range(Mathf.Lerp(0.4f, 1f, f), Mathf.Lerp(0.6f, 1f, f));
     }

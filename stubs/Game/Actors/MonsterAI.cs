@@ -48,6 +48,11 @@ public class MonsterAI : BaseAI
             return false;
         }
         m_timeSinceHurt += dt;
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            m_sleeping = zdo.GetBool("sleeping", m_sleeping);
+        }
         if (m_sleeping)
         {
             return true;
@@ -234,6 +239,12 @@ public class MonsterAI : BaseAI
     public void SetFollowTarget(GameObject go)
     {
         m_follow = go;
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            Player player = go != null ? go.GetComponent<Player>() : null;
+            zdo.Set("follow", player != null ? player.GetPlayerName() : "");
+        }
     }
 
     // ---- fighting ----

@@ -340,6 +340,11 @@ public class Player : Humanoid
     {
         float target = IsCrouching() ? 0.5f : 1f;
         m_stealthFactor = Mathf.MoveTowards(m_stealthFactor, target, dt);
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            zdo.Set("Stealth", m_stealthFactor);
+        }
     }
 
     public void UpdateDodge(float dt)
@@ -1639,9 +1644,18 @@ public class Player : Humanoid
     {
     }
 
+    /// <summary>The surface of the water (or tar) the player stands in; the deeper of them counts as the liquid.</summary>
     public void SetLiquidLevel(float level, LiquidType type, Component liquidObj)
     {
-        m_liquidLevel = level;
+        if (type == LiquidType.Water || type == LiquidType.All)
+        {
+            m_waterLevel = level;
+        }
+        if (type == LiquidType.Tar || type == LiquidType.All)
+        {
+            m_tarLevel = level;
+        }
+        m_liquidLevel = Mathf.Max(m_waterLevel, m_tarLevel);
     }
 
     // ---- saving ----

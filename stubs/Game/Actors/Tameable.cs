@@ -15,7 +15,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     private Character m_character;
     private MonsterAI m_monsterAI;
-    private float m_lastFed = float.MinValue;
+    private long m_lastFed;
     private float m_tameTimeLeft = -1f;
     private float m_updateTimer;
     private bool m_haveSaddle;
@@ -33,17 +33,20 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         ZDO zdo = GetZDO();
         if (zdo != null)
         {
-            m_haveSaddle = zdo.GetBool("HaveSaddle", false);
             m_name = zdo.GetString("TamedName", "");
         }
         if (m_saddle != null)
         {
-            m_saddle.gameObject.SetActive(m_haveSaddle);
+            m_saddle.gameObject.SetActive(HaveSaddleSet());
         }
     }
 
     public void Update()
     {
+        if (m_saddle != null && m_saddle.gameObject.activeSelf != HaveSaddleSet())
+        {
+            m_saddle.gameObject.SetActive(HaveSaddleSet());
+        }
         m_updateTimer += Time.deltaTime;
         if (m_updateTimer >= 3f)
         {
@@ -57,6 +60,34 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
     }
 
+    private static DateTime Now()
+    {
+        return ZNet.instance != null ? ZNet.instance.GetTime() : DateTime.Now;
+    }
+
+    private float GetTameTimeLeft()
+    {
+        ZDO zdo = GetZDO();
+        float left = zdo != null ? zdo.GetFloat("TameTimeLeft", m_tameTimeLeft) : m_tameTimeLeft;
+        return left < 0f ? m_tamingTime : left;
+    }
+
+    private void SetTameTimeLeft(float left)
+    {
+        m_tameTimeLeft = left;
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            zdo.Set("TameTimeLeft", left);
+        }
+    }
+
+    private bool HaveSaddleSet()
+    {
+        ZDO zdo = GetZDO();
+        return zdo != null ? zdo.GetBool("HaveSaddle", m_haveSaddle) : m_haveSaddle;
+    }
+
     /// <summary>Brings a fed, calm creature closer to tame; it is tamed when the time runs out.</summary>
     public void TamingUpdate()
     {
@@ -64,12 +95,9 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         {
             return;
         }
-        if (m_tameTimeLeft < 0f)
-        {
-            m_tameTimeLeft = m_tamingTime;
-        }
-        m_tameTimeLeft -= 3f;
-        if (m_tameTimeLeft <= 0f)
+        float left = GetTameTimeLeft() - 3f;
+        SetTameTimeLeft(left);
+        if (left <= 0f)
         {
             Tame();
         }
@@ -82,7 +110,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
             return;
         }
         m_character.SetTamed(true);
-        m_tameTimeLeft = 0f;
+        SetTameTimeLeft(0f);
         if (m_monsterAI != null)
         {
             m_monsterAI.SetAlerted(false);
@@ -101,12 +129,19 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     public bool IsHungry()
     {
-        return Time.time - m_lastFed > m_fedDuration;
+        ZDO zdo = GetZDO();
+        long lastFed = zdo != null ? zdo.GetLong("TameLastFeeding", m_lastFed) : m_lastFed;
+        return (Now() - new DateTime(lastFed)).TotalSeconds > m_fedDuration;
     }
 
     public void ResetFeedingTimer()
     {
-        m_lastFed = Time.time;
+        m_lastFed = Now().Ticks;
+        ZDO zdo = GetZDO();
+        if (zdo != null)
+        {
+            zdo.Set("TameLastFeeding", m_lastFed);
+        }
     }
 
     public void OnConsumedItem(ItemDrop item)
@@ -120,7 +155,7 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
 
     public bool HaveSaddle()
     {
-        return m_saddle != null && m_haveSaddle;
+        return m_saddle != null && HaveSaddleSet();
     }
 
     public void SetSaddle(bool enabled)

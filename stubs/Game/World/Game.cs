@@ -1,7 +1,6 @@
 // Stand-in for the game, written for this plug-in: Game.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 
 /// <summary>The running game. Its Awake makes the world's singletons that are not there yet (zones, environment,
@@ -49,6 +48,7 @@ public class Game : MonoBehaviour
         AddSingleton<AudioMan>(AudioMan.instance);
         AddSingleton<MusicMan>(MusicMan.instance);
         AddSingleton<GameCamera>(GameCamera.instance);
+        AddSingleton<RandEventSystem>(RandEventSystem.instance);
     }
 
     private void AddSingleton<T>(T existing) where T : Component
@@ -88,18 +88,8 @@ public class Game : MonoBehaviour
         Player player = go.AddComponent<Player>();
         Player.m_localPlayer = player;
         m_playerProfile.SetHomePoint(spawnPoint);
-        MethodInfo onSpawned = typeof(Player).GetMethod("OnSpawned", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        if (onSpawned != null)
-        {
-            ParameterInfo[] parameters = onSpawned.GetParameters();
-            var args = new object[parameters.Length];
-            for (int i = 0; i < parameters.Length; i++)
-            {
-                Type type = parameters[i].ParameterType;
-                args[i] = parameters[i].HasDefaultValue ? parameters[i].DefaultValue : type.IsValueType ? Activator.CreateInstance(type) : null;
-            }
-            onSpawned.Invoke(player, args);
-        }
+        player.SetPlayerID(ZNet.GetUID(), m_playerProfile.GetName());
+        player.OnSpawned(false);
         return player;
     }
 
