@@ -14,6 +14,9 @@ namespace FairyRace;
 /// </summary>
 public static class BossLevelTable
 {
+    /// <summary>What an entry is: the MilestoneKind values in their order, and Visit for a place reached.</summary>
+    public enum EntryKind { Boss, Item, Dungeon, Event, Visit }
+
     public struct Entry
     {
         public readonly BossKey Key;
@@ -21,7 +24,7 @@ public static class BossLevelTable
         public readonly string[] PrefabNames;
         public readonly int LevelGain;
         public readonly string CustomDataKey;
-        public readonly MilestoneKind Kind;
+        public readonly EntryKind Kind;
         /// <summary>Display name; the key's name when none is given.</summary>
         public readonly string Label;
 
@@ -32,7 +35,7 @@ public static class BossLevelTable
             PrefabNames = prefabNames;
             LevelGain = levelGain;
             CustomDataKey = customDataKey;
-            Kind = kind;
+            Kind = (EntryKind)kind;
             // When no label is given, the enum name ("Moder") serves as the label.
             Label = label ?? key.ToString();
         }

@@ -65,6 +65,7 @@ namespace FairyRace
         /// Turned is listed after the standard conditions.
         /// </summary>
         Turned,
+        Weakened,
     }
 
     public enum BossKey
@@ -107,9 +108,12 @@ namespace FairyRace
         TeleportationCircle, TreeStride, HoldMonster, Cloudkill, InsectPlague, Telekinesis, Disintegrate, GlobeOfInvulnerability, WindWalk, WordOfRecall, HeroesFeast, TrueSeeing, BladeBarrier, Harm, FindThePath,
         CircleOfDeath, WildClaws, FireStorm, FingerOfDeath, DelayedBlastFireball, PrismaticSpray, Regenerate, ReverseGravity, WallOfIce, Sunburst, IncendiaryCloud, Earthquake, Feeblemind, PowerWordStun, ControlWeather,
         MeteorSwarm, PowerWordKill, MassHeal, StormOfVengeance, TimeStop, Wish, Identify, FindGreaterSteed, PlaneShift, Gate,
+        Reincarnate, Resurrection, TrueResurrection, TruePolymorph, Simulacrum, ProjectImage, WaterWalk, Symbol, Shapechange, Forcecage,
+        Clone, AntimagicField, Teleport, SpiderClimb, PrismaticWall, MirageArcane, Maze, HolyAura, Foresight, Etherealness,
+        DominateMonster, DivineWord, Demiplane, MinorWeb, MagicDetection, WarCaster, Acidic,
     }
 
-    public enum SigKind { Cone, Cloud, Spray, Gaze, Wail, Lightning }
+    public enum SigKind { Cone, Cloud, Spray, Gaze, Wail, Lightning, Meteor, Poison }
 
     /// <summary>
     /// Off is 0, so the default is no colourblind filter.

@@ -57,6 +57,12 @@ namespace FairyRace
             Amount = 2,
         }
 
+        /// <summary>Category buckets (indices into CategoryNames) named where a caller needs one.</summary>
+        public static class Cat
+        {
+            public const int Other = 8;
+        }
+
         /// <summary>
         /// Suspends an inventory's change callback for a batch of edits and fires it once on
         /// Dispose. Nested batches fire once: the inner one captures the already-cleared null, so
@@ -1212,7 +1218,7 @@ namespace FairyRace
         /// <summary>
         /// Raw count of an inventory, bypassing any counting hook.
         /// </summary>
-        internal static int RawCount(Inventory inv, string name, int quality, bool matchWorldLevel)
+        internal static int RawCount(Inventory inv, string name, int quality = -1, bool matchWorldLevel = false)
         {
             int sum = 0;
             foreach (var item in inv.GetAllItems())
@@ -1227,7 +1233,7 @@ namespace FairyRace
             return sum;
         }
 
-        internal static int RawCount(BagBox bag, string name, int quality, bool matchWorldLevel)
+        internal static int RawCount(BagBox bag, string name, int quality = -1, bool matchWorldLevel = false)
         {
             return bag != null ? bag.RawCount(name, quality, matchWorldLevel) : 0;
         }

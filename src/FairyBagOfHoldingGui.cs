@@ -744,7 +744,7 @@ namespace FairyRace
                 // Example: prim 3, quality 2, variant 0, type 1, total 10 gives 3<<49 | 253<<41 |
                 // 0x8000<<25 | 1<<23 | 0x7FFFF5.
                 keys[i] = ((long)prim[rows[i].Prefab] << 49)
-                    | ((long)(255 - Math.Min(255, rows[i].Key.Quality)) << 41)
+                    | ((long)(255 - Math.Min(255, (int)rows[i].Key.Quality)) << 41)
                     | ((long)(rows[i].Key.Variant + 0x8000) << 25)
                     | ((long)rows[i].Type << 23)
                     | (0x7FFFFF - c);

@@ -52,6 +52,8 @@ namespace FairyRace {
             public string Kind;     // "Small beast (Shapechanger)"
             public string Trophy;   // harvest item, if any
             public float  CrV;
+            // The first word of Kind ("Medium" when there is none).
+            public string Size => string.IsNullOrEmpty(Kind) ? "Medium" : Kind.Split(' ')[0];
         }
 
         static readonly SummonOption[] VanillaBeasts = {
@@ -258,9 +260,9 @@ namespace FairyRace {
 
         static readonly Dictionary<string, Character.Faction> s_prefabFaction = new Dictionary<string, Character.Faction>();
 
-        public static void Remove(Character c, bool flash = true) {
+        public static void Remove(Character c, bool vanish = true) {
             if (c == null || c.m_nview == null || !c.m_nview.IsValid()) return;
-            if (flash) FairySpellFx.Flash(c.GetCenterPoint(), new Color(0.7f, 0.85f, 1f), 4f, 0.6f);
+            if (vanish) FairySpellFx.Flash(c.GetCenterPoint(), new Color(0.7f, 0.85f, 1f), 4f, 0.6f);
             // Ownership is claimed first so the networked destroy is issued by the owner.
             if (!c.m_nview.IsOwner()) c.m_nview.ClaimOwnership();
             c.m_nview.Destroy();

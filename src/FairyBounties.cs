@@ -244,7 +244,7 @@ namespace FairyRace
             // Both sources are counted, so a gather bounty can be ready while the main inventory
             // holds fewer items.
             int n = FairyBagOfHolding.RawCount(p.GetInventory(), token);
-            Inventory bag = FairyBagOfHolding.Bag;
+            BagBox bag = FairyBagOfHolding.Bag;
             if (bag != null) n += FairyBagOfHolding.RawCount(bag, token);
             return n;
         }

@@ -283,7 +283,7 @@ namespace FairyRace
 
         // Bucket rows into groups in a fixed display order, sorted by label within a group.
         // Groups not in the order go last.
-        private static void LdSortGroups(List<LdRow> rows, string[] groupOrder)
+        private static void LdSortGroups(List<LdRow> rows, params string[] groupOrder)
         {
             // Copies the order so the caller's array is untouched. Groups not in it are appended
             // in first-seen order.

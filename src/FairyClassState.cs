@@ -60,8 +60,8 @@ namespace FairyRace
             if (target == null) { _player.Message(MessageHud.MessageType.Center, FefLoc.L("$fairy_class_bardic_no_target")); return; }
             if (!TrySpendClassAbility(ref _bardicSpent, 20f, "BardicInspiration")) return;
             int die = FefBardicDie.DieFor(FefPhbGates.Lvl(_player, "Bard"));
-            // A Skald of level 3 or higher gives the die with blanketAll set.
-            FefBardicDie.Give(target, die, blanketAll: FefSubclassLadder.At(_player, "Skald", 3));
+            // A Skald of level 3 or higher gives the die as a combat die.
+            FefBardicDie.Give(target, die, combat: FefSubclassLadder.At(_player, "Skald", 3));
             _player.Message(MessageHud.MessageType.Center, FefLoc.F("Bardic Inspiration: {0} gets a d{1}.", target.GetPlayerName(), die));
         }
 

@@ -19,6 +19,8 @@ namespace FairyRace
         public static readonly int FeatherFall = StringExtensionMethods.GetStableHashCode("SE_FairyRingFeatherFall");
         public static readonly int Elvenkind = StringExtensionMethods.GetStableHashCode("SE_FairyCloakElvenkind");
         public static readonly int Inspired = StringExtensionMethods.GetStableHashCode("SE_FairyInspired");
+        public static readonly int LordlyMight = StringExtensionMethods.GetStableHashCode("SE_FairyLordlyMight");
+        public static readonly int RodWard = StringExtensionMethods.GetStableHashCode("SE_FairyRodWard");
 
         private static readonly System.Collections.Generic.Dictionary<int, StatusEffect> s_templates =
             new System.Collections.Generic.Dictionary<int, StatusEffect>();
@@ -102,6 +104,13 @@ namespace FairyRace
                         s.m_stealthModifier = -0.30f;
                         s.m_noiseModifier = -0.30f;
                     }));
+                Add(Stats("SE_FairyLordlyMight", "Lordly Might", "The rod's surge of might: +25% damage.", 60f, null,
+                    s =>
+                    {
+                        s.m_modifyAttackSkill = Skills.SkillType.All;
+                        s.m_damageModifier = 1.25f;
+                    }));
+                Add(Ward("SE_FairyRodWard", "Rod of Absorption", "A ward soaks up the next 100 damage.", 30f));
             }
             catch (System.Exception e)
             {
@@ -124,6 +133,19 @@ namespace FairyRace
             // A null icon leaves the effect without a sprite rather than looking one up.
             if (icon != null) se.m_icon = FairyEmbeddedIcons.GetSprite(icon);
             setup(se);
+            return se;
+        }
+
+        /// <summary>
+        /// A shield effect with its timing set, for wards that soak up damage.
+        /// </summary>
+        private static SE_Shield Ward(string id, string name, string tooltip, float ttl)
+        {
+            var se = ScriptableObject.CreateInstance<SE_Shield>();
+            se.name = id;
+            se.m_name = name;
+            se.m_tooltip = tooltip;
+            se.m_ttl = ttl;
             return se;
         }
 

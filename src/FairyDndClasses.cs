@@ -65,7 +65,7 @@ namespace FairyRace
                 }
                 case "Monk":
                 {
-                    if (state.StunningStrikeOn && FifthEd.TrySpendResource(attacker, "Ki", 1, showEmpty: true))
+                    if (state.StunningStrikeOn && FifthEd.TrySpendResource(attacker, "Ki", 1))
                     {
                         hit.m_damage.m_blunt += 15f;
                         hit.m_pushForce = 200f;

@@ -335,7 +335,7 @@ public class FairyFeatState : MonoBehaviour
     // Feat actions
     // ------------------------------------------------------------------ //
 
-    private void DoFeatAction(FeatAction a)
+    internal void DoFeatAction(FeatAction a)
     {
         // Begin may refuse the action (stamina gate); End runs in finally so a throwing action
         // still closes the bracket.

@@ -154,7 +154,7 @@ namespace FairyRace
             bool mistlands = Heightmap.FindBiome(at) == Heightmap.Biome.Mistlands;
             // Half or more cover above the eye point counts as roofed.
             bool roofed = FefRaceTraits.CoverAt(p.GetEyePoint()) >= 0.5f;
-            bool darkSky = FefRaceTraits.SkyDarkness(at, real: true) > 0.5f;
+            bool darkSky = FefRaceTraits.SkyDarkness(at, countAmbient: true) > 0.5f;
             return SunlightApplies(daylight, interior, roofed, mistlands, darkSky);
         }
 

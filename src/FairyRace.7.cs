@@ -43,7 +43,7 @@ namespace FairyRace
             CD.Set(p, "fef_runes", seen.Length == 0 ? key : seen + "," + key);
             // The language bonus is 1 if the player knows either Dwarvish or Giant, never 2 for
             // both.
-            if (!FefSkills.Check(p, Skill.MagicLore, 12, "Rune lore", out var line,
+            if (!FefSkills.Check(p, Skill.Arcana, 12, "Rune lore", out var line,
                 FefLanguages.Knows(p, "Dwarvish") || FefLanguages.Knows(p, "Giant") ? 1 : 0))
                 p.Message(MessageHud.MessageType.TopLeft, FefLoc.L("The old runes mean little to you (" + line + ")."));
             else if (FefDm.HasInspiration(p))

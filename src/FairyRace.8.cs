@@ -112,7 +112,7 @@ namespace FairyRace
             var f = go.AddComponent<FadingLight>(); f.Life = life; f.Peak = intensity; f.StartRange = startRange; f.EndRange = endRange;
         }
 
-        public static void Flash(Vector3 pos, Color c, float range, float life)
+        public static void Flash(Vector3 pos, Color c, float range = 3f, float life = 0.6f)
         {
             SpawnLight(pos, c, range, range * 1.3f, 4f, life);
         }

@@ -12,13 +12,13 @@ namespace FairyRace {
         public readonly string DescriptionToken;
 
         public FairySpellDef(FairyAbility id, string token, bool isCantrip, int requiredLevel,
-                             string iconName, string descriptionToken) {
+                             string icon, string description) {
             Id = id;
             DisplayNameToken = token;
             IsCantrip = isCantrip;
             RequiredLevel = requiredLevel;
-            IconName = iconName;
-            DescriptionToken = descriptionToken;
+            IconName = icon;
+            DescriptionToken = description;
         }
     }
 }

@@ -347,7 +347,7 @@ namespace FairyRace
             // later OnGUI draw.
             GUI.matrix = saved;
         }
-        private static string CrLabel(SummonOption o)
+        private static string CrLabel(FefSummons.SummonOption o)
         {
             return "CR " + o.Cr;
         }
@@ -390,7 +390,7 @@ namespace FairyRace
             // If the channel cannot start, the conjure runs at once, so the pick is never lost.
             if (instant || !FefConjureCast.Begin(_player, a, what, done)) done();
         }
-        private void OpenConjureTable(FairyAbility a, string title, List<SummonOption> options, int baseLevel, int doubleAt)
+        private void OpenConjureTable(FairyAbility a, string title, List<FefSummons.SummonOption> options, int baseLevel, int doubleAt)
         {
             // These flags are read when the picker opens, not when a pick is made, so the state at
             // cast time decides. The slot is spent only after the channel ends.
@@ -418,7 +418,7 @@ namespace FairyRace
                     }),
                 }).ToList(), null);
         }
-        private static string CountForLabel(SummonOption o)
+        private static string CountForLabel(FefSummons.SummonOption o)
         {
             return FefSummons.CountForCr(o.CrV).ToString();
         }

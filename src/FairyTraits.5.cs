@@ -129,7 +129,7 @@ namespace FairyRace
             // Meter text is 30% of the slot height, clamped to 14..40 px. A 70 px slot gives 21
             // px.
             int fontPx = Mathf.Clamp(Mathf.RoundToInt(slotPx * 0.3f), 14, 40);
-            string visible = FifthEd.SlotSummary(_player, forHud: true);
+            string visible = FifthEd.SlotSummary(_player, compact: true);
             string resources = FifthEd.ResourceSummary(_player);
             // A three-space separator is added only between non-empty parts, so a lone part never
             // starts with spaces.
@@ -413,7 +413,7 @@ namespace FairyRace
         private bool CheckSpellUnlocked(FairyAbility ability, string displayName)
         {
             if (SpellAccess.Knows(_player, ability)) return true;
-            int level = SpellAccess.UnlockLevel(_player, ability, fairyEnlargeMayBorrow: false);
+            int level = SpellAccess.UnlockLevel(_player, ability);
             _player.Message(MessageHud.MessageType.Center,
                 level == int.MaxValue
                     ? FefLoc.L(displayName + " isn't available to your race or class.")
@@ -525,7 +525,7 @@ namespace FairyRace
             return best;
         }
 
-        private Character FindNearestInCone(float range, float coneDegrees, bool includePlayers)
+        private Character FindNearestInCone(float range, float coneDegrees, bool includePlayers = false)
         {
             Vector3 origin = _player.GetEyePoint();
             Vector3 lookDir = _player.GetLookDir();
@@ -631,7 +631,7 @@ namespace FairyRace
         /// The single gate + cooldown start for enrolled cantrips. False = gated;
         /// during a free cast it neither gates nor starts the cooldown.
         /// </summary>
-        private bool TryStartCantripCooldown(FairyAbility ability, float cooldown)
+        internal bool TryStartCantripCooldown(FairyAbility ability, float cooldown)
         {
             // A free cast neither checks the wait nor starts one, so an existing cooldown stays as
             // it was.

@@ -402,7 +402,7 @@ namespace FairyRace
 
         /// <summary>Central name-keyed cast dispatch.
         /// Items call this through CastFromItem; the picker goes through CastSelectedSpell.</summary>
-        private void CastByAbility(FairyAbility ability)
+        internal void CastByAbility(FairyAbility ability)
         {
             if (WildShapeBlocksCasting(_player)) return;
             switch (ability)

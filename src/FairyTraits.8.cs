@@ -406,7 +406,7 @@ namespace FairyRace
         /// Returns shape, range, radius and cone angle. Data-driven definitions take precedence,
         /// and the table below is used only for spells without one.
         /// </summary>
-        public static (TargetShape, float, float, float) Targeting(FairyAbility a)
+        public static (TargetShape shape, float range, float radius, float cone) Targeting(FairyAbility a)
         {
             if (FefSpellData.TryGet(a, out FefSpell def)) return (def.Shape, def.Range, def.Radius, def.Cone);
             switch (a)
@@ -442,7 +442,7 @@ namespace FairyRace
                 default: return (TargetShape.Self, 0, 0, 0);
             }
         }
-        public (TargetShape, List<Character>, Vector3) TargetingFor(FairyAbility a, out float range, out float radius)
+        public (TargetShape Shape, List<Character> Targets, Vector3 Point) TargetingFor(FairyAbility a, out float range, out float radius)
         {
             (TargetShape shape, float r, float rad, float cone) = Targeting(a);
             range = r; radius = rad;

@@ -694,12 +694,12 @@ public partial class FairyTraits : MonoBehaviour
 
     private void Bolt(float dmgSpeed, float lifetime, Color tint, HitData.DamageTypes dmg, string sprite,
         Action<Character> onHit = null, float push = 0f, float stagger = 1f,
-        Vector3? dirOverride = null, Vector3? originOverride = null, Action<Vector3> onLand = null)
+        Vector3? direction = null, Vector3? fireFrom = null, Action<Vector3> onLand = null)
     {
-        Vector3 dir = dirOverride ?? _player.GetLookDir();
+        Vector3 dir = direction ?? _player.GetLookDir();
         // Spawns two metres ahead of the eye unless an origin is given, so the bolt clears the
         // caster.
-        FairySpellProjectile projectile = FairySpellProjectile.Spawn(originOverride ?? _player.GetEyePoint() + dir * 2f, dir,
+        FairySpellProjectile projectile = FairySpellProjectile.Spawn(fireFrom ?? _player.GetEyePoint() + dir * 2f, dir,
             dmgSpeed, lifetime, 0.35f, 0.3f, tint, dmg, _player, onHit, push, stagger, sprite);
         if (projectile != null && onLand != null)
             projectile.OnLand = onLand;

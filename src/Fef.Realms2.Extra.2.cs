@@ -4,7 +4,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
-using static FairyRace.Fef;
 
 namespace FairyRace
 {
@@ -88,7 +87,7 @@ namespace FairyRace
             // Cleared before the revive is sent, so each saved point revives only once.
             CD.Set(p, Key, null);
             if (Vessel != null) { UnityEngine.Object.Destroy(Vessel); Vessel = null; }
-            FefRevive.Send(new FefRevive.Fallen { Name = p.GetPlayerName(), Pos = at.Value, SecondsAgo = 0 }, "Clone", p);
+            FefRevive.Send(new FefRevive.Fallen { Name = p.GetPlayerName(), Pos = at.Value, SecondsAgo = 0 }, "Clone", p, null);
             Woke++;
             return true;
         }

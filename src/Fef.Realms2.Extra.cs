@@ -2,7 +2,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using System;
 using UnityEngine;
-using static FairyRace.Fef;
 
 namespace FairyRace
 {

@@ -238,7 +238,7 @@ namespace FairyRace
         static float s_lastSpawn = -9999f, s_lastTime = -9999f;
 
         /// <summary>One parsed API response.</summary>
-        public class Turn { public string Error; public System.Collections.Generic.Dictionary<string, object> Usage; public string Stop = "", Text = ""; public System.Collections.Generic.List<object> Content = new System.Collections.Generic.List<object>(), ToolUses = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>(); }
+        public class Turn { public string Error; public System.Collections.Generic.Dictionary<string, object> Usage; public string Stop = "", Text = ""; public System.Collections.Generic.List<object> Content = new System.Collections.Generic.List<object>(); public System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> ToolUses = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>(); }
 
         /// <summary>Set when the conversation can't be continued; the next exchange starts a fresh one.</summary>
         static bool s_broken;

@@ -140,7 +140,7 @@ namespace FairyRace
                 roll.Add(0.09f * Mathf.Sin(t * Mathf.PI * 0.5f) * t
                     - (t > 0.8f ? (0.026f - hh[i]) * 0.8f : 0f));
             }
-            BladeB(m, sec.ToArray(), hh.ToArray(), ew.ToArray(), Steel, 8, roll: roll.ToArray());
+            BladeB(m, sec.ToArray(), hh.ToArray(), ew.ToArray(), Steel, 8, zc: roll.ToArray());
             var hone = new List<Vector3>();
             // Samples 1 to 13 (t 0.0625 to 0.8125) keep the hone off the ricasso and out of most
             // of the tip falloff. It sits 0.0015 inside the edge.

@@ -97,7 +97,7 @@ namespace FairyRace
                 m.Path(new[] { V3(0, 0.030f, 0), V3(0, 0.050f, s * 0.070f), V3(0, 0.100f, s * 0.100f) },
                     u => 0.011f * (1f - 0.7f * u), Brass, 8, true);
             // the blade: a long canted curved scimitar
-            Blade(m, 0.035f, 0.82f, 0.036f, 0.058f, 0.008f, steel, zc: -0.20f, inlay: false);
+            Blade(m, 0.035f, 0.82f, 0.036f, 0.058f, 0.008f, steel, curve: -0.20f, fuller: false);
             // an ice vent up the blade, inlay-style
             List<Vector3> vent = new List<Vector3>();
             for (int i = 0; i <= 8; i++)

@@ -182,8 +182,8 @@ namespace FairyRace
         private static float SunHw(float y) { return Mathf.Lerp(.056f, .040f, Mathf.Clamp01((y - .1f) / .78f)) * .5f; }
         private static void SunBlade(GearMesh m)
         {
-            var gold = new GearMat(new Color(1f, .82f, .30f), .05f, .20f, .1f, null), gl = new GearMat(new Color(1f, .86f, .40f), .05f, .20f, .12f, null);
-            var gem = GearMat.Shine(new Color(1f, .66f, .16f), .7f), tip = new GearMat(new Color(1f, .60f, .14f), 0, .3f, .35f, null);
+            GearMat gold = new GearMat(new Color(1f, .82f, .30f), .05f, .20f, .1f, null), gl = new GearMat(new Color(1f, .86f, .40f), .05f, .20f, .12f, null);
+            GearMat gem = GearMat.Shine(new Color(1f, .66f, .16f), .7f), tip = new GearMat(new Color(1f, .60f, .14f), 0, .3f, .35f, null);
             Grip(m, -.1f, .02f, .0068f, Leather(.30f, .12f, .06f), gold);
             m.Torus(V3(0, -.098f, 0), Vector3.up, .0175f, .0045f, gl, 14, 5);
             Vector3 c = V3(0, .05f, 0);

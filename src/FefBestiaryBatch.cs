@@ -151,7 +151,7 @@ namespace FairyRace
         public static void RegisterRpcs()
         {
             if (ZRoutedRpc.instance == null) return;
-            try { ZRoutedRpc.instance.Register<long>(RpcUnicorn, OnRpcUnicorn); }
+            try { ZRoutedRpc.instance.Register(RpcUnicorn, OnRpcUnicorn); }
             catch (ArgumentException) { }   // already registered
         }
 

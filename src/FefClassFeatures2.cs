@@ -115,7 +115,7 @@ namespace FairyRace
             // The spend comes last in the && chain, so a use is taken only when the level, the
             // class level and the pick all match.
             if (spellLevel == 3 && At(p, "Wizard", 20) && Picks(p, SignatureKey).Contains(a)
-                && FifthEd.TrySpendResource(p, "SignatureSpells", 1, spend: true)) { castLevel = 3; return true; }
+                && FifthEd.TrySpendResource(p, "SignatureSpells", 1)) { castLevel = 3; return true; }
             return false;
         }
 

@@ -70,7 +70,7 @@ Imp height=0.75 skin=0.85,0.22,0.16 haircolor=0.08,0.04,0.04 legs=ArmorRagsLegs 
 
         public static string DevPath
         {
-            get { return FefCfg.DevFile("fiends.txt"); }
+            get { return FefCfg.DevFile("fiends.txt", null); }
         }
 
         static readonly HashSet<string> Tokens = new HashSet<string>();

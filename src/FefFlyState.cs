@@ -33,6 +33,29 @@ namespace FairyRace
         public int Waiting;
         public bool Planning;
         public int Plans, Takeoffs, Landings, Replans, Bumps, Directs, GaveUps;
+        /// <summary>
+        /// A marker every metre of the flight and, at the same index, whether a floor is close
+        /// under it; the way back when there is nowhere to come down.
+        /// </summary>
+        public readonly List<Vector3> Trail = new List<Vector3>();
+        public readonly List<bool> TrailFloor = new List<bool>();
+        public bool Retreating;
+        public int RetreatWp, Retreats, RetreatTries;
+        public float RetreatUntil;
+        /// <summary>
+        /// -1 while nothing is in the way; otherwise when the current block began.
+        /// </summary>
+        public float BlockedAt = -1f;
+        public int Waits;
+
+        /// <summary>
+        /// A new flight lays a new trail, and may go back along it twice again.
+        /// </summary>
+        public void ResetTrail()
+        {
+            Trail.Clear(); TrailFloor.Clear();
+            Retreating = false; RetreatWp = 0; RetreatTries = 0;
+        }
 
         /// <summary>
         /// Drops the plan but keeps Flying and the counters, so a replan doesn't reset the
@@ -45,7 +68,7 @@ namespace FairyRace
         }
         public void ResetCounters()
         {
-            Plans = Takeoffs = Landings = Replans = Bumps = Directs = GaveUps = 0;
+            Plans = Takeoffs = Landings = Replans = Bumps = Directs = GaveUps = Retreats = Waits = 0;
             AirTime = 0f; HighestY = float.MinValue;
         }
     }

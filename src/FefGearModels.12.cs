@@ -246,16 +246,16 @@ namespace FairyRace
 
         // Chain: a loop round the neck that dips at the front to the pendant. With a surface it
         // follows the measured chest section and is kept above and in front of the skin.
-        static void Chain(GearMesh m, float k, float front, float drop, Vector3 pend, GearMat mat, float r, GearBody b = null)
+        internal static void Chain(GearMesh m, float k, float front, float drop, Vector3 pend, GearMat mat, float r, GearBody b = null, bool follow = true)
         {
             var pts = new List<Vector3>();
             const int n = 40;
             float rx = 0.072f * k, rz = 0.058f * k;
             var axis = Vector3.zero;
             var chestHere = b != null ? b.Chest() : Matrix4x4.identity;
-            // Without a body or surface the chain uses a fixed 72 × 58 mm ellipse centred on the
-            // bone.
-            bool curve = b != null && b.HasSurf
+            // Without a body or surface, or when not told to follow it, the chain uses a fixed
+            // 72 × 58 mm ellipse centred on the bone.
+            bool curve = follow && b != null && b.HasSurf
                 && b.Section(chestHere, 0.045f * k, 0.015f * k, 0.13f * k, out axis, out rx, out rz);
             if (curve)
             {

@@ -72,6 +72,20 @@ namespace FairyRace
                 }
             }
 
+            // The head's section at height y, padded: the circlet row, the measured skull, or the
+            // head ellipsoid.
+            void WrapHeight(float y, float pad, out Vector3 c, out float rx, out float rz)
+            {
+                if (crow) { c = new Vector3(hc.x, y, hc.z); rx = circ.Rx / 1000f; rz = circ.Rz / 1000f; }
+                else if (fit && b.Section(head, y, WrapBand * k, 0.25f * k, out c, out rx, out rz, new Vector3(hc.x, y, hc.z)))
+                { rx = rx * seatScale + pad; rz = rz * seatScale + pad; c.y = y; }
+                else
+                {
+                    float f = Mathf.Sqrt(Mathf.Max(0.05f, 1f - Mathf.Pow((y - hc.y) / ey, 2f)));
+                    c = new Vector3(hc.x, y, hc.z); rx = ex * f + pad; rz = ez * f + pad;
+                }
+            }
+
             // Helm ids build their own mesh and return here, so the switch below never sees them.
             if (FefArmoryModels.IsHelm(id))
             {
@@ -90,7 +104,7 @@ namespace FairyRace
                 case "HeadbandIntellect":
                 {
                     float base_ = hc.y + 0.30f * ey;
-                    b.WrapHeight(base_, 0.006f * k, out Vector3 bc, out float bxs, out float bzs);
+                    WrapHeight(base_, 0.006f * k, out Vector3 bc, out float bxs, out float bzs);
                     GearMat metal = GearMat.Metal_(GearMat.Gold, 0.65f);
                     GearMat stripe = new GearMat(new Color(0.16f, 0.22f, 0.55f), 0f, 0.10f, 0f, "weave");
                     m.Torus(bc, Vector3.right * bxs, Vector3.forward * bzs, 0.0045f * k, stripe, sides: 40, rings: 6, tension: 4.6f);
@@ -103,7 +117,7 @@ namespace FairyRace
                     {
                         new Vector2(0f, 0.016f), new Vector2(0.013f, 0f), new Vector2(0f, -0.012f), new Vector2(-0.013f, 0f)
                     };
-                    m.Plate(GearVecExt.Scale(bs, k * 2.3f), at, Vector3.right, Vector3.up, 0.006f * k, metal, thick: true);
+                    m.Plate(GearVecExt.Scale(bs, k * 2.3f), at, Vector3.right, Vector3.up, 0.006f * k, metal, bevel: true);
                     m.Gem(at + Vector3.forward * 0.004f * k, Vector3.forward, 0.017f * k,
                         GearMat.Gem(new Color(0.15f, 0.30f, 0.95f), 0.6f), 8);
                     // Two side stones at ±0.6 rad either side of the front; π/2 maps to +z.
@@ -135,7 +149,7 @@ namespace FairyRace
                         // front. The back half stays level at 0.42 ey above hc.
                         float t = Mathf.Max(0f, Mathf.Sin(ang));
                         float y = hc.y + 0.42f * ey - t * 0.16f * ey + (CircletWrap ? WrapLiftFor(b.RacePrefab, out string liftSrc) : 0f);
-                        b.WrapHeight(y, 0.005f * k, out Vector3 wc, out float bx, out float bz);
+                        WrapHeight(y, 0.005f * k, out Vector3 wc, out float bx, out float bz);
                         pts.Add(new Vector3(wc.x + Mathf.Cos(ang) * bx, y, wc.z + Mathf.Sin(ang) * bz));
                     }
                     if (!crow && CircletWrap)
@@ -189,7 +203,7 @@ namespace FairyRace
                 case "GogglesNight":
                 {
                     float base_ = hc.y - 0.04f * ey;
-                    b.WrapHeight(base_, 0.006f * k, out Vector3 bc, out float bxs, out float bzs);
+                    WrapHeight(base_, 0.006f * k, out Vector3 bc, out float bxs, out float bzs);
                     m.Torus(bc, Vector3.right * bxs, Vector3.forward * bzs, 0.0045f * k,
                         GearMat.Leather(new Color(0.22f, 0.14f, 0.09f)), 40, 5, Mathf.PI * 0.62f, Mathf.PI * 2.38f, 3.2f);
                     GearMat bronze = GearMat.Metal_(GearMat.Bronze, 0.6f);
@@ -244,7 +258,7 @@ namespace FairyRace
                         }
                         m.Torus(c, Vector3.forward, 0.014f * k, 0.0012f * k, goldm, 20, 4);
                         m.Cabochon(c, Vector3.forward, 0.013f * k, 0.013f * k, 0.002f * k, jade, 14);
-                        b.WrapHeight(base_ + 0.010f * k, 0.004f * k, out Vector3 wc, out float ewx, out float ewz);
+                        WrapHeight(base_ + 0.010f * k, 0.004f * k, out Vector3 wc, out float ewx, out float ewz);
                         // Temple arms end 0.05 rad short of straight sideways, at each side of the
                         // band.
                         float have = s > 0 ? 0.05f : Mathf.PI - 0.05f;
@@ -381,7 +395,7 @@ namespace FairyRace
                     // A circlet row has already placed hc at the ring, so only the unrowed case
                     // lifts it by 0.28 ey.
                     float base_ = crow ? hc.y : hc.y + 0.28f * ey;
-                    b.WrapHeight(base_, 0.006f * k, out Vector3 wc, out float bx, out float bz);
+                    WrapHeight(base_, 0.006f * k, out Vector3 wc, out float bx, out float bz);
                     GearMat bronze = GearMat.Metal_(GearMat.Bronze, 0.7f);
                     m.Torus(wc, Vector3.right * bx, Vector3.forward * bz, 0.0035f * k, bronze, tension: 3.4f);
                     for (int rr2 = 0; rr2 < 9; rr2++)
@@ -411,7 +425,7 @@ namespace FairyRace
                 {
                     GearMat thatch = GearMat.Suede(new Color(0.30f, 0.22f, 0.32f));
                     float rimY = hc.y + 0.18f * ey;
-                    b.WrapHeight(rimY, 0.006f * k, out Vector3 hrim, out float hwx, out float hwz);
+                    WrapHeight(rimY, 0.006f * k, out Vector3 hrim, out float hwx, out float hwz);
                     // A squash of hwz/hwx turns each round lathe into the head's elliptical
                     // section at the rim height.
                     m.Lathe(hrim, Vector3.up, new[] {
@@ -469,7 +483,7 @@ namespace FairyRace
                         new Vector2(-0.006f, 0f), new Vector2(0.006f, 0f), new Vector2(0.004f, -0.035f),
                         new Vector2(0f, -0.040f), new Vector2(-0.004f, -0.035f)
                     };
-                    m.Plate(GearVecExt.Scale(fbs, k), coif + Vector3.forward * (ez * cap * 1.02f + 0.002f * k), Vector3.right, Vector3.up, 0.003f * k, steel, thick: true);
+                    m.Plate(GearVecExt.Scale(fbs, k), coif + Vector3.forward * (ez * cap * 1.02f + 0.002f * k), Vector3.right, Vector3.up, 0.003f * k, steel, bevel: true);
                     m.Gem(coif + Vector3.forward * (ez * cap * 1.02f + 0.006f * k) + Vector3.up * 0.002f * k,
                         Vector3.forward, FollowCap * k, GearMat.Gem(new Color(1.00f, 0.45f, 0.10f), 1.2f), 10, 0.45f, 0.9f, 0.55f);
                     m.Torus(coif + Vector3.forward * (ez * cap * 1.02f + 0.004f * k) + Vector3.up * 0.002f * k,

@@ -32,7 +32,7 @@ namespace FairyRace
 
         public static string DevPath
         {
-            get { return FefCfg.DevFile("giants.txt"); }
+            get { return FefCfg.DevFile("giants.txt", null); }
         }
 
         public static bool Wants(string id)

@@ -167,7 +167,7 @@ namespace FairyRace
             cfg.AddRequirement(new Jotunn.Configs.RequirementConfig("LeatherScraps", 8, 0, true));
             cfg.AddRequirement(new Jotunn.Configs.RequirementConfig("Feathers", 6, 0, true));
             var custom = new Jotunn.Entities.CustomItem(SaddlePrefab, "SaddleLox", cfg);
-            FefPotionModels.ApplyExtra(custom, SaddlePrefab, colored: true);
+            FefPotionModels.ApplyExtra(custom, SaddlePrefab, newIcon: true);
             var sh = custom.ItemDrop.m_itemData.m_shared;
             sh.m_weight = 6f;
             sh.m_maxStackSize = 1;

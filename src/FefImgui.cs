@@ -539,7 +539,7 @@ namespace FairyRace
 
         // Title row with close button at the mod's standard spot (top-right).
         // Returns true when the player requested close (X button or pad).
-        public static bool FrameBegin(string title, string help, Rect rect)
+        public static bool FrameBegin(string title, string help, Rect rect = default)
         {
             FrameStyles();
             GUILayout.BeginHorizontal();

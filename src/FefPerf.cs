@@ -335,7 +335,7 @@ namespace FairyRace
             try
             {
                 // s_h must already exist, so Start creates it before calling this.
-                s_h.Patch(m, prefix: pre, postfix: post, transpiler: null, finalizer: null, ilmanipulator: null);
+                s_h.Patch(m, prefix: pre, postfix: post, transpiler: null, finalizer: null);
                 // The calibration group starts with 'c', so these calls never touch the mod
                 // totals.
                 s_stats[m] = st;

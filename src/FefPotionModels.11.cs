@@ -52,6 +52,10 @@ namespace FairyRace
             return true;
         }
 
+        /// <summary>A point on the rod's local frame, its axis along x (the grip and the staff body).</summary>
+        private static Vector3 gtz(float x, float y, float z) => new Vector3(x, y, z);
+        private static Vector3 gua(float x, float y, float z) => new Vector3(x, y, z);
+
         /// <summary>
         /// Draws the item body by id. An unknown id, including a ring id with no case here, draws
         /// nothing and returns false.

@@ -62,11 +62,11 @@ namespace FairyRace
 
             // Gemstone — large, central, table-up
             Vector3 gAnchorY = V(0f, 0.07f, 0f);
-            m.Gem(gAnchorY, Vector3.up, 0.034f, mat: teal, seg: 12,
-                  flat: 0.3f, roundPad: 0.95f, domeHt: 0.78f, shimmy: 1f);
+            m.Gem(gAnchorY, Vector3.up, 0.034f, m: teal, facets: 12,
+                  pavilion: 0.3f, table: 0.95f, crown: 0.78f, stretch: 1f);
             // The second, smaller gem is raised 0.0105 above the first on the same axis.
-            m.Gem(gAnchorY + V(0f, 0.0105f, 0f), Vector3.up, 0.0245f, mat: teal2, seg: 12,
-                  flat: 0.34f, roundPad: 0.12f, domeHt: 0.58f, shimmy: 1f);
+            m.Gem(gAnchorY + V(0f, 0.0105f, 0f), Vector3.up, 0.0245f, m: teal2, facets: 12,
+                  pavilion: 0.34f, table: 0.12f, crown: 0.58f, stretch: 1f);
 
             // Bronze prong collar — clasps the table so the gem seats up
             for (int p = 0; p < 6; p++)

@@ -73,7 +73,7 @@ namespace FairyRace
                 bl.Add(new GearMesh.Ring(new Vector3(0, yy, 0), Vector3.right * rr, Vector3.forward * rr * sz));
             }
             // The sweep runs from 0.15π to 0.85π, a 126° arc centred on 0.5π.
-            m.Loft(bl, Label, 18, capB: false, capE: false, angStart: Mathf.PI*0.15f, angSweep: Mathf.PI*0.7f);
+            m.Loft(bl, Label, 18, capStart: false, capEnd: false, arc0: Mathf.PI*0.15f, arc: Mathf.PI*0.7f);
             // faux text baselines — dark, slightly above the band
             for (int s = 0; s < 2; s++)
             {
@@ -86,7 +86,7 @@ namespace FairyRace
                     float y2 = yy - h*0.07f + h*0.14f*i, rr = Rs(y2) + 0.0024f;
                     bs.Add(new GearMesh.Ring(new Vector3(0, y2, 0), Vector3.right * rr, Vector3.forward * rr * sz));
                 }
-                m.Loft(bs, LabelInk, 18, capB: false, capE: false, angStart: Mathf.PI*0.15f, angSweep: Mathf.PI*0.7f);
+                m.Loft(bs, LabelInk, 18, capStart: false, capEnd: false, arc0: Mathf.PI*0.15f, arc: Mathf.PI*0.7f);
             }
             // small sigil — three short strokes
             for (int i = -1; i <= 1; i++)
@@ -99,7 +99,7 @@ namespace FairyRace
                     float y2 = y - h*0.16f + h*0.32f*k, rr = Rs(y2) + 0.0024f;
                     rs.Add(new GearMesh.Ring(new Vector3(0, y2, 0), Vector3.right * rr, Vector3.forward * rr * sz));
                 }
-                m.Loft(rs, LabelInk, 6, capB: false, capE: false, angStart: ang - 0.035f, angSweep: 0.07f);
+                m.Loft(rs, LabelInk, 6, capStart: false, capEnd: false, arc0: ang - 0.035f, arc: 0.07f);
             }
         }
 

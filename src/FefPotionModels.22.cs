@@ -216,7 +216,7 @@ namespace FairyRace
                         rp.Add(new GearMesh.Ring(R(t) + aw * (w * 0.5f),
                           aq, bk, 0f));
                     }
-                    m.Loft(rp, mat, ringSteps: 8, cap0: true, cap1: true);
+                    m.Loft(rp, mat, seg: 8, capStart: true, capEnd: true);
                 }
             }
             // barbs: fine tubes from the rachis out to each vane edge
@@ -363,7 +363,7 @@ namespace FairyRace
                 m.Revolve(Vector3.zero, t => Mathf.Max(0.0004f,
                   R * Mathf.Pow(Mathf.Sin(Mathf.PI
                   * Mathf.Pow(t, 1f - 0.45f * s.Tear)), 0.62f)),
-                  0f, eq, seg: 48, ring: 24, mat: shell);
+                  0f, eq, seg: 48, rows: 24, m: shell);
                 // neck bead at the top of the profile
                 m.Ball(new Vector3(0f, eq * 0.985f, 0f), R * 0.16f, shell, 8);
                 // CoreR 0 means no inner core ball, as for the clear pearls.

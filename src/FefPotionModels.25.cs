@@ -326,7 +326,7 @@ namespace FairyRace
                     new Vector3(0,0,ring[i,1]),new Vector3(0,ring[i,2],0)));
             m.Loft(rs,fur,16,true,true);
             m.Ball(new Vector3(cx+0.0505f,zb+0.0062f,0),0.0055f,fur2,8);
-            var eye=new GearMat(new Color(0.85f,0.6f,0.15f),0,0.4f,0.12f), dark=fur2;
+            GearMat eye=new GearMat(new Color(0.85f,0.6f,0.15f),0,0.4f,0.12f), dark=fur2;
             foreach (float s in new[]{-1f,1f})
             {
                 m.Ball(new Vector3(cx+0.020f,zb+0.0215f,s*0.0185f),0.0034f,eye,8);
@@ -334,7 +334,7 @@ namespace FairyRace
                 // so it pokes 0.0014 beyond the eye's surface.
                 m.Ball(new Vector3(cx+0.0225f,zb+0.0228f,s*0.0198f),0.0017f,dark,6);
                 // ear: an outer fur cone with a darker inner cone
-                var rr=new Vector3(cx+0.003f,zb+0.022f,s*0.019f), ae=new Vector3(cx-0.01f,zb+0.064f,s*0.031f);
+                Vector3 rr=new Vector3(cx+0.003f,zb+0.022f,s*0.019f), ae=new Vector3(cx-0.01f,zb+0.064f,s*0.031f);
                 m.Tube(rr,ae,0.0105f,0.0006f,fur,8);
                 m.Tube(rr+new Vector3(0.004f,0.001f,s*-0.001f),ae+new Vector3(0.0035f,-0.004f,s*-0.0025f),0.0062f,0.0004f,fur2,6);
             }

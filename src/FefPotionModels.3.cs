@@ -85,10 +85,10 @@ public static partial class FefPotionModels
                 // 6 sides, cos 30° ≈ .866 of the vertex radius.
                 float face=cyl?RadiusAt(prof,.042f)+.0042f:RadiusAt(prof,.04f)*Mathf.Cos(Mathf.PI/sides)+.0015f;
                 if(cyl) LabelBand(m,.04f,.05f,WandPommel);
-                if(!cyl) m.Plate(new() { new(-.026f,-.022f),new(.026f,-.022f),new(.026f,.022f),new(-.026f,.022f)},new Vector3(0,.04f,face),Vector3.right,Vector3.up,.0015f,Label,false);
+                if(!cyl) m.Plate(new List<Vector2> { new(-.026f,-.022f),new(.026f,-.022f),new(.026f,.022f),new(-.026f,.022f)},new Vector3(0,.04f,face),Vector3.right,Vector3.up,.0015f,Label,false);
                 // Dark strip over the lower part of the label. It is offset .0012 in front of the
                 // label so the two plates don't overlap in depth.
-                if(!cyl) m.Plate(new() { new(-.026f,-.022f),new(.026f,-.022f),new(.026f,-.014f),new(-.026f,-.014f)},new Vector3(0,.04f,face+.0012f),Vector3.right,Vector3.up,.0012f,fire?new GearMat(new Color(.16f,.14f,.14f),.1f,.3f):new GearMat(symCol,0,.4f),false);
+                if(!cyl) m.Plate(new List<Vector2> { new(-.026f,-.022f),new(.026f,-.022f),new(.026f,-.014f),new(-.026f,-.014f)},new Vector3(0,.04f,face+.0012f),Vector3.right,Vector3.up,.0012f,fire?new GearMat(new Color(.16f,.14f,.14f),.1f,.3f):new GearMat(symCol,0,.4f),false);
                 m.Cabochon(new Vector3(0,.042f,face+.0015f),Vector3.forward,.0085f,.0085f,.004f,GearMat.Gem(symCol,fire?1f:.6f),12);
                 // Four embers, spaced StrapThickF78 apart along x, with every other one raised
                 // .004.

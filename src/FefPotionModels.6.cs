@@ -193,7 +193,7 @@ namespace FairyRace
         {
             var metal = GearMat.Metal_(GearMat.Gold, 0.7f);
             var onyx = GearMat.Gem(new Color(0.86f, 0.9f, 1f), 1.1f);
-            m.Lathe(Vector3.zero, Vector3.up, new() {
+            m.Lathe(Vector3.zero, Vector3.up, new List<Vector2> {
                 new(0.050f,0f),new(0.054f,0.006f),new(0.044f,0.014f),new(RingY,RingR),
                 new(RingR,RingY),new(0.018f,0.042f)
             }, metal, 16, 1f, 1f);

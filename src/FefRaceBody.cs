@@ -7,7 +7,6 @@ using UnityEngine;
 
 namespace FairyRace
 {
-    using Dmg5 = FairyRaceAbilities.Dmg5;
 
     /// <summary>
     /// Racial traits: darkvision, stonecunning, dragonborn breath, race-granted

@@ -72,7 +72,7 @@ namespace FairyRace
 							return;
 						}
 						Mesh val2 = new Mesh();
-						if (!SafeBake(val, val2, allowFast: true, "cover body"))
+						if (!SafeBake(val, val2, useScale: true, "cover body"))
 						{
 							Object.Destroy((Object)(object)val2);
 							return;
@@ -93,7 +93,7 @@ namespace FairyRace
 						foreach (SkinnedMeshRenderer item2 in list)
 						{
 							Mesh val3 = new Mesh();
-							if (!SafeBake(item2, val3, allowFast: true, "cover piece"))
+							if (!SafeBake(item2, val3, useScale: true, "cover piece"))
 							{
 								Object.Destroy((Object)(object)val3);
 								continue;
@@ -470,7 +470,7 @@ namespace FairyRace
 									if (!((float)num36 < (float)boneWeights2.Length * 0.5f))
 									{
 										Mesh val21 = new Mesh();
-										if (!SafeBake(item4, val21, allowFast: true, "cover leg piece"))
+										if (!SafeBake(item4, val21, useScale: true, "cover leg piece"))
 										{
 											Object.Destroy((Object)(object)val21);
 											continue;

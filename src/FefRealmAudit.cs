@@ -121,7 +121,7 @@ namespace FairyRace
             // ItemsOn becomes a wall, and an animal name outranks an npc name.
             if (home && who == "DressSteps") { r.Cat = "ground"; r.Sub = "cliffrock"; return; }
             if (file == "FefV136Doors") { r.Cat = "door"; return; }
-            if (file == "FefRealmFeatures") { r.Cat = "structure"; r.Sub = "setpiece"; return; }
+            if (file == "FefRealmSetPieces") { r.Cat = "structure"; r.Sub = "setpiece"; return; }
             if (file == "FefRealmBuild" && who == "Gate") { r.Cat = "portal"; return; }
             if (WallName.IsMatch(n)) { r.Cat = "wall"; return; }
             if (who == "ItemsOn") { r.Cat = "onTop"; return; }

@@ -208,7 +208,7 @@ namespace FairyRace
 
         // Floor tiles laid WITHIN w x d (never outside it) on the tile's own grid, skipping
         // the door lane so it never meets a wall.
-        public static void Floor(Transform T, float w, float d, RealmTpl t, float y, float keep, RealmRng rng)
+        public static void Floor(Transform T, float w, float d, RealmTpl t, float y, float keep = 1f, RealmRng rng = null)
         {
             if (t == null) return;
             Bounds cb = t.G;

@@ -361,7 +361,7 @@ namespace FairyRace
 
         /// <summary>True when the point lies beyond the limit from either of
         /// the two centres 4000 m north and south of the origin.</summary>
-        public static bool OddRegion(float x, float z, float margin)
+        public static bool OddRegion(float x, float z, float margin = 0f)
         {
             // The ceiling is 11880 m. With a margin of 900 m, the limit is 10980 m from either
             // centre.
@@ -534,11 +534,12 @@ namespace FairyRace
 
         static float s_plinth;
         static float s_doorStep;
-        static readonly string[] Indoors;
+        static readonly string[] Indoors = { "tavern", "longhouse", "hall", "temple", "chapel", "keep", "smithy" };
         public const float DoorLaneHalf = 0.95f;
         public const float DoorLaneOut = 2.4f;
         public const float DoorLaneIn = 0.3f;
-        static readonly HashSet<string> NotHouse;
+        static readonly HashSet<string> NotHouse = new HashSet<string> { "tent", "tent_large", "wagon", "wreck", "dock", "well", "market", "stones",
+            "monolith", "mound", "cave", "bridge", "ruin_room", "tower", "tower_small", "stable", "keep", "gatehouse" };
         public const int GroundCells = 110;
 
         static Instance s_pensFor;

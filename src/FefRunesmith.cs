@@ -44,7 +44,7 @@ namespace FairyRace
             if (int0 <= 0 || shortBy > int0) return 0;
             // The use is spent only after every check has passed, so a failed or useless attempt
             // keeps it.
-            if (!FifthEd.TrySpendResource(p, "FlashOfGenius", 1, spend: true)) return 0;
+            if (!FifthEd.TrySpendResource(p, "FlashOfGenius", 1)) return 0;
             FlashUses++;
             // A failing message must not lose a bonus that has already been paid for.
             try { ((Character)p).Message(MessageHud.MessageType.TopLeft,
@@ -108,7 +108,7 @@ namespace FairyRace
             // Only a cast armed by UseStored matches. Casting the same spell any other way is not
             // paid from the store.
             if (s_pending != a || !At(p, StoringLevel)) return false;
-            if (!FifthEd.TrySpendResource(p, "SpellStoring", 1, spend: true)) return false;
+            if (!FifthEd.TrySpendResource(p, "SpellStoring", 1)) return false;
             // Cleared at once so a second cast in the same call is not also paid from the store.
             s_pending = null;
             castLevel = spellLevel;
@@ -165,7 +165,7 @@ namespace FairyRace
             // A hit equal to current HP counts, since it drops you to exactly 0. A hit that
             // doesn't kill, or HP already at 1 or less, is left alone.
             if (dmg <= 0 || dmg < hp || hp <= 1) return false;
-            if (!FifthEd.TrySpendResource(p, "SoulOfArtifice", 1, spend: true)) return false;
+            if (!FifthEd.TrySpendResource(p, "SoulOfArtifice", 1)) return false;
             // Scales the hit by (hp - 1) / dmg. At 20 HP a 50-damage hit becomes 20 damage.
             hit.m_damage.Modify((hp - 1) / dmg);
             SoulSaves++;

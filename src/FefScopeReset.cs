@@ -353,7 +353,7 @@ namespace FairyRace
         public static int ZeroExhaustion(Player p, List<string> did)
         {
             int before = 0;
-            string raw;
+            string raw = null;
             bool any = p.m_customData != null && p.m_customData.TryGetValue("fef_exh", out raw);
             // An unparsable value reports 0, but the key is still removed. Sync runs even when no
             // key was present.

@@ -1375,7 +1375,7 @@ namespace FairyRace
                 // Bag side: confirming destroys every stack of the row ...
                 int before = FairyBagOfHolding.RawCount(bag, name, -1, false);
                 bag.AddItem(wood, 12);
-                FairyBagOfHoldingGui.AskTrash(bag.GetAllItems().First(i => i.m_shared.m_name == name), bag, -1, true);
+                FairyBagOfHoldingGui.AskTrash(bag.GetAllItems().First(i => i.m_shared.m_name == name), null, -1, true);
                 E(FairyBagOfHoldingGui.PendingTrash == name, "no confirm asked for the bag row");
                 int destroyed = FairyBagOfHoldingGui.ConfirmTrash();
                 Log("  bag: destroyed " + destroyed + " wood (had " + (before + 12) + ")");

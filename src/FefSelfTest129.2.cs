@@ -95,7 +95,7 @@ namespace FairyRace
                     // what is big here
                     var inst = FefRealm.InstanceAt(player.transform.position);
                     if (inst != null)
-                        Log("    key " + inst.Key + " anchor " + inst.Anchor.ToString("0") + (FefRealmBuild.OddRegion(inst.Anchor.x, inst.Anchor.z) ? " (Deep North / Ashlands look!)" : ""));
+                        Log("    key " + inst.Key + " anchor " + inst.Anchor.ToString("0") + (FefRealmBuild.OddRegion(inst.Anchor.x, inst.Anchor.z, 0f) ? " (Deep North / Ashlands look!)" : ""));
                     if (inst?.Root != null)
                         foreach (var r in inst.Root.GetComponentsInChildren<MeshRenderer>(true))
                         {

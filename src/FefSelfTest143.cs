@@ -110,7 +110,7 @@ namespace FairyRace
             // time back from these values.
             var dbg0 = EnvMan.instance.m_debugTimeOfDay;
             var time0 = EnvMan.instance.m_debugTime;
-            var presets0 = CD.Get(player as Character, "fef_job_presets", null);
+            var presets0 = CD.Get(player, "fef_job_presets", null);
             // A value of -1 means the resin step hasn't run yet. Cleanup relies on this to leave
             // the player's resin alone.
             var resin0 = -1;
@@ -520,7 +520,7 @@ namespace FairyRace
                     }
                 }
                 // the test keys must not leak into the character's custom data
-                CD.Set(player as Character, "fef_job_presets", presets0);
+                CD.Set(player, "fef_job_presets", presets0);
                 EnvMan.instance.m_debugTime = time0;
                 EnvMan.instance.m_debugTimeOfDay = dbg0;
             }, 1f);

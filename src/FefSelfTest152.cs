@@ -463,7 +463,7 @@ public static class FefSelfTest152
         }
 
         // builds the walls as boxes, merging straight runs; returns the number of runs
-        public int Build(Func<float, float, float, Vector3> W, float x0, float z0, float y0, float cell, float h, int westDoor, int eastDoor, HashSet<(int, int)> skip)
+        public int Build(Func<float, float, float, Vector3> W, float x0, float z0, float y0, float cell, float h, int westDoor = -1, int eastDoor = -1, HashSet<(int, int)> skip = null)
         {
             // A wall stands where the maze keeps it, unless its key (k, j) is in skip.
             bool Standing(int k, int j) => V(k, j, westDoor, eastDoor) && (skip == null || !skip.Contains((k, j)));

@@ -30,7 +30,7 @@ namespace FairyRace {
         /// concentration, so each section starts with nothing serving.
         /// </summary>
         private static void Clear(Player p) {
-            FefConjureCast.Cancel();
+            FefConjureCast.Cancel(null);
             foreach (var c in FefSummons.Mine(p))
                 FefSummons.Remove(c, false);
             var t = p.GetComponent<FairyTraits>();

@@ -255,7 +255,7 @@ public static class FefSelfTest167
 			feats.SetActive(FairyFeat.Polyglot, true);
 			foreach (Skill s in new[] { Skill.Deception, Skill.Performance, Skill.History, Skill.Arcana })
 			{
-				FefSkills.Check(player, s, -50, "selftest", out string d, adv: true);
+				FefSkills.Check(player, s, -50, "selftest", out string d);
 				Log("  " + d);
 				// Advantage shows as two rolls unless exhaustion cancels it.
 				E(d.Contains("/") || FefExhaustion.Level(player) >= 1, s + " rolled without advantage");

@@ -261,8 +261,8 @@ namespace FairyRace
                 E(FefWildSurge.UseTides(player) && FefWildSurge.TidesSpent(player), "Tides not spent");
 
                 // Tides grants advantage on the first check only; the second must report none.
-                bool first = false; FefClassFeatures.AdvantageExtra(player, player, new HitData(), ref first);
-                bool second = false; FefClassFeatures.AdvantageExtra(player, player, new HitData(), ref second);
+                bool first = false; FefClassFeatures.AdvantageExtra(player, player, new HitData(), ref first, null);
+                bool second = false; FefClassFeatures.AdvantageExtra(player, player, new HitData(), ref second, null);
                 E(first && !second, "Tides advantage: first " + first + ", second " + second);
 
                 surges0 = FefWildSurge.Surges;
@@ -343,7 +343,7 @@ namespace FairyRace
                 E(new Vector2(delta.x, delta.z).magnitude < 5 && delta.y > -0.5f && delta.y < 4,
                     "not in the room: " + delta.ToString("0.0") + " (teleporting " + player.IsTeleporting() + ")");
 
-                FefGenieVessel.Leave(player, force: true);
+                FefGenieVessel.Leave(player, tellGuests: true);
                 E(!FefGenieVessel.InVessel(player), "still marked inside");
             }, 12f);
             yield return Step("v169 Genie's Vessel: back where we stepped in", () =>
@@ -405,7 +405,7 @@ namespace FairyRace
                 foreach (ItemDrop.ItemData it in inv.GetAllItems().Where(x => FefTransmuter.IsStone(x) || FefGenieVessel.IsVessel(x)).ToList()) inv.RemoveItem(it);
                 // A normal leave, not forced, for the case where the player is still inside the
                 // room.
-                if (FefGenieVessel.InVessel(player)) FefGenieVessel.Leave(player, force: false);
+                if (FefGenieVessel.InVessel(player)) FefGenieVessel.Leave(player, tellGuests: false);
                 // Writes back every saved key, including the nulls, so keys the run added are
                 // cleared again.
                 foreach (var kv in saved) CD.Set(player, kv.Key, kv.Value);

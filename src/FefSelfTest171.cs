@@ -373,12 +373,12 @@ namespace FairyRace
                     // The rival memory is cleared so the ledger starts at zero. Otherwise the Won
                     // and Relation checks would depend on earlier play.
                     FefRealmPlus.Memory.Remove("_rival");
-                    var party = FefRival.Party(camp);
+                    List<(string Name, string Role)> party = FefRival.Party(camp);
                     Log("  " + FefRival.FactionName(camp) + ": " +
                         string.Join(", ", party.Select(x => x.Name + " (" + x.Role + ")")));
                     E(party.Count == 4 && party.Select(x => x.Name).Distinct().Count() == 4
                       && party[0].Name == FefRival.Leader(camp), "the party");
-                    E(FefRival.Party(camp).Select(x => x.Name).SequenceEqual(party.Select(x => x.Name)),
+                    E(FefRival.Party(camp).Select(x => x.Item1).SequenceEqual(party.Select(x => x.Name)),
                       "the party isn't fixed by the seed");
                     Log("  " + FefRival.Greeting(camp));
 
@@ -463,8 +463,8 @@ namespace FairyRace
                         new[] { mysA, mysB, "zz171mlair" });
                     FefRealmPlus.Campaign = camp;
                     FefRealmPlus.Memory.Remove("_mystery");
-                    var culprit = FefMystery.Culprit(camp);
-                    var list = FefMystery.Shortlist(camp);
+                    (RNpc Npc, string realm, Realm Site)? culprit = FefMystery.Culprit(camp);
+                    List<(RNpc Npc, string realm, Realm Site)> list = FefMystery.Shortlist(camp);
                     var clues = FefMystery.Clues(camp);
                     Log("  suspects: " + string.Join(", ", list.Select(x => x.Npc.Name +
                         " (" + x.Site.Name + ")")) + "; traitor " + culprit?.Npc.Name);

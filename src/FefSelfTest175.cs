@@ -315,7 +315,7 @@ namespace FairyRace
 
             yield return Step("v175 B) set up: worn gear, a pouch, equipped arrows, favorites", () =>
             {
-                Inventory rs = FairyBagOfHolding.Bag;
+                BagBox rs = FairyBagOfHolding.Bag;
                 E(rs != null, "no Bag of Holding storage");
                 bagArrows0 = InvCount(rs, arrows);
                 bagResin0 = InvCount(rs, resin);
@@ -448,7 +448,7 @@ namespace FairyRace
                     FefWornStash.SetPouch(i, -1);
                     inv.RemoveItem(i);
                 }
-                Inventory rs = FairyBagOfHolding.Bag;
+                BagBox rs = FairyBagOfHolding.Bag;
                 // Only the surplus over the starting counts is taken back out of the bag.
                 int a = InvCount(rs, arrows) - bagArrows0, r = InvCount(rs, resin) - bagResin0;
                 if (a > 0) rs.RemoveItem(Shared(arrows), a, -1, true);
@@ -491,7 +491,7 @@ namespace FairyRace
                 E(j.HasChest && j.Chest == cc.m_nview.GetZDO().m_uid, "the chest isn't its work chest (anchor)");
                 E(Vector3.Distance(j.ChestPos, at) < 0.5f, "the anchor isn't at the chest");
                 // The chest shows the companion's own store, the same Inventory object.
-                E(cc.GetInventory() == FefCompanionChest.StoreOf(h), "the chest doesn't show the companion's store");
+                E(cc.GetInventory() == FefCompanionChest.FacadeOf(h), "the chest doesn't show the companion's store");
                 // A different player id, one higher, must be refused.
                 E(cc.CheckAccess(player.GetPlayerID()) && !cc.CheckAccess(player.GetPlayerID() + 1),
                     "only the owner should get in");
@@ -555,7 +555,7 @@ namespace FairyRace
                 int drops = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
                     .Count(d => d != null && Vector3.Distance(d.transform.position, oldAt) < 4f &&
                         (d.m_itemData.m_shared.m_name == Shared("Wood") || d.m_itemData.m_shared.m_name == Shared("Flint")));
-                Inventory store = FefCompanionChest.StoreOf(h);
+                Inventory store = FefCompanionChest.FacadeOf(h);
                 Log("  chest removed: wood/flint dropped " + drops + ", the store holds wood " +
                     store.CountItems(Shared("Wood"), -1, true) + ", flint " + store.CountItems(Shared("Flint"), -1, true));
                 E(drops == 0, "removing the chest dropped its companion's items");
@@ -568,7 +568,7 @@ namespace FairyRace
                 E(cc != null, "third build failed: " + why);
                 FefCompanionChest.Open(h, player);
                 // Opening from the companion must point the bag window at the companion's store.
-                E(FairyBagOfHolding.IsOpen && FairyBagOfHolding.StoreIsCompanion && FairyBagOfHolding.Store == store,
+                E(FairyBagOfHolding.IsOpen && FairyBagOfHolding.StoreIsCompanion && FairyBagOfHolding.Store == FefCompanionChest.StoreOf(h),
                     "the bag window didn't open on the companion's chest");
                 // Deposit through the bag window goes where it points.
                 ItemDrop.ItemData stone = inv.AddItem("Stone", 12, 1, 0, 0L, "", false, false);
@@ -593,7 +593,7 @@ namespace FairyRace
             int bagWood0 = 0, bagFlint0 = 0, bagStone0 = 0;
             yield return Step("v175 C) dismissed: everything to your bag", () =>
             {
-                Inventory rs = FairyBagOfHolding.Bag;
+                BagBox rs = FairyBagOfHolding.Bag;
                 bagWood0 = InvCount(rs, "Wood");
                 bagFlint0 = InvCount(rs, "Flint");
                 bagStone0 = InvCount(rs, "Stone");
@@ -602,7 +602,7 @@ namespace FairyRace
             }, 1f);
             yield return Step("v175 C) results", () =>
             {
-                Inventory rs = FairyBagOfHolding.Bag;
+                BagBox rs = FairyBagOfHolding.Bag;
                 int dw = InvCount(rs, "Wood") - bagWood0;
                 int df = InvCount(rs, "Flint") - bagFlint0;
                 int ds = InvCount(rs, "Stone") - bagStone0;
@@ -1475,7 +1475,7 @@ namespace FairyRace
                 // Any plans still standing are cancelled last, after the companions are gone.
                 foreach (FefEarthPlan p in FefGroundwright.Mine(me).ToList()) p.Cancel();
                 if (rod != null && inv.ContainsItem(rod)) inv.RemoveItem(rod);
-                Inventory bag = FairyBagOfHolding.Bag;
+                BagBox bag = FairyBagOfHolding.Bag;
                 Log("  bag after the scope: " + bag.NrOfItems() + " stacks");
                 FefSelfTest145.ClearCourse();
                 player.TeleportTo(home + new Vector3(0f, 0.5f, 0f), Quaternion.LookRotation(Vector3.forward), true);
@@ -1586,10 +1586,10 @@ namespace FairyRace
         private static void Dismiss(FefHireling h)
         {
             if (h == null) return;
-            Inventory store = FefCompanionChest.StoreOf(h);
+            BagBox store = FefCompanionChest.StoreOf(h);
             // The store is emptied before Quit, so a dismissal's move into the bag has nothing to
             // carry.
-            if (store != null && store.NrOfItems() > 0) { store.RemoveAll(); store.Changed(false, false); }
+            if (store != null && store.NrOfItems() > 0) { store.RemoveAll(); }
             h.Quit("selftest");
         }
 
@@ -1608,6 +1608,8 @@ namespace FairyRace
             // -1 for a missing inventory, which fails any equality check against a real count.
             return inv != null ? FairyBagOfHolding.RawCount(inv, Shared(prefab), -1, false) : -1;
         }
+
+        private static int InvCount(BagBox bag, string prefab) { return bag != null ? bag.RawCount(Shared(prefab), -1, false) : -1; }
 
         private static void Place(Player p, Vector3 at)
         {

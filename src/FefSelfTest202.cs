@@ -66,7 +66,7 @@ namespace FairyRace
                 }
                 // Quantity -1 with no origin and no start distance is the full top-up pass; each
                 // kind must then reach its m_quantity.
-                var result = FefShrines.Retrofit(quantity: -1, from: null, startDistance: 0f, ignoreLoaded: false);
+                var result = FefShrines.Retrofit(add: -1, near: null, radius: 0f, generatedOnly: false);
                 Log("  " + result);
                 foreach (var n in FefShrines.Names)
                 {
@@ -94,8 +94,8 @@ namespace FairyRace
                     for (int i = 0; i < FefShrines.Names.Length; i++)
                         FefShrines.Location(FefShrines.Names[i]).m_minDistanceFromSimilar = 0f;
 
-                    var lines = FefShrines.Retrofit(quantity: 1, from: player.transform.position,
-                        startDistance: 400f, ignoreLoaded: true);
+                    var lines = FefShrines.Retrofit(add: 1, near: player.transform.position,
+                        radius: 400f, generatedOnly: true);
                     Log("  " + lines);
                 }
                 finally

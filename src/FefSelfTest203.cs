@@ -36,18 +36,18 @@ namespace FairyRace
 
             Vector3 the(float x, float y, float z) => new Vector3(O.x + x, Y0 + y, O.z + z);
             Inventory Bag() => h.Hum.GetInventory();
-            Inventory Store() => FefCompanionChest.StoreOf(h);
+            BagBox Store() => FefCompanionChest.StoreOf(h);
 
             // Puts the materials for the given number of batches into her chest, using the
             // recipe's per-batch amounts.
             void Stock(int batches)
             {
-                Inventory store = Store();
+                BagBox store = Store();
                 foreach (Piece.Requirement r in recipe.m_resources)
                 {
                     if (r == null || r.m_resItem == null) continue;
                     int amount = r.GetAmount(1) * batches;
-                    store.AddItem(r.m_resItem.gameObject.name, amount, 1, 0, 0, "", new Vector2i(-1, -1), false, false, false);
+                    store.AddItem(r.m_resItem.gameObject, amount);
                 }
             }
 

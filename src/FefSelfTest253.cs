@@ -74,8 +74,8 @@ namespace FairyRace
             // A finished race body returns early, so no tusk kit length is recorded for this race.
             if (RaceModel.Wears(race, vis.m_modelIndex))
             {
-                FefRaceModelBody body = player.GetComponent<FefRaceModelBody>();
-                E(body != null && body.Shown, race + ": the race body is not swapped in: " + RaceModel.Problem);
+                FefRaceModelBody rb = player.GetComponent<FefRaceModelBody>();
+                E(rb != null && rb.Shown, race + ": the race body is not swapped in: " + RaceModel.Problem);
                 Transform mesh = player.GetComponentsInChildren<Transform>(true)
                     .FirstOrDefault(t => t.name == "FEF_" + race + "Body");
                 E(mesh != null, race + ": no FEF_" + race + "Body child");

@@ -1265,7 +1265,8 @@ namespace FairyRace
                 {
                     var gm = FefPotionModels.Potion(id, Color.gray);
                     if (gm == null || gm.Empty) { problems.Add(id + ": empty"); continue; }
-                    foreach (var f in gm.Floaters(1f, 1f, out var floaters, id)) problems.Add(id + ": floating part " + f.Part + " gap " + f.GapMm.ToString("F1") + " mm");
+                    string floaters;
+                    foreach (var f in gm.Floaters(1f, 1f, out floaters, id)) problems.Add(id + ": floating part " + f.Part + " gap " + f.GapMm.ToString("F1") + " mm");
                     var mesh = gm.Build("pc2c_" + id);
                     int t = PC2CTris(mesh);
                     var sz = mesh.bounds.size;

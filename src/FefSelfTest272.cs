@@ -725,7 +725,7 @@ namespace FairyRace
                     }
                     Log("  " + genOf.Count + " generated, " + Baseline.Length + " baseline, "
                         + RaceDefs.All.Count(d => Pending.Contains(d.Id))
-                        + " pending of " + RaceDefs.All.Length + " races");
+                        + " pending of " + RaceDefs.All.Count() + " races");
                     E(bad.Count == 0, string.Join("; ", bad.ToArray()));
                     return;
                 }, 0.1f);

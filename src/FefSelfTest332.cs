@@ -9,7 +9,6 @@ using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-using FairyRace.Torrabex.Rendering;
 namespace FairyRace
 {
     /// <summary>Live checks for the shipped Chimera model. Photos for look checks go

@@ -758,7 +758,7 @@ namespace FairyRace
             Vector3 cloneHome = Vector3.zero;
             specs.Add(new Spec {
                 Name = "Clone", Ability = FairyAbility.Clone, Retry = false,
-                Before = (p, c) => { cloneHome = p.transform.position; CD.Set<string>(p, "fef_clone", null); },
+                Before = (p, c) => { cloneHome = p.transform.position; CD.Set(p, "fef_clone", null); },
                 Judge = (p, c) =>
                 {
                     if (FefClone.Position(p) == null || FefClone.Vessel == null) return null;
@@ -771,7 +771,7 @@ namespace FairyRace
                     return took && FefClone.Woke == woke0 + 1 && FefRevive.LastResult != null && FefRevive.LastResult.Contains("Clone") && FefClone.Position(p) == null
                         ? "vessel grown; on death the player is sent back through the revive call ('" + FefRevive.LastResult + "'), vessel used up" : null;
                 },
-                After = (p, c) => { CD.Set<string>(p, "fef_clone", null); p.TeleportTo(cloneHome, p.transform.rotation, false); },
+                After = (p, c) => { CD.Set(p, "fef_clone", null); p.TeleportTo(cloneHome, p.transform.rotation, false); },
                 Why = (p, c) => "pos=" + FefClone.Position(p) + " vessel=" + (FefClone.Vessel != null) + " raw=" + CD.Get(p, "fef_clone", "-") + " last=" + FefRevive.LastResult
             });
             specs.Add(new Spec {

@@ -102,7 +102,7 @@ namespace FairyRace
             yield return Step("photo weather: 4 s later the running env is Clear and no rain/precipitation particle system emits", () =>
             {
                 var names = new System.Collections.Generic.List<string>();
-                FefDevLoop.PrecipitationSystems(loopOnly: false, names);
+                FefDevLoop.PrecipitationSystems(stop: false, names);
                 Log("after: env " + FefDevLoop.CurrentEnvName() + ", emitting precipitation systems " + FefDevLoop.ActivePrecipitation()
                     + " [" + string.Join(", ", names.ToArray()) + "]");
                 E(FefDevLoop.CurrentEnvName() == "Clear", "env is " + FefDevLoop.CurrentEnvName());

@@ -37,7 +37,7 @@ namespace FairyRace
             ref float worst, ref string name, ref int n)
         {
             if (looks == null) return;
-            foreach (var att in looks.AttachedParts())
+            foreach ((string name, Transform bone, Transform part, bool fixedAnchor) att in looks.AttachedParts())
             {
                 if (!att.fixedAnchor) continue;
                 Vector3 bo;
@@ -67,7 +67,7 @@ namespace FairyRace
               .Append(" flyClipsInScene=").Append(UnityEngine.Object.FindObjectsOfType<FefFolkFlyClips>().Length)
               .Append(" looksInScene=").Append(UnityEngine.Object.FindObjectsOfType<FairyRaceLooks>().Length);
             if (looks != null)
-                foreach (var att in looks.AttachedParts())
+                foreach ((string name, Transform bone, Transform part, bool fixedAnchor) att in looks.AttachedParts())
                 {
                     Vector3 bo;
                     sb.Append("\n    ").Append(att.name)
@@ -164,7 +164,7 @@ namespace FairyRace
                     yield return new WaitForEndOfFrame();
                     if (looks == null) break;
                     float worst = 0f; bool any = false;
-                    foreach (var att in looks.AttachedParts()) // fixedAnchor AND the bone's always-hung kit
+                    foreach ((string name, Transform bone, Transform part, bool fixedAnchor) att in looks.AttachedParts()) // fixedAnchor AND the bone's always-hung kit
                     {
                         var o = Off(att.bone, att.part);
                         any = true;
@@ -181,7 +181,7 @@ namespace FairyRace
                 // Only fixed-anchor parts get a baseline; the other kit is used above only to
                 // decide when things have settled.
                 if (looks != null)
-                    foreach (var att in looks.AttachedParts())
+                    foreach ((string name, Transform bone, Transform part, bool fixedAnchor) att in looks.AttachedParts())
                         if (att.fixedAnchor) baseOff[att.part] = Off(att.bone, att.part);
                 Log(Describe("baseline on the ground", go, ch,
                     go != null ? go.GetComponent<FefFolkFlyClips>() : null, looks, baseOff));

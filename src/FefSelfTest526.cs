@@ -1,5 +1,4 @@
 using System.Collections;
-using FairyRace.Shared;
 
 namespace FairyRace
 {

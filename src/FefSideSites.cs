@@ -273,7 +273,7 @@ namespace FairyRace {
             switch (Kind) {
                 case "shrine": {
                     // a little blessing for a Religion check; either way the shrine is spent.
-                    bool ok = FefSkills.Check(p, Skill.Religion, 10 + Level / 2, "Prayer", out string note, notify: true);
+                    bool ok = FefSkills.Check(p, Skill.Religion, 10 + Level / 2, "Prayer", out string note, quiet: false);
                     // The shrine is spent before the roll is read, so a failed prayer also uses it
                     // up.
                     FefSideSites.SetState(Key, Index, "done", Kind);
@@ -311,7 +311,7 @@ namespace FairyRace {
                     // a cave: no exploring while whatever woke in it is still near.
                     if (s == "woke" && HostileNear(25)) return "Whatever woke in there is still about!";
                     // At Level 6 the difficulty is 13.
-                    bool ok = FefSkills.Check(p, Skill.Survival, 11 + Level / 3, "Cave", out string note, notify: true);
+                    bool ok = FefSkills.Check(p, Skill.Survival, 11 + Level / 3, "Cave", out string note, quiet: false);
                     if (!ok) {
                         // the cave wakes: an ambush is sent to the server.
                         FefSideSites.SetState(Key, Index, "woke", Kind);

@@ -326,7 +326,7 @@ public static class FefSpellData {
 
     // portals for Teleportation Circle
     public static List<(string tag, Vector3 pos)> Portals() {
-        var list = new List<(string, Vector3)>();
+        var list = new List<(string tag, Vector3 pos)>();
         if (ZDOMan.instance == null) return list;
         // All three portal prefabs are collected into one list, and untagged portals come back
         // with an empty tag.

@@ -82,16 +82,16 @@ namespace FairyRace
                 // Each buff acts as a one-shot marker: it is removed before its effects are
                 // applied, so it fires a single time.
                 FefBuffs.Remove(_player, "GreaterRestoration");
-                FefExhaustion.Add(_player, -1);
+                FefExhaustion.Add(_player, -1, "Greater Restoration");
                 foreach (var k in new[]{Cond.Charmed, Cond.Petrified}) FefCond.Remove(_player, k);
                 RemoveCurses();
-                FefInjuries.Cure(_player);
+                FefInjuries.Cure(_player, false);
                 if (FefMadness.Indefinite(_player) != null || FefMadness.LongFlaw(_player) != null)
                     FefMadness.Cure(_player);
             }
             // Regenerate: restore all lost parts and mend every injury.
             if (FefInjuries.On && FefBuffs.Has(_player, "Regenerate")
-                && FefInjuries.Get(_player).Count > 0 && FefInjuries.Cure(_player, restoreMissing: true) > 0)
+                && FefInjuries.Get(_player).Count > 0 && FefInjuries.Cure(_player, permanentToo: true) > 0)
                 _player.Message(MessageHud.MessageType.Center, FefLoc.L("Regenerate: your lost parts grow back and every injury mends."));
             // Remove Curse.
             if (FefBuffs.Has(_player, "RemoveCurse"))

@@ -304,7 +304,7 @@ namespace FairyRace
                                     // DC.
                                     if (entered && !FefSaves.SpellSave(c, Spell.Save.GetValueOrDefault(), Cond.Restrained))
                                         FefCond.Apply(c, Cond.Restrained, Until - Time.time,
-                                            saveDC: dc, saveEnds: Spell.Id == FairyAbility.Web ? Abil.STR : Abil.STR);
+                                            dc: dc, repeatSave: Spell.Id == FairyAbility.Web ? Abil.STR : Abil.STR);
                                     break;
                                 case FairyAbility.Grease:
                                     if (!FefSaves.SpellSave(c, Abil.DEX, Cond.Prone))

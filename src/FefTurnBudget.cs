@@ -13,7 +13,7 @@ namespace FairyRace
     // Creatures under the limit live in Creatures.
     public static class FefTurnBudget
     {
-        public enum Cost { Free, Action, Bonus, Reaction }
+        public enum Cost { Free, Action, Bonus, Reaction, None }   // None: nothing is charged (the caller pays its own way)
 
         public static readonly Dictionary<ZDOID, FefBudget> Creatures = new Dictionary<ZDOID, FefBudget>();
         public static FefBudget Local;   // set by `budget <player> on|reset`

@@ -360,7 +360,7 @@ namespace FairyRace
 
         /// <summary>A dim inventory slot under an item icon, with an optional two-pixel border
         /// (quality/applied cues) - the same slot the game draws under its own icons.</summary>
-        public static void DrawSlot(Rect r, System.Nullable<Color> frame)
+        public static void DrawSlot(Rect r, System.Nullable<Color> frame = null)
         {
             // Drawn only in Repaint; GUIStyle.Draw has no effect in layout or input passes.
             if (Event.current.type != EventType.Repaint) return;

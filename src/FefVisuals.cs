@@ -153,7 +153,7 @@ namespace FairyRace
 
         public static EffectList HitEffects(Dmg5 t) { Resolve(); EffectList e; return s_hitFx.TryGetValue(t, out e) ? e : null; }
 
-        public enum Pose { Bolt, Area, Heal, Buff, Summon, Touch, Throw, Divine, Beam, None }
+        public enum Pose { Bolt, Area, Heal, Buff, Summon, Touch, Throw, Divine, Beam, None, Cast, Chant, Point }
 
         public static Pose PoseFor(FairyAbility a)
         {
@@ -207,10 +207,10 @@ namespace FairyRace
         {
             switch (p)
             {
-                case Pose.Bolt: return "StaffFireball";
+                case Pose.Bolt: case Pose.Cast: return "StaffFireball";
                 case Pose.Area: return "StaffClusterbomb";
                 case Pose.Heal: return "StaffShield";
-                case Pose.Beam: return "StaffLightning";
+                case Pose.Beam: case Pose.Chant: return "StaffLightning";
                 case Pose.Buff: return "StaffShield";
                 case Pose.Summon: return "StaffSkeleton";
                 case Pose.Throw: return "BombOoze";
@@ -287,13 +287,14 @@ namespace FairyRace
             catch (Exception e) { Jotunn.Logger.LogWarning("CastPose: " + e.Message); }
         }
 
-        // 'flash' = also the colored flash. The vanilla hit effect plays
-        // whenever one was resolved for the damage type.
-        public static void Burst(Vector3 pos, Dmg5 type, float radius, bool flash = true)
+        // 'solid' = also the colored flash, in the damage type's tint unless
+        // one is given. The vanilla hit effect plays whenever one was
+        // resolved for the damage type.
+        public static void Burst(Vector3 pos, Dmg5 type, float radius = 1.5f, bool solid = true, Color? tint = null)
         {
             Resolve();
-            if (flash)
-                FairySpellFx.Flash(pos, FefDamage.Tint(type), Mathf.Max(2f, radius * 1.2f), 0.5f);
+            if (solid)
+                FairySpellFx.Flash(pos, tint ?? FefDamage.Tint(type), Mathf.Max(2f, radius * 1.2f), 0.5f);
             if (s_hitFx.TryGetValue(type, out EffectList e))
             {
                 try
@@ -402,7 +403,7 @@ namespace FairyRace
 
         // A persistent gas cloud - the actual vanilla bomb cloud (thick
         // billowing smoke), recolored per type, sized, self-destructing.
-        public static GameObject Cloud(Vector3 pos, float radius, Color col, float seconds)
+        public static GameObject Cloud(Vector3 pos, float radius, Color col, float seconds = 0f)
         {
             ResolveArea();
             try

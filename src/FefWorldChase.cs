@@ -267,8 +267,8 @@ namespace FairyRace
                 // A check fires within 4 m, once per chase.
                 if (ch.done || Vector3.Distance(me.transform.position, ch.pos) > 4f) continue;
                 m_checks[i] = (ch.pos, ch.skill, true); LastChecks++;
-                // The ledge is a Jump check at 12, the gate a Sneak check at 13.
-                bool crossed = FefSkills.Check(me, ch.skill == "ledge" ? Skill.Jump : Skill.Sneak, ch.skill == "ledge" ? 12 : 13,
+                // The ledge is an Athletics check at 12, the gate a Stealth check at 13.
+                bool crossed = FefSkills.Check(me, ch.skill == "ledge" ? Skill.Athletics : Skill.Stealth, ch.skill == "ledge" ? 12 : 13,
                     ch.skill == "ledge" ? "the ledge" : "the gate", out string report, 0, false);
                 me.Message(MessageHud.MessageType.TopLeft, FefLoc.L((ch.skill == "ledge"
                     ? "A ledge - you jump: " : "A locked gate - you vault it: ") + report));

@@ -356,7 +356,7 @@ namespace FairyRace
 
         public static void Commands()
         {
-            FefAdmin.Add("xp", "Your experience, level and how much XP kills give where you stand.", anyone: false)
+            FefAdmin.Add("xp", "Your experience, level and how much XP kills give where you stand.", admin: false)
                 .Local = a => FefAdmin.Out(Status(Player.m_localPlayer));
 
             FefAdmin.Range(FefAdmin.With(FefAdmin.Add("xp give", "DM: give XP to a player (Experience mode). fef xp give <player> <amount>.", true),

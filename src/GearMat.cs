@@ -16,10 +16,20 @@ namespace FairyRace
         public bool Plain;        // force flat untextured (ignore hint) e.g. leather trims
 
         /// <summary>
-        /// Cutout and Plain always start false and must be set afterwards.
+        /// Cutout and Plain always start false and must be set afterwards. rough (1 - smooth),
+        /// gloss (smooth), metallic (metal), emit (glow) and alpha (the tint's alpha) win when
+        /// given; crevice (a cavity shade the material template has no slot for) is not kept.
         /// </summary>
-        public GearMat(Color c, float metal = 0f, float smooth = 0.25f, float glow = 0f, string tex = null)
-        { C = c; Metal = metal; Smooth = smooth; Glow = glow; Tex = tex; Cutout = false; Plain = false; }
+        public GearMat(Color c, float metal = 0f, float smooth = 0.25f, float glow = 0f, string tex = null,
+                       float rough = -1f, float gloss = -1f, float metallic = -1f, float alpha = -1f, float emit = -1f, float crevice = 0f)
+        {
+            C = c; Metal = metal; Smooth = smooth; Glow = glow; Tex = tex; Cutout = false; Plain = false;
+            if (rough >= 0f) Smooth = 1f - rough;
+            if (gloss >= 0f) Smooth = gloss;
+            if (metallic >= 0f) Metal = metallic;
+            if (alpha >= 0f) C.a = alpha;
+            if (emit >= 0f) Glow = emit;
+        }
 
         public bool Equals(GearMat o) => C == o.C && Metal == o.Metal && Smooth == o.Smooth && Glow == o.Glow
                                       && Tex == o.Tex && Cutout == o.Cutout && Plain == o.Plain;

@@ -152,8 +152,10 @@ namespace FairyRace
         /// from 0 to 1. At least two rings are needed. Caps are only added for a full circle.
         /// </summary>
         public void Loft(IList<Ring> rings, GearMat m, int seg = 12, bool capStart = true, bool capEnd = true,
-                         float arc0 = 0f, float arc = Mathf.PI * 2f, bool invert = false, float[] tilt = null)
+                         float arc0 = 0f, float arc = Mathf.PI * 2f, bool invert = false, float[] tilt = null, float roll = 0f)
         {
+            // roll turns where the seam and the ring samples start, in radians.
+            arc0 += roll;
             // The part is recorded before the ring check, so a loft with too few rings can leave
             // an empty part. Floaters skips empty parts.
             BeginPart("Loft"); if (rings.Count < 2) return;
@@ -228,21 +230,58 @@ namespace FairyRace
             Vector3 r = Mathf.Abs(Vector3.Dot(axis, Vector3.up)) < 0.95f ? Vector3.up : Vector3.forward;
             x = Vector3.Cross(r, axis).normalized; y = Vector3.Cross(axis, x);
         }
-        public void Tube(Vector3 a, Vector3 b, float r0, float r1, GearMat m, int seg = 10, bool caps = true)
+        /// <summary>
+        /// sides is another name for seg, capped for caps; addCapStart caps the start even when
+        /// caps is off.
+        /// </summary>
+        public void Tube(Vector3 a, Vector3 b, float r0, float r1, GearMat m, int seg = 10, bool caps = true,
+                         int sides = 0, bool capped = true, bool addCapStart = false)
         {
             BeginPart("Tube");
+            if (sides > 0) seg = sides;
+            caps = caps && capped;
             Vector3 ex, ey; Frame(b - a, out ex, out ey);
-            Loft(new[] { new Ring(a, ex * r0, ey * r0), new Ring(b, ex * r1, ey * r1) }, m, seg, caps, caps);
+            Loft(new[] { new Ring(a, ex * r0, ey * r0), new Ring(b, ex * r1, ey * r1) }, m, seg, caps || addCapStart, caps);
         }
         /// <summary>
         /// Rings follow a parallel-transport frame. u is re-projected off each tangent, so the tube
         /// does not twist. The radius function gets the point index scaled to 0..1, not the arc
-        /// length. flatten scales only the v radius.
+        /// length. flatten scales only the v radius. sides is another name for seg; cap and capped for caps. closed joins the last point to
+        /// the first; spinClosed ends each open end in a ball of the end radius. capB caps only the
+        /// start, with a dome capB radii deep. sag lowers the middle of the path by sag radii
+        /// (zero at the ends). seamSeal is accepted for the older callers and changes nothing.
         /// </summary>
-        public void Path(IList<Vector3> pts, Func<float, float> radius, GearMat m, int seg = 8, bool caps = true, float flatten = 1f)
+        public void Path(IList<Vector3> pts, Func<float, float> radius, GearMat m, int seg = 8, bool caps = true, float flatten = 1f,
+                         int sides = 0, bool closed = false, bool spinClosed = false, bool cap = true, bool capped = true,
+                         float capB = 0f, float sag = 0f, float seamSeal = 0f)
         {
             BeginPart("Path");
             if (pts.Count < 2) return;
+            if (sides > 0) seg = sides;
+            caps = caps && cap && capped && !closed;
+            if (closed || sag != 0f)
+            {
+                var q = new List<Vector3>(pts);
+                if (closed) q.Add(pts[0]);
+                if (sag != 0f)
+                    for (int i = 0; i < q.Count; i++)
+                    {
+                        float f = (float)i / (q.Count - 1);
+                        q[i] += Vector3.down * (sag * radius(f) * 4f * f * (1f - f));
+                    }
+                pts = q;
+            }
+            if (spinClosed)
+            {
+                Ball(pts[0], radius(0f), m, seg);
+                Ball(pts[pts.Count - 1], radius(1f), m, seg);
+            }
+            if (capB > 0f)
+            {
+                Vector3 t0 = (pts[0] - pts[1]).normalized, bx, by; Frame(t0, out bx, out by);
+                float r0 = radius(0f);
+                Ellipsoid(pts[0], bx * r0, t0 * r0 * capB, by * r0, m, seg, 0f, Mathf.PI / 2f);
+            }
             List<Ring> rs = new List<Ring>();
             Vector3 tan0 = pts[1] - pts[0], _u, _v; Frame(tan0, out _u, out _v);
             Vector3 u = _u, v = _v;
@@ -262,10 +301,19 @@ namespace FairyRace
         /// plane of the radial direction and ay. flat squashes the tube along ay. A full loop gets
         /// no caps because its first and last rings coincide.
         /// </summary>
+        /// <summary>
+        /// sides and rings are other names for segMajor and segMinor. tension shapes the loop of
+        /// ring centres as a superellipse (2 an ellipse, higher squarer, to hug a boxy head);
+        /// radial stretches the tube's section along the radial direction.
+        /// </summary>
         public void Torus(Vector3 c, Vector3 ax, Vector3 az, float r, GearMat m,
-                          int segMajor = 24, int segMinor = 8, float a0 = 0f, float a1 = Mathf.PI * 2f, float flat = 1f)
+                          int segMajor = 24, int segMinor = 8, float a0 = 0f, float a1 = Mathf.PI * 2f, float flat = 1f,
+                          int sides = 0, int rings = 0, float tension = 2f, float radial = 1f)
         {
             BeginPart("Torus");
+            if (sides > 0) segMajor = sides;
+            if (rings > 0) segMinor = rings;
+            float ex = tension > 0f ? 2f / tension : 1f;
             Vector3 ay = Vector3.Cross(az, ax).normalized;
             List<Vector3> rp = new List<Vector3>();
             bool full = a1 - a0 >= Mathf.PI * 2f - 1e-4f;
@@ -273,19 +321,26 @@ namespace FairyRace
             for (int i = 0; i < nrp; i++)
             {
                 float a = a0 + (a1 - a0) * i / segMajor;
-                rp.Add(c + ax * Mathf.Cos(a) + az * Mathf.Sin(a));
+                float ca = Mathf.Cos(a), sa = Mathf.Sin(a);
+                rp.Add(c + ax * (Mathf.Sign(ca) * Mathf.Pow(Mathf.Abs(ca), ex)) + az * (Mathf.Sign(sa) * Mathf.Pow(Mathf.Abs(sa), ex)));
             }
             List<Ring> rs = new List<Ring>();
             for (int i = 0; i < rp.Count; i++)
             {
                 Vector3 dir = rp[i] - c; dir = dir.sqrMagnitude > 1e-10f ? dir.normalized : ax.normalized;
-                rs.Add(new Ring(rp[i], dir * r, ay * r * flat));
+                rs.Add(new Ring(rp[i], dir * r * radial, ay * r * flat));
             }
             Loft(rs, m, segMinor, !full, !full);
         }
-        public void Torus(Vector3 c, Vector3 normal, float R, float r, GearMat m, int segMajor = 24, int segMinor = 8)
+        public void Torus(Vector3 c, Vector3 normal, float R, float r, GearMat m, int segMajor = 24, int segMinor = 8,
+                          int majorSegs = 0, int minorSegs = 0, int seg = 0, int sides = 0)
         {
+            // majorSegs (or seg) and minorSegs (or sides) are other names for segMajor and segMinor.
             BeginPart("Torus");
+            if (majorSegs > 0) segMajor = majorSegs;
+            if (seg > 0) segMajor = seg;
+            if (minorSegs > 0) segMinor = minorSegs;
+            if (sides > 0) segMinor = sides;
             Vector3 ex, ey; Frame(normal, out ex, out ey);
             Torus(c, ex * R, ey * R, r, m, segMajor, segMinor);
         }
@@ -295,9 +350,17 @@ namespace FairyRace
         /// </summary>
         public void Ellipsoid(Vector3 c, Vector3 ax, Vector3 ay, Vector3 az, GearMat m, int seg = 12,
                               float lat0 = -Mathf.PI / 2f, float lat1 = Mathf.PI / 2f, int rows = 0,
-                              float lon0 = 0f, float lon1 = Mathf.PI * 2f, bool invert = false)
+                              float lon0 = 0f, float lon1 = Mathf.PI * 2f, bool invert = false,
+                              int sides = 0, int rings = 0, float sMin = float.NaN, float sMax = float.NaN, bool closeCaps = false, bool hollow = false)
         {
+            // sides, rings, sMin/sMax and hollow are other names for seg, rows, lat0/lat1 and
+            // invert; the ends of a partial ellipsoid stay open whatever closeCaps says.
             BeginPart("Ellipsoid");
+            if (sides > 0) seg = sides;
+            if (rings > 0) rows = rings;
+            if (!float.IsNaN(sMin)) lat0 = sMin;
+            if (!float.IsNaN(sMax)) lat1 = sMax;
+            invert |= hollow;
             if (rows <= 0)
             {
                 rows = Mathf.Max(3, seg / 2);
@@ -319,7 +382,7 @@ namespace FairyRace
             int s = Sub(m);
             // The triangle order follows the handedness of (ax, az, ay).
             bool swap = Vector3.Dot(Vector3.Cross(ax, az), ay) > 0f;
-            int sides = seg + 1; int baseV = V.Count;
+            int cols = seg + 1; int baseV = V.Count;
             float ax2 = Mathf.Max(1e-8f, ax.sqrMagnitude), ay2 = Mathf.Max(1e-8f, ay.sqrMagnitude), az2 = Mathf.Max(1e-8f, az.sqrMagnitude);
             for (int i = 0; i < rs.Count; i++)
             {
@@ -336,12 +399,13 @@ namespace FairyRace
             for (int i = 0; i < rows; i++)
                 for (int j = 0; j < seg; j++)
                 {
-                    int p = baseV + i * sides + j, q = p + 1, r = p + sides + 1, o = p + sides;
+                    int p = baseV + i * cols + j, q = p + 1, r = p + cols + 1, o = p + cols;
                     if (swap) Quad(s, p, q, r, o); else Quad(s, p, o, r, q);
                 }
         }
-        public void Ball(Vector3 c, float r, GearMat m, int seg = 10)
+        public void Ball(Vector3 c, float r, GearMat m, int seg = 10, int sides = 0)
         {
+            if (sides > 0) seg = sides;
             Ellipsoid(c, Vector3.right * r, Vector3.up * r, Vector3.forward * r, m, seg);
         }
         /// <summary>
@@ -412,18 +476,31 @@ namespace FairyRace
         /// non-empty and star-shaped around that point. bevel pulls both face rims 6% toward that
         /// point.
         /// </summary>
-        public void Plate(IList<Vector2> outline, Vector3 o, Vector3 ax, Vector3 ay, float thick, GearMat m, bool bevel = false, float uvScale = 1f)
+        /// <remarks>
+        /// pointsUp turns the top face to +y; doubleSided false leaves the bottom face out;
+        /// spikeTips thins the slab toward the outline's far points, to 1/spikeTips of the
+        /// thickness at the farthest; cutBevel sets the bevel pull (0.015 per unit) and turns the
+        /// bevel on. seam and seamSeal are accepted for the older callers and change nothing.
+        /// </remarks>
+        public void Plate(IList<Vector2> outline, Vector3 o, Vector3 ax, Vector3 ay, float thick, GearMat m, bool bevel = false, float uvScale = 1f,
+                          float spikeTips = 0f, bool seam = false, bool pointsUp = false, bool doubleSided = true, float seamSeal = 0f, float cutBevel = 0f)
         {
             Vector3 W(Vector2 an) { return o + ax * an.x + ay * an.y; }
             BeginPart("Plate");
-            int s = Sub(m); Vector3 n0 = Vector3.Cross(ay, ax).normalized; Vector3 d = n0 * (thick * 0.5f);
+            int s = Sub(m); Vector3 n0 = Vector3.Cross(ay, ax).normalized;
+            if (pointsUp && n0.y < 0f) { n0 = -n0; ax = -ax; }
+            Vector3 d = n0 * (thick * 0.5f);
+            float pull = cutBevel > 0f ? 0.015f * cutBevel : bevel ? 0.06f : 0f;
             Vector2 ctr = Vector2.zero; foreach (Vector2 v in outline) ctr += v; ctr /= outline.Count;
+            float far = 1e-6f; foreach (Vector2 v in outline) far = Mathf.Max(far, (v - ctr).magnitude);
             int K = outline.Count, cTop = Vert(W(ctr) + d, n0, ctr * uvScale), cBot = Vert(W(ctr) - d, -n0, ctr * uvScale);
             int[] ct = new int[K], cb = new int[K];
+            Vector3[] dk = new Vector3[K];
             for (int i = 0; i < K; i++)
             {
-                Vector3 w = W(outline[i]), bv = bevel ? (W(ctr) - w) * 0.06f : Vector3.zero;
-                ct[i] = Vert(w + d + bv, n0, outline[i] * uvScale); cb[i] = Vert(w - d + bv, -n0, outline[i] * uvScale);
+                Vector3 w = W(outline[i]), bv = (W(ctr) - w) * pull;
+                dk[i] = spikeTips > 1f ? d * Mathf.Lerp(1f, 1f / spikeTips, Mathf.Pow((outline[i] - ctr).magnitude / far, 2f)) : d;
+                ct[i] = Vert(w + dk[i] + bv, n0, outline[i] * uvScale); cb[i] = Vert(w - dk[i] + bv, -n0, outline[i] * uvScale);
             }
             // Shoelace sum of the signed area. A positive sum means counter-clockwise; the unit
             // square listed (0,0),(1,0),(1,1),(0,1) gives 2.
@@ -432,14 +509,14 @@ namespace FairyRace
             for (int i = 0; i < K; i++)
             {
                 int j = (i + 1) % K;
-                if (ccw) { Tri(s, cTop, ct[j], ct[i]); Tri(s, cBot, cb[i], cb[j]); }
-                else { Tri(s, cTop, ct[i], ct[j]); Tri(s, cBot, cb[j], cb[i]); }
+                if (ccw) { Tri(s, cTop, ct[j], ct[i]); if (doubleSided) Tri(s, cBot, cb[i], cb[j]); }
+                else { Tri(s, cTop, ct[i], ct[j]); if (doubleSided) Tri(s, cBot, cb[j], cb[i]); }
                 Vector3 A = W(outline[i]), B = W(outline[j]);
                 // The wall normal is flipped for clockwise outlines so the walls always face
                 // outward.
                 Vector3 en = Vector3.Cross(n0, B - A); if (!ccw) en = -en;
-                int a0 = Vert(A + d, en, new Vector2(0f, 0f)), a1 = Vert(B + d, en, new Vector2(1f, 0f));
-                int b1 = Vert(B - d, en, new Vector2(1f, 1f)), b0 = Vert(A - d, en, new Vector2(0f, 1f));
+                int a0 = Vert(A + dk[i], en, new Vector2(0f, 0f)), a1 = Vert(B + dk[j], en, new Vector2(1f, 0f));
+                int b1 = Vert(B - dk[j], en, new Vector2(1f, 1f)), b0 = Vert(A - dk[i], en, new Vector2(0f, 1f));
                 if (ccw) Quad(s, a0, a1, b1, b0); else Quad(s, a0, b0, b1, a1);
             }
         }
@@ -511,8 +588,11 @@ namespace FairyRace
         /// Profile x is the radius and y the height along up. No caps are added. sx and sz stretch
         /// the ring into an ellipse.
         /// </summary>
-        public void Lathe(Vector3 c, Vector3 up, IList<Vector2> profile, GearMat m, int seg = 16, float sx = 1f, float sz = 1f)
+        public void Lathe(Vector3 c, Vector3 up, IList<Vector2> profile, GearMat m, int seg = 16, float sx = 1f, float sz = 1f,
+                          float squash = 1f, float k1 = 1f)
         {
+            // squash and k1 scale the ring's second axis too (an oval turning).
+            sz *= squash * k1;
             BeginPart("Lathe"); Vector3 x, z; Frame(up, out x, out z);
             List<Ring> rs = new List<Ring>();
             foreach (Vector2 p in profile) rs.Add(new Ring(c + up.normalized * p.y, x * p.x * sx, z * p.x * sz));
@@ -867,7 +947,7 @@ namespace FairyRace
         /// cup ends in a lip (a bezel). Otherwise prongs are placed at half-step angles, each bent
         /// from below the girdle over the crown to the table edge and tipped with a ball.
         /// </summary>
-        public void SetGem(Vector3 c, Vector3 up, float r, GearMat gem, GearMat metal, int claws,
+        public void SetGem(Vector3 c, Vector3 up, float r, GearMat gem, GearMat metal, int claws = 4,
                            int facets = 8, float crown = 0.45f, float pavilion = 0.9f, float table = 0.55f)
         {
             up = up.normalized; Vector3 x, z; Frame(up, out x, out z);

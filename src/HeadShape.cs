@@ -62,11 +62,11 @@ public class HeadShape
 		try
 		{
 			string text = null, source = null;
-			var dev = PelmezoCfg.DevFile(file);
+			var dev = FefCfg.DevFile(file, null);
 			if (System.IO.File.Exists(dev)) { text = System.IO.File.ReadAllText(dev); source = dev; }
 			else
 			{
-				text = PelmezoHeadShapePack.Text(file);
+				text = FefHeadShapePack.Text(file);
 				if (text != null) source = "embedded " + file;
 			}
 			if (text != null)

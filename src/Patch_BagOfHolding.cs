@@ -161,7 +161,7 @@ namespace FairyRace
             if (item != null && FairyBagOfHolding.IsLocalPlayerInventory(from) && from.ContainsItem(item))
             {
                 if (FairyBagOfHoldingGui.MouseOverTrash())
-                    FairyBagOfHoldingGui.AskTrash(item, from, amount);
+                    FairyBagOfHoldingGui.AskTrash(item, from, amount, false);
                 else
                     FairyBagOfHolding.Deposit(item, amount);
             }
@@ -316,7 +316,7 @@ namespace FairyRace
         public static bool Is(Player p) => Subclass.Is(p, SubclassId);
 
         // Tiny, Small and Medium beasts, plus Large ones once the allowed CR reaches 1.
-        public static System.Collections.Generic.List<SummonOption> Options(Player p = null)
+        public static System.Collections.Generic.List<FefSummons.SummonOption> Options(Player p = null)
         {
             // With no player given, the CR cap is 0.25.
             float cr = p != null ? FefPetScaling.WardenCr(FefPhbGates.Lvl(p, "Ranger")) : 0.25f;
@@ -405,7 +405,7 @@ namespace FairyRace
 
         public static Character Bond(Player p, string prefab)
         {
-            var summoned = FefSummons.Spawn(p, prefab, 1, "companion", power: Power(p)).FirstOrDefault();
+            var summoned = FefSummons.Spawn(p, prefab, 1, "companion", null, 0f, Power(p)).FirstOrDefault();
             if (summoned == null) { p.Message(MessageHud.MessageType.Center, FefLoc.L("No beast answers you.")); return null; }
             // On top of the standard summon multipliers: the warden's own health multiplier.
             float hp = summoned.GetMaxHealth() * HealthMult(p);

@@ -238,8 +238,12 @@ namespace FairyRace
             Vector3 a, Vector3 bEnd, Vector3 side, float pad, float rx, float rz, GearMat mat,
             int rings = 6, int seg = 20, float arc0 = 0, float arc1 = 2 * Mathf.PI,
             Func<float, float> padAlong = null, Vector3? avoidA = null, Vector3? avoidB = null, float maxR = 0.30f,
-            Func<float, float> topDrop = null, Func<float, float, float> radial = null)
+            Func<float, float> topDrop = null, Func<float, float, float> radial = null,
+            float fieldBack = 0f, Func<float, float, float> shB = null)
         {
+            // fieldBack, when given, is how far from the spine skin points are read (maxR); shB
+            // scales the radius at (u, angle), as for a back flattened under a strap.
+            if (fieldBack > 0f) maxR = fieldBack;
             Vector3 ax = bEnd - a; float len = ax.magnitude;
             // A zero-length spine has no axis, so nothing is built.
             if (len < 0.0001f) return;
@@ -382,7 +386,7 @@ namespace FairyRace
                 for (int j = 0; j < sv; j++)
                 {
                     float t = full ? 2 * Mathf.PI * j / seg : Mathf.Lerp(arc0, arc1, j / (float)seg);
-                    pos[i, j] = sp + (e * Mathf.Cos(t) + f * Mathf.Sin(t)) * (rad[i, j] + pd + (radial != null ? radial(u, t) : 0f))
+                    pos[i, j] = sp + (e * Mathf.Cos(t) + f * Mathf.Sin(t)) * ((rad[i, j] + pd) * (shB != null ? shB(u, t) : 1f) + (radial != null ? radial(u, t) : 0f))
                         - (topDrop != null ? ax * (u * u * topDrop(t)) : Vector3.zero); // cowl top rim dips toward the neck
                 }
             }

@@ -100,8 +100,8 @@ public static partial class RaceModel{
             // them.
             for(int i=0;i<v.Length;i++) if(head.Contains(bw[i].boneIndex0)){ isHead2[i]=true; inHead[i]=true; }
             // Lref is held at 1 or more so a black reference cannot divide by zero.
-            for(int i=0;i<w.Count;i++){ Chroma(cols[i],out float lr3); Vector2 ch=Chroma(cols[i],out _); float d=(ch-cref).magnitude; float r=lr3/Mathf.Max(Lref,1f);
-                dAll.Add(d/spread); rAll.Add(r); if(d>chromaLim || r<SkinLumLo || r>SkinLumHi) inHead[w[i]]=false; }
+            for(int i=0;i<w.Count;i++){ Chroma(cols[i],out float lr3); Vector2 ch=Chroma(cols[i],out _); float d=(ch-cref).magnitude; float lr=lr3/Mathf.Max(Lref,1f);
+                dAll.Add(d/spread); rAll.Add(lr); if(d>chromaLim || lr<SkinLumLo || lr>SkinLumHi) inHead[w[i]]=false; }
             if(SkinVotePasses>0){
                 var adj=new List<int>[v.Length];
                 for(int s=0;s<mesh.subMeshCount;s++){ int[] tri=mesh.GetTriangles(s);

@@ -6,5 +6,5 @@ namespace FairyRace
     /// <summary>
     /// Potion is 0, so it is the default kind.
     /// </summary>
-    public enum SrdKind { Potion, Food, Throwable, Worn, Charged, Rune, Material }
+    public enum SrdKind { Potion, Food, Throwable, Worn, Charged, Rune, Material, Consumable, Relic, Wondrous, Focus, Wear, Aid, Continuous, Glue, Meat, Status }
 }

@@ -309,8 +309,8 @@ namespace FairyRace
         {
             // Several grants from one subclass collapse to one name. An id without a def is shown
             // as the raw id.
-            return SpellGrants.Concat(FefSubclasses120.Grants).Concat(FefPatrons.Grants).Where(g => g.ability == a)
-                              .Select(g => SubclassDefs.Get(g.id)?.Name ?? g.id).Distinct();
+            return SpellGrants.Concat(FefSubclasses120.Grants).Concat(FefPatrons.Grants).Where(g => g.Item2 == a)
+                              .Select(g => SubclassDefs.Get(g.Item1)?.Name ?? g.Item1).Distinct();
         }
 
         // Spells each base subclass grants, with the level they appear at.

@@ -33,6 +33,21 @@ namespace FairyRace
         Enlarge,
         Siege,
         FrightfulPresence,
+        MagicResistance,
+        Passive,
+        Skittish,
+        EffectAura,
+        Swimmer,
+        HealingTouch,
+        Breath,
+        NightmareHaunting,
+        Gaze,
+        Freeze,
+        Charge,
+        TreeStride,
+        Pounce,
+        DeathGlare,
+        DamageReflect,
     }
 
     /// <summary>

@@ -161,7 +161,7 @@ namespace FairyRace
             }
         }
 
-        public static void GiveItem(Player p, string prefab, int qty)
+        public static void GiveItem(Player p, string prefab, int qty = 1)
         {
             var go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
             if (go == null || qty <= 0) return;

@@ -90,7 +90,7 @@ namespace FairyRace
             {
                 m_greeted = true; Greets++;
                 if (!seated) { try { anim.SetTrigger("emote_wave"); } catch { } } // no wave from a seat
-                try { Chat.instance?.SetNpcText(gameObject, Vector3.up * 2.2f, 15f, 5f, "", FefLoc.L(Greeting(me))); } catch { }
+                try { Chat.instance?.SetNpcText(gameObject, Vector3.up * 2.2f, 15f, 5f, "", FefLoc.L(Greeting(me)), false); } catch { }
             }
         }
 

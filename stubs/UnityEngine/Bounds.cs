@@ -116,5 +116,6 @@ namespace UnityEngine
         public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
         public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
         public override string ToString() { return "Center: " + m_Center + ", Extents: " + m_Extents; }
+        public string ToString(string format) { return "Center: " + m_Center.ToString(format) + ", Extents: " + m_Extents.ToString(format); }
     }
 }

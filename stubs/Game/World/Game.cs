@@ -49,6 +49,7 @@ public class Game : MonoBehaviour
         AddSingleton<MusicMan>(MusicMan.instance);
         AddSingleton<GameCamera>(GameCamera.instance);
         AddSingleton<RandEventSystem>(RandEventSystem.instance);
+        AddSingleton<DLCMan>(DLCMan.instance);
     }
 
     private void AddSingleton<T>(T existing) where T : Component

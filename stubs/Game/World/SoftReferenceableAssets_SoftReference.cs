@@ -17,6 +17,11 @@ namespace SoftReferenceableAssets
 
         public bool IsValid => Asset != null;
 
+        /// <summary>The asset is held here, so it is always loaded.</summary>
+        public void Load()
+        {
+        }
+
         public string Name => Asset != null ? Asset.name : "";
     }
 }

@@ -60,7 +60,13 @@ public class WearNTear : MonoBehaviour, IDestructible
         m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f)
         {
-            ZNetScene.instance.Destroy(gameObject);
+            Remove();
         }
+    }
+
+    /// <summary>Takes the piece out of the world, as breaking it does.</summary>
+    public void Remove(bool blockDrop = false)
+    {
+        ZNetScene.instance.Destroy(gameObject);
     }
 }
