@@ -279,7 +279,7 @@ namespace FairyRace
                 lines.Add(FefSpellPickTab.EmptyText(player));
                 // Without any spell source there is nothing to summarise, so only the note and the
                 // empty text are returned.
-                if (FefSpellPrep.KindOf(player) == FefSpellPrep.SourceKind.None) return string.Join("\n", lines.ToArray());
+                if (FefSpellPrep.KindOf(player) == FefSpellPrep.Kind.None) return string.Join("\n", lines.ToArray());
             }
             List<string> others = new List<string>();
             foreach (string r in rows)

@@ -159,6 +159,7 @@ namespace FairyRace
             FairyAchievements.Init(Config);
             FairyPad.Init(Config);
             FairyV107.Init(Config);
+            FefMimic.Init(Config);
 
             // Stored as an enum, so the config file holds the FairyResistType member name and it
             // must match an existing member.

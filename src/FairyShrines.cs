@@ -106,7 +106,7 @@ namespace FairyRace
                     GameObject prefab = scroll != null ? ObjectDB.instance.GetItemPrefab(scroll) : null;
                     if (prefab != null)
                     {
-                        FairyBounties.GiveOrDrop(player, prefab);
+                        FairyBounties.GiveOrDrop(player, prefab, 1);
                         player.Message(MessageHud.MessageType.Center, FefLoc.L("Among the rubble you find " + Localization.instance.Localize(prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name) + "."));
                     }
                     FairyStatusEffects.Apply(player, FairyStatusEffects.ArcaneInsight, 600f);
@@ -234,6 +234,12 @@ namespace FairyRace
 
         public static void RegisterCreature()
         {
+            // The bestiary's Mimic (FefMimic) is the FEF_Mimic now; this 1.0.7 one stands down.
+            if (FefBestiary.ById("Mimic") != null)
+            {
+                CreatureManager.OnVanillaCreaturesAvailable -= RegisterCreature;
+                return;
+            }
             try
             {
                 CreatureConfig config = new CreatureConfig
@@ -274,6 +280,11 @@ namespace FairyRace
         /// </summary>
         public static bool TrySpring(Container chest, Player p)
         {
+            // FefMimic decides treasure chests now (and honours this one's rolled flag).
+            if (FefMimic.Chance != null)
+            {
+                return false;
+            }
             // The networked view is needed to read and write the rolled flag and to destroy the
             // chest.
             if (chest == null || p == null || chest.m_nview == null || !chest.m_nview.IsValid())

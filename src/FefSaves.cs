@@ -131,10 +131,13 @@ namespace FairyRace
                 int adv = 0;
                 if (a == Abil.DEX && FefCond.Has(p, Cond.Restrained)) adv--;
                 if (FefExhaustion.Level(p) >= 3) adv--;
+                bool mad = a == Abil.WIS && FefMadness.WisDisadvantage(p);
+                if (mad) adv--;
                 int bonus = FifthEd.SaveBonus(p, a);
                 int roll = FifthEdCombat.RollD20(System.Math.Sign(adv), out int other);
                 ok = roll + bonus >= dc;
-                line = save + " " + roll + (adv != 0 ? "/" + other : "") + FifthEd.Signed(bonus) + " = " + (roll + bonus) + " vs DC " + dc;
+                line = save + " " + roll + (adv != 0 ? "/" + other : "") + FifthEd.Signed(bonus) + " = " + (roll + bonus) + " vs DC " + dc
+                    + (mad ? " (madness: disadvantage)" : "");
                 // Inspiration (on a miss): spend it for a fresh d20.
                 if (!ok && FefDm.UseInspiration(p, FifthEd.AbilNames[(int)a] + " save"))
                 {

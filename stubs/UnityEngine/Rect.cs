@@ -127,5 +127,11 @@ namespace UnityEngine
             IFormatProvider p = CultureInfo.InvariantCulture.NumberFormat;
             return "(x:" + x.ToString("F2", p) + ", y:" + y.ToString("F2", p) + ", width:" + width.ToString("F2", p) + ", height:" + height.ToString("F2", p) + ")";
         }
+
+        public string ToString(string format)
+        {
+            IFormatProvider p = CultureInfo.InvariantCulture.NumberFormat;
+            return "(x:" + x.ToString(format, p) + ", y:" + y.ToString(format, p) + ", width:" + width.ToString(format, p) + ", height:" + height.ToString(format, p) + ")";
+        }
     }
 }

@@ -207,7 +207,7 @@ namespace UnityEngine
             SetTexture(Shader.PropertyToID(name), value);
         }
 
-        private void SetTexture(int nameID, Texture value)
+        public void SetTexture(int nameID, Texture value)
         {
             m_textures[nameID] = value;
             if (m_shader != null) m_shader.Declare(Shader.IDToName(nameID), ShaderPropertyType.Texture, new Vector4(0f, 0f, 0f, 0f));
