@@ -77,8 +77,8 @@ public static class BossDefeatNet
         int after = PlayerLevel.Level(p);
         if (after > before)
         {
-            p.Message(MessageHud.MessageType.Center, PelmezoLoc.L($"Level up! You are now level {after}"));
-            PelmezoLevelUp.Notify(p, before, after);
+            p.Message(MessageHud.MessageType.Center, FefLoc.L($"Level up! You are now level {after}"));
+            FefLevelUp.Notify(p, before, after);
         }
     }
 }

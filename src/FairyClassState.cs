@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace FairyRace
 {
-    public class FairyClassState : MonoBehaviour
+    public partial class FairyClassState : MonoBehaviour
     {
         /// <summary>
         /// When null, a pick spends the default Wild Shape pool.

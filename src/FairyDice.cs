@@ -58,7 +58,7 @@ public static class FairyDice_Chat_Patch
         string result = FairyDice.Roll(text.Substring(5));
         if (result == null)
         {
-            __instance.AddString(PelmezoLoc.L("Usage: /roll, /roll d20, /roll 2d6+3"));
+            __instance.AddString(FefLoc.L("Usage: /roll, /roll d20, /roll 2d6+3"));
             return false;
         }
         // Returning false keeps the raw command from also being sent as chat.

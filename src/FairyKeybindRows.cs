@@ -96,7 +96,7 @@ public class FairyKeybindRows : MonoBehaviour
         if (Player.m_localPlayer == null) return;
         // Closing the settings through OnOk means changes made there are applied, not thrown away.
         // A failure is only logged, so the window still opens.
-        try { if (Settings.instance != null) Settings.instance.OnOk(); } catch (Exception e) { Jotunn.Logger.LogWarning($"FairyKeybinds: {e.Message}"); }
+        try { if (Valheim.SettingsGui.Settings.instance != null) Valheim.SettingsGui.Settings.instance.OnOk(); } catch (Exception e) { Jotunn.Logger.LogWarning($"FairyKeybinds: {e.Message}"); }
         try { if (Menu.instance != null && Menu.IsVisible()) Menu.instance.Hide(); } catch { }
         FefSettingsWindow.Current = FefSettingsCatalog.Page.Hotkeys;
         FefSettingsWindow.Open();

@@ -9,6 +9,7 @@ using Jotunn;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Splatform;
+using FairyRace.Fef;
 namespace FairyRace
 {
     public partial class FairyTraits : MonoBehaviour

@@ -149,6 +149,19 @@ namespace FairyRace
             return !saved;
         }
 
+        // A bare application without a catalogue row (sd may be null): damage of the row's type,
+        // the given condition for the row's time (a round without a row), a save only when asked,
+        // and the burst only when asked. Returns whether the target failed (or had no) save.
+        private bool DataApply(FefSpell sd, Character c, float dmg, bool roll, bool burst, Cond? cond)
+        {
+            if (c == null || c.IsDead()) return false;
+            bool saved = sd != null && sd.Save.HasValue && roll && FefSaves.SpellSave(c, sd.Save.Value, cond);
+            if (!saved && dmg > 0 && sd != null && sd.Damage != Dmg5.None) Hit(c, FefDamage.Make(sd.Damage, dmg));
+            if (!saved && cond.HasValue) FefCond.Apply(c, cond.Value, sd != null && sd.CondSeconds > 0f ? sd.CondSeconds : 6f);
+            if (burst) FefVisuals.Burst(c.GetCenterPoint(), sd == null || sd.Damage == Dmg5.None ? Dmg5.Force : sd.Damage, 1.2f, true);
+            return !saved;
+        }
+
         // The generic shape engine for spells without a custom body.
         private void DataDefault(FefSpell sd, Character target, Vector3 point)
         {

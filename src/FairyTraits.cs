@@ -692,7 +692,7 @@ public partial class FairyTraits : MonoBehaviour
         c.Damage(hit);
     }
 
-    private void Bolt(float dmgSpeed, float lifetime, Color tint, HitData.DamageTypes dmg, string sprite,
+    private void Bolt(float dmgSpeed, float lifetime, Color tint, HitData.DamageTypes dmg, string sprite = null,
         Action<Character> onHit = null, float push = 0f, float stagger = 1f,
         Vector3? direction = null, Vector3? fireFrom = null, Action<Vector3> onLand = null)
     {

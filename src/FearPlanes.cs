@@ -93,6 +93,22 @@ namespace FairyRace
                 + (who.Count > 1 ? ", taking " + (who.Count - 1) + " other" + (who.Count > 2 ? "s" : "") + " with you" : "") + ".";
         }
 
+        // From the world, into the caster's own demiplane (built the first time); from inside a
+        // place, home. Only the caster goes.
+        public static string CastDemiplane(Player p)
+        {
+            if (p == null) return "";
+            string name = p.GetPlayerName().Replace(",", " ").Replace("|", " ");
+            if (FefRealm.InstanceAt(p.transform.position) != null)
+            {
+                ToAll("home|" + name);
+                return LastShift = "Demiplane: a door of shadow opens, and you step back into the world.";
+            }
+            int level = Mathf.Clamp(PlayerLevel.Level(p), 1, 20);
+            Send("demi|" + name.Replace(' ', '_') + "|" + level + "|" + name);
+            return LastShift = "Demiplane: a door of shadow opens onto a small world that is yours alone.";
+        }
+
         // ---- transport: each player's client does its own transfer, so everyone named lands ----
 
         public static void RegisterRpcs()
@@ -126,6 +142,13 @@ namespace FairyRace
                 // The answer goes to everybody, and each client acts only if its own name is in
                 // the list, so every named player travels on their own client.
                 if (key == null) ToAll("fail|" + f[3] + "|" + err); else ToAll("to|" + key + "|" + f[3]);
+            }
+            else if (f[0] == "demi")
+            {
+                // Fields: demi|owner|level|names. The server finds or builds the owner's demiplane.
+                if (!IsServer || f.Length < 4) return;
+                string key = FefDemiplane.ServerRealm(f[1], int.TryParse(f[2], out int dl) ? dl : 10, out string derr);
+                if (key == null) ToAll("fail|" + f[3] + "|" + derr); else ToAll("to|" + key + "|" + f[3]);
             }
             else if (f[0] == "to")
             {

@@ -140,8 +140,28 @@ namespace FairyRace
             if (uid == ZNet.GetUID()) return true;
             ZNetPeer peer = znet.GetPeer(uid);
             if (peer == null || peer.m_socket == null) return false;
-            try { return znet.ListContainsId(znet.m_adminList, peer.m_socket.GetHostName()); }
+            try
+            {
+                // adminlist.txt may hold an id as Steam_<id> or bare (hosting panels write it bare).
+                string host = peer.m_socket.GetHostName(), bare = BareId(host);
+                return znet.ListContainsId(znet.m_adminList, host) || znet.ListContainsId(znet.m_adminList, bare)
+                    || znet.ListContainsId(znet.m_adminList, "Steam_" + bare);
+            }
             catch (Exception e) { Logger.LogWarning("fef: admin check failed: " + e.Message); return false; }
+        }
+
+        private static string BareId(string id)
+        {
+            id = (id ?? "").Trim();
+            return id.StartsWith("Steam_", StringComparison.OrdinalIgnoreCase) ? id.Substring(6) : id;
+        }
+
+        /// <summary>True when an admin list names this id, written as Steam_&lt;id&gt; or bare; entries
+        /// are trimmed, and only a whole, non-empty id matches.</summary>
+        public static bool AdminListHas(IEnumerable<string> list, string id)
+        {
+            string want = BareId(id);
+            return list != null && want.Length > 0 && list.Any(e => BareId(e) == want);
         }
 
         /// <summary>True when the RPC came from the server (or, on the server, from itself).</summary>
@@ -742,7 +762,7 @@ namespace FairyRace
 
         /// <summary>Runs a server command here when this is the server (or offline),
         /// otherwise sends it there. Only the host or a server admin.</summary>
-        internal static void ServerLocal(FefCmd cmd, string[] a)
+        internal static void ServerLocal(FefCmd cmd, params string[] a)
         {
             if (!IsAdmin()) { Out("fef: only the host or a server admin (the DM) can change that."); return; }
             // Offline or on the server the command runs here; otherwise the server re-runs it
@@ -790,5 +810,12 @@ namespace FairyRace
             public Abil Abil;
             public string Prefab => "FEF_SRD_" + Id;
         }
+    }
+
+    /// <summary>The console's RPCs (and those of the modules FefAdmin registers) once a game starts.</summary>
+    [HarmonyLib.HarmonyPatch(typeof(Game), "Start")]
+    public static class FefAdmin_Rpc_Patch
+    {
+        private static void Postfix() { FefAdmin.RegisterRpcs(); }
     }
 }

@@ -278,6 +278,17 @@ namespace FairyRace
                 // loft ends and F2 is the Spine2 loft start. If those lofts move, these must move
                 // with them or the studs leave the surface.
                 var fp = (F1: Vector3.Lerp(S0, S, 0.3f), T1: Vector3.Lerp(S, S2, 0.75f), F2: Vector3.Lerp(S0, S, 0.6f));
+                // The leather's stand-off at pt: the Spine2 loft (F2 to the top) where it covers pt,
+                // else the Spine1 loft (F1 to T1), with the pads those lofts use.
+                float BraceOffset(Vector3 pt, (Vector3 F1, Vector3 T1, Vector3 F2) f)
+                {
+                    float Along(Vector3 from, Vector3 to) => Vector3.Dot(pt - from, to - from) / Mathf.Max(1e-8f, (to - from).sqrMagnitude);
+                    float u2 = Along(f.F2, top), u1 = Along(f.F1, f.T1);
+                    if (u2 >= 0f && u2 <= 1f)
+                        return pad * 1.3f * (1f + 0.5f * Mathf.Sin(u2 * Mathf.PI)) * (u2 < 0.5f ? 1f : Mathf.Lerp(1f, 0.35f, Mathf.SmoothStep(0f, 1f, (u2 - 0.5f) / 0.5f)));
+                    if (u1 >= 0f && u1 <= 1f) return pad * 1.18f * (1f + 0.8f * Mathf.Sin(u1 * Mathf.PI * 0.9f));
+                    return pad;
+                }
                 // staggered rows of brass studs up the front of the torso
                 for (int ring = 0; ring < 6; ring++)
                     for (int s = -3; s <= 3; s++)

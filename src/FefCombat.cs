@@ -99,6 +99,9 @@ namespace FairyRace
         public static bool Paused;
         public static bool FreeRoam;         // everyone may move, rounds go on
         public static int Phase;             // 0 none, 1 rolling, 2 running
+        /// <summary>The Phase values by name (both spellings are in use).</summary>
+        public static class Ph { public const int None = 0, Initiative = 1, Playing = 2; }
+        public static class Phases { public const int None = 0, Initiative = 1, Combat = 2; }
         public static string Realm = "";
         public static string Control = "";
         public static bool LegendaryByDm;    // the DM picks the bosses' legendary and lair actions this fight

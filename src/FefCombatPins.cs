@@ -68,7 +68,7 @@ namespace FairyRace
             }
             foreach (KeyValuePair<string, Character> kv in live)
             {
-                string name = FefFreeze.Name(kv.Value);
+                string name = FefCombatPlus.Nm(kv.Value);
                 if (!s_pins.TryGetValue(kv.Key, out Minimap.PinData pin) || pin == null)
                 {
                     pin = map.AddPin(kv.Value.transform.position, Minimap.PinType.Icon3, name, false, false, 0L, default);

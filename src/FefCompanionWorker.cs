@@ -191,7 +191,7 @@ namespace FairyRace
             {
                 // Enabled can be null before the config is bound, and that counts as off.
                 return FefJobs.Enabled != null && FefJobs.Enabled.Value
-                       && Current != HireJob.None && Cfg.HasChest
+                       && Current != HireJob.Follow && Cfg.HasChest
                        && !h.Waiting && !h.Downed
                        && !m_doneThisShift;
             }
@@ -329,7 +329,7 @@ namespace FairyRace
             bool night = FefJobs.IsNight();
             if (m_task != null) EndTask();
             Restart();
-            if (job == HireJob.None)
+            if (job == HireJob.Follow)
             {
                 Tell((night ? "Night" : "Morning") + " - my shift is over, I'm coming to you.");
                 return;
@@ -1898,6 +1898,19 @@ namespace FairyRace
 
         public bool OnErrand { get { return m_errand != null; } }
 
+        /// <summary>One line on the repair errand and the worst-worn gear, for logs.</summary>
+        public string RepairDiag()
+        {
+            float worstFrac = WorstGear(h, out ItemDrop.ItemData worst);
+            return "repair: " + (m_errand != null
+                    ? "to the " + Loc(m_errand.m_name) + " " + Vector3.Distance(transform.position, m_errand.transform.position).ToString("0.0") + " m away, "
+                      + (Time.time - m_errandStarted).ToString("0") + " s on it"
+                    : "no errand")
+                + ", worst " + (worst != null ? Loc(worst.m_shared.m_name) + " " + Mathf.RoundToInt(worstFrac * 100f) + "%" : "none")
+                + " (trips below " + Mathf.RoundToInt(RepairBelowFrac * 100f) + "%), next check in " + Mathf.Max(0f, m_errandCheckAt - Time.time).ToString("0") + " s"
+                + ", repairs " + Repairs + (LastRepairLine.Length > 0 ? ", last: " + LastRepairLine : "");
+        }
+
         public static float WorstGear(FefHireling h, out ItemDrop.ItemData worst)
         {
             worst = null;
@@ -2130,7 +2143,7 @@ namespace FairyRace
         private List<Inventory> AmmoPurse(bool claim)
         {
             var list = new List<Inventory> { Inv };
-            var store = FefCompanionChest.StoreOf(h);
+            var store = FefCompanionChest.FacadeOf(h);
             if (store != null && store != Inv) list.Add(store);
             if (Working)
             {

@@ -116,7 +116,7 @@ namespace FairyRace
                     { "can_fly", d != null ? d.CanFly : id == "Fairy" },
                     { "carry", d != null ? d.CarryWeightMultiplier : 1f },
                     { "stealth", d != null ? d.StealthBonus : 0f },
-                    { "resist", d != null && d.ResistEffect != EffectKind.None ? d.ResistEffect + " " + d.ResistKind : null }
+                    { "resist", d != null && d.ResistEffect != RaceDamageEffect.None ? d.ResistEffect + " " + d.ResistKind : null }
                 });
             }
             // Human and Fairy come first and use their ids as names; the RaceDefs follow in their
@@ -236,7 +236,7 @@ namespace FairyRace
                 { "cr", m.Cr },
                 { "kind", m.Kind },
                 { "description", Plain(m.Lore) },
-                { "biome", m.Biome != FefBiome.None ? m.Biome.ToString() : null },
+                { "biome", m.Biome != Heightmap.Biome.None ? m.Biome.ToString() : null },
                 { "night_only", m.NightOnly },
                 { "health", m.Health },
                 { "faction", m.Faction.ToString() },

@@ -102,6 +102,9 @@ namespace FairyRace
         }
 
         // The style, told to the AI director so it writes in the same voice.
+        /// <summary>The instructions the AI DM runs under (they teach the table ways: "yes, and", spotlights, wrapping up).</summary>
+        public static string SystemPrompt => FefAiDm.SystemPrompt;
+
         public static string StyleForAi() => "DM style: " + StyleNow + " - " + StyleBlurb(StyleNow) + " Speak in that voice.";
 
         // ---------------------------------------------------------------- memory
@@ -709,7 +712,7 @@ namespace FairyRace
                     if (st == 0) gaps.Add("someone here badly needs help");
                     else if (st == 1) gaps.Add("someone here knows where the trouble hides");
                     if (cur.HoldoutName != null && FefTale.G(realm, "tl_f:" + cur.HoldoutName + ":secret_done") == null) gaps.Add("someone here is hiding something");
-                    if (st >= 1 && FefTale.G(realm, FefTale.CH) == null) gaps.Add("a hard choice hasn't been made yet");
+                    if (st >= 1 && FefTale.G(realm, "tl_dl") == null) gaps.Add("a hard choice hasn't been made yet");
                 }
                 if (cur != null && cur.ErrandRealm == realm && FefTale.Stage(cur.Realm) < 2) gaps.Add("someone here holds the way into " + FefRealmPlus.RealmName(cur.Realm));
                 if (realm == c.Hub)

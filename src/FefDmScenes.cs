@@ -1878,7 +1878,7 @@ namespace FairyRace
             }
             else if (s.PollKind == "custom")
             {
-                try { FefAutoDm.Beat("The table voted on \"" + s.Title + "\": " + win + ". Play out what that choice means in one or two sentences."); } catch { }
+                try { FefAutoDm.Beat("The table voted on \"" + s.Title + "\": " + win + ". Play out what that choice means in one or two sentences.", null); } catch { }
             }
             End(win);
         }

@@ -341,7 +341,7 @@ namespace FairyRace
 
         static void SendTo(GTable t, long peer)
         {
-            string line = t.Pack(peer);
+            string line = t.Pack(peer, false);
             if (peer == MyUid || ZRoutedRpc.instance == null) { OnState(t.Key, line); return; }
             if (!PeerOnline(peer)) return;
             ZRoutedRpc.instance.InvokeRoutedRPC(peer, RpcState, t.Key, line);

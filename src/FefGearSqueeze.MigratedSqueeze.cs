@@ -78,9 +78,9 @@ namespace FairyRace
             int rig = 0; float spread = 0f; string bad = "";
             foreach (var isl2 in isl)
             {
-                // Only Ring, Plate and Strap islands must move as rigid bodies. Auto and Cloth
+                // Only Ring, Plate and Strap islands must move as rigid bodies. None and Cloth
                 // islands may deform.
-                if (isl2.Cls == PushClass.Auto || isl2.Cls == PushClass.Cloth) continue;
+                if (isl2.Cls == PushClass.None || isl2.Cls == PushClass.Cloth) continue;
                 rig++;
                 // shape spread: pairwise distance ratios must stay equal through the move
                 var v = isl2.Verts; float l0 = -1f;

@@ -132,6 +132,8 @@ namespace FairyRace
         public enum PushClass
         {
             None = 0,
+            // An island left unclassed is pushed vertex by vertex, so it may deform.
+            Auto = None,
             Ring = 1,
             Strap = 2,
             Plate = 3,

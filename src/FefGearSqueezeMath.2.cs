@@ -26,6 +26,19 @@ namespace FairyRace
             var segH = new Dictionary<string, Vector3>();
             var segT = new Dictionary<string, Vector3>();
             foreach (string bp in Pb) if (TrySeg(bones, bp, out Vector3 sh, out Vector3 stl)) { segH[bp] = sh; segT[bp] = stl; }
+            // The bone whose segment lies nearest a point; null without segments.
+            string VRC(Vector3 q)
+            {
+                string near = null; float bd = float.MaxValue;
+                foreach (var kv in segH)
+                {
+                    Vector3 s = segT[kv.Key] - kv.Value;
+                    float t = Mathf.Clamp01(Vector3.Dot(q - kv.Value, s) / Mathf.Max(1e-12f, s.sqrMagnitude));
+                    float d = (q - kv.Value - s * t).sqrMagnitude;
+                    if (d < bd) { bd = d; near = kv.Key; }
+                }
+                return near;
+            }
             var exFrac = new float[N];
             // Substring match: every bone name containing any Exc entry adds its weight.
             for (int v = 0; v < N; v++) for (int ii = 0; ii < WN[v].Length; ii++) { string nm = WN[v][ii]; if (Exc.Any(e => nm.Contains(e))) exFrac[v] += WW[v][ii]; }

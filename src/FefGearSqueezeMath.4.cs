@@ -391,6 +391,53 @@ namespace FairyRace
                 }
             }
             return b.ToString();
+
+            // A piece of the side's shoulder assembly: dominant bone the side's shoulder or upper
+            // arm, and no wider than AssemblyMaxDiagCm.
+            bool IsAssemblyPiece(string[] d, int k, string side)
+            {
+                return (d[k] == side + "Shoulder" || d[k] == side + "Arm") && diagOf(G, isl[k]) <= AssemblyMaxDiagCm;
+            }
+
+            // How many of the group's vertices, placed by pos, sit under the race surface, the
+            // deepest sink (m), and the depth-weighted outward normal of those that do.
+            float SinkUnderRace(List<int> vs, Func<int, int, Vector3> pos, out int count, out Vector3 push)
+            {
+                count = 0;
+                push = Vector3.zero;
+                float worst = 0f;
+                for (int k = 0; k < vs.Count; k++)
+                {
+                    float s = SurfRace.Signed(pos(k, vs[k]), out Vector3 nrm);
+                    if (s >= 0f) continue;
+                    count++;
+                    worst = Mathf.Max(worst, -s);
+                    push += nrm * -s;
+                }
+                return worst;
+            }
+
+            // The gap (cm, min / median) from the group's vertices, placed by pos plus push, to the
+            // nearest vertex of any other island as it stands after its own offsets.
+            string GapToOther(List<int> vs, int[] isOf, Func<int, int, Vector3> pos, Vector3 push)
+            {
+                var mine = new HashSet<int>();
+                foreach (int v in vs) mine.Add(isOf[v]);
+                var other = new List<Vector3>();
+                for (int u = 0; u < G.Length; u++)
+                    if (isOf[u] >= 0 && !mine.Contains(isOf[u])) other.Add(G[u] + off[u]);
+                if (other.Count == 0) return "none";
+                var gaps = new List<float>();
+                for (int k = 0; k < vs.Count; k++)
+                {
+                    Vector3 p = pos(k, vs[k]) + push;
+                    float best = float.MaxValue;
+                    foreach (Vector3 q in other) best = Mathf.Min(best, (p - q).sqrMagnitude);
+                    gaps.Add(Mathf.Sqrt(best) * 100f);
+                }
+                gaps.Sort();
+                return FormatCm(gaps[0]) + " / " + FormatCm(gaps[gaps.Count / 2]);
+            }
         }
     }
 }

@@ -499,6 +499,8 @@ namespace FairyRace
             public string Name;
             public int PaidDay;
             public bool Warned;
+            /// <summary>Why the companion isn't with you: 0 with you (or far away), 1 waiting at its trader, 2 down. No wage is due while away.</summary>
+            public int Away;
         }
 
         public static List<RosterEntry> Roster(Player p)
@@ -515,7 +517,8 @@ namespace FairyRace
                     Id = parts[0],
                     Name = parts[1].Replace('_', ' '),
                     PaidDay = int.TryParse(parts[2], out day) ? day : 0,
-                    Warned = parts.Length > 3 && parts[3] == "1"
+                    Warned = parts.Length > 3 && parts[3] == "1",
+                    Away = parts.Length > 4 && int.TryParse(parts[4], out int away) ? away : 0
                 });
             }
             return list;
@@ -527,7 +530,7 @@ namespace FairyRace
             // name can't break the separators. Roster turns '_' back into spaces, so a name that
             // really held '_' reads back with a space.
             CD.Set(p, RosterKey, string.Join(";", list.Select(e =>
-                e.Id + "," + (e.Name ?? "").Replace(',', ' ').Replace(';', ' ').Replace(' ', '_') + "," + e.PaidDay + "," + (e.Warned ? 1 : 0))));
+                e.Id + "," + (e.Name ?? "").Replace(',', ' ').Replace(';', ' ').Replace(' ', '_') + "," + e.PaidDay + "," + (e.Warned ? 1 : 0) + "," + e.Away)));
             // The count is mirrored separately because CompanionsOf reads other players' counts
             // from the mirror, not from their roster.
             CD.Mirror(p, CountKey, list.Count.ToString());
@@ -542,9 +545,12 @@ namespace FairyRace
             return int.TryParse(CD.ReadMirror(p, CountKey), out n) ? n : 0;
         }
 
+        /// <summary>Days added to the game's day (the self-test moves time on with it).</summary>
+        public static int DayOffset;
+
         public static int Day()
         {
-            return EnvMan.instance != null ? EnvMan.instance.GetDay() : 0;
+            return (EnvMan.instance != null ? EnvMan.instance.GetDay() : 0) + DayOffset;
         }
 
         // Players in the party plus their companions, and party members seen
@@ -711,6 +717,18 @@ namespace FairyRace
             int wage = Wage != null ? Wage.Value : 20;
             int today = Day();
             foreach (RosterEntry e in roster.ToList()) {
+                // A loaded companion tells whether it is down or waiting at its trader; one out of
+                // sight keeps what was last seen. While away nothing is owed: the paid day keeps up
+                // with today, so no wage, warning or quitting piles up.
+                if (FefFreeze.TryId(e.Id, out ZDOID hid)) {
+                    FefHireling body = Loaded().FirstOrDefault(x => x.Id == hid);
+                    int away = body == null ? e.Away : body.Downed ? 2 : body.Waiting ? 1 : 0;
+                    if (away != e.Away) { e.Away = away; changed = true; }
+                }
+                if (e.Away != 0) {
+                    if (e.PaidDay != today || e.Warned) { e.PaidDay = today; e.Warned = false; changed = true; }
+                    continue;
+                }
                 // PaidDay trails today by the days owed. Each pass of this loop pays at most one
                 // day per entry, so a companion owed three days is settled over three five-second
                 // ticks, one coin charge each.
@@ -781,6 +799,18 @@ namespace FairyRace
             e.Warned = false;
             SaveRoster(p, roster);
             p.Message(MessageHud.MessageType.TopLeft, FefLoc.L(h.Name + " is paid through day " + e.PaidDay));
+        }
+
+        /// <summary>Back with its hirer: no longer away, and today counts as paid, so the first wage is due tomorrow.</summary>
+        public static void Rejoined(Player p, FefHireling h)
+        {
+            List<RosterEntry> roster = Roster(p);
+            RosterEntry e = roster.FirstOrDefault(x => x.Id == h.Id.ToString());
+            if (e == null) return;
+            e.Away = 0;
+            e.PaidDay = Mathf.Max(e.PaidDay, Day());
+            e.Warned = false;
+            SaveRoster(p, roster);
         }
 
         public static int PaidThrough(Player p, FefHireling h)
@@ -932,7 +962,7 @@ namespace FairyRace
                 // An id that won't parse is left unmatched, so the entry is listed as "far away".
                 FefFreeze.TryId(e.Id, out id);
                 FefHireling h = Loaded().FirstOrDefault(x => x.Id == id);
-                string where = h == null ? "far away"
+                string where = h == null ? (e.Away == 1 ? "waiting at their trader - take them back there for free" : e.Away == 2 ? "down" : "far away")
                     : h.Downed ? "DOWN - revive them (E)"
                     : h.Waiting ? "waiting at their trader"
                     : Mathf.RoundToInt(Vector3.Distance(h.transform.position, me.transform.position)) + " m away";

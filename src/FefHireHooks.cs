@@ -108,7 +108,7 @@ namespace FairyRace
             // Drop a target they may not fight, or one that has drawn them out of their range.
             if (target != null)
             {
-                if (s.Aggro == HireAggro.None || h.Waiting || target.IsDead()
+                if (s.Aggro == HireAggro.Passive || h.Waiting || target.IsDead()
                     || Vector3.Distance(target.transform.position, anchor) > travelMax
                     || Vector3.Distance(h.transform.position, anchor) > fightLeash)
                 {
@@ -135,7 +135,7 @@ namespace FairyRace
                 }
 
                 target = __instance.m_targetCreature;
-                if (target != null && (s.Aggro == HireAggro.None || target.IsDead()
+                if (target != null && (s.Aggro == HireAggro.Passive || target.IsDead()
                     || Vector3.Distance(target.transform.position, anchor) > travelMax))
                 {
                     __instance.m_targetCreature = null;
@@ -275,7 +275,7 @@ namespace FairyRace
                 return;
             }
             HireSettings s = h.Settings;
-            if (s.Aggro == HireAggro.None || h.Waiting)
+            if (s.Aggro == HireAggro.Passive || h.Waiting)
             {
                 __result = null;
                 return;

@@ -467,7 +467,7 @@ public class FefHireRunner : MonoBehaviour
         float x = FefImgui.W / 2f - w / 2f, y = FefImgui.H / 2f + 70f;   // just below the centre of the screen
         GUI.color = new Color(0f, 0f, 0f, 0.6f);
         GUI.DrawTexture(new Rect(x - 2f, y - 2f, w + 4f, 18f), FefImgui.White);
-        GUI.color = FefAccessibility.Swap(new Color(0.45f, 0.9f, 0.45f, 0.95f), turnedOn: true);
+        GUI.color = FefAccessibility.Swap(new Color(0.45f, 0.9f, 0.45f, 0.95f), true);
         // The bar's width scales with ReviveProgress, so a value from 0 to 1 fills 0 to 320 px.
         GUI.DrawTexture(new Rect(x, y, w * h.ReviveProgress, 14f), FefImgui.White);
         GUI.color = Color.white;

@@ -1106,7 +1106,7 @@ public class FefHireling : MonoBehaviour, Interactable
     }
 
     /// <summary>Left for dead: an escort's quest is lost, anyone else leaves a grave and goes home.</summary>
-    private void GiveUp()
+    public void GiveUp()
     {
         // An escort is handed off entirely; none of the grave or return steps run for it.
         if (EscortQuest.Length > 0) { FefRealmPlus.EscortLost(this); return; }
@@ -1188,6 +1188,7 @@ public class FefHireling : MonoBehaviour, Interactable
         Z.Set(FefHire.ZWaiting, false);
         // Taking them back also clears Stay, or they would stand still at once.
         var s = Settings; s.Stay = false; SaveSettings(s);
+        FefHire.Rejoined(p, this);
         p.Message(MessageHud.MessageType.Center, FefLoc.L(Name + " rejoins you"));
     }
 

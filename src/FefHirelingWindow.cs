@@ -442,7 +442,7 @@ namespace FairyRace
                 }
             }
             GUILayout.EndHorizontal();
-            GUILayout.Label(FefLoc.L(s.Aggro == HireAggro.None ? "Never starts or joins a fight; stays out of the way."
+            GUILayout.Label(FefLoc.L(s.Aggro == HireAggro.Passive ? "Never starts or joins a fight; stays out of the way."
                 : s.Aggro == HireAggro.Defensive ? "Fights what attacks you, your party or itself."
                 : "Attacks any enemy it sees within its chase range."), FefImgui.Small);
             float newChase = Row("Chase enemies up to this far from you", s.Chase, 5f, 60f, "0");

@@ -105,13 +105,13 @@ namespace FairyRace
             // right hand wins when both carry a weapon enchantment.
             side = 0;
             SrdEnch e = FefAttune.Active(p.RightItem);
-            if (e != null && e.Target == SrdTarget.Weapon)
+            if (e != null && e.Target == EnchTarget.Weapon)
                 return e.Id.GetStableHashCode();
             var l = p.LeftItem;
             if (l != null && l.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow)
             {
                 e = FefAttune.Active(l);
-                if (e != null && e.Target == SrdTarget.Weapon)
+                if (e != null && e.Target == EnchTarget.Weapon)
                 {
                     side = 1;
                     return e.Id.GetStableHashCode();

@@ -108,7 +108,7 @@ namespace FairyRace
             {
                 return true;
             }
-            bool ok = FefSaves.PlayerSave(p, Abil.WIS, dc, false, "madness: " + cause, out string roll);
+            bool ok = FefSaves.PlayerSave(p, Abil.WIS, dc, true, "madness: " + cause, out string roll);
             if (ok)
             {
                 LastLine = "Held against " + cause + ": " + roll;

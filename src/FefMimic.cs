@@ -243,7 +243,7 @@ namespace FairyRace
             // The adhesive: a STR save or held fast.
             FefMonsterDef def = FefBestiary.ById("Mimic");
             int dc = def != null && def.SaveDC > 0 ? def.SaveDC : 13;
-            if (!FefSaves.PlayerSave(p, Abil.STR, dc, false, "Mimic adhesive", out string line))
+            if (!FefSaves.PlayerSave(p, Abil.STR, dc, true, "Mimic adhesive", out string line))
             {
                 p.GetSEMan()?.AddStatusEffect(FefMonsterSE.Hash("Webbed"), true);
             }

@@ -181,7 +181,7 @@ namespace FairyRace
                 {
                     continue;
                 }
-                CreatureData d = FefCreatures.Of(c);
+                FefProfile d = FefCreatures.Of(c);
                 // Creatures with no data, or that are not beasts, are skipped.
                 if (d == null || d.Type != CreatureType.Beast)
                 {

@@ -360,7 +360,7 @@ namespace FairyRace
             // The inner radius gives a band about 11 pixels wide, and the +1 on the inner side of
             // cov smooths the inner edge as well.
             float rad = Out * 0.5f, outer = rad, inner = outer - 10.88f;
-            var dark = new Color(0.42f, 0.29f, 0.1f), gold = new Color(0.8f, 0.62f, 0.27f), warm = new Color(1f, 0.9f, 0.58f);
+            Color dark = new Color(0.42f, 0.29f, 0.1f), gold = new Color(0.8f, 0.62f, 0.27f), warm = new Color(1f, 0.9f, 0.58f);
             for (int j = 0; j < Out; j++)
                 for (int i = 0; i < Out; i++)
                 {

@@ -127,7 +127,7 @@ namespace FairyRace
         .Where(c => !FefSummons.IsHostile(c))
         .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position))
         .Take(cap);
-      foreach (var c in summons)
+      foreach (var c in summons.Concat(VanillaFollowers(me, cards).Take(cap)).ToList())
         cards.Add(new Card
         {
           Name = c.GetHoverName(), Summon = true,
@@ -135,6 +135,23 @@ namespace FairyRace
           Dist = Vector3.Distance(c.transform.position, me.transform.position), Who = c,
           Key = FefPartyPortraits.KeyOf(c),
         });
+    }
+
+    /// <summary>The game's own tamed followers of this player (a tamed wolf told to follow), closest
+    /// first: not the mod's summons or hired companions, and none already on a card.</summary>
+    public static List<Character> VanillaFollowers(Player me, List<Card> cards = null)
+    {
+      var res = new List<Character>();
+      if (me == null) return res;
+      var shown = new HashSet<Character>((cards ?? new List<Card>()).Where(c => c != null && c.Who != null).Select(c => c.Who));
+      foreach (Character c in Character.GetAllCharacters())
+      {
+        if (c == null || c.IsPlayer() || c.IsDead() || !c.IsTamed() || shown.Contains(c)) continue;
+        if (FefSummons.IsSummon(c) || c.GetComponent<FefHireling>() != null) continue;
+        MonsterAI ai = c.GetComponent<MonsterAI>();
+        if (ai != null && ai.GetFollowTarget() == me.gameObject) res.Add(c);
+      }
+      return res.OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position)).ToList();
     }
 
     /// <summary>Adds cards for your own living companions (<see cref="FefHire"/> hires) that aren't

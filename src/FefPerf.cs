@@ -212,7 +212,7 @@ namespace FairyRace
             try
             {
                 // UnpatchSelf removes only patches made under HarmonyId.
-                s_h?.UnpatchSelf();
+                s_h?.UnpatchAll(s_h.Id);
             }
             catch (Exception e)
             {

@@ -175,7 +175,7 @@ namespace FairyRace
                     // A fighter or rogue counts as a caster only with a third-caster subclass.
                     bool caster = e.Class == "Fighter" || e.Class == "Rogue"
                         ? SpellAccess.IsThirdCaster(e.Class, FefSubclassSlots.Of(p, e.Class))
-                        : SpellAccess.ProgressionFor(e.Class) != SpellProgression.None;
+                        : SpellAccess.ProgressionFor(e.Class) != SpellAccess.CasterProgression.None;
                     if (!caster) continue;
                     // A second caster means there is no single one, and the level is reset to 0.
                     if (one != null) { level = 0; return null; }

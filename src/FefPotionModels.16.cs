@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static FairyRace.GearKit;
-using static FairyRace.ToyKit;
 
 namespace FairyRace
 {

@@ -176,6 +176,8 @@ namespace FairyRace
             // the tip.
             Func<float, float> rad = u => wid
               * Mathf.Sin(Mathf.PI * Mathf.Pow(Mathf.Clamp01(u), tipRound));
+            // The level sideways direction across the rachis at t.
+            Vector3 Lat(float t) => Vector3.Cross(R(t + 0.004f) - R(t - 0.004f), Vector3.up).normalized;
 
             // vanes: each side tilted by the roof angle; the leading side
             // is narrowed by lead.

@@ -305,11 +305,11 @@ namespace FairyRace
                     }
                     // The vanilla median is multiplied by gv.Unit and the race median by
                     // unitScale, so the ratio compares like units.
-                    float vanMed = GfPct(vanCells, 0.5f) * gv[bone].Unit;
+                    float vanMed = Pct(vanCells, 0.5f) * gv[bone].Unit;
                     if (vanMed > 1e-06f)
                     {
                         if (!bodyRatio.TryGetValue(groupOf[v], out var list)) bodyRatio[groupOf[v]] = list = new List<float>();
-                        list.Add(GfPct(raceCells, 0.5f) * unitScale[bone] / vanMed);
+                        list.Add(Pct(raceCells, 0.5f) * unitScale[bone] / vanMed);
                     }
                 }
             }
@@ -335,15 +335,15 @@ namespace FairyRace
             }
 
             RaceModel.GfRayLog.Add("gfedge " + stage + " " + (m_race ?? "?") + " " + r.name + " (coherent " + RaceModel.GfCoherent
-                + "): edge cm p50 carried " + GfPct(carried, 0.5f).ToString("0.0") + " -> fitted " + GfPct(fitted, 0.5f).ToString("0.0")
+                + "): edge cm p50 carried " + Pct(carried, 0.5f).ToString("0.0") + " -> fitted " + Pct(fitted, 0.5f).ToString("0.0")
                 + ", rigid islands " + rigid + " (" + rigidVerts + " vertices)");
             foreach (var group in ratioByGroup.OrderBy(x => x.Key))
             {
                 // A group without a body ratio logs NaN, and p95/body is NaN too.
-                float body = bodyRatio.TryGetValue(group.Key, out var bodyList) ? GfPct(bodyList, 0.5f) : float.NaN;
-                float p95 = GfPct(group.Value, 0.95f);
+                float body = bodyRatio.TryGetValue(group.Key, out var bodyList) ? Pct(bodyList, 0.5f) : float.NaN;
+                float p95 = Pct(group.Value, 0.95f);
                 RaceModel.GfRayLog.Add("gfedge " + stage + " " + (m_race ?? "?") + " " + r.name + " group " + group.Key + ": n "
-                    + group.Value.Count + " ratio p50 " + GfPct(group.Value, 0.5f).ToString("0.00") + " p95 " + p95.ToString("0.00")
+                    + group.Value.Count + " ratio p50 " + Pct(group.Value, 0.5f).ToString("0.00") + " p95 " + p95.ToString("0.00")
                     + " body radius ratio " + body.ToString("0.00") + " p95/body " + (p95 / body).ToString("0.00"));
             }
         }

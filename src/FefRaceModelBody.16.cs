@@ -213,8 +213,8 @@ namespace FairyRace
             }
             if (gVals.Count > 0)
             {
-                directP50Cm = GfPct(gVals, 0.5f) * 100f;
-                directP90Cm = GfPct(gVals, 0.9f) * 100f;
+                directP50Cm = Pct(gVals, 0.5f) * 100f;
+                directP90Cm = Pct(gVals, 0.9f) * 100f;
             }
             // fill empty angular bins from the nearest non-empty neighbours around the ring
             for (int gBinB = 0; gBinB < 48; gBinB++)
@@ -351,9 +351,9 @@ namespace FairyRace
             // body-local units to cm for the log.
             float mAll = fArmK * 100f, kFit = fArmK / Mathf.Max(1e-7f, fArm);
             RaceModel.GfRayLog.Add("gftri " + who + " " + bone + ": hit cells " + gHit + "/" + 48
-                + " (" + (100 * gHit / 48) + "%), grid cell-p50 median " + (GfPct(perc, 0.5f) * mAll).ToString("0.00")
-                + " cm, grid p90 median hit " + (GfPct(e90V, 0.5f) * mAll).ToString("0.00")
-                + " filled " + (GfPct(filled, 0.5f) * mAll).ToString("0.00")
+                + " (" + (100 * gHit / 48) + "%), grid cell-p50 median " + (Pct(perc, 0.5f) * mAll).ToString("0.00")
+                + " cm, grid p90 median hit " + (Pct(e90V, 0.5f) * mAll).ToString("0.00")
+                + " filled " + (Pct(filled, 0.5f) * mAll).ToString("0.00")
                 + " cm, direct world p50 " + dirP50.ToString("0.00") + " p90 " + dirP90.ToString("0.00")
                 + " cm, ring perimeter at mid height " + dirCirc.ToString("0.0")
                 + " cm, samples " + all.Count

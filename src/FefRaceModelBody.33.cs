@@ -64,8 +64,8 @@ namespace FairyRace
             {
                 return;
             }
-            Vector3 size = HelmGeom(r, false, out Vector3 lo, out Vector3 hi, out int n, ref bp);
-            Vector3 psize = HelmGeom(m_body, true, out Vector3 plo, out Vector3 phi, out int pn, ref bp);
+            Vector3 size = MeasureBakedSpan(r, false, out Vector3 lo, out Vector3 hi, out int n, ref bp);
+            Vector3 psize = MeasureBakedSpan(m_body, true, out Vector3 plo, out Vector3 phi, out int pn, ref bp);
             Jotunn.Logger.LogInfo("RaceModel helmdiag " + (m_race ?? "?") + " " + r.name + " (" + r.sharedMesh.name + "): hips scale " + st.HipsScale.ToString("0.00") + "; world m rel Head joint: helmet size "
                 + size.ToString("0.000") + " y " + lo.y.ToString("0.000") + ".." + hi.y.ToString("0.000") + " x " + lo.x.ToString("0.000") + ".." + hi.x.ToString("0.000")
                 + " (" + n + " verts); race head above the joint size " + psize.ToString("0.000") + " y " + plo.y.ToString("0.000") + ".." + phi.y.ToString("0.000") + " x " + plo.x.ToString("0.000") + ".." + phi.x.ToString("0.000") + " (" + pn + " verts)");

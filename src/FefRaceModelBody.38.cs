@@ -1302,10 +1302,10 @@ namespace FairyRace
                     Vector3 footX = Vector3.Cross(footUp, footZ).normalized;
                     FootBounds(shellPos, pivot, footX, footUp, footZ, out Vector3 vMin, out Vector3 vMax);
                     FootBounds(racePos, pivot, footX, footUp, footZ, out Vector3 rMin, out Vector3 rMax);
-                    float wide = ClampFitScale((rMax.x - rMin.x) / Mathf.Max(0.01f, vMax.x - vMin.x) * RaceModel.BootFitPad);
-                    float lng = ClampFitScale((rMax.z - rMin.z) / Mathf.Max(0.01f, vMax.z - vMin.z) * RaceModel.BootFitPad);
+                    float wide = ClampBootFit((rMax.x - rMin.x) / Mathf.Max(0.01f, vMax.x - vMin.x) * RaceModel.BootFitPad);
+                    float lng = ClampBootFit((rMax.z - rMin.z) / Mathf.Max(0.01f, vMax.z - vMin.z) * RaceModel.BootFitPad);
                     // Depth compares how far each foot reaches below the pivot, with no padding.
-                    float deep = ClampFitScale(-rMin.y / Mathf.Max(0.01f, -vMin.y));
+                    float deep = ClampBootFit(-rMin.y / Mathf.Max(0.01f, -vMin.y));
 
                     // Boot top and the trouser hem above it, to join the two.
                     List<Vector3> legHem = new List<Vector3>();
@@ -1363,8 +1363,8 @@ namespace FairyRace
                         FootBounds(legHem, pivot, footX, footUp, footZ, out hemMin, out hemMax);
                         FootBounds(bootTop, pivot, footX, footUp, footZ, out topMin, out topMax);
                     }
-                    float topWide = join ? ClampFitScale((hemMax.x - hemMin.x) / Mathf.Max(0.01f, topMax.x - topMin.x)) : wide;
-                    float topLong = join ? ClampFitScale((hemMax.z - hemMin.z) / Mathf.Max(0.01f, topMax.z - topMin.z)) : lng;
+                    float topWide = join ? ClampBootFit((hemMax.x - hemMin.x) / Mathf.Max(0.01f, topMax.x - topMin.x)) : wide;
+                    float topLong = join ? ClampBootFit((hemMax.z - hemMin.z) / Mathf.Max(0.01f, topMax.z - topMin.z)) : lng;
                     float hemCx = (hemMin.x + hemMax.x) * 0.5f;
                     float hemCz = (hemMin.z + hemMax.z) * 0.5f;
                     float topCx = (topMin.x + topMax.x) * 0.5f;

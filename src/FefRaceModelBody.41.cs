@@ -142,11 +142,11 @@ namespace FairyRace
             {
                 // Union-find over vertex indices: pieces joined only through duplicated vertices
                 // stay separate islands. b is a root here, and c is found again after b's merge.
-                int a = st.Find(vtri[t]);
-                int b = st.Find(vtri[t + 1]);
-                int c = st.Find(vtri[t + 2]);
+                int a = st.FindRoot(vtri[t]);
+                int b = st.FindRoot(vtri[t + 1]);
+                int c = st.FindRoot(vtri[t + 2]);
                 st.uf[b] = a;
-                st.uf[st.Find(c)] = a;
+                st.uf[st.FindRoot(c)] = a;
             }
             // spatial grid over the painted vanilla surface
             int tn = vtri.Length / 3;
@@ -167,7 +167,7 @@ namespace FairyRace
             for (int t = 0; t < tn; t++)
             {
                 int a = vtri[t * 3], b = vtri[t * 3 + 1], c = vtri[t * 3 + 2];
-                st.tIsl[t] = st.Find(a);
+                st.tIsl[t] = st.FindRoot(a);
                 for (int k = 0; k < 5; k++)
                     st.tG[t * 5 + k] = (vG[a * 5 + k] + vG[b * 5 + k] + vG[c * 5 + k]) / 3f;
                 // triangles with no area carry no normal and are left out of the grid

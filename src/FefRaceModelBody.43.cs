@@ -62,6 +62,8 @@ namespace FairyRace
                 Jotunn.Logger.LogInfo("[TRUNKREACH] " + name + ": piece not skinnable");
                 return;
             }
+            m_trParent = Array.ConvertAll(p.bones, b => b != null ? b.parent : null);
+            m_trChest = Array.Find(p.bones, b => b != null && b.name == "Spine2");
             int axis = 1;
             float dir = 1f, best = 0f;
             for (int a = 0; a < 3; a++)
@@ -163,12 +165,11 @@ namespace FairyRace
                 Bind(w.boneIndex3, w.weight3);
                 void Bind(int b, float wt1)
                 {
-                    if (wt1 <= 0f || b < 0 || b >= cs.W2B.Length) return;
-                    int q = cs.W2B[b];
-                    if (q < 0) return;
-                    // Each weight is divided by the vertex's own total, and bones missing from W2B
-                    // add nothing.
-                    A += cs.B2W[q] * cs.L2B[q] * bindW[cs.Tr[q]] * (wt1 / tot);
+                    if (wt1 <= 0f || b < 0 || b >= cs.M.Length) return;
+                    // Each weight is divided by the vertex's own total. cs.M[b] is the bone's bind
+                    // world times its bind pose, the matrix TrBindSkin skinned the piece with.
+                    Matrix4x4 m = cs.M[b];
+                    for (int e = 0; e < 16; e++) A[e] += m[e] * (wt1 / tot);
                 }
                 if (Mathf.Abs(A.determinant) < 1e-12f) continue;
                 // The move is along the model's world up by mv[i]. The inverse blended matrix

@@ -11,14 +11,14 @@ namespace FairyRace
 {
 	public partial class FefRaceModelBody : MonoBehaviour
 	{
-		private sealed partial class bjn
+		private sealed partial class ShellBuild
 		{
 			/// <summary>
 			/// Finds the nearest triangle to p by searching grid cells in growing cube shells
 			/// around p's cell, up to 14 rings. Returns false with zero UV and island -1 when
 			/// nothing qualifies.
 			/// </summary>
-			internal bool rlf(Vector3 p, bool useG, int island, out Vector2 uvOut, out int islOut)
+			internal bool Place(Vector3 p, bool useG, int island, out Vector2 uvOut, out int islOut)
 			{
 				// A new stamp per query lets a triangle listed in several cells be tested only
 				// once.
@@ -27,9 +27,9 @@ namespace FairyRace
 				float bestSq = float.MaxValue;
 				int bestTri = -1;
 				Vector3 bestBary = Vector3.zero;
-				int cellX = rlc(p.x);
-				int cellY = rld(p.y);
-				int cellZ = rle(p.z);
+				int cellX = CellX(p.x);
+				int cellY = CellY(p.y);
+				int cellZ = CellZ(p.z);
 				for (int ring = 0; ring <= 14; ring++)
 				{
 					for (int i = Mathf.Max(0, cellX - ring); i <= Mathf.Min(gx - 1, cellX + ring); i++)
@@ -116,7 +116,7 @@ namespace FairyRace
 			/// Möller–Trumbore test. It keeps the hit whose distance is closest to rP, not the
 			/// nearest hit.
 			/// </summary>
-			internal bool rlg(Vector3 o, Vector3 d, float rP, out Vector3 hit)
+			internal bool RadialHit(Vector3 o, Vector3 d, float rP, out Vector3 hit)
 			{
 				int stampValue = stampNo;
 				stampNo = stampValue + 1;
@@ -128,7 +128,7 @@ namespace FairyRace
 				for (float step = 0f; step <= maxDist; step += cell * 0.5f)
 				{
 					Vector3 sample = o + d * step;
-					int cellIndex = (rlc(sample.x) * gy + rld(sample.y)) * gz + rle(sample.z);
+					int cellIndex = (CellX(sample.x) * gy + CellY(sample.y)) * gz + CellZ(sample.z);
 					// Only repeats of the cell just sampled are skipped; later revisits are caught
 					// by the stamp.
 					if (cellIndex == lastCell)
@@ -197,7 +197,7 @@ namespace FairyRace
 			/// Picks the dominant bone; on a tie the lower slot wins because the comparison is
 			/// strict. Bones outside 0..nR-1 give false.
 			/// </summary>
-			internal bool rlh(int vi)
+			internal bool IsFillVert(int vi)
 			{
 				BoneWeight weight = rbw[vi];
 				int bone = weight.boneIndex0;
@@ -223,7 +223,7 @@ namespace FairyRace
 				}
 				return false;
 			}
-			internal bool rli(int t)
+			internal bool IsBodyTri(int t)
 			{
 				// A triangle counts only when all three corners pass both ok and baseOk.
 				if (ok[rtri[t * 3]] && ok[rtri[t * 3 + 1]] && ok[rtri[t * 3 + 2]] && baseOk[rtri[t * 3]] && baseOk[rtri[t * 3 + 1]])
@@ -236,7 +236,7 @@ namespace FairyRace
 			/// Appends one vertex to the parallel lists sfSrc, pos, nrm, uvs and wts. They must
 			/// stay the same length because the returned index addresses all of them.
 			/// </summary>
-			internal int rlj(int i, Vector2 uv)
+			internal int AddVertex(int i, Vector2 uv)
 			{
 				sfSrc.Add(i);
 				pos.Add((envPos != null) ? (envPos[i] + envN[i] * off) : (rv[i] + (hasN ? (ln[i] * off) : Vector3.zero)));
@@ -245,11 +245,11 @@ namespace FairyRace
 				wts.Add(rbw[i]);
 				return pos.Count - 1;
 			}
-			internal bool rlk(Vector2 s2)
+			internal bool CoveredUv(Vector2 s2)
 			{
 				return FefRaceModelBody.Covered(ac, al, s2, th);
 			}
-			internal bool rll(int t)
+			internal bool IsEnvelopeTri(int t)
 			{
 				// Only the triangle's first corner decides its region.
 				BoneWeight weight = rbw[rtri[t * 3]];
@@ -275,12 +275,12 @@ namespace FairyRace
 				}
 				return false;
 			}
-			internal Vector3Int rlm(int v, ref bjp a)
+			internal Vector3Int FootKey(int v, float fq)
 			{
 				// Quantizes a position for use as a key. With fq = 1000, x = 0.12345 becomes 123.
-				return new Vector3Int(Mathf.RoundToInt(rv[v].x * a.fq), Mathf.RoundToInt(rv[v].y * a.fq), Mathf.RoundToInt(rv[v].z * a.fq));
+				return new Vector3Int(Mathf.RoundToInt(rv[v].x * fq), Mathf.RoundToInt(rv[v].y * fq), Mathf.RoundToInt(rv[v].z * fq));
 			}
-			internal Vector3? rln(string nm)
+			internal Vector3? BonePos(string nm)
 			{
 				if (!rIdx.TryGetValue(nm, out var index) || index >= rbp.Length)
 				{
@@ -290,7 +290,7 @@ namespace FairyRace
 				// position.
 				return rbp[index].inverse.MultiplyPoint3x4(Vector3.zero);
 			}
-			internal bool rlo(int v)
+			internal bool TailSkip(int v)
 			{
 				// Uses slot 0 only, not the heaviest weight.
 				int boneIndex = rbw[v].boneIndex0;
@@ -301,7 +301,7 @@ namespace FairyRace
 				}
 				return true;
 			}
-			internal bool rlp(int v)
+			internal bool Tileable(int v)
 			{
 				BoneWeight weight = rbw[v];
 				int bone = weight.boneIndex0;
@@ -330,7 +330,7 @@ namespace FairyRace
 			/// Triangles count as touching when they share a vertex index; a triangle always
 			/// touches itself.
 			/// </summary>
-			internal bool rlq(int x, int y)
+			internal bool Touching(int x, int y)
 			{
 				if (x == y)
 				{
@@ -348,7 +348,7 @@ namespace FairyRace
 				}
 				return false;
 			}
-			internal string rlr(int bi)
+			internal string BoneKey(int bi)
 			{
 				string boneName = ((bi >= 0 && bi < rbones.Length && !(rbones[bi] == null)) ? rbones[bi].name : "?");
 				// Order matters here. Names ending in "ForeArm" also end in "Arm", and "UpLeg"
@@ -400,7 +400,7 @@ namespace FairyRace
 			/// negative vp means no value. The weighted mean is totals[2]/totals[3]; for example
 			/// a=2, vp=0.5 and a=1, vp=-1 give 1/2 = 0.5.
 			/// </summary>
-			internal void rls(string k, float a, float vp)
+			internal void Audit(string k, float a, float vp)
 			{
 				if (!aud.TryGetValue(k, out var totals))
 				{
@@ -415,9 +415,14 @@ namespace FairyRace
 					totals[3] += a;
 				}
 			}
-			internal bool rlt(Vector2 s2)
+			internal bool PaintedUv(Vector2 s2)
 			{
 				return FefRaceModelBody.Covered(ac, al, s2, th);
+			}
+			// The tail pass keys its vertices on the posed positions rvT, quantized by qd.
+			internal Vector3Int TailKey(int v, float qd)
+			{
+				return new Vector3Int(Mathf.RoundToInt(rvT[v].x * qd), Mathf.RoundToInt(rvT[v].y * qd), Mathf.RoundToInt(rvT[v].z * qd));
 			}
 		}
 
@@ -425,7 +430,7 @@ namespace FairyRace
 		{
 			public float qd;
 
-			public bjn rlu;
+			public ShellBuild rlu;
 
 			internal Vector3Int rlv(int v)
 			{

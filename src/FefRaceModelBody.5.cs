@@ -415,7 +415,7 @@ namespace FairyRace
                         // metre.
                         float rate = s5 / len3;
                         all.Add(rate);
-                        string rg = PenRegion(va, bw);
+                        string rg = PrRegion(bw[va], sk.bones);
                         if (!byrg.TryGetValue(rg, out List<float> rl))
                         {
                             byrg[rg] = rl = new List<float>();
@@ -472,7 +472,7 @@ namespace FairyRace
                     // direction on that triangle.
                     float ratio = sMax / sMin;
                     ana.Add(ratio);
-                    string rg = PenRegion(t[tr], bw);
+                    string rg = PrRegion(bw[t[tr]], sk.bones);
                     if (!anr.TryGetValue(rg, out int[] ar))
                     {
                         anr[rg] = ar = new int[3];

@@ -8,7 +8,7 @@ namespace FairyRace
     /// Builds the meshes of race parts (horns, tails, ears, manes, wings and the like) in the
     /// part's own frame, and fits each part's root onto the sampled skin of the body it is worn on.
     /// </summary>
-    public static class FefRaceParts
+    public static partial class FefRaceParts
     {
         public static int Built, Fitted, Failed, WingsBuilt;
 
@@ -482,7 +482,7 @@ namespace FairyRace
                 case "tuft": Tuft(m, p); break;
                 case "muzzle": Muzzle(m, p); break;
                 case "beak": tip = Beak(m, p); break;
-                case "tail": tip = Tail(m, p, null); break;
+                case "tail": tip = IsTubeTail(p) ? TubeTail(m, p, null) : Tail(m, p, null); break;
                 case "ear": Ear(m, p); break;
                 case "fin": Fin(m, p, f); break;
                 case "crest": Crest(m, p, f); break;

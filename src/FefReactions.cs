@@ -294,6 +294,13 @@ namespace FairyRace
             DamageText.instance?.ShowText(DamageText.TextType.Bonus, target.GetTopPoint(), text, true);
         }
 
+        /// <summary>A wild creature that doesn't fight: grazing animals and untamed beasts of burden. Leaving your reach draws no opportunity attack.</summary>
+        public static bool Passive(Character c)
+        {
+            if (c == null || c.IsPlayer() || c.IsTamed()) return false;
+            return c.GetFaction() == Character.Faction.AnimalsVeg || c.GetComponent<AnimalAI>() != null;
+        }
+
         public static bool IsMeleeWeapon(ItemDrop.ItemData w)
         {
             if (w == null) return false;
@@ -428,6 +435,8 @@ namespace FairyRace
     /// </summary>
     public class FefOpportunity : MonoBehaviour
     {
+        /// <summary>Passive creatures that left your reach and were let go unstruck.</summary>
+        public static int SkippedPassive;
         readonly Dictionary<Character, float> _inReach = new Dictionary<Character, float>();
         readonly Dictionary<Character, Vector3> _lastPos = new Dictionary<Character, Vector3>();
         readonly HashSet<Character> _seen = new HashSet<Character>();
@@ -480,6 +489,8 @@ namespace FairyRace
                 else if (_inReach.ContainsKey(c))
                 {
                     _inReach.Remove(c);
+                    // A grazing animal walking off is no threat: it is let go.
+                    if (FefReactions.Passive(c)) { SkippedPassive++; continue; }
                     // A small slack of 3 m past reach is allowed, so a creature that jumps far in
                     // one tick or teleports away doesn't trigger.
                     if (hasMelee && mover && d < reach + 3f && !FefCond.Incapacitated(c) && !FefCombatPlus.CreatureDisengaged(c) &&

@@ -214,7 +214,7 @@ namespace FairyRace
 
         public static void Commands()
         {
-            FefAdmin.With(FefAdmin.Add("faction", "Faction standing: fef faction (list); DM: fef faction <name> <+n|-n>.", old: false),
+            FefAdmin.With(FefAdmin.Add("faction", "Faction standing: fef faction (list); DM: fef faction <name> <+n|-n>.", false),
                 FefArg.Text, "name", false, FefArg.Text, "change", false).Local = (a) =>
             {
                 if (a.Length < 2) { FefAdmin.Out(Status()); return; }
@@ -223,7 +223,7 @@ namespace FairyRace
                 FefRep.Send("fac|" + FefRep.Clean(name) + "|" + I(change.TrimStart('+')).ToString(CultureInfo.InvariantCulture));
                 FefAdmin.Out("Standing with " + name + " changed by " + change + ".");
             };
-            FefAdmin.Add("reputation", "Your party's fame, notoriety and faction standings.", old: false)
+            FefAdmin.Add("reputation", "Your party's fame, notoriety and faction standings.", false)
                 .Local = (a) => FefAdmin.Out(FefRep.Status());
         }
 
@@ -241,7 +241,7 @@ namespace FairyRace
             if (tag == "good") good = Mathf.Min(1, good + 1); else if (tag == "evil") good = Mathf.Max(-1, good - 1);
             else if (tag == "lawful") law = Mathf.Min(1, law + 1); else if (tag == "chaotic") law = Mathf.Max(-1, law - 1);
             string na = FefAlignment.FromAxes(law, good);
-            if (na != a) FefAlignment.Set(p, na, quiet: true);
+            if (na != a) FefAlignment.Set(p, na, true);
         }
     }
 
@@ -273,6 +273,10 @@ namespace FairyRace
     public static class FefRep_Theft_Patch
     {
         static float s_last;
+        /// <summary>The DC of the last theft check rolled.</summary>
+        public static int LastDc;
+        /// <summary>Lets the next opening roll at once (the 3 s one-theft window is for dragging items).</summary>
+        public static void ResetThrottle() { s_last = -999f; }
         static bool Prefix(Container __instance, Humanoid character, bool hold, ref bool __result, bool __runOriginal)
         {
             if (!__runOriginal) return false;
@@ -296,7 +300,7 @@ namespace FairyRace
                 if (Time.time - s_last < 3f) return true; // dragging many items = one theft
                 s_last = Time.time;
 
-                int dc = 10 + 2 * guards + at.Realm.Level / 3;
+                int dc = LastDc = 10 + 2 * guards + at.Realm.Level / 3;
                 string how;
                 if (FefSkills.Check(p, Skill.SleightOfHand, dc, "Lifting the lid unseen", out how))
                 {

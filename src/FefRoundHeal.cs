@@ -56,10 +56,10 @@ namespace FairyRace
             return true;
         }
 
-        /// <summary>True while the player's food healing is held back: inside a turn-based fight.</summary>
+        /// <summary>True while the player's food healing is held back: inside a turn-based fight, unless the server lets it heal (NaturalHealingInFights).</summary>
         public static bool Block(Player p)
         {
-            if (!InTbFight(p))
+            if ((FefV137.HealInFight != null && FefV137.HealInFight.Value) || !InTbFight(p))
             {
                 return false;
             }

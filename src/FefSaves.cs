@@ -110,8 +110,12 @@ namespace FairyRace
             return ok;
         }
 
-        /// <summary>A player's saving throw: d20 + their save bonus (magic: against a spell or magical effect).</summary>
-        public static bool PlayerSave(Player p, Abil a, int dc, bool magic, string label, out string line, Cond? cond = null)
+        /// <summary>
+        /// A player's saving throw: d20 + their save bonus. normal: a save against a foe, a spell or
+        /// the DM, where Inspiration rerolls a miss; false for the background saves (concentration,
+        /// the cold, a hazard), which never spend it.
+        /// </summary>
+        public static bool PlayerSave(Player p, Abil a, int dc, bool normal, string label, out string line, Cond? cond = null)
         {
             string save = FifthEd.AbilNames[(int)a] + " save" + (string.IsNullOrEmpty(label) ? "" : " (" + label + ")");
             bool ok;
@@ -119,6 +123,11 @@ namespace FairyRace
             {
                 line = save + ": nobody";
                 ok = false;
+            }
+            else if (cond.HasValue && FefSubclassLadder.CondImmune(p, cond.Value))
+            {
+                line = save + ": immune to " + cond.Value.ToString().ToLowerInvariant();
+                ok = true;
             }
             else if ((a == Abil.STR || a == Abil.DEX) && (FefCond.Has(p, Cond.Paralyzed) || FefCond.Has(p, Cond.Stunned)
                      || FefCond.Has(p, Cond.Unconscious) || FefCond.Has(p, Cond.Petrified)))
@@ -139,7 +148,7 @@ namespace FairyRace
                 line = save + " " + roll + (adv != 0 ? "/" + other : "") + FifthEd.Signed(bonus) + " = " + (roll + bonus) + " vs DC " + dc
                     + (mad ? " (madness: disadvantage)" : "");
                 // Inspiration (on a miss): spend it for a fresh d20.
-                if (!ok && FefDm.UseInspiration(p, FifthEd.AbilNames[(int)a] + " save"))
+                if (!ok && normal && FefDm.UseInspiration(p, FifthEd.AbilNames[(int)a] + " save"))
                 {
                     int second = UnityEngine.Random.Range(1, 21);
                     ok = second + bonus >= dc;

@@ -72,9 +72,9 @@ namespace FairyRace
         {
             var notes = new List<string>();
             if (sd.SpellAttack) notes.Add("Spell attack");
-            else if (sd.Save.HasValue) notes.Add(sd.Save.Value + " save" + (sd.Damage != FairyDamageKind.None && sd.HalfOnSave ? " (half)" : ""));
+            else if (sd.Save.HasValue) notes.Add(sd.Save.Value + " save" + (sd.Damage != Dmg5.None && sd.HalfOnSave ? " (half)" : ""));
             // The dice show only together with a damage kind, e.g. "8d6 fire".
-            if (!string.IsNullOrEmpty(sd.Dice) && sd.Damage != FairyDamageKind.None) notes.Add(sd.Dice + " " + sd.Damage.ToString().ToLowerInvariant());
+            if (!string.IsNullOrEmpty(sd.Dice) && sd.Damage != Dmg5.None) notes.Add(sd.Dice + " " + sd.Damage.ToString().ToLowerInvariant());
             if (sd.Condition.HasValue) notes.Add(sd.Condition.Value + (sd.CondSeconds > 0 ? " " + S(sd.CondSeconds) : "") + (sd.RepeatSave ? ", save each turn" : ""));
             return string.Join("  |  ", notes.ToArray());
         }

@@ -249,6 +249,10 @@ public static class FefSpellData {
     /// </summary>
     public static void StartConcentration(FairyAbility a, float seconds) => s_conc[a] = Time.time + seconds;
     public static void StopConcentration(FairyAbility a) => s_conc.Remove(a);
+    /// <summary>Creatures Acid Arrow's acid still eats at, by network id, with its damage each second.</summary>
+    public static readonly Dictionary<ZDOID, float> AcidPerSecond = new Dictionary<ZDOID, float>();
+    /// <summary>Ends every concentration timer and the lingering acid; returns how many were running.</summary>
+    public static int ClearConcentration() { int n = s_conc.Count + AcidPerSecond.Count; s_conc.Clear(); AcidPerSecond.Clear(); return n; }
     /// <summary>
     /// The traits must name this exact spell as the one being concentrated on and the timer must
     /// still run; either alone is not enough.

@@ -42,8 +42,8 @@ namespace FairyRace
                 || sd.Id == FairyAbility.StinkingCloud || sd.Id == FairyAbility.Cloudkill)
                 c = sd.Id == FairyAbility.Darkness ? new Color(0.2f, 0.1f, 0.3f)
                     : sd.Id == FairyAbility.FogCloud ? new Color(0.85f, 0.85f, 0.9f) : new Color(0.6f, 0.8f, 0.2f);
-            // Alarm draws an outline ring rather than a solid one.
-            z._ring = FefVisuals.Ring(point, z.Radius, c, 0f, solid: sd.Id != FairyAbility.Alarm);
+            // Every zone, Alarm included, is marked by the same ground ring.
+            z._ring = FefVisuals.Ring(point, z.Radius, c, 0f);
             // The ring is parented so destroying the zone object also removes it;
             // worldPositionStays keeps it at the point it was placed.
             if (z._ring != null) z._ring.transform.SetParent(go.transform, worldPositionStays: true);

@@ -485,7 +485,7 @@ namespace FairyRace
         // uses it as a bonus action (d10 + level).
         private static void BonusAtStart(FefHireling h, FefBudget b)
         {
-            if (h == null || h.Hum == null || b == null || b.Bonus <= 0 || h.Settings.Aggro == CompanionAggro.Passive) return;
+            if (h == null || h.Hum == null || b == null || b.Bonus <= 0 || h.Settings.Aggro == HireAggro.Passive) return;
             // Only a Fighter at half hit points or less, with the once-per-rest use unspent.
             if (h.Class != "Fighter" || HpFrac(h.Hum) > 0.5f || SecondWindUsed(h)) return;
             int roll = Random.Range(1, 11);
@@ -532,7 +532,7 @@ namespace FairyRace
         }
         private static void Decide(FefHireling h, FefBudget b)
         {
-            if (h.Settings.Aggro == CompanionAggro.Passive) { SetPlan(Plan.Dodge, "passive - keeps out of it"); return; }
+            if (h.Settings.Aggro == HireAggro.Passive) { SetPlan(Plan.Dodge, "passive - keeps out of it"); return; }
             float moveM = MoveM(b);
             float hp = HpFrac(h.Hum);
             bool fewHp = s_lowHp || hp < 0.25f;

@@ -8,7 +8,7 @@ namespace FairyRace
     /// Builds wing meshes (bird, dragon, gossamer) into a GearMesh and paints their textures. All
     /// textures are cached in s_tex by kind and colour key for the life of the process.
     /// </summary>
-    public static class FefWingModels
+    public static partial class FefWingModels
     {
         public static int Built = 0;
         public const int Cols = 8;

@@ -56,6 +56,9 @@ namespace FairyRace
             get { return UsesSlots(Player.m_localPlayer); }
         }
 
+        /// <summary>A creature's network id, the key the spell tables keep per-creature state under.</summary>
+        public static ZDOID N(Character c) => c != null ? c.GetZDOID() : ZDOID.None;
+
         public static readonly string[] AbilNames = { "STR", "DEX", "CON", "INT", "WIS", "CHA" };
         public static readonly string[] AbilLong = { "Strength", "Dexterity", "Constitution", "Intelligence", "Wisdom", "Charisma" };
 

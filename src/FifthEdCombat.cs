@@ -23,6 +23,8 @@ namespace FairyRace
         public static ConfigEntry<float> DownedAlertRange;
         public static ConfigEntry<bool> DebugDownedCommand;
         public static string LastRollText;
+        /// <summary>Death saves off until the session ends (the dev loop's plmortal): a killing blow kills.</summary>
+        public static bool SessionNoDeathSaves;
 
         public static void Init(ConfigFile cfg)
         {

@@ -135,7 +135,7 @@ public class FifthEdDowned : MonoBehaviour
     {
         // Die sets _allowDeath before it drops health to 0, so this returns false and that death
         // is not absorbed as another down. LateUpdate clears the flag again.
-        if (_allowDeath || FifthEdCombat.DeathSaves == null || !FifthEdCombat.DeathSaves.Value) return false;
+        if (_allowDeath || FifthEdCombat.DeathSaves == null || !FifthEdCombat.DeathSaves.Value || FifthEdCombat.SessionNoDeathSaves) return false;
         // Only the local player's own client decides a down, and god mode never goes down.
         if (_player != Player.m_localPlayer || _player.InGodMode()) return false;
         if (Downed)
@@ -787,7 +787,7 @@ public static class Player_UpdateFood_Downed_Patch
         // Resetting the timer on every call keeps food regen from ever ticking while the player is
         // down.
         if (FifthEdDowned.IsDowned(__instance)) { __instance.m_foodRegenTimer = 0f; return; }
-        if (FefRoundHeal.Block(__instance)) __instance.m_foodRegenTimer = 0f;
+        if ((FefV137.HealInFight == null || !FefV137.HealInFight.Value) && FefRoundHeal.Block(__instance)) __instance.m_foodRegenTimer = 0f;
     }
 }
 

@@ -419,14 +419,14 @@ namespace FairyRace
         {
             __state = null;
             try { var p = user as Player;
-                if (p != null && __instance.ShrineKind == FairyShrine.Kind.Blessing) __state = CD.Get(p, ShrineId(__instance)); } catch { }
+                if (p != null && __instance.ShrineKind == FairyShrine.Kind.Wayshrine) __state = CD.Get(p, ShrineId(__instance)); } catch { }
         }
         private static void Postfix(FairyShrine __instance, Humanoid user, bool hold, string __state)
         {
             try
             {
                 if (hold || !(user is Player p) || p != Player.m_localPlayer) return;
-                if (__instance.ShrineKind != FairyShrine.Kind.Blessing) return;
+                if (__instance.ShrineKind != FairyShrine.Kind.Wayshrine) return;
                 string god = FairyDeities.Get(p); if (god == null) return;
                 if (CD.Get(p, ShrineId(__instance)) == __state) return;
                 bool ok = FefAlignment.DeityCompatible(p, god);

@@ -158,7 +158,7 @@ public static class FefSentient
     {
         FefAdmin.Add("sentient", "The sentient item in your hand: its mind, purpose and mood toward you.")
             .Local = _ => FefAdmin.Out(Text(Player.m_localPlayer));
-        FefAdmin.Add("sentient awaken", "DM: wake a mind in the weapon you're holding (a sentient magic item).", dm: true)
+        FefAdmin.Add("sentient awaken", "DM: wake a mind in the weapon you're holding (a sentient magic item).", true)
             .Local = _ =>
             {
                 var p = Player.m_localPlayer;
