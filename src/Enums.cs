@@ -65,7 +65,6 @@ namespace FairyRace
         /// Turned is listed after the standard conditions.
         /// </summary>
         Turned,
-        Weakened,
     }
 
     public enum BossKey

@@ -24,6 +24,7 @@ namespace FairyRace
             FefSrdItems.Init();
             FefV120.Init(cfg);
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += FairyMagicItems.Register;
+            Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += FefLongswordBar.Register;
             Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable += RegisterLocalization;
             Jotunn.Managers.CreatureManager.OnVanillaCreaturesAvailable += FairyMimic.RegisterCreature;
             Jotunn.Managers.ZoneManager.OnVanillaLocationsAvailable += FairyLocations.Register;

@@ -326,17 +326,16 @@ namespace FairyRace
         {
             List<FairySpellDef> known = KnownSpells();
             if (known.Count == 0) return;
-            // Wraps forward; with 3 spells index 2 goes to 0.
-            _spellCycleIndex = (_spellCycleIndex + 1) % known.Count;
+            // Wraps forward, past spells the player skipped; with 3 spells index 2 goes to 0.
+            _spellCycleIndex = FefFeedback2.Step(_player, known, _spellCycleIndex, 1);
         }
 
         private void CycleSpellBack()
         {
             List<FairySpellDef> known = KnownSpells();
             if (known.Count == 0) return;
-            // Adding the count before the modulo keeps the result non-negative: with 3 spells
-            // index 0 goes to 2.
-            _spellCycleIndex = (_spellCycleIndex - 1 + known.Count) % known.Count;
+            // Wraps backward, past skipped spells: with 3 spells index 0 goes to 2.
+            _spellCycleIndex = FefFeedback2.Step(_player, known, _spellCycleIndex, -1);
         }
 
         private void CastSelectedSpell()

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
+using UnityEngine;
 
 namespace FairyRace
 {
@@ -16,6 +17,11 @@ namespace FairyRace
         public const string Key = "fef_attuned";
         public const int Max = 3;
         public static bool TestOn;
+        /// <summary>The base number of bonds, before class features.</summary>
+        public static int Limit => Max;
+
+        /// <summary>How many items this character can be attuned to: the runesmith's ladder, and the Thief's Use Magic Device.</summary>
+        public static int MaxFor(Player p) => p == null ? Max : Mathf.Max(Max, FefRunesmith.AttuneMax(p)) + FefSubclassLadder.ExtraAttune(p);
 
         public static void Init(ConfigFile cfg)
         {
@@ -62,7 +68,7 @@ namespace FairyRace
             // Only carried items count against the limit of three; attuned items that were dropped
             // do not.
             int mine = c.Count(Attuned);
-            return "Attuned " + mine + "/" + Max + ":\n" + string.Join("\n", c.Select((i, k) =>
+            return "Attuned " + mine + "/" + MaxFor(p) + ":\n" + string.Join("\n", c.Select((i, k) =>
                 "  " + (k + 1) + ". " + FefSrdItems.EnchOf(i).Name + " (" + Localization.instance.Localize(i.m_shared.m_name) + ")" + (Attuned(i) ? " - attuned" : "")))
                 + "\nfef attune <number> / fef unattune <number>.";
         }
@@ -100,7 +106,7 @@ namespace FairyRace
             if (FefCombat.Active && FefCombat.InFight(p.transform.position)) return "Attuning takes quiet focus - not in a fight.";
             // Counts the bonds already held among carried items; e.g. three attuned means a fourth
             // is refused.
-            if (c.Count(Attuned) >= Max) return "You're attuned to " + Max + " items already. fef unattune one first.";
+            if (c.Count(Attuned) >= MaxFor(p)) return "You're attuned to " + MaxFor(p) + " items already. fef unattune one first.";
             it.m_customData[Key] = "1";
             return "You spend a quiet moment with " + ename + ". It answers: you are attuned.";
         }

@@ -561,6 +561,25 @@ namespace FairyRace
                     FefCombatLogWindow.Toggle();
                     FefAdmin.Out(FefCombatLogWindow.Visible ? "Combat log open." : "Combat log closed.");
                 };
+            FefCmd ctl = FefAdmin.With(FefAdmin.Add("combat control", "DM: play the current creature's turn yourself (on), or let the creatures play their own (off).", true),
+                FefArg.OnOff, "on|off", true);
+            ctl.Local = a => FefAdmin.ServerLocal(ctl, a[0], Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName().Replace(' ', '_') : "");
+            ctl.Server = a =>
+            {
+                if (!FefCombat.Active) return "No fight running.";
+                if (a[0] == "off")
+                {
+                    FefCombat.Control = "";
+                    FefCombat.Broadcast();
+                    return "The creatures play their own turns.";
+                }
+                FefCombat.Entry cur = FefCombat.Current;
+                if (cur == null || cur.IsPlayer) return "It's a player's turn - take control on a creature's turn.";
+                FefCombat.Control = cur.Key + ":" + (a.Length > 1 ? a[1] : "");
+                FefCombat.Broadcast();
+                return "You control " + cur.Name + " this turn: [" + DmMoveKey.Value + "] move to the crosshair, [" + DmAttackKey.Value
+                    + "] attack your target, [" + FefCombat.EndTurnKey.Value + "] end its turn.";
+            };
             FefAdmin.Add("encounter rate", "How hard the fight you stand in is (DMG encounter difficulty).", false)
                 .Local = a =>
                 {

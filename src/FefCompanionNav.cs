@@ -299,6 +299,13 @@ public static class FefCompanionNav
         return p.ProbeLeap(from, to);
     }
 
+    public static string ProbeLeapsFrom(FefHireling h, Vector3 from, Vector3 goal)
+    {
+        FefNavPlanner p = s_probe ?? (s_probe = new FefNavPlanner());
+        Configure(p, h, 1f);
+        return p.ProbeLeapsFrom(from, goal);
+    }
+
     public static string ProbePlan(FefHireling h, Vector3 from, Vector3 to)
     {
         return ProbePlan(h, from, to, 1f, false);

@@ -127,7 +127,7 @@ namespace FairyRace
 
                     // Reports how far the right hand sits above the right shoulder at the frozen swing.
                     var fg = GearBody.Of(p.m_visEquipment);
-                    Transform rs = FindBone("RightShoulder", p, fg), rh = FindBone("RightHand", p, fg);
+                    Transform rs = FindBone(p, x => fg?.Bone(x), "RightShoulder"), rh = FindBone(p, x => fg?.Bone(x), "RightHand");
                     string handCheck = (rs != null && rh != null)
                         ? " rightHand_above_rightShoulder_cm=" + ((rh.position.y - rs.position.y) * 100f).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)
                         : "";

@@ -15,6 +15,7 @@ namespace FairyRace
     public static partial class FefDm
     {
         public const string RpcAnnounce = "FEF_DmAnnounce";
+        public const string RpcGather = "FEF_DmGather";
         private const string InspirationKey = "fef_inspiration";
 
         /// <summary>Set on the network object of every creature the DM (or a DM tool) spawns.</summary>
@@ -115,6 +116,39 @@ namespace FairyRace
                 return;
             }
             try { ZRoutedRpc.instance.Register<string>(RpcAnnounce, OnAnnounce); } catch (ArgumentException) { }
+            try { ZRoutedRpc.instance.Register<string>(RpcGather, OnGather); } catch (ArgumentException) { }
+        }
+
+        // ---- bringing the table together ---------------------------------
+
+        /// <summary>Everyone else comes to where the DM stands (each player's own game moves them).</summary>
+        private static string Gather(Player dm)
+        {
+            Vector3 at = dm.transform.position;
+            string pos = at.x.ToString("0.##", CultureInfo.InvariantCulture) + "," + at.y.ToString("0.##", CultureInfo.InvariantCulture)
+                + "," + at.z.ToString("0.##", CultureInfo.InvariantCulture) + "," + dm.GetPlayerName().Replace(",", " ");
+            if (ZRoutedRpc.instance == null)
+            {
+                return "Nobody else is here.";
+            }
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcGather, pos);
+            return "Everyone is called to you.";
+        }
+
+        private static void OnGather(long sender, string packed)
+        {
+            Player me = Player.m_localPlayer;
+            string[] f = (packed ?? "").Split(',');
+            if (me == null || f.Length < 4 || f[3] == me.GetPlayerName().Replace(",", " ") || me.IsDead()
+                || !float.TryParse(f[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
+                || !float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+            {
+                return;
+            }
+            Vector2 r = UnityEngine.Random.insideUnitCircle.normalized * 2.5f;
+            me.TeleportTo(new Vector3(x + r.x, y + 0.5f, z + r.y), me.transform.rotation, true);
+            me.Message(MessageHud.MessageType.Center, FefLoc.L("The DM calls you to " + f[3] + "."));
         }
 
         // ---- the word lists ----------------------------------------------
@@ -469,6 +503,13 @@ namespace FairyRace
             FefAdmin.Add("encounter", "A balanced fight around a player: the 5e XP budget for the players near, creatures of the land.", true)
                 .With(FefArg.Player, "player", true, FefArg.Difficulty, "difficulty", false)
                 .Apply = (p, a) => Encounter(p, a.Length > 1 ? a[1] : "medium");
+            FefAdmin.Add("gather", "Bring every other player to where you stand.", true)
+                .Local = a =>
+                {
+                    if (!FefAdmin.IsAdmin()) { FefAdmin.Out(NotAdmin); return; }
+                    Player me = Player.m_localPlayer;
+                    FefAdmin.Out(me == null ? "fef: no character loaded." : Gather(me));
+                };
             FefAdmin.Add("despawn", "Take every creature the DM spawned (near you) back out of the world.", true)
                 .Local = a =>
                 {

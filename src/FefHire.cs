@@ -16,7 +16,7 @@ namespace FairyRace
     // things in and FefHireling to run it. This class builds that body,
     // rolls what a companion is and wears, keeps each hirer's roster and
     // takes the daily wage.
-    public static class FefHire
+    public static partial class FefHire
     {
         public const string PrefabName = "FEF_Companion";
         public const string RosterKey = "fef_hirelings";
@@ -823,6 +823,7 @@ namespace FairyRace
         // ---------------------------------------------------------------
         public static void Commands()
         {
+            DmCommands();
             FefAdmin.Add("companion list", "Your companions: who, where, wage paid through which day.", false).Local =
                 a => FefAdmin.Out(ListText(Player.m_localPlayer));
 

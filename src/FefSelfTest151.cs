@@ -77,6 +77,8 @@ public static class FefSelfTest151
         public List<Zone> Never = new List<Zone>();
         public float ArriveDy = 1.5f;
         public float MoveMax = 45f;
+        /// <summary>Companions that run the leg together with H; they are set down at the start with it.</summary>
+        public Func<List<FefHireling>> Crowd;
     }
 
     internal class Score
@@ -587,6 +589,7 @@ public static class FefSelfTest151
                     var st = h.Nav;
                     st.ResetCounters(); st.Clear(); st.Fly.ResetCounters();
                     if (reset) h.TeleportTo(lg.Start);
+                    if (reset && lg.Crowd != null) foreach (var c in lg.Crowd()) if (c != h) c.TeleportTo(lg.Start);
                     catch0 = h.StuckCatchUps;
                     t0 = Time.time; movedAt = t0; walked = 0f;
                     last = h.transform.position; minY = last.y;

@@ -68,7 +68,7 @@ namespace FairyRace
                 {
                     LookSpec spec = RaceLooks.Get(r);
                     if (spec == null) { bad.Add(r + ": no look"); continue; }
-                    RaceModelRow row = RaceModel.RowOf(r);
+                    RaceModel.Row row = RaceModel.RowOf(r);
                     // A race with a model row skips all the look checks below, because its race
                     // body stands in for the look.
                     if (row != null)

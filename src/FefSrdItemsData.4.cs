@@ -373,7 +373,7 @@ namespace FairyRace
             Hit(p, c, new HitData.DamageTypes { m_damage = StaffWitherDamage }, 0f);
             // Weakness is applied only if the blow left the target alive.
             if (!c.IsDead())
-                FefBestiary.SendEffect(c, "Weakened", Cond.Weakened, "Staff of Withering");
+                FefBestiary.SendEffect(c, "Weakened", FifthEd.SpellSaveDC(p), "Staff of Withering");
             LastTarget = c;
             return true;
         }

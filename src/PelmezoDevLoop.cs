@@ -1,7 +1,5 @@
 using BepInEx;
 using BepInEx.Configuration;
-using FairyRace.FefCreatures;
-using FairyRace.FefInventory;
 using Jotunn;
 using Jotunn.Configs;
 using Jotunn.Entities;

@@ -597,8 +597,10 @@ namespace FairyRace
                 : ".");
         }
 
-        internal static void AddObjective(RealmRecord rec, string owner, string difficulty, bool boss, string customSpec = null)
+        internal static void AddObjective(RealmRecord rec, string owner, string difficulty, bool boss, string customSpec = null, bool lair = false)
         {
+            // A level-20 lair's objective is the Tarrasque alone.
+            if (FefEpicBosses.TakesLair(lair, rec.Level)) customSpec = "Tarrasque*1";
             if (!string.IsNullOrEmpty(customSpec))
             {
                 var pairs = customSpec.Split(',').Select(t => t.Trim().Split('*')).Where(t => t[0].Length > 0)

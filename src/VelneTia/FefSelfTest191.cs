@@ -121,10 +121,10 @@ namespace FairyRace
             };
             foreach (var d in FefArmory.Defs)
             {
-                // Only armory definitions of the Vanilla kind that were actually registered are
+                // Only armory definitions of the Weapon kind that were actually registered are
                 // added, each classed by its skill and, for crossbows, by whether it is
                 // one-handed.
-                if (d.Kind != FefArmory.Kind.Vanilla || !FefArmory.Registered.Contains(d.Id)) continue;
+                if (d.Kind != FefArmory.Kind.Weapon || !FefArmory.Registered.Contains(d.Id)) continue;
                 var sh = Shared(d.Prefab);
                 if (sh == null) continue;
                 if (sh.m_skillType == Skills.SkillType.Bows) cases.Add((d.Prefab, K.Bow, d.Id));

@@ -166,7 +166,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * 0.1f * dt);
         if (m_seman != null)
         {
-            m_seman.Update(dt);
+            m_seman.Update(m_nview != null ? m_nview.GetZDO() : null, dt);
         }
         UpdateWater();
         UpdateGroundContact(dt);

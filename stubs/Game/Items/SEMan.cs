@@ -106,8 +106,8 @@ public class SEMan
         return m_statusEffects;
     }
 
-    /// <summary>Ticks every effect by dt and stops and removes those whose time is up.</summary>
-    public void Update(float dt)
+    /// <summary>Ticks every effect by dt and stops and removes those whose time is up (zdo: the owner's ZDO).</summary>
+    public void Update(ZDO zdo, float dt)
     {
         foreach (StatusEffect se in m_statusEffects.ToArray())
         {
