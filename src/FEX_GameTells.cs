@@ -18,6 +18,16 @@ namespace FairyRace
     {
         public static readonly string[] Temper = { "careful", "steady", "loose", "wild" };
 
+        /// <summary>
+        /// How far below the felt's centre the bottom seat's temperament label starts, for a felt
+        /// of that side: the seat sits ry = side/2 - 56 below the centre, its 100-high box starts
+        /// 50 above that, and the label 23 above the box (as FefGameWindow draws them).
+        /// </summary>
+        public static float TemperTopBelowCentre(float felt)
+        {
+            return felt / 2f - 56f - 50f - 23f;
+        }
+
         /// <summary>A gentle tell about an NPC's hand, or the reason there is none to read.</summary>
         public static string Tell(GTable t, int seat, bool ok)
         {

@@ -299,6 +299,8 @@ namespace FairyRace
         private class SpellPage
         {
             public string Title;
+            /// The page's name; the same text as its title.
+            public string Name { get { return Title; } set { Title = value; } }
             public List<FairyAbility> Spells;
         }
 

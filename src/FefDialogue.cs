@@ -406,7 +406,7 @@ namespace FairyRace
                 Q(stage >= 2 ? FefTale.Fill("You know where. The {building}. Gods go with you.", c, realm) : LeadPointer(sp)));
 
             // A moral fork - at most one.
-            if (stage >= 1 && FefTale.G(realm, "") == null) { Dilemma(root, c, sp); }
+            if (stage >= 1 && FefTale.G(realm, "tl_dl") == null) { Dilemma(root, c, sp); }
 
             Opt(root, "Tell me about " + c.Villain + ".",
                 Q(FefTale.Fill(Lore(c), c, realm)),
@@ -767,7 +767,7 @@ namespace FairyRace
             var c = C;
             string realm = Realm;
             string place = FefRealmPlus.RealmName(realm);
-            bool promised = (FefTale.G(realm, "") ?? "").StartsWith("relicclaim:0");
+            bool promised = (FefTale.G(realm, "tl_dl") ?? "").StartsWith("relicclaim:0");
 
             var ask = Node("relic", Q("Is that... " + sp.Piece + "? It belongs here. With it, we could protect ourselves. Please - will you give it back to us?" + (promised ? " You promised." : "")));
             Opt(root, "We found " + sp.Piece + ".").Next = "relic";

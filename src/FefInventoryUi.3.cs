@@ -28,7 +28,7 @@ namespace FairyRace
     /// hidden copy is built and warmed step by step so the first open does
     /// not hitch. It is rebuilt when the height the window asks for changes.
     /// </summary>
-    public class FefInventoryUi : MonoBehaviour
+    public partial class FefInventoryUi : MonoBehaviour
     {
         public static ConfigEntry<bool> Enabled;
         public static ConfigEntry<bool> OneWindow;

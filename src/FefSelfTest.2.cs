@@ -33,7 +33,7 @@ namespace FairyRace
                 // The count has to appear in the text only when it is not negative.
                 if (ls >= 0) E(txt.Contains(ls.ToString()), "count missing in: " + txt);
                 // The Spells section's summary lists it in a magic circuit.
-                if (FefSpellPrep.KindOf(player) != FefSpellPrep.CircuitKind.Warrior)
+                if (FefSpellPrep.KindOf(player) != FefSpellPrep.Kind.None)
                 {
                     // A warrior circuit has no spells, so the summary line is checked only for the
                     // other kinds.

@@ -447,6 +447,10 @@ namespace FairyRace
 
         public static System.Nullable<FairyAbility> Pinned;
 
+        /// <summary>The spell under the pointer on the sheet's Spells page: its card stands in
+        /// the card area until the pointer leaves, then the picked spell's card comes back.</summary>
+        public static System.Nullable<FairyAbility> Hover;
+
         static FefSpellCardWindow s_inst;
         static FefSpellCard.Card s_card;
         static System.Nullable<FairyAbility> s_cardFor;
@@ -474,7 +478,7 @@ namespace FairyRace
                 if (Show != null && !Show.Value) return null;
                 // The card follows the sheet only while the sheet is open on tab 2. Any exception
                 // from the sheet just means no card.
-                try { if (FairyCharacterSheetPanel.IsOpen && FairyCharacterSheetPanel.ActiveTab == 2) return FairyCharacterSheetPanel.SelectedSpell; }
+                try { if (FairyCharacterSheetPanel.IsOpen && FairyCharacterSheetPanel.ActiveTab == 2) return Hover ?? FairyCharacterSheetPanel.SelectedSpell; }
                 catch { }
                 return null;
             }

@@ -49,9 +49,13 @@ namespace FairyRace
         /// Remembers the look applied to a creature, the renderers already done and the material copies made.
         private class Tinted : MonoBehaviour { public string Look; public readonly HashSet<Renderer> Done = new HashSet<Renderer>(); public readonly List<Material> Made = new List<Material>(); void OnDestroy() { foreach (var m in Made) if (m != null) Destroy(m); } }
 
+        /// <summary>How many times Apply ran, and how many of them had to put max health right.</summary>
+        public static int ApplyCalls, FixedFixes;
+
         /// Reapplies a summon's look, and on the owner its health multiplier.
         public static void Apply(Character c, ZDO z)
         {
+            ApplyCalls++;
             // Runs again on respawn or reload; a failure is only logged, so one broken summon
             // cannot stop the others.
             try
@@ -89,6 +93,9 @@ namespace FairyRace
             float fraction = fill ? 1f : c.GetHealth() / Mathf.Max(1f, c.GetMaxHealth());
             c.SetMaxHealth(want);
             c.SetHealth(want * Mathf.Clamp01(fraction));
+            FixedFixes++;
+            // The max set is kept on the summon, so any client can read what it was fixed to.
+            if (c.m_nview != null && c.m_nview.IsValid() && c.m_nview.IsOwner()) c.m_nview.GetZDO().Set("fef_fixmax", want);
         }
 
         private static void ApplyLook(Character c, string id)

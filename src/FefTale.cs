@@ -29,6 +29,8 @@ namespace FairyRace
     {
         public const string Mem = "_tale";                // campaign memory key
         public const string Rpc = "FEF_Tale";
+        /// <summary>A place's memory of a raid on it: the raid's kind, then "helped" or "lost".</summary>
+        public const string Lost = "tl_vm";
 
         public static ConfigEntry<bool> Dialogue, Leads, Consequences, Revisits;
         public static ConfigEntry<int> LeadPatience;
