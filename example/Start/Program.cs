@@ -1,5 +1,6 @@
-// The start: plays the loader's part for FairyRacePlugin (not there yet, see README).
+// The start: plays the loader's part for FairyRacePlugin, then types each line of standard input into the game's console.
 using System;
+using System.IO;
 
 namespace Start
 {
@@ -7,7 +8,25 @@ namespace Start
     {
         public static int Main(string[] args)
         {
-            Console.WriteLine("The start is not there yet: the plug-in does not build whole.");
+            string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "start-data");
+            Host.Boot(root);
+            foreach (string l in Host.Drain())
+            {
+                System.Console.WriteLine(l);
+            }
+            string line;
+            while (!UnityEngine.EngineLoop.QuitRequested && (line = System.Console.ReadLine()) != null)
+            {
+                if (line.Trim().Length == 0)
+                {
+                    continue;
+                }
+                System.Console.WriteLine("> " + line);
+                foreach (string l in Host.Type(line))
+                {
+                    System.Console.WriteLine(l);
+                }
+            }
             return 0;
         }
     }

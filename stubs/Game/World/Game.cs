@@ -86,6 +86,13 @@ public class Game : MonoBehaviour
         var go = new GameObject("Player");
         go.transform.position = spawnPoint;
         go.AddComponent<ZNetView>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>();
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>();
+        go.AddComponent<ZSyncAnimation>();
+        go.AddComponent<VisEquipment>();
         Player player = go.AddComponent<Player>();
         Player.m_localPlayer = player;
         m_playerProfile.SetHomePoint(spawnPoint);
