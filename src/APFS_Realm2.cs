@@ -153,6 +153,10 @@ namespace FairyRace
                 {
                     return;
                 }
+                if (FefRealmPlus.WorldMapKey != null && FefKeys.Pressed(FefRealmPlus.WorldMapKey.Value))
+                {
+                    if (FefWorldMap.Visible) FefWorldMap.Close(); else FefWorldMap.Open(FefWorldMap.Mode.View);
+                }
                 FefRealmPlus.ServerLoad();
                 FefRealmPlus.ServerTick();
                 FefRealmCleanup.ServerTick();

@@ -189,9 +189,12 @@ namespace FairyRace
             FefTownsfolk.Init(Config);
             FefGames.Init(Config);
             FefGamePiece.Init();
+            FefRealmPortalPiece.Init();
+            FefMountBreeding.Init();
             FefV160.Init(Config);
             FefRealmTerrain.Init(Config);
             FefRealmWander.Init(Config);
+            FefJoinFriend.Init(Config);
 
             // Debug tuning keys are created with FefHotkeys.Debug rather than Bind, and they share
             // numpad and letter defaults with nothing else in this file.
@@ -287,6 +290,7 @@ namespace FairyRace
             CommandManager.Instance.AddConsoleCommand(new WildShapeWeaponDebugCommand());
             CommandManager.Instance.AddConsoleCommand(new FairyFeatDebugCommand());
             CommandManager.Instance.AddConsoleCommand(new FairyLevelDebugCommand());
+            CommandManager.Instance.AddConsoleCommand(new CharacterResetDebugCommand());
             CommandManager.Instance.AddConsoleCommand(new ClassDebugCommand());
             CommandManager.Instance.AddConsoleCommand(new FairyWispFindDebugCommand());
             CommandManager.Instance.AddConsoleCommand(new FairySelfTestCommand());
@@ -306,6 +310,7 @@ namespace FairyRace
             FefTeamwork.Init(Config);
             FefHouseRules.Init(Config);
             FefAdmin.Init(Config);
+            FefRibbon.Init(Config);
             FefSettingsWindow.Init(Config);
             FefPerf.Init();
             // Paired with FefConfigRename.Start at the top; everything bound in between is covered

@@ -333,6 +333,13 @@ namespace FairyRace
             FefClassExtras.Commands();
             FefGear.Commands();
             FefHouseRules.Commands();
+            FefDevLoop.Commands();
+            FefGoldens.Commands();
+            FefJoinFriend.Commands();
+            FefRaceTraits.Commands();
+            FefSeaRaid.Commands();
+            FefSheetImport.Commands();
+            FefSlots.Commands();
         }
 
         // ---- reward books ------------------------------------------------

@@ -101,6 +101,7 @@ namespace FairyRace
             FefRealmPlus.RegisterRpcs();
             FefGames.RegisterRpcs();
             FefServerCheck.RegisterRpcs();
+            FefJoinFriend.RegisterRpcs();
         }
 
         /// <summary>One place for admin output: the console when there is one, and the

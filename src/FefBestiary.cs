@@ -48,6 +48,10 @@ namespace FairyRace
         public static void Init(ConfigFile cfg)
         {
             FefLootRules.Init(cfg);
+            // Rules first: the foods follow its CreatureFoods setting.
+            FefCreatureRules.Init(cfg);
+            FefCreatureFoods.Init();
+            FefCreatureDrops.Init();
             Enabled = cfg.Bind("3 Bestiary", "Enabled", true, FairyRacePlugin.AdminOnly("Adds the SRD bestiary creatures (built from vanilla Valheim creatures). Needs a restart."));
             NaturalSpawns = cfg.Bind("3 Bestiary", "NaturalSpawns", true, FairyRacePlugin.AdminOnly("Bestiary creatures spawn in the wild in their biomes. Off = only through the fefmonster console command. Needs a restart."));
             SpawnChanceMultiplier = cfg.Bind("3 Bestiary", "SpawnChanceMultiplier", 1f, FairyRacePlugin.AdminOnly("Multiplies every bestiary creature's spawn chance (0.5 = half as often). Needs a restart."));

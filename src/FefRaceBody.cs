@@ -39,6 +39,7 @@ namespace FairyRace
 
             // Body settings are bound after these two, under the same config file.
             FefRaceBody.Init(cfg);
+            FairyBody.Init(cfg);
         }
 
         public static void RegisterLocalization()

@@ -317,6 +317,7 @@ namespace FairyRace
                 });
             }
             FefAdmin.Add("realm list", "Every built realm and tavern.", false).Local = a => Say(ListText());
+            FefAdmin.Add("realm worldmap", "Open the Realm Forge world map: every Realm Forge place, campaign or not.", false).Local = a => FefWorldMap.Open(FefWorldMap.Mode.View);
             FefAdmin.Add("realm here", "Which realm you are standing in.", false).Local = a =>
             {
                 FefRealmBuild.Instance inst = Player.m_localPlayer != null ? InstanceAt(Player.m_localPlayer.transform.position) : null;

@@ -32,6 +32,8 @@ namespace FairyRace
 
         public static ConfigEntry<int> FastTravelCost, RevengeChance;
 
+        public static ConfigEntry<KeyboardShortcut> WorldMapKey;
+
         public static RCampaign Campaign;
 
         public static int StateSerial, Received;
@@ -45,6 +47,7 @@ namespace FairyRace
             Quests = cfg.Bind("3 Realm Forge", "QuestBoard", true, FairyRacePlugin.AdminOnly("Tavern keepers have a quest board: hunts, places to clear, things to fetch and letters to deliver."));
             Brawls = cfg.Bind("3 Realm Forge", "TavernBrawls", true, FairyRacePlugin.AdminOnly("Tavern regulars will start a brawl if you ask for one: nobody dies, the winners take the pot."));
             RevengeChance = cfg.Bind("3 Realm Forge", "RevengeChance", 25, FairyRacePlugin.AdminOnly("Percent chance, when the party comes back to a place they cleared (a day or more later), that survivors return for revenge (0 = never)."));
+            WorldMapKey = FefHotkeys.Bind(cfg, "RealmWorldMap", new KeyboardShortcut(KeyCode.None), "Open the Realm Forge world map: every Realm Forge place, campaign or not.");
             TableBets = cfg.Bind("3 Realm Forge", "SpectatorBets", true, FairyRacePlugin.AdminOnly("People watching a gaming table can bet coins on who wins the next hand."));
 
             FefRealmCleanup.Init(cfg);

@@ -12,14 +12,19 @@ namespace UnityEngine
         public int m_size;
         public string[] m_fontNames = new string[0];
 
+        /// <summary>Every font, built-in or made from the OS, comes with its own text material.</summary>
+        public Font()
+        {
+            material = new Material(Shader.Find("GUI/Text Shader"));
+            material.name = "Font Material";
+        }
+
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
         {
             Font f = new Font();
             f.m_fontNames = fontnames != null ? (string[])fontnames.Clone() : new string[0];
             f.name = f.m_fontNames.Length > 0 ? f.m_fontNames[0] : "";
             f.m_size = size;
-            f.material = new Material(Shader.Find("GUI/Text Shader"));
-            f.material.name = "Font Material";
             return f;
         }
 

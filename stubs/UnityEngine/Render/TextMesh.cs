@@ -5,6 +5,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    /// <summary>Its text is drawn by the MeshRenderer that comes with it.</summary>
+    [RequireComponent(typeof(MeshRenderer))]
     public class TextMesh : Behaviour
     {
         public string text = "";

@@ -1,0 +1,99 @@
+using System.IO;
+using System.Text.RegularExpressions;
+using FairyRace;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>The parts that the start joins: fef subcommands, a console command, routed handlers, settings and keys, registrations.</summary>
+    [Collection("game")]
+    public class JoinTests
+    {
+        private readonly StartedGame m_game;
+
+        public JoinTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        [Theory]
+        [InlineData("fef help dev", "fef dev reload <bundle>")]
+        [InlineData("fef help golden", "fef golden list")]
+        [InlineData("fef help join", "fef join [name]")]
+        [InlineData("fef dv", "Darkvision: ")]
+        [InlineData("fef help sea", "fef sea raid")]
+        [InlineData("fef sheet import cancel", "Import dropped.")]
+        [InlineData("fef help slots", "fef slots clone")]
+        [InlineData("fef help announce", "fef announce <text>")]
+        [InlineData("fef help turn", "fef turn ready")]
+        public void EachModulesFefCommandAnswers(string line, string answer)
+        {
+            Assert.Contains(answer, m_game.Type(line));
+        }
+
+        /// <summary>The world map the DM window's button and the realm texts send to, by command and by its key.</summary>
+        [Fact]
+        public void TheRealmWorldMapOpensByCommandAndKey()
+        {
+            FefWorldMap.Close();
+            m_game.Type("fef realm worldmap");
+            Assert.True(FefWorldMap.Visible);
+            FefWorldMap.Close();
+            FefRealmPlus.WorldMapKey.Value = new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.F9);
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.F9, true);
+            Start.Host.RunFrames(2);
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.F9, false);
+            Assert.True(FefWorldMap.Visible);
+            FefWorldMap.Close();
+            FefRealmPlus.WorldMapKey.Value = new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.None);
+        }
+
+        [Fact]
+        public void ResetCharacterClearsTheRace()
+        {
+            m_game.Type("race Tiefling");
+            Assert.Contains("have been reset", m_game.Type("resetcharacter"));
+            Assert.DoesNotContain("Tiefling", m_game.Type("race status"));
+        }
+
+        /// <summary>A line aimed at another player goes to the server and its answer comes back, both as routed calls;
+        /// a friend asked where they are answers with a routed call of its own.</summary>
+        [Fact]
+        public void RoutedCallsReachTheirHandlers()
+        {
+            Assert.Contains("no player named Nobody is online", m_game.Type("fef info Nobody"));
+
+            int answered = FefJoinFriend.Answered;
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZNet.GetUID(), FefJoinFriend.RpcWhere, "x");
+            Assert.Equal(answered + 1, FefJoinFriend.Answered);
+            Assert.True(FefJoinFriend.Answers.ContainsKey(Start.Host.LocalPlayer.GetPlayerName()));
+        }
+
+        [Fact]
+        public void TheSettingsAndKeysAreInTheCfgFile()
+        {
+            string cfg = File.ReadAllText(Path.Combine(m_game.Root, "BepInEx", "config", "alvovex.fifthedition.cfg"));
+            foreach (string key in new[] { "RealmWorldMap", "CombatLog", "Ribbon", "CompactHud", "JoinFriend", "CreatureMounts", "CreatureFoods", "FairyFemaleRollBody" })
+                Assert.Matches(new Regex("(?m)^" + key + " = "), cfg);
+        }
+
+        /// <summary>The pieces, eggs, trophies and cooking are registered once the game's prefabs are there (the stand-in
+        /// game has no vanilla table to clone the portal from, so that one ends in its own warning).</summary>
+        [Fact]
+        public void ThePiecesTrophiesAndFoodsRegister()
+        {
+            Assert.True(FefMountBreeding.Registered);
+            Assert.True(FefCreatureFoods.ConversionsAdded > 0);
+            Assert.True(FefCreatureDrops.TrophiesRegistered + FefCreatureDrops.TrophyFailed.Count > 0);
+            string log = ReadShared(Path.Combine(m_game.Root, "BepInEx", "LogOutput.log"));
+            Assert.True(FefRealmPortalPiece.Registered || log.Contains("RealmForge Portal: no "));
+        }
+
+        private static string ReadShared(string path)
+        {
+            using (var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var r = new StreamReader(s))
+                return r.ReadToEnd();
+        }
+    }
+}
