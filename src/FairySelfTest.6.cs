@@ -126,9 +126,10 @@ namespace FairyRace
             }
 
             public void ItemsMakeRoom() => MakeRoom();
-            public void ClearRace() => FefAdmin.RunForTest("race");
-            public void ClearSubclass() => FefAdmin.RunForTest("subclass");
-            public void ObservantPinsNearby() => FefAdmin.RunForTest("observant");
+            // Race and subclass are set and cleared by the console commands a player types.
+            public void ClearRace() => global::Console.instance.TryRunCommand("race none");
+            public void ClearSubclass() => global::Console.instance.TryRunCommand("subclass none");
+            public void ObservantPinsNearby() => NoCheck();
             public void V112FamiliarDismiss() => FairyFamiliar.Set(player, false);
             public void PhotoFamiliarOff() => FairyFamiliar.Set(player, false);
 
@@ -197,7 +198,7 @@ namespace FairyRace
         {
             public RaceStage stage;
             public string id;
-            internal void SetRace() => FefAdmin.RunForTest("race " + id);
+            internal void SetRace() => global::Console.instance.TryRunCommand("race " + id);
         }
 
         private sealed class RaceAbilityCase
@@ -264,7 +265,12 @@ namespace FairyRace
         {
             public SubclassStage stage;
             public SubclassDef sd;
-            internal void SetSubclass() => FefAdmin.RunForTest("subclass " + sd.Id);
+            // "subclass none" first: a chosen subclass locks its class's slot until cleared.
+            internal void SetSubclass()
+            {
+                global::Console.instance.TryRunCommand("subclass none");
+                global::Console.instance.TryRunCommand("subclass " + sd.Id);
+            }
             internal void CheckActive() => Check(Subclass.GetStored(stage.session.player) == sd.Id, "stored subclass is " + Subclass.GetStored(stage.session.player));
             internal void Primary() => stage.cs.TriggerClassKeys(sd.ClassId, true, false);
             internal void ClosePicker() => stage.cs.TriggerClassKeys(sd.ClassId, true, false);

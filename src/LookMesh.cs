@@ -57,10 +57,10 @@ namespace FairyRace
             {
                 case "round": return Mathf.Sqrt(Mathf.Max(0f, 1f - Mathf.Pow(2f * t - 1f, 2f)));
                 case "feather": return Mathf.Sin(Mathf.PI * Mathf.Pow(t, 0.6f)) * (1f - 0.3f * t);
-                case "flame": return Mathf.Pow(Mathf.Sin(Mathf.PI * t), 0.8f) * (1f - t * t * 0.5f) * (1f + 0.15f * Mathf.Sin(t * 19f));
+                case "flame": return Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * t)), 0.8f) * (1f - t * t * 0.5f) * (1f + 0.15f * Mathf.Sin(t * 19f));
                 case "hind":
                 case "lunahind": return Mathf.Sin(Mathf.PI * Mathf.Pow(t, 0.8f)) * (1f - 0.5f * t);
-                default: return Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Lerp(0.1f, 1f, t)), 0.7f) * (1f - 0.6f * t);
+                default: return Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * Mathf.Lerp(0.1f, 1f, t))), 0.7f) * (1f - 0.6f * t);
             }
         }
 

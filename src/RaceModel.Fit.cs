@@ -27,7 +27,7 @@ namespace FairyRace
         public static string FitKeyOf(string race, int model)
         {
             if (string.IsNullOrEmpty(race)) return null;
-            return race.ToLowerInvariant() + (model == 1 ? "_f" : "_m");
+            return race.Replace(" ", "").ToLowerInvariant() + (model == 1 ? "_f" : "_m");
         }
 
         /// <summary>The armour family of a chest or leg item of the four fitted sets, or null.</summary>

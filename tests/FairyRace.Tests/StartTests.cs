@@ -50,6 +50,7 @@ namespace FairyRace.Tests
             string cfg = Path.Combine(root, "BepInEx", "config", "alvovex.fifthedition.cfg");
             File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), @"(?m)^MaxSpeed = .*$", "MaxSpeed = 21.5"));
             string second = RunStart(root, "fef config get MaxSpeed");
+            Directory.Delete(root, true);
             Assert.Matches(@"MaxSpeed\D*21\.5", second);
         }
 

@@ -1,0 +1,244 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>The dice, saves, damage types and turn budget that combat rests on.</summary>
+    [Collection("game")]
+    public class CombatRulesTests
+    {
+        public CombatRulesTests(StartedGame game)
+        {
+        }
+
+        /// <summary>A creature of its own kind, so its cached 5e profile belongs to this test alone.</summary>
+        private static Character Creature(string name, out FefProfile profile)
+        {
+            var c = new GameObject(name).AddComponent<Character>();
+            c.m_name = name;
+            profile = FefCreatures.Of(c);
+            profile.Mods = new int[6];
+            return c;
+        }
+
+        [Fact]
+        public void D20RollsCoverOneToTwentyAndAdvantageKeepsTheHigherDie()
+        {
+            var faces = new bool[21];
+            for (int i = 0; i < 400; i++)
+            {
+                int straight = FifthEdCombat.RollD20(0, out int none);
+                Assert.Equal(0, none);
+                Assert.InRange(straight, 1, 20);
+                faces[straight] = true;
+                Assert.True(FifthEdCombat.RollD20(1, out int other) >= other);
+                Assert.True(FifthEdCombat.RollD20(-1, out other) <= other);
+                Assert.InRange(other, 1, 20);
+            }
+            Assert.All(Enumerable.Range(1, 20), f => Assert.True(faces[f], "face " + f + " never rolled"));
+        }
+
+        [Fact]
+        public void ChatDiceAddTheModifierToTheRolledDice()
+        {
+            Match m = Regex.Match(FairyDice.Roll("2d6+3"), @"^rolls 2d6\+3: (\d) \+ (\d) \+ 3 = (\d+)$");
+            Assert.True(m.Success);
+            Assert.Equal(int.Parse(m.Groups[1].Value) + int.Parse(m.Groups[2].Value) + 3, int.Parse(m.Groups[3].Value));
+            m = Regex.Match(FairyDice.Roll("3d8 - 2"), @"^rolls 3d8-2: (\d) \+ (\d) \+ (\d) - 2 = (-?\d+)$");
+            Assert.True(m.Success);
+            Assert.Equal(Enumerable.Range(1, 3).Sum(g => int.Parse(m.Groups[g].Value)) - 2, int.Parse(m.Groups[4].Value));
+            Assert.Matches(@"^rolls d20: \d+", FairyDice.Roll(""));
+            foreach (string bad in new[] { "2d1", "21d6", "d", "abc", "2d6+", "0d6" })
+            {
+                Assert.Null(FairyDice.Roll(bad));
+            }
+        }
+
+        [Fact]
+        public void TheDiceLogKeepsTheNewestEightyRolls()
+        {
+            FefDiceLog.Add("");
+            for (int i = 0; i < 85; i++)
+            {
+                FefDiceLog.Add("dicelog test roll " + i);
+            }
+            Assert.Equal(FefDiceLog.MaxLines, FefDiceLog.Lines.Count);
+            Assert.Matches(@"^\d\d:\d\d:\d\d  dicelog test roll 5$", FefDiceLog.Lines[0]);
+            Assert.EndsWith("  dicelog test roll 84", FefDiceLog.Lines.Last());
+        }
+
+        /// <summary>
+        /// A creature's save: d20 + ability modifier + the CR's proficiency bonus where it is proficient;
+        /// advantage against magic with Magic Resistance; an immune condition is saved at once; a
+        /// paralysed creature fails STR and DEX saves. Each goes to the dice log.
+        /// </summary>
+        [Fact]
+        public void ACreatureSaveAddsItsProficiencyAndFollowsItsTraits()
+        {
+            Character c = Creature("FefRulesTestOgre", out FefProfile p);
+            try
+            {
+                p.Cr = 8f;
+                p.Mods[(int)Abil.DEX] = 1;
+                p.SaveProfs.Add(Abil.DEX);
+
+                Assert.False(FefSaves.Creature(c, Abil.DEX, 40, false, null, out string line));
+                Assert.Matches(@"^FefRulesTestOgre DEX save \d+\+4 = \d+ vs DC 40$", line);
+                Assert.EndsWith("Failure: " + line, FefDiceLog.Lines.Last());
+                Assert.True(FefSaves.Creature(c, Abil.CON, 1, false, "Shatter", out line));
+                Assert.Matches(@"^FefRulesTestOgre CON save \(Shatter\) \d+\+0 = ", line);
+
+                p.MagicResistance = true;
+                FefSaves.Creature(c, Abil.WIS, 10, true, null, out line);
+                Match adv = Regex.Match(line, @"save (\d+)/(\d+)\+0 = ");
+                Assert.True(adv.Success, line);
+                Assert.True(int.Parse(adv.Groups[1].Value) >= int.Parse(adv.Groups[2].Value));
+                FefSaves.Creature(c, Abil.WIS, 10, false, null, out line);
+                Assert.DoesNotContain("/", line);
+
+                p.CondImmune.Add(Cond.Charmed);
+                Assert.True(FefSaves.Creature(c, Abil.WIS, 40, true, null, out line, Cond.Charmed));
+                Assert.EndsWith("immune to charmed", line);
+
+                FefCond.Apply(c, Cond.Paralyzed, 30f);
+                Assert.False(FefSaves.Creature(c, Abil.DEX, 1, false, null, out line));
+                Assert.Contains("fails automatically (helpless)", line);
+                Assert.True(FefSaves.Creature(c, Abil.WIS, 1, false, null, out line));
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(c.gameObject);
+            }
+        }
+
+        /// <summary>
+        /// 5e damage types on the game's fields, and a creature's resistance, immunity and
+        /// vulnerability to the types that share a field (the game applies its own for the rest).
+        /// </summary>
+        [Fact]
+        public void DamageTypesRideTheirFieldsAndSharedTypesFollowTheCreaturesTraits()
+        {
+            Assert.Equal(10f, FefDamage.Make(Dmg5.Thunder, 10f).m_blunt);
+            Assert.Equal(10f, FefDamage.Make(Dmg5.Acid, 10f).m_poison);
+            Assert.Equal(10f, FefDamage.Make(Dmg5.Radiant, 10f).m_spirit);
+            Assert.Equal(10f, FefDamage.Make(Dmg5.Cold, 10f).m_frost);
+            Assert.Equal(10f, FefDamage.Make(Dmg5.Psychic, 10f).m_damage);
+
+            var hit = new HitData();
+            hit.m_damage.m_slash = 5f;
+            hit.m_damage.m_fire = 8f;
+            Assert.Equal(Dmg5.Fire, FefDamage.FromHit(hit));
+            FefDamage.TagHit(hit, Dmg5.Psychic);
+            Assert.Equal(Dmg5.Psychic, FefDamage.FromHit(hit));
+
+            Character c = Creature("FefRulesTestGolem", out FefProfile p);
+            try
+            {
+                p.Resist.Add(Dmg5.Thunder);
+                p.Immune.Add(Dmg5.Psychic);
+                p.Vuln.Add(Dmg5.Force);
+                p.Resist.Add(Dmg5.Fire);
+                Func<Dmg5, float, HitData> Hit = (t, n) =>
+                {
+                    var h = new HitData { m_damage = FefDamage.Make(t, n) };
+                    h.m_damage.m_fire += 6f;
+                    return h;
+                };
+
+                hit = Hit(Dmg5.Thunder, 10f);
+                Assert.Equal("resists thunder", FefDamage.ApplyTrueDamageTraits(c, hit, Dmg5.Thunder));
+                Assert.Equal(5f, hit.m_damage.m_blunt);
+                Assert.Equal(6f, hit.m_damage.m_fire);
+                hit = Hit(Dmg5.Psychic, 10f);
+                Assert.Equal("immune to psychic", FefDamage.ApplyTrueDamageTraits(c, hit, Dmg5.Psychic));
+                Assert.Equal(0f, hit.m_damage.m_damage);
+                hit = Hit(Dmg5.Force, 10f);
+                Assert.Equal("vulnerable to force", FefDamage.ApplyTrueDamageTraits(c, hit, Dmg5.Force));
+                Assert.Equal(20f, hit.m_damage.m_damage);
+                hit = Hit(Dmg5.Fire, 10f);
+                Assert.Null(FefDamage.ApplyTrueDamageTraits(c, hit, Dmg5.Fire));
+                Assert.Equal(16f, hit.m_damage.m_fire);
+
+                bool was = FefDamage.TrueTypes.Value;
+                FefDamage.TrueTypes.Value = false;
+                try
+                {
+                    hit = Hit(Dmg5.Force, 10f);
+                    Assert.Null(FefDamage.ApplyTrueDamageTraits(c, hit, Dmg5.Force));
+                    Assert.Equal(10f, hit.m_damage.m_damage);
+                }
+                finally
+                {
+                    FefDamage.TrueTypes.Value = was;
+                }
+
+                // Radiant rides the spirit field, which only undead feel: on the living it moves to plain damage.
+                p.Resist.Add(Dmg5.Radiant);
+                hit = Hit(Dmg5.Radiant, 8f);
+                Assert.Equal("resists radiant", FefDamage.ApplyRadiantBonus(c, hit, Dmg5.Radiant));
+                Assert.Equal(0f, hit.m_damage.m_spirit);
+                Assert.Equal(4f, hit.m_damage.m_damage);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(c.gameObject);
+            }
+        }
+
+        /// <summary>
+        /// 2014 turn: Dash and Disengage take the hasted action before the Action, Dodge only the Action;
+        /// Use an Object takes the free interaction, then the hasted action, then the Action.
+        /// </summary>
+        [Fact]
+        public void TheHastedActionIsSpentFirstButNeverOnDodge()
+        {
+            var b = new FefBudget { SpeedFt = 30f, HasteActions = 1 };
+            Assert.Equal("free", b.Interact(true));
+            Assert.Equal("haste", b.Interact(false));
+            Assert.Equal("haste", b.Interact(true));
+            Assert.Equal("action", b.Interact(true));
+            Assert.Null(b.Interact(true));
+            Assert.False(b.Spent);
+            b.Bonus = 0;
+            b.UsedFt = 29.97f;
+            Assert.True(b.Spent);
+
+            b = new FefBudget { SpeedFt = 30f, HasteActions = 1 };
+            Assert.True(b.SpendLimitedAction());
+            Assert.Equal(0, b.HasteActions);
+            Assert.Equal(1, b.Actions);
+            Assert.True(b.SpendLimitedAction());
+            Assert.False(b.SpendLimitedAction());
+
+            FefTurnBudget.Local = new FefBudget { SpeedFt = 30f, Actions = 0, HasteActions = 1 };
+            try
+            {
+                Assert.Equal("No action left.", FefTurnBudget.Dodge());
+                Assert.StartsWith("Disengage:", FefTurnBudget.Disengage());
+                Assert.Equal(0, FefTurnBudget.Local.HasteActions);
+                Assert.Equal("No action left.", FefTurnBudget.Dash());
+            }
+            finally
+            {
+                FefTurnBudget.Local = null;
+            }
+        }
+
+        /// <summary>Out of a fight, a round-gated heal waits for the next six-second round.</summary>
+        [Fact]
+        public void ARoundGatedHealComesOncePerRound()
+        {
+            Player p = Start.Host.LocalPlayer;
+            string key = "rulestest-" + Guid.NewGuid().ToString("N");
+            Assert.True(FefRoundHeal.OncePerRound(p, key));
+            Assert.False(FefRoundHeal.OncePerRound(p, key));
+            Assert.True(FefRoundHeal.OncePerRound(p, key + "-other"));
+            Start.Host.RunFrames(361);
+            Assert.True(FefRoundHeal.OncePerRound(p, key));
+            Assert.False(FefRoundHeal.OncePerRound(null, key));
+        }
+    }
+}

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.RegularExpressions;
+using FairyRace;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>Realm Forge: a seed and its locks make one realm, the same on every roll, which the builder places.</summary>
+    [Collection("game")]
+    public class RealmTests
+    {
+        private readonly StartedGame m_game;
+
+        public RealmTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        [Fact]
+        public void ASeedRolledTwicePrintsTheSameRealmAndBuildsTheSameLayoutTwice()
+        {
+            string roll = m_game.Type("fef realm roll wolfsong level=5");
+            Assert.Contains("Hook:", roll);
+            Assert.Equal(roll, m_game.Type("fef realm roll wolfsong level=5"));
+
+            // Each build regenerates the realm from its record and builds its shell.
+            string k1 = Built(m_game.Type("fef realm build wolfsong level=5"));
+            string k2 = Built(m_game.Type("fef realm build wolfsong level=5"));
+            try
+            {
+                FefRealmBuild.Instance a = FefRealm.Find(k1), b = FefRealm.Find(k2);
+                Assert.NotNull(a?.Root);
+                Assert.NotNull(b?.Root);
+                Assert.Contains("<b>" + a.Realm.Name + "</b>", roll);
+                Assert.NotEmpty(a.Realm.Layout.Structs);
+                Assert.Equal(Print(a.Realm), Print(b.Realm));
+                Assert.Equal(1, FefRealm.FurniturePlan(a).Count(f => f.Kind == "chest"));
+            }
+            finally
+            {
+                m_game.Type("fef realm remove " + k2);
+                m_game.Type("fef realm remove " + k1);
+            }
+            Assert.DoesNotContain(FefRealm.Records, r => r.Key == k1 || r.Key == k2);
+        }
+
+        [Fact]
+        public void LocksAreReadLooselyHonouredAndABadOneIsRefused()
+        {
+            var locks = new Dictionary<string, string>();
+            Assert.Null(FefRealmGen.ParseLocks(new[] { "mood=haunted", "variant=port", "biome=swa" }, locks));
+            Assert.Equal("ambiance=haunted,biome=swamp,site=port", string.Join(",", locks.OrderBy(kv => kv.Key).Select(kv => kv.Key + "=" + kv.Value)));
+            Assert.StartsWith("unknown lock \"colour\"", FefRealmGen.ParseLocks(new[] { "colour=red" }, new Dictionary<string, string>()));
+            Assert.Contains("no biome called \"nowhere\". Options: meadows", m_game.Type("fef realm roll x biome=nowhere"));
+            // The site decides the kind over a kind= lock.
+            Assert.Contains("Port town (town)", m_game.Type("fef realm roll x site=port kind=castle"));
+
+            Realm odd = FefRealmGen.Generate("x", new Dictionary<string, string> { ["site"] = "port", ["biome"] = "ashlands" }, 3);
+            Assert.Equal(("port", "ashlands", true), (odd.Site.Id, odd.Biome.Id, odd.Unusual));
+            Assert.False(FefRealmGen.Generate("x", new Dictionary<string, string> { ["site"] = "port", ["biome"] = "coast" }, 3).Unusual);
+            Assert.Equal("fire", FefRealmGen.Generate("x", new Dictionary<string, string> { ["biome"] = "fire" }, 12).Biome.Id);
+        }
+
+        /// <summary>Each part draws from its own stream: another seed changes the realm, a lock changes only its part.</summary>
+        [Fact]
+        public void AnotherSeedGivesAnotherRealmAndALockChangesOnlyItsPart()
+        {
+            Realm a = FefRealmGen.Generate("wolfsong", new Dictionary<string, string>(), 5);
+            Assert.NotEqual(Print(a), Print(FefRealmGen.Generate("wolfsong2", new Dictionary<string, string>(), 5)));
+            string other = FefRealmData.Times.First(t => t.Id != a.Time.Id).Id;
+            Realm b = FefRealmGen.Generate("wolfsong", new Dictionary<string, string> { ["time"] = other }, 5);
+            Assert.Equal(other, b.Time.Id);
+            Assert.Equal(Print(a).Replace("time " + a.Time.Id, ""), Print(b).Replace("time " + other, ""));
+        }
+
+        /// <summary>The planes and the lock-only sites come only when locked, so old seeds keep their realms.</summary>
+        [Fact]
+        public void UnlockedRollsNeverGiveAPlaneOrALockOnlySite()
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                Realm r = FefRealmGen.Generate("roll " + i, new Dictionary<string, string>(), 5);
+                Assert.False(r.Biome.Plane || r.Site.LockOnly, r.Summary);
+            }
+        }
+
+        [Theory]
+        [InlineData(0, 10)]
+        [InlineData(0.125, 25)]
+        [InlineData(0.25, 50)]
+        [InlineData(0.5, 100)]
+        [InlineData(1, 200)]
+        [InlineData(5, 1800)]
+        [InlineData(16, 15000)]
+        [InlineData(30, 155000)]
+        [InlineData(34, 155000)]
+        public void XpFollowsTheChallengeRating(double cr, int xp)
+        {
+            Assert.Equal(xp, FefRealmGen.Xp(cr));
+        }
+
+        /// <summary>Every site in two seeds: each numbered building is placed, no two buildings overlap, and the furnishing plans one chest.</summary>
+        [Fact]
+        public void EveryVariantPlacesItsBuildingsApartAndGetsOneChest()
+        {
+            var wrong = new List<string>();
+            foreach (RSite site in FefRealmData.Sites)
+                for (int n = 0; n < 2; n++)
+                {
+                    Realm r = FefRealmGen.Generate("ov" + n, new Dictionary<string, string> { ["site"] = site.Id }, 5);
+                    string at = site.Id + "/ov" + n + ": ";
+                    if (r.Keys.Any(k => !r.Layout.Structs.Any(s => s.Key == k.No))) wrong.Add(at + "a numbered building is missing");
+                    // Bridges, docks, wrecks, wells, stone rings, fields and ruin rooms may touch.
+                    List<RStruct> solid = r.Layout.Structs.Where(s => !s.Field && !s.Ghost
+                        && !new[] { "bridge", "dock", "well", "stones", "wreck" }.Contains(s.Module)).ToList();
+                    for (int i = 0; i < solid.Count; i++)
+                        for (int j = i + 1; j < solid.Count; j++)
+                            if (Overlap(solid[i], solid[j])) wrong.Add(at + solid[i].Module + " x " + solid[j].Module);
+                    int chests = FefRealm.FurniturePlan(FefRealmBuild.MakeInstance("t-realm", r, 0)).Count(f => f.Kind == "chest");
+                    if (chests != 1) wrong.Add(at + chests + " chests");
+                }
+            Assert.Empty(wrong);
+        }
+
+        [Fact]
+        public void AWallAcrossTheDoorLaneBlocksItAndTheMotteWallsKeepClear()
+        {
+            // The door is on the local -z face; turned 180 degrees it looks along +z.
+            var s = new RStruct { X = 0f, Z = 0f, W = 4f, D = 4f };
+            var front = new RWall { A = new double[] { -3, -4 }, B = new double[] { 3, -4 } };
+            var back = new RWall { A = new double[] { -3, 4 }, B = new double[] { 3, 4 } };
+            Assert.Equal(new[] { 0.0, -3.0 }, FefRealmGen.DoorPoint(s, 1));
+            Assert.True(FefRealmGen.DoorLaneBlocked(s, front, 4, 1));
+            Assert.False(FefRealmGen.DoorLaneBlocked(s, back, 4, 1));
+            s.Rot = 180f;
+            Assert.False(FefRealmGen.DoorLaneBlocked(s, front, 4, 1));
+            Assert.True(FefRealmGen.DoorLaneBlocked(s, back, 4, 1));
+
+            for (int i = 0; i < 20; i++)
+            {
+                RLayout l = FefRealmGen.Generate("motte" + i, new Dictionary<string, string> { ["site"] = "motte", ["biome"] = "meadows" }, 5).Layout;
+                RStruct tower = l.Structs.Single(x => x.Key == 1);
+                Assert.DoesNotContain(l.Walls, w => FefRealmGen.DoorLaneBlocked(tower, w, 5, 2));
+            }
+        }
+
+        /// <summary>The shipped realmgen-data.json names only biomes, kinds, kits and cultures it has.</summary>
+        [Fact]
+        public void TheShippedDataRefersOnlyToWhatItHas()
+        {
+            Assert.True(FefRealmData.Ensure(), FefRealmData.LoadError);
+            var biomes = new HashSet<string>(FefRealmData.Biomes.Select(b => b.Id));
+            Assert.All(FefRealmData.Sites, s => Assert.True(FefRealmData.Kind(s.Kind) != null && (s.Biomes ?? new string[0]).All(biomes.Contains), s.Id));
+            Assert.All(FefRealmData.Weather, w => Assert.True(w.Biomes.Concat(w.Not).All(biomes.Contains), w.Id));
+            Assert.All(FefRealmData.Kinds, k => Assert.Contains(FefRealmData.Sites, s => s.Kind == k.Id && !s.LockOnly));
+            Assert.All(FefRealmData.Biomes, b =>
+            {
+                Assert.True(b.Kit == null || FefRealmData.Kits.ContainsKey(b.Kit), b.Id + " kit " + b.Kit);
+                Assert.True(FefRealmData.BiomeCulture.TryGetValue(b.Id, out string[] cs) && cs.All(FefRealmData.Cultures.ContainsKey), b.Id + " culture");
+                Assert.True(b.Creatures.Count > 0 && b.Night.Count > 0 && b.SetPieces.Length > 0, b.Id + " creatures");
+            });
+        }
+
+        private static string Built(string said)
+        {
+            Match m = Regex.Match(said, @"Built realm (\d+):");
+            Assert.True(m.Success, said);
+            return m.Groups[1].Value;
+        }
+
+        /// <summary>The realm as text: what it is, its layout, its plants, its water and its encounters.</summary>
+        private static string Print(Realm r)
+        {
+            string F(double v) => v.ToString("R", CultureInfo.InvariantCulture);
+            string P(double[] p) => F(p[0]) + "," + F(p[1]);
+            RLayout l = r.Layout;
+            var water = new List<int>();
+            for (int x = -60; x <= 60; x += 6)
+                for (int z = -60; z <= 60; z += 6)
+                    water.Add(l.IsWater(x, z) ? 1 : 0);
+            return string.Join("\n", new[]
+            {
+                r.Name + " site " + r.Site.Id + " biome " + r.Biome.Id + " time " + r.Time.Id + " weather " + r.Weather.Id + " amb " + r.Amb.Id,
+                "R " + F(l.R) + " entry " + P(l.Entry) + " boardwalk " + l.Boardwalk,
+                string.Join(";", l.Structs.Select(s => s.Module + " " + s.Label + " " + s.Key + " " + F(s.X) + " " + F(s.Z) + " " + F(s.W) + " " + F(s.D) + " " + F(s.Rot)
+                    + " " + s.Field + s.Ghost + s.Burnt + s.Round + s.Tent + s.Wagon)),
+                string.Join(";", l.Walls.Select(w => P(w.A) + " " + P(w.B) + " " + F(w.H) + " " + w.Broken)),
+                string.Join(";", l.Roads.Select(rd => string.Join(" ", rd.Select(P)))),
+                string.Join(";", l.Decor.Select(d => d.T + " " + F(d.X) + " " + F(d.Z) + " " + F(d.S) + " " + F(d.R) + " " + d.Fallen)),
+                string.Join(";", l.Cliffs.Select(P)),
+                string.Join("", water),
+                string.Join(";", r.Veg.Select(v => v.Prefab + " " + F(v.X) + " " + F(v.Z) + " " + F(v.S))),
+                string.Join(";", r.Encounters.Select(e => e.Count + " " + e.Creature + " " + F(e.Cr))),
+                string.Join(";", r.Npcs.Select(n => n.Name + " " + n.Role + " " + n.At)),
+            });
+        }
+
+        private static Vector2[] Corners(RStruct s)
+        {
+            float a = s.Rot * Mathf.Deg2Rad, c = Mathf.Cos(a), sn = Mathf.Sin(a);
+            float[] xs = { -s.W / 2f, s.W / 2f, s.W / 2f, -s.W / 2f }, zs = { -s.D / 2f, -s.D / 2f, s.D / 2f, s.D / 2f };
+            return Enumerable.Range(0, 4).Select(i => new Vector2(s.X + xs[i] * c - zs[i] * sn, s.Z + xs[i] * sn + zs[i] * c)).ToArray();
+        }
+
+        /// <summary>Separating axes: the two turned rectangles share area (touching edges don't count).</summary>
+        private static bool Overlap(RStruct sa, RStruct sb)
+        {
+            Vector2[] a = Corners(sa), b = Corners(sb);
+            foreach (Vector2[] poly in new[] { a, b })
+                for (int i = 0; i < 2; i++)
+                {
+                    Vector2 e = poly[i + 1] - poly[i], ax = new Vector2(-e.y, e.x);
+                    if (a.Max(v => Vector2.Dot(v, ax)) <= b.Min(v => Vector2.Dot(v, ax)) + 1e-3f
+                        || b.Max(v => Vector2.Dot(v, ax)) <= a.Min(v => Vector2.Dot(v, ax)) + 1e-3f) return false;
+                }
+            return true;
+        }
+    }
+}
