@@ -15,6 +15,8 @@ namespace FairyRace
         private const int SharingViolation = 32;
         private const int LockViolation = 33;
         private const int UserMappedFile = 1224;
+        /// <summary>Off Windows the runtime reports a held file with the bare errno EWOULDBLOCK.</summary>
+        private const int WouldBlock = 11;
 
         /// <summary>True for the errors a holder causes: sharing or lock violation, or a mapped section.</summary>
         public static bool IsHeld(IOException e)
@@ -24,7 +26,7 @@ namespace FairyRace
                 return false;
             }
             int code = e.HResult & 0xFFFF;
-            return code == SharingViolation || code == LockViolation || code == UserMappedFile;
+            return code == SharingViolation || code == LockViolation || code == UserMappedFile || e.HResult == WouldBlock;
         }
 
         /// <summary>

@@ -51,7 +51,15 @@ namespace Start
         /// <summary>Types one line into the game's console, runs some frames and returns what the console and the message HUD printed.</summary>
         public static List<string> Type(string line)
         {
-            global::Console.instance.TryRunCommand(line);
+            try
+            {
+                global::Console.instance.TryRunCommand(line);
+            }
+            catch (Exception e)
+            {
+                // As the engine does with an exception in a frame: it is logged and the game goes on.
+                Debug.LogException(e);
+            }
             RunFrames(FramesPerLine);
             return Drain();
         }

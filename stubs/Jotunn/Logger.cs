@@ -1,5 +1,6 @@
 // Stand-in for Jotunn, written for this plug-in: Logger.
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -17,16 +18,28 @@ namespace Jotunn
         private static readonly Dictionary<Assembly, ManualLogSource> s_sources = new Dictionary<Assembly, ManualLogSource>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogDebug(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Debug, data); }
+        public static void LogDebug(object data) { Log(Caller(Assembly.GetCallingAssembly()), LogLevel.Debug, data); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogInfo(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Info, data); }
+        public static void LogInfo(object data) { Log(Caller(Assembly.GetCallingAssembly()), LogLevel.Info, data); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogWarning(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Warning, data); }
+        public static void LogWarning(object data) { Log(Caller(Assembly.GetCallingAssembly()), LogLevel.Warning, data); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void LogError(object data) { Log(Assembly.GetCallingAssembly(), LogLevel.Error, data); }
+        public static void LogError(object data) { Log(Caller(Assembly.GetCallingAssembly()), LogLevel.Error, data); }
+
+        /// <summary>
+        /// A method Harmony has patched runs as a copy that belongs to Harmony's assembly; its log
+        /// lines go out under the mod that declares the original method.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Assembly Caller(Assembly calling)
+        {
+            if (calling != typeof(HarmonyLib.Harmony).Assembly) return calling;
+            MethodBase original = HarmonyLib.Harmony.GetOriginalMethodFromStackframe(new StackFrame(2));
+            return original?.DeclaringType?.Assembly ?? calling;
+        }
 
         private static void Log(Assembly caller, LogLevel level, object data)
         {

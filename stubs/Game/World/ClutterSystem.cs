@@ -14,6 +14,8 @@ public class ClutterSystem : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        m_grassRoot = new GameObject("grassroot");
+        m_grassRoot.transform.SetParent(transform);
     }
 
     public void ClearAll()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>The running game. Its Awake makes the world's singletons that are not there yet (zones, environment,
-/// world generator, console, chat, messages, HUD, map, inventory, menus, camera); the host then calls SpawnPlayer.</summary>
+/// world generator, console, chat, messages, HUD, map, inventory, menus, camera, clutter, pathfinding); the host then calls SpawnPlayer.</summary>
 public class Game : MonoBehaviour
 {
     public static Game instance;
@@ -50,6 +50,8 @@ public class Game : MonoBehaviour
         AddSingleton<GameCamera>(GameCamera.instance);
         AddSingleton<RandEventSystem>(RandEventSystem.instance);
         AddSingleton<DLCMan>(DLCMan.instance);
+        AddSingleton<ClutterSystem>(ClutterSystem.instance);
+        AddSingleton<Pathfinding>(Pathfinding.instance);
     }
 
     private void AddSingleton<T>(T existing) where T : Component
