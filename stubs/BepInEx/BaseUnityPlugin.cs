@@ -10,13 +10,11 @@ namespace BepInEx
 {
     /// <summary>
     /// The base of a plug-in component. It is made before Awake runs, so Config (the file
-    /// Paths.ConfigPath/GUID.cfg), Logger and Info are there for Awake.
+    /// Paths.ConfigPath/GUID.cfg) is there for Awake.
     /// </summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
-        protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
@@ -24,12 +22,10 @@ namespace BepInEx
                 ?? throw new InvalidOperationException("Can't create an instance of " + GetType().FullName + " because it has no [BepInPlugin] attribute");
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
             {
-                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+                info = new PluginInfo { Metadata = metadata };
                 Chainloader.PluginInfos[metadata.GUID] = info;
             }
             info.Instance = this;
-            Info = info;
-            Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
     }

@@ -7,11 +7,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInProcess : Attribute
     {
-        public string ProcessName { get; protected set; }
-
         public BepInProcess(string ProcessName)
         {
-            this.ProcessName = ProcessName;
         }
     }
 }

@@ -19,12 +19,10 @@ namespace Jotunn
         public const string ModName = "Jotunn";
         public const string Version = "2.0.0";
 
-        internal static Main Instance;
         private static Harmony s_harmony;
 
         private void Awake()
         {
-            Instance = this;
             if (s_harmony == null)
             {
                 s_harmony = new Harmony(ModGuid);

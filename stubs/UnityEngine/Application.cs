@@ -39,8 +39,6 @@ namespace UnityEngine
         public static string persistentDataPath { get { return Sub("persistent"); } }
         public static string temporaryCachePath { get { return Sub("cache"); } }
         public static string unityVersion { get { return "2022.3.62f1"; } }
-        public static string version { get { return "1.0"; } }
-        public static bool isBatchMode { get { return true; } }
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
 
@@ -57,12 +55,6 @@ namespace UnityEngine
         public static event Action quitting;
 
         public static event LogCallback logMessageReceived
-        {
-            add { s_LogHandlers += value; }
-            remove { s_LogHandlers -= value; }
-        }
-
-        public static event LogCallback logMessageReceivedThreaded
         {
             add { s_LogHandlers += value; }
             remove { s_LogHandlers -= value; }

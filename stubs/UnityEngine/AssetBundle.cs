@@ -57,7 +57,6 @@ namespace UnityEngine
 
         public string[] GetAllAssetNames() { return new string[0]; }
         public T LoadAsset<T>(string name) where T : Object { return null; }
-        public Object LoadAsset(string name, Type type) { return null; }
         public T[] LoadAllAssets<T>() where T : Object { return new T[0]; }
         public void Unload(bool unloadAllLoadedObjects)
         {

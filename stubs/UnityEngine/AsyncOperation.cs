@@ -25,18 +25,6 @@ namespace UnityEngine
             }
         }
 
-        public float progress { get { return isDone ? 1f : 0f; } }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone) value(this);
-                else m_Completed += value;
-            }
-            remove { m_Completed -= value; }
-        }
-
         /// <summary>Checks whether the work behind the operation has finished; calls Complete when it has.</summary>
         internal virtual void Poll()
         {

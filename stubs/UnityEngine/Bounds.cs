@@ -73,12 +73,6 @@ namespace UnityEngine
             return (ClosestPoint(point) - point).sqrMagnitude;
         }
 
-        public bool IntersectRay(Ray ray)
-        {
-            float distance;
-            return IntersectRay(ray, out distance);
-        }
-
         /// <summary>Slab test; distance is negative when the ray starts inside the box.</summary>
         public bool IntersectRay(Ray ray, out float distance)
         {

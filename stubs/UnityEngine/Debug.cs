@@ -9,11 +9,8 @@ namespace UnityEngine
     public class Debug
     {
         public static void Log(object message) { Write(LogType.Log, message, null); }
-        public static void Log(object message, Object context) { Write(LogType.Log, message, null); }
         public static void LogWarning(object message) { Write(LogType.Warning, message, null); }
-        public static void LogWarning(object message, Object context) { Write(LogType.Warning, message, null); }
         public static void LogError(object message) { Write(LogType.Error, message, null); }
-        public static void LogError(object message, Object context) { Write(LogType.Error, message, null); }
         public static void LogException(Exception exception) { LogException(exception, null); }
 
         public static void LogException(Exception exception, Object context)

@@ -29,15 +29,6 @@ namespace UnityEngine.Events
             m_Calls += call;
         }
 
-        /// <summary>Stand-in for the editor's wiring: the call's target must be an engine object.</summary>
-        public void AddPersistentListener(UnityAction call)
-        {
-            PersistentCall pc = new PersistentCall();
-            pc.target = call.Target as Object;
-            pc.methodName = call.Method.Name;
-            m_PersistentCalls.Add(pc);
-        }
-
         public int GetPersistentEventCount()
         {
             return m_PersistentCalls.Count;

@@ -198,12 +198,6 @@ namespace UnityEngine
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             List<T> list = new List<T>();
@@ -253,20 +247,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponentInChildren(Type type) { return GetComponentInChildren(type, false); }
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            List<GameObject> all = new List<GameObject>();
-            CollectHierarchy(all, includeInactive);
-            foreach (GameObject go in all)
-            {
-                Component found = go.GetComponent(type);
-                if (found != null) return found;
-            }
-            return null;
-        }
-
         public T[] GetComponentsInChildren<T>() { return GetComponentsInChildren<T>(false); }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
@@ -275,8 +255,6 @@ namespace UnityEngine
             GetComponentsInChildren(includeInactive, list);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(List<T> results) { GetComponentsInChildren(false, results); }
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
@@ -292,17 +270,6 @@ namespace UnityEngine
             }
         }
 
-        public Component[] GetComponentsInChildren(Type type) { return GetComponentsInChildren(type, false); }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-        {
-            List<Component> list = new List<Component>();
-            List<GameObject> all = new List<GameObject>();
-            CollectHierarchy(all, includeInactive);
-            foreach (GameObject go in all) list.AddRange(go.GetComponents(type));
-            return list.ToArray();
-        }
-
         public T GetComponentInParent<T>() { return GetComponentInParent<T>(false); }
 
         public T GetComponentInParent<T>(bool includeInactive)
@@ -315,21 +282,6 @@ namespace UnityEngine
             }
             return default(T);
         }
-
-        public Component GetComponentInParent(Type type) { return GetComponentInParent(type, false); }
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                Component found = t.m_GameObject.GetComponent(type);
-                if (found != null) return found;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() { return GetComponentsInParent<T>(false); }
 
         public T[] GetComponentsInParent<T>(bool includeInactive)
         {
@@ -350,19 +302,6 @@ namespace UnityEngine
                     if (comps[i] is T found) results.Add(found);
                 }
             }
-        }
-
-        public Component[] GetComponentsInParent(Type type) { return GetComponentsInParent(type, false); }
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive)
-        {
-            List<Component> list = new List<Component>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                list.AddRange(t.m_GameObject.GetComponents(type));
-            }
-            return list.ToArray();
         }
     }
 }

@@ -8,12 +8,10 @@ namespace UnityEngine
     [Serializable]
     public struct GradientAlphaKey
     {
-        public float alpha;
         public float time;
 
         public GradientAlphaKey(float alpha, float time)
         {
-            this.alpha = alpha;
             this.time = time;
         }
     }

@@ -8,12 +8,10 @@ namespace UnityEngine
     [Serializable]
     public struct GradientColorKey
     {
-        public Color color;
         public float time;
 
         public GradientColorKey(Color col, float time)
         {
-            color = col;
             this.time = time;
         }
     }

@@ -65,7 +65,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) { return s_Up.Contains(key); }
         public static bool GetMouseButton(int button) { return s_Held.Contains(KeyCode.Mouse0 + button); }
         public static bool GetMouseButtonDown(int button) { return s_Down.Contains(KeyCode.Mouse0 + button); }
-        public static bool anyKey { get { return s_Held.Count > 0; } }
         public static bool anyKeyDown { get { return s_Down.Count > 0; } }
         public static Vector3 mousePosition { get { return s_MousePosition; } }
         public static Vector2 mouseScrollDelta { get { return s_ScrollDelta; } }
@@ -77,6 +76,5 @@ namespace UnityEngine
             if (axisName == "Mouse ScrollWheel") return s_ScrollDelta.y * 0.1f;
             return 0f;
         }
-
     }
 }

@@ -17,23 +17,6 @@ namespace UnityEngine
         private static readonly string[] s_Layers = new string[32];
         private static bool s_Init;
 
-        [SerializeField] private int m_Mask;
-
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
-
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask m;
-            m.m_Mask = intVal;
-            return m;
-        }
-
         private static void Init()
         {
             if (s_Init) return;

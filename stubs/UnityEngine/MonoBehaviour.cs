@@ -18,48 +18,15 @@ namespace UnityEngine
 
         public bool useGUILayout { get; set; } = true;
 
-        public static void print(object message)
-        {
-            Debug.Log(message);
-        }
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
             return EngineLoop.StartCoroutine(this, routine, null);
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            return StartCoroutine(methodName, null);
-        }
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo mi = EngineLoop.FindMethod(GetType(), methodName, value != null ? 1 : 0);
-            if (mi == null)
-            {
-                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-                return null;
-            }
-            IEnumerator routine = mi.Invoke(this, value != null ? new object[] { value } : null) as IEnumerator;
-            if (routine == null) return null;
-            return EngineLoop.StartCoroutine(this, routine, methodName);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            EngineLoop.StopCoroutines(this, routine, null, null);
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) EngineLoop.StopCoroutines(this, null, routine, null);
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            EngineLoop.StopCoroutines(this, null, null, methodName);
         }
 
         public void StopAllCoroutines()
@@ -78,15 +45,9 @@ namespace UnityEngine
             EngineLoop.AddInvoke(this, methodName, time, repeatRate);
         }
 
-        public void CancelInvoke()
-        {
-            EngineLoop.CancelInvoke(this, null);
-        }
-
         public void CancelInvoke(string methodName)
         {
             EngineLoop.CancelInvoke(this, methodName);
         }
-
     }
 }

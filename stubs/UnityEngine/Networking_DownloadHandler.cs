@@ -14,10 +14,7 @@ namespace UnityEngine.Networking
     {
         private byte[] m_Data;
 
-        public byte[] data { get { return m_Data; } }
         public string text { get { return m_Data != null ? Encoding.UTF8.GetString(m_Data) : null; } }
-        public bool isDone { get; internal set; }
-        public string error { get; internal set; }
 
         /// <summary>Reads the body; called on a worker thread by the request.</summary>
         internal virtual async Task Receive(Stream body, UnityWebRequest request, CancellationToken ct)

@@ -28,7 +28,6 @@ namespace UnityEngine.Networking
         }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
 
         private static readonly HttpClient s_Client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
@@ -49,10 +48,6 @@ namespace UnityEngine.Networking
         }
 
         public UnityWebRequest() : this(null, kHttpVerbGET)
-        {
-        }
-
-        public UnityWebRequest(string url) : this(url, kHttpVerbGET)
         {
         }
 
@@ -140,11 +135,6 @@ namespace UnityEngine.Networking
             result = o.Result;
             error = o.Error;
             m_ResponseHeaders = o.Headers;
-            if (downloadHandler != null)
-            {
-                downloadHandler.isDone = true;
-                if (o.Result != Result.Success && o.Result != Result.ProtocolError) downloadHandler.error = o.Error;
-            }
             return true;
         }
 

@@ -102,31 +102,6 @@ namespace UnityEngine
         {
         }
 
-        public static Object Instantiate(Object original)
-        {
-            return ObjectCloner.Clone(original, null, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return ObjectCloner.Clone(original, parent, false, null, null);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return ObjectCloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return ObjectCloner.Clone(original, null, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return ObjectCloner.Clone(original, parent, true, position, rotation);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)ObjectCloner.Clone(original, null, false, null, null);
@@ -152,24 +127,9 @@ namespace UnityEngine
             return (T)ObjectCloner.Clone(original, parent, true, position, rotation);
         }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return (T)EngineLoop.FindFirst(typeof(T), false);
-        }
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            return (T)EngineLoop.FindFirst(typeof(T), includeInactive);
-        }
-
         public static Object FindObjectOfType(Type type)
         {
             return EngineLoop.FindFirst(type, false);
-        }
-
-        public static Object FindObjectOfType(Type type, bool includeInactive)
-        {
-            return EngineLoop.FindFirst(type, includeInactive);
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -177,19 +137,9 @@ namespace UnityEngine
             return EngineLoop.FindAll<T>(false);
         }
 
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            return EngineLoop.FindAll<T>(includeInactive);
-        }
-
         public static Object[] FindObjectsOfType(Type type)
         {
             return EngineLoop.FindAll(type, false);
-        }
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            return EngineLoop.FindAll(type, includeInactive);
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -202,25 +152,9 @@ namespace UnityEngine
             return EngineLoop.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
         }
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-        {
-            return EngineLoop.FindAll(type, false);
-        }
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-        {
-            return EngineLoop.FindAll(type, findObjectsInactive == FindObjectsInactive.Include);
-        }
-
         public static T FindFirstObjectByType<T>() where T : Object
         {
             return (T)EngineLoop.FindFirst(typeof(T), false);
         }
-
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-        {
-            return (T)EngineLoop.FindFirst(typeof(T), findObjectsInactive == FindObjectsInactive.Include);
-        }
-
     }
 }

@@ -32,11 +32,6 @@ namespace UnityEngine
             return s_Level;
         }
 
-        public static void SetQualityLevel(int index)
-        {
-            SetQualityLevel(index, true);
-        }
-
         public static void SetQualityLevel(int index, bool applyExpensiveChanges)
         {
             s_Level = Mathf.Clamp(index, 0, names.Length - 1);

@@ -26,8 +26,6 @@ namespace UnityEngine
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-        public Quaternion normalized { get { return Normalize(this); } }
-
         public Vector3 eulerAngles
         {
             get { return ToEuler(this); }

@@ -18,11 +18,6 @@ namespace UnityEngine
             set { fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         }
 
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        }
-
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
             Screen.width = Math.Max(1, width);

@@ -19,13 +19,7 @@ namespace UnityEngine
             m_Bytes = Encoding.UTF8.GetBytes(text ?? "");
         }
 
-        internal TextAsset(byte[] bytes)
-        {
-            m_Bytes = bytes;
-        }
-
         public string text { get { return Encoding.UTF8.GetString(m_Bytes); } }
-        public byte[] bytes { get { return (byte[])m_Bytes.Clone(); } }
 
         public override string ToString() { return text; }
     }

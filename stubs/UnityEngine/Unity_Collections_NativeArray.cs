@@ -15,13 +15,7 @@ namespace Unity.Collections
             m_Array = (T[])array.Clone();
         }
 
-        public NativeArray(int length, Allocator allocator)
-        {
-            m_Array = new T[length];
-        }
-
         public int Length { get { return m_Array != null ? m_Array.Length : 0; } }
-        public bool IsCreated { get { return m_Array != null; } }
 
         public T this[int index]
         {

@@ -14,8 +14,6 @@ namespace Unity.Profiling
             m_Name = categoryName;
         }
 
-        public string Name { get { return m_Name; } }
-
         public static ProfilerCategory Render { get { return new ProfilerCategory("Render"); } }
         public static ProfilerCategory Memory { get { return new ProfilerCategory("Memory"); } }
 

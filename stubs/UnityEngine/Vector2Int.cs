@@ -18,12 +18,6 @@ namespace UnityEngine
         }
 
         public static Vector2Int zero { get { return new Vector2Int(0, 0); } }
-        public static Vector2Int operator +(Vector2Int a, Vector2Int b) { return new Vector2Int(a.x + b.x, a.y + b.y); }
-        public static Vector2Int operator -(Vector2Int a, Vector2Int b) { return new Vector2Int(a.x - b.x, a.y - b.y); }
-        public static Vector2Int operator *(Vector2Int a, int d) { return new Vector2Int(a.x * d, a.y * d); }
-        public static bool operator ==(Vector2Int lhs, Vector2Int rhs) { return lhs.x == rhs.x && lhs.y == rhs.y; }
-        public static bool operator !=(Vector2Int lhs, Vector2Int rhs) { return !(lhs == rhs); }
-        public static implicit operator Vector2(Vector2Int v) { return new Vector2(v.x, v.y); }
 
         public override bool Equals(object other) { return other is Vector2Int v && Equals(v); }
         public bool Equals(Vector2Int other) { return x == other.x && y == other.y; }

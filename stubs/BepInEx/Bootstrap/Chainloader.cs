@@ -70,7 +70,7 @@ namespace BepInEx.Bootstrap
                 BepInEx.Logging.Logger.Log(LogLevel.Error, $"Could not load [{metadata.Name} {metadata.Version}] because it has missing dependencies: {string.Join(", ", missing)}");
                 return null;
             }
-            var info = new PluginInfo { Metadata = metadata, Location = pluginType.Assembly.Location };
+            var info = new PluginInfo { Metadata = metadata };
             PluginInfos[metadata.GUID] = info;
             BepInEx.Logging.Logger.Log(LogLevel.Info, $"Loading [{metadata.Name} {metadata.Version}]");
             try

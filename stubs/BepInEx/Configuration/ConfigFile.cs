@@ -67,11 +67,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            return TryGetEntry(new ConfigDefinition(section, key), out entry);
-        }
-
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
@@ -103,11 +98,6 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             return Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description, null));
-        }
-
-        public bool Remove(ConfigDefinition key)
-        {
-            lock (m_ioLock) return Entries.Remove(key);
         }
 
         /// <summary>Reads the file again: bound entries take its values, the rest become orphaned entries.</summary>

@@ -51,18 +51,6 @@ namespace BepInEx.Configuration
             return MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifierKeyTest();
         }
 
-        /// <summary>The main key is held with exactly the modifiers.</summary>
-        public bool IsPressed()
-        {
-            return MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifierKeyTest();
-        }
-
-        /// <summary>The main key went up this frame while exactly the modifiers are held.</summary>
-        public bool IsUp()
-        {
-            return MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifierKeyTest();
-        }
-
         // Every modifier is held, and no other shift/control/alt key is.
         private bool ModifierKeyTest()
         {

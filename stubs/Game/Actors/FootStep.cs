@@ -8,7 +8,6 @@ public class FootStep : MonoBehaviour
     public class StepEffect
     {
         public string m_name = "";
-        public GameObject[] m_effectPrefabs = new GameObject[0];
     }
 
     public List<StepEffect> m_effects = new List<StepEffect>();

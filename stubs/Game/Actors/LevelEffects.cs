@@ -8,9 +8,6 @@ public class LevelEffects : MonoBehaviour
     public class LevelSetup
     {
         public float m_scale = 1f;
-        public float m_hue;
-        public float m_saturation;
-        public float m_value;
         public GameObject m_enableObject;
     }
 

@@ -126,7 +126,6 @@ public class Player : Humanoid
     private Vector3 m_detachOffset;
     private MonoBehaviour m_doodadController;
     private Piece m_selectedPiece;
-    private bool m_placementGhostValid;
 
     public override void Awake()
     {
@@ -1084,7 +1083,6 @@ public class Player : Humanoid
 
     public void SetPlacementGhostValid(bool valid)
     {
-        m_placementGhostValid = valid;
     }
 
     public bool TryPlacePiece(Piece piece)

@@ -16,14 +16,12 @@ public class Projectile : MonoBehaviour
     public Character m_owner;
     public bool m_didHit;
 
-    private ZNetView m_nview;
     private Vector3 m_vel;
     private HitData m_originalHitData;
     private Character m_pendingHit;
 
     public void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
 
     /// <summary>Launches the projectile; the host's attacks and turrets call it.</summary>

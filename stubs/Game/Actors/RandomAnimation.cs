@@ -9,7 +9,6 @@ public class RandomAnimation : MonoBehaviour
     {
         public string m_name = "";
         public int m_values;
-        public float m_interval = 5f;
     }
 
     public List<RandomValue> m_values = new List<RandomValue>();

@@ -6,7 +6,6 @@ using UnityEngine;
 public class RandomEvent
 {
     public string m_name = "";
-    public bool m_enabled = true;
     public float m_duration = 60f;
     public float m_eventRange = 80f;
     public Heightmap.Biome m_biome;

@@ -5,10 +5,7 @@ using UnityEngine;
 
 public class SpawnArea : MonoBehaviour
 {
-    private ZNetView m_nview;
-
     public void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
 }

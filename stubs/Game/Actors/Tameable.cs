@@ -205,11 +205,6 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
         }
     }
 
-    public string GetText()
-    {
-        return m_name;
-    }
-
     /// <summary>A tamed, commandable creature follows the user, or stays when it already does.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt)
     {

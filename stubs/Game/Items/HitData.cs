@@ -56,47 +56,6 @@ public class HitData
         return m_damage.GetTotalDamage();
     }
 
-    /// <summary>Writes the whole hit; Deserialize reads it back in the same order.</summary>
-    public void Serialize(ZPackage pkg)
-    {
-        m_damage.Serialize(pkg);
-        pkg.Write(m_toolTier);
-        pkg.Write(m_itemLevel);
-        pkg.Write(m_pushForce);
-        pkg.Write(m_backstabBonus);
-        pkg.Write(m_staggerMultiplier);
-        pkg.Write(m_dodgeable);
-        pkg.Write(m_blockable);
-        pkg.Write(m_ranged);
-        pkg.Write(m_ignorePVP);
-        pkg.Write(m_point);
-        pkg.Write(m_dir);
-        pkg.Write((int)m_skill);
-        pkg.Write(m_skillRaiseAmount);
-        pkg.Write((int)m_hitType);
-        pkg.Write(m_attacker);
-    }
-
-    public void Deserialize(ZPackage pkg)
-    {
-        m_damage.Deserialize(pkg);
-        m_toolTier = pkg.ReadShort();
-        m_itemLevel = pkg.ReadShort();
-        m_pushForce = pkg.ReadSingle();
-        m_backstabBonus = pkg.ReadSingle();
-        m_staggerMultiplier = pkg.ReadSingle();
-        m_dodgeable = pkg.ReadBool();
-        m_blockable = pkg.ReadBool();
-        m_ranged = pkg.ReadBool();
-        m_ignorePVP = pkg.ReadBool();
-        m_point = pkg.ReadVector3();
-        m_dir = pkg.ReadVector3();
-        m_skill = (Skills.SkillType)pkg.ReadInt();
-        m_skillRaiseAmount = pkg.ReadSingle();
-        m_hitType = (HitType)pkg.ReadInt();
-        m_attacker = pkg.ReadZDOID();
-    }
-
     public float GetTotalPhysicalDamage()
     {
         return m_damage.GetTotalPhysicalDamage();
@@ -111,15 +70,6 @@ public class HitData
     public void ApplyModifier(float multiplier)
     {
         m_damage.Modify(multiplier);
-    }
-
-    /// <summary>
-    /// Applies the target's resistances to each damage type and reports the most telling
-    /// modifier met (immune wins, then the strongest weakness or resistance).
-    /// </summary>
-    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
-    {
-        m_damage.ApplyResistance(modifiers, out significantModifier);
     }
 
     [Flags]
@@ -284,36 +234,6 @@ public class HitData
         public DamageTypes Clone()
         {
             return this;
-        }
-
-        public void Serialize(ZPackage pkg)
-        {
-            pkg.Write(m_damage);
-            pkg.Write(m_blunt);
-            pkg.Write(m_slash);
-            pkg.Write(m_pierce);
-            pkg.Write(m_chop);
-            pkg.Write(m_pickaxe);
-            pkg.Write(m_fire);
-            pkg.Write(m_frost);
-            pkg.Write(m_lightning);
-            pkg.Write(m_poison);
-            pkg.Write(m_spirit);
-        }
-
-        public void Deserialize(ZPackage pkg)
-        {
-            m_damage = pkg.ReadSingle();
-            m_blunt = pkg.ReadSingle();
-            m_slash = pkg.ReadSingle();
-            m_pierce = pkg.ReadSingle();
-            m_chop = pkg.ReadSingle();
-            m_pickaxe = pkg.ReadSingle();
-            m_fire = pkg.ReadSingle();
-            m_frost = pkg.ReadSingle();
-            m_lightning = pkg.ReadSingle();
-            m_poison = pkg.ReadSingle();
-            m_spirit = pkg.ReadSingle();
         }
 
         public void Add(DamageTypes other, int multiplier = 1)

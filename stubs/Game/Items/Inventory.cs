@@ -9,8 +9,6 @@ using UnityEngine;
 /// </summary>
 public class Inventory
 {
-    public string m_name;
-    public Sprite m_bkg;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -19,8 +17,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }

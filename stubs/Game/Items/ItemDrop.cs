@@ -475,14 +475,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Crossbow,
         }
 
-        public enum ArmorBodyParts
-        {
-        }
-
-        public enum ArmorMaterialType
-        {
-        }
-
         public enum HelmetHairType
         {
             Default,

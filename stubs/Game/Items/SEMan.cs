@@ -16,14 +16,12 @@ public class SEMan
     public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
     public Character m_character;
-    public ZNetView m_nview;
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public HashSet<int> m_statusEffectsHashSet = new HashSet<int>();
 
     public SEMan(Character character, ZNetView nview)
     {
         m_character = character;
-        m_nview = nview;
     }
 
     /// <summary>Adds the effect ObjectDB knows by that hash; one already on the character is kept (its time restarted with resetTime) and returned.</summary>

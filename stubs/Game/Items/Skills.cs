@@ -59,6 +59,10 @@ public class Skills : MonoBehaviour
         {
             return;
         }
+        if (m_player != null)
+        {
+            m_player.GetSEMan().ModifyRaiseSkill(skillType, ref factor);
+        }
         if (skillType == SkillType.All)
         {
             foreach (Skill each in GetSkillList())
@@ -82,33 +86,6 @@ public class Skills : MonoBehaviour
     public void OnDeath()
     {
         LowerAllSkills(m_DeathLowerFactor);
-    }
-
-    /// <summary>Writes the version (2), the count, then type, level and accumulator of each skill.</summary>
-    public void Save(ZPackage pkg)
-    {
-        pkg.Write(2);
-        pkg.Write(m_skillData.Count);
-        foreach (Skill skill in m_skillData.Values)
-        {
-            pkg.Write((int)skill.m_info.m_skill);
-            pkg.Write(skill.m_level);
-            pkg.Write(skill.m_accumulator);
-        }
-    }
-
-    public void Load(ZPackage pkg)
-    {
-        int version = pkg.ReadInt();
-        int count = pkg.ReadInt();
-        m_skillData.Clear();
-        for (int i = 0; i < count; i++)
-        {
-            SkillType type = (SkillType)pkg.ReadInt();
-            Skill skill = GetSkill(type);
-            skill.m_level = pkg.ReadSingle();
-            skill.m_accumulator = version >= 2 ? pkg.ReadSingle() : 0f;
-        }
     }
 
     public class Skill

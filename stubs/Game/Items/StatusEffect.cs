@@ -147,8 +147,4 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyRaiseSkill(Skills.SkillType skill, ref float value)
     {
     }
-
-    public enum StatusAttribute
-    {
-    }
 }

@@ -31,14 +31,6 @@ public class Chat : Terminal
         return false;
     }
 
-    /// <summary>Host path: the line is put into the input field and entered.</summary>
-    public void SendInput(string text)
-    {
-        m_input.text = text;
-        InputText();
-        m_input.text = "";
-    }
-
     public void InputText()
     {
         string text = m_input.text;

@@ -20,7 +20,7 @@ public class EnemyHud : MonoBehaviour
     {
         if (!m_huds.ContainsKey(c))
         {
-            m_huds[c] = new HudData { m_character = c };
+            m_huds[c] = new HudData();
         }
     }
 
@@ -38,7 +38,6 @@ public class EnemyHud : MonoBehaviour
 
     public class HudData
     {
-        public Character m_character;
         public TMP_Text m_name;
     }
 }

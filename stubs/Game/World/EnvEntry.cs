@@ -6,7 +6,6 @@ using UnityEngine;
 /// <summary>An environment a biome can have, with its weight.</summary>
 public class EnvEntry
 {
-    public string m_environment = "";
     public EnvSetup m_env;
     public float m_weight = 1f;
 }

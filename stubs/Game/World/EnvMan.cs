@@ -92,7 +92,7 @@ public class EnvMan : MonoBehaviour
         var entries = new List<EnvEntry>();
         foreach (EnvSetup env in m_environments)
         {
-            entries.Add(new EnvEntry { m_environment = env.m_name, m_env = env, m_weight = env.m_default ? 2f : 1f });
+            entries.Add(new EnvEntry { m_env = env, m_weight = env.m_default ? 2f : 1f });
         }
         return entries;
     }
@@ -195,11 +195,6 @@ public class EnvMan : MonoBehaviour
     public EnvSetup GetCurrentEnvironment()
     {
         return m_currentEnv;
-    }
-
-    public bool IsEnvironment(string name)
-    {
-        return m_currentEnv != null && m_currentEnv.m_name == name;
     }
 
     public bool IsEnvironment(List<string> names)

@@ -10,11 +10,9 @@ public class GraphicsSettingsManager
 
     public PlayerSettings m_currentPlayerSettings = new PlayerSettings();
     public int m_currentPresetID;
-    private PlayerSettings m_appliedSettings;
 
     public void ApplyGraphicsSettingsToCurrentSession()
     {
-        m_appliedSettings = m_currentPlayerSettings;
     }
 
     public struct PlayerSettings

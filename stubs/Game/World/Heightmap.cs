@@ -130,12 +130,4 @@ public class Heightmap : MonoBehaviour
         Ocean = 256,
         Mistlands = 512,
     }
-
-    [Flags]
-    public enum BiomeArea
-    {
-        Edge = 1,
-        Median = 2,
-        Everything = 3,
-    }
 }

@@ -22,8 +22,6 @@ public class Hud : MonoBehaviour
     public List<string> m_loadingTips = new List<string>();
     public bool m_userHidden;
 
-    private float m_staminaFlashTime;
-
     public void Awake()
     {
         instance = this;
@@ -74,6 +72,5 @@ public class Hud : MonoBehaviour
 
     public void StaminaBarEmptyFlash()
     {
-        m_staminaFlashTime = Time.time;
     }
 }

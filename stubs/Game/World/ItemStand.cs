@@ -30,7 +30,6 @@ public class ItemStand : MonoBehaviour
     [Serializable]
     public class OrientationSettings
     {
-        public ItemDrop m_item;
         public Vector3 m_position;
         public Vector3 m_rotation;
     }

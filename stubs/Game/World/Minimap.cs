@@ -129,10 +129,6 @@ public class Minimap : MonoBehaviour
             m_type = type,
             m_name = name,
             m_pos = pos,
-            m_save = save,
-            m_checked = isChecked,
-            m_ownerID = ownerID,
-            m_author = author,
         };
         m_pins.Add(pin);
         m_pinUpdateRequired = true;
@@ -193,9 +189,5 @@ public class Minimap : MonoBehaviour
         public string m_name;
         public PinType m_type;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
-        public long m_ownerID;
-        public Splatform.PlatformUserID m_author;
     }
 }

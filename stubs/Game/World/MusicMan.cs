@@ -9,7 +9,6 @@ public class MusicMan : MonoBehaviour
     public static MusicMan instance;
 
     public List<NamedMusic> m_music = new List<NamedMusic>();
-    public string m_locationMusic;
 
     private void Awake()
     {
@@ -18,7 +17,6 @@ public class MusicMan : MonoBehaviour
 
     public void LocationMusic(string name)
     {
-        m_locationMusic = name;
     }
 
     public class NamedMusic

@@ -59,22 +59,6 @@ public class PlayerProfile
         return m_customSpawnPoint;
     }
 
-    public void SetCustomSpawnPoint(Vector3 point)
-    {
-        m_customSpawnPoint = point;
-        m_haveCustomSpawnPoint = true;
-    }
-
-    public byte[] GetPlayerData()
-    {
-        return m_playerData;
-    }
-
-    public void SetPlayerData(byte[] data)
-    {
-        m_playerData = data;
-    }
-
     public bool Save()
     {
         var pkg = new ZPackage();

@@ -21,13 +21,12 @@ namespace Valheim.SettingsGui
             {
                 var row = new GameObject(key, typeof(RectTransform));
                 row.transform.SetParent(transform);
-                m_keys.Add(new KeySetting { m_keyName = key, m_keyTransform = row.GetComponent<RectTransform>() });
+                m_keys.Add(new KeySetting { m_keyTransform = row.GetComponent<RectTransform>() });
             }
         }
 
         public class KeySetting
         {
-            public string m_keyName;
             public RectTransform m_keyTransform;
         }
     }

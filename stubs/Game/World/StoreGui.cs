@@ -10,7 +10,6 @@ public class StoreGui : MonoBehaviour
 
     public GameObject m_rootPanel;
     public Trader m_trader;
-    public List<Trader.TradeItem> m_itemList = new List<Trader.TradeItem>();
 
     private void Awake()
     {
@@ -29,7 +28,6 @@ public class StoreGui : MonoBehaviour
         {
             m_rootPanel.SetActive(true);
         }
-        FillList();
     }
 
     public void Hide()
@@ -39,10 +37,5 @@ public class StoreGui : MonoBehaviour
         {
             m_rootPanel.SetActive(false);
         }
-    }
-
-    private void FillList()
-    {
-        m_itemList = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
     }
 }

@@ -8,14 +8,6 @@ public class SyncedList
 {
     private readonly List<string> m_list = new List<string>();
 
-    public void Add(string s)
-    {
-        if (!m_list.Contains(s))
-        {
-            m_list.Add(s);
-        }
-    }
-
     public bool Contains(string s)
     {
         return m_list.Contains(s);

@@ -5,12 +5,9 @@ using UnityEngine;
 
 public class TerrainModifier : MonoBehaviour
 {
-    private static bool s_triggerOnPlaced;
-
-    /// <summary>While set, a placed modifier applies itself at once.</summary>
+    /// <summary>While set, a placed modifier applies itself at once; no terrain here, so nothing to apply.</summary>
     public static void SetTriggerOnPlaced(bool trigger)
     {
-        s_triggerOnPlaced = trigger;
     }
 
     public enum PaintType

@@ -52,8 +52,6 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
 
     public class TradeItem
     {
-        public ItemDrop m_prefab;
-        public int m_stack = 1;
         public int m_price = 100;
         public string m_requiredGlobalKey = "";
     }

@@ -81,6 +81,5 @@ public class Turret : MonoBehaviour
     public class AmmoType
     {
         public ItemDrop m_ammo;
-        public GameObject m_visual;
     }
 }

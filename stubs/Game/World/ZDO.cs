@@ -19,7 +19,6 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     public ZDO(ZDOID id, Vector3 position)
@@ -115,32 +114,10 @@ public class ZDO
         Changed();
     }
 
-    public void Set(string name, Quaternion value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(int hash, Quaternion value)
-    {
-        m_quats[hash] = value;
-        Changed();
-    }
-
-    public void Set(string name, byte[] bytes)
-    {
-        Set(name.GetStableHashCode(), bytes);
-    }
-
     public void Set(int hash, byte[] bytes)
     {
         m_byteArrays[hash] = bytes;
         Changed();
-    }
-
-    public void Set(string name, ZDOID id)
-    {
-        Set((name + "_u").GetStableHashCode(), id.UserID);
-        Set((name + "_i").GetStableHashCode(), (long)id.ID);
     }
 
     public float GetFloat(string name, float defaultValue = 0f)
@@ -203,31 +180,9 @@ public class ZDO
         return m_vec3.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
     }
 
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue)
-    {
-        return GetQuaternion(name.GetStableHashCode(), defaultValue);
-    }
-
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue)
-    {
-        return m_quats.TryGetValue(hash, out Quaternion value) ? value : defaultValue;
-    }
-
-    public byte[] GetByteArray(string name, byte[] defaultValue = null)
-    {
-        return GetByteArray(name.GetStableHashCode(), defaultValue);
-    }
-
     public byte[] GetByteArray(int hash, byte[] defaultValue = null)
     {
         return m_byteArrays.TryGetValue(hash, out byte[] value) ? value : defaultValue;
-    }
-
-    public ZDOID GetZDOID(string name)
-    {
-        long user = GetLong((name + "_u").GetStableHashCode());
-        long id = GetLong((name + "_i").GetStableHashCode());
-        return new ZDOID(user, (uint)id);
     }
 
     public Vector3 GetPosition()
@@ -246,11 +201,6 @@ public class ZDO
         {
             m_sector = ZoneSystem.GetZone(pos);
         }
-    }
-
-    public Vector2s GetSector()
-    {
-        return m_sector;
     }
 
     public Quaternion GetRotation()

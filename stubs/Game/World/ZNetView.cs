@@ -99,11 +99,6 @@ public class ZNetView : MonoBehaviour
         m_functions[name.GetStableHashCode()] = new ZRpc.RpcMethod<T, U>(f);
     }
 
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-    {
-        m_functions[name.GetStableHashCode()] = new ZRpc.RpcMethod<T, U, V>(f);
-    }
-
     public void InvokeRPC(string method, params object[] parameters)
     {
         InvokeRPC(IsValid() ? m_zdo.GetOwner() : ZNet.GetUID(), method, parameters);
@@ -124,10 +119,5 @@ public class ZNetView : MonoBehaviour
         {
             method.Invoke(sender, pkg);
         }
-    }
-
-    public enum ZDOType
-    {
-        Default,
     }
 }

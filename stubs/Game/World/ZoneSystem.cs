@@ -124,19 +124,9 @@ public class ZoneSystem : MonoBehaviour
         m_globalKeys.Add(name.ToLowerInvariant());
     }
 
-    public void SetGlobalKey(GlobalKeys key)
-    {
-        SetGlobalKey(key.ToString());
-    }
-
     public void RemoveGlobalKey(string name)
     {
         m_globalKeys.Remove(name.ToLowerInvariant());
-    }
-
-    public void RemoveGlobalKey(GlobalKeys key)
-    {
-        RemoveGlobalKey(key.ToString());
     }
 
     public IEnumerable<LocationInstance> GetLocationList()

@@ -8,7 +8,6 @@ namespace Jotunn.Configs
         public int MinAmount = 1;
         public int MaxAmount = 1;
         public float Chance = 100f;
-        public bool OnePerPlayer;
         public bool LevelMultiplier = true;
     }
 }

@@ -23,11 +23,6 @@ namespace Jotunn.Entities
             FixReference = fixReference;
         }
 
-        public CustomItem(GameObject itemPrefab, bool fixReference, ItemConfig itemConfig) : this(itemPrefab, fixReference)
-        {
-            Apply(itemConfig);
-        }
-
         /// <summary>Clones the game's prefab basePrefabName; ItemPrefab stays null when there is none.</summary>
         public CustomItem(string name, string basePrefabName)
             : this(PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName), false)

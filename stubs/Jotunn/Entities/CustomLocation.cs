@@ -9,14 +9,12 @@ namespace Jotunn.Entities
     {
         public GameObject Prefab { get; }
         public Location Location { get; }
-        public bool FixReference { get; set; }
 
         internal LocationConfig Config;
 
         public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
         {
             Prefab = exteriorPrefab;
-            FixReference = fixReference;
             Config = locationConfig ?? new LocationConfig();
             Location = exteriorPrefab.GetComponent<Location>();
             if (Location == null) Location = exteriorPrefab.AddComponent<Location>();

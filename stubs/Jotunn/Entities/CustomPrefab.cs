@@ -7,12 +7,10 @@ namespace Jotunn.Entities
     public class CustomPrefab
     {
         public GameObject Prefab { get; }
-        public bool FixReference { get; set; }
 
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
     }
 }

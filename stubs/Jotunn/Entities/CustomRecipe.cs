@@ -10,8 +10,6 @@ namespace Jotunn.Entities
     public class CustomRecipe
     {
         public Recipe Recipe { get; }
-        public bool FixReference { get; set; }
-        public bool FixRequirementReferences { get; set; }
 
         internal string CraftingStation;
         internal RequirementConfig[] Requirements = new RequirementConfig[0];
@@ -19,8 +17,6 @@ namespace Jotunn.Entities
         public CustomRecipe(Recipe recipe, bool fixReference, bool fixRequirementReferences)
         {
             Recipe = recipe;
-            FixReference = fixReference;
-            FixRequirementReferences = fixRequirementReferences;
         }
     }
 }

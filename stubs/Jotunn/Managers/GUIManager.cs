@@ -40,12 +40,6 @@ namespace Jotunn.Managers
             canvas.sortingOrder = 1;
         }
 
-        /// <summary>True when the engine draws nothing (a server or a run without graphics).</summary>
-        public static bool IsHeadless()
-        {
-            return SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null;
-        }
-
         /// <summary>While blocked the player takes no input and the cursor is free.</summary>
         public static void BlockInput(bool block)
         {

@@ -7,11 +7,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class SynchronizationMode : Attribute
     {
-        public AdminOnlyStrictness EnforceAdminOnly { get; }
-
         public SynchronizationMode(AdminOnlyStrictness enforceAdminOnly)
         {
-            EnforceAdminOnly = enforceAdminOnly;
         }
     }
 }

@@ -350,24 +350,9 @@ namespace UnityEngine
             Record("Label", position, text);
         }
 
-        public static void Label(Rect position, Texture image)
-        {
-            Record("Label", position, "");
-        }
-
-        public static void Label(Rect position, GUIContent content)
-        {
-            Record("Label", position, content?.text);
-        }
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             Record("Label", position, text);
-        }
-
-        public static void Label(Rect position, Texture image, GUIStyle style)
-        {
-            Record("Label", position, "");
         }
 
         public static void Label(Rect position, GUIContent content, GUIStyle style)
@@ -429,22 +414,7 @@ namespace UnityEngine
             Record("Texture", position, "");
         }
 
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
-        {
-            Record("Texture", position, "");
-        }
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius)
-        {
-            Record("Texture", position, "");
-        }
-
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords)
-        {
-            Record("Texture", position, "");
-        }
-
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend)
         {
             Record("Texture", position, "");
         }

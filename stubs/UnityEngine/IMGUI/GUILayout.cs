@@ -347,11 +347,6 @@ namespace UnityEngine
 
         // ---- controls ----
 
-        public static void Label(string text, params GUILayoutOption[] options)
-        {
-            Label(new GUIContent(text), GUI.skin.label, options);
-        }
-
         public static void Label(Texture image, params GUILayoutOption[] options)
         {
             Label(new GUIContent("", image, ""), GUI.skin.label, options);
@@ -367,11 +362,6 @@ namespace UnityEngine
             Label(new GUIContent(text), style, options);
         }
 
-        public static void Label(Texture image, GUIStyle style, params GUILayoutOption[] options)
-        {
-            Label(new GUIContent("", image, ""), style, options);
-        }
-
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
         {
             GUI.Label(Layout(content, style, options), content, style);
@@ -382,11 +372,6 @@ namespace UnityEngine
             return Button(new GUIContent(text), GUI.skin.button, options);
         }
 
-        public static bool Button(Texture image, params GUILayoutOption[] options)
-        {
-            return Button(new GUIContent("", image, ""), GUI.skin.button, options);
-        }
-
         public static bool Button(GUIContent content, params GUILayoutOption[] options)
         {
             return Button(content, GUI.skin.button, options);
@@ -395,11 +380,6 @@ namespace UnityEngine
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
         {
             return Button(new GUIContent(text), style, options);
-        }
-
-        public static bool Button(Texture image, GUIStyle style, params GUILayoutOption[] options)
-        {
-            return Button(new GUIContent("", image, ""), style, options);
         }
 
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
@@ -460,11 +440,6 @@ namespace UnityEngine
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
             return GUI.DoWindow(id, screenRect, func, new GUIContent(text), GUI.skin.window, options);
-        }
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, params GUILayoutOption[] options)
-        {
-            return GUI.DoWindow(id, screenRect, func, content, GUI.skin.window, options);
         }
 
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options)

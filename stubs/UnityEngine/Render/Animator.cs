@@ -38,7 +38,6 @@ namespace UnityEngine
         public bool applyRootMotion { get; set; }
         public Avatar avatar { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
-        public float m_lookAtWeight;
         public AnimatorUpdateMode updateMode { get; set; }
 
         public RuntimeAnimatorController runtimeAnimatorController
@@ -127,21 +126,16 @@ namespace UnityEngine
         }
 
         public void SetFloat(string name, float value) { Set(name, AnimatorControllerParameterType.Float, value); }
-        public void SetFloat(int id, float value) { Set(id, AnimatorControllerParameterType.Float, value); }
         public float GetFloat(string name) { return Get(StringToHash(name)); }
         public float GetFloat(int id) { return Get(id); }
         public void SetInteger(string name, int value) { Set(name, AnimatorControllerParameterType.Int, value); }
-        public void SetInteger(int id, int value) { Set(id, AnimatorControllerParameterType.Int, value); }
         public int GetInteger(string name) { return (int)Get(StringToHash(name)); }
         public int GetInteger(int id) { return (int)Get(id); }
         public void SetBool(string name, bool value) { Set(name, AnimatorControllerParameterType.Bool, value ? 1f : 0f); }
         public void SetBool(int id, bool value) { Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f); }
         public bool GetBool(string name) { return Get(StringToHash(name)) != 0f; }
-        public bool GetBool(int id) { return Get(id) != 0f; }
         public void SetTrigger(string name) { Set(name, AnimatorControllerParameterType.Trigger, 1f); }
-        public void SetTrigger(int id) { Set(id, AnimatorControllerParameterType.Trigger, 1f); }
         public void ResetTrigger(string name) { Set(name, AnimatorControllerParameterType.Trigger, 0f); }
-        public void ResetTrigger(int id) { Set(id, AnimatorControllerParameterType.Trigger, 0f); }
 
         // ---- states ----
 
@@ -295,7 +289,6 @@ namespace UnityEngine
 
         public void SetLookAtWeight(float weight)
         {
-            m_lookAtWeight = weight;
         }
 
         // ---- humanoid bones ----

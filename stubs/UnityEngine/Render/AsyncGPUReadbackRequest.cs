@@ -18,11 +18,6 @@ namespace UnityEngine.Rendering
             m_data = data;
         }
 
-        public bool done
-        {
-            get { return true; }
-        }
-
         public bool hasError
         {
             get { return m_data == null; }

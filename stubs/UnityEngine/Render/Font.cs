@@ -9,7 +9,6 @@ namespace UnityEngine
     public class Font : Object
     {
         public Material material;
-        public int m_size;
         public string[] m_fontNames = new string[0];
 
         /// <summary>Every font, built-in or made from the OS, comes with its own text material.</summary>
@@ -24,7 +23,6 @@ namespace UnityEngine
             Font f = new Font();
             f.m_fontNames = fontnames != null ? (string[])fontnames.Clone() : new string[0];
             f.name = f.m_fontNames.Length > 0 ? f.m_fontNames[0] : "";
-            f.m_size = size;
             return f;
         }
 

@@ -18,10 +18,6 @@ namespace UnityEngine
             RenderTexture.active = dest;
         }
 
-        public static void DrawTexture(Rect screenRect, Texture texture)
-        {
-        }
-
         public static void DrawTexture(Rect screenRect, Texture texture, Material mat)
         {
         }

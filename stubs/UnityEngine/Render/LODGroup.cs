@@ -12,7 +12,6 @@ namespace UnityEngine
         public bool enabled = true;
         public Vector3 localReferencePoint;
         public float size = 1f;
-        public int m_forcedLOD = -1;
 
         public int lodCount
         {
@@ -31,7 +30,6 @@ namespace UnityEngine
 
         public void ForceLOD(int index)
         {
-            m_forcedLOD = index;
         }
 
         /// <summary>The box around every level's renderers: its centre in local space, its largest side as the size.</summary>

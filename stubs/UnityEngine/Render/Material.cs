@@ -182,11 +182,6 @@ namespace UnityEngine
             return Value(Shader.PropertyToID(name)).x;
         }
 
-        public float GetFloat(int nameID)
-        {
-            return Value(nameID).x;
-        }
-
         public void SetInt(string name, int value)
         {
             SetFloat(name, value);

@@ -68,11 +68,6 @@ namespace UnityEngine
             return m_colors.Contains(nameID);
         }
 
-        public void SetFloat(string name, float value)
-        {
-            SetFloat(Shader.PropertyToID(name), value);
-        }
-
         public void SetFloat(int nameID, float value)
         {
             m_values[nameID] = new Vector4(value, value, value, value);

@@ -357,7 +357,6 @@ namespace UnityEngine
             SubMesh s = GetSub(index);
             d.indexCount = s.indices.Length;
             d.topology = s.topology;
-            d.vertexCount = m_vertices.Length;
             return d;
         }
 

@@ -121,11 +121,6 @@ namespace UnityEngine
             m_playing = false;
         }
 
-        public void Stop()
-        {
-            Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        }
-
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             m_playing = false;
@@ -165,29 +160,21 @@ namespace UnityEngine
 
         public struct MinMaxCurve
         {
-            private float m_min;
             private float m_max;
-            private AnimationCurve m_curve;
 
             public MinMaxCurve(float constant)
             {
-                m_min = constant;
                 m_max = constant;
-                m_curve = null;
             }
 
             public MinMaxCurve(float min, float max)
             {
-                m_min = min;
                 m_max = max;
-                m_curve = null;
             }
 
             public MinMaxCurve(float multiplier, AnimationCurve curve)
             {
-                m_min = multiplier;
                 m_max = multiplier;
-                m_curve = curve;
             }
 
             public float constantMax

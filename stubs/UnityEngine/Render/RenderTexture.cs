@@ -10,7 +10,6 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         public static RenderTexture active;
-        public int depth;
         public RenderTextureFormat format;
         public RenderTextureReadWrite readWrite;
         public int antiAliasing = 1;
@@ -31,7 +30,6 @@ namespace UnityEngine
         {
             m_width = width;
             m_height = height;
-            this.depth = depth;
             this.format = format;
             this.readWrite = readWrite;
         }

@@ -10,8 +10,6 @@ namespace UnityEngine.Rendering
         public int indexStart;
         public int indexCount;
         public int baseVertex;
-        public int firstVertex;
-        public int vertexCount;
         public MeshTopology topology;
     }
 }
