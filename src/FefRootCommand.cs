@@ -20,7 +20,8 @@ namespace FairyRace
 
         public override List<string> CommandOptionList()
         {
-            return FefAdmin.Complete(new[] { "" });
+            // The words typed so far are the console's input line ("fef level set me ").
+            return FefAdmin.CompleteLine(Console.instance?.m_input?.text);
         }
     }
 }

@@ -9,7 +9,7 @@ using UnityEngine;
 namespace FairyRace
 {
     /// <summary>
-    /// DM WINDOW: press the key (F10 by default, hosts and admins only) to run the whole session from one place:
+    /// DM WINDOW: press the key (F9 by default, hosts and admins only) to run the whole session from one place:
     /// the campaign, encounters, the party, the world and the time of day, the Realm Forge places, house rules,
     /// the server, and every command in the game as a form with its own boxes. It is its own window, dragged
     /// by its title bar and resized by its corner. What the buttons report shows in the log underneath.
@@ -132,7 +132,7 @@ namespace FairyRace
 
         public static void Init(ConfigFile cfg)
         {
-            Key = FefHotkeys.Bind(cfg, "DmWindow", new KeyboardShortcut(KeyCode.F10),
+            Key = FefHotkeys.Bind(cfg, "DmWindow", new KeyboardShortcut(KeyCode.F9),
                 "Opens the DM window (host, single player or server admin): run the campaign, encounters, players and the world from one place.");
             GameObject go = new GameObject("FEF_DmWindow");
             // The object is kept across scene loads, and the static s_inst is what every static
