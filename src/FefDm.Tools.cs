@@ -462,15 +462,16 @@ namespace FairyRace
                 .Apply = (p, a) =>
                 {
                     string line;
+                    bool ok;
                     if (Enum.TryParse(a[1], out Abil ab))
                     {
-                        FefSkills.AbilityCheck(p, ab, 0, Int(a[2]), "DM", out line);
+                        ok = FefSkills.AbilityCheck(p, ab, 0, Int(a[2]), "DM", out line);
                     }
                     else
                     {
-                        FefSkills.Check(p, (Skill)Enum.Parse(typeof(Skill), a[1]), Int(a[2]), "DM", out line);
+                        ok = FefSkills.Check(p, (Skill)Enum.Parse(typeof(Skill), a[1]), Int(a[2]), "DM", out line);
                     }
-                    return line;
+                    return line + (ok ? " - success" : " - failure");
                 };
             FefAdmin.Add("save", "Call for a saving throw against a DC.", true)
                 .With(FefArg.Player, "player", true, FefArg.Abil, "ability", true, FefArg.Int, "dc", true).Range(1, 40)

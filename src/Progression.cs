@@ -95,6 +95,8 @@ namespace FairyRace
             FairyTitles.Tick(p);
             FairyFeatReminder.Tick(p);
             FefSpellPrep.Tick(p);
+            // A class just picked (or a save from before the ledger) gets its ledger: the levels so far count as assigned.
+            FefClassLedger.Migrate(p);
             MirrorIdentity(p, false);
             int lvl = PlayerLevel.Level(p);
             // s_lastLevel starts at -1 per session, so the first tick only primes it; a jump of

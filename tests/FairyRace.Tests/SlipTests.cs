@@ -40,6 +40,48 @@ namespace FairyRace.Tests
             Press(KeyCode.F10);
         }
 
+        /// <summary>With the automated DM running, a search is an Investigation check whose outcome the DM tells.</summary>
+        [Fact]
+        public void TheAutoDmTellsTheOutcomeOfTheCheckItCalls()
+        {
+            Assert.Matches(@"Perception \d+\+\d+ = \d+ vs DC 10 - (success|failure)$", m_game.Type("fef check me Perception 10"));
+            m_game.Type("fef autodm start");
+            try
+            {
+                FefAutoDm.LastReply = "";
+                m_game.Type("fef dm I search the room");
+                Assert.Matches(@"^Player (succeeds|fails)", FefAutoDm.LastReply);
+            }
+            finally
+            {
+                m_game.Type("fef autodm stop");
+            }
+        }
+
+        /// <summary>A picked class holds the levels so far; under PHB multiclassing each later level waits for a class until given one.</summary>
+        [Fact]
+        public void EveryLevelGivenAClassLeavesNoneToAssign()
+        {
+            var data = Start.Host.LocalPlayer.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            try
+            {
+                m_game.Type("class Cleric");
+                Assert.Equal("Cleric 1. PHB multiclassing: 13 in the key abilities of the new class and of yours.", m_game.Type("fef multiclass"));
+                m_game.Type("fef level set me 4");
+                Assert.Contains("3 levels to give a class", m_game.Type("fef multiclass"));
+                m_game.Type("fef multiclass level Fighter");
+                m_game.Type("fef multiclass level Cleric");
+                Assert.Equal("Level 4 goes to your Cleric. Cleric 3 / Fighter 1", m_game.Type("fef multiclass level Cleric"));
+                Assert.Equal("Cleric 3 / Fighter 1 (caster level 3).", m_game.Type("fef multiclass"));
+            }
+            finally
+            {
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
         private static string Tab(string text)
         {
             var con = global::Console.instance;
