@@ -63,7 +63,7 @@ namespace FairyRace
     /// <summary>Forces one weather environment on everyone, or hands the weather back to the world.</summary>
     public static class FefWeather
     {
-        public const string Rpc = "FEF_Weather";
+        public const string Rpc = "FEF_ForceWeather";
         /// <summary>"" = follow the world as usual; otherwise the environment id everyone is stuck in.</summary>
         public static string Forced = "";
         public static void RegisterRpcs()

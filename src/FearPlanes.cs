@@ -24,9 +24,10 @@ namespace FairyRace
         /// </summary>
         public static readonly string[] Planes = new[] { "feywild", "shadowfell", "fire", "water", "air", "earth" };
         /// <summary>
-        /// Falls back to the raw id when the biome table has no entry or no display name.
+        /// Loads the realm data first, as every reader of it does; falls back to the raw id when the
+        /// biome table has no entry or no display name.
         /// </summary>
-        public static string Name(string id) { var b = FefRealmData.Biome(id); return b != null && b.Name != null ? b.Name : id; }
+        public static string Name(string id) { FefRealmData.Ensure(); var b = FefRealmData.Biome(id); return b != null && b.Name != null ? b.Name : id; }
 
         // The plane the realm a player stands in is built on (or null).
         public static string PlaneOf(FefRealmBuild.Instance inst)

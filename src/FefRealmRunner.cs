@@ -43,6 +43,8 @@ namespace FairyRace
             // With no player or no environment manager, anything forced is released. Clear does
             // nothing when env is missing.
             if (!p || !env) { Clear(env); return; }
+            // A trip the game refused (still teleporting, say) is tried again each frame.
+            FefRealm.RetryTeleport(p);
 
             m_tick -= Time.deltaTime;
             if (m_tick <= 0f)

@@ -156,7 +156,10 @@ namespace FairyRace
             other = 0;
             if (advantage == 0) return r;
             other = UnityEngine.Random.Range(1, 21);
-            return advantage > 0 ? Mathf.Max(r, other) : Mathf.Min(r, other);
+            int kept = advantage > 0 ? Mathf.Max(r, other) : Mathf.Min(r, other);
+            // Other is the die that was not kept.
+            other = r + other - kept;
+            return kept;
         }
 
         /// <summary>Rolls for a 5e attack: crit vs AC, otherwise a glancing blow (half damage).</summary>

@@ -82,6 +82,82 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>`fef weather` forces the weather on everyone; a spell's weather travels under a name of its own.</summary>
+        [Fact]
+        public void FefWeatherForcesTheWeatherForEveryone()
+        {
+            try
+            {
+                Assert.Equal("Weather forced to Rain for everyone.", m_game.Type("fef weather Rain"));
+                Assert.Equal("Rain", EnvMan.instance.m_forceEnv);
+                FefSpellData.SendWeather("Snow", 60f);
+                Start.Host.RunFrames(1);
+                Assert.Equal("Snow", FefSpellData.ForcedWeather);
+                FefSpellData.SendWeather("", 0f);
+                Assert.Equal("The weather follows the world again.", m_game.Type("fef weather auto"));
+            }
+            finally
+            {
+                FefSpellData.SendWeather("", 0f);
+                m_game.Type("fef weather auto");
+            }
+        }
+
+        /// <summary>The planes have their names before any realm command has loaded the realm data.</summary>
+        [Fact]
+        public void ThePlanesAreNamedBeforeAnyRealmCommand()
+        {
+            FefRealmData.Biomes = null;
+            Assert.Contains("feywild (Feywild Glade), shadowfell (Shadowfell Hollows)", m_game.Type("fef plane"));
+            FefRealmData.Biomes = null;
+            Assert.Equal("Your tuning fork hums in the key of the Shadowfell Hollows. Plane Shift and Gate will take you there.",
+                m_game.Type("fef plane attune hollows"));
+            m_game.Type("fef plane attune feywild");
+        }
+
+        /// <summary>`fef realm leave` right after arriving takes the player home once the game lets the trip go.</summary>
+        [Fact]
+        public void RealmLeaveRightAfterArrivingGoesHome()
+        {
+            string key = System.Text.RegularExpressions.Regex.Match(m_game.Type("fef realm build leavetest level=2"), @"Built realm (\d+):").Groups[1].Value;
+            try
+            {
+                m_game.Type("fef realm open " + key);
+                Assert.StartsWith("You are in ", m_game.Type("fef realm here"));
+                Assert.Equal("going back.", m_game.Type("fef realm leave"));
+                Start.Host.RunFrames(180);
+                Assert.Equal("You are not in a realm.", m_game.Type("fef realm here"));
+            }
+            finally
+            {
+                m_game.Type("fef realm remove " + key);
+            }
+        }
+
+        /// <summary>A check with disadvantage keeps the lower d20 and shows the other one beside it.</summary>
+        [Fact]
+        public void ACheckWithDisadvantageShowsBothDice()
+        {
+            int seed = 0, first, second;
+            do
+            {
+                UnityEngine.Random.InitState(++seed);
+                first = UnityEngine.Random.Range(1, 21);
+                second = UnityEngine.Random.Range(1, 21);
+            }
+            while (second >= first);
+            m_game.Type("fef exhaustion set me 1");
+            try
+            {
+                UnityEngine.Random.InitState(seed);
+                Assert.StartsWith("Perception " + second + "/" + first + "+", m_game.Type("fef check me Perception 40"));
+            }
+            finally
+            {
+                m_game.Type("fef exhaustion set me 0");
+            }
+        }
+
         private static string Tab(string text)
         {
             var con = global::Console.instance;
