@@ -15,7 +15,7 @@ namespace FairyRace
     public static class FefGearTune
     {
         public static readonly string[] Kinds = new[]
-        { "foot", "shin", "hand", "forearm", "finger", "ring", "neck", "waist", "head", "hood", "cape" };
+        { "foot", "shin", "hand", "forearm", "finger", "ring", "neck", "waist", "head", "hood", "cape", "pouch", "ioun", "quiver", "wings" };
 
         private struct T { public Vector3 Pos, Rot; public float Scale; }
         private static Dictionary<string, T> s_t;

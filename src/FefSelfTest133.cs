@@ -273,7 +273,7 @@ namespace FairyRace
         E(roy > sf && sf > quads && quads > full && full > flu && flu > str && str > wheel && wheel > trips && trips > two && two > pair,
           "hand order wrong");
         E(GCard.Describe(roy) == "a royal flush", "royal flush named " + GCard.Describe(roy));
-        E(GCard.Describe(str).Contains("five high"), "the wheel should be five high: " + GCard.Describe(str));
+        E(GCard.Describe(wheel).Contains("five high"), "the wheel should be five high: " + GCard.Describe(wheel));
         E(BestOf("Ac Kd Qh Js 9d") > BestOf("Ac Kd Qh Ts 9d"), "aces should beat kings");
         E(BestOf("Ac Ad Kh 7s 2d") > BestOf("Ac Ad Qh 7s 2d"), "the jack kicker should win");
 

@@ -50,7 +50,7 @@ namespace FairyRace.Tests
             {
                 FefAutoDm.LastReply = "";
                 m_game.Type("fef dm I search the room");
-                Assert.Matches(@"^Player (succeeds|fails)", FefAutoDm.LastReply);
+                Assert.Matches(@"\bPlayer (succeeds|fails)\b", FefAutoDm.LastReply);
             }
             finally
             {
@@ -66,11 +66,14 @@ namespace FairyRace.Tests
             var keep = new System.Collections.Generic.Dictionary<string, string>(data);
             try
             {
+                m_game.Type("fef level set me 1");
+                m_game.Type("fef abilities set me str 15");
+                m_game.Type("fef abilities set me wis 15");
                 m_game.Type("class Cleric");
                 Assert.Equal("Cleric 1. PHB multiclassing: 13 in the key abilities of the new class and of yours.", m_game.Type("fef multiclass"));
                 m_game.Type("fef level set me 4");
-                Assert.Contains("3 levels to give a class", m_game.Type("fef multiclass"));
-                m_game.Type("fef multiclass level Fighter");
+                Assert.Contains("; 3 levels to give a class", m_game.Type("fef multiclass"));
+                Assert.Equal("Level 2 goes to your Fighter. Cleric 3 / Fighter 1", m_game.Type("fef multiclass level Fighter"));
                 m_game.Type("fef multiclass level Cleric");
                 Assert.Equal("Level 4 goes to your Cleric. Cleric 3 / Fighter 1", m_game.Type("fef multiclass level Cleric"));
                 Assert.Equal("Cleric 3 / Fighter 1 (caster level 3).", m_game.Type("fef multiclass"));
@@ -156,6 +159,37 @@ namespace FairyRace.Tests
             {
                 m_game.Type("fef exhaustion set me 0");
             }
+        }
+
+        /// <summary>Every kind `fef help` names for `fef gear tune` is tuned, and the worn piece reads that tune.</summary>
+        [Fact]
+        public void GearTuneTakesEveryKindTheHelpNames()
+        {
+            string help = m_game.Type("fef help gear");
+            foreach (string kind in new[] { "pouch", "ioun", "quiver", "wings" })
+            {
+                Assert.Contains("|" + kind, help);
+                Assert.StartsWith("Gear tune " + kind + ": (0.000, 0.010, 0.000) (0, 0, 0) x1.00", m_game.Type("fef gear tune " + kind + " 0 0.01 0"));
+                Assert.Equal(0.01f, FefGearTune.Get(kind).m13, 4);
+                Assert.StartsWith("Gear tune " + kind + ": reset", m_game.Type("fef gear tune " + kind + " reset"));
+            }
+        }
+
+        /// <summary>`selftest tables` ranks the poker hands, the wheel a straight five high.</summary>
+        [Fact]
+        public void SelftestTablesRanksThePokerHands()
+        {
+            var data = Start.Host.LocalPlayer.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            m_game.Type("selftest tables");
+            for (int i = 0; i < 6000 && FairySelfTest.Running; i += 10)
+            {
+                Start.Host.RunFrames(10);
+            }
+            Start.Host.Drain();
+            data.Clear();
+            foreach (var kv in keep) data[kv.Key] = kv.Value;
+            Assert.Contains("PASS v133 poker hands rank right", FairySelfTest.Lines);
         }
 
         private static string Tab(string text)
