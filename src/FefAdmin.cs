@@ -144,9 +144,7 @@ namespace FairyRace
             try
             {
                 // adminlist.txt may hold an id as Steam_<id> or bare (hosting panels write it bare).
-                string host = peer.m_socket.GetHostName(), bare = BareId(host);
-                return znet.ListContainsId(znet.m_adminList, host) || znet.ListContainsId(znet.m_adminList, bare)
-                    || znet.ListContainsId(znet.m_adminList, "Steam_" + bare);
+                return AdminListHas(znet.m_adminList.GetList(), peer.m_socket.GetHostName());
             }
             catch (Exception e) { Logger.LogWarning("fef: admin check failed: " + e.Message); return false; }
         }

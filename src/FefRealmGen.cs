@@ -12,9 +12,6 @@ namespace FairyRace
         /// <summary>The lock names, in the order the help lists them.</summary>
         public static readonly string[] LockKeys = { "kind", "site", "biome", "time", "weather", "ambiance" };
 
-        /// <summary>XP by challenge rating, CR 1 to 30.</summary>
-        private static readonly int[] s_xp = { 200, 450, 700, 1100, 1800, 2300, 2900, 3900, 5000, 5900, 7200, 8400, 10000, 11500, 13000,
-            15000, 18000, 20000, 22000, 25000, 33000, 41000, 50000, 62000, 75000, 90000, 105000, 120000, 135000, 155000 };
         /// <summary>The XP of a medium fight for one character, by level 1 to 20.</summary>
         private static readonly int[] s_medium = { 50, 100, 150, 250, 500, 600, 750, 900, 1100, 1200, 1600, 2000, 2200, 2500, 2800, 3200, 3900, 4200, 4900, 5700 };
 
@@ -48,14 +45,8 @@ namespace FairyRace
             return null;
         }
 
-        public static int Xp(double cr)
-        {
-            if (cr <= 0) return 10;
-            if (cr < 0.2) return 25;
-            if (cr < 0.4) return 50;
-            if (cr < 1) return 100;
-            return s_xp[Math.Min(30, (int)Math.Round(cr)) - 1];
-        }
+        /// <summary>XP for a challenge rating: the DM's table (FefDm.CrXp).</summary>
+        public static int Xp(double cr) => FefDm.CrXp(cr.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         /// <summary>A creature that lives in deep water.</summary>
         public static bool SeaCreature(string id)

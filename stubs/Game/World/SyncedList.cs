@@ -12,4 +12,9 @@ public class SyncedList
     {
         return m_list.Contains(s);
     }
+
+    public List<string> GetList()
+    {
+        return m_list;
+    }
 }
