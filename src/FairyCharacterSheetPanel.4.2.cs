@@ -95,6 +95,22 @@ namespace FairyRace
             return new List<SubclassDef>();
         }
 
+        private static SubclassDef SubclassForSlot(Player player, string slotId)
+        {
+            // Slot ids look like "slot0", "slot1"; anything else, or an index past the class's
+            // list, gives null and not an exception.
+            if (slotId == null || !slotId.StartsWith("slot"))
+                return null;
+
+            if (!int.TryParse(slotId.Substring("slot".Length), out int index))
+                return null;
+
+            var defs = SubclassesFor(player);
+            if (index < 0 || index >= defs.Count)
+                return null;
+
+            return defs[index];
+        }
 
         private static void RefreshSubclassUI(Player player)
         {
@@ -199,6 +215,15 @@ namespace FairyRace
             SetTMPText(s_subclassStatusText, sb.ToString());
         }
 
+        private static void ShowSubclassHoverDescription(string slotId)
+        {
+            if (s_subclassStatusText == null) return;
+
+            var def = SubclassForSlot(Player.m_localPlayer, slotId);
+            if (def == null) return;
+
+            SetTMPText(s_subclassStatusText, def.Name + "\n" + def.Description);
+        }
 
         private static void TryChooseSelectedSubclass()
         {

@@ -488,6 +488,7 @@ namespace FairyRace
                 });
                 if (b == null) continue;
                 FitTMPText(FindTMPText(b.gameObject, "Text"), 9f);
+                Hover(b.gameObject, () => ShowSubclassHoverDescription("slot" + slot), () => RefreshSubclassUI(Player.m_localPlayer));
                 s_subclassRowButtons["slot" + i] = b;
             }
             s_subclassStatusText = StatusText(root, "SubclassStatus", 15f);

@@ -192,6 +192,35 @@ namespace FairyRace.Tests
             Assert.Contains("PASS v133 poker hands rank right", FairySelfTest.Lines);
         }
 
+        /// <summary>On the sheet's Subclass page, the pointer over a subclass row shows that subclass; leaving it shows the page's own text again.</summary>
+        [Fact]
+        public void HoveringASubclassRowShowsThatSubclass()
+        {
+            var data = Start.Host.LocalPlayer.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            try
+            {
+                m_game.Type("class Wizard");
+                m_game.Type("fef config set Interface.Ribbon false");
+                FairyCharacterSheetPanel.OpenTab(5);
+                Start.Host.RunFrames(2);
+                SubclassDef second = SubclassDefs.ForClass("Wizard").ElementAt(1);
+                var hover = GameObject.Find("Subclass1").GetComponent<FefSheetHover>();
+                var status = GameObject.Find("SubclassStatus").GetComponent<TMPro.TextMeshProUGUI>();
+                hover.OnPointerEnter(null);
+                Assert.Equal(second.Name + "\n" + second.Description, status.text);
+                hover.OnPointerExit(null);
+                Assert.StartsWith("Wizard subclasses unlock at character level", status.text);
+            }
+            finally
+            {
+                FairyCharacterSheetPanel.Close();
+                m_game.Type("fef config set Interface.Ribbon true");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
         private static string Tab(string text)
         {
             var con = global::Console.instance;
