@@ -338,7 +338,7 @@ namespace FairyRace
         /// <summary>The object a dev command works on: the last spawn, else the player.</summary>
         static GameObject DevTarget(string filter, Player p) => LastSpawn != null ? LastSpawn : p != null ? p.gameObject : null;
 
-        static IEnumerable<string> ReloadBundle(string name) => FefBundles.Reload(name);
+        internal static List<string> ReloadBundle(string name) => FefBundles.Reload(name);
 
         /// <summary>cshot &lt;tag&gt; &lt;view&gt; [bone|centre] [dist] [fov]: the close shot of the last spawn.</summary>
         static IEnumerator CloseShotCmd(string[] a, List<string> res) => ShotCamRun(a, res);

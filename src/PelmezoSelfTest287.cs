@@ -12,17 +12,17 @@ namespace FairyRace;
 /// to give up on, and a balcony it only gets into by going round. The filter picks legs by
 /// their letters.
 /// </summary>
-public static class PelmezoSelfTest287
+public static class FefSelfTest287
 {
     /// <summary>
     /// The catch in the D check relies on a failed check throwing.
     /// </summary>
-    private static void E(bool ok, string what) => PelmezoSelfTest151.E(ok, what);
+    private static void E(bool ok, string what) => FefSelfTest151.E(ok, what);
 
     /// <summary>
     /// A solid box between two corners, made the way the course's own boxes are.
     /// </summary>
-    internal static GameObject Slab(Vector3 a, Vector3 b) => PelmezoSelfTest145.Box(a, b);
+    internal static GameObject Slab(Vector3 a, Vector3 b) => FefSelfTest145.Box(a, b);
 
     private class Extra
     {
@@ -33,15 +33,15 @@ public static class PelmezoSelfTest287
     /// A flying companion: a four-storey sealed tower with a hatch, a 27 m chimney, a wall of
     /// glass, a sealed box it can't get into and a balcony open only at the back.
     /// </summary>
-    [PelmezoScope("flymaze3", "v287", new string[] { }, Doc =
+    [FefScope("flymaze3", "v287", new string[] { }, Doc =
         "a flying companion: a four-storey sealed tower, a 27 m chimney, a window wall, nowhere to land, a hidden balcony (filter: leg letters)")]
-    public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log, string filter)
+    public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log, string filter)
     {
-        var h = (PelmezoHireling)null;
+        var h = (FefHireling)null;
         var O = new Vector3(-21f, 0f, 60f);    // far off anything else this session has built
         var Y0 = 0f;
-        var legs = new List<PelmezoSelfTest151.Leg>();
-        var extra = new Dictionary<PelmezoSelfTest151.Leg, Extra>();
+        var legs = new List<FefSelfTest151.Leg>();
+        var extra = new Dictionary<FefSelfTest151.Leg, Extra>();
         var only = string.IsNullOrEmpty(filter) ? null : filter.ToUpperInvariant();
         var runD = only == null || only.IndexOf('D') >= 0;
         var dLedge = Vector3.zero;
@@ -60,9 +60,9 @@ public static class PelmezoSelfTest287
 
         yield return Step("v287 clean slate, the site, a flying companion", () =>
         {
-            foreach (var o in PelmezoHire.Mine(player).ToList()) o.Quit("selftest");
-            PelmezoHire.SaveRoster(player, new List<PelmezoHire.RosterEntry>());
-            PelmezoSelfTest145.ClearCourse();
+            foreach (var o in FefHire.Mine(player).ToList()) o.Quit("selftest");
+            FefHire.SaveRoster(player, new List<FefHire.RosterEntry>());
+            FefSelfTest145.ClearCourse();
             // Samples the ground every 4 m over the whole course. Y0 is then the highest sample,
             // or the water level if that is higher, plus 16 m, rounded up. For example, ground at
             // 31.2 gives Y0 = 48, so every box and the D ledge stand at least 16 m up.
@@ -78,30 +78,30 @@ public static class PelmezoSelfTest287
                     be = Mathf.Max(be, g);
                 }
             Y0 = Mathf.Ceil(Mathf.Max(be, ZoneSystem.instance.m_waterLevel) + 16f);
-            int c = PelmezoSelfTest151.ClearTrees(new Vector3(O.x + 100f, Y0, O.z + 8f), new Vector3(240f, 60f, 70f));
-            Log("  left in the way from before: " + PelmezoSelfTest151.ClearLeftovers(new Vector3(O.x + 100f, Y0 + 10f, O.z + 8f), new Vector3(240f, 40f, 70f)));
-            PelmezoSelfTest145.s_solid = LayerMask.NameToLayer("static_solid");
-            try { PelmezoSelfTest145.s_mat = PelmezoRealmBuild.MainMaterial(PelmezoRealmBuild.Tpl("stone_floor_2x2", "stone_wall_1x1", "wood_floor")); }
-            catch { PelmezoSelfTest145.s_mat = null; }
+            int c = FefSelfTest151.ClearTrees(new Vector3(O.x + 100f, Y0, O.z + 8f), new Vector3(240f, 60f, 70f));
+            Log("  left in the way from before: " + FefSelfTest151.ClearLeftovers(new Vector3(O.x + 100f, Y0 + 10f, O.z + 8f), new Vector3(240f, 40f, 70f)));
+            FefSelfTest145.s_solid = LayerMask.NameToLayer("static_solid");
+            try { FefSelfTest145.s_mat = FefRealmBuild.MainMaterial(FefRealmBuild.Tpl("stone_floor_2x2", "stone_wall_1x1", "wood_floor")); }
+            catch { FefSelfTest145.s_mat = null; }
             var start = Slab(At(-14f, -1f, 20f), At(-8f, 0f, 26f));
             // The start box's collider has to be in place before the player is put on it.
             Physics.SyncTransforms();
-            PelmezoSelfTest145.PutPlayer(player, At(-11f, 0f, 23f));
-            Log("  site at " + PelmezoSelfTest145.V(At(0, 0, 0))
+            FefSelfTest145.PutPlayer(player, At(-11f, 0f, 23f));
+            Log("  site at " + FefSelfTest145.V(At(0, 0, 0))
                 + ", " + (Y0 - be).ToString("0") + " m over the highest ground, cleared " + c);
             // Anything still listed is dismissed so that, after the spawn, FirstOrDefault in the
             // next step finds the new companion.
-            foreach (var old in PelmezoHire.Mine(player).ToList()) old.Quit("selftest");
-            var spawned = PelmezoSelfTest151.Pelmezo("companion spawn female Skyfolk Fighter", Log);
+            foreach (var old in FefHire.Mine(player).ToList()) old.Quit("selftest");
+            var spawned = FefSelfTest151.Fef("companion spawn female Skyfolk Fighter", Log);
             // If the first race doesn't report joining, a second race is tried before the spawn
             // check fails.
-            if (!spawned.Contains("joins you")) spawned = PelmezoSelfTest151.Pelmezo("companion spawn female Fairy Fighter", Log);
+            if (!spawned.Contains("joins you")) spawned = FefSelfTest151.Fef("companion spawn female Fairy Fighter", Log);
             E(spawned.Contains("joins you"), "spawn failed: " + spawned);
         }, 2f);
 
         yield return Step("v287 the companion: passive, close follow, can fly", () =>
         {
-            h = PelmezoHire.Mine(player).FirstOrDefault();
+            h = FefHire.Mine(player).FirstOrDefault();
             E(h != null, "no companion");
             var st = h.Settings;
             // Passive and close, with a travel range of 1 to 3, so it follows right behind you.
@@ -111,19 +111,19 @@ public static class PelmezoSelfTest287
             j.Job = HireJob.Follow;
             h.SaveJob(j);
             h.TeleportTo(At(-10f, 0f, 21f));
-            PelmezoSelfTest280.Lighten(h, Log);
+            FefSelfTest280.Lighten(h, Log);
             Log("  " + h.Name + ": " + h.Race + " " + h.Class + " level " + h.Level
-                + ", can fly: " + PelmezoCompanionFlight.CanFly(h) + " (" + (PelmezoCompanionFlight.WhyGrounded(h) ?? "wings") + ")");
-            E(PelmezoCompanionFlight.CanFly(h), "this companion can't fly: " + PelmezoCompanionFlight.WhyGrounded(h));
+                + ", can fly: " + FefCompanionFlight.CanFly(h) + " (" + (FefCompanionFlight.WhyGrounded(h) ?? "wings") + ")");
+            E(FefCompanionFlight.CanFly(h), "this companion can't fly: " + FefCompanionFlight.WhyGrounded(h));
         }, 1f);
 
         yield return Step("v287 build the harder sky labyrinths", () =>
         {
-            int before = PelmezoSelfTest145.s_built.Count;
+            int before = FefSelfTest145.s_built.Count;
 
             var cut = new[] { (6, 6, 1), (0, 6, 2), (6, 0, 3) };    // the floors' holes
-            var m = new PelmezoSelfTest152.Maze[4];
-            for (int f = 0; f < 4; f++) m[f] = new PelmezoSelfTest152.Maze(7);
+            var m = new FefSelfTest152.Maze[4];
+            for (int f = 0; f < 4; f++) m[f] = new FefSelfTest152.Maze(7);
             foreach (var (x, y, f) in cut) m[f].Off[x, y] = true;
             // The fixed seed keeps the tower the same on every run. All four floors draw from this
             // one generator, so changing the order of the Carve and Loops calls changes every
@@ -230,7 +230,7 @@ public static class PelmezoSelfTest287
             Log("  A) the four-storey tower: " + 4 + " floors of " + 7 + " x " + 7 + ", " + parts
                 + " wall runs, holes " + string.Join(", ", cut.Select(x => "(" + x.Item1 + ", " + x.Item2 + ") into floor " + x.Item3))
                 + ", the hatch over (" + 0 + ", " + 0 + "); the best way " + best4.ToString("0") + " m over the ground");
-            var A = new PelmezoSelfTest151.Leg
+            var A = new FefSelfTest151.Leg
             {
                 Name = "A) the four-storey sealed tower - up every floor and out of the hatch to you",
                 Start = start, Goal = goal, Best = best4,
@@ -239,8 +239,8 @@ public static class PelmezoSelfTest287
             // These zones are inset 0.2 m from the shell and reach 0.2 m under the next floor's
             // slab, so passing through means flying inside each upper floor.
             for (int f = 1; f < 4; f++)             // inside floor f, below the next floor's fill
-                A.Must.Add(new PelmezoSelfTest151.Zone("inside floor " + f, At(0.2f, f * 4.5f + 0.1f, 0.2f), At(20.8f, (f + 1) * 4.5f - 0.5f, 20.8f)));
-            A.Must.Add(new PelmezoSelfTest151.Zone("the hatch", At(0, top2 - 1f, 0f), At(3, top2 + 1f, 3f)));
+                A.Must.Add(new FefSelfTest151.Zone("inside floor " + f, At(0.2f, f * 4.5f + 0.1f, 0.2f), At(20.8f, (f + 1) * 4.5f - 0.5f, 20.8f)));
+            A.Must.Add(new FefSelfTest151.Zone("the hatch", At(0, top2 - 1f, 0f), At(3, top2 + 1f, 3f)));
             legs.Add(A); extra[A] = new Extra();
 
             // --- B, a chimney as tall as its building ---
@@ -267,19 +267,19 @@ public static class PelmezoSelfTest287
             float bBest = chh * 2.6f + 6f;
             Log("  B) the chimney: " + 27f.ToString("0") + " m high, "
                 + chh + " half-floors 3 m apart (1.4 m to rise through)");
-            var B = new PelmezoSelfTest151.Leg
+            var B = new FefSelfTest151.Leg
             {
                 Name = "B) the chimney - from its sealed foot, zig-zag up 27 m, out of the top",
                 Start = bFoot, Goal = bTop, Best = bBest,
                 MaxRatio = 1.6f, Floor = Y0, Timeout = 150f, MaxDrop = 100f, Teleport = true, MustFly = true,
             };
-            B.Must.Add(new PelmezoSelfTest151.Zone("halfway up the chimney", At(40f, 12f, 8f), At(44f, 15f, 12f)));
+            B.Must.Add(new FefSelfTest151.Zone("halfway up the chimney", At(40f, 12f, 8f), At(44f, 15f, 12f)));
             Physics.SyncTransforms();
             // probed plans from its foot: over the first half-floor, the second, and 20 m up
             Vector3 up = At(41f, 1.1f, 10f);
-            Log("    fly plan over the first half-floor: " + PelmezoCompanionFlight.ProbePlan(h, up, At(43.3f, 5.3f, 10f)));
-            Log("    fly plan over the second: " + PelmezoCompanionFlight.ProbePlan(h, up, At(40.7f, 8.3f, 10f)));
-            Log("    fly plan to 20 m up inside: " + PelmezoCompanionFlight.ProbePlan(h, up, At(42f, 20.3f, 10f)));
+            Log("    fly plan over the first half-floor: " + FefCompanionFlight.ProbePlan(h, up, At(43.3f, 5.3f, 10f)));
+            Log("    fly plan over the second: " + FefCompanionFlight.ProbePlan(h, up, At(40.7f, 8.3f, 10f)));
+            Log("    fly plan to 20 m up inside: " + FefCompanionFlight.ProbePlan(h, up, At(42f, 20.3f, 10f)));
             legs.Add(B); extra[B] = new Extra();
 
             // --- C, a wall with one window off the line ---
@@ -297,13 +297,13 @@ public static class PelmezoSelfTest287
             float best2 = Vector3.Distance(south, At(85f, 0f, 23f)) + Vector3.Distance(At(85f, 0f, 23f), north);
             Log("  C) the window wall: " + Utils.DistanceXZ(south, north).ToString("0")
                 + " m across, the window 12 m off the line; the best way " + best2.ToString("0") + " m");
-            var C = new PelmezoSelfTest151.Leg
+            var C = new FefSelfTest151.Leg
             {
                 Name = "C) the window wall - 44 m across, through the one window 12 m off the line",
                 Start = south, Goal = north, Best = best2,
                 MaxRatio = 1.35f, Floor = Y0, Timeout = 90f, MaxDrop = 100f, Teleport = true, MustFly = true,
             };
-            C.Must.Add(new PelmezoSelfTest151.Zone("the window", At(84f, 0.8f, 21.3f), At(86f, 4.2f, 24.7f)));
+            C.Must.Add(new FefSelfTest151.Zone("the window", At(84f, 0.8f, 21.3f), At(86f, 4.2f, 24.7f)));
             legs.Add(C); extra[C] = new Extra();
 
             // --- D, nowhere to land: you sealed in a box it can't get into, and its 4 x 4 m
@@ -334,13 +334,13 @@ public static class PelmezoSelfTest287
             // The path passes the north side at z 15.5, runs 4 m along it and turns in through the
             // open east side. That is about 23.4 + 4 + 4.9 ≈ 32.4 m.
             float best3 = Vector3.Distance(balC, At(196f, 0f, 15.5f)) + 4f + Vector3.Distance(At(200.5f, 0f, 15.5f), balG);
-            var Bal = new PelmezoSelfTest151.Leg
+            var Bal = new FefSelfTest151.Leg
             {
                 Name = "E) the hidden balcony - round the back and in under its roof",
                 Start = balC, Goal = balG, Best = best3,
                 MaxRatio = 1.45f, Floor = Y0, Timeout = 60f, MaxDrop = 100f, Teleport = true, MustFly = true,
             };
-            Bal.Must.Add(new PelmezoSelfTest151.Zone("past the balcony's open side", At(200f, -0.5f, 7f), At(204f, 4f, 15f)));
+            Bal.Must.Add(new FefSelfTest151.Zone("past the balcony's open side", At(200f, -0.5f, 7f), At(204f, 4f, 15f)));
             legs.Add(Bal); extra[Bal] = new Extra();
             Log("  E) the hidden balcony: walled on the side facing you, open at the back; the best way " + best3.ToString("0") + " m");
 
@@ -359,21 +359,21 @@ public static class PelmezoSelfTest287
                     // Only the first clip's place and time are kept.
                     float r = hc.Hum.m_collider != null ? hc.Hum.m_collider.height * hc.transform.lossyScale.y * 0.5f : 0.9f;
                     var g = hc.transform.position + Vector3.up * r;      // the middle of it
-                    if (Physics.CheckSphere(g, 0.12f, PelmezoCompanionNav.Mask, QueryTriggerInteraction.Ignore))
+                    if (Physics.CheckSphere(g, 0.12f, FefCompanionNav.Mask, QueryTriggerInteraction.Ignore))
                         if (ex.Clips++ == 0) ex.ClipAt = V(g) + " at " + t.ToString("0.0") + " s";
                 };
             }
-            Log("  " + (PelmezoSelfTest145.s_built.Count - before) + " boxes, " + legs.Count + " legs" + (runD ? " and D" : ""));
+            Log("  " + (FefSelfTest145.s_built.Count - before) + " boxes, " + legs.Count + " legs" + (runD ? " and D" : ""));
         }, 2f);
 
-        var score = new PelmezoSelfTest151.Score();
+        var score = new FefSelfTest151.Score();
 
         // one leg, then whether its middle ever went inside something
-        IEnumerable<object> RunLeg(PelmezoSelfTest151.Leg lg)
+        IEnumerable<object> RunLeg(FefSelfTest151.Leg lg)
         {
             var ex = extra[lg];
             // Each leg goes to RunLegs alone so that its clip check follows right after it.
-            foreach (var s in PelmezoSelfTest151.RunLegs("v287", player, () => h, new List<PelmezoSelfTest151.Leg> { lg }, V, Step, Log, score)) yield return s;
+            foreach (var s in FefSelfTest151.RunLegs("v287", player, () => h, new List<FefSelfTest151.Leg> { lg }, V, Step, Log, score)) yield return s;
             yield return Step("v287 " + lg.Name.Substring(0, 2) + " never through anything", () =>
             {
                 var fl = h.Nav.Fly;
@@ -397,7 +397,7 @@ public static class PelmezoSelfTest287
             bool down = false; int clips = 0; string clipAt = "";
             yield return Step("v287 D) nowhere to land: go", () =>
             {
-                PelmezoSelfTest145.PutPlayer(player, dCage);
+                FefSelfTest145.PutPlayer(player, dCage);
                 // Counters are reset before the teleport so the flight figures count only this
                 // leg.
                 h.Nav.ResetCounters(); h.Nav.Clear(); h.Nav.Fly.ResetCounters();
@@ -417,7 +417,7 @@ public static class PelmezoSelfTest287
                     var p = h.transform.position;
                     var fl = h.Nav.Fly;
                     float r = h.Hum.m_collider != null ? h.Hum.m_collider.height * h.transform.lossyScale.y * 0.5f : 0.9f;
-                    if (Physics.CheckSphere(p + Vector3.up * r, 0.12f, PelmezoCompanionNav.Mask, QueryTriggerInteraction.Ignore))
+                    if (Physics.CheckSphere(p + Vector3.up * r, 0.12f, FefCompanionNav.Mask, QueryTriggerInteraction.Ignore))
                         if (clips++ == 0) { clipAt = V(p) + " at " + (Time.time - t0).ToString("0.0") + " s"; }
                     minY = Mathf.Min(minY, p.y);
                     // lo holds the highest point of the current time off the ground. Touching
@@ -486,13 +486,13 @@ public static class PelmezoSelfTest287
         {
             Log("  harder sky labyrinths: " + score.Passed + " of " + score.Ran + " legs right; "
                 + score.Walked.ToString("0") + " m over the ground, " + score.Time.ToString("0") + " s on the legs it finished");
-            foreach (var o in PelmezoHire.Mine(player).ToList()) o.Quit("selftest");
-            PelmezoHire.SaveRoster(player, new List<PelmezoHire.RosterEntry>());
-            PelmezoSelfTest145.ClearCourse();
+            foreach (var o in FefHire.Mine(player).ToList()) o.Quit("selftest");
+            FefHire.SaveRoster(player, new List<FefHire.RosterEntry>());
+            FefSelfTest145.ClearCourse();
             // These are world coordinates, not course-local ones, so the player ends up away from
             // the course. SafeY sets the height.
             var back = new Vector3(-11f, 0f, -10f);
-            back.y = PelmezoSelfTest145.SafeY(back);
+            back.y = FefSelfTest145.SafeY(back);
             player.TeleportTo(back, Quaternion.identity, true);
         }, 2f);
     }

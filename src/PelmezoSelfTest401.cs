@@ -12,7 +12,7 @@ namespace FairyRace
     // coverts); a blend 0..1 moves them from the folded rest pose to the spread pose, a flap
     // phase moves the hand bone around the spread pose, and the folded wing renderer and the
     // spread wing piece swap with the blend. Glidefolk keeps its native-wing WingSync path.
-    public static class PelmezoSelfTest401
+    public static class FefSelfTest401
     {
         /// <summary>
         /// Throws with the message, which fails the step that called it.
@@ -22,7 +22,7 @@ namespace FairyRace
         // Local frame at the wing pivot: x right, y up, z forward.
         private static Vector3 Local(Player p, Transform t)
         {
-            var mb = p.GetComponent<PelmezoRaceModelBody>();
+            var mb = p.GetComponent<FefRaceModelBody>();
             mb.WingAxes(out Vector3 right, out Vector3 up, out Vector3 fwd);
             var mid = (mb.WingBoneNamed("WingL_Upper").position + mb.WingBoneNamed("WingR_Upper").position) * 0.5f;
             var d = t.position - mid;
@@ -32,9 +32,9 @@ namespace FairyRace
             return new Vector3(Vector3.Dot(d, right), Vector3.Dot(d, up), Vector3.Dot(d, -fwd));
         }
 
-        [PelmezoScopeAttribute("racewings", "v401",
+        [FefScopeAttribute("racewings", "v401",
             Doc = "true folding wings: six wing bones, folded vs spread poses differ, blend reaches both ends, mirror, flap, Fairy light-wings absent on Owlkin, Glidefolk keeps its own")]
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log, string filter)
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log, string filter)
         {
             // Invariant culture keeps a '.' decimal separator in the logged numbers.
             var ci = System.Globalization.CultureInfo.InvariantCulture;
@@ -42,13 +42,13 @@ namespace FairyRace
             // The model index and race are saved here and put back in the final restore step.
             int model0 = vis.m_modelIndex;
             string before = Race.Get(player);
-            PelmezoRaceModelBody body = null;
+            FefRaceModelBody body = null;
 
             yield return Step("racewings: Owlkin male body", () => player.SetPlayerModel(0), 1.2f);
             yield return Step("racewings: wear Owlkin", () => Race.Set(player, "Owlkin"), 3f);
             yield return Step("racewings: eight wing bones (with Coverts) and the table", () =>
             {
-                body = player.GetComponent<PelmezoRaceModelBody>();
+                body = player.GetComponent<FefRaceModelBody>();
                 E(body != null && body.Shown, "Owlkin body not shown: " + RaceModel.Problem);
                 foreach (string nm in new[] { "WingL_Upper", "WingL_Fore", "WingL_Hand", "WingR_Upper",
                     "WingR_Fore", "WingR_Hand", "WingL_Coverts", "WingR_Coverts" })
@@ -187,13 +187,13 @@ namespace FairyRace
 
             // flight signal still opens the wings, and no Fairy FairyWingLight object shows under an Owlkin
             RaceModel.WingForce = -1;
-            yield return Step("racewings: flight signal opens the wings, no Fairy light-wings on the Owlkin", () => PelmezoWingSync.TestOpen = true, 1.2f);
+            yield return Step("racewings: flight signal opens the wings, no Fairy light-wings on the Owlkin", () => FefWingSync.TestOpen = true, 1.2f);
             yield return Step("racewings: flight signal result", () =>
             {
                 try
                 {
                     E(body.WingBlend > 0.99f, "flight signal did not open the Owlkin wings (blend " + body.WingBlend + ")");
-                    E(PelmezoWingSync.NativeWings(player), "Owlkin not marked as native wings (the Fairy light-wings would appear)");
+                    E(FefWingSync.NativeWings(player), "Owlkin not marked as native wings (the Fairy light-wings would appear)");
                     var active = player.GetComponentsInChildren<Transform>(false)
                         .Where(t => t.name.StartsWith("FairyWingLight", StringComparison.Ordinal)).ToList();
                     E(active.Count == 0, active.Count + " active FairyWingLight object(s) under the flying Owlkin");
@@ -202,7 +202,7 @@ namespace FairyRace
                 {
                     // Reset even when a check throws, so later steps do not run with the wings
                     // held open by the test flag.
-                    PelmezoWingSync.TestOpen = false;
+                    FefWingSync.TestOpen = false;
                 }
             }, 0.1f);
 
@@ -213,7 +213,7 @@ namespace FairyRace
                 yield return Step("racewings: wear " + rr + " (rest check)", () => Race.Set(player, rr), 3f);
                 yield return Step("racewings: " + rr + " game rest = table rest row (carried prefab rest within 4 degrees)", () =>
                 {
-                    var fb = player.GetComponent<PelmezoRaceModelBody>();
+                    var fb = player.GetComponent<FefRaceModelBody>();
                     E(fb != null && fb.Shown, rr + " body not shown: " + RaceModel.Problem);
                     if (fb == null || fb.WingTableNow == null) return;
                     float res = fb.WingCarriedRestResidual();
@@ -243,7 +243,7 @@ namespace FairyRace
                 }, 3.5f);
                 yield return Step("racewings: " + frace + " body " + fmodel + " folded: spread wing piece hidden, no lining or other renderer draws a copy of it", () =>
                 {
-                    var fb = player.GetComponent<PelmezoRaceModelBody>();
+                    var fb = player.GetComponent<FefRaceModelBody>();
                     E(fb != null && fb.Shown, frace + " body not shown: " + RaceModel.Problem);
                     if (fb == null) return;
                     // the spread piece is checked off only when the folded roll renderer exists
@@ -264,8 +264,8 @@ namespace FairyRace
             }, 3f);
             yield return Step("racewings: Glidefolk check", () =>
             {
-                var fb = player.GetComponent<PelmezoRaceModelBody>();
-                E(PelmezoWingSync.NativeWings(player), "Glidefolk lost its native-wing marking");
+                var fb = player.GetComponent<FefRaceModelBody>();
+                E(FefWingSync.NativeWings(player), "Glidefolk lost its native-wing marking");
                 // Either no model body or a body with zero wing bones is accepted.
                 E(fb == null || fb.WingBoneCount == 0, "Glidefolk body unexpectedly has wing bones");
             }, 0.1f);
@@ -285,7 +285,7 @@ namespace FairyRace
     // The creature bundle and the race bundle re-apply from their embedded resources, and a
     // dev copy in dev/bundles wins over the embedded one and its SHA-1 is reported (and the
     // source is back to embedded once the dev copy is removed).
-    public static class PelmezoSelfTest402
+    public static class FefSelfTest402
     {
         private static void E(bool ok, string what) { if (!ok) throw new Exception(what); }
 
@@ -308,24 +308,24 @@ namespace FairyRace
             string sha = Token(lines[0], "sha1");
             // A missing token and the literal "none" are both rejected before the hash comparison.
             E(!String.IsNullOrEmpty(sha) && sha != "none", bundle + ": the ok line carries no sha1 token: " + lines[0]);
-            E(sha == PelmezoBundles.Hash(bundle), bundle + ": the ok line's sha1 (" + sha + ") differs from PelmezoBundles.Hash (" + PelmezoBundles.Hash(bundle) + ")");
+            E(sha == FefBundles.Hash(bundle), bundle + ": the ok line's sha1 (" + sha + ") differs from FefBundles.Hash (" + FefBundles.Hash(bundle) + ")");
             // A line fails if it starts with FAIL or contains ": FAIL", so a FAIL reported partway
             // through a re-apply line is also caught.
             E(!lines.Any(l => l.StartsWith("FAIL", StringComparison.Ordinal) || l.Contains(": FAIL")), bundle + ": a re-apply line failed: " + String.Join(" | ", lines.Where(l => l.Contains("FAIL"))));
         }
 
-        [PelmezoScopeAttribute("bundlereload", "v402",
+        [FefScopeAttribute("bundlereload", "v402",
             Doc = "live bundle hot-reload: creature/race bundle names known, 'reload fefcreatures' and 'reload fefraces' ok with a sha1 token and no FAIL, a dev copy wins and reports its SHA-1; no filter")]
-        public static IEnumerator Run(Player player, PelmezoSelfTest120.StepFn Step, Action<string> Log, string filter)
+        public static IEnumerator Run(Player player, FefSelfTest120.StepFn Step, Action<string> Log, string filter)
         {
             // the name, the dev path and the resolution
             yield return Step("bundlereload: the creature and race bundles are known and resolve to dev/bundles/<name>", () =>
             {
                 foreach (var k in new[] { "fefcreatures", "fefraces", "fefdragons", "fefbeasts" })
                 {
-                    E(PelmezoBundles.Known.Contains(k), k + " is not in PelmezoBundles.Known");
+                    E(FefBundles.Known.Contains(k), k + " is not in FefBundles.Known");
                     // Backslashes are normalized so the suffix check also holds for Windows paths.
-                    string p = PelmezoBundles.DevPath(k).Replace('\\', '/');
+                    string p = FefBundles.DevPath(k).Replace('\\', '/');
                     E(p.EndsWith("/dev/bundles/" + k, StringComparison.Ordinal), k + ": DevPath is " + p);
                 }
             }, 0.1f);
@@ -337,7 +337,7 @@ namespace FairyRace
                 foreach (var k in new[] { "fefcreatures", "fefbeasts", "fefdragons" })
                 {
                     long cl = 0;
-                    cl = Math.Max(0, PelmezoBundles.ShippedLength(k));
+                    cl = Math.Max(0, FefBundles.ShippedLength(k));
                     // A shipped resource of 4096 bytes or less counts as a placeholder. Math.Max
                     // turns a negative length into 0, so it is also skipped. The first bundle in
                     // list order that qualifies is used.
@@ -345,13 +345,13 @@ namespace FairyRace
                     Log("  " + k + ": placeholder resource (" + cl + " bytes) in this build, skipped");
                 }
                 E(cb != null, "no creature bundle with a real embedded resource (fefcreatures, fefbeasts, fefdragons)");
-                CheckReload(cb, PelmezoDevLoop.ReloadBundle(cb), Log);
+                CheckReload(cb, FefDevLoop.ReloadBundle(cb), Log);
             }, 0.5f);
 
             // reload the race bundle path: hash, looks re-apply, no FAIL
             yield return Step("bundlereload: reload fefraces answers ok + sha1, looks re-applied, no FAIL", () =>
             {
-                var lb = PelmezoDevLoop.ReloadBundle("fefraces");
+                var lb = FefDevLoop.ReloadBundle("fefraces");
                 CheckReload("fefraces", lb, Log);
                 E(lb.Any(l => l.StartsWith("looks: ", StringComparison.Ordinal)), "fefraces: no 'looks:' re-apply line");
             }, 0.5f);
@@ -362,27 +362,27 @@ namespace FairyRace
             {
                 // the first bundle with an embedded resource
                 string key = new[] { "feftrophies", "fefparts", "fefitems", "fefgear" }
-                    .FirstOrDefault(k => PelmezoBundles.ShippedLength(k) >= 0);
+                    .FirstOrDefault(k => FefBundles.ShippedLength(k) >= 0);
                 E(key != null, "no small embedded bundle to copy (feftrophies, fefparts, fefitems, fefgear)");
                 byte[] bytes;
-                using (var src = PelmezoBundles.OpenShipped(key))
+                using (var src = FefBundles.OpenShipped(key))
                 using (var ms = new System.IO.MemoryStream())
                     { src.CopyTo(ms); bytes = ms.ToArray(); }
-                string devPath = PelmezoBundles.DevPath(key);
+                string devPath = FefBundles.DevPath(key);
                 // The finally below deletes devPath, so the step refuses to start when a dev copy
                 // is already there; otherwise the test would erase a real dev bundle.
                 E(!System.IO.File.Exists(devPath), key + ": a dev copy already sits in " + devPath + " (another round's slot state); this step needs a clean dev folder");
                 // Creates the dev folder if it is missing; an existing folder is left as it is.
-                System.IO.Directory.CreateDirectory(PelmezoBundles.DevDir);
+                System.IO.Directory.CreateDirectory(FefBundles.DevDir);
                 try
                 {
                     System.IO.File.WriteAllBytes(devPath, bytes);
-                    var lines = PelmezoDevLoop.ReloadBundle(key);
+                    var lines = FefDevLoop.ReloadBundle(key);
                     CheckReload(key, lines, Log);
-                    E(PelmezoBundles.Source(key) != null && PelmezoBundles.Source(key).StartsWith("dev ", StringComparison.Ordinal), key + ": loaded from " + PelmezoBundles.Source(key) + ", not the dev copy");
+                    E(FefBundles.Source(key) != null && FefBundles.Source(key).StartsWith("dev ", StringComparison.Ordinal), key + ": loaded from " + FefBundles.Source(key) + ", not the dev copy");
                     // The reported hash must match Sha1Hex of exactly the bytes written, called
                     // with 12, so a stale hash from the earlier load fails.
-                    E(PelmezoBundles.Hash(key) == PelmezoBundles.Sha1Hex(bytes, 12), key + ": hash " + PelmezoBundles.Hash(key) + " is not the SHA-1 of the dev copy (" + PelmezoBundles.Sha1Hex(bytes, 12) + ")");
+                    E(FefBundles.Hash(key) == FefBundles.Sha1Hex(bytes, 12), key + ": hash " + FefBundles.Hash(key) + " is not the SHA-1 of the dev copy (" + FefBundles.Sha1Hex(bytes, 12) + ")");
                 }
                 finally
                 {
@@ -392,9 +392,9 @@ namespace FairyRace
                 }
                 // Runs only after the dev-copy checks passed. With the file gone the source must
                 // read "embedded" again.
-                var back = PelmezoDevLoop.ReloadBundle(key);
+                var back = FefDevLoop.ReloadBundle(key);
                 CheckReload(key, back, Log);
-                E(PelmezoBundles.Source(key) == "embedded" && PelmezoBundles.Hash(key) == "embedded", key + ": after removing the dev copy the source is " + PelmezoBundles.Source(key) + " / " + PelmezoBundles.Hash(key));
+                E(FefBundles.Source(key) == "embedded" && FefBundles.Hash(key) == "embedded", key + ": after removing the dev copy the source is " + FefBundles.Source(key) + " / " + FefBundles.Hash(key));
             }, 0.5f);
         }
     }

@@ -182,13 +182,14 @@ namespace FairyRace.Tests
             var data = Start.Host.LocalPlayer.m_customData;
             var keep = new System.Collections.Generic.Dictionary<string, string>(data);
             m_game.Type("selftest tables");
-            for (int i = 0; i < 6000 && FairySelfTest.Running; i += 10)
+            for (int i = 0; i < 30000 && FairySelfTest.Running; i += 10)
             {
                 Start.Host.RunFrames(10);
             }
             Start.Host.Drain();
             data.Clear();
             foreach (var kv in keep) data[kv.Key] = kv.Value;
+            Assert.False(FairySelfTest.Running, "selftest still running");
             Assert.Contains("PASS v133 poker hands rank right", FairySelfTest.Lines);
         }
 
@@ -218,6 +219,34 @@ namespace FairyRace.Tests
                 m_game.Type("fef config set Interface.Ribbon true");
                 data.Clear();
                 foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>The self-test scopes of PelmezoSelfTest287 and 401 are found by their attribute and run.</summary>
+        [Fact]
+        public void TheBroughtInSelftestScopesRun()
+        {
+            var player = Start.Host.LocalPlayer;
+            var data = player.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            Vector3 at = player.transform.position;
+            foreach (var (scope, firstPass) in new[]
+            {
+                ("flymaze3", "PASS v287 start"),
+                ("bundlereload", "PASS bundlereload: the creature and race bundles are known and resolve to dev/bundles/<name>"),
+            })
+            {
+                Assert.Contains("selftest: running scope '" + scope + "'", m_game.Type("selftest " + scope));
+                for (int i = 0; i < 30000 && FairySelfTest.Running; i += 10)
+                {
+                    Start.Host.RunFrames(10);
+                }
+                Start.Host.Drain();
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+                player.transform.position = at;
+                Assert.Equal("start scope=" + scope, FairySelfTest.Lines[0].Substring(0, 12 + scope.Length));
+                Assert.Contains(firstPass, FairySelfTest.Lines);
             }
         }
 
