@@ -109,6 +109,7 @@ public class Game : MonoBehaviour
         Player.m_localPlayer = player;
         m_playerProfile.SetHomePoint(spawnPoint);
         player.SetPlayerID(ZNet.GetUID(), m_playerProfile.GetName());
+        m_playerProfile.LoadPlayerData(player);
         player.OnSpawned(false);
         return player;
     }

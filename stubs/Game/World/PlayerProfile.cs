@@ -61,6 +61,12 @@ public class PlayerProfile
 
     public bool Save()
     {
+        if (Player.m_localPlayer != null)
+        {
+            var data = new ZPackage();
+            Player.m_localPlayer.Save(data);
+            m_playerData = data.GetArray();
+        }
         var pkg = new ZPackage();
         pkg.Write(m_playerName);
         pkg.Write(m_usedCheats);
@@ -70,6 +76,15 @@ public class PlayerProfile
         pkg.Write(m_playerData ?? new byte[0]);
         File.WriteAllBytes(SaveSystem.GetCharacterPath(m_fileSource, m_filename), pkg.GetArray());
         return true;
+    }
+
+    /// <summary>Gives a spawned player the data last saved (read from NAME.fch the first time).</summary>
+    public void LoadPlayerData(Player player)
+    {
+        if ((m_playerData != null || Load()) && m_playerData.Length > 0)
+        {
+            player.Load(new ZPackage(m_playerData));
+        }
     }
 
     public bool Load()

@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>The jobs that rest on the game's own rules: saving the character, health, ground and motion, the world, cheats, translations, terrain.</summary>
+    [Collection("game")]
+    public class GameRulesTests
+    {
+        private readonly StartedGame m_game;
+
+        public GameRulesTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        /// <summary>A race and class chosen, then fairylogout: a second start on the same folder has them back.</summary>
+        [Fact]
+        public void ACharacterSurvivesALogoutAndASecondStart()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "fairyrace-save-" + Guid.NewGuid().ToString("N"));
+            RunStart(root, "devcommands", "race Tiefling", "class Artificer", "fairylogout");
+            string second = RunStart(root, "devcommands", "race status", "class status");
+            Directory.Delete(root, true);
+            Assert.Contains("current race = Tiefling", second);
+            Assert.Contains("current class = Runesmith", second);
+        }
+
+        private static string RunStart(string root, params string[] lines)
+        {
+            string dll = typeof(Start.Host).Assembly.Location;
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + root + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            using (Process p = Process.Start(psi))
+            {
+                foreach (string line in lines)
+                {
+                    p.StandardInput.WriteLine(line);
+                }
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000));
+                return output.Substring(output.IndexOf("> " + lines[0], StringComparison.Ordinal));
+            }
+        }
+    }
+}
