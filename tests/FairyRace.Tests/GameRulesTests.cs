@@ -28,6 +28,23 @@ namespace FairyRace.Tests
             Assert.Contains("current class = Runesmith", second);
         }
 
+        /// <summary>Tough adds 30 to the food total; the game's one-second timer brings max health up to it.</summary>
+        [Fact]
+        public void ToughRaisesMaxHealthWithinASecond()
+        {
+            float before = Start.Host.LocalPlayer.GetMaxHealth();
+            m_game.Type("feat Tough");
+            try
+            {
+                Start.Host.RunFrames(70);
+                Assert.Contains("health " + (before + 30) + "/" + (before + 30), m_game.Type("fef info me"));
+            }
+            finally
+            {
+                m_game.Type("fef feat revoke me Tough");
+            }
+        }
+
         private static string RunStart(string root, params string[] lines)
         {
             string dll = typeof(Start.Host).Assembly.Location;

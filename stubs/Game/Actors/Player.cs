@@ -110,6 +110,7 @@ public class Player : Humanoid
     private float m_maxStamina;
     private float m_maxEitr;
     private float m_staminaRegenTimer;
+    private float m_foodUpdateTimer;
     private string m_guardianPower = "";
     private int m_modelIndex;
     private bool m_godMode;
@@ -744,7 +745,7 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>Burns the foods down and sets max health, stamina and eitr from what is eaten.</summary>
+    /// <summary>Burns the foods down and, each second or when a food ends, sets max health, stamina and eitr from what is eaten.</summary>
     public void UpdateFood(float dt, bool forceUpdate)
     {
         bool changed = forceUpdate;
@@ -756,6 +757,12 @@ public class Player : Humanoid
                 m_foods.RemoveAt(i);
                 changed = true;
             }
+        }
+        m_foodUpdateTimer += dt;
+        if (m_foodUpdateTimer >= 1f)
+        {
+            m_foodUpdateTimer -= 1f;
+            changed = true;
         }
         if (!changed && dt > 0f)
         {
