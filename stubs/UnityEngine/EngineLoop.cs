@@ -87,6 +87,7 @@ namespace UnityEngine
                     try
                     {
                         SendAll(Msg.FixedUpdate);
+                        Rigidbody.Simulate(Time.fixedDeltaTime);
                         ResumeCoroutines(Coroutine.Wait.FixedUpdate);
                     }
                     finally

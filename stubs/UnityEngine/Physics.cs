@@ -17,6 +17,9 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
+        /// <summary>The height of the ground (the game's terrain) under a point, where falling bodies stop; none while null.</summary>
+        public static Func<Vector3, float> groundHeight;
+
         /// <summary>Bounds follow the transforms live, so there is nothing to sync.</summary>
         public static void SyncTransforms()
         {

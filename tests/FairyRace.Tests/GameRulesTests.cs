@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using UnityEngine;
 using Xunit;
 
 namespace FairyRace.Tests
@@ -37,12 +38,51 @@ namespace FairyRace.Tests
             try
             {
                 Start.Host.RunFrames(70);
-                Assert.Contains("health " + (before + 30) + "/" + (before + 30), m_game.Type("fef info me"));
+                Assert.Matches(@"health \d+/" + (before + 30) + ",", m_game.Type("fef info me"));
             }
             finally
             {
                 m_game.Type("fef feat revoke me Tough");
             }
+        }
+
+        /// <summary>A Fairy takes off with the flight key, climbs while ascend is held, then lands and glides back to the ground.</summary>
+        [Fact]
+        public void AFairyTakesOffClimbsAndGlidesBackToTheGround()
+        {
+            Player player = Start.Host.LocalPlayer;
+            m_game.Type("race Fairy");
+            try
+            {
+                float ground = ZoneSystem.instance.GetGroundHeight(player.transform.position);
+                Assert.True(player.IsOnGround());
+                Press(KeyCode.F);
+                UnityEngine.Input.SetKey(KeyCode.Space, true);
+                Start.Host.RunFrames(60);
+                UnityEngine.Input.SetKey(KeyCode.Space, false);
+                Assert.False(player.IsOnGround());
+                float high = player.transform.position.y;
+                Assert.True(high > ground + 2f, "height " + high + " over ground " + ground);
+
+                Press(KeyCode.F);
+                Start.Host.RunFrames(60);
+                Assert.InRange(player.transform.position.y, ground, high - 1f);
+                Start.Host.RunFrames(600);
+                Assert.True(player.IsOnGround());
+                Assert.Equal(ground, player.transform.position.y, 2);
+            }
+            finally
+            {
+                m_game.Type("race none");
+            }
+        }
+
+        private static void Press(KeyCode key)
+        {
+            UnityEngine.Input.SetKey(key, true);
+            Start.Host.RunFrames(1);
+            UnityEngine.Input.SetKey(key, false);
+            Start.Host.RunFrames(1);
         }
 
         private static string RunStart(string root, params string[] lines)

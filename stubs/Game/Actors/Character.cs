@@ -815,14 +815,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    /// <summary>On the ground unless flying, swimming, attached or in the air after a jump; a body on the ground slows to a stop.</summary>
+    /// <summary>On the ground when the feet are at the ground's height there, unless flying, swimming, attached or
+    /// in the air after a jump; a body on the ground slows to a stop.</summary>
     public void UpdateGroundContact(float dt)
     {
         if (m_airTimer > 0f)
         {
             m_airTimer -= dt;
         }
-        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(transform.position) : transform.position.y;
+        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f && transform.position.y <= ground + 0.1f;
         if (grounded)
         {
             m_lastGroundTouch = 0f;

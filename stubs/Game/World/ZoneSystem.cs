@@ -33,6 +33,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        Physics.groundHeight = GetGroundHeight;
     }
 
     private void OnDestroy()
@@ -40,6 +41,7 @@ public class ZoneSystem : MonoBehaviour
         if (instance == this)
         {
             instance = null;
+            Physics.groundHeight = null;
         }
     }
 

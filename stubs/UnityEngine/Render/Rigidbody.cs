@@ -5,9 +5,35 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Keeps its body values; nothing simulates it. Its pose is its transform's.</summary>
+    /// <summary>Its pose is its transform's. Each fixed step moves it by its velocity and gravity and stops it on the ground (Physics.groundHeight).</summary>
     public class Rigidbody : Component
     {
+        private static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
+
+        public Rigidbody()
+        {
+            s_bodies.Add(this);
+        }
+
+        /// <summary>One physics step of the bodies in active objects.</summary>
+        internal static void Simulate(float dt)
+        {
+            s_bodies.RemoveAll(b => b == null);
+            foreach (Rigidbody b in s_bodies.ToArray())
+            {
+                if (b == null || b.isKinematic || !b.gameObject.activeInHierarchy) continue;
+                if (b.useGravity) b.linearVelocity += Physics.gravity * dt;
+                Vector3 pos = b.position + b.linearVelocity * dt;
+                float ground = Physics.groundHeight != null ? Physics.groundHeight(pos) : float.NegativeInfinity;
+                if (pos.y < ground)
+                {
+                    pos.y = ground;
+                    b.linearVelocity = new Vector3(b.linearVelocity.x, Mathf.Max(0f, b.linearVelocity.y), b.linearVelocity.z);
+                }
+                if (pos != b.position) b.position = pos;
+            }
+        }
+
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
