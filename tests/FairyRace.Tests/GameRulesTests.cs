@@ -77,6 +77,22 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Wizard's ruins need mountains, plains or mistlands, all within the retrofit's reach.</summary>
+        [Fact]
+        public void TheShrinesRetrofitPlacesAWizardsRuin()
+        {
+            Assert.Contains("FEF_WizardRuin +1 (1 now", m_game.Type("fef shrines retrofit 1"));
+        }
+
+        /// <summary>A sea raid needs shallows: found beside the sea, not in the middle of the land.</summary>
+        [Fact]
+        public void ASeaRaidFindsShallowsOnlyNearTheShore()
+        {
+            Assert.False(FefSeaRaid.FindShore(Vector3.zero, out _));
+            Assert.True(FefSeaRaid.FindShore(new Vector3(0f, 0f, 4900f), out Vector3 spot));
+            Assert.Equal(ZoneSystem.instance.m_waterLevel + 0.3f, spot.y, 3);
+        }
+
         private static void Press(KeyCode key)
         {
             UnityEngine.Input.SetKey(key, true);

@@ -879,6 +879,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         Vector3 dir = m_moveDir;
         dir.y = 0f;
         Move(dir * m_swimSpeed, dt);
+        if (m_body != null)
+        {
+            // Held at swim depth below the surface.
+            m_body.velocity = new Vector3(m_body.velocity.x, (GetLiquidLevel() - m_swimDepth - transform.position.y) * 4f, m_body.velocity.z);
+        }
         UpdateRotation(m_turnSpeed, dt, true);
     }
 

@@ -3,12 +3,18 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>The flat world: one height (ZoneSystem.s_groundHeight) and one biome (m_biome) everywhere.</summary>
+/// <summary>A plain world: around its centre, land at ZoneSystem.s_groundHeight in rings of one biome each (the
+/// mountains a ridge), then a shore sloping into the sea, below the water level.</summary>
 public class WorldGenerator
 {
     public static WorldGenerator instance;
 
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
+    public const float c_BandWidth = 600f;
+    private static readonly Heightmap.Biome[] s_bands =
+    {
+        Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+        Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth,
+    };
 
     private readonly World m_world;
 
@@ -28,14 +34,28 @@ public class WorldGenerator
         return GetBiome(point.x, point.z);
     }
 
+    /// <summary>Ocean below the water level, else the band of the distance from the centre.</summary>
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false)
     {
-        return m_biome;
+        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+        if (GetHeight(wx, wy) < water)
+        {
+            return Heightmap.Biome.Ocean;
+        }
+        return s_bands[Mathf.Min((int)(new Vector2(wx, wy).magnitude / c_BandWidth), s_bands.Length - 1)];
     }
 
+    /// <summary>The ground: a 40 m ridge across the mountain band; past the last band it falls 2 m in 100 m, to 80 m down.</summary>
     public float GetHeight(float wx, float wy)
     {
-        return ZoneSystem.s_groundHeight;
+        float d = new Vector2(wx, wy).magnitude;
+        float height = ZoneSystem.s_groundHeight;
+        float mountain = d / c_BandWidth - 3f;
+        if (mountain > 0f && mountain < 1f)
+        {
+            height += 40f * Mathf.Sin(mountain * Mathf.PI);
+        }
+        return height - Mathf.Clamp((d - s_bands.Length * c_BandWidth) * 0.02f, 0f, 80f);
     }
 
     /// <summary>How wooded a point is, from fractal noise over the ground.</summary>

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using SoftReferenceableAssets;
 using UnityEngine;
 
-/// <summary>Zones of a flat world: the ground is at s_groundHeight everywhere (the host may set it), every
-/// zone is generated and loaded; global keys and placed locations are kept.</summary>
+/// <summary>The world's zones: the ground is the world generator's (s_groundHeight without one; the host may set it),
+/// every zone is generated and loaded; global keys and placed locations are kept.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
