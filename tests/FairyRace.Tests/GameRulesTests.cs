@@ -93,6 +93,16 @@ namespace FairyRace.Tests
             Assert.Equal(ZoneSystem.instance.m_waterLevel + 0.3f, spot.y, 3);
         }
 
+        /// <summary>The game was started with devcommands: the character and the world count as cheated, so achievements stay off.</summary>
+        [Fact]
+        public void DevcommandsMarkTheCharacterAndTheWorldAsCheated()
+        {
+            string status = m_game.Type("achievementstatus");
+            Assert.Contains("Character used cheats: True", status);
+            Assert.Contains("World has cheated modifiers: True", status);
+            Assert.Contains("Achievements can progress: False", status);
+        }
+
         private static void Press(KeyCode key)
         {
             UnityEngine.Input.SetKey(key, true);

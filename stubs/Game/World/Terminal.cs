@@ -32,6 +32,12 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("devcommands", "Toggles cheats", delegate(ConsoleEventArgs args)
         {
             m_cheat = !m_cheat;
+            if (m_cheat && Game.instance != null)
+            {
+                // Cheats mark the character, and the world they are used in.
+                Game.instance.GetPlayerProfile().m_usedCheats = true;
+                ZoneSystem.instance?.SetGlobalKey(Achievements.c_CheatedKey);
+            }
             args.Context.AddString("Dev commands: " + m_cheat);
         });
     }
