@@ -103,6 +103,32 @@ namespace FairyRace.Tests
             Assert.Contains("Achievements can progress: False", status);
         }
 
+        /// <summary>The file fefexportlang writes, translated and put in a plug-in's Translations/German folder,
+        /// is what the game shows in German.</summary>
+        [Fact]
+        public void AnExportedTranslationPutInTheTranslationsFolderIsUsed()
+        {
+            m_game.Type("fefexportlang");
+            string exported = Path.Combine(m_game.Root, "BepInEx", "config", "FifthEditionFantasy", "Translations", "English", "fifth_edition_fantasy.json");
+            var words = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(exported));
+            string key = System.Linq.Enumerable.First(words.Keys);
+            words[key] = "Auf Deutsch";
+            string dir = Path.Combine(m_game.Root, "BepInEx", "plugins", "FairyRace", "Translations", "German");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "fifth_edition_fantasy.json"), System.Text.Json.JsonSerializer.Serialize(words));
+            try
+            {
+                Localization.instance.SetLanguage("German");
+                Assert.Equal("Auf Deutsch", Localization.instance.Localize("$" + key));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+                Localization.instance.SetLanguage("English");
+            }
+            Assert.NotEqual("Auf Deutsch", Localization.instance.Localize("$" + key));
+        }
+
         private static void Press(KeyCode key)
         {
             UnityEngine.Input.SetKey(key, true);
