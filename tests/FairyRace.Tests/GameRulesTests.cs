@@ -129,6 +129,26 @@ namespace FairyRace.Tests
             Assert.NotEqual("Auf Deutsch", Localization.instance.Localize("$" + key));
         }
 
+        /// <summary>Mold Earth cast at the ground leaves the edit on the zone's terrain compiler, which terrain reset removes.</summary>
+        [Fact]
+        public void AMoldEarthEditIsKeptUntilTheTerrainResetRemovesIt()
+        {
+            Player player = Start.Host.LocalPlayer;
+            player.SetMouseLook(new Vector2(0f, -60f));
+            try
+            {
+                player.GetComponent<FairyTraits>().DebugCast(FairyAbility.ShapeSoil);
+                Start.Host.RunFrames(1);
+                Assert.NotNull(TerrainComp.FindTerrainCompiler(player.transform.position));
+                Assert.Matches("removed 1 terrain compiler, rebuilding [1-9]", m_game.Type("fef terrain reset"));
+                Assert.Contains("removed 0 terrain compilers", m_game.Type("fef terrain reset"));
+            }
+            finally
+            {
+                player.SetMouseLook(new Vector2(0f, 60f));
+            }
+        }
+
         private static void Press(KeyCode key)
         {
             UnityEngine.Input.SetKey(key, true);

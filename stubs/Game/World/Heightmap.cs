@@ -3,7 +3,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>A square of terrain around its position; its height is the flat world's, its paint is kept per metre.</summary>
+/// <summary>A square of terrain around its position; its height is the world's; its edits and their paint are kept by
+/// the terrain compiler of its zone.</summary>
 public class Heightmap : MonoBehaviour
 {
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
@@ -11,8 +12,6 @@ public class Heightmap : MonoBehaviour
     public int m_width = 32;
     public float m_scale = 1f;
     public Material m_material;
-
-    private readonly Dictionary<Vector2i, Color> m_paintMask = new Dictionary<Vector2i, Color>();
 
     private void Awake()
     {
@@ -80,19 +79,10 @@ public class Heightmap : MonoBehaviour
         return point.x >= center.x - half && point.x <= center.x + half && point.z >= center.z - half && point.z <= center.z + half;
     }
 
-    private Vector2i Cell(Vector3 point)
-    {
-        return new Vector2i(Mathf.FloorToInt(point.x / m_scale), Mathf.FloorToInt(point.z / m_scale));
-    }
-
     public Color GetPaintMask(Vector3 point)
     {
-        return m_paintMask.TryGetValue(Cell(point), out Color color) ? color : Color.black;
-    }
-
-    public void SetPaintMask(Vector3 point, Color color)
-    {
-        m_paintMask[Cell(point)] = color;
+        TerrainComp comp = TerrainComp.FindTerrainCompiler(transform.position);
+        return comp != null ? comp.GetPaint(point) : Color.black;
     }
 
     /// <summary>Cultivated ground is painted green in the mask.</summary>
@@ -101,17 +91,23 @@ public class Heightmap : MonoBehaviour
         return GetPaintMask(point).g > 0.5f;
     }
 
+    /// <summary>The zone's terrain compiler; made the first time (a "_TerrainCompiler" object with its ZNetView, beside the heightmap).</summary>
     public TerrainComp GetAndCreateTerrainCompiler()
     {
-        TerrainComp comp = GetComponent<TerrainComp>();
+        TerrainComp comp = TerrainComp.FindTerrainCompiler(transform.position);
         if (comp == null)
         {
-            comp = gameObject.AddComponent<TerrainComp>();
+            var go = new GameObject("_TerrainCompiler");
+            go.SetActive(false);
+            go.transform.position = transform.position;
+            go.AddComponent<ZNetView>();
+            comp = go.AddComponent<TerrainComp>();
+            go.SetActive(true);
         }
         return comp;
     }
 
-    /// <summary>Asks for the terrain to be rebuilt; the stand-in has no mesh to rebuild.</summary>
+    /// <summary>Asks for the terrain to be rebuilt from its compiler; the stand-in has no mesh to rebuild.</summary>
     public void Poke(int frames, bool delayed)
     {
     }

@@ -5,7 +5,8 @@ using SoftReferenceableAssets;
 using UnityEngine;
 
 /// <summary>The world's zones: the ground is the world generator's (s_groundHeight without one; the host may set it),
-/// every zone is generated and loaded; global keys and placed locations are kept.</summary>
+/// every zone is generated and loaded, and those in the active area around the local player get their terrain (a
+/// heightmap with a collider); global keys and placed locations are kept.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
@@ -29,6 +30,7 @@ public class ZoneSystem : MonoBehaviour
     public Coroutine m_generateLocationsCoroutine;
 
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    private readonly HashSet<Vector2s> m_terrainZones = new HashSet<Vector2s>();
 
     private void Awake()
     {
@@ -42,6 +44,34 @@ public class ZoneSystem : MonoBehaviour
         {
             instance = null;
             Physics.groundHeight = null;
+        }
+    }
+
+    private void Update()
+    {
+        if (Player.m_localPlayer == null)
+        {
+            return;
+        }
+        Vector2s center = GetZone(Player.m_localPlayer.transform.position);
+        for (int x = -m_activeArea; x <= m_activeArea; x++)
+        {
+            for (int y = -m_activeArea; y <= m_activeArea; y++)
+            {
+                var zone = new Vector2s(center.x + x, center.y + y);
+                if (m_terrainZones.Add(zone))
+                {
+                    // The ground is a slab up to the zone centre's height.
+                    Vector3 pos = GetZonePos(zone);
+                    var terrain = new GameObject("Terrain");
+                    terrain.layer = LayerMask.NameToLayer("terrain");
+                    terrain.transform.position = new Vector3(pos.x, GetGroundHeight(pos), pos.z);
+                    terrain.AddComponent<Heightmap>().m_width = (int)c_ZoneSize;
+                    BoxCollider box = terrain.AddComponent<BoxCollider>();
+                    box.size = new Vector3(c_ZoneSize, 100f, c_ZoneSize);
+                    box.center = new Vector3(0f, -50f, 0f);
+                }
+            }
         }
     }
 
