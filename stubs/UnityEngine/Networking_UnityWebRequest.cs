@@ -38,6 +38,7 @@ namespace UnityEngine.Networking
         private UnityWebRequestAsyncOperation m_Operation;
         private long m_Received;
         private long m_Length = -1;
+        private int m_WaitedFrame = -1;
 
         private sealed class Outcome
         {
@@ -123,6 +124,17 @@ namespace UnityEngine.Networking
         public void Abort()
         {
             if (m_Cancel != null) m_Cancel.Cancel();
+        }
+
+        /// <summary>
+        /// A stand-in frame passes in far less wall time than its clock step: once a frame, the transfer
+        /// gets up to that step of wall time, as it would between two of the engine's frames.
+        /// </summary>
+        internal void WaitFrame()
+        {
+            if (m_Task == null || m_Task.IsCompleted || m_WaitedFrame == Time.frameCount) return;
+            m_WaitedFrame = Time.frameCount;
+            ((IAsyncResult)m_Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(Time.unscaledDeltaTime));
         }
 
         /// <summary>Copies the outcome over once the transfer has ended; true when it has.</summary>

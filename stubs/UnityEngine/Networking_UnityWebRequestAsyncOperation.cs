@@ -17,6 +17,7 @@ namespace UnityEngine.Networking
 
         internal override void Poll()
         {
+            webRequest.WaitFrame();
             if (webRequest.TryFinish()) Complete();
         }
     }
