@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>The jobs that rest on the game's own rules: saving the character, health, ground and motion, the world, cheats, translations, terrain.</summary>
+    [Collection("game")]
+    public class GameRulesTests
+    {
+        private readonly StartedGame m_game;
+
+        public GameRulesTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        /// <summary>A race and class chosen, then fairylogout: a second start on the same folder has them back.</summary>
+        [Fact]
+        public void ACharacterSurvivesALogoutAndASecondStart()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "fairyrace-save-" + Guid.NewGuid().ToString("N"));
+            RunStart(root, "devcommands", "race Tiefling", "class Artificer", "fairylogout");
+            string second = RunStart(root, "devcommands", "race status", "class status");
+            Directory.Delete(root, true);
+            Assert.Contains("current race = Tiefling", second);
+            Assert.Contains("current class = Runesmith", second);
+        }
+
+        /// <summary>Tough adds 30 to the food total; the game's one-second timer brings max health up to it.</summary>
+        [Fact]
+        public void ToughRaisesMaxHealthWithinASecond()
+        {
+            float before = Start.Host.LocalPlayer.GetMaxHealth();
+            m_game.Type("feat Tough");
+            try
+            {
+                Start.Host.RunFrames(70);
+                Assert.Matches(@"health \d+/" + (before + 30) + ",", m_game.Type("fef info me"));
+            }
+            finally
+            {
+                m_game.Type("fef feat revoke me Tough");
+            }
+        }
+
+        /// <summary>A Fairy takes off with the flight key, climbs while ascend is held, then lands and glides back to the ground.</summary>
+        [Fact]
+        public void AFairyTakesOffClimbsAndGlidesBackToTheGround()
+        {
+            Player player = Start.Host.LocalPlayer;
+            m_game.Type("race Fairy");
+            try
+            {
+                float ground = ZoneSystem.instance.GetGroundHeight(player.transform.position);
+                Assert.True(player.IsOnGround());
+                Press(KeyCode.F);
+                UnityEngine.Input.SetKey(KeyCode.Space, true);
+                Start.Host.RunFrames(60);
+                UnityEngine.Input.SetKey(KeyCode.Space, false);
+                Assert.False(player.IsOnGround());
+                float high = player.transform.position.y;
+                Assert.True(high > ground + 2f, "height " + high + " over ground " + ground);
+
+                Press(KeyCode.F);
+                Start.Host.RunFrames(60);
+                Assert.InRange(player.transform.position.y, ground, high - 1f);
+                Start.Host.RunFrames(600);
+                Assert.True(player.IsOnGround());
+                Assert.Equal(ground, player.transform.position.y, 2);
+            }
+            finally
+            {
+                m_game.Type("race none");
+            }
+        }
+
+        /// <summary>Wizard's ruins need mountains, plains or mistlands, all within the retrofit's reach.</summary>
+        [Fact]
+        public void TheShrinesRetrofitPlacesAWizardsRuin()
+        {
+            Assert.Contains("FEF_WizardRuin +1 (1 now", m_game.Type("fef shrines retrofit 1"));
+        }
+
+        /// <summary>A sea raid needs shallows: found beside the sea, not in the middle of the land.</summary>
+        [Fact]
+        public void ASeaRaidFindsShallowsOnlyNearTheShore()
+        {
+            Assert.False(FefSeaRaid.FindShore(Vector3.zero, out _));
+            Assert.True(FefSeaRaid.FindShore(new Vector3(0f, 0f, 4900f), out Vector3 spot));
+            Assert.Equal(ZoneSystem.instance.m_waterLevel + 0.3f, spot.y, 3);
+        }
+
+        private static void Press(KeyCode key)
+        {
+            UnityEngine.Input.SetKey(key, true);
+            Start.Host.RunFrames(1);
+            UnityEngine.Input.SetKey(key, false);
+            Start.Host.RunFrames(1);
+        }
+
+        private static string RunStart(string root, params string[] lines)
+        {
+            string dll = typeof(Start.Host).Assembly.Location;
+            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + root + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            using (Process p = Process.Start(psi))
+            {
+                foreach (string line in lines)
+                {
+                    p.StandardInput.WriteLine(line);
+                }
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000));
+                return output.Substring(output.IndexOf("> " + lines[0], StringComparison.Ordinal));
+            }
+        }
+    }
+}
