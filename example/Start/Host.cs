@@ -1,10 +1,16 @@
 // The loader's and the game's part, shared by the start program and the tests.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using FairyRace;
+using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace Start
 {
@@ -48,12 +54,30 @@ namespace Start
             }
         }
 
-        /// <summary>Types one line into the game's console, runs some frames and returns what the console and the message HUD printed.</summary>
+        /// <summary>
+        /// Types one line as the player: "/..." or "@..." into the game's chat, "!..." is the player's own
+        /// hands and eyes (see Act), anything else into the game's console; then runs some frames and
+        /// returns what the console, the chat and the message HUD printed, then the host's own lines.
+        /// </summary>
         public static List<string> Type(string line)
         {
+            var own = new List<string>();
             try
             {
-                global::Console.instance.TryRunCommand(line);
+                if (line.StartsWith("!"))
+                {
+                    Act(line.Substring(1).Trim(), own);
+                }
+                else if (line.StartsWith("/") || line.StartsWith("@"))
+                {
+                    Chat.instance.m_input.text = line;
+                    Chat.instance.InputText();
+                    Chat.instance.m_input.text = "";
+                }
+                else
+                {
+                    global::Console.instance.TryRunCommand(line);
+                }
             }
             catch (Exception e)
             {
@@ -61,18 +85,247 @@ namespace Start
                 Debug.LogException(e);
             }
             RunFrames(FramesPerLine);
-            return Drain();
+            List<string> lines = Drain();
+            lines.AddRange(own);
+            return lines;
         }
 
-        /// <summary>What the console and the message HUD printed since the last call.</summary>
+        /// <summary>What the console, the chat and the message HUD printed since the last call.</summary>
         public static List<string> Drain()
         {
             var lines = new List<string>(global::Console.instance.DrainOutput());
+            if (Chat.instance != null)
+            {
+                lines.AddRange(Chat.instance.DrainOutput());
+            }
             if (MessageHud.instance != null)
             {
                 lines.AddRange(MessageHud.instance.DrainMessages());
             }
             return lines;
+        }
+
+        /// <summary>
+        /// The player's own lines: key F [seconds], click label [#n], type field = value, screen,
+        /// wait seconds, goto x z, player name.
+        /// </summary>
+        private static void Act(string line, List<string> own)
+        {
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            string rest = w.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : "";
+            switch (w.Length > 0 ? w[0].ToLowerInvariant() : "")
+            {
+                case "key":
+                    // Keys held together are joined by "+" (LeftShift+G); a digit is the key above the letters.
+                    var keys = new List<KeyCode>();
+                    foreach (string k in (w.Length > 1 ? w[1] : "").Split('+'))
+                    {
+                        string name = k.Length == 1 && char.IsDigit(k[0]) ? "Alpha" + k : k;
+                        if (!Enum.TryParse(name, true, out KeyCode key) || !Enum.IsDefined(key))
+                        {
+                            own.Add("! no key " + k);
+                            return;
+                        }
+                        keys.Add(key);
+                    }
+                    keys.ForEach(k => Input.SetKey(k, true));
+                    RunFrames(Math.Max(1, Frames(w.Length > 2 ? w[2] : "0")));
+                    keys.ForEach(k => Input.SetKey(k, false));
+                    return;
+                case "click":
+                    Match m = Regex.Match(rest, @"^(.*?)(?:\s+#(\d+))?$");
+                    if (!Click(m.Groups[1].Value, m.Groups[2].Success ? int.Parse(m.Groups[2].Value) - 1 : 0))
+                    {
+                        own.Add("! no button \"" + m.Groups[1].Value + "\" on screen");
+                    }
+                    return;
+                case "type":
+                    int eq = rest.IndexOf('=');
+                    if (eq < 0)
+                    {
+                        own.Add("! type field = value");
+                        return;
+                    }
+                    TypeInto(rest.Substring(0, eq).Trim(), rest.Substring(eq + 1).Trim());
+                    return;
+                case "screen":
+                    own.AddRange(Screen());
+                    return;
+                case "wait":
+                    RunFrames(Frames(rest));
+                    return;
+                case "goto":
+                    if (w.Length < 3)
+                    {
+                        own.Add("! goto x z");
+                        return;
+                    }
+                    own.Add("! at " + Goto(Number(w[1]), Number(w[2])));
+                    return;
+                case "player":
+                    own.Add("! " + AddPlayer(rest.Length > 0 ? rest : "Bob").GetPlayerName() + " is online beside you");
+                    return;
+                default:
+                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, player name");
+                    return;
+            }
+        }
+
+        private static float Number(string s)
+        {
+            return float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Frames of 1/60 s in this many seconds of game time.</summary>
+        private static int Frames(string seconds)
+        {
+            return (int)Math.Ceiling(Number(seconds) * 60f);
+        }
+
+        private static string Plain(string text)
+        {
+            return Regex.Replace(text ?? "", "<[^>]+>", "").Trim();
+        }
+
+        /// <summary>The active uGUI and TMP texts under active canvases, in hierarchy order.</summary>
+        private static IEnumerable<Graphic> Texts()
+        {
+            return UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)
+                .Where(c => c.isActiveAndEnabled && c.rootCanvas == c)
+                .SelectMany(c => c.GetComponentsInChildren<Graphic>())
+                .Where(g => g.isActiveAndEnabled && (g is Text || g is TMP_Text) && Plain(Label(g)).Length > 0);
+        }
+
+        private static string Label(Graphic g)
+        {
+            return g is Text t ? t.text : ((TMP_Text)g).text;
+        }
+
+        /// <summary>
+        /// Clicks the n-th uGUI text with this label as the pointer does (the nearest click handler at or
+        /// above it gets the click), else the n-th IMGUI button or toggle with it.
+        /// </summary>
+        private static bool Click(string label, int n)
+        {
+            foreach (Graphic g in Texts().Where(g => Plain(Label(g)) == label))
+            {
+                for (Transform t = g.transform; t != null; t = t.parent)
+                {
+                    var handlers = t.GetComponents<IPointerClickHandler>();
+                    if (handlers.Length == 0)
+                    {
+                        continue;
+                    }
+                    if (n-- > 0)
+                    {
+                        break;
+                    }
+                    foreach (IPointerClickHandler h in handlers)
+                    {
+                        h.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
+                    }
+                    return true;
+                }
+            }
+            bool drawn = GUI.HostClick(label, n);
+            RunFrames(1);
+            return drawn;
+        }
+
+        /// <summary>Types into a uGUI input field found by its name, placeholder or text, else into an IMGUI field.</summary>
+        private static void TypeInto(string field, string value)
+        {
+            TMP_InputField input = UnityEngine.Object.FindObjectsByType<TMP_InputField>(FindObjectsSortMode.None).FirstOrDefault(f => f.isActiveAndEnabled
+                && (f.name == field || f.text == field || f.placeholder != null && Plain(Label(f.placeholder)) == field));
+            if (input != null)
+            {
+                input.text = value;
+                return;
+            }
+            GUI.HostType(field, value);
+            RunFrames(1);
+        }
+
+        /// <summary>What is on screen: each IMGUI window and the IMGUI controls outside windows, then the uGUI texts.</summary>
+        private static List<string> Screen()
+        {
+            var lines = new List<string>();
+            string at = null;
+            foreach (GUI.Drawn d in GUI.LastFrame.Where(d => d.Kind == "Window" || !string.IsNullOrEmpty(d.Text)))
+            {
+                string where = d.WindowId == -1 ? "[screen]" : ("[window " + Plain(d.Window)).Trim() + "]";
+                if (where != at)
+                {
+                    lines.Add(at = where);
+                }
+                if (d.Kind != "Window")
+                {
+                    lines.Add((d.Kind == "Button" || d.Kind == "Toggle" ? "(" + d.Kind + ") " : "") + Plain(d.Text));
+                }
+            }
+            lines.Add("[ui]");
+            lines.AddRange(Texts().Select(g => Plain(Label(g))));
+            return lines;
+        }
+
+        /// <summary>Moves the local player to (x, z) on the ground, as walking there would leave it.</summary>
+        private static Vector3 Goto(float x, float z)
+        {
+            Player p = Player.m_localPlayer;
+            Vector3 to = new Vector3(x, 0f, z);
+            to.y = Mathf.Max(ZoneSystem.instance.GetGroundHeight(to), ZoneSystem.instance.m_waterLevel - p.m_swimDepth);
+            p.transform.position = to;
+            Rigidbody body = p.GetComponent<Rigidbody>();
+            if (body != null)
+            {
+                body.position = to;
+                body.linearVelocity = Vector3.zero;
+            }
+            RunFrames(1);
+            return p.transform.position;
+        }
+
+        /// <summary>Another player's character online beside the local one: a peer in ZNet's list and its Player.</summary>
+        private static Player AddPlayer(string name)
+        {
+            long uid = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1L;
+            Vector3 at = Player.m_localPlayer.transform.position + Player.m_localPlayer.transform.right * 2f;
+            GameObject prefab = ZNetScene.instance.GetPrefab("Player");
+            GameObject go = prefab != null ? UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity) : BuildPlayer(at);
+            Player player = go.GetComponent<Player>();
+            ZNetView view = go.GetComponent<ZNetView>();
+            view.GetZDO().SetOwner(uid);
+            player.SetPlayerID(uid, name);
+            player.OnSpawned(false);
+            ZNet.instance.AddPeer(uid, name, view.GetZDO().m_uid, at);
+            RunFrames(1);
+            return player;
+        }
+
+        /// <summary>A player's GameObject as Game.SpawnPlayer builds the local one.</summary>
+        private static GameObject BuildPlayer(Vector3 at)
+        {
+            var go = new GameObject("Player");
+            go.SetActive(false);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<CapsuleCollider>();
+            var visual = new GameObject("Visual");
+            visual.transform.SetParent(go.transform, false);
+            visual.AddComponent<Animator>();
+            var eye = new GameObject("EyePos");
+            eye.transform.SetParent(go.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            go.AddComponent<ZSyncAnimation>();
+            VisEquipment vis = go.AddComponent<VisEquipment>();
+            vis.m_visual = visual;
+            vis.m_isPlayer = true;
+            Player player = go.AddComponent<Player>();
+            player.m_visual = visual;
+            player.m_eye = eye.transform;
+            go.SetActive(true);
+            return go;
         }
     }
 }

@@ -1,4 +1,4 @@
-// The start: plays the loader's part for FairyRacePlugin, then types each line of standard input into the game's console.
+// The start: plays the loader's part for FairyRacePlugin, then plays the player's part with each line of standard input (console, chat and the player's own "!" lines).
 using System;
 using System.IO;
 

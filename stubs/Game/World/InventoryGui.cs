@@ -53,6 +53,8 @@ public class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The inventory screen lies on a canvas, as the game's windows do.
+        gameObject.AddComponent<Canvas>();
         m_inventoryRoot = NewRect("root", transform);
         m_player = NewRect("Player", m_inventoryRoot);
         m_container = NewRect("Container", m_inventoryRoot);

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>The network: this machine is the server, and its one peer is the local player.</summary>
+/// <summary>The network: this machine is the server; its peers are the local player and the other players the host brings online (AddPeer).</summary>
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
@@ -151,6 +151,19 @@ public class ZNet : MonoBehaviour
         return m_players;
     }
 
+    /// <summary>Host call: another player online, with its character's id, name and position.</summary>
+    public ZNetPeer AddPeer(long uid, string name, ZDOID characterID, Vector3 position)
+    {
+        var peer = new ZNetPeer(new PeerSocket { m_hostName = name }, uid)
+        {
+            m_playerName = name,
+            m_characterID = characterID,
+            m_refPos = position,
+        };
+        m_peers.Add(peer);
+        return peer;
+    }
+
     public void InternalKick(ZNetPeer peer)
     {
         m_peers.Remove(peer);
@@ -193,6 +206,16 @@ public class ZNet : MonoBehaviour
         public string GetHostName()
         {
             return "127.0.0.1";
+        }
+    }
+
+    private class PeerSocket : ISocket
+    {
+        public string m_hostName;
+
+        public string GetHostName()
+        {
+            return m_hostName;
         }
     }
 }

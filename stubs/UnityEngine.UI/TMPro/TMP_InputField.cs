@@ -70,6 +70,8 @@ namespace TMPro
             if (lineType == LineType.SingleLine) m_text = m_text.Replace("\n", "").Replace("\r", "");
             m_caret = Math.Min(m_caret, m_text.Length);
             if (textComponent != null) textComponent.text = m_text;
+            // The placeholder shows only while the field is empty.
+            if (placeholder != null) placeholder.enabled = m_text.Length == 0;
         }
 
         public void ActivateInputField()

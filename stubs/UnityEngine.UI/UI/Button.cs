@@ -8,14 +8,24 @@ using UnityEngine.UI;
 
 namespace UnityEngine.UI
 {
-    public class Button : Selectable
+    public class Button : Selectable, IPointerClickHandler
     {
-        /// <summary>The button's click event; the host clicks a button by invoking it.</summary>
+        /// <summary>The button's click event.</summary>
         [Serializable]
         public class ButtonClickedEvent : UnityEvent
         {
         }
 
         [field: SerializeField] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        /// <summary>A left click on an active, interactable button raises onClick.</summary>
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled || !interactable)
+            {
+                return;
+            }
+            onClick.Invoke();
+        }
     }
 }

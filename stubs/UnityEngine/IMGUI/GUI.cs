@@ -53,6 +53,8 @@ namespace UnityEngine
             public KeyCode key;
             public char character;
             public bool done;
+            public bool onPoint;
+            public Vector2 point;
         }
 
         static GUISkin s_default;
@@ -144,6 +146,9 @@ namespace UnityEngine
                     // centre of the control last drawn with that text.
                     e.type = EventType.MouseDown;
                     Drawn d = Find(s_prev, s_input) ?? Find(s_lastRepaint, s_input);
+                    // A click on a label or box: the button or toggle under its centre answers.
+                    s_input.onPoint = d != null && s_input.kind == InputKind.Click && d.Kind != "Button" && d.Kind != "Toggle";
+                    if (d != null) s_input.point = d.Rect.center;
                     e.mousePosition = d != null ? d.Rect.center : new Vector2(-1f, -1f);
                 }
             }
@@ -151,14 +156,20 @@ namespace UnityEngine
             Event.current = e;
         }
 
+        /// <summary>The control the input aims at; a click aims at a button or toggle with the text, else at any control with it.</summary>
         static Drawn Find(List<Drawn> frame, HostInput input)
+        {
+            return Find(frame, input, false) ?? (input.kind == InputKind.Click ? Find(frame, input, true) : null);
+        }
+
+        static Drawn Find(List<Drawn> frame, HostInput input, bool anyKind)
         {
             int skip = input.skip;
             Drawn before = null;
             foreach (Drawn d in frame)
             {
                 bool hit = input.kind == InputKind.Click
-                    ? (d.Kind == "Button" || d.Kind == "Toggle") && Matches(d.Text, input.target)
+                    ? (anyKind ? d.Kind != "Window" : d.Kind == "Button" || d.Kind == "Toggle") && Matches(d.Text, input.target)
                     : (d.Kind == "TextField" || d.Kind == "TextArea" || d.Kind == "Slider")
                         && (d.Name == input.target || Matches(d.Text, input.target) || before != null && before.Kind == "Label" && Matches(before.Text, input.target));
                 if (hit && skip-- == 0) return d;
@@ -177,7 +188,9 @@ namespace UnityEngine
 
         /// <summary>Queues a click on the button or toggle drawn with this text (the n-th such control
         /// when several share it); the next frame runs it as a MouseDown event and that control answers
-        /// true (a toggle flips). Returns whether the last frames drew such a control.</summary>
+        /// true (a toggle flips). With no such button, the click goes to the centre of the n-th label or
+        /// box with the text, and the first button or toggle drawn there answers.
+        /// Returns whether the last frames drew such a control.</summary>
         public static bool HostClick(string text, int occurrence = 0)
         {
             var input = new HostInput { kind = InputKind.Click, target = text, skip = occurrence };
@@ -266,11 +279,11 @@ namespace UnityEngine
         internal static Vector2 Origin => new Vector2(s_ox, s_oy);
 
         /// <summary>True once, for the control the host clicked this frame.</summary>
-        internal static bool Clicked(string text)
+        internal static bool Clicked(Drawn d)
         {
             HostInput input = s_input;
             if (input == null || input.kind != InputKind.Click || input.done || !enabled) return false;
-            if (!Matches(text, input.target) || input.skip-- > 0) return false;
+            if (input.onPoint ? !d.Rect.Contains(input.point) : !Matches(d.Text, input.target) || input.skip-- > 0) return false;
             input.done = true;
             return true;
         }
@@ -382,16 +395,14 @@ namespace UnityEngine
 
         public static bool Button(Rect position, string text, GUIStyle style)
         {
-            Record("Button", position, text);
-            return Clicked(text);
+            return Clicked(Record("Button", position, text));
         }
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
             // A button with only an image or a tooltip is found by its tooltip.
             string text = string.IsNullOrEmpty(content?.text) ? content?.tooltip : content.text;
-            Record("Button", position, text);
-            return Clicked(text);
+            return Clicked(Record("Button", position, text));
         }
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)

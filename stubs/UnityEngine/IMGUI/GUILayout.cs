@@ -394,8 +394,7 @@ namespace UnityEngine
 
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options)
         {
-            GUI.Record("Toggle", Layout(new GUIContent(text), style, options), text);
-            return GUI.Clicked(text) ? !value : value;
+            return GUI.Clicked(GUI.Record("Toggle", Layout(new GUIContent(text), style, options), text)) ? !value : value;
         }
 
         public static string TextField(string text, params GUILayoutOption[] options)
