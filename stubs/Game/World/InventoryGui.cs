@@ -91,6 +91,11 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
+        // The inventory key opens and closes the window.
+        if (player != null && ZInput.GetButtonDown("Inventory"))
+        {
+            if (m_visible) Hide(); else Show(null);
+        }
         if (!m_visible || player == null)
         {
             return;
