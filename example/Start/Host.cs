@@ -14,7 +14,7 @@ using UnityEngine.UI;
 
 namespace Start
 {
-    /// <summary>Loads the plug-in the way BepInEx does, wakes the game stand-in and types console lines.</summary>
+    /// <summary>Loads the plug-in the way BepInEx does, wakes the game stand-in and plays the player's part: typed lines, keys, clicks, eyes, feet and friends.</summary>
     public static class Host
     {
         /// <summary>Frames run after each typed line, so Update loops, coroutines and OnGUI get their turn.</summary>
@@ -296,7 +296,6 @@ namespace Start
             ZNetView view = go.GetComponent<ZNetView>();
             view.GetZDO().SetOwner(uid);
             player.SetPlayerID(uid, name);
-            player.OnSpawned(false);
             ZNet.instance.AddPeer(uid, name, view.GetZDO().m_uid, at);
             RunFrames(1);
             return player;
