@@ -25,21 +25,144 @@ namespace FairyRace
 
         private static string PhotoDir => Path.Combine(Paths.BepInExRootPath, "fef-photos");
 
-        private static void CheckControllerBindingParse() => NoCheck();
-        private static void CheckStatusEffectsRegistered() => NoCheck();
-        private static void CheckV107ItemsRegistered() => NoCheck();
-        private static void CheckV107LocationsRegistered() => NoCheck();
-        private static void CheckDice() => NoCheck();
-        private static void CheckTranslationsAndCompat() => NoCheck();
-        private static void CheckPointBuyAndRolls() => NoCheck();
-        private static void DownviewOn() => NoCheck();
-        private static void CheckBestiaryRegistered() => NoCheck();
-        private static void CheckBestiaryRealModels() => NoCheck();
-        private static void BestiaryCleanup() => NoCheck();
-        private static void CheckIconsEmbedded() => NoCheck();
-        private static void CheckSummonCatalogs() => NoCheck();
-        private static void DumpDeepNorth() => NoCheck();
-        private static void CheckItemsRegistered() => NoCheck();
+        /// <summary>Every controller binding the plug-in binds parses: a chord to modifier + button, None to unbound.</summary>
+        private static void CheckControllerBindingParse()
+        {
+            FairyPad.Binding chord = FairyPad.Parse("LB+RT");
+            Check(chord.Modifier == "JoyLBumper" && chord.Main == "JoyRTrigger", "LB+RT parsed to " + chord.Modifier + "+" + chord.Main);
+            Check(FairyPad.Parse("None").Main == null && FairyPad.Parse("LB+LB").Main == null, "None or a broken chord is not unbound");
+            List<string> bad = FairyPad.AllEntries().Where(e => e == null || e.Value != "None" && FairyPad.Parse(e.Value).Main == null)
+                .Select(e => e == null ? "(unbound entry)" : e.Definition.Key + "=" + e.Value).ToList();
+            Check(bad.Count == 0, "bindings that do not parse: " + string.Join(", ", bad));
+        }
+
+        /// <summary>Every FairyStatusEffects hash is a status effect in ObjectDB.</summary>
+        private static void CheckStatusEffectsRegistered()
+        {
+            List<string> missing = typeof(FairyStatusEffects).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+                .Where(f => f.FieldType == typeof(int) && ObjectDB.instance.GetStatusEffect((int)f.GetValue(null)) == null).Select(f => f.Name).ToList();
+            Check(missing.Count == 0, "status effects not in ObjectDB: " + string.Join(", ", missing));
+        }
+
+        /// <summary>The worn and usable magic items and every scroll are items in ObjectDB.</summary>
+        private static void CheckV107ItemsRegistered()
+        {
+            List<string> missing = new[] { FairyMagicItems.Boots, FairyMagicItems.Cloak, FairyMagicItems.Ring, FairyMagicItems.Wand, FairyMagicItems.Pearl, FairyMagicItems.RevivifyScroll }
+                .Concat(FairyMagicItems.ScrollSpells.Select(FairyMagicItems.ScrollPrefab)).Where(n => ObjectDB.instance.GetItemPrefab(n) == null).ToList();
+            Check(missing.Count == 0, missing.Count + " magic items not registered: " + string.Join(", ", missing.Take(8)) + (missing.Count > 8 ? ", ..." : ""));
+        }
+
+        /// <summary>The wayshrine, druid grove and wizard's ruin are in the zone system's locations, each with its shrine.</summary>
+        private static void CheckV107LocationsRegistered()
+        {
+            foreach (string name in new[] { "FEF_Wayshrine", "FEF_DruidGrove", "FEF_WizardRuin" })
+            {
+                ZoneSystem.ZoneLocation loc = ZoneSystem.instance.m_locations.FirstOrDefault(l => l.m_prefabName == name);
+                Check(loc != null, "location " + name + " is not in the zone system");
+                Check(loc.m_prefab.Asset != null && loc.m_prefab.Asset.GetComponentInChildren<FairyShrine>(true) != null, name + " has no shrine");
+            }
+        }
+
+        /// <summary>The chat dice: 2d6+3 adds up within 5-15, a lone d20 shows its roll, bad specs give null.</summary>
+        private static void CheckDice()
+        {
+            string r = FairyDice.Roll("2d6+3");
+            Check(r != null && r.StartsWith("rolls 2d6+3: "), "2d6+3 gave " + r);
+            int total = int.Parse(r.Substring(r.LastIndexOf('=') + 1).Trim());
+            Check(total >= 5 && total <= 15, "2d6+3 totalled " + total);
+            Check(FairyDice.Roll("") != null && FairyDice.Roll("d20").StartsWith("rolls d20: "), "a plain d20 gave " + FairyDice.Roll("d20"));
+            Check(FairyDice.Roll("21d6") == null && FairyDice.Roll("d1") == null && FairyDice.Roll("fireball") == null, "a bad spec was rolled");
+        }
+
+        /// <summary>The plug-in's strings are in the game's localization and the compat report lists the loaded plug-ins.</summary>
+        private static void CheckTranslationsAndCompat()
+        {
+            Dictionary<string, string> english = FairyTranslations.CollectEnglish();
+            Check(english.Count > 0, "no fairy_/fef_ strings in the game's localization");
+            KeyValuePair<string, string> one = english.First();
+            Check(Localization.instance.Localize("$" + one.Key) == one.Value, "$" + one.Key + " localizes to " + Localization.instance.Localize("$" + one.Key));
+            string report = FairyCompat.Report();
+            Check(report.Contains("[" + FairyRacePlugin.GUID + "]") && report.Contains("Required."), "the compat report misses this plug-in or Jotunn: " + report);
+        }
+
+        /// <summary>Point buy prices the standard array at the full budget; 4d6-drop-lowest stays in 3-18; rolls go to the class's abilities.</summary>
+        private static void CheckPointBuyAndRolls()
+        {
+            Check(FefSessionZero.PointsSpent(FifthEd.StandardArray) == FefSessionZero.PointBudget, "the standard array costs " + FefSessionZero.PointsSpent(FifthEd.StandardArray));
+            Check(FefSessionZero.PointsSpent(new[] { 8, 8, 8, 8, 8, 8 }) == 0, "all 8s cost " + FefSessionZero.PointsSpent(new[] { 8, 8, 8, 8, 8, 8 }));
+            int[] rolls = Enumerable.Range(0, 60).Select(_ => FefSessionZero.Roll4d6()).ToArray();
+            Check(rolls.All(v => v >= 3 && v <= 18), "a 4d6 roll out of 3-18: " + string.Join(", ", rolls));
+            int[] wizard = FefSessionZero.AssignByClass(new[] { 9, 17, 11, 13, 12, 10 }, "Wizard");
+            Check(wizard[(int)Abil.INT] == 17 && wizard[(int)Abil.STR] == 9, "a Wizard's rolls went to " + string.Join(",", wizard));
+        }
+
+        /// <summary>Watches your own downed state as another player would see it.</summary>
+        private static void DownviewOn() => FifthEdDowned.DebugSelfView = true;
+
+        /// <summary>Every bestiary creature is a prefab in ZNetScene.</summary>
+        private static void CheckBestiaryRegistered()
+        {
+            List<string> missing = FefBestiaryData.All.Where(d => ZNetScene.instance.GetPrefab(d.PrefabName) == null).Select(d => d.PrefabName).ToList();
+            Check(missing.Count == 0, missing.Count + " of " + FefBestiaryData.All.Count + " bestiary creatures not registered: " + string.Join(", ", missing.Take(8))
+                + (missing.Count > 8 ? ", ..." : "") + (FefBestiary.Failed.Count > 0 ? "; failed: " + string.Join(", ", FefBestiary.Failed.Take(8)) : ""));
+        }
+
+        /// <summary>Every registered creature that has a model in the creature bundle wears it.</summary>
+        private static void CheckBestiaryRealModels()
+        {
+            List<string> bare = FefBestiaryData.All.Where(d => FefCreatureModels.Wants(d.Id) && ZNetScene.instance.GetPrefab(d.PrefabName) != null
+                && !FefCreatureModels.Applied.Contains(d.Id)).Select(d => d.Id).ToList();
+            Check(FefCreatureModels.Problems.Count == 0, "creature model problems: " + string.Join("; ", FefCreatureModels.Problems.Take(5)));
+            Check(bare.Count == 0, bare.Count + " creatures without their model" + (FefCreatureModels.BundleLoaded ? "" : " (the fefcreatures bundle is not loaded)")
+                + ": " + string.Join(", ", bare.Take(8)));
+        }
+
+        /// <summary>Removes the bestiary creatures the steps left alive.</summary>
+        private static void BestiaryCleanup()
+        {
+            foreach (Character c in Character.GetAllCharacters().Where(c => c != null && FefBestiary.Of(c) != null && c.m_nview != null && c.m_nview.IsValid()).ToList())
+                c.m_nview.Destroy();
+        }
+
+        /// <summary>Every spell and every familiar form has its embedded icon.</summary>
+        private static void CheckIconsEmbedded()
+        {
+            List<string> missing = FairySpellDefs.All.Select(d => FairyTraits.IconFor(d.Id)).Where(i => !FairyEmbeddedIcons.Has(i))
+                .Concat(FairyFamiliar.Forms.Where(f => FairyFamiliar.IconFor(f.Key) == null).Select(f => "familiar " + f.Key)).Distinct().ToList();
+            Check(missing.Count == 0, missing.Count + " icons not embedded (" + FairyEmbeddedIcons.Count + " embedded): " + string.Join(", ", missing.Take(8)));
+        }
+
+        /// <summary>The conjure catalogs list the creatures the v112 casts summon, in their counts, and each is a registered prefab.</summary>
+        private static void CheckSummonCatalogs()
+        {
+            List<FefSummons.SummonOption> beasts = FefSummons.Beasts(2f), elementals = FefSummons.Elementals(0f, 6f);
+            foreach ((List<FefSummons.SummonOption> list, string name, int count) in new[] { (beasts, "Giant Rat", 8), (elementals, "Ice Mephit", 4), (elementals, "Air Elemental", 1) })
+            {
+                FefSummons.SummonOption o = list.FirstOrDefault(x => x.Name == name);
+                Check(o != null, "no " + name + " in the summon catalogs");
+                Check(FefSummons.CountForCr(o.CrV) == count, name + " (CR " + o.Cr + ") comes " + FefSummons.CountForCr(o.CrV) + " at a time, not " + count);
+            }
+            List<string> missing = beasts.Concat(elementals).Select(o => o.Prefab).Distinct().Where(n => ZNetScene.instance.GetPrefab(n) == null).ToList();
+            Check(missing.Count == 0, missing.Count + " summonable creatures not registered: " + string.Join(", ", missing.Take(8)));
+        }
+
+        /// <summary>Logs each Deep North creature: its prefab and its 5e profile.</summary>
+        private static void DumpDeepNorth()
+        {
+            foreach (string name in FefSelfTest222.Creatures)
+            {
+                FefProfile profile = FefCreatures.ForPrefab(name);
+                Log("  " + name + ": " + (ZNetScene.instance.GetPrefab(name) != null ? "prefab" : "no prefab") + ", " + (profile != null ? profile.Type + " CR " + profile.Cr : "no 5e profile"));
+            }
+        }
+
+        /// <summary>Every SRD item is an item in ObjectDB.</summary>
+        private static void CheckItemsRegistered()
+        {
+            List<string> missing = FefSrdItemsData.Items.Where(d => ObjectDB.instance.GetItemPrefab(d.Prefab) == null).Select(d => d.Id).ToList();
+            Check(missing.Count == 0, missing.Count + " of " + FefSrdItemsData.Items.Count + " SRD items not registered: " + string.Join(", ", missing.Take(8))
+                + (FefSrdItems.Failed.Count > 0 ? "; failed: " + string.Join(", ", FefSrdItems.Failed.Take(8)) : ""));
+        }
 
         /// <summary>Closes an open picker window.</summary>
         private static void ClosePicker() => FefPicker.CloseIfOpen();
