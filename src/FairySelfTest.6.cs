@@ -107,11 +107,10 @@ namespace FairyRace
                 + (missing.Count > 8 ? ", ..." : "") + (FefBestiary.Failed.Count > 0 ? "; failed: " + string.Join(", ", FefBestiary.Failed.Take(8)) : ""));
         }
 
-        /// <summary>Every registered creature that has a model in the creature bundle wears it.</summary>
+        /// <summary>Every creature that has a model in the creature bundle wears it.</summary>
         private static void CheckBestiaryRealModels()
         {
-            List<string> bare = FefBestiaryData.All.Where(d => FefCreatureModels.Wants(d.Id) && ZNetScene.instance.GetPrefab(d.PrefabName) != null
-                && !FefCreatureModels.Applied.Contains(d.Id)).Select(d => d.Id).ToList();
+            List<string> bare = FefBestiaryData.All.Where(d => FefCreatureModels.Wants(d.Id) && !FefCreatureModels.Applied.Contains(d.Id)).Select(d => d.Id).ToList();
             Check(FefCreatureModels.Problems.Count == 0, "creature model problems: " + string.Join("; ", FefCreatureModels.Problems.Take(5)));
             Check(bare.Count == 0, bare.Count + " creatures without their model" + (FefCreatureModels.BundleLoaded ? "" : " (the fefcreatures bundle is not loaded)")
                 + ": " + string.Join(", ", bare.Take(8)));
@@ -252,63 +251,538 @@ namespace FairyRace
             // Race and subclass are set and cleared by the console commands a player types.
             public void ClearRace() => global::Console.instance.TryRunCommand("race none");
             public void ClearSubclass() => global::Console.instance.TryRunCommand("subclass none");
-            public void ObservantPinsNearby() => NoCheck();
+            /// <summary>Observant on with a creature near: a scan pins 1 to 5 of them.</summary>
+            public void ObservantPinsNearby()
+            {
+                feats.SetActive(FairyFeat.Observant, true);
+                Check(feats.Has(FairyFeat.Observant), "Observant is held but not in effect");
+                Check(GetDummy() != null, "no creature to pin: the Boar prefab is not registered");
+                feats.ForceObservantScan();
+                Check(feats.ObservantPinCount >= 1 && feats.ObservantPinCount <= 5, feats.ObservantPinCount + " observant pins" + (Minimap.instance == null ? " (no minimap)" : ""));
+            }
             public void V112FamiliarDismiss() => FairyFamiliar.Set(player, false);
             public void PhotoFamiliarOff() => FairyFamiliar.Set(player, false);
 
-            public void ObservantRescan() => NoCheck();
-            public void ObservantOff() => NoCheck();
-            public void ObservantPinsGone() => NoCheck();
-            public void HandFlame() => NoCheck();
-            public void HandFlameOut() => NoCheck();
-            public void JournalAndTitles() => NoCheck();
-            public void MulticlassSpells() => NoCheck();
-            public void Bounties() => NoCheck();
-            public void WandAndPearl() => NoCheck();
-            public void EquipMagicItems() => NoCheck();
-            public void SteedSummon() => NoCheck();
-            public void SteedDismiss() => NoCheck();
-            public void V107Familiar() => NoCheck();
-            public void V107FamiliarDismiss() => NoCheck();
-            public void Conditions() => NoCheck();
-            public void AbilityScores() => NoCheck();
-            public void ProficiencyAndDc() => NoCheck();
-            public void SlotTables() => NoCheck();
-            public void SpendAndUpcast() => NoCheck();
-            public void InnateSpell() => NoCheck();
-            public void HitPointsAndRests() => NoCheck();
-            public void MaxHealthSetup() => NoCheck();
-            public void MaxHealthFill() => NoCheck();
-            public void MaxHealthSticks() => NoCheck();
-            public void ClassResources() => NoCheck();
-            public void ClassKeyUsesResource() => NoCheck();
-            public void AttackRollAndAdvantage() => NoCheck();
-            public void DeathSaves() => NoCheck();
-            public void HealingRevives() => NoCheck();
-            public void HealingRevived() => NoCheck();
-            public void DownedIsShared() => NoCheck();
-            public void DownedPoseAndStabilize() => NoCheck();
-            public void SessionZeroWindow() => NoCheck();
-            public void AbilityScoreImprovement() => NoCheck();
-            public void ChoiceLocks() => NoCheck();
-            public void WindowScale() => NoCheck();
-            public void SheetAndCostText() => NoCheck();
-            public void FamiliarHeight() => NoCheck();
-            public void FamiliarHighOverhead() => NoCheck();
-            public void AbilityTiles() => NoCheck();
-            public void IdentityOnZdo() => NoCheck();
-            public void FlyingSkill() => NoCheck();
-            public void DownviewOff() => NoCheck();
-            public void SavesByDc() => NoCheck();
-            public void FailedSaveKeepsEffect() => NoCheck();
-            public void LowDcResisted() => NoCheck();
-            public void OnHitEffect() => NoCheck();
-            public void WildShapeRules() => NoCheck();
-            public void RoomInBags() => NoCheck();
-            public void GiantStrength() => NoCheck();
-            public void RuneEnchant() => NoCheck();
-            public void ArmorEnchant() => NoCheck();
-            public void StatHooks() => NoCheck();
+            public void ObservantRescan()
+            {
+                feats.ForceObservantScan();
+                Check(feats.ObservantPinCount <= 5, feats.ObservantPinCount + " pins after a rescan");
+            }
+            public void ObservantOff() => feats.SetActive(FairyFeat.Observant, false);
+            public void ObservantPinsGone() => Check(feats.ObservantPinCount == 0, feats.ObservantPinCount + " observant pins left with the feat off");
+            /// <summary>Produce Flame's first cast puts a flame in the hand.</summary>
+            public void HandFlame()
+            {
+                FairyTraits traits = player.GetComponent<FairyTraits>();
+                Check(traits != null, "no spell traits on the player");
+                ReadyForCast();
+                FairyHandFlame.Extinguish(player);
+                traits.DebugCast(FairyAbility.ProduceFlame);
+                Check(FairyHandFlame.IsHeld(player), "Produce Flame left no flame in the hand");
+            }
+            /// <summary>The second cast hurls the held flame, and the hand is empty.</summary>
+            public void HandFlameOut()
+            {
+                ReadyForCast();
+                player.GetComponent<FairyTraits>().DebugCast(FairyAbility.ProduceFlame);
+                Check(!FairyHandFlame.IsHeld(player), "the flame is still in the hand after it was hurled");
+            }
+            /// <summary>A journal entry is written last; Eikthyr's credit earns the Stag-Slayer, and a chosen title shows.</summary>
+            public void JournalAndTitles()
+            {
+                string journal = CD.Get(player, "fef_journal"), title = FairyTitles.Selected(player);
+                FairyJournal.Log(player, "selftest entry");
+                string last = FairyJournal.Entries(player).LastOrDefault();
+                CD.Set(player, "fef_journal", journal);
+                Check(last != null && last.EndsWith(": selftest entry"), "the journal's last entry is " + last);
+                FairyTitles.Def slayer = FairyTitles.Find("stagslayer");
+                Check(BossCredit.Has(player, BossKey.Eikthyr) && slayer.Earned(player), "Eikthyr's credit does not earn " + slayer.Name);
+                FairyTitles.Select(player, slayer.Id);
+                string shown = FairyTitles.DisplayFor(player);
+                FairyTitles.Select(player, title);
+                Check(shown == slayer.Name, "the chosen title shows as '" + shown + "'");
+            }
+            /// <summary>A Fighter who takes Wizard as a second class (one Wizard level under PHB multiclassing) learns Magic Missile from the Wizard's list.</summary>
+            public void MulticlassSpells()
+            {
+                string secondLevels = CD.Get(player, FefPhbMulticlass.KSecond);
+                PlayerClass.Set(player, "Fighter");
+                Subclass.Set(player, null);
+                FairyMulticlass.Set(player, null);
+                bool before = SpellAccess.Knows(player, FairyAbility.MagicMissile);
+                FairyMulticlass.Set(player, "Wizard");
+                if (FefPhbMulticlass.On) CD.Set(player, FefPhbMulticlass.KSecond, "1");
+                bool after = SpellAccess.Knows(player, FairyAbility.MagicMissile);
+                CD.Set(player, FefPhbMulticlass.KSecond, secondLevels);
+                Check(FairyMulticlass.Get(player) == "Wizard", "the second class reads " + FairyMulticlass.Get(player));
+                Check(!before && after, "a level " + PlayerLevel.Level(player) + " Fighter/Wizard " + (before ? "knew Magic Missile before the second class" : "does not know Magic Missile"));
+            }
+            /// <summary>A hunt from today's board is accepted and counts its kills until it can be turned in.</summary>
+            public void Bounties()
+            {
+                player.m_customData.Remove("fef_bounties");
+                FairyBounties.Bounty hunt = FairyBounties.Offers(player, "Haldor").FirstOrDefault(b => b.Type == "kill");
+                Check(hunt != null, "no hunt on the board: no kill target of tier " + PrefabNames.Tier(player) + " is a registered creature");
+                Check(FairyBounties.Accept(player, hunt), "the hunt was not accepted");
+                for (int i = 0; i < hunt.Needed; i++) FairyBounties.OnKill(player, hunt.Target);
+                FairyBounties.Bounty active = FairyBounties.Active(player).FirstOrDefault();
+                Check(active != null && FairyBounties.CanTurnIn(player, active), "after " + hunt.Needed + " kills the hunt reads " + active?.Describe());
+            }
+            /// <summary>An item from ObjectDB in the bag; fails when the item is not registered.</summary>
+            public ItemDrop.ItemData GiveNamed(string prefab)
+            {
+                Check(ObjectDB.instance.GetItemPrefab(prefab) != null, prefab + " is not a registered item");
+                ItemDrop.ItemData item = player.GetInventory().AddItem(prefab, 1, 1, 0, 0L, "", false, false);
+                Check(item != null, "no room in the bag for " + prefab);
+                return item;
+            }
+
+            /// <summary>The wand fires at the dummy and loses a charge; the pearl is spent once used.</summary>
+            public void WandAndPearl()
+            {
+                Character target = GetDummy();
+                Check(target != null, "no target for the wand: the Boar prefab is not registered");
+                target.m_faction = Character.Faction.ForestMonsters;
+                PlaceDummy(target.GetCenterPoint());
+                ItemDrop.ItemData wand = GiveNamed(FairyMagicItems.Wand), pearl = GiveNamed(FairyMagicItems.Pearl);
+                player.UseItem(player.GetInventory(), wand, false);
+                player.UseItem(player.GetInventory(), pearl, false);
+                string charges = wand.m_customData.TryGetValue("fef_charges", out string c) ? c : "all", used = pearl.m_customData.TryGetValue("fef_used", out string u) ? u : "no";
+                player.GetInventory().RemoveItem(wand);
+                player.GetInventory().RemoveItem(pearl);
+                Check(charges == (FairyMagicItems.WandCharges - 1).ToString(), "the wand has " + charges + " charges after one use");
+                Check(used == "1", "the pearl was not spent by its use");
+            }
+            /// <summary>The boots, cloak and ring each give their effect while worn.</summary>
+            public void EquipMagicItems()
+            {
+                foreach ((string prefab, int effect) in new[] { (FairyMagicItems.Boots, FairyStatusEffects.Striding), (FairyMagicItems.Cloak, FairyStatusEffects.Elvenkind), (FairyMagicItems.Ring, FairyStatusEffects.FeatherFall) })
+                {
+                    ItemDrop.ItemData item = GiveNamed(prefab);
+                    player.EquipItem(item, false);
+                    bool on = player.IsItemEquiped(item) && player.GetSEMan().HaveStatusEffect(effect);
+                    player.UnequipItem(item, false);
+                    player.GetInventory().RemoveItem(item);
+                    Check(on, prefab + " worn gives no effect");
+                }
+            }
+            public void SteedSummon()
+            {
+                Check(FairySteed.Summon(player), "no steed came" + (ZNetScene.instance.GetPrefab("Lox") == null ? ": the Lox prefab is not registered" : ""));
+                Check(FairySteed.MySteeds(player).Any(c => c.IsTamed()), "the steed is not tamed to you");
+            }
+            public void SteedDismiss() => Check(FairySteed.DismissMine(player), "no steed to dismiss");
+            public void V107Familiar()
+            {
+                ShowFamiliar(player, "raven");
+                Check(FairyFamiliar.Has(player), "the familiar is not called");
+            }
+            /// <summary>The raven called by the step before came, and goes.</summary>
+            public void V107FamiliarDismiss()
+            {
+                FairyFamiliar familiar = player.GetComponent<FairyFamiliar>();
+                bool came = familiar != null && familiar.HasModel;
+                FairyFamiliar.Set(player, false);
+                Check(came, "no familiar came" + (WildShapeDiagnostics.GetTemplate("crow") == null ? ": there is no crow template" : ""));
+                Check(!FairyFamiliar.Has(player), "the familiar is still called");
+            }
+            /// <summary>Prone, Frightened and Restrained as effects count as the 5e conditions.</summary>
+            public void Conditions()
+            {
+                int[] effects = { FairyStatusEffects.Prone, FairyStatusEffects.Frightened, FairyStatusEffects.Restrained };
+                foreach (int effect in effects) FairyStatusEffects.Apply(player, effect, 1f);
+                List<Cond> active = FefCond.Active(player);
+                foreach (int effect in effects) player.GetSEMan().RemoveStatusEffect(effect, true);
+                Check(active.Contains(Cond.Prone) && active.Contains(Cond.Frightened) && active.Contains(Cond.Restrained), "conditions on: " + string.Join(", ", active));
+            }
+            /// <summary>The chosen base scores read back and feed the score; modifiers follow the 5e table.</summary>
+            public void AbilityScores()
+            {
+                int[] scores = { 8, 10, 12, 13, 14, 15 };
+                FifthEd.SetBaseScores(player, scores);
+                Check(FifthEd.BaseScores(player).SequenceEqual(scores), "base scores read back as " + string.Join(",", FifthEd.BaseScores(player)));
+                int dex = FifthEd.Score(player, Abil.DEX);
+                scores[(int)Abil.DEX] = 12;
+                FifthEd.SetBaseScores(player, scores);
+                Check(FifthEd.Score(player, Abil.DEX) == dex + 2, "DEX base 10 to 12 moved the score " + dex + " to " + FifthEd.Score(player, Abil.DEX));
+                Check(FifthEd.Mod(8) == -1 && FifthEd.Mod(9) == -1 && FifthEd.Mod(10) == 0 && FifthEd.Mod(15) == 2 && FifthEd.Mod(20) == 5, "modifiers off the 5e table");
+            }
+            /// <summary>Proficiency +2 to +6 by level; a Wizard's save DC is 8 + proficiency + INT.</summary>
+            public void ProficiencyAndDc()
+            {
+                int[] pb = Enumerable.Range(1, 20).Select(l => FifthEd.ProficiencyBonus(l)).ToArray();
+                Check(pb[0] == 2 && pb[3] == 2 && pb[4] == 3 && pb[8] == 4 && pb[12] == 5 && pb[16] == 6 && pb[19] == 6, "proficiency by level: " + string.Join(",", pb));
+                PlayerClass.Set(player, "Wizard");
+                Check(FifthEd.CastingAbility(player) == Abil.INT, "a Wizard casts with " + FifthEd.CastingAbility(player));
+                Check(FifthEd.SpellSaveDC(player) == 8 + FifthEd.ProficiencyBonus(player) + FifthEd.Mod(player, Abil.INT), "a Wizard's save DC is " + FifthEd.SpellSaveDC(player));
+            }
+            /// <summary>Level 5 slots: a Wizard 4/3/2, a Paladin 4/2, a Warlock two 3rd-level pact slots.</summary>
+            public void SlotTables()
+            {
+                Subclass.Set(player, null);
+                FairyMulticlass.Set(player, null);
+                PlayerLevel.SetLevel(player, 5);
+                foreach ((string cls, int[] want) in new[] { ("Wizard", new[] { 4, 3, 2, 0 }), ("Paladin", new[] { 4, 2, 0, 0 }), ("Fighter", new[] { 0, 0, 0, 0 }) })
+                {
+                    PlayerClass.Set(player, cls);
+                    int[] slots = FifthEd.MaxSlots(player).Skip(1).Take(4).ToArray();
+                    Check(slots.SequenceEqual(want), "a level 5 " + cls + " has slots " + string.Join("/", slots));
+                }
+                PlayerClass.Set(player, "Warlock");
+                FifthEd.PactSlots(player, out int count, out int level);
+                Check(count == 2 && level == 3, "a level 5 Warlock has " + count + " pact slots of level " + level);
+            }
+            /// <summary>A level 5 Wizard spends the four 1st-level slots, then a 1st-level spell takes a 2nd-level slot.</summary>
+            public void SpendAndUpcast()
+            {
+                PlayerClass.Set(player, "Wizard");
+                player.m_customData.Remove(FifthEd.StateKey);
+                Check(FifthEd.UsesSlots(player), "the character casts from Eitr, not slots");
+                for (int i = 0; i < 4; i++)
+                    Check(FifthEd.TrySpendSlot(player, 1, out int at) && at == 1, "1st-level slot " + (i + 1) + " was not spent at 1st level");
+                Check(FifthEd.TrySpendSlot(player, 1, out int up) && up == 2, "with no 1st-level slot left the spell went to level " + up);
+                Check(FifthEd.SlotsLeft(player, 1) == 0 && FifthEd.SlotsLeft(player, 2) == 2, "slots left: " + FifthEd.SlotSummary(player, true));
+            }
+            /// <summary>A Fairy Fighter casts Faerie Fire once per long rest without slots.</summary>
+            public void InnateSpell()
+            {
+                Race.Set(player, "Fairy");
+                PlayerClass.Set(player, "Fighter");
+                player.m_customData.Remove(FifthEd.StateKey);
+                Check(FifthEd.IsInnate(player, FairyAbility.FaerieFire), "Faerie Fire is not innate to a level " + PlayerLevel.Level(player) + " Fairy");
+                Check(FifthEd.TrySpendForSpell(player, FairyAbility.FaerieFire, 1, out int at) && at == 1, "the innate cast was refused");
+                Check(!FifthEd.TrySpendForSpell(player, FairyAbility.FaerieFire, 1, out _), "a second innate cast went through before a long rest");
+            }
+            /// <summary>A Fighter's hit points follow the d10; a short rest spends hit dice to heal, a long rest heals fully and gives half of them back.</summary>
+            public void HitPointsAndRests()
+            {
+                PlayerClass.Set(player, "Fighter");
+                player.m_customData.Remove(FifthEd.StateKey);
+                int level = PlayerLevel.Level(player), con = FifthEd.Mod(player, Abil.CON);
+                int hp = Mathf.Max(1, 10 + con) + (level - 1) * Mathf.Max(1, 6 + con);
+                Check(FefPhbMulticlass.On || FifthEd.FifthEditionHp(player) == hp, "a level " + level + " Fighter has " + FifthEd.FifthEditionHp(player) + " hit points, not " + hp);
+                player.UpdateFood(0f, true);
+                player.SetHealth(1f);
+                FifthEd.ShortRest(player);
+                int left = FifthEd.HitDiceLeft(player);
+                Check(left < level && player.GetHealth() > 1f, "a short rest at 1 health spent " + (level - left) + " hit dice, health " + player.GetHealth());
+                FifthEd.LongRest(player);
+                Check(player.GetHealth() >= player.GetMaxHealth() - 0.5f, "a long rest left health at " + player.GetHealth() + " of " + player.GetMaxHealth());
+                Check(FifthEd.HitDiceLeft(player) == Mathf.Min(level, left + Mathf.Max(1, level / 2)), "a long rest left " + FifthEd.HitDiceLeft(player) + " hit dice from " + left);
+            }
+            /// <summary>A Barbarian's class hit points are in the max health.</summary>
+            public void MaxHealthSetup()
+            {
+                PlayerClass.Set(player, "Barbarian");
+                player.UpdateFood(0f, true);
+                Check(player.GetMaxHealth() >= player.m_baseHP + FifthEd.BonusMaxHealth(player) - 0.5f, "max health " + player.GetMaxHealth() + " misses the class's +" + FifthEd.BonusMaxHealth(player));
+            }
+            public void MaxHealthFill() => player.Heal(player.GetMaxHealth());
+            public void MaxHealthSticks() => Check(player.GetHealth() >= player.GetMaxHealth() - 1f && player.GetMaxHealth() >= player.m_baseHP + FifthEd.BonusMaxHealth(player) - 0.5f,
+                "health " + player.GetHealth() + " of " + player.GetMaxHealth() + " after filling to the Barbarian's max");
+            /// <summary>A Barbarian's Rage uses run out, the next is refused, and a long rest gives them back.</summary>
+            public void ClassResources()
+            {
+                PlayerClass.Set(player, "Barbarian");
+                player.m_customData.Remove(FifthEd.StateKey);
+                int max = FifthEd.ResourceMax(player, "Rage");
+                Check(max > 0 && FifthEd.ResourceNames(player).Contains("Rage"), "a level " + PlayerLevel.Level(player) + " Barbarian has no Rage");
+                for (int i = 0; i < max; i++) Check(FifthEd.TrySpendResource(player, "Rage", 1, true), "Rage use " + (i + 1) + " of " + max + " refused");
+                Check(!FifthEd.TrySpendResource(player, "Rage", 1, true) && FifthEd.ResourceLeft(player, "Rage") == 0, "a Rage past the last use went through");
+                FifthEd.LongRest(player);
+                Check(FifthEd.ResourceLeft(player, "Rage") == max, "a long rest gave back " + FifthEd.ResourceLeft(player, "Rage") + " of " + max + " Rages");
+            }
+            /// <summary>The Barbarian's class key rages and spends a Rage use; pressed again it ends the rage.</summary>
+            public void ClassKeyUsesResource()
+            {
+                FairyClassState cs = player.GetComponent<FairyClassState>();
+                Check(cs != null, "no class state on the player");
+                PlayerClass.Set(player, "Barbarian");
+                if (cs.RageActive) cs.TriggerClassKeys("Barbarian", true, false);
+                ReadyForCast();
+                int left = FifthEd.ResourceLeft(player, "Rage");
+                cs.TriggerClassKeys("Barbarian", true, false);
+                bool raging = cs.RageActive;
+                int after = FifthEd.ResourceLeft(player, "Rage");
+                if (raging) cs.TriggerClassKeys("Barbarian", true, false);
+                Check(raging && after == left - 1, "the class key " + (raging ? "raged" : "did not rage") + " and left " + after + " of " + left + " Rages");
+                Check(!cs.RageActive, "the class key did not end the rage");
+            }
+            /// <summary>Melee at a prone target has advantage, and a hit on the dummy rolls a d20.</summary>
+            public void AttackRollAndAdvantage()
+            {
+                Character target = GetDummy();
+                Check(target != null, "no target: the Boar prefab is not registered");
+                FairyStatusEffects.Apply(target, FairyStatusEffects.Prone, 5f);
+                List<string> why = new List<string>();
+                FifthEdCombat.Advantage(player, target, new HitData(), why);
+                target.GetSEMan().RemoveStatusEffect(FairyStatusEffects.Prone, true);
+                Check(why.Contains("prone"), "melee at a prone target has no advantage (" + string.Join(", ", why) + ")");
+                FifthEdCombat.LastRollText = null;
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 10f;
+                hit.m_point = target.GetCenterPoint();
+                FifthEdCombat.AttackRoll(target, hit);
+                Check(FifthEdCombat.LastRollText != null && FifthEdCombat.LastRollText.StartsWith("d20 "), "no attack roll: " + FifthEdCombat.LastRollText);
+            }
+            /// <summary>Downs the player as a killing blow would, with god mode off for that moment.</summary>
+            public FifthEdDowned GoDown()
+            {
+                FifthEdDowned dv = player.GetComponent<FifthEdDowned>();
+                Check(dv != null, "no downed state on the player");
+                player.SetGodMode(false);
+                try { Check(dv.Downed || dv.TryGoDown(), "the player did not go down" + (FifthEdCombat.DeathSaves.Value ? "" : ": DeathSaves is off")); }
+                finally { player.SetGodMode(true); }
+                return dv;
+            }
+
+            /// <summary>A success and a failure are counted; a natural 20 stands the player up.</summary>
+            public void DeathSaves()
+            {
+                FifthEdDowned dv = GoDown();
+                dv.ApplySave(12);
+                dv.ApplySave(5);
+                Check(dv.Successes == 1 && dv.Failures == 1, "a 12 and a 5 gave " + dv.Successes + " successes, " + dv.Failures + " failures");
+                dv.ApplySave(20);
+                Check(!dv.Downed, "a natural 20 did not stand the player up");
+            }
+            public void HealingRevives()
+            {
+                GoDown();
+                player.Heal(player.GetMaxHealth() * 0.5f);
+            }
+            public void HealingRevived() => Check(!FifthEdDowned.IsDowned(player), "still down after healing, health " + player.GetHealth());
+            /// <summary>Going down and a death save show on the player's ZDO for the others.</summary>
+            public void DownedIsShared()
+            {
+                FifthEdDowned dv = GoDown();
+                dv.ApplySave(12);
+                FifthEdDowned.SharedSaves(player, out int successes, out int failures);
+                Check(FifthEdDowned.SharedState(player) == 1 && successes == 1 && failures == 0,
+                    "the ZDO reads state " + FifthEdDowned.SharedState(player) + ", " + successes + " successes, " + failures + " failures");
+            }
+            /// <summary>The downed player lies in the pose; a DC 10 Medicine stabilizes, and the stable player wakes. The player is up after it either way.</summary>
+            public void DownedPoseAndStabilize()
+            {
+                FifthEdDowned dv = GoDown();
+                bool posed = player.InEmote();
+                dv.ReceiveStabilize("selftest", FifthEdDowned.StabilizeDC);
+                bool stable = dv.Stable && FifthEdDowned.SharedState(player) == 2;
+                dv.DebugWakeNow();
+                bool woke = !dv.Downed;
+                dv.GetUp(0f, "The self-test stands you up.");
+                Check(stable, "Medicine " + FifthEdDowned.StabilizeDC + " did not stabilize");
+                Check(woke, "the stable player did not wake");
+                Check(posed, "the downed player is not in the " + FifthEdCombat.DownedPose.Value + " pose (Player.InEmote is false)");
+            }
+            public void SessionZeroWindow()
+            {
+                string why = FefSessionZero.DebugExercise(player);
+                Check(why == null, "session zero: " + why + (FefUI.Ready ? "" : " (Jotunn's GUI front is not up)"));
+            }
+            /// <summary>At level 20 an ASI of +1/+1 to STR raises it by 2 and spends one pick.</summary>
+            public void AbilityScoreImprovement()
+            {
+                string asi = CD.Get(player, FifthEd.AsiKey);
+                player.m_customData.Remove(FifthEd.AsiKey);
+                PlayerLevel.SetLevel(player, 20);
+                int str = FifthEd.Score(player, Abil.STR);
+                bool took = FifthEd.TakeAsi(player, Abil.STR, Abil.STR);
+                int after = FifthEd.Score(player, Abil.STR), bonus = FifthEd.AsiBonus(player)[(int)Abil.STR], picks = FifthEd.AsiPicksUsed(player);
+                CD.Set(player, FifthEd.AsiKey, asi);
+                Check(took, "no ASI at level 20 (" + PlayerLevel.FeatPicksAvailable(player) + " picks, " + feats?.PicksSpent + " spent)");
+                Check(bonus == 2 && picks == 1 && after == Mathf.Min(str + 2, FifthEd.MaxScore(player, Abil.STR)), "STR " + str + " to " + after + ", bonus " + bonus + ", picks " + picks);
+            }
+            /// <summary>A chosen race and class lock, the lock flags alone lock, and the trader's reset unlocks.</summary>
+            public void ChoiceLocks()
+            {
+                string raceLock = CD.Get(player, ChoiceLock.RaceKey), classLock = CD.Get(player, ChoiceLock.ClassKey);
+                Race.Set(player, "Fairy");
+                PlayerClass.Set(player, "Wizard");
+                bool chosen = ChoiceLock.RaceLocked(player) && ChoiceLock.ClassLocked(player);
+                Race.Set(player, null);
+                PlayerClass.Set(player, null);
+                ChoiceLock.MarkRace(player);
+                ChoiceLock.MarkClass(player);
+                bool marked = ChoiceLock.RaceLocked(player) && ChoiceLock.ClassLocked(player);
+                ChoiceLock.Clear(player);
+                bool cleared = !ChoiceLock.RaceLocked(player) && !ChoiceLock.ClassLocked(player);
+                CD.Set(player, ChoiceLock.RaceKey, raceLock);
+                CD.Set(player, ChoiceLock.ClassKey, classLock);
+                Check(chosen, "a chosen race and class do not lock");
+                Check(marked, "the lock flags alone do not lock");
+                Check(cleared, "the reset does not unlock");
+            }
+            /// <summary>A window is drawn at the Valheim window scale times the UI scale.</summary>
+            public void WindowScale()
+            {
+                Check(FefUI.Ready, "Jotunn's GUI front is not up");
+                GameObject window = FefUI.Window("FefSelfTestScale", "scale", 300f, 200f);
+                float scale = window.transform.localScale.x;
+                UnityEngine.Object.Destroy(window);
+                Check(Mathf.Approximately(scale, FefUI.UiScale * FefAccessibility.UiScale), "a window is drawn at " + scale + ", not " + FefUI.UiScale * FefAccessibility.UiScale);
+            }
+            /// <summary>The sheet shows proficiency and the save DC; spell texts state their cost once.</summary>
+            public void SheetAndCostText()
+            {
+                PlayerClass.Set(player, "Wizard");
+                string sheet = FifthEd.SheetBlock(player);
+                Check(sheet.Contains("Proficiency bonus: " + FifthEd.Signed(FifthEd.ProficiencyBonus(player))) && sheet.Contains("save DC " + FifthEd.SpellSaveDC(player)), "the sheet reads: " + sheet);
+                string cost = FifthEd.SpellCostText("Darts of force. Costs 10 Eitr.", FairyAbility.MagicMissile);
+                Check(!cost.Contains("Costs 10 Eitr.") && cost.Contains(FifthEd.UsesEitr(player) ? "Eitr (1st level)" : "1st-level spell slot"), "Magic Missile's cost text: " + cost);
+                Check(FifthEd.SpellCostText("A mote of fire.", FairyAbility.FireBolt).EndsWith("Cantrip: no slot needed."), "a cantrip's cost text: " + FifthEd.SpellCostText("A mote of fire.", FairyAbility.FireBolt));
+            }
+            public void FamiliarHeight()
+            {
+                FairyFamiliar.DebugLastPosition = null;
+                ShowFamiliar(player, "raven");
+                Check(FairyFamiliar.Has(player), "the familiar is not called");
+            }
+            /// <summary>The raven called by the step before flies about FamiliarHeight above the player.</summary>
+            public void FamiliarHighOverhead()
+            {
+                Vector3? at = FairyFamiliar.DebugLastPosition;
+                FairyFamiliar.Set(player, false);
+                Check(at.HasValue, "the raven never flew" + (WildShapeDiagnostics.GetTemplate("crow") == null ? ": there is no crow template" : ""));
+                float above = at.Value.y - player.transform.position.y;
+                Check(above >= FairyFamiliar.FamiliarHeight - 1.5f, "the raven flies " + above.ToString("0.0") + " m above you, not about " + FairyFamiliar.FamiliarHeight);
+            }
+            /// <summary>A Fairy Barbarian's tiles: the class key's ability, Druidcraft and Faerie Fire.</summary>
+            public void AbilityTiles()
+            {
+                Race.Set(player, "Fairy");
+                PlayerClass.Set(player, "Barbarian");
+                Dictionary<string, string> names = FefAbilityCd.Names(player);
+                string shown = string.Join(", ", names.Select(kv => kv.Key + " " + kv.Value));
+                Check(names.TryGetValue(FefAbilityCd.ClassPrimary, out string c1) && c1.Length > 0, "no tile for the class key (" + shown + ")");
+                Check(names.TryGetValue(FefAbilityCd.RacePrimary, out string r1) && r1 == "Druidcraft" && names.TryGetValue(FefAbilityCd.RaceSecondary, out string r2) && r2 == "Faerie Fire", "race tiles: " + shown);
+            }
+            /// <summary>Race, class and second class are on the player's ZDO for the other players.</summary>
+            public void IdentityOnZdo()
+            {
+                Race.Set(player, "Fairy");
+                PlayerClass.Set(player, "Wizard");
+                FairyMulticlass.Set(player, "Cleric");
+                ZDO zdo = player.m_nview.GetZDO();
+                Check(zdo.GetString(PlayerClass.Key.GetStableHashCode(), "") == "Wizard", "the ZDO's class reads " + zdo.GetString(PlayerClass.Key.GetStableHashCode(), ""));
+                Check(zdo.GetInt(Race.Key.GetStableHashCode(), 0) == 1, "the ZDO does not mark a Fairy");
+                Check(CD.ReadMirror(player, FairyMulticlass.Key) == "Cleric", "the ZDO's second class reads " + CD.ReadMirror(player, FairyMulticlass.Key));
+            }
+            /// <summary>A second of flying practises the Flying skill; at 100 flying costs the configured share less stamina.</summary>
+            public void FlyingSkill()
+            {
+                Check(FefFlyingSkill.Type != 0, "the Flying skill is not registered");
+                Skills.Skill skill = player.GetSkills().GetSkill(FefFlyingSkill.Type);
+                float level = skill.m_level, practice = skill.m_accumulator;
+                FefFlyingSkill.Practice(player, 1.1f);
+                bool raised = skill.m_level > level || skill.m_accumulator > practice;
+                skill.m_level = 100f;
+                float factor = FefFlyingSkill.StaminaFactor(player);
+                skill.m_level = level;
+                skill.m_accumulator = practice;
+                Check(raised, "a second of flying did not practise the skill");
+                Check(Mathf.Approximately(factor, 1f - Mathf.Clamp01(FefFlyingSkill.MaxReduction.Value)), "stamina factor at skill 100 is " + factor);
+            }
+            public void DownviewOff() => FifthEdDowned.DebugSelfView = false;
+            public int lowDcEffect;
+
+            /// <summary>A DC 99 save fails and a DC 1 one passes; then a DC 99 and a DC 1 monster effect land on the player.</summary>
+            public void SavesByDc()
+            {
+                FefMonsterSE low = FefMonsterSE.Templates.Where(t => t.name != "SE_FefMon" + FefMonsterSE.Drained).OrderByDescending(t => FifthEd.SaveBonus(player, t.SaveAbil)).FirstOrDefault();
+                Check(low != null, "no monster effects");
+                Check(!FefSaves.PlayerSave(player, low.SaveAbil, 99, false, "selftest", out string high), "DC 99 saved: " + high);
+                Check(FifthEd.SaveBonus(player, low.SaveAbil) < 0 || FefSaves.PlayerSave(player, low.SaveAbil, 1, false, "selftest", out _), "DC 1 failed: " + FefSaves.LastLine);
+                lowDcEffect = low.name.GetStableHashCode();
+                FefBestiary.ApplyEffectLocal(player, FefMonsterSE.Hash(FefMonsterSE.Drained), 99, "selftest");
+                FefBestiary.ApplyEffectLocal(player, lowDcEffect, 1, "selftest");
+                Check(player.GetSEMan().HaveStatusEffect(FefMonsterSE.Hash(FefMonsterSE.Drained)) && player.GetSEMan().HaveStatusEffect(lowDcEffect), "the monster effects did not land (not in ObjectDB)");
+            }
+            public void FailedSaveKeepsEffect()
+            {
+                bool kept = player.GetSEMan().HaveStatusEffect(FefMonsterSE.Hash(FefMonsterSE.Drained));
+                player.GetSEMan().RemoveStatusEffect(FefMonsterSE.Hash(FefMonsterSE.Drained), true);
+                Check(kept, "the DC 99 effect is gone after its save: " + FefSaves.LastLine);
+            }
+            public void LowDcResisted()
+            {
+                bool kept = player.GetSEMan().HaveStatusEffect(lowDcEffect);
+                player.GetSEMan().RemoveStatusEffect(lowDcEffect, true);
+                Check(!kept || System.Text.RegularExpressions.Regex.IsMatch(FefSaves.LastLine, @"\) 1\D"), "the DC 1 effect stayed: " + FefSaves.LastLine);
+            }
+            /// <summary>Hits from the registered creature likeliest to carry an on-hit effect put one on the player.</summary>
+            public void OnHitEffect()
+            {
+                FefMonsterDef def = FefBestiaryData.All.Where(d => d.Has(MonAb.OnHitEffect) && ZNetScene.instance.GetPrefab(d.PrefabName) != null)
+                    .OrderByDescending(d => d.Get(MonAb.OnHitEffect).A).FirstOrDefault();
+                Check(def != null, "no registered bestiary creature has an on-hit effect");
+                int[] effects = def.All(MonAb.OnHitEffect).Select(a => FefMonsterSE.Hash(a.S)).ToArray();
+                Character monster = SpawnMonster(player, def).GetComponent<Character>();
+                for (int i = 0; i < 40 && !effects.Any(player.GetSEMan().HaveStatusEffect); i++)
+                {
+                    HitData hit = new HitData();
+                    hit.m_damage.m_blunt = 1f;
+                    hit.m_point = player.GetCenterPoint();
+                    hit.SetAttacker(monster);
+                    player.Damage(hit);
+                }
+                bool got = effects.Any(player.GetSEMan().HaveStatusEffect);
+                foreach (int effect in effects) player.GetSEMan().RemoveStatusEffect(effect, true);
+                Check(got, "40 hits from " + def.Name + " carried none of its on-hit effects");
+            }
+            /// <summary>A level 2 druid may take the giant rat, not the giant spider (level 8) nor, outside the Circle of the Beast, the air elemental.</summary>
+            public void WildShapeRules()
+            {
+                int bonus = PlayerLevel.Bonus(player);
+                PlayerClass.Set(player, "Druid");
+                Subclass.Set(player, null);
+                PlayerLevel.SetLevel(player, 2);
+                string rat = FefWildShapeForms.LockReason(player, "giantrat"), spider = FefWildShapeForms.LockReason(player, "giantspider"), air = FefWildShapeForms.LockReason(player, "airelemental");
+                PlayerLevel.SetBonus(player, bonus);
+                Check(rat == null, "a level 2 druid may not take the giant rat: " + rat);
+                Check(spider == "Level 8", "a level 2 druid's giant spider lock reads " + spider);
+                Check(air != null, "a druid outside the Circle of the Beast may take the air elemental");
+            }
+            public void RoomInBags()
+            {
+                parked.AddRange(FefTestInventory.MakeRoom(player, 8, Log));
+                Check(player.GetInventory().GetEmptySlots() >= 8, "only " + player.GetInventory().GetEmptySlots() + " slots free after making room");
+            }
+            public void GiantStrength()
+            {
+                SrdItemDef potion = FefSrdItems.ById("PotionHillGiantStrength");
+                ItemDrop.ItemData item = GiveNamed(potion.Prefab);
+                Check(player.ConsumeItem(player.GetInventory(), item, false), "couldn't drink " + potion.Name);
+                int str = FifthEd.Score(player, Abil.STR);
+                player.GetSEMan().RemoveStatusEffect(potion.SEName.GetStableHashCode(), true);
+                Check(str >= potion.SetsScore[Abil.STR], "STR is " + str + " with " + potion.Name + " drunk");
+            }
+            /// <summary>Equips the gear, reads the rune on it and gives back the enchantment it got.</summary>
+            public string Enchant(string gear, string rune)
+            {
+                ItemDrop.ItemData item = GiveNamed(gear);
+                player.EquipItem(item, false);
+                ItemDrop.ItemData runeItem = GiveNamed(FefSrdItems.ById(rune).Prefab);
+                bool used = FefSrdItems.TryUse(player, runeItem);
+                string ench = FefSrdItems.EnchOf(item)?.Id;
+                player.UnequipItem(item, false);
+                player.GetInventory().RemoveItem(item);
+                player.GetInventory().RemoveItem(runeItem);
+                Check(used, "the " + rune + " was not used");
+                return ench;
+            }
+
+            public void RuneEnchant() => Check(Enchant("SwordIron", "RuneWeapon1") == "Weapon1", "the rune did not make the sword +1");
+            public void ArmorEnchant() => Check(Enchant("ArmorIronChest", "RuneArmor1") == "Armor1", "the rune did not make the armor +1");
+            /// <summary>The stat hooks give sane values, and the class hit points are in the max health.</summary>
+            public void StatHooks()
+            {
+                player.UpdateFood(0f, true);
+                float hp = player.GetMaxHealth(), carry = player.GetMaxCarryWeight(), armor = player.GetBodyArmor(), speed = player.GetRunSpeedFactor(), stealth = player.GetStealthFactor();
+                string all = "max hp " + hp + ", carry " + carry + ", armor " + armor + ", speed " + speed + ", stealth " + stealth;
+                Check(hp > 0f && carry > 0f && armor >= 0f && speed > 0f && stealth >= 0f && !new[] { hp, carry, armor, speed, stealth }.Any(float.IsNaN), all);
+                Check(hp >= player.m_baseHP + FifthEd.BonusMaxHealth(player) - 0.5f, all + " misses the class's +" + FifthEd.BonusMaxHealth(player));
+            }
         }
 
         private sealed class RaceStage
