@@ -300,14 +300,102 @@ namespace FairyRace
             public string wsBefore;
             public Character mimic;
             public Smelter smelter;
-            internal void WildShapeUnlocks() => NoCheck();
-            internal void BeginnerMode() => NoCheck();
-            internal void MimicSpawn() => NoCheck();
-            internal void MimicDies() => NoCheck();
-            internal void Concentration() => NoCheck();
-            internal void SmelterFeed() => NoCheck();
-            internal void SmelterFeedAgain() => NoCheck();
-            internal void SmelterCleanup() => NoCheck();
+
+            /// <summary>A study unlocks its form once, and the druid's seen list is put back after.</summary>
+            internal void WildShapeUnlocks()
+            {
+                Player p = session.player;
+                FairyRace.WildShapeUnlocks.Reset(p);
+                bool lockedFirst = !FairyRace.WildShapeUnlocks.IsUnlocked(p, "wolf");
+                FairyRace.WildShapeUnlocks.Unlock(p, "wolf", false);
+                bool unlocked = FairyRace.WildShapeUnlocks.IsUnlocked(p, "wolf");
+                if (wsBefore == null) p.m_customData.Remove("fef_ws_seen"); else p.m_customData["fef_ws_seen"] = wsBefore;
+                Check(lockedFirst, "the wolf was still unlocked after a reset");
+                Check(unlocked, "studying a wolf did not unlock it");
+            }
+
+            /// <summary>Beginner mode caps the spells known at its allowance.</summary>
+            internal void BeginnerMode()
+            {
+                Player p = session.player;
+                FairyBeginnerMode.Set(p, true);
+                Check(FairyBeginnerMode.On(p), "beginner mode did not switch on");
+                int known = traits107 != null ? traits107.PickerSpellsForTest().Count : 0, allowed = FairyBeginnerMode.Allowance(p);
+                Check(FefSpellPrep.Active(p) || known <= allowed, "knows " + known + " spells, over the beginner allowance of " + allowed);
+            }
+
+            internal void MimicSpawn()
+            {
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(FairyMimic.PrefabName) : null;
+                Check(prefab != null, "no prefab " + FairyMimic.PrefabName);
+                Vector3 at = session.player.transform.position + session.AimDirection() * 4f + Vector3.up * 0.3f;
+                mimic = UnityEngine.Object.Instantiate(prefab, at, Quaternion.LookRotation(-session.AimDirection())).GetComponent<Character>();
+                Check(mimic != null, "the mimic has no character");
+            }
+
+            /// <summary>Kills the mimic through the damage path.</summary>
+            internal void MimicDies()
+            {
+                Check(mimic != null, "no mimic spawned");
+                HitData hit = new HitData();
+                hit.m_damage.m_damage = mimic.GetMaxHealth() * 10f + 1000f;
+                hit.m_point = mimic.GetCenterPoint();
+                mimic.Damage(hit);
+                Check(mimic == null || mimic.IsDead(), "the mimic is still alive");
+            }
+
+            /// <summary>A second concentration spell ends the first.</summary>
+            internal void Concentration()
+            {
+                Check(traits107 != null, "no FairyTraits");
+                traits107.DebugCast(FairyAbility.Bless);
+                Check(traits107.Concentrating == FairyAbility.Bless, "Bless gave no concentration (" + traits107.Concentrating + ")");
+                traits107.DebugCast(FairyAbility.Haste);
+                bool took = traits107.Concentrating == FairyAbility.Haste && !traits107.IsConcentrationSpellActive(FairyAbility.Bless);
+                traits107.EndConcentration(false);
+                Check(took, "Haste did not take concentration over from Bless (" + traits107.Concentrating + ")");
+            }
+
+            /// <summary>A smelter 3 m ahead, fed one ore from the inventory as the picker feeds it.</summary>
+            internal void SmelterFeed()
+            {
+                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("smelter") : null;
+                Check(prefab != null, "no prefab smelter");
+                Vector3 at = session.player.transform.position + session.AimDirection() * 3f;
+                smelter = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Smelter>();
+                Check(smelter != null, "the smelter has no Smelter");
+                FairyStationFeeder.Option ore = SmelterOre();
+                session.player.GetInventory().AddItem(ore.Prefab.gameObject, 1);
+                Check(FairyStationFeeder.FeedOne(smelter, ore), "feeding " + ore.Name + " failed");
+                Check(smelter.GetQueueSize() == 1, "the smelter holds " + smelter.GetQueueSize() + " ore, not 1");
+            }
+
+            /// <summary>The second ore comes from the Bag of Holding alone.</summary>
+            internal void SmelterFeedAgain()
+            {
+                Check(smelter != null, "no smelter");
+                FairyStationFeeder.Option ore = SmelterOre();
+                ItemDrop.ItemData one = ore.Prefab.m_itemData.Clone();
+                one.m_stack = 1;
+                one.m_dropPrefab = ore.Prefab.gameObject;
+                Check(FairyBagOfHolding.PutInOwnBag(one), "no Bag of Holding to put the ore in");
+                Check(FairyStationFeeder.FeedOne(smelter, ore), "feeding " + ore.Name + " from the bag failed");
+                Check(smelter.GetQueueSize() == 2, "the smelter holds " + smelter.GetQueueSize() + " ore, not 2");
+            }
+
+            internal void SmelterCleanup()
+            {
+                if (smelter != null) UnityEngine.Object.Destroy(smelter.gameObject);
+                smelter = null;
+            }
+
+            /// <summary>The first ore the smelter takes.</summary>
+            FairyStationFeeder.Option SmelterOre()
+            {
+                FairyStationFeeder.Option ore = FairyStationFeeder.OptionsFor(smelter).FirstOrDefault(o => !o.IsFuel);
+                Check(ore != null, "the smelter takes no ore");
+                return ore;
+            }
         }
 
         private sealed class BackgroundCase
@@ -336,7 +424,21 @@ namespace FairyRace
         {
             public V107Stage stage;
             public FairyAbility sa;
-            internal void Read() => NoCheck();
+
+            /// <summary>Reads the scroll as the player uses an item, at the dummy when there is one; a cast that went off uses it up.</summary>
+            internal void Read()
+            {
+                Player p = stage.session.player;
+                string name = FairyMagicItems.ScrollPrefab(sa);
+                ItemDrop.ItemData scroll = p.GetInventory().AddItem(name, 1, 1, 0, 0L, "", false, false);
+                Check(scroll != null, "no item " + name);
+                Character dummy = stage.session.GetDummy();
+                if (dummy != null) stage.session.PlaceDummy(dummy.GetCenterPoint());
+                p.UseItem(p.GetInventory(), scroll, true);
+                bool kept = p.GetInventory().ContainsItem(scroll);
+                if (kept) p.GetInventory().RemoveItem(scroll);
+                Check(!kept, "the scroll was kept: " + sa + " did not go off");
+            }
         }
 
         private sealed class V110Stage
@@ -345,11 +447,97 @@ namespace FairyRace
             public FairyTraits t110;
             public string abilBefore, stateBefore, raceBefore110, classBefore110, subBefore110, mcBefore110;
             public int bonusBefore110;
-            internal void CastUsesSlot() => NoCheck();
-            internal void NoSlotsBlocks() => NoCheck();
-            internal void PreparedAndKnownSpells() => NoCheck();
-            internal void CantripsKnown() => NoCheck();
-            internal void RitualCasting() => NoCheck();
+
+            /// <summary>A wizard after a long rest: casting Magic Missile pays one slot (or its Eitr) and starts its wait.</summary>
+            internal void CastUsesSlot()
+            {
+                Player p = session.player;
+                PlayerClass.Set(p, "Wizard");
+                FifthEd.LongRest(p);
+                session.ReadyForCast();
+                float before = Paid(p);
+                t110.CastAbilityDirect(FairyAbility.MagicMissile);
+                Check(Paid(p) < before, "Magic Missile was cast without paying (" + FifthEd.SlotSummary(p, true) + ")");
+                Check(t110.GetCantripCooldownRemaining(FairyAbility.MagicMissile) > 0f, "Magic Missile started no recharge");
+            }
+
+            /// <summary>With every slot spent the cast is refused: nothing paid, no recharge started.</summary>
+            internal void NoSlotsBlocks()
+            {
+                Player p = session.player;
+                FifthEd.State st = FifthEd.GetState(p);
+                int[] max = FifthEd.MaxSlots(p);
+                for (int l = 1; l < max.Length && l < st.SlotsUsed.Length; l++) st.SlotsUsed[l] = max[l];
+                st.PactUsed = 99;
+                FifthEd.Save(p, st);
+                if (FifthEd.UsesEitr(p)) p.UseEitr(p.GetEitr());
+                float before = Paid(p);
+                t110.CastAbilityDirect(FairyAbility.MagicMissile);
+                Check(t110.GetCantripCooldownRemaining(FairyAbility.MagicMissile) <= 0f && Paid(p) >= before, "Magic Missile went off with no slots left");
+                FifthEd.LongRest(p);
+            }
+
+            /// <summary>What a cast can still pay with: the slots left, or the Eitr.</summary>
+            static float Paid(Player p) => FifthEd.UsesEitr(p) ? p.GetEitr()
+                : Enumerable.Range(1, 9).Sum(l => FifthEd.SlotsLeft(p, l)) + FifthEd.PactSlotsLeft(p);
+
+            /// <summary>A wizard prepares: a picked spell is ready, one left unpicked is not.</summary>
+            internal void PreparedAndKnownSpells()
+            {
+                Player p = session.player;
+                PlayerClass.Set(p, "Wizard");
+                Check(FefSpellPrep.KindOf(p) == FefSpellPrep.Kind.Prepared, "a wizard's spells are " + FefSpellPrep.KindOf(p) + ", not prepared");
+                PlayerClass.Set(p, "Bard");
+                Check(FefSpellPrep.KindOf(p) == FefSpellPrep.Kind.Known, "a bard's spells are " + FefSpellPrep.KindOf(p) + ", not known");
+                PlayerClass.Set(p, "Wizard");
+                Check(FefSpellPrep.Active(p), "the wizard picks no spells (Eitr casting?)");
+                List<FairyAbility> open = FefSpellPrep.Pickable(p).Where(a => !FefSpellPrep.Picks(p).Contains(a)).ToList();
+                Check(open.Count >= 2, "fewer than two spells left to prepare");
+                string why = FefSpellPrep.Choose(p, open[0]);
+                Check(why == null, "preparing " + open[0] + ": " + why);
+                bool ready = FefSpellPrep.Usable(p, open[0]), other = FefSpellPrep.Usable(p, open[1]);
+                FefSpellPrep.Choose(p, open[0]);
+                Check(ready, open[0] + " is prepared but not castable");
+                Check(!other, open[1] + " is castable without being prepared");
+            }
+
+            /// <summary>A wizard learns cantrips up to the table and no further.</summary>
+            internal void CantripsKnown()
+            {
+                Player p = session.player;
+                PlayerClass.Set(p, "Wizard");
+                int limit = FefSpellPrep.CantripLimit(p);
+                Check(limit > 0, "a wizard knows no cantrips");
+                var added = new List<FairyAbility>();
+                string refused = null;
+                foreach (FairyAbility a in FefSpellPrep.CantripCandidates(p).Where(a => !FefSpellPrep.CantripSelection(p).Contains(a)))
+                {
+                    refused = FefSpellPrep.Choose(p, a);
+                    if (refused != null) break;
+                    added.Add(a);
+                }
+                int count = FefSpellPrep.CantripSelection(p).Count;
+                foreach (FairyAbility a in added) FefSpellPrep.Choose(p, a);
+                Check(count == limit, "knows " + count + " cantrips, the table says " + limit);
+                Check(refused != null, "a cantrip past the table was taken");
+            }
+
+            /// <summary>Find Familiar cast as a ritual: it begins without a slot and ends with none spent.</summary>
+            internal void RitualCasting()
+            {
+                Player p = session.player;
+                PlayerClass.Set(p, "Wizard");
+                FifthEd.LongRest(p);
+                float before = Paid(p);
+                t110.CastAbilityDirect(FairyAbility.FindFamiliar);
+                Check(FefRitual.Current == FairyAbility.FindFamiliar, "Find Familiar did not begin as a ritual");
+                FefRitual.DebugFinishNow();
+                bool done = !FefRitual.Active;
+                FefRitual.Cancel(null);
+                FairyFamiliar.Set(p, false);
+                Check(done, "the ritual did not finish");
+                Check(Paid(p) >= before, "the ritual spent a slot");
+            }
 
             /// <summary>Puts back the scores, the 5e state and the identity taken before the v110 steps.</summary>
             internal void Restore()
@@ -369,12 +557,51 @@ namespace FairyRace
         {
             public Session session;
             public FifthEdDowned dv;
-            internal void GoDown() => NoCheck();
-            internal void AlertAndPin() => NoCheck();
-            internal void StabilizeOverRpc() => NoCheck();
-            internal void Stable() => NoCheck();
-            internal void Wake() => NoCheck();
-            internal void BackUp() => NoCheck();
+
+            /// <summary>Out of god mode, a killing blow puts the player down instead.</summary>
+            internal void GoDown()
+            {
+                Check(dv != null, "no FifthEdDowned on the player");
+                session.player.SetGodMode(false);
+                Check(dv.TryGoDown() && dv.Downed, "the player did not go down (death saves off?)");
+            }
+
+            /// <summary>Seen as another player sees it: the down alert and the map pin.</summary>
+            internal void AlertAndPin()
+            {
+                Check(FifthEdDowned.SharedState(session.player) == 1, "the shared state is " + FifthEdDowned.SharedState(session.player) + ", not down");
+                Check(FifthEdDowned.DebugLastAlert.Contains("is down"), "no down alert (last: '" + FifthEdDowned.DebugLastAlert + "')");
+                Check(dv.HasPin, "no map pin for the down");
+            }
+
+            /// <summary>A Medicine 20 sent the way a teammate sends it, over the RPC.</summary>
+            internal void StabilizeOverRpc()
+            {
+                Check(dv.Downed, "not down any more");
+                dv.RequestStabilizeBy("selftest", 20);
+            }
+
+            internal void Stable()
+            {
+                Check(dv.Stable, "not stable after the stabilize");
+                Check(FifthEdDowned.SharedState(session.player) == 2, "the shared state is " + FifthEdDowned.SharedState(session.player) + ", not stable");
+            }
+
+            internal void Wake()
+            {
+                if (dv.Downed) dv.DebugWakeNow();
+                Check(!dv.Downed, "still down after waking");
+            }
+
+            /// <summary>Up with health, seen as up, the pin gone; god mode back on.</summary>
+            internal void BackUp()
+            {
+                Player p = session.player;
+                p.SetGodMode(true);
+                Check(!FifthEdDowned.IsDowned(p) && p.GetHealth() > 0f, "not back up (health " + p.GetHealth() + ")");
+                Check(FifthEdDowned.SharedState(p) == 0, "the shared state is " + FifthEdDowned.SharedState(p) + ", not up");
+                Check(!dv.HasPin, "the down pin is still on the map");
+            }
         }
 
         private sealed class LooksStage
@@ -413,14 +640,82 @@ namespace FairyRace
             public Character t1, g, jelly;
             public float hp1;
             public int before;
-            internal void TrollHeals() => NoCheck();
-            internal void FireStopsRegen() => NoCheck();
-            internal void RegenStaysStopped() => NoCheck();
-            internal void RegenCleanup() => NoCheck();
-            internal void GolemAbsorbsFire() => NoCheck();
-            internal void AbsorbCheck() => NoCheck();
-            internal void JellySplits() => NoCheck();
-            internal void SplitCleanup() => NoCheck();
+
+            /// <summary>A troll wounded by half; it should heal before the next step.</summary>
+            internal void TrollHeals()
+            {
+                t1 = SpawnMonster(session.player, FefBestiary.ById("Troll")).GetComponent<Character>();
+                Check(t1 != null, "the troll has no character");
+                Hit(t1, t1.GetMaxHealth() * 0.5f, 0f, 0f);
+                hp1 = t1.GetHealth();
+            }
+
+            internal void FireStopsRegen()
+            {
+                Check(t1 != null && !t1.IsDead(), "no living troll");
+                Check(t1.GetHealth() > hp1, "the troll did not regenerate (" + t1.GetHealth().ToString("0") + " of " + t1.GetMaxHealth().ToString("0") + ")");
+                Hit(t1, 0f, 5f, 0f);
+                hp1 = t1.GetHealth();
+            }
+
+            internal void RegenStaysStopped()
+            {
+                Check(t1 != null && !t1.IsDead(), "no living troll");
+                hp1 = t1.GetHealth();
+            }
+
+            internal void RegenCleanup()
+            {
+                float now = t1 != null ? t1.GetHealth() : 0f;
+                if (t1 != null) UnityEngine.Object.Destroy(t1.gameObject);
+                Check(now <= hp1 + 0.01f, "the troll healed through the fire (" + hp1.ToString("0") + " to " + now.ToString("0") + ")");
+            }
+
+            /// <summary>An iron golem wounded, then hit by fire, which it drinks.</summary>
+            internal void GolemAbsorbsFire()
+            {
+                g = SpawnMonster(session.player, FefBestiary.ById("IronGolem")).GetComponent<Character>();
+                Check(g != null, "the golem has no character");
+                Hit(g, g.GetMaxHealth() * 0.5f, 0f, 0f);
+                hp1 = g.GetHealth();
+                Hit(g, 0f, 20f, 0f);
+            }
+
+            internal void AbsorbCheck()
+            {
+                float now = g != null ? g.GetHealth() : 0f;
+                if (g != null) UnityEngine.Object.Destroy(g.gameObject);
+                Check(now > hp1, "the fire did not heal the golem (" + hp1.ToString("0") + " to " + now.ToString("0") + ")");
+            }
+
+            /// <summary>An ochre jelly slashed; before counts the jellies ahead of the hit.</summary>
+            internal void JellySplits()
+            {
+                jelly = SpawnMonster(session.player, FefBestiary.ById("OchreJelly")).GetComponent<Character>();
+                Check(jelly != null, "the jelly has no character");
+                before = Jellies().Count;
+                Hit(jelly, 0f, 0f, 10f);
+            }
+
+            internal void SplitCleanup()
+            {
+                List<Character> now = Jellies();
+                foreach (Character c in now) UnityEngine.Object.Destroy(c.gameObject);
+                Check(now.Count > before, "the jelly did not split (" + before + " before, " + now.Count + " after)");
+            }
+
+            List<Character> Jellies() => Character.GetAllCharacters().Where(c => c != null && !c.IsDead() && Utils.GetPrefabName(c.gameObject) == "FEF_OchreJelly").ToList();
+
+            /// <summary>A hit through the damage path, as a weapon or a spell lands it.</summary>
+            static void Hit(Character c, float blunt, float fire, float slash)
+            {
+                HitData hit = new HitData();
+                hit.m_damage.m_blunt = blunt;
+                hit.m_damage.m_fire = fire;
+                hit.m_damage.m_slash = slash;
+                hit.m_point = c.GetCenterPoint();
+                c.Damage(hit);
+            }
         }
 
         /// <summary>The bestiary creature of the def, spawned 5 m ahead of the player.</summary>
@@ -477,11 +772,37 @@ namespace FairyRace
                 ai = mon.GetComponent<MonsterAI>();
             }
 
-            internal void FacingYou() => NoCheck();
-            internal void Side() => NoCheck();
-            internal void Moving() => NoCheck();
-            internal void MovingCapture() => NoCheck();
-            internal void MovingCaptureAgain() => NoCheck();
+            internal void FacingYou()
+            {
+                Check(mon != null, "nothing spawned");
+                Vector3 toward = stage.session.player.transform.position - mon.transform.position;
+                toward.y = 0f;
+                if (toward.sqrMagnitude > 0.01f) mon.transform.rotation = Quaternion.LookRotation(toward.normalized);
+                Shot("_front.png");
+            }
+
+            internal void Side()
+            {
+                Check(mon != null, "nothing spawned");
+                mon.transform.Rotate(0f, 90f, 0f);
+                Shot("_side.png");
+            }
+
+            /// <summary>Walks it across the view, so the next shots catch its walk.</summary>
+            internal void Moving()
+            {
+                Check(ai != null, "no MonsterAI to walk it");
+                ai.MoveTowards(mon.transform.forward, false);
+            }
+
+            internal void MovingCapture() => Shot("_walk.png");
+            internal void MovingCaptureAgain() => Shot("_walk.png");
+
+            void Shot(string suffix)
+            {
+                Check(mon != null, "nothing spawned");
+                ScreenCapture.CaptureScreenshot(Path.Combine(stage.dir, id + suffix));
+            }
 
             internal void Cleanup()
             {
@@ -497,16 +818,92 @@ namespace FairyRace
             public WildShapeVisual ws;
             public string clsBefore, subBefore;
             public Character garg, pet;
-            internal void PlanarBinding() => NoCheck();
-            internal void PlanarBindingResult() => NoCheck();
+
+            /// <summary>A gargoyle ahead, bound with a save forced to fail; garg is it.</summary>
+            internal void PlanarBinding()
+            {
+                Check(tr != null, "no FairyTraits");
+                garg = SpawnMonster(session.player, FefBestiary.ById("Gargoyle")).GetComponent<Character>();
+                Check(garg != null, "the gargoyle has no character");
+                session.PlaceDummy(garg.GetCenterPoint());
+                FefSummons.TestForceRoll = 1;
+                try { tr.DebugCast(FairyAbility.PlanarBinding); }
+                finally { FefSummons.TestForceRoll = 0; }
+            }
+
+            internal void PlanarBindingResult()
+            {
+                bool bound = garg != null && FefSummons.KindOf(garg) == "bound" && FefSummons.OwnerOf(garg) == session.player.GetPlayerID();
+                bool friendly = garg != null && garg.m_faction == Character.Faction.Players;
+                if (garg != null) FefSummons.Remove(garg, false);
+                Check(bound, "the gargoyle is not bound to you");
+                Check(friendly, "the bound gargoyle is not on your side");
+            }
             internal void WildShapeAttack() => ws.TriggerAttack(false);
             internal void WildShapeHeavy() => ws.TriggerAttack(true);
             internal void WildShapeRevert() => ws.Exit();
-            internal void BeastWardenBond() => NoCheck();
-            internal void BeastWardenHitsHarder() => NoCheck();
-            internal void BeastWardenCommands() => NoCheck();
-            internal void BeastWardenDeath() => NoCheck();
-            internal void BeastWardenRebondWait() => NoCheck();
+
+            /// <summary>A ranger Beast Warden presses the key and takes the first beast offered; pet is it.</summary>
+            internal void BeastWardenBond()
+            {
+                Player p = session.player;
+                PlayerClass.Set(p, "Ranger");
+                Subclass.Set(p, FefBeastWarden.SubclassId);
+                Check(FefBeastWarden.Is(p), "the Beast Warden subclass is not active");
+                FefBeastWarden.ClearRebond(p);
+                Check(FefBeastWarden.Options(p).Count > 0, "no beast to bond with");
+                FefPicker.TestAutoPick = 0;
+                FefBeastWarden.OnKey(p);
+                FefPicker.TestAutoPick = -1;
+                pet = FefBeastWarden.Companion(p);
+                Check(pet != null, "no companion after the bond");
+            }
+
+            /// <summary>The companion's hit grows by the warden's power.</summary>
+            internal void BeastWardenHitsHarder()
+            {
+                Check(pet != null, "no companion");
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 10f;
+                hit.m_point = session.player.GetCenterPoint();
+                hit.SetAttacker(pet);
+                session.player.Damage(hit);
+                Check(hit.m_damage.m_slash > 10.01f, "the companion's hit stayed at " + hit.m_damage.m_slash.ToString("0.0") + " (power " + FefBeastWarden.Power(session.player).ToString("0.00") + ")");
+            }
+
+            /// <summary>The key again opens the companion's commands; the first tells it to stay.</summary>
+            internal void BeastWardenCommands()
+            {
+                Check(pet != null, "no companion");
+                FefPicker.TestAutoPick = 0;
+                FefBeastWarden.OnKey(session.player);
+                FefPicker.TestAutoPick = -1;
+                bool stays = pet.m_nview.GetZDO().GetBool(FefSummons.StayKey, false);
+                FefSummons.SetStay(pet, false);
+                Check(stays, "the companion did not stay on command");
+            }
+
+            /// <summary>The companion killed: the warden mourns before bonding again.</summary>
+            internal void BeastWardenDeath()
+            {
+                Check(pet != null, "no companion");
+                HitData hit = new HitData();
+                hit.m_damage.m_damage = pet.GetMaxHealth() * 10f + 1000f;
+                hit.m_point = pet.GetCenterPoint();
+                pet.Damage(hit);
+                Check(pet == null || pet.IsDead(), "the companion survived");
+                Check(FefBeastWarden.CompanionId(session.player) == ZDOID.None, "the fallen companion is still bonded");
+            }
+
+            internal void BeastWardenRebondWait()
+            {
+                Player p = session.player;
+                FefBeastWarden.OnKey(p);
+                bool offered = FefPicker.IsOpen;
+                FefPicker.CloseIfOpen();
+                FefBeastWarden.ClearRebond(p);
+                Check(!offered, "a new beast was offered while still mourning");
+            }
 
             internal void Restore()
             {
@@ -519,11 +916,55 @@ namespace FairyRace
         {
             public V112Stage stage;
             public (FairyAbility, string, int) c0;
-            internal void Cast() => NoCheck();
-            internal void Check() => NoCheck();
-            internal void TurnsHostile() => NoCheck();
-            internal void StaysHostile() => NoCheck();
-            internal void Dismiss() => NoCheck();
+
+            /// <summary>Casts the conjure with its picker taking the named creature.</summary>
+            internal void Cast()
+            {
+                FairySelfTest.Check(stage.tr != null, "no FairyTraits");
+                stage.session.ReadyForCast();
+                FefPicker.TestAutoPick = Options().FindIndex(o => o.Name == c0.Item2);
+                FairySelfTest.Check(FefPicker.TestAutoPick >= 0, "no " + c0.Item2 + " on the " + c0.Item1 + " list");
+                stage.tr.DebugCast(c0.Item1);
+                FefPicker.TestAutoPick = -1;
+            }
+
+            /// <summary>The right creature came, as many as its CR allows.</summary>
+            internal void Check()
+            {
+                string prefab = Options().First(o => o.Name == c0.Item2).Prefab;
+                List<Character> came = Mine();
+                FairySelfTest.Check(came.Count == c0.Item3, came.Count + " came, not " + c0.Item3);
+                FairySelfTest.Check(came.All(c => Utils.GetPrefabName(c.gameObject) == prefab), "not all of them are " + prefab);
+                FairySelfTest.Check(stage.tr.Concentrating == c0.Item1, "no concentration on " + c0.Item1);
+            }
+
+            /// <summary>Concentration dropped: the elemental breaks free.</summary>
+            internal void TurnsHostile()
+            {
+                stage.tr.EndConcentration(false);
+                FairySelfTest.Check(Mine().Any(c => FefSummons.IsHostile(c)), "the elemental did not turn hostile");
+            }
+
+            internal void StaysHostile()
+            {
+                List<Character> freed = Mine().Where(FefSummons.IsHostile).ToList();
+                bool hostile = freed.Count > 0 && freed.All(c => c.m_faction != Character.Faction.Players);
+                foreach (Character c in freed) FefSummons.Remove(c, false);
+                FairySelfTest.Check(hostile, "the freed elemental is back on your side");
+            }
+
+            internal void Dismiss()
+            {
+                stage.tr.EndConcentration(false);
+                FairySelfTest.Check(Mine().Count == 0, Mine().Count + " still here after concentration ended");
+            }
+
+            /// <summary>The list the spell's picker shows.</summary>
+            List<FefSummons.SummonOption> Options() => c0.Item1 == FairyAbility.ConjureAnimals ? FefSummons.Beasts(2f)
+                : c0.Item1 == FairyAbility.ConjureMinorElementals ? FefSummons.Elementals(0f, 2f)
+                : FefSummons.Elementals(0f, 6f).Where(o => o.CrV > 2f).ToList();
+
+            List<Character> Mine() => FefSummons.Mine(stage.session.player, "conjured").Where(c => FefSummons.SpellOf(c) == c0.Item1).ToList();
         }
 
         private sealed class WildShapeCase
