@@ -448,7 +448,7 @@ namespace FairyRace
             public string abilBefore, stateBefore, raceBefore110, classBefore110, subBefore110, mcBefore110;
             public int bonusBefore110;
 
-            /// <summary>A wizard after a long rest: casting Magic Missile pays one slot (or its Eitr) and starts its wait.</summary>
+            /// <summary>A wizard after a long rest: casting Shield pays one slot (or its Eitr) and starts its wait.</summary>
             internal void CastUsesSlot()
             {
                 Player p = session.player;
@@ -456,9 +456,9 @@ namespace FairyRace
                 FifthEd.LongRest(p);
                 session.ReadyForCast();
                 float before = Paid(p);
-                t110.CastAbilityDirect(FairyAbility.MagicMissile);
-                Check(Paid(p) < before, "Magic Missile was cast without paying (" + FifthEd.SlotSummary(p, true) + ")");
-                Check(t110.GetCantripCooldownRemaining(FairyAbility.MagicMissile) > 0f, "Magic Missile started no recharge");
+                t110.CastAbilityDirect(FairyAbility.Shield);
+                Check(Paid(p) < before, "Shield was cast without paying (" + FifthEd.SlotSummary(p, true) + ")");
+                Check(t110.GetCantripCooldownRemaining(FairyAbility.Shield) > 0f, "Shield started no recharge");
             }
 
             /// <summary>With every slot spent the cast is refused: nothing paid, no recharge started.</summary>
@@ -472,8 +472,8 @@ namespace FairyRace
                 FifthEd.Save(p, st);
                 if (FifthEd.UsesEitr(p)) p.UseEitr(p.GetEitr());
                 float before = Paid(p);
-                t110.CastAbilityDirect(FairyAbility.MagicMissile);
-                Check(t110.GetCantripCooldownRemaining(FairyAbility.MagicMissile) <= 0f && Paid(p) >= before, "Magic Missile went off with no slots left");
+                t110.CastAbilityDirect(FairyAbility.Shield);
+                Check(t110.GetCantripCooldownRemaining(FairyAbility.Shield) <= 0f && Paid(p) >= before, "Shield went off with no slots left");
                 FifthEd.LongRest(p);
             }
 
@@ -481,16 +481,15 @@ namespace FairyRace
             static float Paid(Player p) => FifthEd.UsesEitr(p) ? p.GetEitr()
                 : Enumerable.Range(1, 9).Sum(l => FifthEd.SlotsLeft(p, l)) + FifthEd.PactSlotsLeft(p);
 
-            /// <summary>A wizard prepares: a picked spell is ready, one left unpicked is not.</summary>
+            /// <summary>A cleric prepares and a bard knows; a prepared spell is ready, one left unprepared is not.</summary>
             internal void PreparedAndKnownSpells()
             {
                 Player p = session.player;
-                PlayerClass.Set(p, "Wizard");
-                Check(FefSpellPrep.KindOf(p) == FefSpellPrep.Kind.Prepared, "a wizard's spells are " + FefSpellPrep.KindOf(p) + ", not prepared");
                 PlayerClass.Set(p, "Bard");
                 Check(FefSpellPrep.KindOf(p) == FefSpellPrep.Kind.Known, "a bard's spells are " + FefSpellPrep.KindOf(p) + ", not known");
-                PlayerClass.Set(p, "Wizard");
-                Check(FefSpellPrep.Active(p), "the wizard picks no spells (Eitr casting?)");
+                PlayerClass.Set(p, "Cleric");
+                Check(FefSpellPrep.KindOf(p) == FefSpellPrep.Kind.Prepared, "a cleric's spells are " + FefSpellPrep.KindOf(p) + ", not prepared");
+                Check(FefSpellPrep.Active(p), "the cleric picks no spells (Eitr casting?)");
                 List<FairyAbility> open = FefSpellPrep.Pickable(p).Where(a => !FefSpellPrep.Picks(p).Contains(a)).ToList();
                 Check(open.Count >= 2, "fewer than two spells left to prepare");
                 string why = FefSpellPrep.Choose(p, open[0]);
@@ -529,7 +528,9 @@ namespace FairyRace
                 PlayerClass.Set(p, "Wizard");
                 FifthEd.LongRest(p);
                 float before = Paid(p);
+                FefPicker.TestAutoPick = 0;
                 t110.CastAbilityDirect(FairyAbility.FindFamiliar);
+                FefPicker.TestAutoPick = -1;
                 Check(FefRitual.Current == FairyAbility.FindFamiliar, "Find Familiar did not begin as a ritual");
                 FefRitual.DebugFinishNow();
                 bool done = !FefRitual.Active;
@@ -666,8 +667,9 @@ namespace FairyRace
 
             internal void RegenCleanup()
             {
-                float now = t1 != null ? t1.GetHealth() : 0f;
-                if (t1 != null) UnityEngine.Object.Destroy(t1.gameObject);
+                Check(t1 != null, "no troll");
+                float now = t1.GetHealth();
+                UnityEngine.Object.Destroy(t1.gameObject);
                 Check(now <= hp1 + 0.01f, "the troll healed through the fire (" + hp1.ToString("0") + " to " + now.ToString("0") + ")");
             }
 
@@ -683,8 +685,9 @@ namespace FairyRace
 
             internal void AbsorbCheck()
             {
-                float now = g != null ? g.GetHealth() : 0f;
-                if (g != null) UnityEngine.Object.Destroy(g.gameObject);
+                Check(g != null, "no golem");
+                float now = g.GetHealth();
+                UnityEngine.Object.Destroy(g.gameObject);
                 Check(now > hp1, "the fire did not heal the golem (" + hp1.ToString("0") + " to " + now.ToString("0") + ")");
             }
 
@@ -699,6 +702,7 @@ namespace FairyRace
 
             internal void SplitCleanup()
             {
+                Check(jelly != null, "no jelly");
                 List<Character> now = Jellies();
                 foreach (Character c in now) UnityEngine.Object.Destroy(c.gameObject);
                 Check(now.Count > before, "the jelly did not split (" + before + " before, " + now.Count + " after)");
@@ -833,9 +837,10 @@ namespace FairyRace
 
             internal void PlanarBindingResult()
             {
-                bool bound = garg != null && FefSummons.KindOf(garg) == "bound" && FefSummons.OwnerOf(garg) == session.player.GetPlayerID();
-                bool friendly = garg != null && garg.m_faction == Character.Faction.Players;
-                if (garg != null) FefSummons.Remove(garg, false);
+                Check(garg != null, "no gargoyle");
+                bool bound = FefSummons.KindOf(garg) == "bound" && FefSummons.OwnerOf(garg) == session.player.GetPlayerID();
+                bool friendly = garg.m_faction == Character.Faction.Players;
+                FefSummons.Remove(garg, false);
                 Check(bound, "the gargoyle is not bound to you");
                 Check(friendly, "the bound gargoyle is not on your side");
             }
@@ -851,12 +856,13 @@ namespace FairyRace
                 Subclass.Set(p, FefBeastWarden.SubclassId);
                 Check(FefBeastWarden.Is(p), "the Beast Warden subclass is not active");
                 FefBeastWarden.ClearRebond(p);
-                Check(FefBeastWarden.Options(p).Count > 0, "no beast to bond with");
+                FefSummons.SummonOption beast = FefBeastWarden.Options(p).FirstOrDefault();
+                Check(beast != null, "no beast to bond with");
                 FefPicker.TestAutoPick = 0;
                 FefBeastWarden.OnKey(p);
                 FefPicker.TestAutoPick = -1;
                 pet = FefBeastWarden.Companion(p);
-                Check(pet != null, "no companion after the bond");
+                Check(pet != null, "no companion after the bond" + (ZNetScene.instance.GetPrefab(beast.Prefab) == null ? ": no prefab " + beast.Prefab : ""));
             }
 
             /// <summary>The companion's hit grows by the warden's power.</summary>
@@ -898,6 +904,7 @@ namespace FairyRace
             internal void BeastWardenRebondWait()
             {
                 Player p = session.player;
+                Check(p.m_customData.ContainsKey("fef_bw_rebond"), "no mourning wait was set");
                 FefBeastWarden.OnKey(p);
                 bool offered = FefPicker.IsOpen;
                 FefPicker.CloseIfOpen();
@@ -932,6 +939,7 @@ namespace FairyRace
             internal void Check()
             {
                 string prefab = Options().First(o => o.Name == c0.Item2).Prefab;
+                FairySelfTest.Check(ZNetScene.instance.GetPrefab(prefab) != null, "no prefab " + prefab);
                 List<Character> came = Mine();
                 FairySelfTest.Check(came.Count == c0.Item3, came.Count + " came, not " + c0.Item3);
                 FairySelfTest.Check(came.All(c => Utils.GetPrefabName(c.gameObject) == prefab), "not all of them are " + prefab);
@@ -941,6 +949,7 @@ namespace FairyRace
             /// <summary>Concentration dropped: the elemental breaks free.</summary>
             internal void TurnsHostile()
             {
+                FairySelfTest.Check(Mine().Count > 0, "no elemental came");
                 stage.tr.EndConcentration(false);
                 FairySelfTest.Check(Mine().Any(c => FefSummons.IsHostile(c)), "the elemental did not turn hostile");
             }
@@ -948,7 +957,8 @@ namespace FairyRace
             internal void StaysHostile()
             {
                 List<Character> freed = Mine().Where(FefSummons.IsHostile).ToList();
-                bool hostile = freed.Count > 0 && freed.All(c => c.m_faction != Character.Faction.Players);
+                FairySelfTest.Check(freed.Count > 0, "no freed elemental");
+                bool hostile = freed.All(c => c.m_faction != Character.Faction.Players);
                 foreach (Character c in freed) FefSummons.Remove(c, false);
                 FairySelfTest.Check(hostile, "the freed elemental is back on your side");
             }
