@@ -39,10 +39,10 @@ namespace FairyRace.Tests
             m_game.Type("fef realm worldmap");
             Assert.True(FefWorldMap.Visible);
             FefWorldMap.Close();
-            FefRealmPlus.WorldMapKey.Value = new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.F9);
-            UnityEngine.Input.SetKey(UnityEngine.KeyCode.F9, true);
+            FefRealmPlus.WorldMapKey.Value = new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.F11);
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.F11, true);
             Start.Host.RunFrames(2);
-            UnityEngine.Input.SetKey(UnityEngine.KeyCode.F9, false);
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.F11, false);
             Assert.True(FefWorldMap.Visible);
             FefWorldMap.Close();
             FefRealmPlus.WorldMapKey.Value = new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.None);
