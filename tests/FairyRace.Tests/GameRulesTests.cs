@@ -37,7 +37,7 @@ namespace FairyRace.Tests
             m_game.Type("feat Tough");
             try
             {
-                Start.Host.RunFrames(70);
+                m_game.Type("!wait 1");
                 Assert.Matches(@"health \d+/" + (before + 30) + ",", m_game.Type("fef info me"));
             }
             finally
@@ -56,18 +56,16 @@ namespace FairyRace.Tests
             {
                 float ground = ZoneSystem.instance.GetGroundHeight(player.transform.position);
                 Assert.True(player.IsOnGround());
-                Press(KeyCode.F);
-                UnityEngine.Input.SetKey(KeyCode.Space, true);
-                Start.Host.RunFrames(60);
-                UnityEngine.Input.SetKey(KeyCode.Space, false);
+                m_game.Type("!key F");
+                m_game.Type("!key Space 1");
                 Assert.False(player.IsOnGround());
                 float high = player.transform.position.y;
                 Assert.True(high > ground + 2f, "height " + high + " over ground " + ground);
 
-                Press(KeyCode.F);
-                Start.Host.RunFrames(60);
+                m_game.Type("!key F");
+                m_game.Type("!wait 1");
                 Assert.InRange(player.transform.position.y, ground, high - 1f);
-                Start.Host.RunFrames(600);
+                m_game.Type("!wait 10");
                 Assert.True(player.IsOnGround());
                 Assert.Equal(ground, player.transform.position.y, 2);
             }
@@ -147,14 +145,6 @@ namespace FairyRace.Tests
             {
                 player.SetMouseLook(new Vector2(0f, 60f));
             }
-        }
-
-        private static void Press(KeyCode key)
-        {
-            UnityEngine.Input.SetKey(key, true);
-            Start.Host.RunFrames(1);
-            UnityEngine.Input.SetKey(key, false);
-            Start.Host.RunFrames(1);
         }
 
         private static string RunStart(string root, params string[] lines)
