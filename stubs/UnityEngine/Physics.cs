@@ -20,6 +20,31 @@ namespace UnityEngine
         /// <summary>The height of the ground (the game's terrain) under a point, where falling bodies stop; none while null.</summary>
         public static Func<Vector3, float> groundHeight;
 
+        /// <summary>The boxes of the live solid colliders that no body carries, off the terrain (groundHeight stands for it).</summary>
+        internal static List<Bounds> Floors()
+        {
+            List<Bounds> floors = new List<Bounds>();
+            int terrain = LayerMask.NameToLayer("terrain");
+            foreach (Collider c in Live(AllLayers, QueryTriggerInteraction.Ignore))
+            {
+                if (!c.isTrigger && c.gameObject.layer != terrain && c.attachedRigidbody == null) floors.Add(c.bounds);
+            }
+            return floors;
+        }
+
+        /// <summary>Where a body moving from one point to another stops on the floors: the top it falls onto, or where it
+        /// already is when it stands within a box (no collision beyond that); minus infinity where none holds it.</summary>
+        internal static float FloorUnder(List<Bounds> floors, Vector3 from, Vector3 to)
+        {
+            float top = float.NegativeInfinity;
+            foreach (Bounds b in floors)
+            {
+                if (to.x < b.min.x || to.x > b.max.x || to.z < b.min.z || to.z > b.max.z || to.y > b.max.y || from.y < b.min.y) continue;
+                top = Mathf.Max(top, Mathf.Min(from.y, b.max.y));
+            }
+            return top;
+        }
+
         /// <summary>Bounds follow the transforms live, so there is nothing to sync.</summary>
         public static void SyncTransforms()
         {

@@ -815,7 +815,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    /// <summary>On the ground when the feet are at the ground's height there, unless flying, swimming, attached or
+    /// <summary>On the ground when the feet are at the ground's height there or the body rests on a floor, unless flying, swimming, attached or
     /// in the air after a jump; a body on the ground slows to a stop.</summary>
     public void UpdateGroundContact(float dt)
     {
@@ -824,7 +824,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             m_airTimer -= dt;
         }
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(transform.position) : transform.position.y;
-        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f && transform.position.y <= ground + 0.1f;
+        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f && (transform.position.y <= ground + 0.1f || (m_body != null && m_body.useGravity && m_body.velocity.y == 0f));
         if (grounded)
         {
             m_lastGroundTouch = 0f;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Its pose is its transform's. Each fixed step moves it by its velocity and gravity and stops it on the ground (Physics.groundHeight).</summary>
+    /// <summary>Its pose is its transform's. Each fixed step moves it by its velocity and gravity and stops it on the ground (Physics.groundHeight) or on a floor (Physics.FloorUnder).</summary>
     public class Rigidbody : Component
     {
         private static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
@@ -19,12 +19,14 @@ namespace UnityEngine
         internal static void Simulate(float dt)
         {
             s_bodies.RemoveAll(b => b == null);
+            List<Bounds> floors = Physics.Floors();
             foreach (Rigidbody b in s_bodies.ToArray())
             {
                 if (b == null || b.isKinematic || !b.gameObject.activeInHierarchy) continue;
                 if (b.useGravity) b.linearVelocity += Physics.gravity * dt;
                 Vector3 pos = b.position + b.linearVelocity * dt;
                 float ground = Physics.groundHeight != null ? Physics.groundHeight(pos) : float.NegativeInfinity;
+                ground = Mathf.Max(ground, Physics.FloorUnder(floors, b.position, pos));
                 if (pos.y < ground)
                 {
                     pos.y = ground;
