@@ -457,10 +457,11 @@ namespace FairyRace
             public void HitPointsAndRests()
             {
                 PlayerClass.Set(player, "Fighter");
+                FairyMulticlass.Set(player, null);
                 player.m_customData.Remove(FifthEd.StateKey);
                 int level = PlayerLevel.Level(player), con = FifthEd.Mod(player, Abil.CON);
                 int hp = Mathf.Max(1, 10 + con) + (level - 1) * Mathf.Max(1, 6 + con);
-                Check(FefPhbMulticlass.On || FifthEd.FifthEditionHp(player) == hp, "a level " + level + " Fighter has " + FifthEd.FifthEditionHp(player) + " hit points, not " + hp);
+                Check(FifthEd.FifthEditionHp(player) == hp, "a level " + level + " Fighter has " + FifthEd.FifthEditionHp(player) + " hit points, not " + hp);
                 player.UpdateFood(0f, true);
                 player.SetHealth(1f);
                 FifthEd.ShortRest(player);
