@@ -79,7 +79,7 @@ namespace FairyRace
         {
             Dictionary<string, string> english = FairyTranslations.CollectEnglish();
             Check(english.Count > 0, "no fairy_/fef_ strings in the game's localization");
-            KeyValuePair<string, string> one = english.First();
+            KeyValuePair<string, string> one = english.FirstOrDefault(kv => !kv.Value.Contains("$"));
             Check(Localization.instance.Localize("$" + one.Key) == one.Value, "$" + one.Key + " localizes to " + Localization.instance.Localize("$" + one.Key));
             string report = FairyCompat.Report();
             Check(report.Contains("[" + FairyRacePlugin.GUID + "]") && report.Contains("Required."), "the compat report misses this plug-in or Jotunn: " + report);
@@ -761,9 +761,10 @@ namespace FairyRace
             /// <summary>Equips the gear, reads the rune on it and gives back the enchantment it got.</summary>
             public string Enchant(string gear, string rune)
             {
-                ItemDrop.ItemData item = GiveNamed(gear);
+                string runePrefab = FefSrdItems.ById(rune).Prefab;
+                Check(ObjectDB.instance.GetItemPrefab(runePrefab) != null, runePrefab + " is not a registered item");
+                ItemDrop.ItemData item = GiveNamed(gear), runeItem = GiveNamed(runePrefab);
                 player.EquipItem(item, false);
-                ItemDrop.ItemData runeItem = GiveNamed(FefSrdItems.ById(rune).Prefab);
                 bool used = FefSrdItems.TryUse(player, runeItem);
                 string ench = FefSrdItems.EnchOf(item)?.Id;
                 player.UnequipItem(item, false);
