@@ -12,12 +12,6 @@ namespace FairyRace
     // them). A step is a method the runner hands to Step; a false check throws and fails it.
     public static partial class FairySelfTest
     {
-        /// <summary>
-        /// For the steps whose check is not in this source: the step fails and says so, so a run
-        /// shows which checks it could not make.
-        /// </summary>
-        private static void NoCheck() => throw new Exception("no check: this step's code is not in the source");
-
         private static bool IsDrinkable(SrdItemDef d) => d.Kind == SrdKind.Potion || d.Kind == SrdKind.Food;
         private static bool IsWearable(SrdItemDef d) => d.Kind == SrdKind.Worn;
         private static bool IsThrowable(SrdItemDef d) => d.Kind == SrdKind.Throwable;
