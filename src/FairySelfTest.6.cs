@@ -12,12 +12,6 @@ namespace FairyRace
     // them). A step is a method the runner hands to Step; a false check throws and fails it.
     public static partial class FairySelfTest
     {
-        /// <summary>
-        /// For the steps whose check is not in this source: the step fails and says so, so a run
-        /// shows which checks it could not make.
-        /// </summary>
-        private static void NoCheck() => throw new Exception("no check: this step's code is not in the source");
-
         private static bool IsDrinkable(SrdItemDef d) => d.Kind == SrdKind.Potion || d.Kind == SrdKind.Food;
         private static bool IsWearable(SrdItemDef d) => d.Kind == SrdKind.Worn;
         private static bool IsThrowable(SrdItemDef d) => d.Kind == SrdKind.Throwable;
@@ -79,7 +73,7 @@ namespace FairyRace
         {
             Dictionary<string, string> english = FairyTranslations.CollectEnglish();
             Check(english.Count > 0, "no fairy_/fef_ strings in the game's localization");
-            KeyValuePair<string, string> one = english.First();
+            KeyValuePair<string, string> one = english.FirstOrDefault(kv => !kv.Value.Contains("$"));
             Check(Localization.instance.Localize("$" + one.Key) == one.Value, "$" + one.Key + " localizes to " + Localization.instance.Localize("$" + one.Key));
             string report = FairyCompat.Report();
             Check(report.Contains("[" + FairyRacePlugin.GUID + "]") && report.Contains("Required."), "the compat report misses this plug-in or Jotunn: " + report);
@@ -457,10 +451,11 @@ namespace FairyRace
             public void HitPointsAndRests()
             {
                 PlayerClass.Set(player, "Fighter");
+                FairyMulticlass.Set(player, null);
                 player.m_customData.Remove(FifthEd.StateKey);
                 int level = PlayerLevel.Level(player), con = FifthEd.Mod(player, Abil.CON);
                 int hp = Mathf.Max(1, 10 + con) + (level - 1) * Mathf.Max(1, 6 + con);
-                Check(FefPhbMulticlass.On || FifthEd.FifthEditionHp(player) == hp, "a level " + level + " Fighter has " + FifthEd.FifthEditionHp(player) + " hit points, not " + hp);
+                Check(FifthEd.FifthEditionHp(player) == hp, "a level " + level + " Fighter has " + FifthEd.FifthEditionHp(player) + " hit points, not " + hp);
                 player.UpdateFood(0f, true);
                 player.SetHealth(1f);
                 FifthEd.ShortRest(player);
@@ -760,9 +755,10 @@ namespace FairyRace
             /// <summary>Equips the gear, reads the rune on it and gives back the enchantment it got.</summary>
             public string Enchant(string gear, string rune)
             {
-                ItemDrop.ItemData item = GiveNamed(gear);
+                string runePrefab = FefSrdItems.ById(rune).Prefab;
+                Check(ObjectDB.instance.GetItemPrefab(runePrefab) != null, runePrefab + " is not a registered item");
+                ItemDrop.ItemData item = GiveNamed(gear), runeItem = GiveNamed(runePrefab);
                 player.EquipItem(item, false);
-                ItemDrop.ItemData runeItem = GiveNamed(FefSrdItems.ById(rune).Prefab);
                 bool used = FefSrdItems.TryUse(player, runeItem);
                 string ench = FefSrdItems.EnchOf(item)?.Id;
                 player.UnequipItem(item, false);
