@@ -45,6 +45,7 @@ namespace FairyRace.Tests
             finally
             {
                 m_game.Type("fef level reset me");
+                m_game.Type("fef despawn");
             }
         }
 

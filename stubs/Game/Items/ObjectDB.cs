@@ -15,9 +15,17 @@ public class ObjectDB : MonoBehaviour
     public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
     public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
 
+    /// <summary>The game's item prefabs are loaded first, as the game loads its content.</summary>
     public void Awake()
     {
         instance = this;
+        foreach (GameObject item in GamePrefabs.Items)
+        {
+            if (!m_items.Contains(item))
+            {
+                m_items.Add(item);
+            }
+        }
         UpdateRegisters();
     }
 

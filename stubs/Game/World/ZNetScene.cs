@@ -16,9 +16,12 @@ public class ZNetScene : MonoBehaviour
     private readonly List<ZDO> m_tempZDOs = new List<ZDO>();
     private readonly HashSet<ZDO> m_noObject = new HashSet<ZDO>();
 
+    /// <summary>The game's prefabs are loaded first, as the game loads its content.</summary>
     public void Awake()
     {
         instance = this;
+        m_prefabs.AddRange(GamePrefabs.Prefabs.FindAll(p => !m_prefabs.Contains(p)));
+        m_nonNetViewPrefabs.AddRange(GamePrefabs.NonNetViewPrefabs.FindAll(p => !m_nonNetViewPrefabs.Contains(p)));
         foreach (GameObject prefab in m_prefabs)
         {
             if (prefab != null)
