@@ -81,31 +81,12 @@ public class Game : MonoBehaviour
         m_shuttingDown = true;
     }
 
-    /// <summary>Host path: makes the local player at a point (a "Player" object with its ZNetView), makes it
+    /// <summary>Host path: makes the local player at a point from the game's "Player" prefab, makes it
     /// Player.m_localPlayer and calls its OnSpawned.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
-        // Built inactive and woken at the end, as an instantiated prefab is: its fields are set before Awake.
-        var go = new GameObject("Player");
-        go.SetActive(false);
-        go.transform.position = spawnPoint;
-        go.AddComponent<ZNetView>();
-        go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
-        var visual = new GameObject("Visual");
-        visual.transform.SetParent(go.transform, false);
-        visual.AddComponent<Animator>();
-        var eye = new GameObject("EyePos");
-        eye.transform.SetParent(go.transform, false);
-        eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-        go.AddComponent<ZSyncAnimation>();
-        VisEquipment vis = go.AddComponent<VisEquipment>();
-        vis.m_visual = visual;
-        vis.m_isPlayer = true;
-        Player player = go.AddComponent<Player>();
-        player.m_visual = visual;
-        player.m_eye = eye.transform;
-        go.SetActive(true);
+        GameObject go = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity);
+        Player player = go.GetComponent<Player>();
         Player.m_localPlayer = player;
         m_playerProfile.SetHomePoint(spawnPoint);
         player.SetPlayerID(ZNet.GetUID(), m_playerProfile.GetName());
