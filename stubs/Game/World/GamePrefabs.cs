@@ -17,7 +17,7 @@ public static class GamePrefabs
     {
         new[] { "Armature", "", "0 0 0" }, new[] { "Hips", "Armature", "0 1 0" }, new[] { "Spine", "Hips", "0 0.1 0" },
         new[] { "Spine1", "Spine", "0 0.15 0" }, new[] { "Spine2", "Spine1", "0 0.15 0" }, new[] { "Neck", "Spine2", "0 0.15 0" },
-        new[] { "Head", "Neck", "0 0.1 0" }, new[] { "Jaw", "Head", "0 0.02 0.06" }, new[] { "Head_end", "Head", "0 0.25 0" },
+        new[] { "Head", "Neck", "0 0.1 0" }, new[] { "Jaw", "Head", "0 0.02 0.06" }, new[] { "HeadTop_End", "Head", "0 0.25 0" },
         new[] { "LeftShoulder", "Spine2", "-0.05 0.12 0" }, new[] { "LeftArm", "LeftShoulder", "-0.12 0 0" },
         new[] { "LeftForeArm", "LeftArm", "-0.28 0 0" }, new[] { "LeftHand", "LeftForeArm", "-0.25 0 0" },
         new[] { "RightShoulder", "Spine2", "0.05 0.12 0" }, new[] { "RightArm", "RightShoulder", "0.12 0 0" },
