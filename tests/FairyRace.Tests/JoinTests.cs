@@ -77,16 +77,17 @@ namespace FairyRace.Tests
                 Assert.Matches(new Regex("(?m)^" + key + " = "), cfg);
         }
 
-        /// <summary>The pieces, eggs, trophies and cooking are registered once the game's prefabs are there (the stand-in
-        /// game has no vanilla table to clone the portal from, so that one ends in its own warning).</summary>
+        /// <summary>The pieces, eggs, trophies and cooking are registered once the game's prefabs are there: a trophy for
+        /// every bestiary creature but the exempt, and the portal and gaming table pieces.</summary>
         [Fact]
         public void ThePiecesTrophiesAndFoodsRegister()
         {
             Assert.True(FefMountBreeding.Registered);
             Assert.True(FefCreatureFoods.ConversionsAdded > 0);
-            Assert.True(FefCreatureDrops.TrophiesRegistered + FefCreatureDrops.TrophyFailed.Count > 0);
-            string log = ReadShared(Path.Combine(m_game.Root, "BepInEx", "LogOutput.log"));
-            Assert.True(FefRealmPortalPiece.Registered || log.Contains("RealmForge Portal: no "));
+            Assert.Empty(FefCreatureDrops.TrophyFailed);
+            Assert.Equal(FefBestiaryData.All.FindAll(d => !FefCreatureDrops.Exempt.Contains(d.Id)).Count, FefCreatureDrops.TrophiesRegistered);
+            Assert.True(FefRealmPortalPiece.Registered);
+            Assert.True(FefGamePiece.Registered);
         }
 
         private static string ReadShared(string path)

@@ -140,7 +140,7 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    /// <summary>ZDOs in the active area that have a known prefab and no object get one.</summary>
+    /// <summary>ZDOs in the active area that have no object meet CreateObject, which makes one from a known prefab.</summary>
     private void CreateObjects()
     {
         if (ZDOMan.instance == null)
@@ -157,7 +157,7 @@ public class ZNetScene : MonoBehaviour
         }
         foreach (ZDO zdo in m_tempZDOs)
         {
-            if (zdo.IsValid() && !m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null)
+            if (zdo.IsValid() && !m_instances.ContainsKey(zdo))
             {
                 CreateObject(zdo);
             }
