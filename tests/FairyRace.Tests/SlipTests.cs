@@ -50,7 +50,7 @@ namespace FairyRace.Tests
             {
                 FefAutoDm.LastReply = "";
                 m_game.Type("fef dm I search the room");
-                Assert.Matches(@"^Player (succeeds|fails)", FefAutoDm.LastReply);
+                Assert.Matches(@"^([^.]*\.+ )?Player (succeeds|fails)", FefAutoDm.LastReply); // the DM's style may open the line
             }
             finally
             {
