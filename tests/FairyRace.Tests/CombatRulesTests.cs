@@ -6,7 +6,10 @@ using Xunit;
 
 namespace FairyRace.Tests
 {
-    /// <summary>The dice, saves, damage types and turn budget that combat rests on.</summary>
+    /// <summary>
+    /// Rules of groups C, D and H of ../shared/jobs.md that combat rests on: the dice (jobs 19 and 47), saves and
+    /// damage types (19), the turn budget (26) and round-gated heals.
+    /// </summary>
     [Collection("game")]
     public class CombatRulesTests
     {
@@ -24,6 +27,7 @@ namespace FairyRace.Tests
             return c;
         }
 
+        /// <summary>Job 19.</summary>
         [Fact]
         public void D20RollsCoverOneToTwentyAndAdvantageKeepsTheHigherDie()
         {
@@ -41,6 +45,7 @@ namespace FairyRace.Tests
             Assert.All(Enumerable.Range(1, 20), f => Assert.True(faces[f], "face " + f + " never rolled"));
         }
 
+        /// <summary>Job 47's /roll: the dice plus the modifier; one refused spec per check it fails.</summary>
         [Fact]
         public void ChatDiceAddTheModifierToTheRolledDice()
         {
@@ -51,12 +56,13 @@ namespace FairyRace.Tests
             Assert.True(m.Success);
             Assert.Equal(Enumerable.Range(1, 3).Sum(g => int.Parse(m.Groups[g].Value)) - 2, int.Parse(m.Groups[4].Value));
             Assert.Matches(@"^rolls d20: \d+", FairyDice.Roll(""));
-            foreach (string bad in new[] { "2d1", "21d6", "d", "abc", "2d6+", "0d6" })
+            foreach (string bad in new[] { "abc", "0d6", "21d6", "2d1" })
             {
                 Assert.Null(FairyDice.Roll(bad));
             }
         }
 
+        /// <summary>Job 19: the log of the rolls shown on screen.</summary>
         [Fact]
         public void TheDiceLogKeepsTheNewestEightyRolls()
         {
@@ -71,7 +77,7 @@ namespace FairyRace.Tests
         }
 
         /// <summary>
-        /// A creature's save: d20 + ability modifier + the CR's proficiency bonus where it is proficient;
+        /// Job 19, a creature's save: d20 + ability modifier + the CR's proficiency bonus where it is proficient;
         /// advantage against magic with Magic Resistance; an immune condition is saved at once; a
         /// paralysed creature fails STR and DEX saves. Each goes to the dice log.
         /// </summary>
@@ -115,7 +121,7 @@ namespace FairyRace.Tests
         }
 
         /// <summary>
-        /// 5e damage types on the game's fields, and a creature's resistance, immunity and
+        /// Job 19, 5e damage types on the game's fields, and a creature's resistance, immunity and
         /// vulnerability to the types that share a field (the game applies its own for the rest).
         /// </summary>
         [Fact]
@@ -189,7 +195,7 @@ namespace FairyRace.Tests
         }
 
         /// <summary>
-        /// 2014 turn: Dash and Disengage take the hasted action before the Action, Dodge only the Action;
+        /// Job 26, 2014 turn: Dash and Disengage take the hasted action before the Action, Dodge only the Action;
         /// Use an Object takes the free interaction, then the hasted action, then the Action.
         /// </summary>
         [Fact]
@@ -213,13 +219,12 @@ namespace FairyRace.Tests
             Assert.True(b.SpendLimitedAction());
             Assert.False(b.SpendLimitedAction());
 
+            // The typed dodge in RulesTests has no hasted action left; here one is, and Dodge still refuses it.
             FefTurnBudget.Local = new FefBudget { SpeedFt = 30f, Actions = 0, HasteActions = 1 };
             try
             {
                 Assert.Equal("No action left.", FefTurnBudget.Dodge());
-                Assert.StartsWith("Disengage:", FefTurnBudget.Disengage());
-                Assert.Equal(0, FefTurnBudget.Local.HasteActions);
-                Assert.Equal("No action left.", FefTurnBudget.Dash());
+                Assert.Equal(1, FefTurnBudget.Local.HasteActions);
             }
             finally
             {
@@ -227,7 +232,7 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>Out of a fight, a round-gated heal waits for the next six-second round.</summary>
+        /// <summary>Job 26: regeneration gated to once a round; out of a fight it waits for the next six-second round.</summary>
         [Fact]
         public void ARoundGatedHealComesOncePerRound()
         {

@@ -7,7 +7,10 @@ using Xunit;
 
 namespace FairyRace.Tests
 {
-    /// <summary>Race parts and gear built from code into meshes, and the measuring and fit rules they rest on.</summary>
+    /// <summary>
+    /// Rules of jobs 1 and 40 (groups A and G of ../shared/jobs.md): race parts and gear built from code into meshes,
+    /// and the measuring and fit rules they rest on.
+    /// </summary>
     [Collection("game")]
     public class GearTests
     {
@@ -17,24 +20,19 @@ namespace FairyRace.Tests
         {
         }
 
+        /// <summary>Job 1: a horn fitted on the head as FairyRaceLooks does builds a mesh whose curl bends the tip back.</summary>
         [Fact]
-        public void ARaceHornAndAHeadbandBuildMeshes()
+        public void ARaceHornFittedOnTheHeadCurlsBack()
         {
-            // As FairyRaceLooks does: fit the part on the body, then build it.
             var horn = new LookPart { Kind = "horn", Len = 0.2f, Rad = 0.03f, R1 = 0.004f, Curl = 40f };
             RaceFit fit = FefRaceParts.Fit(GearBody.Reference(), horn, "Head", new Vector3(0.05f, 0.2f, 0.05f), Quaternion.identity, false);
             Mesh part = FefRaceParts.Build(horn, fit, 0, out Vector3 tip);
             AssertMesh(part);
             // Curl bends the tip back (-z).
             Assert.True(tip.y > 0.1f && tip.z < -0.03f, tip.ToString());
-
-            // As FefGear.Apply does for the item's model.
-            GearMesh gear = FefGearModels.Show("HeadbandIntellect", false);
-            Mesh mesh = gear.Build("fef_gear_HeadbandIntellect");
-            AssertMesh(mesh);
-            Assert.Equal(gear.Mats.Count, mesh.subMeshCount);
         }
 
+        /// <summary>Job 40: every gear model builds, for the item on the body or the ground and for its icon.</summary>
         [Fact]
         public void EveryGearModelBuildsForTheDropAndTheIcon()
         {
@@ -49,7 +47,7 @@ namespace FairyRace.Tests
                 }
         }
 
-        /// <summary>The primitives close up and face outward, also under a mirroring transform.</summary>
+        /// <summary>Job 40: the gear primitives close up and face outward, also under a mirroring transform.</summary>
         [Theory]
         [InlineData("box", 0.024)]
         [InlineData("ball", 4.0 / 3.0 * Math.PI * 0.001)]
@@ -77,15 +75,13 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>A part closes up and faces outward; its mirrored copy is the same part turned over x, still facing out.</summary>
+        /// <summary>
+        /// Job 1: a part closes up and faces outward; its mirrored copy is the same part turned over x, still facing out.
+        /// One row per way a part is built that the primitives below don't cover: a lofted tube (flame, whose width
+        /// once came out wrong) and an ellipsoid (jaw).
+        /// </summary>
         [Theory]
-        [InlineData("horn")]
-        [InlineData("tail")]
-        [InlineData("halo")]
-        [InlineData("muzzle")]
         [InlineData("jaw")]
-        [InlineData("orb")]
-        [InlineData("spike")]
         [InlineData("flame")]
         public void RacePartsCloseAndMirrorOverX(string kind)
         {
@@ -100,6 +96,7 @@ namespace FairyRace.Tests
             Assert.Equal(Volume(a), Volume(b), 9);
         }
 
+        /// <summary>Job 1: the body's girth, measured by slicing, for fitting parts and gear.</summary>
         [Fact]
         public void SlicingAGearTubeMeasuresItsGirthOnceTheSeamIsWelded()
         {
@@ -127,7 +124,7 @@ namespace FairyRace.Tests
             Assert.Equal(-1, FefSliceMath.Innermost(ls, new Vector3(0.5f, 0.5f, 0f)));
         }
 
-        /// <summary>A fit switch answers from the armour row, then the body row, then the default; a dev override beats them all.</summary>
+        /// <summary>Job 40: a fit switch answers from the armour row, then the body row, then the default; a dev override beats them all.</summary>
         [Fact]
         public void AFitSwitchResolvesArmourRowThenBodyRowThenDefault()
         {
