@@ -16,22 +16,19 @@ namespace FairyRace.Tests
             m_game = game;
         }
 
+        /// <summary>
+        /// Joined modules that no job test reaches, one row per branch of the fef console: a group's help
+        /// (the sea raid of job 33) and a module's own command (the sheet import of job 62).
+        /// </summary>
         [Theory]
-        [InlineData("fef help dev", "fef dev reload <bundle>")]
-        [InlineData("fef help golden", "fef golden list")]
-        [InlineData("fef help join", "fef join [name]")]
-        [InlineData("fef dv", "Darkvision: ")]
         [InlineData("fef help sea", "fef sea raid")]
         [InlineData("fef sheet import cancel", "Import dropped.")]
-        [InlineData("fef help slots", "fef slots clone")]
-        [InlineData("fef help announce", "fef announce <text>")]
-        [InlineData("fef help turn", "fef turn ready")]
         public void EachModulesFefCommandAnswers(string line, string answer)
         {
             Assert.Contains(answer, m_game.Type(line));
         }
 
-        /// <summary>The world map the DM window's button and the realm texts send to, by command and by its key.</summary>
+        /// <summary>Job 53: the world map the DM window's button and the realm texts send to, by command and by its key.</summary>
         [Fact]
         public void TheRealmWorldMapOpensByCommandAndKey()
         {
@@ -48,6 +45,7 @@ namespace FairyRace.Tests
             FefRealmPlus.WorldMapKey.Value = new BepInEx.Configuration.KeyboardShortcut(UnityEngine.KeyCode.None);
         }
 
+        /// <summary>Job 10: the reset a vendor sells, typed in.</summary>
         [Fact]
         public void ResetCharacterClearsTheRace()
         {
@@ -56,11 +54,12 @@ namespace FairyRace.Tests
             Assert.DoesNotContain("Tiefling", m_game.Type("race status"));
         }
 
-        /// <summary>A line aimed at another player goes to the server and its answer comes back, both as routed calls;
+        /// <summary>Job 46: a line aimed at another player goes to the server and its answer comes back, both as routed calls;
         /// a friend asked where they are answers with a routed call of its own.</summary>
         [Fact]
         public void RoutedCallsReachTheirHandlers()
         {
+            Assert.Contains("Nobody else is online.", m_game.Type("fef join"));
             Assert.Contains("no player named Nobody is online", m_game.Type("fef info Nobody"));
 
             int answered = FefJoinFriend.Answered;

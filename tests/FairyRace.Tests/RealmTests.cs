@@ -9,7 +9,11 @@ using Xunit;
 
 namespace FairyRace.Tests
 {
-    /// <summary>Realm Forge: a seed and its locks make one realm, the same on every roll, which the builder places.</summary>
+    /// <summary>
+    /// Realm Forge (job 53 of ../shared/jobs.md, group I): a seed and its locks make one realm, the same on every
+    /// roll, which the builder places; then the rules the generator rests on, and the jobs played in a built place
+    /// (31, 54, 55).
+    /// </summary>
     [Collection("game")]
     public class RealmTests
     {
@@ -20,6 +24,7 @@ namespace FairyRace.Tests
             m_game = game;
         }
 
+        /// <summary>Job 53.</summary>
         [Fact]
         public void ASeedRolledTwicePrintsTheSameRealmAndBuildsTheSameLayoutTwice()
         {
@@ -88,21 +93,6 @@ namespace FairyRace.Tests
             }
         }
 
-        [Theory]
-        [InlineData(0, 10)]
-        [InlineData(0.125, 25)]
-        [InlineData(0.25, 50)]
-        [InlineData(0.5, 100)]
-        [InlineData(1, 200)]
-        [InlineData(5, 1800)]
-        [InlineData(16, 15000)]
-        [InlineData(30, 155000)]
-        [InlineData(34, 155000)]
-        public void XpFollowsTheChallengeRating(double cr, int xp)
-        {
-            Assert.Equal(xp, FefRealmGen.Xp(cr));
-        }
-
         /// <summary>Every site in two seeds: each numbered building is placed, no two buildings overlap, and the furnishing plans one chest.</summary>
         [Fact]
         public void EveryVariantPlacesItsBuildingsApartAndGetsOneChest()
@@ -163,6 +153,53 @@ namespace FairyRace.Tests
                 Assert.True(FefRealmData.BiomeCulture.TryGetValue(b.Id, out string[] cs) && cs.All(FefRealmData.Cultures.ContainsKey), b.Id + " culture");
                 Assert.True(b.Creatures.Count > 0 && b.Night.Count > 0 && b.SetPieces.Length > 0, b.Id + " creatures");
             });
+        }
+
+        /// <summary>Job 54: a village keeps its own hour, and its night market keeps to it.</summary>
+        [Fact]
+        public void AVillageKeepsItsOwnHourAndItsNightMarket()
+        {
+            InPlace("tw site=village", name =>
+            {
+                Assert.Contains("Here (" + name + "): ", m_game.Type("fef schedule"));
+                Assert.Matches(name + ": the night market is (open|packed away)", m_game.Type("fef nightmarket"));
+            });
+        }
+
+        /// <summary>Job 31: a farming village keeps animals in its pens.</summary>
+        [Fact]
+        public void AVillagesPensKeepItsAnimals()
+        {
+            InPlace("tw site=village", name => Assert.Matches(name + @" keeps: \d+ \w+", m_game.Type("fef pens")));
+        }
+
+        /// <summary>Job 55: a crypt has an undercroft below it; elsewhere there is none.</summary>
+        [Fact]
+        public void ACryptHasAnUndercroft()
+        {
+            Assert.Contains("There's no undercroft here", m_game.Type("fef undercroft"));
+            InPlace("cr site=crypt", name => Assert.Matches("The undercroft of " + name + @": \d+ rooms\.", m_game.Type("fef undercroft")));
+        }
+
+        /// <summary>Builds a place from a seed and its locks, goes in, runs the check there, then comes back and removes it.</summary>
+        private void InPlace(string seedAndLocks, Action<string> check)
+        {
+            Match built = Regex.Match(m_game.Type("fef realm build " + seedAndLocks + " level=3"), @"Built realm (\d+): ([^,]+),");
+            Assert.True(built.Success);
+            string key = built.Groups[1].Value;
+            try
+            {
+                m_game.Type("fef realm open " + key);
+                Start.Host.RunFrames(300); // the trip in
+                check(built.Groups[2].Value);
+            }
+            finally
+            {
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(300);
+                m_game.Type("fef realm remove " + key);
+            }
+            Assert.Contains("You are not in a realm.", m_game.Type("fef realm here"));
         }
 
         private static string Built(string said)

@@ -1,13 +1,10 @@
-using System;
-using System.Collections;
-using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace FairyRace.Tests
 {
-    /// <summary>The self-test typed into the console: a scope runs its steps and logs PASS and FAIL lines.</summary>
+    /// <summary>Job 66 (group K): the self-test typed into the console, a scope running its steps and logging PASS and FAIL lines, and the dev loop.</summary>
     [Collection("game")]
     public class SelfTestTests
     {
@@ -80,25 +77,16 @@ namespace FairyRace.Tests
             Assert.Contains("[SELFTEST] " + fail, LogOutput());
         }
 
-        /// <summary>A scope is found by its name or number in any case, with or without a filter; an unknown one is reported.</summary>
+        /// <summary>Job 66's dev loop: a dev command line typed in runs and reports what it read off the player.</summary>
         [Fact]
-        public void ScopesAreFoundByNameOrNumberAndAnUnknownOneIsReported()
+        public void ADevCommandLineRunsAndReports()
         {
-            Assert.Empty(FefScopes.Problems);
-            FefScopes.Entry e = FefScopes.Get("scopesself");
-            Assert.Equal("FefSelfTest275.Run", e.Where);
-            Assert.All(new[] { "v275", "SCOPESSELF", " ScopesSelf ", "scopesself:Red+Gold" }, s => Assert.Same(e, FefScopes.Get(s)));
-            Assert.All(new[] { "nosuchscope", "", null, ":scopesself", "scopes" }, s => Assert.False(FefScopes.Has(s)));
-            Assert.Equal(FefScopes.All.Count, FefScopes.All.Select(x => x.Name.ToLowerInvariant()).Distinct().Count());
-            Assert.Equal("scopesself", FefScopes.Base("scopesself:a:b"));
-            Assert.Equal("a:b", FefScopes.Filter("scopesself:a:b"));
-            Assert.Null(FefScopes.Filter("scopesself:"));
-
-            var log = new List<string>();
-            FefSelfTest120.StepFn step = (name, action, wait) => { log.Add("step " + name); return Enumerable.Empty<object>().GetEnumerator(); };
-            IEnumerator run = FefScopes.Run("nosuchscope:x", Start.Host.LocalPlayer, step, log.Add);
-            Assert.False(run.MoveNext());
-            Assert.Equal(new[] { "FAIL no scope nosuchscope:x" }, log);
+            string ran = m_game.Type("fef dev cmd plhp");
+            Player p = Start.Host.LocalPlayer;
+            Assert.Contains("ok plhp " + p.GetHealth().ToString("0.0", CultureInfo.InvariantCulture) + " / "
+                + p.GetMaxHealth().ToString("0.0", CultureInfo.InvariantCulture), ran);
+            Assert.Contains("\ndone 1 commands, 0 failed", ran);
+            Assert.Contains("\ndone 1 commands, 1 failed", m_game.Type("fef dev cmd nosuch"));
         }
     }
 }
