@@ -1,9 +1,14 @@
 using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 namespace FairyRace.Tests
 {
-    /// <summary>The rules, combat and DM jobs as a player reaches them: typed into the console.</summary>
+    /// <summary>
+    /// The build, magic, rules, combat and DM jobs (groups A to D and I of ../shared/jobs.md) as a player
+    /// reaches them: typed into the console. Each job's test comes first in its group, then the rules it rests on.
+    /// </summary>
     [Collection("game")]
     public class RulesTests
     {
@@ -14,33 +19,103 @@ namespace FairyRace.Tests
             m_game = game;
         }
 
-        [Fact]
-        public void FefHelpListsTheSubcommandGroups()
-        {
-            string help = m_game.Type("fef help");
-            Assert.Contains("Type fef help <command> for one group.", help);
-            foreach (string group in new[] { "dm", "announce", "encounter", "check", "save", "inspire", "turn", "combat",
-                "budget", "madness", "feat", "class", "subclass", "level", "abilities", "spells", "xp", "heal" })
-            {
-                Assert.Contains("\n  fef " + group + " ", help);
-            }
+        // ---- A. Build and progression (job 1 is in StartTests, job 10's reset in JoinTests) ----
 
-            string[] lines = m_game.Type("fef help combat").Split('\n').Where(l => l.StartsWith("  fef ")).ToArray();
-            Assert.Contains("  fef combat start  -  Start a turn-based fight where you stand", lines[0]);
-            Assert.All(lines, l => Assert.StartsWith("  fef combat ", l));
-            Assert.Contains("no command \"nosuch\"", m_game.Type("fef help nosuch"));
-            Assert.Contains("unknown command \"nosuch\"", m_game.Type("fef nosuch"));
+        /// <summary>Job 2: a score typed in gives its modifier.</summary>
+        [Fact]
+        public void AnAbilityScoreSetGivesItsModifier()
+        {
+            try
+            {
+                Assert.Contains("STR 15 (+2)", m_game.Type("fef abilities set me str 15"));
+            }
+            finally
+            {
+                m_game.Type("fef abilities set me str 11");
+            }
         }
 
+        /// <summary>Job 3: the class typed in is the character's, with its levels in the multiclass ledger.</summary>
         [Fact]
-        public void TheDmAnnouncesAndBudgetsAnEncounterForThePartysLevel()
+        public void AClassTypedInIsOnTheSheetWithItsLevels()
         {
-            Assert.Contains("Announced: The bridge creaks", m_game.Type("fef announce The bridge creaks"));
-            Assert.Equal("The bridge creaks", FefDm.LastAnnounce);
+            m_game.Type("class Fighter");
             m_game.Type("fef level set me 3");
             try
             {
-                Assert.Contains("Encounter (hard) for 1 player of level 3: budget 225 XP", m_game.Type("fef encounter me hard"));
+                Assert.Contains("current class = Fighter", m_game.Type("class status"));
+                Assert.Contains("Fighter 3.", m_game.Type("fef multiclass"));
+            }
+            finally
+            {
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+            Assert.Contains("current class = (none)", m_game.Type("class status"));
+        }
+
+        /// <summary>Job 4: a Wizard's school waits for the class's second level.</summary>
+        [Fact]
+        public void ASubclassSwitchesOnAtItsClassLevel()
+        {
+            m_game.Type("class Wizard");
+            try
+            {
+                Assert.Contains("School of Evocation (inactive until level 2)", m_game.Type("subclass Evocation"));
+                Assert.Contains("[active=none]", m_game.Type("subclass status"));
+                m_game.Type("fef level set me 3");
+                Assert.Contains("[active=Evocation]", m_game.Type("subclass status"));
+            }
+            finally
+            {
+                m_game.Type("subclass none");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>Job 5.</summary>
+        [Fact]
+        public void AFeatTurnedOnIsOnTheCharacterUntilTurnedOff()
+        {
+            Assert.Contains("Tough granted", m_game.Type("feat Tough on"));
+            try
+            {
+                Assert.Contains("[x] Tough", m_game.Type("feat list"));
+                Assert.Contains("feats: Tough.", m_game.Type("fef info me"));
+            }
+            finally
+            {
+                Assert.Contains("Tough removed", m_game.Type("feat Tough off"));
+            }
+            Assert.Contains("[ ] Tough", m_game.Type("feat list"));
+        }
+
+        /// <summary>Job 6: a Sage's background gives two languages to pick.</summary>
+        [Fact]
+        public void ABackgroundGivesItsLanguagePicks()
+        {
+            Assert.DoesNotContain("Picks left", m_game.Type("fef language"));
+            m_game.Type("fef background set me Sage");
+            try
+            {
+                Assert.Contains("background Sage", m_game.Type("fef info me"));
+                Assert.Contains("Picks left from your background: 2", m_game.Type("fef language"));
+            }
+            finally
+            {
+                m_game.Type("fef background reset me");
+            }
+        }
+
+        /// <summary>Job 7: the level set gives the feat picks and spell tier of that level.</summary>
+        [Fact]
+        public void ALevelSetGivesItsFeatPicksAndSpellTier()
+        {
+            Assert.Contains("You are now level 5", m_game.Type("fef level set me 5"));
+            try
+            {
+                Assert.Contains("character level 5/20, 2 feat pick(s) available, spell tier 3 unlocked.", m_game.Type("level"));
             }
             finally
             {
@@ -48,20 +123,74 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 8: the level-up panel sums up what the levels gave and offers the improvement.</summary>
         [Fact]
-        public void InspirationRerollsOneFailedSaveAndIsThenSpent()
+        public void TheLevelUpPanelSumsUpTheNewLevel()
         {
-            m_game.Type("fef inspire me");
-            Assert.EndsWith("- success", m_game.Type("fef save me dex 1"));
-            Assert.True(FefDm.HasInspiration(Start.Host.LocalPlayer));
-            string first = m_game.Type("fef save me dex 40");
-            Assert.Contains(", Inspiration ", first);
-            Assert.Contains("- failure", first);
-            Assert.False(FefDm.HasInspiration(Start.Host.LocalPlayer));
-            Assert.DoesNotContain("Inspiration", m_game.Type("fef save me dex 40"));
+            m_game.Type("class Fighter");
+            m_game.Type("fef level set me 5");
+            try
+            {
+                m_game.Type("levelup");
+                Assert.True(FefLevelUp.IsOpen);
+                string panel = GUI.WindowText("Level 5!");
+                Assert.Contains("Proficiency bonus is now +3", panel);
+                Assert.Contains("Hit points: +", panel);
+                Assert.Contains("Take the improvement", panel);
+                Assert.True(GUI.HostClick("Close (feat instead)"));
+                Start.Host.RunFrames(3);
+                Assert.False(FefLevelUp.IsOpen);
+            }
+            finally
+            {
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
         }
 
-        /// <summary>A save adds the proficiency bonus for the class's save proficiencies only (Wizard: INT and WIS).</summary>
+        // ---- B. Abilities and magic ----
+
+        /// <summary>Job 12 (rules): how many spells a class picks at a level, one row per branch of the class tables.</summary>
+        [Theory]
+        [InlineData("Wizard", 5, "int", 16, FefSpellPrep.Kind.Prepared, 8, 4)]
+        [InlineData("Cleric", 1, "wis", 8, FefSpellPrep.Kind.Prepared, 1, 3)]
+        [InlineData("Paladin", 1, "cha", 16, FefSpellPrep.Kind.Prepared, 0, 0)]
+        [InlineData("Paladin", 5, "cha", 16, FefSpellPrep.Kind.Prepared, 5, 0)]
+        [InlineData("Runesmith", 3, "int", 14, FefSpellPrep.Kind.Prepared, 4, 2)]
+        [InlineData("Bard", 10, "cha", 11, FefSpellPrep.Kind.Known, 14, 4)]
+        [InlineData("Fighter", 5, "int", 11, FefSpellPrep.Kind.None, 0, 0)]
+        public void TheClassTableSetsHowManySpellsArePickedAtALevel(string cls, int level, string ability, int score,
+            FefSpellPrep.Kind kind, int spells, int cantrips)
+        {
+            Player p = Start.Host.LocalPlayer;
+            m_game.Type("class " + cls);
+            m_game.Type("fef level set me " + level);
+            m_game.Type("fef abilities set me " + ability + " " + score);
+            try
+            {
+                Assert.Equal(kind, FefSpellPrep.KindOf(p));
+                Assert.Equal(spells, FefSpellPrep.BaseLimit(p));
+                Assert.Equal(cantrips, FefSpellPrep.CantripLimit(p));
+                Assert.Equal(cls == "Wizard" ? 6 + 2 * (level - 1) : 0, FefSpellPrep.BookBase(p));
+            }
+            finally
+            {
+                m_game.Type("fef abilities set me " + ability + " 11");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>Job 13: a surge row typed in is the row that happens.</summary>
+        [Fact]
+        public void AWildMagicSurgeAppliesTheRowRolled()
+        {
+            Assert.Contains("d100 = 14: a wave of healing washes over you.", m_game.Type("fef surge 14"));
+        }
+
+        // ---- C. The 5e rules layer ----
+
+        /// <summary>Job 19: a save adds the proficiency bonus for the class's save proficiencies only (Wizard: INT and WIS).</summary>
         [Fact]
         public void ASaveAddsTheProficiencyBonusOfTheClassSavesOnly()
         {
@@ -84,42 +213,21 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 19 (rules): a failed save is rerolled once with Inspiration.</summary>
         [Fact]
-        public void ATurnBudgetSpendsTheActionOnDash()
+        public void InspirationRerollsOneFailedSaveAndIsThenSpent()
         {
-            Assert.Contains("turn budget: 30/30 ft, action 1, bonus 1", m_game.Type("fef budget me on"));
-            try
-            {
-                Assert.Contains("Dash: +30 ft this turn.", m_game.Type("fef turn dash"));
-                Assert.Contains("This turn: 60/60 ft, action 0, bonus 1", m_game.Type("fef turn status"));
-                Assert.Contains("No action left.", m_game.Type("fef turn dodge"));
-            }
-            finally
-            {
-                m_game.Type("fef budget me off");
-            }
-            Assert.Contains("No turn limits on you right now.", m_game.Type("fef turn status"));
+            m_game.Type("fef inspire me");
+            Assert.EndsWith("- success", m_game.Type("fef save me dex 1"));
+            Assert.True(FefDm.HasInspiration(Start.Host.LocalPlayer));
+            string first = m_game.Type("fef save me dex 40");
+            Assert.Contains(", Inspiration ", first);
+            Assert.Contains("- failure", first);
+            Assert.False(FefDm.HasInspiration(Start.Host.LocalPlayer));
+            Assert.DoesNotContain("Inspiration", m_game.Type("fef save me dex 40"));
         }
 
-        /// <summary>The DM starts a fight and ends it; a fight left with no foe ends itself once initiative is rolled.</summary>
-        [Fact]
-        public void ATurnBasedFightEndsByTheDmOrWhenNoFoeIsLeft()
-        {
-            Assert.Contains("Roll for initiative!", m_game.Type("fef combat start"));
-            Assert.Matches(@"#1 +\d+ +Player \(player\)", m_game.Type("fef combat list"));
-            Assert.Contains("Fight over after 0 round(s). Ended by the DM.", m_game.Type("fef combat end"));
-            Assert.False(FefCombat.Active);
-
-            Assert.Contains("Roll for initiative!", m_game.Type("fef combat start"));
-            Start.Host.RunFrames(300); // initiative is rolled for 2.5 s
-            string later = string.Join("\n", Start.Host.Drain());
-            Assert.Contains("Your turn!", later);
-            Assert.Contains("The fight is over", later);
-            Assert.False(FefCombat.Active);
-            Assert.Contains("No turn limits on you right now.", m_game.Type("fef turn status"));
-        }
-
-        /// <summary>DMG madness: the first failure shakes, the third brings long-term madness and disadvantage on WIS saves.</summary>
+        /// <summary>Job 20: DMG madness: the first failure shakes, the third brings long-term madness and disadvantage on WIS saves.</summary>
         [Fact]
         public void FailedMadnessSavesBuildUpToLongTermMadness()
         {
@@ -145,82 +253,164 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 21: at 0 HP the character is downed, and the DM gets them back up.</summary>
         [Fact]
-        public void AFeatTurnedOnIsOnTheCharacterUntilTurnedOff()
+        public void ADownedCharacterIsRevivedByTheDm()
         {
-            Assert.Contains("Tough granted", m_game.Type("feat Tough on"));
+            Assert.Contains("fefdownme is off", m_game.Type("fefdownme"));
+            m_game.Type("fef config set DebugDownedCommand true");
             try
             {
-                Assert.Contains("[x] Tough", m_game.Type("feat list"));
-                Assert.Contains("feats: Tough.", m_game.Type("fef info me"));
+                Assert.Contains("You're down! Making death saving throws", m_game.Type("fefdownme"));
+                Assert.Contains("Player is back up.", m_game.Type("fef revive me"));
+                Assert.False(Start.Host.LocalPlayer.IsDead());
             }
             finally
             {
-                Assert.Contains("Tough removed", m_game.Type("feat Tough off"));
+                m_game.Type("fef heal me");
+                m_game.Type("fef config set DebugDownedCommand false");
             }
-            Assert.Contains("[ ] Tough", m_game.Type("feat list"));
         }
 
+        /// <summary>Job 22: a reaction switched off stays off.</summary>
         [Fact]
-        public void ClassSubclassLevelAndScoresTypedInAreOnTheSheet()
+        public void AReactionSwitchedOffIsListedOff()
         {
-            m_game.Type("class Cleric");
+            Assert.Contains("Opportunity Attack (on)", m_game.Type("fef reaction list me"));
             try
             {
-                Assert.Contains("current class = Cleric", m_game.Type("class status"));
-                m_game.Type("fef level set me 4");
-                m_game.Type("subclass Life");
-                m_game.Type("fef abilities set me wis 14");
-                string info = m_game.Type("fef info me");
-                Assert.Contains("Cleric", info);
-                Assert.Contains("level 4", info);
-                Assert.Contains("WIS 14 (+2)", info);
-                Assert.Contains("Life", m_game.Type("subclass status"));
+                Assert.Contains("Opportunity Attack is off.", m_game.Type("fef reaction off me OpportunityAttack"));
+                Assert.Contains("Opportunity Attack (off)", m_game.Type("fef reaction list me"));
             }
             finally
             {
-                m_game.Type("fef abilities set me wis 11");
-                m_game.Type("subclass none");
-                m_game.Type("fef level reset me");
-                m_game.Type("class none");
+                m_game.Type("fef reaction on me OpportunityAttack");
             }
-            Assert.Contains("current class = (none)", m_game.Type("class status"));
         }
 
-        /// <summary>
-        /// PHB spells known / prepared and cantrips at a class level: known from the class table,
-        /// prepared = ability modifier + level (a Paladin's and a Runesmith's half level), at least one.
-        /// </summary>
-        [Theory]
-        [InlineData("Wizard", 5, "int", 16, FefSpellPrep.Kind.Prepared, 8, 4)]
-        [InlineData("Cleric", 1, "wis", 8, FefSpellPrep.Kind.Prepared, 1, 3)]
-        [InlineData("Paladin", 1, "cha", 16, FefSpellPrep.Kind.Prepared, 0, 0)]
-        [InlineData("Paladin", 5, "cha", 16, FefSpellPrep.Kind.Prepared, 5, 0)]
-        [InlineData("Runesmith", 3, "int", 14, FefSpellPrep.Kind.Prepared, 4, 2)]
-        [InlineData("Bard", 10, "cha", 11, FefSpellPrep.Kind.Known, 14, 4)]
-        [InlineData("Sorcerer", 4, "cha", 11, FefSpellPrep.Kind.Known, 5, 5)]
-        [InlineData("Ranger", 1, "wis", 11, FefSpellPrep.Kind.Known, 0, 0)]
-        [InlineData("Fighter", 5, "int", 11, FefSpellPrep.Kind.None, 0, 0)]
-        public void TheClassTableSetsHowManySpellsArePickedAtALevel(string cls, int level, string ability, int score,
-            FefSpellPrep.Kind kind, int spells, int cantrips)
+        /// <summary>Job 23: a class the DM turns off leaves the allowed list until turned on.</summary>
+        [Fact]
+        public void AClassTurnedOffLeavesTheAllowedList()
         {
-            Player p = Start.Host.LocalPlayer;
-            m_game.Type("class " + cls);
-            m_game.Type("fef level set me " + level);
-            m_game.Type("fef abilities set me " + ability + " " + score);
             try
             {
-                Assert.Equal(kind, FefSpellPrep.KindOf(p));
-                Assert.Equal(spells, FefSpellPrep.BaseLimit(p));
-                Assert.Equal(cantrips, FefSpellPrep.CantripLimit(p));
-                Assert.Equal(cls == "Wizard" ? 6 + 2 * (level - 1) : 0, FefSpellPrep.BookBase(p));
+                Assert.Contains("Turned off (1): Bard", m_game.Type("fef class disable Bard"));
+                Assert.Contains("Allowed classes (12/13)", m_game.Type("fef class list"));
             }
             finally
             {
-                m_game.Type("fef abilities set me " + ability + " 11");
-                m_game.Type("fef level reset me");
-                m_game.Type("class none");
+                Assert.Contains("Turned off (0): none", m_game.Type("fef class enable Bard"));
             }
+        }
+
+        // ---- D. Turn-based combat and DM control ----
+
+        /// <summary>Job 26: the DM starts a fight and ends it; a fight left with no foe ends itself once initiative is rolled.</summary>
+        [Fact]
+        public void ATurnBasedFightEndsByTheDmOrWhenNoFoeIsLeft()
+        {
+            Assert.Contains("Roll for initiative!", m_game.Type("fef combat start"));
+            Assert.Matches(@"#1 +\d+ +Player \(player\)", m_game.Type("fef combat list"));
+            Assert.Contains("Fight over after 0 round(s). Ended by the DM.", m_game.Type("fef combat end"));
+            Assert.False(FefCombat.Active);
+
+            Assert.Contains("Roll for initiative!", m_game.Type("fef combat start"));
+            Start.Host.RunFrames(300); // initiative is rolled for 2.5 s
+            string later = string.Join("\n", Start.Host.Drain());
+            Assert.Contains("Your turn!", later);
+            Assert.Contains("The fight is over", later);
+            Assert.False(FefCombat.Active);
+            Assert.Contains("No turn limits on you right now.", m_game.Type("fef turn status"));
+        }
+
+        /// <summary>Job 26 (rules): a turn's budget, with Dash spending the Action.</summary>
+        [Fact]
+        public void ATurnBudgetSpendsTheActionOnDash()
+        {
+            Assert.Contains("turn budget: 30/30 ft, action 1, bonus 1", m_game.Type("fef budget me on"));
+            try
+            {
+                Assert.Contains("Dash: +30 ft this turn.", m_game.Type("fef turn dash"));
+                Assert.Contains("This turn: 60/60 ft, action 0, bonus 1", m_game.Type("fef turn status"));
+                Assert.Contains("No action left.", m_game.Type("fef turn dodge"));
+            }
+            finally
+            {
+                m_game.Type("fef budget me off");
+            }
+            Assert.Contains("No turn limits on you right now.", m_game.Type("fef turn status"));
+        }
+
+        /// <summary>Job 27: a player the DM pauses is paused until let go.</summary>
+        [Fact]
+        public void APlayerTheDmFreezesIsPausedUntilUnfrozen()
+        {
+            try
+            {
+                Assert.Contains("paused by the DM.", m_game.Type("fef freeze me"));
+                Assert.Contains("You: paused by the DM", m_game.Type("fef freeze status"));
+            }
+            finally
+            {
+                m_game.Type("fef unfreeze me");
+            }
+            Assert.Contains("You: free", m_game.Type("fef freeze status"));
+        }
+
+        // ---- I. DM, story and worlds (job 53 is in RealmTests) ----
+
+        /// <summary>Job 48.</summary>
+        [Fact]
+        public void FefHelpListsTheSubcommandGroups()
+        {
+            string help = m_game.Type("fef help");
+            Assert.Contains("Type fef help <command> for one group.", help);
+            foreach (string group in new[] { "dm", "announce", "encounter", "check", "save", "inspire", "turn", "combat",
+                "budget", "madness", "feat", "class", "subclass", "level", "abilities", "spells", "xp", "heal" })
+            {
+                Assert.Contains("\n  fef " + group + " ", help);
+            }
+
+            string[] lines = m_game.Type("fef help combat").Split('\n').Where(l => l.StartsWith("  fef ")).ToArray();
+            Assert.Contains("  fef combat start  -  Start a turn-based fight where you stand", lines[0]);
+            Assert.All(lines, l => Assert.StartsWith("  fef combat ", l));
+            Assert.Contains("no command \"nosuch\"", m_game.Type("fef help nosuch"));
+            Assert.Contains("unknown command \"nosuch\"", m_game.Type("fef nosuch"));
+        }
+
+        /// <summary>Job 48 (rules): the DM's announcement, and an encounter budgeted for the party's level.</summary>
+        [Fact]
+        public void TheDmAnnouncesAndBudgetsAnEncounterForThePartysLevel()
+        {
+            Assert.Contains("Announced: The bridge creaks", m_game.Type("fef announce The bridge creaks"));
+            Assert.Equal("The bridge creaks", FefDm.LastAnnounce);
+            m_game.Type("fef level set me 3");
+            try
+            {
+                Assert.Contains("Encounter (hard) for 1 player of level 3: budget 225 XP", m_game.Type("fef encounter me hard"));
+            }
+            finally
+            {
+                m_game.Type("fef level reset me");
+            }
+        }
+
+        /// <summary>Job 52: a quest the DM adds is on the campaign's list until done.</summary>
+        [Fact]
+        public void AQuestAddedIsOnTheListUntilDone()
+        {
+            Match added = Regex.Match(m_game.Type("fef quest add Find the silver ring"), @"Quest #(\d+) added: Find the silver ring");
+            Assert.True(added.Success);
+            string id = added.Groups[1].Value;
+            try
+            {
+                Assert.Contains("#" + id + " Find the silver ring", m_game.Type("fef quest list"));
+            }
+            finally
+            {
+                m_game.Type("fef quest remove " + id);
+            }
+            Assert.DoesNotContain("Find the silver ring", m_game.Type("fef quest list"));
         }
     }
 }

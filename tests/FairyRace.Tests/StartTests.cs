@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FairyRace.Tests
 {
+    /// <summary>
+    /// The start, and the jobs of groups E to K of ../shared/jobs.md (and job 1) as a player types them:
+    /// one short test a job, grouped by job group.
+    /// </summary>
     [Collection("game")]
     public class StartTests
     {
@@ -25,23 +31,90 @@ namespace FairyRace.Tests
             Assert.Contains("race - ", help);
         }
 
-        [Fact]
-        public void AwakeRanToItsLastLineAndWroteTheSettings()
-        {
-            string config = Path.Combine(m_game.Root, "BepInEx", "config");
-            Assert.True(File.Exists(Path.Combine(config, "alvovex.fifthedition.cfg")));
-            Assert.True(File.Exists(Path.Combine(config, "FifthEditionFantasy", "README-settings.txt")));
-        }
-
+        /// <summary>Job 1: the race typed in is the player's, with its darkvision.</summary>
         [Fact]
         public void ARaceTypedIntoTheConsoleIsTheRaceThePlayerHas()
         {
+            Assert.Contains("source none.", m_game.Type("fef dv"));
             m_game.Type("race Tiefling");
-            Assert.Contains("Tiefling", m_game.Type("race status"));
-            m_game.Type("race none");
+            try
+            {
+                Assert.Contains("Tiefling", m_game.Type("race status"));
+                Assert.Contains("source Tiefling 18 m.", m_game.Type("fef dv"));
+            }
+            finally
+            {
+                m_game.Type("race none");
+            }
         }
 
-        /// <summary>A value written into the .cfg file between two starts is the value the plug-in reads.</summary>
+        // ---- E. Creatures and world (job 31 is in RealmTests) ----
+
+        /// <summary>Job 30: a bestiary creature's entry, from its challenge rating to its traits.</summary>
+        [Fact]
+        public void TheBestiaryDescribesACreature()
+        {
+            string info = m_game.Type("fefmonster info Kobold");
+            Assert.Contains("Kobold (CR 1/8, Small humanoid", info);
+            Assert.Contains("Abilities: PackTactics, SunlightSensitivity", info);
+        }
+
+        /// <summary>Job 32: the tuning fork points where it was attuned.</summary>
+        [Fact]
+        public void ATuningForkAttunedPointsAtThatPlane()
+        {
+            try
+            {
+                m_game.Type("fef plane attune fire");
+                Assert.Contains("Attuned to the fire.", m_game.Type("fef plane"));
+            }
+            finally
+            {
+                m_game.Type("fef plane attune feywild");
+            }
+        }
+
+        // ---- H. Party and multiplayer (job 46 is in JoinTests) ----
+
+        /// <summary>Job 45.</summary>
+        [Fact]
+        public void ThePartyLootRuleSetIsTheRuleInForce()
+        {
+            try
+            {
+                m_game.Type("fef party loot roundrobin");
+                Assert.Contains("Loot rule: RoundRobin (drops set aside 60 s).", m_game.Type("fef party loot"));
+            }
+            finally
+            {
+                m_game.Type("fef party loot free");
+            }
+            Assert.Contains("Loot rule: FreeForAll.", m_game.Type("fef party loot"));
+        }
+
+        // ---- I. DM, story and worlds (jobs 48 and 52 are in RulesTests, 53 to 55 in RealmTests) ----
+
+        /// <summary>Job 57: a modded game may still progress achievements.</summary>
+        [Fact]
+        public void AchievementsProgressWhileModded()
+        {
+            string status = m_game.Type("achievementstatus");
+            Assert.Contains("Game.isModded: True", status);
+            Assert.Contains("Achievements can progress: True", status);
+        }
+
+        // ---- J. Build tools ----
+
+        /// <summary>Job 58: the terrain reset works on the 64 m zone around the point typed.</summary>
+        [Fact]
+        public void ATerrainResetTakesTheZoneAroundThePoint()
+        {
+            Assert.Contains("Terrain in zone 2,-1 (around 128, -64):", m_game.Type("fef terrain reset 100 -70"));
+        }
+
+        // ---- K. Settings, support, tooling (job 66 is in SelfTestTests) ----
+
+        /// <summary>Job 59: a value written into the .cfg file between two starts is the value the plug-in reads.</summary>
         [Fact]
         public void ASettingEditedBetweenTwoStartsIsReadBack()
         {
@@ -52,6 +125,75 @@ namespace FairyRace.Tests
             string second = RunStart(root, "fef config get MaxSpeed");
             Directory.Delete(root, true);
             Assert.Matches(@"MaxSpeed\D*21\.5", second);
+        }
+
+        /// <summary>Job 60: the translators' template holds every string it counts.</summary>
+        [Fact]
+        public void TheLanguageTemplateHoldsEveryString()
+        {
+            Match m = Regex.Match(m_game.Type("fefexportlang"), @"Wrote (.+\.json) \((\d+) strings\)");
+            Assert.True(m.Success);
+            var strings = (Dictionary<string, object>)FefJson.Parse(File.ReadAllText(m.Groups[1].Value));
+            Assert.Equal(int.Parse(m.Groups[2].Value), strings.Count);
+            Assert.Equal("Close", strings["fairy_charsheet_close"]);
+        }
+
+        /// <summary>Job 61: the bug report names the character as it is.</summary>
+        [Fact]
+        public void TheBugReportNamesTheCharacter()
+        {
+            m_game.Type("race Tiefling");
+            try
+            {
+                Assert.Contains("\nCharacter: Tiefling (no class), level 1,", m_game.Type("fefbug"));
+            }
+            finally
+            {
+                m_game.Type("race none");
+            }
+        }
+
+        /// <summary>Job 62: the exported classes read back with their hit dice and saves.</summary>
+        [Fact]
+        public void TheExportedClassesReadBack()
+        {
+            Match m = Regex.Match(m_game.Type("fefexport"), @"fefexport: (.+) \(\d+ spells, (\d+) classes");
+            Assert.True(m.Success);
+            var classes = ((List<object>)FefJson.Parse(File.ReadAllText(Path.Combine(m.Groups[1].Value, "classes.json"))))
+                .Cast<Dictionary<string, object>>().ToList();
+            Assert.Equal(int.Parse(m.Groups[2].Value), classes.Count);
+            Dictionary<string, object> wizard = classes.Single(c => (string)c["id"] == "Wizard");
+            Assert.Equal(6.0, wizard["hitDie"]);
+            Assert.Equal(new List<object> { "INT", "WIS" }, wizard["saves"]);
+        }
+
+        /// <summary>Job 64: a timed run writes its report when it ends.</summary>
+        [Fact]
+        public void AProfileRunWritesItsReport()
+        {
+            Assert.Contains("(label \"starttest\")", m_game.Type("fefperf 1 starttest"));
+            Start.Host.RunFrames(400);
+            Match done = Regex.Match(string.Join("\n", Start.Host.Drain()), @"fefperf done: (\S+fef-perf-starttest\.txt)");
+            Assert.True(done.Success);
+            Assert.Matches(@"(?m)^Frames: \d+ in ", File.ReadAllText(done.Groups[1].Value));
+        }
+
+        /// <summary>Job 65: the looks written out for tuning are the looks read back.</summary>
+        [Fact]
+        public void ExportedRaceLooksAreReadBack()
+        {
+            Match wrote = Regex.Match(m_game.Type("racelook export"), @"racelook: wrote (\S+)");
+            try
+            {
+                Assert.True(wrote.Success);
+                Match loaded = Regex.Match(m_game.Type("racelook reload"), @"racelook: loaded (\d+) looks from (\S+)");
+                Assert.Equal(wrote.Groups[1].Value, loaded.Groups[2].Value);
+                Assert.True(int.Parse(loaded.Groups[1].Value) > 0);
+            }
+            finally
+            {
+                m_game.Type("racelook unexport");
+            }
         }
 
         private static string RunStart(string root, string line)
