@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using SoftReferenceableAssets;
 using UnityEngine;
 
-/// <summary>Zones of a flat world: the ground is at s_groundHeight everywhere (the host may set it), every
-/// zone is generated and loaded; global keys and placed locations are kept.</summary>
+/// <summary>The world's zones: the ground is the world generator's (s_groundHeight without one; the host may set it),
+/// every zone is generated and loaded; global keys and placed locations are kept.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
@@ -33,6 +33,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        Physics.groundHeight = GetGroundHeight;
     }
 
     private void OnDestroy()
@@ -40,6 +41,7 @@ public class ZoneSystem : MonoBehaviour
         if (instance == this)
         {
             instance = null;
+            Physics.groundHeight = null;
         }
     }
 
