@@ -45,14 +45,14 @@ namespace FairyRace.Tests
             Assert.All(Enumerable.Range(1, 20), f => Assert.True(faces[f], "face " + f + " never rolled"));
         }
 
-        /// <summary>Job 47's /roll: the dice plus the modifier; one refused spec per check it fails.</summary>
+        /// <summary>
+        /// Job 47's /roll (typed as a chat line in HostTests): spaces and a subtracted modifier, one d20 when
+        /// nothing is given, and one refused spec per check it fails.
+        /// </summary>
         [Fact]
         public void ChatDiceAddTheModifierToTheRolledDice()
         {
-            Match m = Regex.Match(FairyDice.Roll("2d6+3"), @"^rolls 2d6\+3: (\d) \+ (\d) \+ 3 = (\d+)$");
-            Assert.True(m.Success);
-            Assert.Equal(int.Parse(m.Groups[1].Value) + int.Parse(m.Groups[2].Value) + 3, int.Parse(m.Groups[3].Value));
-            m = Regex.Match(FairyDice.Roll("3d8 - 2"), @"^rolls 3d8-2: (\d) \+ (\d) \+ (\d) - 2 = (-?\d+)$");
+            Match m = Regex.Match(FairyDice.Roll("3d8 - 2"), @"^rolls 3d8-2: (\d) \+ (\d) \+ (\d) - 2 = (-?\d+)$");
             Assert.True(m.Success);
             Assert.Equal(Enumerable.Range(1, 3).Sum(g => int.Parse(m.Groups[g].Value)) - 2, int.Parse(m.Groups[4].Value));
             Assert.Matches(@"^rolls d20: \d+", FairyDice.Roll(""));

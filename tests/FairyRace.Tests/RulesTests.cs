@@ -19,7 +19,7 @@ namespace FairyRace.Tests
             m_game = game;
         }
 
-        // ---- A. Build and progression (job 1 is in StartTests, job 10's reset in JoinTests) ----
+        // ---- A. Build and progression (job 1 is in StartTests, 3 in SlipTests, 5 in GameRulesTests, 10's reset in JoinTests) ----
 
         /// <summary>Job 2: a score typed in gives its modifier.</summary>
         [Fact]
@@ -33,25 +33,6 @@ namespace FairyRace.Tests
             {
                 m_game.Type("fef abilities set me str 11");
             }
-        }
-
-        /// <summary>Job 3: the class typed in is the character's, with its levels in the multiclass ledger.</summary>
-        [Fact]
-        public void AClassTypedInIsOnTheSheetWithItsLevels()
-        {
-            m_game.Type("class Fighter");
-            m_game.Type("fef level set me 3");
-            try
-            {
-                Assert.Contains("current class = Fighter", m_game.Type("class status"));
-                Assert.Contains("Fighter 3.", m_game.Type("fef multiclass"));
-            }
-            finally
-            {
-                m_game.Type("fef level reset me");
-                m_game.Type("class none");
-            }
-            Assert.Contains("current class = (none)", m_game.Type("class status"));
         }
 
         /// <summary>Job 4: a Wizard's school waits for the class's second level.</summary>
@@ -72,23 +53,6 @@ namespace FairyRace.Tests
                 m_game.Type("fef level reset me");
                 m_game.Type("class none");
             }
-        }
-
-        /// <summary>Job 5.</summary>
-        [Fact]
-        public void AFeatTurnedOnIsOnTheCharacterUntilTurnedOff()
-        {
-            Assert.Contains("Tough granted", m_game.Type("feat Tough on"));
-            try
-            {
-                Assert.Contains("[x] Tough", m_game.Type("feat list"));
-                Assert.Contains("feats: Tough.", m_game.Type("fef info me"));
-            }
-            finally
-            {
-                Assert.Contains("Tough removed", m_game.Type("feat Tough off"));
-            }
-            Assert.Contains("[ ] Tough", m_game.Type("feat list"));
         }
 
         /// <summary>Job 6: a Sage's background gives two languages to pick.</summary>
@@ -148,7 +112,7 @@ namespace FairyRace.Tests
             }
         }
 
-        // ---- B. Abilities and magic ----
+        // ---- B. Abilities and magic (job 11 is in GameRulesTests) ----
 
         /// <summary>Job 12 (rules): how many spells a class picks at a level, one row per branch of the class tables.</summary>
         [Theory]
@@ -357,7 +321,7 @@ namespace FairyRace.Tests
             Assert.Contains("You: free", m_game.Type("fef freeze status"));
         }
 
-        // ---- I. DM, story and worlds (job 53 is in RealmTests) ----
+        // ---- I. DM, story and worlds (jobs 49 to 51 are in SlipTests and AiDmTests, 53 to 55 in RealmTests) ----
 
         /// <summary>Job 48.</summary>
         [Fact]

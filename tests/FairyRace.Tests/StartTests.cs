@@ -48,7 +48,7 @@ namespace FairyRace.Tests
             }
         }
 
-        // ---- E. Creatures and world (job 31 is in RealmTests) ----
+        // ---- E. Creatures and world (job 31 is in RealmTests, 32 and 33 in GameRulesTests) ----
 
         /// <summary>Job 30: a bestiary creature's entry, from its challenge rating to its traits.</summary>
         [Fact]
@@ -59,22 +59,7 @@ namespace FairyRace.Tests
             Assert.Contains("Abilities: PackTactics, SunlightSensitivity", info);
         }
 
-        /// <summary>Job 32: the tuning fork points where it was attuned.</summary>
-        [Fact]
-        public void ATuningForkAttunedPointsAtThatPlane()
-        {
-            try
-            {
-                m_game.Type("fef plane attune fire");
-                Assert.Contains("Attuned to the fire.", m_game.Type("fef plane"));
-            }
-            finally
-            {
-                m_game.Type("fef plane attune feywild");
-            }
-        }
-
-        // ---- H. Party and multiplayer (job 46 is in JoinTests) ----
+        // ---- H. Party and multiplayer (job 46 is in JoinTests, 47 in HostTests) ----
 
         /// <summary>Job 45.</summary>
         [Fact]
@@ -112,7 +97,7 @@ namespace FairyRace.Tests
             Assert.Contains("Terrain in zone 2,-1 (around 128, -64):", m_game.Type("fef terrain reset 100 -70"));
         }
 
-        // ---- K. Settings, support, tooling (job 66 is in SelfTestTests) ----
+        // ---- K. Settings, support, tooling (job 63 is in GameRulesTests, 66 in SelfTestTests) ----
 
         /// <summary>Job 59: a value written into the .cfg file between two starts is the value the plug-in reads.</summary>
         [Fact]
