@@ -53,6 +53,8 @@ public class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
+        // The inventory screen lies on a canvas, as the game's windows do.
+        gameObject.AddComponent<Canvas>();
         m_inventoryRoot = NewRect("root", transform);
         m_player = NewRect("Player", m_inventoryRoot);
         m_container = NewRect("Container", m_inventoryRoot);
@@ -89,6 +91,11 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
+        // The inventory key opens and closes the window.
+        if (player != null && ZInput.GetButtonDown("Inventory"))
+        {
+            if (m_visible) Hide(); else Show(null);
+        }
         if (!m_visible || player == null)
         {
             return;

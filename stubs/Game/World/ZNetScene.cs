@@ -16,9 +16,12 @@ public class ZNetScene : MonoBehaviour
     private readonly List<ZDO> m_tempZDOs = new List<ZDO>();
     private readonly HashSet<ZDO> m_noObject = new HashSet<ZDO>();
 
+    /// <summary>The game's prefabs are loaded first, as the game loads its content.</summary>
     public void Awake()
     {
         instance = this;
+        m_prefabs.AddRange(GamePrefabs.Prefabs.FindAll(p => !m_prefabs.Contains(p)));
+        m_nonNetViewPrefabs.AddRange(GamePrefabs.NonNetViewPrefabs.FindAll(p => !m_nonNetViewPrefabs.Contains(p)));
         foreach (GameObject prefab in m_prefabs)
         {
             if (prefab != null)
@@ -137,7 +140,7 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    /// <summary>ZDOs in the active area that have a known prefab and no object get one.</summary>
+    /// <summary>ZDOs in the active area that have no object meet CreateObject, which makes one from a known prefab.</summary>
     private void CreateObjects()
     {
         if (ZDOMan.instance == null)
@@ -154,7 +157,7 @@ public class ZNetScene : MonoBehaviour
         }
         foreach (ZDO zdo in m_tempZDOs)
         {
-            if (zdo.IsValid() && !m_instances.ContainsKey(zdo) && GetPrefab(zdo.GetPrefab()) != null)
+            if (zdo.IsValid() && !m_instances.ContainsKey(zdo))
             {
                 CreateObject(zdo);
             }
