@@ -17,6 +17,10 @@ namespace FairyRace
         {
             public string[] Needs = new string[0];
             public bool Empty, Helm, HeadCopy, Wings, Plate, Fire, Swirl;
+            // What the body sheds for its parts: the body keys and the bone names shrunk away, its
+            // shield, and whether it is laid down; none of the creatures below sheds any of them.
+            public string[] Shrink, ShrinkOld;
+            public bool NoShield, Lie;
             public GearMat Mat;
         }
 
@@ -43,7 +47,7 @@ namespace FairyRace
         /// <summary>Wing part name to its hinge in the part's space: the shoulder point and the axis it swings about.</summary>
         public static readonly Dictionary<string, KeyValuePair<Vector3, Vector3>> WingPivots = new Dictionary<string, KeyValuePair<Vector3, Vector3>>();
 
-        /// <summary>How far each creature's body was laid down; none is.</summary>
+        /// <summary>How far each creature's body was laid down, for a creature whose definition lies (Lie).</summary>
         public static readonly Dictionary<string, float> LastDrop = new Dictionary<string, float>();
 
         public static bool Has(string id) => id != null && s_specs.ContainsKey(id);
@@ -52,12 +56,23 @@ namespace FairyRace
         public static bool StripsHelmet(string id) => Has(id) && s_specs[id].Helm;
         public static bool WantsHeadCopy(string id) => Has(id) && s_specs[id].HeadCopy;
 
-        // No part creature carries a shield of its own, sheds bones or renderers, or lies down.
-        public static bool StripsShield(string id) => false;
-        public static string[] ShrinkKeys(string id) => null;
-        public static string[] ShrinkNames(string id) => null;
-        public static string[] HidesRenderers(string id) => null;
-        public static bool Lowers(string id) => false;
+        public static bool StripsShield(string id) => Has(id) && s_specs[id].NoShield;
+        public static string[] ShrinkKeys(string id) => Has(id) ? s_specs[id].Shrink : null;
+        public static string[] ShrinkNames(string id) => Has(id) ? s_specs[id].ShrinkOld : null;
+        public static bool Lowers(string id) => Has(id) && s_specs[id].Lie;
+
+        /// <summary>
+        /// The body renderers an empty creature hides (FefCreatureParts.HideBody): every skinned
+        /// renderer of its prefab that is not a part; null for a creature that shows its body.
+        /// </summary>
+        public static string[] HidesRenderers(string id)
+        {
+            GameObject prefab = HidesBody(id) && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("FEF_" + id) : null;
+            if (prefab == null) return null;
+            return prefab.GetComponentsInChildren<SkinnedMeshRenderer>(true)
+                .Where(r => !r.name.StartsWith(FefCreatureParts.Prefix) && r.GetComponent<FefCreaturePart>() == null)
+                .Select(r => r.name).Distinct().ToArray();
+        }
 
         /// <summary>The textures the part materials name.</summary>
         public static void RegisterTextures()
