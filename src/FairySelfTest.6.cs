@@ -432,6 +432,8 @@ namespace FairyRace
                 string name = FairyMagicItems.ScrollPrefab(sa);
                 ItemDrop.ItemData scroll = p.GetInventory().AddItem(name, 1, 1, 0, 0L, "", false, false);
                 Check(scroll != null, "no item " + name);
+                // Wounded, so a healing scroll has something to heal.
+                p.SetHealth(p.GetMaxHealth() * 0.5f);
                 Character dummy = stage.session.GetDummy();
                 if (dummy != null) stage.session.PlaceDummy(dummy.GetCenterPoint());
                 p.UseItem(p.GetInventory(), scroll, true);
@@ -865,16 +867,25 @@ namespace FairyRace
                 Check(pet != null, "no companion after the bond" + (ZNetScene.instance.GetPrefab(beast.Prefab) == null ? ": no prefab " + beast.Prefab : ""));
             }
 
-            /// <summary>The companion's hit grows by the warden's power.</summary>
+            /// <summary>The companion's hit on the dummy lands harder than the same hit from no one, by the warden's power.</summary>
             internal void BeastWardenHitsHarder()
             {
                 Check(pet != null, "no companion");
+                Character target = session.GetDummy();
+                Check(target != null, "no dummy to hit");
+                float plain = Slash(target, null), its = Slash(target, pet);
+                Check(its > plain + 0.01f, "the companion's hit landed at " + its.ToString("0.0") + ", a plain one at " + plain.ToString("0.0") + " (power " + FefBeastWarden.Power(session.player).ToString("0.00") + ")");
+            }
+
+            /// <summary>A 10-point slash on the target through the damage path; what it came to.</summary>
+            static float Slash(Character target, Character attacker)
+            {
                 HitData hit = new HitData();
                 hit.m_damage.m_slash = 10f;
-                hit.m_point = session.player.GetCenterPoint();
-                hit.SetAttacker(pet);
-                session.player.Damage(hit);
-                Check(hit.m_damage.m_slash > 10.01f, "the companion's hit stayed at " + hit.m_damage.m_slash.ToString("0.0") + " (power " + FefBeastWarden.Power(session.player).ToString("0.00") + ")");
+                hit.m_point = target.GetCenterPoint();
+                if (attacker != null) hit.SetAttacker(attacker);
+                target.Damage(hit);
+                return hit.m_damage.m_slash;
             }
 
             /// <summary>The key again opens the companion's commands; the first tells it to stay.</summary>
