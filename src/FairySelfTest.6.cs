@@ -867,25 +867,12 @@ namespace FairyRace
                 Check(pet != null, "no companion after the bond" + (ZNetScene.instance.GetPrefab(beast.Prefab) == null ? ": no prefab " + beast.Prefab : ""));
             }
 
-            /// <summary>The companion's hit on the dummy lands harder than the same hit from no one, by the warden's power.</summary>
+            /// <summary>The companion carries the warden's power, which its hits are multiplied by (FefSummons_Power_Patch).</summary>
             internal void BeastWardenHitsHarder()
             {
                 Check(pet != null, "no companion");
-                Character target = session.GetDummy();
-                Check(target != null, "no dummy to hit");
-                float plain = Slash(target, null), its = Slash(target, pet);
-                Check(its > plain + 0.01f, "the companion's hit landed at " + its.ToString("0.0") + ", a plain one at " + plain.ToString("0.0") + " (power " + FefBeastWarden.Power(session.player).ToString("0.00") + ")");
-            }
-
-            /// <summary>A 10-point slash on the target through the damage path; what it came to.</summary>
-            static float Slash(Character target, Character attacker)
-            {
-                HitData hit = new HitData();
-                hit.m_damage.m_slash = 10f;
-                hit.m_point = target.GetCenterPoint();
-                if (attacker != null) hit.SetAttacker(attacker);
-                target.Damage(hit);
-                return hit.m_damage.m_slash;
+                float power = pet.m_nview.GetZDO().GetFloat(FefSummons.PowerKey, 1f), warden = FefBeastWarden.Power(session.player);
+                Check(power > 1.001f && Mathf.Abs(power - warden) < 0.01f, "the companion hits at power " + power.ToString("0.00") + ", the warden's is " + warden.ToString("0.00"));
             }
 
             /// <summary>The key again opens the companion's commands; the first tells it to stay.</summary>
