@@ -815,14 +815,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    /// <summary>On the ground unless flying, swimming, attached or in the air after a jump; a body on the ground slows to a stop.</summary>
+    /// <summary>On the ground when the feet are at the ground's height there or the body rests on a floor, unless flying, swimming, attached or
+    /// in the air after a jump; a body on the ground slows to a stop.</summary>
     public void UpdateGroundContact(float dt)
     {
         if (m_airTimer > 0f)
         {
             m_airTimer -= dt;
         }
-        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(transform.position) : transform.position.y;
+        bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f && (transform.position.y <= ground + 0.1f || (m_body != null && m_body.useGravity && m_body.velocity.y == 0f));
         if (grounded)
         {
             m_lastGroundTouch = 0f;
@@ -877,6 +879,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         Vector3 dir = m_moveDir;
         dir.y = 0f;
         Move(dir * m_swimSpeed, dt);
+        if (m_body != null)
+        {
+            // Held at swim depth below the surface.
+            m_body.velocity = new Vector3(m_body.velocity.x, (GetLiquidLevel() - m_swimDepth - transform.position.y) * 4f, m_body.velocity.z);
+        }
         UpdateRotation(m_turnSpeed, dt, true);
     }
 
