@@ -1028,7 +1028,20 @@ namespace FairyRace
                 // Wounded, so a healing scroll has something to heal.
                 p.SetHealth(p.GetMaxHealth() * 0.5f);
                 Character dummy = stage.session.GetDummy();
-                if (dummy != null) stage.session.PlaceDummy(dummy.GetCenterPoint());
+                if (dummy != null)
+                {
+                    // The dummy back 4 m ahead and held there, as the spell stage holds it.
+                    Vector3 spot = p.transform.position + stage.session.AimDirection() * 4f;
+                    Rigidbody body = dummy.GetComponent<Rigidbody>();
+                    if (body != null)
+                    {
+                        body.isKinematic = true;
+                        body.position = spot;
+                    }
+                    dummy.transform.position = spot;
+                    Physics.SyncTransforms();
+                    stage.session.PlaceDummy(dummy.GetCenterPoint());
+                }
                 p.UseItem(p.GetInventory(), scroll, true);
                 bool kept = p.GetInventory().ContainsItem(scroll);
                 if (kept) p.GetInventory().RemoveItem(scroll);
