@@ -274,6 +274,9 @@ namespace FairyRace.Tests
         [Fact]
         public void ATurnBasedFightEndsByTheDmOrWhenNoFoeIsLeft()
         {
+            // The wild's own spawns are taken away first, so no foe is near.
+            Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
+            Start.Host.RunFrames(1);
             Assert.Contains("Roll for initiative!", m_game.Type("fef combat start"));
             Assert.Matches(@"#1 +\d+ +Player \(player\)", m_game.Type("fef combat list"));
             Assert.Contains("Fight over after 0 round(s). Ended by the DM.", m_game.Type("fef combat end"));

@@ -77,17 +77,7 @@ namespace FairyRace.Tests
             Assert.Contains("Loot rule: FreeForAll.", m_game.Type("fef party loot"));
         }
 
-        // ---- I. DM, story and worlds (jobs 48 and 52 are in RulesTests, 53 to 55 in RealmTests) ----
-
-        /// <summary>Job 57: a modded game may still progress achievements.</summary>
-        [Fact]
-        public void AchievementsProgressWhileModded()
-        {
-            string status = m_game.Type("achievementstatus");
-            Assert.Contains("Game.isModded: True", status);
-            Assert.Contains("Achievements can progress: True", status);
-        }
-
+        // ---- I. DM, story and worlds (jobs 48 and 52 are in RulesTests, 53 to 55 in RealmTests, 57 in GameRulesTests) ----
         // ---- J. Build tools ----
 
         /// <summary>Job 58: the terrain reset works on the 64 m zone around the point typed.</summary>
