@@ -246,10 +246,15 @@ namespace Start
             RunFrames(1);
         }
 
-        /// <summary>What is on screen: each IMGUI window and the IMGUI controls outside windows, then the uGUI texts.</summary>
+        /// <summary>What is on screen: where the player is, each IMGUI window and the IMGUI controls outside windows, then the uGUI texts.</summary>
         private static List<string> Screen()
         {
             var lines = new List<string>();
+            Player p = Player.m_localPlayer;
+            if (p != null)
+            {
+                lines.Add("[you] at " + p.transform.position + (p.IsSwimming() ? ", swimming" : p.IsOnGround() ? ", on the ground" : ", off the ground"));
+            }
             string at = null;
             foreach (GUI.Drawn d in GUI.LastFrame.Where(d => d.Kind == "Window" || !string.IsNullOrEmpty(d.Text)))
             {
