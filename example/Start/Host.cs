@@ -295,8 +295,7 @@ namespace Start
         {
             long uid = Math.Abs((long)Guid.NewGuid().GetHashCode()) + 1L;
             Vector3 at = Player.m_localPlayer.transform.position + Player.m_localPlayer.transform.right * 2f;
-            GameObject prefab = ZNetScene.instance.GetPrefab("Player");
-            GameObject go = prefab != null ? UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity) : BuildPlayer(at);
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
             Player player = go.GetComponent<Player>();
             ZNetView view = go.GetComponent<ZNetView>();
             view.GetZDO().SetOwner(uid);
@@ -304,32 +303,6 @@ namespace Start
             ZNet.instance.AddPeer(uid, name, view.GetZDO().m_uid, at);
             RunFrames(1);
             return player;
-        }
-
-        /// <summary>A player's GameObject as Game.SpawnPlayer builds the local one.</summary>
-        private static GameObject BuildPlayer(Vector3 at)
-        {
-            var go = new GameObject("Player");
-            go.SetActive(false);
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<CapsuleCollider>();
-            var visual = new GameObject("Visual");
-            visual.transform.SetParent(go.transform, false);
-            visual.AddComponent<Animator>();
-            var eye = new GameObject("EyePos");
-            eye.transform.SetParent(go.transform, false);
-            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            go.AddComponent<ZSyncAnimation>();
-            VisEquipment vis = go.AddComponent<VisEquipment>();
-            vis.m_visual = visual;
-            vis.m_isPlayer = true;
-            Player player = go.AddComponent<Player>();
-            player.m_visual = visual;
-            player.m_eye = eye.transform;
-            go.SetActive(true);
-            return go;
         }
     }
 }
