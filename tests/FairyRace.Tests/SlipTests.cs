@@ -66,11 +66,14 @@ namespace FairyRace.Tests
             var keep = new System.Collections.Generic.Dictionary<string, string>(data);
             try
             {
+                m_game.Type("fef level set me 1");
+                m_game.Type("fef abilities set me str 15");
+                m_game.Type("fef abilities set me wis 15");
                 m_game.Type("class Cleric");
                 Assert.Equal("Cleric 1. PHB multiclassing: 13 in the key abilities of the new class and of yours.", m_game.Type("fef multiclass"));
                 m_game.Type("fef level set me 4");
-                Assert.Contains("3 levels to give a class", m_game.Type("fef multiclass"));
-                m_game.Type("fef multiclass level Fighter");
+                Assert.Contains("; 3 levels to give a class", m_game.Type("fef multiclass"));
+                Assert.Equal("Level 2 goes to your Fighter. Cleric 3 / Fighter 1", m_game.Type("fef multiclass level Fighter"));
                 m_game.Type("fef multiclass level Cleric");
                 Assert.Equal("Level 4 goes to your Cleric. Cleric 3 / Fighter 1", m_game.Type("fef multiclass level Cleric"));
                 Assert.Equal("Cleric 3 / Fighter 1 (caster level 3).", m_game.Type("fef multiclass"));
@@ -79,6 +82,171 @@ namespace FairyRace.Tests
             {
                 data.Clear();
                 foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>`fef weather` forces the weather on everyone; a spell's weather travels under a name of its own.</summary>
+        [Fact]
+        public void FefWeatherForcesTheWeatherForEveryone()
+        {
+            try
+            {
+                Assert.Equal("Weather forced to Rain for everyone.", m_game.Type("fef weather Rain"));
+                Assert.Equal("Rain", EnvMan.instance.m_forceEnv);
+                FefSpellData.SendWeather("Snow", 60f);
+                Start.Host.RunFrames(1);
+                Assert.Equal("Snow", FefSpellData.ForcedWeather);
+                FefSpellData.SendWeather("", 0f);
+                Assert.Equal("The weather follows the world again.", m_game.Type("fef weather auto"));
+            }
+            finally
+            {
+                FefSpellData.SendWeather("", 0f);
+                m_game.Type("fef weather auto");
+            }
+        }
+
+        /// <summary>The planes have their names before any realm command has loaded the realm data.</summary>
+        [Fact]
+        public void ThePlanesAreNamedBeforeAnyRealmCommand()
+        {
+            FefRealmData.Biomes = null;
+            Assert.Contains("feywild (Feywild Glade), shadowfell (Shadowfell Hollows)", m_game.Type("fef plane"));
+            FefRealmData.Biomes = null;
+            Assert.Equal("Your tuning fork hums in the key of the Shadowfell Hollows. Plane Shift and Gate will take you there.",
+                m_game.Type("fef plane attune hollows"));
+            m_game.Type("fef plane attune feywild");
+        }
+
+        /// <summary>`fef realm leave` right after arriving takes the player home once the game lets the trip go.</summary>
+        [Fact]
+        public void RealmLeaveRightAfterArrivingGoesHome()
+        {
+            string key = System.Text.RegularExpressions.Regex.Match(m_game.Type("fef realm build leavetest level=2"), @"Built realm (\d+):").Groups[1].Value;
+            try
+            {
+                m_game.Type("fef realm open " + key);
+                Assert.StartsWith("You are in ", m_game.Type("fef realm here"));
+                Assert.Equal("going back.", m_game.Type("fef realm leave"));
+                Start.Host.RunFrames(180);
+                Assert.Equal("You are not in a realm.", m_game.Type("fef realm here"));
+            }
+            finally
+            {
+                m_game.Type("fef realm remove " + key);
+            }
+        }
+
+        /// <summary>A check with disadvantage keeps the lower d20 and shows the other one beside it.</summary>
+        [Fact]
+        public void ACheckWithDisadvantageShowsBothDice()
+        {
+            int seed = 0, first, second;
+            do
+            {
+                UnityEngine.Random.InitState(++seed);
+                first = UnityEngine.Random.Range(1, 21);
+                second = UnityEngine.Random.Range(1, 21);
+            }
+            while (second >= first);
+            m_game.Type("fef exhaustion set me 1");
+            try
+            {
+                UnityEngine.Random.InitState(seed);
+                Assert.StartsWith("Perception " + second + "/" + first + "+", m_game.Type("fef check me Perception 40"));
+            }
+            finally
+            {
+                m_game.Type("fef exhaustion set me 0");
+            }
+        }
+
+        /// <summary>Every kind `fef help` names for `fef gear tune` is tuned, and the worn piece reads that tune.</summary>
+        [Fact]
+        public void GearTuneTakesEveryKindTheHelpNames()
+        {
+            string help = m_game.Type("fef help gear");
+            foreach (string kind in new[] { "pouch", "ioun", "quiver", "wings" })
+            {
+                Assert.Contains("|" + kind, help);
+                Assert.StartsWith("Gear tune " + kind + ": (0.000, 0.010, 0.000) (0, 0, 0) x1.00", m_game.Type("fef gear tune " + kind + " 0 0.01 0"));
+                Assert.Equal(0.01f, FefGearTune.Get(kind).m13, 4);
+                Assert.StartsWith("Gear tune " + kind + ": reset", m_game.Type("fef gear tune " + kind + " reset"));
+            }
+        }
+
+        /// <summary>`selftest tables` ranks the poker hands, the wheel a straight five high.</summary>
+        [Fact]
+        public void SelftestTablesRanksThePokerHands()
+        {
+            var data = Start.Host.LocalPlayer.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            m_game.Type("selftest tables");
+            for (int i = 0; i < 30000 && FairySelfTest.Running; i += 10)
+            {
+                Start.Host.RunFrames(10);
+            }
+            Start.Host.Drain();
+            data.Clear();
+            foreach (var kv in keep) data[kv.Key] = kv.Value;
+            Assert.False(FairySelfTest.Running, "selftest still running");
+            Assert.Contains("PASS v133 poker hands rank right", FairySelfTest.Lines);
+        }
+
+        /// <summary>On the sheet's Subclass page, the pointer over a subclass row shows that subclass; leaving it shows the page's own text again.</summary>
+        [Fact]
+        public void HoveringASubclassRowShowsThatSubclass()
+        {
+            var data = Start.Host.LocalPlayer.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            try
+            {
+                m_game.Type("class Wizard");
+                m_game.Type("fef config set Interface.Ribbon false");
+                FairyCharacterSheetPanel.OpenTab(5);
+                Start.Host.RunFrames(2);
+                SubclassDef second = SubclassDefs.ForClass("Wizard").ElementAt(1);
+                var hover = GameObject.Find("Subclass1").GetComponent<FefSheetHover>();
+                var status = GameObject.Find("SubclassStatus").GetComponent<TMPro.TextMeshProUGUI>();
+                hover.OnPointerEnter(null);
+                Assert.Equal(second.Name + "\n" + second.Description, status.text);
+                hover.OnPointerExit(null);
+                Assert.StartsWith("Wizard subclasses unlock at character level", status.text);
+            }
+            finally
+            {
+                FairyCharacterSheetPanel.Close();
+                m_game.Type("fef config set Interface.Ribbon true");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>The self-test scopes of PelmezoSelfTest287 and 401 are found by their attribute and run.</summary>
+        [Fact]
+        public void TheBroughtInSelftestScopesRun()
+        {
+            var player = Start.Host.LocalPlayer;
+            var data = player.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            Vector3 at = player.transform.position;
+            foreach (var (scope, firstPass) in new[]
+            {
+                ("flymaze3", "PASS v287 start"),
+                ("bundlereload", "PASS bundlereload: the creature and race bundles are known and resolve to dev/bundles/<name>"),
+            })
+            {
+                Assert.Contains("selftest: running scope '" + scope + "'", m_game.Type("selftest " + scope));
+                for (int i = 0; i < 30000 && FairySelfTest.Running; i += 10)
+                {
+                    Start.Host.RunFrames(10);
+                }
+                Start.Host.Drain();
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+                player.transform.position = at;
+                Assert.Equal("start scope=" + scope, FairySelfTest.Lines[0].Substring(0, 12 + scope.Length));
+                Assert.Contains(firstPass, FairySelfTest.Lines);
             }
         }
 
