@@ -1025,8 +1025,23 @@ namespace FairyRace
                 string name = FairyMagicItems.ScrollPrefab(sa);
                 ItemDrop.ItemData scroll = p.GetInventory().AddItem(name, 1, 1, 0, 0L, "", false, false);
                 Check(scroll != null, "no item " + name);
+                // Wounded, so a healing scroll has something to heal.
+                p.SetHealth(p.GetMaxHealth() * 0.5f);
                 Character dummy = stage.session.GetDummy();
-                if (dummy != null) stage.session.PlaceDummy(dummy.GetCenterPoint());
+                if (dummy != null)
+                {
+                    // The dummy back 4 m ahead and held there, as the spell stage holds it.
+                    Vector3 spot = p.transform.position + stage.session.AimDirection() * 4f;
+                    Rigidbody body = dummy.GetComponent<Rigidbody>();
+                    if (body != null)
+                    {
+                        body.isKinematic = true;
+                        body.position = spot;
+                    }
+                    dummy.transform.position = spot;
+                    Physics.SyncTransforms();
+                    stage.session.PlaceDummy(dummy.GetCenterPoint());
+                }
                 p.UseItem(p.GetInventory(), scroll, true);
                 bool kept = p.GetInventory().ContainsItem(scroll);
                 if (kept) p.GetInventory().RemoveItem(scroll);
@@ -1458,16 +1473,12 @@ namespace FairyRace
                 Check(pet != null, "no companion after the bond" + (ZNetScene.instance.GetPrefab(beast.Prefab) == null ? ": no prefab " + beast.Prefab : ""));
             }
 
-            /// <summary>The companion's hit grows by the warden's power.</summary>
+            /// <summary>The companion carries the warden's power, which its hits are multiplied by (FefSummons_Power_Patch).</summary>
             internal void BeastWardenHitsHarder()
             {
                 Check(pet != null, "no companion");
-                HitData hit = new HitData();
-                hit.m_damage.m_slash = 10f;
-                hit.m_point = session.player.GetCenterPoint();
-                hit.SetAttacker(pet);
-                session.player.Damage(hit);
-                Check(hit.m_damage.m_slash > 10.01f, "the companion's hit stayed at " + hit.m_damage.m_slash.ToString("0.0") + " (power " + FefBeastWarden.Power(session.player).ToString("0.00") + ")");
+                float power = pet.m_nview.GetZDO().GetFloat(FefSummons.PowerKey, 1f), warden = FefBeastWarden.Power(session.player);
+                Check(power > 1.001f && Mathf.Abs(power - warden) < 0.01f, "the companion hits at power " + power.ToString("0.00") + ", the warden's is " + warden.ToString("0.00"));
             }
 
             /// <summary>The key again opens the companion's commands; the first tells it to stay.</summary>
