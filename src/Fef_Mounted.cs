@@ -34,7 +34,8 @@ public static class FefMounted
         if (p == null || Time.time < s_next) return;
         s_next = Time.time + 0.5f;
         bool now = p.IsRiding();
-        if (now && !s_was) OnMount(p);
+        // A failed check has already put the rider back down: no mount to fall from.
+        if (now && !s_was) { OnMount(p); now = p.IsRiding(); }
         // The mount is noted while riding, so once the player is down it can be checked whether
         // the mount died.
         if (now) s_mount = MountOf(p);

@@ -298,7 +298,12 @@ namespace Start
             GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
             Player player = go.GetComponent<Player>();
             ZNetView view = go.GetComponent<ZNetView>();
-            view.GetZDO().SetOwner(uid);
+            // the character's id is its own peer's, as a character made on that peer's machine
+            ZDO zdo = view.GetZDO();
+            ZDOMan.instance.m_objectsByID.Remove(zdo.m_uid);
+            zdo.m_uid = new ZDOID(uid, zdo.m_uid.ID);
+            ZDOMan.instance.m_objectsByID[zdo.m_uid] = zdo;
+            zdo.SetOwner(uid);
             player.SetPlayerID(uid, name);
             ZNet.instance.AddPeer(uid, name, view.GetZDO().m_uid, at);
             RunFrames(1);

@@ -40,7 +40,7 @@ public class MonsterAI : BaseAI
         }
     }
 
-    /// <summary>Keeps the target, follows the follow target; attacks only when asked to.</summary>
+    /// <summary>Keeps the target, follows the follow target, else stands; attacks only when asked to.</summary>
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt))
@@ -77,6 +77,11 @@ public class MonsterAI : BaseAI
         if (m_follow != null)
         {
             Follow(m_follow, dt);
+        }
+        else
+        {
+            // nothing to follow: it stands where it is
+            StopMoving();
         }
         return true;
     }

@@ -38,6 +38,21 @@ public class Ship : MonoBehaviour
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         ApplyEdgeForce(fixedDeltaTime);
+        UpdateOnboard();
+    }
+
+    /// <summary>The players on the deck: within 4 m of the ship across, from 1 m below it to 3 m above.</summary>
+    private void UpdateOnboard()
+    {
+        m_players.Clear();
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            Vector3 d = player.transform.position - transform.position;
+            if (new Vector2(d.x, d.z).magnitude < 4f && d.y > -1f && d.y < 3f)
+            {
+                m_players.Add(player);
+            }
+        }
     }
 
     /// <summary>Past the world's edge the ship is pushed back toward the middle.</summary>

@@ -57,8 +57,8 @@ public class ZRoutedRpc
         var pkg = new ZPackage();
         ZRpc.Serialize(parameters ?? new object[0], pkg);
         long self = ZNet.GetUID();
-        // One peer, the local player: every target that is not some other peer ends up here.
-        if (targetPeerID != Everybody && targetPeerID != self && ZNet.instance != null && ZNet.instance.GetPeer(targetPeerID) == null)
+        // One game here, the local player's: a call to another peer (a player the host brought online) has none to run on.
+        if (targetPeerID != Everybody && targetPeerID != self)
         {
             return;
         }
