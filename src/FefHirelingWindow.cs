@@ -300,7 +300,8 @@ namespace FairyRace
             {
                 // The jobs page gets a rectangle 180 taller than the list, measured from the
                 // window's own position.
-                FefJobsUi.Draw(h, new Rect(m_rect.x, m_rect.y, m_rect.width, list_h + 180f));
+                if (FefJobsUi.Draw(h, new Rect(m_rect.x, m_rect.y, m_rect.width, list_h + 180f)))
+                    Close(); // a chest to pick, build or open: the window gives way
             }
             else
             {

@@ -1,0 +1,226 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>
+    /// The special fights, epic monsters and companions (jobs 28, 29 and 34 to 37 of ../shared/jobs.md) as a
+    /// player reaches them: typed lines, keys and clicks. Each job's test comes first, then the rules it rests on.
+    /// </summary>
+    [Collection("game")]
+    public class CreatureAndCompanionTests
+    {
+        private readonly StartedGame m_game;
+
+        public CreatureAndCompanionTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        private static Player Me => Start.Host.LocalPlayer;
+
+        private void GoBack(Vector3 at)
+        {
+            m_game.Type(string.Format(System.Globalization.CultureInfo.InvariantCulture, "!goto {0} {1}", at.x, at.z));
+        }
+
+        /// <summary>A free companion (the DM's spawn) beside the player: its name and itself.</summary>
+        private FefHireling SpawnCompanion(out string name)
+        {
+            name = Regex.Match(m_game.Type("fef companion spawn male Human Fighter"), @"fef: (\w+) \(").Groups[1].Value;
+            Start.Host.RunFrames(2);
+            return FefHire.FindMine(Me, name);
+        }
+
+        /// <summary>Lets the companion go and takes up what it leaves on the ground.</summary>
+        private void Dismiss(string name)
+        {
+            FefHireling h = FefHire.FindMine(Me, name);
+            Vector3 at = h != null ? h.transform.position : Me.transform.position;
+            m_game.Type("fef companion dismiss " + name);
+            foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d != null && Vector3.Distance(d.transform.position, at) < 4f).ToList())
+            {
+                drop.GetComponent<ZNetView>().Destroy();
+            }
+        }
+
+        // ---- D. Special combat, legendary and epic monsters ----
+
+        /// <summary>Job 28: standing on a ship's deck, its sheet gives the armour class of its kind.</summary>
+        [Fact]
+        public void AShipsSheetGivesTheArmourClassOfItsKind()
+        {
+            Vector3 was = Me.transform.position;
+            Assert.Contains("Stand on a ship", m_game.Type("fef ship"));
+            m_game.Type("!goto 0 4900");
+            try
+            {
+                m_game.Type("fef dev cmd spawn Karve 0");
+                Start.Host.RunFrames(2);
+                Assert.Contains("Karve: AC 13, hull 100%", m_game.Type("fef ship"));
+            }
+            finally
+            {
+                m_game.Type("fef dev cmd kill");
+                GoBack(was);
+            }
+        }
+
+        /// <summary>
+        /// Job 28 (riding): a rider whose Animal Handling check fails slides off once; the slide is no fall from
+        /// a mount that died under them.
+        /// </summary>
+        [Fact]
+        public void AFailedMountingCheckIsNoFallFromADeadMount()
+        {
+            m_game.Type("fef abilities set me wis 1");
+            GameObject boar = Object.Instantiate(ZNetScene.instance.GetPrefab("FEF_GiantBoar"), Me.transform.position + Me.transform.right * 3f, Quaternion.identity);
+            try
+            {
+                Tameable tame = boar.GetComponent<Tameable>();
+                tame.Tame();
+                tame.SetSaddle(true);
+                int throws = FefMounted.Throws;
+                for (int i = 0; i < 10 && !FefMounted.Last.StartsWith("The lox balks"); i++)
+                {
+                    Me.StopDoodadControl();
+                    Start.Host.RunFrames(35);
+                    throws = FefMounted.Throws;
+                    tame.m_saddle.Interact(Me, false, false);
+                    Start.Host.RunFrames(35);
+                }
+                Assert.StartsWith("The lox balks", FefMounted.Last);
+                Assert.False(Me.IsRiding());
+                Start.Host.RunFrames(35);
+                Assert.StartsWith("The lox balks", FefMounted.Last);
+                Assert.Equal(throws, FefMounted.Throws);
+            }
+            finally
+            {
+                Me.StopDoodadControl();
+                boar.GetComponent<ZNetView>().Destroy();
+                m_game.Type("fef abilities set me wis 10");
+            }
+        }
+
+        /// <summary>Job 29: the DM wakes the Tarrasque, once a world; it comes from out of reach.</summary>
+        [Fact]
+        public void TheTarrasqueWakesOnceAWorld()
+        {
+            Assert.Contains("The Tarrasque sleeps.", m_game.Type("fef tarrasque"));
+            try
+            {
+                Assert.Contains("The ground splits and the Tarrasque wakes! It is coming", m_game.Type("fef tarrasque wake"));
+                Assert.InRange(Vector3.Distance(FefEpicBosses.LastTarrasque.transform.position, Me.transform.position), 70f, 90f);
+                Assert.Contains("The Tarrasque is awake and roaming.", m_game.Type("fef tarrasque"));
+                Assert.Contains("The Tarrasque has already woken on this world.", m_game.Type("fef tarrasque wake"));
+            }
+            finally
+            {
+                if (FefEpicBosses.LastTarrasque != null)
+                {
+                    FefEpicBosses.LastTarrasque.GetComponent<ZNetView>().Destroy();
+                }
+                ZoneSystem.instance.RemoveGlobalKey(FefEpicBosses.Woke);
+            }
+        }
+
+        // ---- F. Companions ----
+
+        /// <summary>Job 34: at a trader, talk (E), ask to hire, hire anyone willing: the coins go and the companion is yours.</summary>
+        [Fact]
+        public void ATraderHiresOutACompanionForItsPrice()
+        {
+            m_game.Type("fef dev cmd spawn Haldor 2");
+            m_game.Type("fef give me Coins 260");
+            string name = null;
+            try
+            {
+                m_game.Type("!key E");
+                m_game.Type("!click Hire a companion");
+                name = Regex.Match(m_game.Type("!click Hire for 250 coins"), @"(\w+) joins you").Groups[1].Value;
+                Assert.NotEqual("", name);
+                Assert.Contains("  " + name + " - ", m_game.Type("fef companion list"));
+                Assert.Equal(10, Me.GetInventory().CountItems("$item_coins"));
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(name))
+                {
+                    Dismiss(name);
+                }
+                Me.GetInventory().RemoveItem("$item_coins", Me.GetInventory().CountItems("$item_coins"));
+                m_game.Type("fef dev cmd kill");
+                FefHireWindow.Close();
+            }
+        }
+
+        /// <summary>Job 35: a companion told to stay waits where it stands while you walk off, until recalled.</summary>
+        [Fact]
+        public void ACompanionToldToStayWaitsUntilRecalled()
+        {
+            Vector3 was = Me.transform.position;
+            FefHireling h = SpawnCompanion(out string name);
+            try
+            {
+                Vector3 stood = h.transform.position;
+                Assert.Contains(name + " waits here.", m_game.Type("fef companion stay " + name));
+                GoBack(was + new Vector3(30f, 0f, 0f));
+                Start.Host.RunFrames(180);
+                // the order reaches it within its second's tick: a step or two, then it stands
+                Assert.True(Vector3.Distance(h.transform.position, stood) < 5f, "walked to " + h.transform.position);
+                Assert.Contains(name + " comes back to you.", m_game.Type("fef companion recall " + name));
+                Assert.True(Vector3.Distance(h.transform.position, Me.transform.position) < 5f);
+            }
+            finally
+            {
+                Dismiss(name);
+                GoBack(was);
+            }
+        }
+
+        /// <summary>Job 36: in the companion's window (E) a job and Pick a chest; the window gives way, and E on a chest makes it theirs.</summary>
+        [Fact]
+        public void ACompanionGetsAJobAtTheChestPicked()
+        {
+            SpawnCompanion(out string name);
+            try
+            {
+                m_game.Type("!key E");
+                m_game.Type("!click Work");
+                m_game.Type("!click Guard");
+                Assert.Contains("Look at a chest and press E", m_game.Type("!click Pick a chest"));
+                m_game.Type("fef dev cmd spawn piece_chest_wood 2");
+                Assert.Contains(name + " will work from this chest (guarding, 25 m around it)", m_game.Type("!key E"));
+            }
+            finally
+            {
+                FefHirelingWindow.Close();
+                Dismiss(name);
+                m_game.Type("fef dev cmd kill");
+            }
+        }
+
+        /// <summary>Job 37: a worn item clicked in the companion's gear list comes off.</summary>
+        [Fact]
+        public void AWornItemClickedInTheGearListComesOff()
+        {
+            FefHireling h = SpawnCompanion(out string name);
+            try
+            {
+                Assert.NotNull(h.Hum.m_helmetItem);
+                m_game.Type("!key E");
+                m_game.Type("!click [worn]  " + Localization.instance.Localize(h.Hum.m_helmetItem.m_shared.m_name));
+                Assert.Null(h.Hum.m_helmetItem);
+                Assert.Contains("helmet ,", m_game.Type("fef companion debug"));
+            }
+            finally
+            {
+                FefHirelingWindow.Close();
+                Dismiss(name);
+            }
+        }
+    }
+}
