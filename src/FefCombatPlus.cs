@@ -277,12 +277,12 @@ namespace FairyRace
             return FefFreeze.TryId(cur.Key.Substring(2), out ZDOID id) ? Find(id) : null;
         }
 
-        /// <summary>Enemies in the order that can still react: present, alive, not surprised in round 1.</summary>
-        private static IEnumerable<Character> Enemies()
+        /// <summary>Enemies in the order that can still react: present, alive, not surprised in round 1 (surprisedToo: those as well).</summary>
+        private static IEnumerable<Character> Enemies(bool surprisedToo = false)
         {
             foreach (FefCombat.Entry e in FefCombat.Order)
             {
-                if (e == null || !e.IsEnemy || e.Gone || (e.Surprised && FefCombat.Round <= 1) || !FefFreeze.TryId(e.Key.Substring(2), out ZDOID id))
+                if (e == null || !e.IsEnemy || e.Gone || (e.Surprised && FefCombat.Round <= 1 && !surprisedToo) || !FefFreeze.TryId(e.Key.Substring(2), out ZDOID id))
                 {
                     continue;
                 }
@@ -537,7 +537,7 @@ namespace FairyRace
             {
                 levels.Add(PlayerLevel.Level(Player.m_localPlayer));
             }
-            float[] crs = Enemies().Where(c => FefCombat.InFight(c.transform.position) || Vector3.Distance(c.transform.position, at) < 60f)
+            float[] crs = Enemies(true).Where(c => FefCombat.InFight(c.transform.position) || Vector3.Distance(c.transform.position, at) < 60f)
                 .Select(c => FefCreatures.Of(c)?.Cr ?? 0.25f).ToArray();
             string rating = Rate(levels.ToArray(), crs, out int adj, out int[] per);
             string text = rating + " (" + adj + " XP adjusted for " + levels.Count + " player" + (levels.Count == 1 ? "" : "s")

@@ -6,7 +6,7 @@ using Xunit;
 namespace FairyRace.Tests
 {
     /// <summary>
-    /// The special fights, epic monsters and companions (jobs 28, 29 and 34 to 37 of ../shared/jobs.md) as a
+    /// The special fights, epic monsters and companions (jobs 28, 29 and 34 to 37 of ../shared/jobs.md, and a rule of job 26) as a
     /// player reaches them: typed lines, keys and clicks. Each job's test comes first, then the rules it rests on.
     /// </summary>
     [Collection("game")]
@@ -47,6 +47,28 @@ namespace FairyRace.Tests
         }
 
         // ---- D. Special combat, legendary and epic monsters ----
+
+        /// <summary>Job 26 (rules): a fight's rating counts the foes caught by surprise (two kobolds: 50 XP, doubled for a party of one).</summary>
+        [Fact]
+        public void AFightsRatingCountsTheFoesCaughtBySurprise()
+        {
+            var before = Character.GetAllCharacters().ToList();
+            m_game.Type("fefmonster spawn Kobold 1 2");
+            var kobolds = Character.GetAllCharacters().Except(before).ToList();
+            try
+            {
+                m_game.Type("fef combat start");
+                Start.Host.RunFrames(180); // initiative is rolled for 2.5 s
+                Assert.Contains("Kobold - surprised", m_game.Type("fef combat list"));
+                int xp = int.Parse(Regex.Match(m_game.Type("fef encounter rate"), @"This fight looks \w+ \((\d+) XP").Groups[1].Value);
+                Assert.True(xp >= 100, xp + " XP");
+            }
+            finally
+            {
+                m_game.Type("fef combat end");
+                kobolds.ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
+            }
+        }
 
         /// <summary>Job 28: standing on a ship's deck, its sheet gives the armour class of its kind.</summary>
         [Fact]
