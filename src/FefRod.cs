@@ -93,7 +93,7 @@ namespace FairyRace
                 var near = hitC.HasValue ? Nearest(me, hitC.Value, 3f) : null;
                 // Active is cleared before the plan is cancelled, so it never points at a dead
                 // plan.
-                if (near != null) { if (Active == near) Active = null; near.Cancel(); MiddleCancels++; Say(FefGroundwright.ModeName(near.Mode) + " cancelled (ground already changed stays as it is)."); }
+                if (near != null) { string what = FefGroundwright.ModeName(near.Mode); if (Active == near) Active = null; near.Cancel(); MiddleCancels++; Say(what + " cancelled (ground already changed stays as it is)."); }
             }
         }
 
@@ -170,16 +170,18 @@ namespace FairyRace
                 if (upPlan == null) { Say("No plan to undo - point at one."); return false; }
                 // Undo returns false once the plan has nothing left. It is then gone, so Active is
                 // released if it pointed there.
-                if (upPlan.Undo()) { Active = upPlan; Say(Describe(upPlan)); } else { if (Active == upPlan) Active = null; Say(FefGroundwright.ModeName(upPlan.Mode) + " removed."); }
+                string gone = FefGroundwright.ModeName(upPlan.Mode);
+                if (upPlan.Undo()) { Active = upPlan; Say(Describe(upPlan)); } else { if (Active == upPlan) Active = null; Say(gone + " removed."); }
                 return true;
             }
             if (t == RodTool.Cancel)
             {
                 var near = Nearest(p, at, 4f);
                 if (near == null) { Say("Point at a plan to cancel it."); return false; }
+                string what = FefGroundwright.ModeName(near.Mode);
                 if (Active == near) Active = null;
                 near.Cancel();
-                Say(FefGroundwright.ModeName(near.Mode) + " cancelled (ground already changed stays as it is).");
+                Say(what + " cancelled (ground already changed stays as it is).");
                 return true;
             }
 

@@ -254,7 +254,30 @@ public class Player : Humanoid
         UpdateActionQueue(dt);
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
+        if (TakeInput() && !InPlaceMode() && ZInput.GetButtonDown("Use"))
+        {
+            Interact(HoverInteractable(), false, ZInput.GetButton("AltPlace"));
+        }
         AutoPickup();
+    }
+
+    /// <summary>The nearest thing to use within three metres of the eyes, in front of them.</summary>
+    private GameObject HoverInteractable()
+    {
+        GameObject best = null;
+        float bestDist = 3f;
+        Vector3 eye = GetEyePoint();
+        foreach (MonoBehaviour mb in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            float d = Vector3.Distance(eye, mb.transform.position);
+            if (mb is Interactable && mb.gameObject != gameObject && mb.gameObject.layer != Piece.s_ghostLayer && d < bestDist
+                && Vector3.Angle(m_lookDir, mb.transform.position - eye) < 60f)
+            {
+                best = mb.gameObject;
+                bestDist = d;
+            }
+        }
+        return best;
     }
 
     /// <summary>Picks up the loose items lying within two metres.</summary>
@@ -1062,7 +1085,16 @@ public class Player : Humanoid
             }
             return;
         }
+        if (m_selectedPiece == null || !m_buildPieces.m_pieces.Contains(m_selectedPiece.gameObject))
+        {
+            m_selectedPiece = m_buildPieces.m_pieces.Count > 0 ? m_buildPieces.m_pieces[0].GetComponent<Piece>() : null;
+        }
         UpdatePlacementGhost(false);
+        // The click pays for what it placed.
+        if (takeInput && ZInput.GetButtonDown("Attack") && !Hud.IsPieceSelectionVisible() && TryPlacePiece(m_selectedPiece) && !NoCostCheat())
+        {
+            ConsumeResources(m_selectedPiece.m_resources, 0, -1, 1);
+        }
     }
 
     /// <summary>Keeps the ghost of the selected piece two metres ahead and rates the spot.</summary>
@@ -1079,7 +1111,23 @@ public class Player : Humanoid
             {
                 UnityEngine.Object.Destroy(m_placementGhost);
             }
-            m_placementGhost = new GameObject(m_selectedPiece.name);
+            // A copy of the piece that never joins the network nor shapes the ground.
+            bool active = m_selectedPiece.gameObject.activeSelf;
+            m_selectedPiece.gameObject.SetActive(false);
+            ZNetView.m_forceDisableInit = true;
+            m_placementGhost = UnityEngine.Object.Instantiate(m_selectedPiece.gameObject);
+            m_selectedPiece.gameObject.SetActive(active);
+            m_placementGhost.name = m_selectedPiece.name;
+            foreach (TerrainOp op in m_placementGhost.GetComponentsInChildren<TerrainOp>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(op);
+            }
+            foreach (Transform t in m_placementGhost.GetComponentsInChildren<Transform>(true))
+            {
+                t.gameObject.layer = Piece.s_ghostLayer;
+            }
+            m_placementGhost.SetActive(true);
+            ZNetView.m_forceDisableInit = false;
         }
         Vector3 forward = transform.forward;
         forward.y = 0f;
@@ -1107,10 +1155,6 @@ public class Player : Humanoid
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
         PlacePiece(piece, pos, rot, true, true);
-        if (!NoCostCheat())
-        {
-            ConsumeResources(piece.m_resources, 0, -1, 1);
-        }
         return true;
     }
 

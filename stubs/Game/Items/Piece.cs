@@ -39,9 +39,14 @@ public class Piece : MonoBehaviour
         s_allPieces.Remove(this);
     }
 
+    /// <summary>The builder, kept on the piece's network object too, where wards and chests read it.</summary>
     public void SetCreator(long uid, PlatformUserID platformUserID)
     {
         m_creator = uid;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_creator, uid);
+        }
     }
 
     public long GetCreator()

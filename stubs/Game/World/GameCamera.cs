@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>The third-person camera: it follows the local player at m_distance behind and above.</summary>
+/// <summary>The third-person camera: it follows the local player at m_distance behind and above, looking where the player looks.</summary>
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -55,8 +55,10 @@ public class GameCamera : MonoBehaviour
             rot = transform.rotation;
             return;
         }
-        rot = player.transform.rotation;
-        pos = player.transform.position + Vector3.up * 2f - player.transform.forward * m_distance;
+        // It looks where the player looks, up or down as well.
+        Vector3 look = player.GetLookDir().sqrMagnitude > 0.01f ? player.GetLookDir() : player.transform.forward;
+        rot = Quaternion.LookRotation(look);
+        pos = player.transform.position + Vector3.up * 2f - look * m_distance;
         float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
         pos.y = Mathf.Max(pos.y, water + m_minWaterDistance);
     }

@@ -75,6 +75,10 @@ public static class GamePrefabs
         {
             GameObject go = Build(f, byName);
             byName[go.name] = go;
+            if (f[f.Length - 1].StartsWith("in:", StringComparison.Ordinal))
+            {
+                byName[f[f.Length - 1].Substring(3)].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(go);
+            }
             if (go.GetComponent<ZNetView>() == null)
             {
                 s_nonNetView.Add(go);
@@ -117,7 +121,7 @@ public static class GamePrefabs
                 return go;
             case "piece":
                 go = New(name, true);
-                Piece(go, arg, f.Length > 3 ? f[3] : null, token, byName);
+                Piece(go, arg, f.Length > 3 ? f[3] : null, f.Length > 4 ? f[4] : null, token, byName);
                 return go;
             case "player":
                 return Player(name);
@@ -314,12 +318,13 @@ public static class GamePrefabs
         }
     }
 
-    /// <summary>"piece [&lt;kind&gt; [&lt;grown&gt;]]": a Piece that wears, with the component of its kind.</summary>
-    private static void Piece(GameObject go, string kind, string grown, string token, Dictionary<string, GameObject> byName)
+    /// <summary>"piece [&lt;kind&gt; [&lt;grown&gt;|&lt;paint&gt;] [&lt;seed&gt;]]": a Piece that wears (a terrain edit does not), with the component of its kind;
+    /// a plant costs one of its seed item.</summary>
+    private static void Piece(GameObject go, string kind, string grown, string seed, string token, Dictionary<string, GameObject> byName)
     {
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = "$piece_" + token;
-        if (kind != "plant")
+        if (kind != "plant" && kind != "terrain")
         {
             go.AddComponent<WearNTear>();
         }
@@ -364,11 +369,19 @@ public static class GamePrefabs
             case "sign":
                 go.AddComponent<Sign>();
                 break;
+            case "terrain":
+                go.AddComponent<TerrainOp>().m_settings.m_paintType = (TerrainModifier.PaintType)Enum.Parse(typeof(TerrainModifier.PaintType), grown);
+                break;
             case "plant":
                 Plant plant = go.AddComponent<Plant>();
                 plant.m_name = piece.m_name;
                 GameObject to = Find(byName, grown);
                 plant.m_grownPrefabs = to != null ? new[] { to } : new GameObject[0];
+                ItemDrop seeds = Find(byName, seed)?.GetComponent<ItemDrop>();
+                if (seeds != null)
+                {
+                    piece.m_resources = new[] { new Piece.Requirement { m_resItem = seeds, m_amount = 1 } };
+                }
                 break;
             default:
                 throw new InvalidDataException("GamePrefabs.txt: " + go.name + " has an unknown piece kind " + kind);

@@ -21,6 +21,7 @@ public class Hud : MonoBehaviour
     public TMP_Text[] m_foodTime;
     public List<string> m_loadingTips = new List<string>();
     public bool m_userHidden;
+    public GameObject m_pieceSelectionWindow;
 
     public void Awake()
     {
@@ -62,7 +63,49 @@ public class Hud : MonoBehaviour
 
     public static bool IsPieceSelectionVisible()
     {
-        return false;
+        return instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
+    }
+
+    /// <summary>The build menu: the build key opens it in place mode, with a button for each piece of the tool's table;
+    /// clicking one selects it and closes the menu.</summary>
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        bool open = IsPieceSelectionVisible();
+        if (player == null || !player.InPlaceMode())
+        {
+            if (open)
+            {
+                m_pieceSelectionWindow.SetActive(false);
+            }
+            return;
+        }
+        if (!ZInput.GetButtonDown("BuildMenu"))
+        {
+            return;
+        }
+        if (m_pieceSelectionWindow == null)
+        {
+            m_pieceSelectionWindow = new GameObject("PieceSelection", typeof(RectTransform));
+            m_pieceSelectionWindow.transform.SetParent(transform);
+            m_pieceSelectionWindow.AddComponent<Canvas>();
+        }
+        foreach (Transform old in m_pieceSelectionWindow.transform)
+        {
+            Destroy(old.gameObject);
+        }
+        foreach (GameObject prefab in player.m_buildPieces.m_pieces)
+        {
+            Piece piece = prefab.GetComponent<Piece>();
+            RectTransform cell = NewRect(prefab.name, m_pieceSelectionWindow.transform);
+            cell.gameObject.AddComponent<Button>().onClick.AddListener(() =>
+            {
+                player.SetSelectedPiece(piece);
+                m_pieceSelectionWindow.SetActive(false);
+            });
+            NewRect("name", cell).gameObject.AddComponent<TextMeshProUGUI>().text = Localization.instance.Localize(piece.m_name);
+        }
+        m_pieceSelectionWindow.SetActive(!open);
     }
 
     public static bool IsUserHidden()

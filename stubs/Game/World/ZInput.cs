@@ -21,6 +21,7 @@ public class ZInput : MonoBehaviour
         { "Run", KeyCode.LeftShift },
         { "AltPlace", KeyCode.LeftShift },
         { "Remove", KeyCode.Mouse2 },
+        { "BuildMenu", KeyCode.Mouse1 },
         { "Inventory", KeyCode.Tab },
         { "Map", KeyCode.M },
         { "MapZoomIn", KeyCode.KeypadPlus },

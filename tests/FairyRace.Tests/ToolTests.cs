@@ -1,0 +1,109 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>
+    /// Group J's build tools as a player works them (job 58): the game's build menu and click on the
+    /// Groundwright's Rod, the Folk Hero's planting grid on the cultivator, and Shift + Use on a ward.
+    /// </summary>
+    [Collection("game")]
+    public class ToolTests
+    {
+        private readonly StartedGame m_game;
+
+        public ToolTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        /// <summary>Puts the item in hand away and out of the pack.</summary>
+        private static void PutAway(ItemDrop.ItemData item)
+        {
+            Player p = Start.Host.LocalPlayer;
+            p.UnequipItem(item, false);
+            p.GetInventory().RemoveItem(item);
+            Start.Host.RunFrames(1);
+        }
+
+        /// <summary>Job 58's rod: the tool picked in the rod's build menu is the plan a click marks where the rod points.</summary>
+        [Fact]
+        public void TheRodsBuildMenuPicksTheToolAClickMarks()
+        {
+            Player p = Start.Host.LocalPlayer;
+            m_game.Type("fef dev cmd equip FEF_GroundwrightRod");
+            ItemDrop.ItemData rod = p.GetRightItem();
+            p.SetMouseLook(new Vector2(0f, -50f));
+            try
+            {
+                m_game.Type("!key Mouse1");
+                m_game.Type("!click Raise ground");
+                Assert.Contains("[center] Raise ground: 3 m around the point, up 1.0 m.", m_game.Type("!key Mouse0"));
+                Assert.Equal(EarthMode.Raise, FefRodInput.Active.Mode);
+                Assert.Contains("[center] Raise ground cancelled", m_game.Type("!key Mouse2"));
+            }
+            finally
+            {
+                p.SetMouseLook(new Vector2(0f, 50f));
+                PutAway(rod);
+            }
+        }
+
+        /// <summary>Job 58's grid: the arrow keys size the Folk Hero's grid, and one click plants every cell, a seed each.</summary>
+        [Fact]
+        public void TheArrowKeysSizeThePlantingGridOneClickPlants()
+        {
+            Player p = Start.Host.LocalPlayer;
+            string background = FairyBackgrounds.Get(p);
+            m_game.Type("fef background set me FolkHero");
+            m_game.Type("fef dev cmd equip Cultivator");
+            ItemDrop.ItemData cultivator = p.GetRightItem();
+            Inventory inv = p.GetInventory();
+            inv.AddItem("CarrotSeeds", 5, 1, 0, 0L, "", false, false);
+            var before = Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).ToList();
+            try
+            {
+                Assert.Contains("[top-left] Planting grid 2 x 1", m_game.Type("!key RightArrow"));
+                Assert.Contains("[top-left] Planting grid 3 x 1", m_game.Type("!key RightArrow"));
+                Assert.Contains("[top-left] Planted 3 ", m_game.Type("!key Mouse0"));
+                Assert.Equal(2, inv.CountItems("$item_carrotseeds"));
+            }
+            finally
+            {
+                foreach (Plant plant in Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Except(before).Where(x => x.m_nview != null && x.m_nview.IsValid()))
+                {
+                    ZNetScene.instance.Destroy(plant.gameObject);
+                }
+                inv.RemoveItem("$item_carrotseeds", inv.CountItems("$item_carrotseeds"));
+                FefPlantGrid.SetSize(p, 1, 1);
+                FairyBackgrounds.Set(p, background);
+                PutAway(cultivator);
+            }
+        }
+
+        /// <summary>Job 58's ward: the builder's Shift + Use on a ward repairs the damaged pieces inside it.</summary>
+        [Fact]
+        public void ShiftUseOnYourWardRepairsWhatIsDamagedInside()
+        {
+            Player p = Start.Host.LocalPlayer;
+            m_game.Type("fef dev cmd equip Hammer");
+            ItemDrop.ItemData hammer = p.GetRightItem();
+            var before = Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None).ToList();
+            m_game.Type("!key Mouse0");
+            PutAway(hammer);
+            PrivateArea ward = Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None).Except(before).Single(w => w.m_nview.IsValid());
+            try
+            {
+                ward.m_nview.GetZDO().Set(ZDOVars.s_health, 40f);
+                Assert.Contains("[center] Repairing 1 piece inside the ward...", m_game.Type("!key LeftShift+E"));
+                Assert.Equal(1f, ward.GetComponent<WearNTear>().GetHealthPercentage());
+                Assert.Contains("[center] Nothing inside the ward needs repairing.", m_game.Type("!key LeftShift+E"));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(ward.gameObject);
+            }
+        }
+    }
+}
