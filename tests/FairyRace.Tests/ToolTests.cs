@@ -6,7 +6,8 @@ namespace FairyRace.Tests
 {
     /// <summary>
     /// Group J's build tools as a player works them (job 58): the game's build menu and click on the
-    /// Groundwright's Rod, the Folk Hero's planting grid on the cultivator, and Shift + Use on a ward.
+    /// Groundwright's Rod, the Folk Hero's planting grid on the cultivator, and Shift + Use on a ward;
+    /// then group K's way in from the game's own Controls screen (job 59).
     /// </summary>
     [Collection("game")]
     public class ToolTests
@@ -103,6 +104,27 @@ namespace FairyRace.Tests
             finally
             {
                 ZNetScene.instance.Destroy(ward.gameObject);
+            }
+        }
+
+        /// <summary>Job 59's link: the mod's row on the game's Controls screen opens its settings on the Hotkeys page.</summary>
+        [Fact]
+        public void TheControlsScreenLinkOpensTheHotkeysPage()
+        {
+            m_game.Type("!key Escape");
+            m_game.Type("!click Settings");
+            try
+            {
+                Assert.DoesNotContain("! no button", m_game.Type("!click Open →"));
+                Assert.True(FefSettingsWindow.Visible);
+                Assert.Equal(FefSettingsCatalog.Page.Hotkeys, FefSettingsWindow.Current);
+                Assert.False(Menu.IsVisible());
+            }
+            finally
+            {
+                FefSettingsWindow.Close();
+                Valheim.SettingsGui.Settings.instance?.OnOk();
+                Menu.instance.Hide();
             }
         }
     }

@@ -1,9 +1,11 @@
 // Stand-in for the game, written for this plug-in: Menu.
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
-/// <summary>The pause menu.</summary>
+/// <summary>The pause menu, with its Settings button.</summary>
 public class Menu : MonoBehaviour
 {
     public static Menu instance;
@@ -15,6 +17,11 @@ public class Menu : MonoBehaviour
         instance = this;
         m_root = new GameObject("menu", typeof(RectTransform)).transform;
         m_root.SetParent(transform);
+        m_root.gameObject.AddComponent<Canvas>();
+        var settings = new GameObject("Settings", typeof(RectTransform));
+        settings.transform.SetParent(m_root);
+        settings.AddComponent<Button>().onClick.AddListener(OnSettings);
+        settings.AddComponent<TextMeshProUGUI>().text = "Settings";
         m_root.gameObject.SetActive(false);
     }
 

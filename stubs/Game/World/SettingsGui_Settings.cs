@@ -13,6 +13,7 @@ namespace Valheim.SettingsGui
         private void Awake()
         {
             instance = this;
+            gameObject.AddComponent<Canvas>();
             var keys = new GameObject("KeyboardMouse", typeof(RectTransform));
             keys.transform.SetParent(transform);
             keys.AddComponent<KeyboardMouseSettings>();
