@@ -7,7 +7,7 @@ namespace FairyRace.Tests
     /// <summary>
     /// Group J's build tools as a player works them (job 58): the game's build menu and click on the
     /// Groundwright's Rod, the Folk Hero's planting grid on the cultivator, and Shift + Use on a ward;
-    /// then group K's way in from the game's own Controls screen (job 59).
+    /// then group K's way in from the game's own Controls screen (job 59) and the profiler's request file (job 64).
     /// </summary>
     [Collection("game")]
     public class ToolTests
@@ -105,6 +105,17 @@ namespace FairyRace.Tests
             {
                 ZNetScene.instance.Destroy(ward.gameObject);
             }
+        }
+
+        /// <summary>Job 64's request file: within the two seconds it is polled, its console line runs and the file is marked done.</summary>
+        [Fact]
+        public void TheRequestFileRunsItsConsoleLineOnceAndIsMarkedDone()
+        {
+            string file = System.IO.Path.Combine(m_game.Root, "BepInEx", "fef-perf-request.txt");
+            System.IO.File.WriteAllText(file, "cmd fef dv\n");
+            Assert.Contains("source none.", m_game.Type("!wait 2.5"));
+            Assert.StartsWith("done ", System.IO.File.ReadAllText(file));
+            Assert.DoesNotContain("source", m_game.Type("!wait 2.5"));
         }
 
         /// <summary>Job 59's link: the mod's row on the game's Controls screen opens its settings on the Hotkeys page.</summary>
