@@ -351,6 +351,8 @@ namespace FairyRace
                         string cls = s_choices[k];
                         // Zero when the class has no entry yet, which marks it "(new)".
                         int have = entries.Where(e => e.Class == cls).Select(e => e.Levels).FirstOrDefault();
+                        // The main class's count already holds the levels still waiting for a class.
+                        if (cls == PlayerClass.Get(p)) have -= FefPhbMulticlass.Unassigned(p);
                         if (FefImgui.NormalButton(FefLoc.L(cls) + " " + (have + 1) + (have == 0 ? FefLoc.L(" (new)") : ""))) after = () => ChooseClass(Player.m_localPlayer, cls);
                     }
                     GUILayout.EndHorizontal();
