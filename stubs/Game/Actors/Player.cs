@@ -250,10 +250,22 @@ public class Player : Humanoid
         {
             m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         }
+        if (TakeInput() && ZInput.GetButtonDown("Use"))
+        {
+            Interact(GetHoverInteractable(), false, false);
+        }
         UpdateTeleport(dt);
         UpdateActionQueue(dt);
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
+        // The hotbar buttons use the items of the inventory's first row.
+        for (int i = 1; i <= 8; i++)
+        {
+            if (TakeInput() && ZInput.GetButtonDown("Hotbar" + i))
+            {
+                UseHotbarItem(i);
+            }
+        }
         AutoPickup();
     }
 
@@ -1493,6 +1505,24 @@ public class Player : Humanoid
             {
                 best = c;
                 bestDist = d;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>The nearest active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres.</summary>
+    public GameObject GetHoverInteractable()
+    {
+        GameObject best = null;
+        float bestDist = 5f;
+        Vector3 look = Vector3.ProjectOnPlane(m_lookDir, Vector3.up);
+        foreach (MonoBehaviour b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            Vector3 to = b.transform.position - transform.position;
+            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && to.magnitude < bestDist && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
+            {
+                best = b.gameObject;
+                bestDist = to.magnitude;
             }
         }
         return best;

@@ -1,0 +1,94 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>
+    /// Group A of ../shared/jobs.md (build and progression) where the other files leave a job or a mended
+    /// rule untested, as a player types it: jobs 3, 9 and 10.
+    /// </summary>
+    [Collection("game")]
+    public class ProgressionTests
+    {
+        private readonly StartedGame m_game;
+
+        public ProgressionTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        /// <summary>Job 3: each level waiting for a class is offered to the main class at the level it reaches, not one past the waiting levels.</summary>
+        [Fact]
+        public void TheLevelUpOffersTheMainClassTheLevelItReaches()
+        {
+            var data = Start.Host.LocalPlayer.m_customData;
+            var keep = new Dictionary<string, string>(data);
+            try
+            {
+                m_game.Type("class Fighter");
+                m_game.Type("fef level set me 3");
+                m_game.Type("levelup");
+                Assert.Contains("Level 2 goes to your Fighter. Fighter 3", m_game.Type("!click Fighter 2"));
+                Assert.Contains("Level 3 goes to your Fighter. Fighter 3", m_game.Type("!click Fighter 3"));
+            }
+            finally
+            {
+                FefLevelUp.CloseIfOpen();
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>Job 9: a Tome of Advancement given by the DM and used from the hotbar gives a level and is used up.</summary>
+        [Fact]
+        public void ATomeUsedFromTheHotbarGivesALevel()
+        {
+            Inventory inv = Start.Host.LocalPlayer.GetInventory();
+            Assert.Contains("received 1 x Tome of Advancement.", m_game.Type("fef token me"));
+            try
+            {
+                // The book lands in the pack; the player drags it to the first hotbar slot.
+                ItemDrop.ItemData tome = inv.GetAllItems().Single(i => i.m_shared.m_name == "$fef_srd_tomeadvancement");
+                Assert.True(inv.MoveItemToThis(inv, tome, 1, 0, 0));
+                Assert.Contains("Level up! You are now level 2", m_game.Type("!key 1"));
+                Assert.Contains("level 2 (bosses 1, admin +1)", m_game.Type("fef level show me"));
+                Assert.DoesNotContain(inv.GetAllItems(), i => i.m_shared.m_name == "$fef_srd_tomeadvancement");
+            }
+            finally
+            {
+                foreach (ItemDrop.ItemData i in inv.GetAllItems().Where(i => i.m_shared.m_name == "$fef_srd_tomeadvancement").ToList()) inv.RemoveItem(i);
+                m_game.Type("fef level reset me");
+            }
+        }
+
+        /// <summary>Job 10: the Use key on a trader opens the vendor's talk, whose reset takes 200 coins and clears the race; without the coins it refuses.</summary>
+        [Fact]
+        public void ATradersResetTakesItsFee()
+        {
+            Player me = Start.Host.LocalPlayer;
+            GameObject trader = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), me.transform.position + me.transform.forward * 2f, Quaternion.identity);
+            m_game.Type("race Tiefling");
+            try
+            {
+                m_game.Type("!key E");
+                Assert.Contains("Not enough", m_game.Type("!click Reset Race, Class & Feats"));
+                Assert.Contains("Tiefling", m_game.Type("race status"));
+                m_game.Type("fef give me Coins 250");
+                Assert.Contains("Everything has been reset.", m_game.Type("!click Reset Race, Class & Feats"));
+                Assert.Equal(50, FenringTalk.CountCoins(me));
+                Assert.DoesNotContain("Tiefling", m_game.Type("race status"));
+            }
+            finally
+            {
+                m_game.Type("!click Leave");
+                Object.Destroy(trader);
+                foreach (ItemDrop.ItemData i in me.GetInventory().GetAllItems().Where(FenringTalk.IsCoinStack).ToList()) me.GetInventory().RemoveItem(i);
+                m_game.Type("race none");
+            }
+        }
+    }
+}
