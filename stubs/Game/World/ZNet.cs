@@ -79,11 +79,6 @@ public class ZNet : MonoBehaviour
         return m_adminList.Contains(hostName);
     }
 
-    public bool ListContainsId(SyncedList list, string id)
-    {
-        return list.Contains(id);
-    }
-
     public DateTime GetTime()
     {
         return new DateTime((long)(m_netTime * 10000000.0));
