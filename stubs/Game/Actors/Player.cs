@@ -250,34 +250,23 @@ public class Player : Humanoid
         {
             m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         }
+        if (TakeInput() && ZInput.GetButtonDown("Use"))
+        {
+            Interact(GetHoverInteractable(), false, ZInput.GetButton("AltPlace"));
+        }
         UpdateTeleport(dt);
         UpdateActionQueue(dt);
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
-        if (TakeInput() && !InPlaceMode() && ZInput.GetButtonDown("Use"))
+        // The hotbar buttons use the items of the inventory's first row.
+        for (int i = 1; i <= 8; i++)
         {
-            Interact(HoverInteractable(), false, ZInput.GetButton("AltPlace"));
-        }
-        AutoPickup();
-    }
-
-    /// <summary>The nearest thing to use within three metres of the eyes, in front of them.</summary>
-    private GameObject HoverInteractable()
-    {
-        GameObject best = null;
-        float bestDist = 3f;
-        Vector3 eye = GetEyePoint();
-        foreach (MonoBehaviour mb in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-        {
-            float d = Vector3.Distance(eye, mb.transform.position);
-            if (mb is Interactable && mb.gameObject != gameObject && mb.gameObject.layer != Piece.s_ghostLayer && d < bestDist
-                && Vector3.Angle(m_lookDir, mb.transform.position - eye) < 60f)
+            if (TakeInput() && ZInput.GetButtonDown("Hotbar" + i))
             {
-                best = mb.gameObject;
-                bestDist = d;
+                UseHotbarItem(i);
             }
         }
-        return best;
+        AutoPickup();
     }
 
     /// <summary>Picks up the loose items lying within two metres.</summary>
@@ -1537,6 +1526,24 @@ public class Player : Humanoid
             {
                 best = c;
                 bestDist = d;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>The nearest active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres.</summary>
+    public GameObject GetHoverInteractable()
+    {
+        GameObject best = null;
+        float bestDist = 5f;
+        Vector3 look = Vector3.ProjectOnPlane(m_lookDir, Vector3.up);
+        foreach (MonoBehaviour b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            Vector3 to = b.transform.position - transform.position;
+            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && to.magnitude < bestDist && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
+            {
+                best = b.gameObject;
+                bestDist = to.magnitude;
             }
         }
         return best;
