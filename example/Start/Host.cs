@@ -162,11 +162,21 @@ namespace Start
                     }
                     own.Add("! at " + Goto(Number(w[1]), Number(w[2])));
                     return;
+                case "look":
+                    if (w.Length < 3)
+                    {
+                        own.Add("! look right up (degrees)");
+                        return;
+                    }
+                    // As the mouse turns the view: right and up, in degrees.
+                    Player.m_localPlayer.SetMouseLook(new Vector2(Number(w[1]), Number(w[2])));
+                    RunFrames(1);
+                    return;
                 case "player":
                     own.Add("! " + AddPlayer(rest.Length > 0 ? rest : "Bob").GetPlayerName() + " is online beside you");
                     return;
                 default:
-                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, player name");
+                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, look right up, player name");
                     return;
             }
         }
