@@ -267,34 +267,6 @@ public class Player : Humanoid
             }
         }
         AutoPickup();
-        // The use key uses what the eyes are on.
-        if (this == m_localPlayer && TakeInput() && ZInput.GetButtonDown("Use"))
-        {
-            Interact(FindHoverObject(), false, false);
-        }
-    }
-
-    /// <summary>The nearest thing to use in front of the eyes (within 30 degrees), within five metres.</summary>
-    private GameObject FindHoverObject()
-    {
-        GameObject best = null;
-        float bestDist = 5f;
-        Vector3 eye = GetEyePoint();
-        foreach (MonoBehaviour mb in UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-        {
-            if (!(mb is Interactable) || mb.gameObject == gameObject || !mb.isActiveAndEnabled)
-            {
-                continue;
-            }
-            Vector3 to = mb.transform.position - eye;
-            Vector3 flat = new Vector3(to.x, 0f, to.z);
-            if (to.magnitude < bestDist && Vector3.Angle(new Vector3(m_lookDir.x, 0f, m_lookDir.z), flat) < 30f)
-            {
-                best = mb.gameObject;
-                bestDist = to.magnitude;
-            }
-        }
-        return best;
     }
 
     /// <summary>Picks up the loose items lying within two metres.</summary>
