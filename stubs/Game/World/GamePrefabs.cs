@@ -262,6 +262,7 @@ public static class GamePrefabs
     private static void Creature(GameObject go, string[] f, string token, Dictionary<string, GameObject> byName)
     {
         bool monster = f[2] == "monster";
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         go.AddComponent<ZSyncAnimation>();
@@ -393,6 +394,7 @@ public static class GamePrefabs
     {
         GameObject go = New(name, true);
         go.GetComponent<ZNetView>().m_persistent = false;
+        go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<Rigidbody>();
         go.AddComponent<CapsuleCollider>();
         var visual = new GameObject("Visual");
