@@ -101,11 +101,12 @@ namespace FairyRace
 
         private static void OnAnnounce(long sender, string text) => ShowAnnounce(text);
 
-        /// <summary>Shows a narration here: the DM's speech card, page by page, and the log.</summary>
+        /// <summary>Shows a narration here: the DM's speech card, page by page, a chat line and the log.</summary>
         private static void ShowAnnounce(string text)
         {
             LastAnnounce = text;
             FefDmSpeech.Show("Dungeon Master", text, false);
+            try { Chat.instance?.AddString(FefLoc.L("<color=#d0a8ff>Dungeon Master</color>: " + text)); } catch { }
             Jotunn.Logger.LogInfo("DM: " + text);
         }
 
@@ -441,6 +442,7 @@ namespace FairyRace
                     if (!FefAdmin.IsAdmin()) { FefAdmin.Out(NotAdmin); return; }
                     string text = string.Join(" ", a).Trim();
                     Announce(text);
+                    FefCampaign.Log("DM", text);
                     FefAdmin.Out("Announced: " + text);
                 };
             FefAdmin.Add("freeze", "Pause a player: they can't move, attack or cast until unfrozen.", true).With(FefArg.Player, "player", true)
