@@ -1,6 +1,6 @@
 using System;
-using System.Linq;
-using System.Text.RegularExpressions;
+using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace FairyRace.Tests
@@ -23,6 +23,35 @@ namespace FairyRace.Tests
             string said = m_game.Type("fef announce Mist curls over the old road.");
             Assert.Contains("Dungeon Master</color>: Mist curls over the old road.", said);
             Assert.EndsWith("DM: Mist curls over the old road.", m_game.Type("fef journal 1"));
+        }
+
+        /// <summary>Job 52 (rules): a second start on the same folder plays on in the same world, so its campaign journal is still there.</summary>
+        [Fact]
+        public void TheCampaignJournalIsThereInTheNextStart()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "fairyrace-world-" + Guid.NewGuid().ToString("N"));
+            RunStart(root, "fef note The well runs red");
+            string second = RunStart(root, "fef journal 1");
+            Directory.Delete(root, true);
+            Assert.Contains(": The well runs red", second);
+        }
+
+        private static string RunStart(string root, string line)
+        {
+            var psi = new ProcessStartInfo("dotnet", "\"" + typeof(Start.Host).Assembly.Location + "\" \"" + root + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            using (Process p = Process.Start(psi))
+            {
+                p.StandardInput.WriteLine(line);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000));
+                return output.Substring(output.IndexOf("> " + line, StringComparison.Ordinal));
+            }
         }
     }
 }

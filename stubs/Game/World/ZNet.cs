@@ -28,7 +28,9 @@ public class ZNet : MonoBehaviour
         }
         if (World == null)
         {
-            World = new World("world", "stand-in");
+            // The world is the one saved in the data folder, so a restart plays on in the same world.
+            World = SaveSystem.GetWorldList().Find(w => w.m_name == "world" && w.m_dataError == World.SaveDataError.None) ?? new World("world", "stand-in");
+            World.SaveWorldFWLData(DateTime.Now);
         }
         new ZDOMan(s_uid);
         new ZRoutedRpc();
