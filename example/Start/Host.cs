@@ -279,6 +279,10 @@ namespace Start
             Player p = Player.m_localPlayer;
             Vector3 to = new Vector3(x, 0f, z);
             to.y = Mathf.Max(ZoneSystem.instance.GetGroundHeight(to), ZoneSystem.instance.m_waterLevel - p.m_swimDepth);
+            if (p.transform.position.y > to.y + 100f)
+            {
+                to.y = p.transform.position.y + 0.5f; // in a realm high above the land: walk on its own ground
+            }
             p.transform.position = to;
             Rigidbody body = p.GetComponent<Rigidbody>();
             if (body != null)
