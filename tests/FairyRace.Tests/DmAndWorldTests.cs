@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 namespace FairyRace.Tests
@@ -34,6 +38,41 @@ namespace FairyRace.Tests
             string second = RunStart(root, "fef journal 1");
             Directory.Delete(root, true);
             Assert.Contains(": The well runs red", second);
+        }
+
+        /// <summary>Job 56: at a tavern's gaming table the Use key opens the game; sitting down brings the coins typed in from the purse to the table.</summary>
+        [Fact]
+        public void SittingAtATavernTableBringsTheCoinsTypedIn()
+        {
+            Player me = Start.Host.LocalPlayer;
+            string realm = Regex.Match(m_game.Type("fef tavern build dicehall"), @"Built realm (\d+)").Groups[1].Value;
+            Assert.NotEqual("", realm);
+            try
+            {
+                m_game.Type("fef realm open " + realm);
+                Start.Host.RunFrames(60);
+                FefGameTable table = UnityEngine.Object.FindObjectsByType<FefGameTable>(FindObjectsSortMode.None).Single(t => t.Key.StartsWith("realm:dicehall:"));
+                Vector3 at = table.transform.position - me.transform.forward * 2.5f;
+                m_game.Type(string.Format(CultureInfo.InvariantCulture, "!goto {0} {1}", at.x, at.z));
+                m_game.Type("fef give me Coins 100");
+                m_game.Type("!key E");
+                m_game.Type("!type Bring coins: = 30");
+                m_game.Type("!click Sit down");
+                Assert.Equal(70, FenringTalk.CountCoins(me));
+                Assert.Matches(@"dicehall.*, Player \d+", m_game.Type("fef table list"));
+            }
+            finally
+            {
+                m_game.Type("fef table reset");
+                m_game.Type("!key Escape");
+                foreach (ItemDrop.ItemData i in me.GetInventory().GetAllItems().Where(FenringTalk.IsCoinStack).ToList())
+                {
+                    me.GetInventory().RemoveItem(i);
+                }
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(60);
+                m_game.Type("fef realm remove " + realm);
+            }
         }
 
         private static string RunStart(string root, string line)

@@ -84,6 +84,10 @@ public class Chat : Terminal
     /// <summary>An NPC's floating line; it is kept with the chat's output.</summary>
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
     {
+        if (string.IsNullOrEmpty(text))
+        {
+            return; // nothing said, no bubble
+        }
         string who = talker != null ? Utils.GetPrefabName(talker) : "";
         AddString(who + ": " + (string.IsNullOrEmpty(topic) ? "" : topic + " - ") + text);
     }
