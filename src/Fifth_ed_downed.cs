@@ -162,13 +162,13 @@ public class FifthEdDowned : MonoBehaviour
         return true;
     }
 
-    // The downed pose: an emote (default "rest"). Refreshed periodically since
-    // Valheim can swap the pose out from under it.
+    // The downed pose: an emote (default "rest"), held where it loops (rest, kneel, sit). Refreshed
+    // periodically since Valheim can swap the pose out from under it.
     private void ApplyPose()
     {
         string pose = FifthEdCombat.DownedPose?.Value;
         if (string.IsNullOrEmpty(pose)) pose = "rest";
-        try { _player.StartEmote(pose, pose != "sit"); } catch { /* older emote name maps */ }
+        try { _player.StartEmote(pose, pose != "sit" && pose != "rest" && pose != "kneel"); } catch { /* older emote name maps */ }
     }
 
     /// <summary>Damage taken while down = failed death save(s). attacker lets melee hits count as a critical (2).</summary>

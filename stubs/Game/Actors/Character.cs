@@ -49,7 +49,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
     public float m_flyTurnSpeed = 12f;
-    public float m_swimDepth = 2f;
+    public float m_swimDepth = 1.5f;
     public float m_swimSpeed = 2f;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
