@@ -1,0 +1,285 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace FairyRace.Tests
+{
+    /// <summary>
+    /// The jobs of groups B and C of ../shared/jobs.md that had no test yet (abilities and magic,
+    /// the 5e rules layer), typed and keyed as a player does; then the rules they rest on.
+    /// </summary>
+    [Collection("game")]
+    public class AbilityTests
+    {
+        private readonly StartedGame m_game;
+
+        public AbilityTests(StartedGame game)
+        {
+            m_game = game;
+        }
+
+        private static Player Me => Start.Host.LocalPlayer;
+
+        /// <summary>The wild's own spawns are taken away, so only the creatures a test spawns are near.</summary>
+        private static void ClearCreatures()
+        {
+            Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
+            Start.Host.RunFrames(1);
+        }
+
+        // ---- B. Abilities and magic (job 11 is in GameRulesTests, 13 in RulesTests) ----
+
+        /// <summary>Job 12: the spellbook latched open with Ctrl+O, a 1st-level spell picked, and P casts it at a foe for its Eitr.</summary>
+        [Fact]
+        public void ASpellPickedInTheSpellbookIsCastForItsEitr()
+        {
+            ClearCreatures();
+            m_game.Type("class Wizard");
+            m_game.Type("fef config set SpellSystem Eitr");
+            try
+            {
+                m_game.Type("fefmonster spawn Kobold");
+                // The pool's maximum follows the class within a second; it is full as after a long rest.
+                m_game.Type("!wait 1.2");
+                FefEitrCasting.Fill(Me);
+                m_game.Type("!key LeftControl+O");
+                string book = m_game.Type("!screen");
+                Assert.Contains("Spellbook", book);
+                Assert.Contains("Burning Hands", book);
+                m_game.Type("!key 1");
+                m_game.Type("!key LeftControl+O");
+                m_game.Type("!key O");
+                float eitr = FefEitrCasting.Current(Me);
+                Assert.Contains("A sheet of flame fans out", m_game.Type("!key P"));
+                Assert.Equal(eitr - FefEitrCasting.Cost(1), FefEitrCasting.Current(Me), 0);
+            }
+            finally
+            {
+                ClearCreatures();
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>Job 14: a feat's action drops onto its home slot of the hotbar, and that slot's key fires it.</summary>
+        [Fact]
+        public void AFeatActionOnTheHotbarFiresFromItsSlotKey()
+        {
+            m_game.Type("feat FeyBlessed");
+            try
+            {
+                m_game.Type("!wait 1.2");
+                int slot = Array.IndexOf(FefHotbar.Layout(Me), "F:FeyBlink");
+                Assert.Equal(6, slot);
+                Vector3 before = Me.transform.position;
+                Assert.Contains("You wink out and back in", m_game.Type("!key " + FefHotbar.KeyLabel(slot)));
+                Assert.InRange(Vector3.Distance(before, Me.transform.position), 6f, 9f);
+            }
+            finally
+            {
+                m_game.Type("feat FeyBlessed off");
+                m_game.Type("!goto 0 0");
+            }
+        }
+
+        /// <summary>Job 15: the class feature key spends the feature's uses, then refuses.</summary>
+        [Fact]
+        public void TheClassFeatureKeySpendsItsUses()
+        {
+            m_game.Type("class Fighter");
+            m_game.Type("fef level set me 2");
+            try
+            {
+                Assert.Contains("Action Surge!", m_game.Type("!key G"));
+                Assert.Contains("No Action Surge left. A short rest by a fire restores it.", m_game.Type("!key G"));
+            }
+            finally
+            {
+                FifthEd.State st = FifthEd.GetState(Me);
+                st.ResUsed.Clear();
+                FifthEd.Save(Me, st);
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>Job 16: a Druid takes a form from the Wild Shape picker, with its health, and other players are told which.</summary>
+        [Fact]
+        public void AWildShapeFormIsTakenAndShared()
+        {
+            m_game.Type("class Druid");
+            m_game.Type("fef level set me 2");
+            m_game.Type("fefunlock wildshape");
+            float health = Me.GetMaxHealth();
+            try
+            {
+                m_game.Type("!wait 1.2");
+                m_game.Type("!key Z");
+                Assert.Contains("[window Wild Shape]", m_game.Type("!screen"));
+                Assert.Contains("You take on a new form.", m_game.Type("!click Wolf"));
+                Assert.Equal("wolf", Me.m_nview.GetZDO().GetString(WildShapeSync.SpeciesHash, ""));
+                Assert.True(Me.GetMaxHealth() > health);
+                Assert.Contains("You return to your normal form.", m_game.Type("!key Z"));
+                Assert.Equal("", Me.m_nview.GetZDO().GetString(WildShapeSync.SpeciesHash, ""));
+            }
+            finally
+            {
+                m_game.Type("wildshapetest off");
+                m_game.Type("fefunlock reset-wildshape");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>Job 17: Conjure Animals brings the group picked, listed and sent away with fef summons.</summary>
+        [Fact]
+        public void ConjuredAnimalsAreListedAndDismissed()
+        {
+            m_game.Type("class Druid");
+            m_game.Type("fef level set me 5");
+            m_game.Type("fef config set SpellSystem Eitr");
+            try
+            {
+                m_game.Type("!wait 1.2");
+                FefEitrCasting.Fill(Me);
+                m_game.Type("!key LeftControl+O");
+                m_game.Type("!key 3");
+                m_game.Type("!key LeftControl+O");
+                m_game.Type("!key O");
+                m_game.Type("!key P");
+                Assert.Contains("You call for Brown Bear", m_game.Type("!click 2 x CR 1"));
+                Assert.Contains("2 creatures answer your call!", m_game.Type("!wait 5"));
+                Assert.Contains("fef: 2 summon(s):", m_game.Type("fef summons list"));
+                Assert.Contains("fef: dismissed 2 summon(s).", m_game.Type("fef summons dismiss"));
+                Assert.Contains("you have no summons", m_game.Type("fef summons list"));
+            }
+            finally
+            {
+                m_game.Type("fef summons dismiss");
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>Job 18: the race's active on H: Shell Guard toggles the shell stance on and off.</summary>
+        [Fact]
+        public void TheRaceActiveTogglesShellGuard()
+        {
+            int shell = "SE_RaceShellDefense".GetStableHashCode();
+            m_game.Type("race Shellfolk");
+            try
+            {
+                m_game.Type("!wait 1.2");
+                Assert.Contains("You withdraw into your shell.", m_game.Type("!key H"));
+                Assert.True(Me.GetSEMan().HaveStatusEffect(shell));
+                Assert.Contains("You emerge from your shell.", m_game.Type("!key H"));
+                Assert.False(Me.GetSEMan().HaveStatusEffect(shell));
+            }
+            finally
+            {
+                m_game.Type("race none");
+            }
+        }
+
+        // ---- C. The 5e rules layer (jobs 19 to 23 are in RulesTests and CombatRulesTests) ----
+
+        /// <summary>Job 21 (rules): the downed pose is held while down, and let go on getting up.</summary>
+        [Fact]
+        public void TheDownedPoseIsHeldUntilTheCharacterIsUp()
+        {
+            m_game.Type("fef config set DebugDownedCommand true");
+            try
+            {
+                m_game.Type("fefdownme");
+                Assert.True(FifthEdDowned.IsDowned(Me));
+                Assert.True(Me.InEmote());
+                m_game.Type("!wait 1.5");
+                Assert.True(Me.InEmote());
+                m_game.Type("fef revive me");
+                Assert.False(Me.InEmote());
+            }
+            finally
+            {
+                m_game.Type("fef heal me");
+                m_game.Type("fef config set DebugDownedCommand false");
+            }
+        }
+
+        /// <summary>Job 21 (rules): three failed death saves are a real death, which a Scroll of Revivify on the hotbar turns back.</summary>
+        [Fact]
+        public void AScrollOfRevivifyTurnsBackTheDeathAfterThreeFailures()
+        {
+            m_game.Type("fef config set DebugDownedCommand true");
+            m_game.Type("fef give me FEF_Scroll_Revivify");
+            try
+            {
+                // Dragged onto the hotbar row.
+                Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab != null && i.m_dropPrefab.name == FairyMagicItems.RevivifyScroll).m_gridPos = new Vector2i(7, 0);
+                m_game.Type("fefdownme");
+                m_game.Type("fefdownme");
+                string death = m_game.Type("fefdownme");
+                Assert.Contains("(0 successes, 4 failures)", death);
+                Assert.Contains("Your Scroll of Revivify burns away - you rise again!", death);
+                Assert.False(Me.IsDead());
+                Assert.False(FifthEdDowned.IsDowned(Me));
+                Assert.Equal(Me.GetMaxHealth() / 3f, Me.GetHealth(), 1);
+                Assert.Null(FefRevivifyScroll.OnHotbar(Me));
+            }
+            finally
+            {
+                m_game.Type("fefcond exhaustion 0");
+                m_game.Type("fef heal me");
+                m_game.Type("fef config set DebugDownedCommand false");
+            }
+        }
+
+        /// <summary>Job 24: T locks the enemy in front, Faerie Fire (J) outlines it, and the lock clears once it is gone.</summary>
+        [Fact]
+        public void TheTargetLockTakesTheEnemyInFrontAndFaerieFireOutlinesIt()
+        {
+            ClearCreatures();
+            m_game.Type("race Fairy");
+            m_game.Type("fef level set me 3");
+            try
+            {
+                m_game.Type("fefmonster spawn Kobold");
+                m_game.Type("!wait 1");
+                Assert.Contains("Target: Kobold", m_game.Type("!key T"));
+                Assert.Matches(@"Faerie Fire outlines (1 creature|0 creatures \(1 saved\))", m_game.Type("!key J"));
+                ClearCreatures();
+                Assert.Contains("Target lock cleared", m_game.Type("!key T"));
+            }
+            finally
+            {
+                ClearCreatures();
+                m_game.Type("fef level reset me");
+                m_game.Type("race none");
+            }
+        }
+
+        /// <summary>Job 25: a swimmer breathes at the surface; diving with the crouch key puts the head under and the breath is held.</summary>
+        [Fact]
+        public void ASwimmerBreathesAtTheSurfaceAndHoldsBreathDiving()
+        {
+            try
+            {
+                Assert.DoesNotContain("hold your breath", m_game.Type("!goto 0 5100"));
+                m_game.Type("!wait 0.5");
+                Assert.True(Me.IsSwimming());
+                Assert.False(FefSwimDive.HeadUnder);
+                float surface = Me.transform.position.y;
+                Assert.Contains("You hold your breath", m_game.Type("!key LeftControl 2"));
+                Assert.True(FefSwimDive.HeadUnder);
+                Assert.InRange(Me.transform.position.y, surface - 3f, surface - 1f);
+            }
+            finally
+            {
+                m_game.Type("!goto 0 0");
+                m_game.Type("fef heal me");
+            }
+        }
+    }
+}
