@@ -250,10 +250,22 @@ public class Player : Humanoid
         {
             m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
         }
+        if (TakeInput() && ZInput.GetButtonDown("Use"))
+        {
+            Interact(GetHoverInteractable(), false, ZInput.GetButton("AltPlace"));
+        }
         UpdateTeleport(dt);
         UpdateActionQueue(dt);
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
+        // The hotbar buttons use the items of the inventory's first row.
+        for (int i = 1; i <= 8; i++)
+        {
+            if (TakeInput() && ZInput.GetButtonDown("Hotbar" + i))
+            {
+                UseHotbarItem(i);
+            }
+        }
         AutoPickup();
     }
 
@@ -1062,7 +1074,16 @@ public class Player : Humanoid
             }
             return;
         }
+        if (m_selectedPiece == null || !m_buildPieces.m_pieces.Contains(m_selectedPiece.gameObject))
+        {
+            m_selectedPiece = m_buildPieces.m_pieces.Count > 0 ? m_buildPieces.m_pieces[0].GetComponent<Piece>() : null;
+        }
         UpdatePlacementGhost(false);
+        // The click pays for what it placed.
+        if (takeInput && ZInput.GetButtonDown("Attack") && !Hud.IsPieceSelectionVisible() && TryPlacePiece(m_selectedPiece) && !NoCostCheat())
+        {
+            ConsumeResources(m_selectedPiece.m_resources, 0, -1, 1);
+        }
     }
 
     /// <summary>Keeps the ghost of the selected piece two metres ahead and rates the spot.</summary>
@@ -1079,7 +1100,23 @@ public class Player : Humanoid
             {
                 UnityEngine.Object.Destroy(m_placementGhost);
             }
-            m_placementGhost = new GameObject(m_selectedPiece.name);
+            // A copy of the piece that never joins the network nor shapes the ground.
+            bool active = m_selectedPiece.gameObject.activeSelf;
+            m_selectedPiece.gameObject.SetActive(false);
+            ZNetView.m_forceDisableInit = true;
+            m_placementGhost = UnityEngine.Object.Instantiate(m_selectedPiece.gameObject);
+            m_selectedPiece.gameObject.SetActive(active);
+            m_placementGhost.name = m_selectedPiece.name;
+            foreach (TerrainOp op in m_placementGhost.GetComponentsInChildren<TerrainOp>(true))
+            {
+                UnityEngine.Object.DestroyImmediate(op);
+            }
+            foreach (Transform t in m_placementGhost.GetComponentsInChildren<Transform>(true))
+            {
+                t.gameObject.layer = Piece.s_ghostLayer;
+            }
+            m_placementGhost.SetActive(true);
+            ZNetView.m_forceDisableInit = false;
         }
         Vector3 forward = transform.forward;
         forward.y = 0f;
@@ -1107,10 +1144,6 @@ public class Player : Humanoid
         Vector3 pos = m_placementGhost != null ? m_placementGhost.transform.position : transform.position + transform.forward * 2f;
         Quaternion rot = m_placementGhost != null ? m_placementGhost.transform.rotation : transform.rotation;
         PlacePiece(piece, pos, rot, true, true);
-        if (!NoCostCheat())
-        {
-            ConsumeResources(piece.m_resources, 0, -1, 1);
-        }
         return true;
     }
 
@@ -1493,6 +1526,24 @@ public class Player : Humanoid
             {
                 best = c;
                 bestDist = d;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>The nearest active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres.</summary>
+    public GameObject GetHoverInteractable()
+    {
+        GameObject best = null;
+        float bestDist = 5f;
+        Vector3 look = Vector3.ProjectOnPlane(m_lookDir, Vector3.up);
+        foreach (MonoBehaviour b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
+        {
+            Vector3 to = b.transform.position - transform.position;
+            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && to.magnitude < bestDist && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
+            {
+                best = b.gameObject;
+                bestDist = to.magnitude;
             }
         }
         return best;
