@@ -22,6 +22,15 @@ namespace FairyRace.Tests
 
         private static Player Me => Start.Host.LocalPlayer;
 
+        /// <summary>The inventory another test left open is closed, as the player does, so keys reach the game.</summary>
+        private void CloseInventory()
+        {
+            if (InventoryGui.IsVisible())
+            {
+                m_game.Type("!key Tab");
+            }
+        }
+
         /// <summary>The wild's own spawns are taken away, so only the creatures a test spawns are near.</summary>
         private static void ClearCreatures()
         {
@@ -35,6 +44,7 @@ namespace FairyRace.Tests
         [Fact]
         public void ASpellPickedInTheSpellbookIsCastForItsEitr()
         {
+            CloseInventory();
             ClearCreatures();
             m_game.Type("class Wizard");
             m_game.Type("fef config set SpellSystem Eitr");
@@ -67,6 +77,7 @@ namespace FairyRace.Tests
         [Fact]
         public void AFeatActionOnTheHotbarFiresFromItsSlotKey()
         {
+            CloseInventory();
             m_game.Type("feat FeyBlessed");
             try
             {
@@ -88,6 +99,7 @@ namespace FairyRace.Tests
         [Fact]
         public void TheClassFeatureKeySpendsItsUses()
         {
+            CloseInventory();
             m_game.Type("class Fighter");
             m_game.Type("fef level set me 2");
             try
@@ -109,6 +121,7 @@ namespace FairyRace.Tests
         [Fact]
         public void AWildShapeFormIsTakenAndShared()
         {
+            CloseInventory();
             m_game.Type("class Druid");
             m_game.Type("fef level set me 2");
             m_game.Type("fefunlock wildshape");
@@ -137,6 +150,7 @@ namespace FairyRace.Tests
         [Fact]
         public void ConjuredAnimalsAreListedAndDismissed()
         {
+            CloseInventory();
             m_game.Type("class Druid");
             m_game.Type("fef level set me 5");
             m_game.Type("fef config set SpellSystem Eitr");
@@ -168,6 +182,7 @@ namespace FairyRace.Tests
         [Fact]
         public void TheRaceActiveTogglesShellGuard()
         {
+            CloseInventory();
             int shell = "SE_RaceShellDefense".GetStableHashCode();
             m_game.Type("race Shellfolk");
             try
@@ -214,6 +229,9 @@ namespace FairyRace.Tests
         {
             m_game.Type("fef config set DebugDownedCommand true");
             m_game.Type("fef give me FEF_Scroll_Revivify");
+            // Max health settles on the game's one-second timer.
+            m_game.Type("!wait 1.2");
+            float max = Me.GetMaxHealth();
             try
             {
                 // Dragged onto the hotbar row.
@@ -225,7 +243,7 @@ namespace FairyRace.Tests
                 Assert.Contains("Your Scroll of Revivify burns away - you rise again!", death);
                 Assert.False(Me.IsDead());
                 Assert.False(FifthEdDowned.IsDowned(Me));
-                Assert.Equal(Me.GetMaxHealth() / 3f, Me.GetHealth(), 1);
+                Assert.Equal(max / 3f, Me.GetHealth(), 1);
                 Assert.Null(FefRevivifyScroll.OnHotbar(Me));
             }
             finally
@@ -240,6 +258,7 @@ namespace FairyRace.Tests
         [Fact]
         public void TheTargetLockTakesTheEnemyInFrontAndFaerieFireOutlinesIt()
         {
+            CloseInventory();
             ClearCreatures();
             m_game.Type("race Fairy");
             m_game.Type("fef level set me 3");
@@ -264,6 +283,7 @@ namespace FairyRace.Tests
         [Fact]
         public void ASwimmerBreathesAtTheSurfaceAndHoldsBreathDiving()
         {
+            CloseInventory();
             try
             {
                 Assert.DoesNotContain("hold your breath", m_game.Type("!goto 0 5100"));
