@@ -22,9 +22,13 @@ namespace FairyRace.Tests
 
         private static Player Me => Start.Host.LocalPlayer;
 
-        /// <summary>The inventory another test left open is closed, as the player does, so keys reach the game.</summary>
-        private void CloseInventory()
+        /// <summary>The pause menu or inventory another test left open is closed, as the player does, so keys reach the game.</summary>
+        private void CloseMenus()
         {
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape");
+            }
             if (InventoryGui.IsVisible())
             {
                 m_game.Type("!key Tab");
@@ -44,7 +48,7 @@ namespace FairyRace.Tests
         [Fact]
         public void ASpellPickedInTheSpellbookIsCastForItsEitr()
         {
-            CloseInventory();
+            CloseMenus();
             ClearCreatures();
             m_game.Type("class Wizard");
             m_game.Type("fef config set SpellSystem Eitr");
@@ -77,7 +81,7 @@ namespace FairyRace.Tests
         [Fact]
         public void AFeatActionOnTheHotbarFiresFromItsSlotKey()
         {
-            CloseInventory();
+            CloseMenus();
             m_game.Type("feat FeyBlessed");
             try
             {
@@ -99,7 +103,7 @@ namespace FairyRace.Tests
         [Fact]
         public void TheClassFeatureKeySpendsItsUses()
         {
-            CloseInventory();
+            CloseMenus();
             m_game.Type("class Fighter");
             m_game.Type("fef level set me 2");
             try
@@ -121,7 +125,7 @@ namespace FairyRace.Tests
         [Fact]
         public void AWildShapeFormIsTakenAndShared()
         {
-            CloseInventory();
+            CloseMenus();
             m_game.Type("class Druid");
             m_game.Type("fef level set me 2");
             m_game.Type("fefunlock wildshape");
@@ -150,7 +154,7 @@ namespace FairyRace.Tests
         [Fact]
         public void ConjuredAnimalsAreListedAndDismissed()
         {
-            CloseInventory();
+            CloseMenus();
             m_game.Type("class Druid");
             m_game.Type("fef level set me 5");
             m_game.Type("fef config set SpellSystem Eitr");
@@ -182,7 +186,7 @@ namespace FairyRace.Tests
         [Fact]
         public void TheRaceActiveTogglesShellGuard()
         {
-            CloseInventory();
+            CloseMenus();
             int shell = "SE_RaceShellDefense".GetStableHashCode();
             m_game.Type("race Shellfolk");
             try
@@ -258,7 +262,7 @@ namespace FairyRace.Tests
         [Fact]
         public void TheTargetLockTakesTheEnemyInFrontAndFaerieFireOutlinesIt()
         {
-            CloseInventory();
+            CloseMenus();
             ClearCreatures();
             m_game.Type("race Fairy");
             m_game.Type("fef level set me 3");
@@ -283,7 +287,7 @@ namespace FairyRace.Tests
         [Fact]
         public void ASwimmerBreathesAtTheSurfaceAndHoldsBreathDiving()
         {
-            CloseInventory();
+            CloseMenus();
             try
             {
                 Assert.DoesNotContain("hold your breath", m_game.Type("!goto 0 5100"));
