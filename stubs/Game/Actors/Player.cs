@@ -246,6 +246,10 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         m_teleportCooldown += dt;
         m_nearFireTimer += dt;
+        if (Fireplace.IsBurningNear(transform.position, 3f))
+        {
+            m_nearFireTimer = 0f; // a burning fire within 3 m warms the player
+        }
         if (m_guardianPowerCooldown > 0f)
         {
             m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);

@@ -3,11 +3,14 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>The chat: a typed line goes through InputText; "/word" runs a command, anything else is
-/// sent with SendText and comes back to every chat as "name: text".</summary>
+/// <summary>The chat: a typed line goes through InputText; "/emote" starts that emote, "/word" runs a command,
+/// anything else is sent with SendText and comes back to every chat as "name: text".</summary>
 public class Chat : Terminal
 {
     public static Chat instance;
+
+    /// <summary>The emotes src/ starts; the first four are held (IsSitting for "sit") until another emote or StopEmote.</summary>
+    private static readonly string[] s_emotes = { "sit", "rest", "kneel", "dance", "wave", "cheer", "point", "bow", "flex", "shrug", "laugh", "despair", "cower", "roar", "comehere", "thumbsup" };
 
     private const string ChatMessageRpc = "ChatMessage";
     private bool m_registered;
@@ -36,6 +39,12 @@ public class Chat : Terminal
         string text = m_input.text;
         if (string.IsNullOrEmpty(text))
         {
+            return;
+        }
+        int emote = Array.IndexOf(s_emotes, text.Substring(1).Trim().ToLowerInvariant());
+        if (text[0] == '/' && emote >= 0 && Player.m_localPlayer != null)
+        {
+            Player.m_localPlayer.StartEmote(s_emotes[emote], emote >= 4);
             return;
         }
         if (text[0] == '/')

@@ -12,7 +12,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public string m_name = "Fire";
     public float m_startFuel = 3f;
     public float m_maxFuel = 10f;
-    public float m_secPerFuel = 3f;
+    public float m_secPerFuel = 60f;
     public bool m_infiniteFuel;
     public bool m_canTurnOff;
     public bool m_canRefill = true;

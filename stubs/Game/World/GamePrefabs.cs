@@ -355,6 +355,9 @@ public static class GamePrefabs
             case "chair":
                 go.AddComponent<Chair>();
                 break;
+            case "bed":
+                go.AddComponent<Bed>();
+                break;
             case "itemstand":
                 go.AddComponent<ItemStand>();
                 break;
