@@ -53,6 +53,7 @@ namespace FairyRace.Tests
         public void AFightsRatingCountsTheFoesCaughtBySurprise()
         {
             var before = Character.GetAllCharacters().ToList();
+            m_game.Type("fef freeze creatures"); // held still, the kobolds don't notice the player before the fight
             m_game.Type("fefmonster spawn Kobold 1 2");
             var kobolds = Character.GetAllCharacters().Except(before).ToList();
             try
@@ -66,6 +67,7 @@ namespace FairyRace.Tests
             finally
             {
                 m_game.Type("fef combat end");
+                m_game.Type("fef unfreeze creatures");
                 kobolds.ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
             }
         }

@@ -18,6 +18,9 @@ namespace FairyRace.Tests
         public StartedGame()
         {
             Root = Path.Combine(Path.GetTempPath(), "fairyrace-tests-" + Guid.NewGuid().ToString("N"));
+            // A quiet world to share: no bestiary creature spawns in the wild (the user's setting, written before the start).
+            Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "alvovex.fifthedition.cfg"), "[3 Bestiary]\nNaturalSpawns = false\n");
             Start.Host.Boot(Root);
             Type("devcommands");
         }

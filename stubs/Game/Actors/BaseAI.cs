@@ -7,7 +7,7 @@ public class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
+    public float m_hearRange = 20f;
     public bool m_passiveAggresive;
     public bool m_aggravatable;
     public bool m_canBeAlerted = true;

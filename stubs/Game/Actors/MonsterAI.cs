@@ -161,7 +161,7 @@ public class MonsterAI : BaseAI
         return false;
     }
 
-    /// <summary>Drops a dead or lost target and, when alerted, picks the nearest enemy.</summary>
+    /// <summary>Drops a dead or lost target and, with none, takes the nearest enemy it senses and is alerted.</summary>
     public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
@@ -172,9 +172,13 @@ public class MonsterAI : BaseAI
         if (m_updateTargetTimer <= 0f)
         {
             m_updateTargetTimer = 2f;
-            if (m_targetCreature == null && (IsAlerted() || (m_enableHuntPlayer && HuntPlayer())))
+            if (m_targetCreature == null)
             {
                 m_targetCreature = FindEnemy();
+                if (m_targetCreature != null && m_canBeAlerted)
+                {
+                    SetAlerted(true);
+                }
             }
         }
         canHearTarget = m_targetCreature != null && CanHearTarget(m_targetCreature);

@@ -36,6 +36,12 @@ public class SpawnSystem : MonoBehaviour
 
     public List<SpawnSystemList> m_spawnLists = new List<SpawnSystemList>();
 
+    /// <summary>How far from the local player a group lands, and how far its kind counts toward m_maxSpawned.</summary>
+    private const float c_spawnDistanceMin = 30f;
+    private const float c_spawnDistanceMax = 50f;
+    private const float c_nearbyRange = 80f;
+    private readonly Dictionary<SpawnData, float> m_lastRoll = new Dictionary<SpawnData, float>();
+
     public void Awake()
     {
         m_instances.Add(this);
@@ -44,6 +50,59 @@ public class SpawnSystem : MonoBehaviour
     public void OnDestroy()
     {
         m_instances.Remove(this);
+    }
+
+    /// <summary>While the local player stands in this zone, rolls each entry once a spawn interval (the first roll when the
+    /// player comes in): by its chance, at its time of day, with fewer than its max spawned near, a group of its size lands
+    /// near the player where the ground is of its biome, altitude and ocean depth.</summary>
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || ZoneSystem.instance == null || ZoneSystem.GetZone(player.transform.position) != ZoneSystem.GetZone(transform.position))
+        {
+            return;
+        }
+        foreach (SpawnSystemList list in m_spawnLists)
+        {
+            foreach (SpawnData critter in list.m_spawners)
+            {
+                float last;
+                if (critter.m_prefab == null || !critter.m_enabled || critter.m_devDisabled || (m_lastRoll.TryGetValue(critter, out last) && Time.time - last < critter.m_spawnInterval))
+                {
+                    continue;
+                }
+                m_lastRoll[critter] = Time.time;
+                if (UnityEngine.Random.Range(0f, 100f) >= critter.m_spawnChance || (EnvMan.IsDay() ? !critter.m_spawnAtDay : !critter.m_spawnAtNight)
+                    || (critter.m_requiredGlobalKey.Length > 0 && !ZoneSystem.instance.GetGlobalKey(critter.m_requiredGlobalKey)))
+                {
+                    continue;
+                }
+                int near = 0;
+                foreach (Character c in Character.GetAllCharacters())
+                {
+                    if (Utils.GetPrefabName(c.gameObject) == critter.m_prefab.name && Vector3.Distance(c.transform.position, player.transform.position) < c_nearbyRange)
+                    {
+                        near++;
+                    }
+                }
+                Vector2 offset = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(c_spawnDistanceMin, c_spawnDistanceMax);
+                Vector3 point = player.transform.position + new Vector3(offset.x, 0f, offset.y);
+                float altitude = ZoneSystem.instance.GetGroundHeight(point) - ZoneSystem.instance.m_waterLevel;
+                if (near >= critter.m_maxSpawned || (WorldGenerator.instance.GetBiome(point) & critter.m_biome) == 0 || altitude < critter.m_minAltitude || altitude > critter.m_maxAltitude
+                    || (critter.m_maxOceanDepth > 0f && (-altitude < critter.m_minOceanDepth || -altitude > critter.m_maxOceanDepth)))
+                {
+                    continue;
+                }
+                int group = UnityEngine.Random.Range(critter.m_groupSizeMin, critter.m_groupSizeMax + 1);
+                for (int i = 0; i < group; i++)
+                {
+                    Vector2 spread = UnityEngine.Random.insideUnitCircle * 3f;
+                    Vector3 at = point + new Vector3(spread.x, 0f, spread.y);
+                    at.y = ZoneSystem.instance.GetGroundHeight(at) + 0.5f;
+                    Spawn(critter, at, false);
+                }
+            }
+        }
     }
 
     /// <summary>The chance in percent, per level, that a spawn comes one level higher.</summary>

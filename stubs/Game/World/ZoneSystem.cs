@@ -70,7 +70,7 @@ public class ZoneSystem : MonoBehaviour
                     BoxCollider box = terrain.AddComponent<BoxCollider>();
                     box.size = new Vector3(c_ZoneSize, 100f, c_ZoneSize);
                     box.center = new Vector3(0f, -50f, 0f);
-                    // the zone's spawn system holds the spawn lists (it spawns nothing by itself here)
+                    // the zone's spawn system holds the spawn lists and spawns from them while the player is in the zone
                     terrain.AddComponent<SpawnSystem>();
                 }
             }
