@@ -254,6 +254,14 @@ public class Player : Humanoid
         UpdateActionQueue(dt);
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
+        // The hotbar buttons use the items of the inventory's first row.
+        for (int i = 1; i <= 8; i++)
+        {
+            if (TakeInput() && ZInput.GetButtonDown("Hotbar" + i))
+            {
+                UseHotbarItem(i);
+            }
+        }
         AutoPickup();
     }
 

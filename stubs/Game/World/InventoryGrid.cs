@@ -1,7 +1,9 @@
 // Stand-in for the game, written for this plug-in: InventoryGrid.
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 /// <summary>The grid of an inventory on screen: one element per slot, made from m_elementPrefab.</summary>
 public class InventoryGrid : MonoBehaviour
@@ -38,9 +40,29 @@ public class InventoryGrid : MonoBehaviour
         {
             GameObject go = m_elementPrefab != null ? Instantiate(m_elementPrefab, parent) : new GameObject("element", typeof(RectTransform));
             go.transform.SetParent(parent);
+            go.SetActive(true);
             InventoryElement element = go.GetComponent<InventoryElement>() ?? go.AddComponent<InventoryElement>();
             m_elements.Add(element);
+            int index = m_elements.Count - 1;
+            (go.GetComponent<Button>() ?? go.AddComponent<Button>()).onClick.AddListener(() => OnLeftClick(index));
         }
+        // Each slot shows its item's name and stack as text, in place of the icon.
+        for (int i = 0; i < count; i++)
+        {
+            ItemDrop.ItemData item = m_inventory.GetItemAt(i % m_width, i / m_width);
+            TMP_Text text = m_elements[i].transform.Find("amount")?.GetComponent<TMP_Text>();
+            if (text != null)
+            {
+                text.text = item == null ? "" : Localization.instance.Localize(item.m_shared.m_name) + (item.m_stack > 1 ? " " + item.m_stack : "");
+            }
+        }
+    }
+
+    /// <summary>A click on a slot selects it in the inventory window; with Shift held it moves the item.</summary>
+    private void OnLeftClick(int index)
+    {
+        Vector2i pos = new Vector2i(index % m_width, index / m_width);
+        InventoryGui.instance.OnSelectedItem(this, m_inventory.GetItemAt(pos.x, pos.y), pos, Input.GetKey(KeyCode.LeftShift) ? Modifier.Move : Modifier.Select);
     }
 
     public InventoryElement GetElement(int x, int y, int width)

@@ -63,6 +63,13 @@ public class InventoryGui : MonoBehaviour
         m_info = NewRect("Info", m_inventoryRoot);
         m_playerGrid = NewRect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
         m_containerGrid = NewRect("ContainerGrid", m_container).gameObject.AddComponent<InventoryGrid>();
+        // The grids' slot element, kept inactive as a prefab: its image, its amount text and its tooltip.
+        var element = NewRect("InventoryElement", transform);
+        element.gameObject.AddComponent<Image>();
+        element.gameObject.AddComponent<UITooltip>();
+        NewRect("amount", element).gameObject.AddComponent<TextMeshProUGUI>();
+        element.gameObject.SetActive(false);
+        m_playerGrid.m_elementPrefab = m_containerGrid.m_elementPrefab = element.gameObject;
         m_containerName = NewRect("ContainerName", m_container).gameObject.AddComponent<TextMeshProUGUI>();
         m_craftButton = NewRect("Craft", m_crafting).gameObject.AddComponent<Button>();
         m_takeAllButton = NewRect("TakeAll", m_container).gameObject.AddComponent<Button>();
