@@ -80,6 +80,7 @@ namespace FairyRace
             try { ZRoutedRpc.instance.Register<string, string>(RpcCfg, OnCfg); } catch (ArgumentException) { }
             FefDm.RegisterRpcs();
             FefParty.RegisterRpcs();
+            FefPartyBag.RegisterRpcs();
             FefPartyFar.Register();
             FefRevive.RegisterRpcs();
             FefClassExtras.RegisterRpcs();
