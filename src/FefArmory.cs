@@ -508,7 +508,7 @@ namespace FairyRace
             try { FefLoc.AddEnglish(LocalizationManager.Instance.GetLocalization(), loc); }
             catch (Exception e) { Jotunn.Logger.LogWarning("Armory: localization: " + e.Message); }
 
-            Jotunn.Logger.LogInfo("Armory: registered " + Registered.Count + "/" + Defs.Count
+            Jotunn.Logger.LogInfo("Armory: registered " + Registered.Count + "/" + (Defs.Count + RelicDefs.Count)
                 + " weapons, shields and armour" + (Failed.Count > 0 ? "; failed: " + string.Join(", ", Failed.ToArray()) : ""));
         }
 
@@ -1155,7 +1155,7 @@ namespace FairyRace
 
         public static string Status()
         {
-            return "Armory: " + Registered.Count + "/" + Defs.Count + " items, "
+            return "Armory: " + Registered.Count + "/" + (Defs.Count + RelicDefs.Count) + " items, "
                 + Icons.Count + "/" + IconsQueued + " icons"
                 + (Failed.Count > 0 ? "; failed: " + string.Join(", ", Failed.ToArray()) : "")
                 + (FitLog.Count > 0 ? "\n  " + string.Join("\n  ", FitLog.ToArray()) : "");
