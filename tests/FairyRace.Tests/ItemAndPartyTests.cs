@@ -75,6 +75,54 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 38: the bag's stock counts toward crafting: at a workbench the hammer built, a recipe whose
+        /// materials all lie in the bag is crafted from them.</summary>
+        [Fact]
+        public void CraftingAtAWorkbenchTakesTheMaterialsFromTheBag()
+        {
+            var materials = new Dictionary<string, int> { { "LeatherScraps", 10 }, { "DeerHide", 6 }, { "TrollHide", 2 }, { "GreydwarfEye", 10 } };
+            foreach (KeyValuePair<string, int> m in materials)
+            {
+                Give(m.Key, m.Value);
+            }
+            m_game.Type("fef dev cmd equip Hammer");
+            ItemDrop.ItemData hammer = Me.GetRightItem();
+            List<CraftingStation> before = CraftingStation.m_allStations.ToList();
+            CraftingStation bench = null;
+            try
+            {
+                m_game.Type("!key Mouse1");
+                m_game.Type("!click [piece_workbench]");
+                m_game.Type("!key Mouse0");
+                bench = CraftingStation.m_allStations.Except(before).Single(s => s.GetComponent<ZNetView>().IsValid());
+                m_game.Type("!key E");
+                Assert.Same(bench, Me.GetCurrentCraftingStation());
+                FairyBagOfHolding.Open();
+                m_game.Type("!click Put in everything");
+                Assert.All(materials, m => Assert.Equal(0, Me.GetInventory().CountItems("$item_" + m.Key.ToLowerInvariant())));
+                m_game.Type("!click Crafting");
+                m_game.Type("!click Bag of Holding");
+                m_game.Type("!click Craft");
+                Assert.Single(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FEF_BagOfHolding");
+                Assert.All(materials, m => Assert.Equal(0, FairyBagOfHolding.Bag.CountItems("$item_" + m.Key.ToLowerInvariant())));
+            }
+            finally
+            {
+                FairyBagOfHolding.Close();
+                InventoryGui.instance.Hide();
+                foreach (KeyValuePair<string, int> m in materials)
+                {
+                    FairyBagOfHolding.Bag.RemoveItem("$item_" + m.Key.ToLowerInvariant(), m.Value);
+                }
+                if (bench != null)
+                {
+                    ZNetScene.instance.Destroy(bench.gameObject);
+                }
+                TakeAway(new[] { "FEF_BagOfHolding", "Hammer" }.Concat(materials.Keys).ToArray());
+                Start.Host.RunFrames(1);
+            }
+        }
+
         /// <summary>Job 40: every armory item counts toward the total it is shown against, the relics too.</summary>
         [Fact]
         public void TheArmoryCountsItsRelicsInItsTotal()

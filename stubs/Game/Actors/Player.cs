@@ -1531,7 +1531,7 @@ public class Player : Humanoid
         return best;
     }
 
-    /// <summary>The nearest active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres.</summary>
+    /// <summary>The nearest active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres; never the placement ghost.</summary>
     public GameObject GetHoverInteractable()
     {
         GameObject best = null;
@@ -1540,7 +1540,7 @@ public class Player : Humanoid
         foreach (MonoBehaviour b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
             Vector3 to = b.transform.position - transform.position;
-            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && to.magnitude < bestDist && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
+            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && (m_placementGhost == null || !b.transform.IsChildOf(m_placementGhost.transform)) && to.magnitude < bestDist && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
             {
                 best = b.gameObject;
                 bestDist = to.magnitude;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Interactable
 {
     public static List<CraftingStation> m_allStations = new List<CraftingStation>();
 
@@ -27,6 +27,24 @@ public class CraftingStation : MonoBehaviour
     public int GetLevel(bool checkExtensions = true)
     {
         return 1;
+    }
+
+    /// <summary>Using the station makes it the player's current one and opens the inventory on its recipes.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player player = user as Player;
+        if (hold || player == null || InventoryGui.instance == null)
+        {
+            return false;
+        }
+        player.m_currentStation = this;
+        InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
     }
 
     public float GetStationBuildRange()

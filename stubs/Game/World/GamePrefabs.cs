@@ -323,7 +323,7 @@ public static class GamePrefabs
     private static void Piece(GameObject go, string kind, string grown, string seed, string token, Dictionary<string, GameObject> byName)
     {
         Piece piece = go.AddComponent<Piece>();
-        piece.m_name = "$piece_" + token;
+        piece.m_name = "$piece_" + (token.StartsWith("piece_", StringComparison.Ordinal) ? token.Substring(6) : token);
         if (kind != "plant" && kind != "terrain")
         {
             go.AddComponent<WearNTear>();

@@ -72,6 +72,8 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.m_elementPrefab = m_containerGrid.m_elementPrefab = element.gameObject;
         m_containerName = NewRect("ContainerName", m_container).gameObject.AddComponent<TextMeshProUGUI>();
         m_craftButton = NewRect("Craft", m_crafting).gameObject.AddComponent<Button>();
+        NewRect("Text", m_craftButton.transform).gameObject.AddComponent<TextMeshProUGUI>().text = "Craft";
+        m_craftButton.onClick.AddListener(() => DoCrafting(Player.m_localPlayer));
         m_takeAllButton = NewRect("TakeAll", m_container).gameObject.AddComponent<Button>();
         m_tabCraft = NewRect("TabCraft", m_crafting).gameObject.AddComponent<Button>();
         m_tabUpgrade = NewRect("TabUpgrade", m_crafting).gameObject.AddComponent<Button>();
@@ -148,6 +150,7 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         m_inventoryRoot.gameObject.SetActive(true);
         SetActiveGroup(activeGroup, false);
+        UpdateRecipeList(Player.m_localPlayer);
         if (container != null)
         {
             CloseContainer();
@@ -164,6 +167,10 @@ public class InventoryGui : MonoBehaviour
         }
         m_visible = false;
         CloseContainer();
+        if (Player.m_localPlayer != null)
+        {
+            Player.m_localPlayer.m_currentStation = null;
+        }
         SetupDragItem(null, null, 1);
         m_inventoryRoot.gameObject.SetActive(false);
     }
@@ -307,24 +314,30 @@ public class InventoryGui : MonoBehaviour
 
     private static bool HaveRequirements(Player player, Recipe recipe, int quality)
     {
-        if (player.NoCostCheat())
+        return player.NoCostCheat() || player.HaveRequirementItems(recipe, false, quality);
+    }
+
+    /// <summary>Lists the recipes the player knows and can make where they stand, each selected by a click.</summary>
+    private void UpdateRecipeList(Player player)
+    {
+        foreach (Transform element in m_recipeListRoot)
         {
-            return true;
+            Destroy(element.gameObject);
         }
-        foreach (Piece.Requirement req in recipe.m_resources)
+        var recipes = new List<Recipe>();
+        player?.UpdateKnownRecipesList();
+        player?.GetAvailableRecipes(ref recipes);
+        foreach (Recipe recipe in recipes)
         {
-            if (req.m_resItem != null && player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(quality))
-            {
-                return false;
-            }
+            AddRecipeToList(player, recipe, null, HaveRequirements(player, recipe, 1));
         }
-        return true;
     }
 
     private void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
         var element = NewRect(recipe.name, m_recipeListRoot);
         element.gameObject.AddComponent<TextMeshProUGUI>().text = Localization.instance.Localize(recipe.m_item != null ? recipe.m_item.m_itemData.m_shared.m_name : recipe.name);
+        element.gameObject.AddComponent<Button>().onClick.AddListener(() => m_craftRecipe = recipe);
     }
 
     /// <summary>Shows one requirement of a recipe; false when the element has nothing to show.</summary>
