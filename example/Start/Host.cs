@@ -162,11 +162,21 @@ namespace Start
                     }
                     own.Add("! at " + Goto(Number(w[1]), Number(w[2])));
                     return;
+                case "look":
+                    if (w.Length < 3)
+                    {
+                        own.Add("! look right up (degrees)");
+                        return;
+                    }
+                    // As the mouse turns the view: right and up, in degrees.
+                    Player.m_localPlayer.SetMouseLook(new Vector2(Number(w[1]), Number(w[2])));
+                    RunFrames(1);
+                    return;
                 case "player":
                     own.Add("! " + AddPlayer(rest.Length > 0 ? rest : "Bob").GetPlayerName() + " is online beside you");
                     return;
                 default:
-                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, player name");
+                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, look right up, player name");
                     return;
             }
         }
@@ -279,6 +289,10 @@ namespace Start
             Player p = Player.m_localPlayer;
             Vector3 to = new Vector3(x, 0f, z);
             to.y = Mathf.Max(ZoneSystem.instance.GetGroundHeight(to), ZoneSystem.instance.m_waterLevel - p.m_swimDepth);
+            if (p.transform.position.y > to.y + 100f)
+            {
+                to.y = p.transform.position.y + 0.5f; // in a realm high above the land: walk on its own ground
+            }
             p.transform.position = to;
             Rigidbody body = p.GetComponent<Rigidbody>();
             if (body != null)
@@ -298,7 +312,12 @@ namespace Start
             GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), at, Quaternion.identity);
             Player player = go.GetComponent<Player>();
             ZNetView view = go.GetComponent<ZNetView>();
-            view.GetZDO().SetOwner(uid);
+            // the character's id is its own peer's, as a character made on that peer's machine
+            ZDO zdo = view.GetZDO();
+            ZDOMan.instance.m_objectsByID.Remove(zdo.m_uid);
+            zdo.m_uid = new ZDOID(uid, zdo.m_uid.ID);
+            ZDOMan.instance.m_objectsByID[zdo.m_uid] = zdo;
+            zdo.SetOwner(uid);
             player.SetPlayerID(uid, name);
             ZNet.instance.AddPeer(uid, name, view.GetZDO().m_uid, at);
             RunFrames(1);
