@@ -130,6 +130,30 @@ namespace FairyRace.Tests
             Assert.Matches(@"Armory: (\d+)/\1 items", m_game.Type("fef armory"));
         }
 
+        /// <summary>Job 40: a belt put on from the hotbar is built on the character's body, and a ring on the trinket slot too.</summary>
+        [Fact]
+        public void WornGearIsBuiltOnTheBody()
+        {
+            ItemDrop.ItemData belt = Give("FEF_SRD_BeltHillGiant");
+            try
+            {
+                OnHotbarSlot1(belt);
+                m_game.Type("!key 1");
+                Assert.True(Me.IsItemEquiped(belt));
+                Assert.Matches(@"Rebuilt [1-9]\d* pieces of gear\.", m_game.Type("fef gear refresh"));
+                Assert.Single(Me.GetComponentsInChildren<FefGearWear>(), w => w.ItemId == "BeltHillGiant" && w.Pieces > 0);
+                ItemDrop.ItemData ring = Give("FEF_SRD_RingProtection");
+                OnHotbarSlot1(ring);
+                m_game.Type("!key 1");
+                Assert.Single(Me.GetComponentsInChildren<FefGearWear>(), w => w.ItemId == "RingProtection" && w.Pieces > 0);
+            }
+            finally
+            {
+                TakeAway("FEF_SRD_BeltHillGiant", "FEF_SRD_RingProtection");
+                Start.Host.RunFrames(2);
+            }
+        }
+
         /// <summary>Job 41: with attunement on, a magic weapon in hand waits for the bond; attuning binds it, unattuning lets it go.</summary>
         [Fact]
         public void AttuningBindsTheEnchantedWeaponInHand()

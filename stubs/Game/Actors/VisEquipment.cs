@@ -53,6 +53,7 @@ public class VisEquipment : MonoBehaviour
     public int m_currentShoulderItemHash;
     public int m_currentShoulderItemVariant;
     public int m_currentUtilityItemHash;
+    public int m_currentTrinketItemHash;
     public int m_currentBeardItemHash;
     public int m_currentHairItemHash;
     public int m_currentLeftBackItemHash;
@@ -68,6 +69,7 @@ public class VisEquipment : MonoBehaviour
     public List<GameObject> m_legItemInstances;
     public List<GameObject> m_shoulderItemInstances;
     public List<GameObject> m_utilityItemInstances;
+    public List<GameObject> m_trinketItemInstances;
 
     private CapsuleCollider[] m_clothColliders = new CapsuleCollider[0];
     private int m_leftItemVariant;
@@ -257,6 +259,12 @@ public class VisEquipment : MonoBehaviour
             Remove(ref m_utilityItemInstances);
             m_currentUtilityItemHash = m_utilityItem;
             m_utilityItemInstances = m_utilityItem != 0 ? AttachArmor(m_utilityItem, -1) : null;
+        }
+        if (m_currentTrinketItemHash != m_trinketItem)
+        {
+            Remove(ref m_trinketItemInstances);
+            m_currentTrinketItemHash = m_trinketItem;
+            m_trinketItemInstances = m_trinketItem != 0 ? AttachArmor(m_trinketItem, -1) : null;
         }
     }
 

@@ -423,6 +423,14 @@ public static class GamePrefabs
         VisEquipment vis = go.AddComponent<VisEquipment>();
         vis.m_visual = visual;
         vis.m_isPlayer = true;
+        // The body the worn gear goes on: a skinned renderer over the skeleton, without a mesh (no art).
+        var body = new GameObject("body");
+        body.transform.SetParent(visual.transform, false);
+        vis.m_bodyModel = body.AddComponent<SkinnedMeshRenderer>();
+        vis.m_bodyModel.rootBone = bones["Hips"];
+        var skeleton = new List<Transform>(bones.Values);
+        skeleton.Remove(visual.transform);
+        vis.m_bodyModel.bones = skeleton.ToArray();
         global::Player player = go.AddComponent<global::Player>();
         player.m_visual = visual;
         player.m_eye = eye.transform;
