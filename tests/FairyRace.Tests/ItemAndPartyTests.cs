@@ -9,8 +9,8 @@ namespace FairyRace.Tests
 {
     /// <summary>
     /// The jobs of groups G (items and inventory) and H (party and multiplayer) of ../shared/jobs.md as a
-    /// player types them, with the rules they rest on. Job 39 is in ContentTests (fefitem give), 40 in
-    /// GearTests, 46 in JoinTests, 47 in HostTests.
+    /// player types them, with the rules they rest on. Job 39's fefitem give is in ContentTests, job 40's models
+    /// in GearTests, job 46 in JoinTests, job 47 in HostTests.
     /// </summary>
     [Collection("game")]
     public class ItemAndPartyTests
@@ -120,6 +120,23 @@ namespace FairyRace.Tests
                 }
                 TakeAway(new[] { "FEF_BagOfHolding", "Hammer" }.Concat(materials.Keys).ToArray());
                 Start.Host.RunFrames(1);
+            }
+        }
+
+        /// <summary>Job 39: a charged SRD item used from the hotbar casts its spell and spends a charge.</summary>
+        [Fact]
+        public void AWandUsedFromTheHotbarSpendsACharge()
+        {
+            m_game.Type("fefitem give WandFireballs");
+            ItemDrop.ItemData wand = Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FEF_SRD_WandFireballs");
+            try
+            {
+                OnHotbarSlot1(wand);
+                Assert.Contains("[top-left] Wand of Fireballs: 6 charges left", m_game.Type("!key 1"));
+            }
+            finally
+            {
+                TakeAway("FEF_SRD_WandFireballs");
             }
         }
 
