@@ -930,10 +930,7 @@ namespace FairyRace
             internal void MimicDies()
             {
                 Check(mimic != null, "no mimic spawned");
-                HitData hit = new HitData();
-                hit.m_damage.m_damage = mimic.GetMaxHealth() * 10f + 1000f;
-                hit.m_point = mimic.GetCenterPoint();
-                mimic.Damage(hit);
+                KillThroughDamage(mimic);
                 Check(mimic == null || mimic.IsDead(), "the mimic is still alive");
             }
 
@@ -1331,6 +1328,15 @@ namespace FairyRace
         }
 
         /// <summary>The bestiary creature of the def, spawned 5 m ahead of the player.</summary>
+        /// <summary>Kills the character through the damage path, so its death hooks run.</summary>
+        private static void KillThroughDamage(Character c)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_damage = c.GetMaxHealth() * 10f + 1000f;
+            hit.m_point = c.GetCenterPoint();
+            c.Damage(hit);
+        }
+
         private static GameObject SpawnMonster(Player player, FefMonsterDef def)
         {
             GameObject prefab = def != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(def.PrefabName) : null;
@@ -1351,10 +1357,7 @@ namespace FairyRace
             {
                 Character c = mon != null ? mon.GetComponent<Character>() : null;
                 FairySelfTest.Check(c != null, "nothing spawned");
-                HitData hit = new HitData();
-                hit.m_damage.m_damage = c.GetMaxHealth() * 10f + 1000f;
-                hit.m_point = c.GetCenterPoint();
-                c.Damage(hit);
+                KillThroughDamage(c);
             }
 
             internal void CheckDead()
@@ -1497,10 +1500,7 @@ namespace FairyRace
             internal void BeastWardenDeath()
             {
                 Check(pet != null, "no companion");
-                HitData hit = new HitData();
-                hit.m_damage.m_damage = pet.GetMaxHealth() * 10f + 1000f;
-                hit.m_point = pet.GetCenterPoint();
-                pet.Damage(hit);
+                KillThroughDamage(pet);
                 Check(pet == null || pet.IsDead(), "the companion survived");
                 Check(FefBeastWarden.CompanionId(session.player) == ZDOID.None, "the fallen companion is still bonded");
             }
