@@ -229,6 +229,30 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 42: E on a smelter, with two kinds of ore carried, opens the station's picker; Add 1 feeds that ore.</summary>
+        [Fact]
+        public void ASmelterUsedWithTwoOresOpensThePickerThatFeedsIt()
+        {
+            Give("CopperOre", 2);
+            Give("TinOre");
+            try
+            {
+                m_game.Type("fef dev cmd spawn smelter 2");
+                Smelter smelter = Object.FindObjectsByType<Smelter>(FindObjectsSortMode.None).Single();
+                m_game.Type("!key E");
+                Assert.True(FairyStationPicker.IsOpen);
+                m_game.Type("!click Add 1 #2");
+                Assert.Equal(1, smelter.GetQueueSize());
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_tinore"));
+            }
+            finally
+            {
+                m_game.Type("!click Close");
+                m_game.Type("fef dev cmd kill");
+                TakeAway("CopperOre", "TinOre");
+            }
+        }
+
         /// <summary>Job 43: Tab opens the inventory with the plug-in's character panel, its stats and the carried weight.</summary>
         [Fact]
         public void TabOpensTheInventoryWithTheCharacterPanel()

@@ -368,7 +368,19 @@ public static class GamePrefabs
                 go.AddComponent<Vagon>();
                 break;
             case "smelter":
-                go.AddComponent<Smelter>();
+                Smelter smelter = go.AddComponent<Smelter>();
+                smelter.m_name = piece.m_name;
+                smelter.m_fuelItem = Find(byName, grown)?.GetComponent<ItemDrop>();
+                smelter.m_addOreSwitch = new GameObject("add_ore").AddComponent<Switch>();
+                smelter.m_addOreSwitch.transform.SetParent(go.transform, false);
+                smelter.m_addWoodSwitch = new GameObject("add_wood").AddComponent<Switch>();
+                smelter.m_addWoodSwitch.transform.SetParent(go.transform, false);
+                smelter.m_addWoodSwitch.transform.localPosition = new Vector3(1f, 0f, 0f);
+                foreach (string pair in (seed ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] fromTo = pair.Split(':');
+                    smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = Find(byName, fromTo[0]).GetComponent<ItemDrop>(), m_to = Find(byName, fromTo[1]).GetComponent<ItemDrop>() });
+                }
                 break;
             case "sign":
                 go.AddComponent<Sign>();

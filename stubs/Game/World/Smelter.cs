@@ -31,6 +31,14 @@ public class Smelter : MonoBehaviour
             m_nview.Register("RPC_AddFuel", RPC_AddFuel);
             m_nview.Register("RPC_EmptyProcessed", RPC_EmptyProcessed);
         }
+        if (m_addOreSwitch != null)
+        {
+            m_addOreSwitch.m_onUse += OnAddOre;
+        }
+        if (m_addWoodSwitch != null)
+        {
+            m_addWoodSwitch.m_onUse += OnAddFuel;
+        }
     }
 
     private void Update()
@@ -72,6 +80,7 @@ public class Smelter : MonoBehaviour
 
     public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
+        item = item ?? user.GetInventory().GetAllItems().Find(i => i.m_dropPrefab != null && GetItemConversion(i.m_dropPrefab.name) != null);
         if (item == null || item.m_dropPrefab == null || GetItemConversion(item.m_dropPrefab.name) == null || GetQueueSize() >= m_maxOre)
         {
             return false;
@@ -149,6 +158,7 @@ public class Smelter : MonoBehaviour
         return m_conversion.Find(c => c.m_from != null && c.m_from.gameObject.name == itemName);
     }
 
+    [Serializable]
     public class ItemConversion
     {
         public ItemDrop m_from;
