@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -34,8 +33,8 @@ namespace FairyRace.Tests
         public void TheCampaignJournalIsThereInTheNextStart()
         {
             string root = Path.Combine(Path.GetTempPath(), "fairyrace-world-" + Guid.NewGuid().ToString("N"));
-            RunStart(root, "fef note The well runs red");
-            string second = RunStart(root, "fef journal 1");
+            StartedGame.RunStart(root, "fef note The well runs red");
+            string second = StartedGame.RunStart(root, "fef journal 1");
             Directory.Delete(root, true);
             Assert.Contains(": The well runs red", second);
         }
@@ -72,24 +71,6 @@ namespace FairyRace.Tests
                 m_game.Type("fef realm leave");
                 Start.Host.RunFrames(60);
                 m_game.Type("fef realm remove " + realm);
-            }
-        }
-
-        private static string RunStart(string root, string line)
-        {
-            var psi = new ProcessStartInfo("dotnet", "\"" + typeof(Start.Host).Assembly.Location + "\" \"" + root + "\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                p.StandardInput.WriteLine(line);
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000));
-                return output.Substring(output.IndexOf("> " + line, StringComparison.Ordinal));
             }
         }
     }

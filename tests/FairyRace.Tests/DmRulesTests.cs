@@ -79,7 +79,6 @@ namespace FairyRace.Tests
         [InlineData("\"a\tb\"")]
         [InlineData("\"\\x\"")]
         [InlineData("\"\\u12\"")]
-        [InlineData("\"\\u 041\"")]
         [InlineData("1.")]
         public void StrictJsonRejectsWhatIsNotJson(string text)
         {

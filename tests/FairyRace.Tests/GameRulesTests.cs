@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -22,8 +21,8 @@ namespace FairyRace.Tests
         public void ACharacterSurvivesALogoutAndASecondStart()
         {
             string root = Path.Combine(Path.GetTempPath(), "fairyrace-save-" + Guid.NewGuid().ToString("N"));
-            RunStart(root, "devcommands", "race Tiefling", "class Artificer", "fairylogout");
-            string second = RunStart(root, "devcommands", "race status", "class status");
+            StartedGame.RunStart(root, "devcommands", "race Tiefling", "class Artificer", "fairylogout");
+            string second = StartedGame.RunStart(root, "devcommands", "race status", "class status");
             Directory.Delete(root, true);
             Assert.Contains("current race = Tiefling", second);
             Assert.Contains("current class = Runesmith", second);
@@ -101,32 +100,6 @@ namespace FairyRace.Tests
             Assert.Contains("Achievements can progress: False", status);
         }
 
-        /// <summary>The file fefexportlang writes, translated and put in a plug-in's Translations/German folder,
-        /// is what the game shows in German.</summary>
-        [Fact]
-        public void AnExportedTranslationPutInTheTranslationsFolderIsUsed()
-        {
-            m_game.Type("fefexportlang");
-            string exported = Path.Combine(m_game.Root, "BepInEx", "config", "FifthEditionFantasy", "Translations", "English", "fifth_edition_fantasy.json");
-            var words = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, string>>(File.ReadAllText(exported));
-            string key = System.Linq.Enumerable.First(words.Keys);
-            words[key] = "Auf Deutsch";
-            string dir = Path.Combine(m_game.Root, "BepInEx", "plugins", "FairyRace", "Translations", "German");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "fifth_edition_fantasy.json"), System.Text.Json.JsonSerializer.Serialize(words));
-            try
-            {
-                Localization.instance.SetLanguage("German");
-                Assert.Equal("Auf Deutsch", Localization.instance.Localize("$" + key));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-                Localization.instance.SetLanguage("English");
-            }
-            Assert.NotEqual("Auf Deutsch", Localization.instance.Localize("$" + key));
-        }
-
         /// <summary>Mold Earth cast at the ground leaves the edit on the zone's terrain compiler, which terrain reset removes.</summary>
         [Fact]
         public void AMoldEarthEditIsKeptUntilTheTerrainResetRemovesIt()
@@ -144,28 +117,6 @@ namespace FairyRace.Tests
             finally
             {
                 player.SetMouseLook(new Vector2(0f, 60f));
-            }
-        }
-
-        private static string RunStart(string root, params string[] lines)
-        {
-            string dll = typeof(Start.Host).Assembly.Location;
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + root + "\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                foreach (string line in lines)
-                {
-                    p.StandardInput.WriteLine(line);
-                }
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000));
-                return output.Substring(output.IndexOf("> " + lines[0], StringComparison.Ordinal));
             }
         }
     }

@@ -88,12 +88,5 @@ namespace FairyRace.Tests
             Assert.True(FefRealmPortalPiece.Registered);
             Assert.True(FefGamePiece.Registered);
         }
-
-        private static string ReadShared(string path)
-        {
-            using (var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (var r = new StreamReader(s))
-                return r.ReadToEnd();
-        }
     }
 }

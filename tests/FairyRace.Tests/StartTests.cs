@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -94,10 +93,10 @@ namespace FairyRace.Tests
         public void ASettingEditedBetweenTwoStartsIsReadBack()
         {
             string root = Path.Combine(Path.GetTempPath(), "fairyrace-cfg-" + Guid.NewGuid().ToString("N"));
-            RunStart(root, "fef config get MaxSpeed");
+            StartedGame.RunStart(root, "fef config get MaxSpeed");
             string cfg = Path.Combine(root, "BepInEx", "config", "alvovex.fifthedition.cfg");
             File.WriteAllText(cfg, Regex.Replace(File.ReadAllText(cfg), @"(?m)^MaxSpeed = .*$", "MaxSpeed = 21.5"));
-            string second = RunStart(root, "fef config get MaxSpeed");
+            string second = StartedGame.RunStart(root, "fef config get MaxSpeed");
             Directory.Delete(root, true);
             Assert.Matches(@"MaxSpeed\D*21\.5", second);
         }
@@ -168,25 +167,6 @@ namespace FairyRace.Tests
             finally
             {
                 m_game.Type("racelook unexport");
-            }
-        }
-
-        private static string RunStart(string root, string line)
-        {
-            string dll = typeof(Start.Host).Assembly.Location;
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" \"" + root + "\"")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            using (Process p = Process.Start(psi))
-            {
-                p.StandardInput.WriteLine(line);
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                Assert.True(p.WaitForExit(120000));
-                return output.Substring(output.IndexOf("> " + line, StringComparison.Ordinal));
             }
         }
     }

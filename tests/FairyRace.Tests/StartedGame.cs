@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -29,6 +30,28 @@ namespace FairyRace.Tests
         public string Type(string line)
         {
             return string.Join("\n", Start.Host.Type(line));
+        }
+
+        /// <summary>Runs the start as its own process on root with these typed lines; returns its output from the first line on.</summary>
+        public static string RunStart(string root, params string[] lines)
+        {
+            var psi = new ProcessStartInfo("dotnet", "\"" + typeof(Start.Host).Assembly.Location + "\" \"" + root + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            using (Process p = Process.Start(psi))
+            {
+                foreach (string line in lines)
+                {
+                    p.StandardInput.WriteLine(line);
+                }
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(120000));
+                return output.Substring(output.IndexOf("> " + lines[0], StringComparison.Ordinal));
+            }
         }
     }
 
