@@ -113,19 +113,29 @@ namespace FairyRace.Tests
             Assert.Equal("Close", strings["fairy_charsheet_close"]);
         }
 
-        /// <summary>Job 61: the bug report names the character as it is.</summary>
+        /// <summary>Job 61: the bug report names the character as it is; F7's saved report lists two errors typed before it.</summary>
         [Fact]
-        public void TheBugReportNamesTheCharacter()
+        public void TheBugReportNamesTheCharacterAndTheErrors()
         {
             m_game.Type("race Tiefling");
+            string screen;
             try
             {
                 Assert.Contains("\nCharacter: Tiefling (no class), level 1,", m_game.Type("fefbug"));
+                m_game.Type("racelook turn abc");
+                m_game.Type("racelook zoom xyz");
+                m_game.Type("!key F7");
+                m_game.Type("!click Save file");
+                screen = m_game.Type("!screen");
             }
             finally
             {
+                m_game.Type("!key F7");
                 m_game.Type("race none");
             }
+            string report = File.ReadAllText(Regex.Match(screen, @"Saved to (\S+)").Groups[1].Value);
+            Assert.Contains("The input string 'abc'", report);
+            Assert.Contains("The input string 'xyz'", report);
         }
 
         /// <summary>Job 62: the exported classes read back with their hit dice and saves.</summary>

@@ -23,10 +23,12 @@ namespace BepInEx.Bootstrap
         public static GameObject ManagerObject { get; private set; }
 
         private static DiskLogListener s_diskLog;
+        private static ManualLogSource s_unityLog;
 
         /// <summary>
         /// Points Paths at gameRoot (BepInEx/, BepInEx/config/, BepInEx/plugins/ under it), creates
         /// those folders and writes the log to BepInEx/LogOutput.log as well as standard output.
+        /// Unity's own log (Application.logMessageReceived) is forwarded to a "Unity Log" source.
         /// </summary>
         public static void Initialize(string gameRoot)
         {
@@ -43,6 +45,11 @@ namespace BepInEx.Bootstrap
                 }
                 s_diskLog = new DiskLogListener(logPath);
                 BepInEx.Logging.Logger.Listeners.Add(s_diskLog);
+            }
+            if (s_unityLog == null)
+            {
+                s_unityLog = BepInEx.Logging.Logger.CreateLogSource("Unity Log");
+                Application.logMessageReceived += OnUnityLog;
             }
             if (ManagerObject == null)
             {
@@ -84,6 +91,13 @@ namespace BepInEx.Bootstrap
                 return null;
             }
             return info.Instance;
+        }
+
+        /// <summary>Writes one line of Unity's log through the "Unity Log" source; an exception carries its stack trace.</summary>
+        private static void OnUnityLog(string condition, string stackTrace, LogType type)
+        {
+            LogLevel level = type == LogType.Error || type == LogType.Assert || type == LogType.Exception ? LogLevel.Error : type == LogType.Warning ? LogLevel.Warning : LogLevel.Info;
+            s_unityLog.Log(level, type == LogType.Exception ? condition + "\nStack trace:\n" + stackTrace : condition);
         }
 
         internal static BepInPlugin GetMetadata(Type pluginType)

@@ -66,6 +66,8 @@ namespace BepInEx.Logging
         {
             public void LogEvent(object sender, LogEventArgs eventArgs)
             {
+                // Unity's Debug stand-in already writes its own lines to standard output.
+                if (eventArgs.Source?.SourceName == "Unity Log") return;
                 lock (s_lock) Console.Out.WriteLine(eventArgs.ToString());
             }
 

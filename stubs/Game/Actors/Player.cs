@@ -1720,45 +1720,50 @@ public class Player : Humanoid
 
     // ---- saving ----
 
-    /// <summary>Writes what the player keeps between sessions.</summary>
+    /// <summary>
+    /// Writes what the player keeps between sessions in the game's player save layout, version 33:
+    /// four floats, the guardian power, the inventory, the known recipes, stations (none kept
+    /// here) and materials, four more lists and the texts (none kept here), the looks, the foods,
+    /// the skills, the custom data, then three floats and a byte array this stand-in leaves empty.
+    /// </summary>
     public void Save(ZPackage pkg)
     {
-        pkg.Write(1);
+        pkg.Write(33);
         pkg.Write(GetMaxHealth());
         pkg.Write(GetHealth());
         pkg.Write(GetStamina());
         pkg.Write(m_eitr);
+        pkg.Write(m_guardianPower);
+        pkg.Write(m_guardianPowerCooldown);
+        m_inventory.Save(pkg);
         pkg.Write(m_knownRecipes.Count);
         foreach (string name in m_knownRecipes)
         {
             pkg.Write(name);
         }
+        pkg.Write(0);
         pkg.Write(m_knownMaterial.Count);
         foreach (string name in m_knownMaterial)
         {
             pkg.Write(name);
         }
-        pkg.Write(m_customData.Count);
-        foreach (KeyValuePair<string, string> kv in m_customData)
+        for (int i = 0; i < 5; i++)
         {
-            pkg.Write(kv.Key);
-            pkg.Write(kv.Value);
+            pkg.Write(0);
         }
+        pkg.Write(m_beardItem);
+        pkg.Write(m_hairItem);
+        pkg.Write(m_skinColor);
+        pkg.Write(m_hairColor);
+        pkg.Write(m_modelIndex);
         pkg.Write(m_foods.Count);
         foreach (Food food in m_foods)
         {
             pkg.Write(food.m_name);
             pkg.Write(food.m_time);
         }
-        pkg.Write(m_guardianPower);
-        pkg.Write(m_guardianPowerCooldown);
-        pkg.Write(m_beardItem);
-        pkg.Write(m_hairItem);
-        pkg.Write(m_skinColor);
-        pkg.Write(m_hairColor);
-        pkg.Write(m_modelIndex);
-        m_inventory.Save(pkg);
         List<Skills.Skill> skills = m_skills != null ? m_skills.GetSkillList() : new List<Skills.Skill>();
+        pkg.Write(2);
         pkg.Write(skills.Count);
         foreach (Skills.Skill skill in skills)
         {
@@ -1766,9 +1771,19 @@ public class Player : Humanoid
             pkg.Write(skill.m_level);
             pkg.Write(skill.m_accumulator);
         }
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> kv in m_customData)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(kv.Value);
+        }
+        pkg.Write(0f);
+        pkg.Write(0f);
+        pkg.Write(0f);
+        pkg.Write(new byte[0]);
     }
 
-    /// <summary>Reads back what Save wrote.</summary>
+    /// <summary>Reads back what Save wrote; the lists and fields this stand-in does not keep are read past.</summary>
     public void Load(ZPackage pkg)
     {
         pkg.ReadInt();
@@ -1776,11 +1791,20 @@ public class Player : Humanoid
         float health = pkg.ReadSingle();
         float stamina = pkg.ReadSingle();
         float eitr = pkg.ReadSingle();
+        SetGuardianPower(pkg.ReadString());
+        m_guardianPowerCooldown = pkg.ReadSingle();
+        m_inventory.Load(pkg);
         m_knownRecipes.Clear();
         int n = pkg.ReadInt();
         for (int i = 0; i < n; i++)
         {
             m_knownRecipes.Add(pkg.ReadString());
+        }
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
+        {
+            pkg.ReadString();
+            pkg.ReadInt();
         }
         m_knownMaterial.Clear();
         n = pkg.ReadInt();
@@ -1788,13 +1812,25 @@ public class Player : Humanoid
         {
             m_knownMaterial.Add(pkg.ReadString());
         }
-        m_customData.Clear();
+        for (int list = 0; list < 4; list++)
+        {
+            n = pkg.ReadInt();
+            for (int i = 0; i < n; i++)
+            {
+                pkg.ReadString();
+            }
+        }
         n = pkg.ReadInt();
         for (int i = 0; i < n; i++)
         {
-            string key = pkg.ReadString();
-            m_customData[key] = pkg.ReadString();
+            pkg.ReadString();
+            pkg.ReadString();
         }
+        m_beardItem = pkg.ReadString();
+        m_hairItem = pkg.ReadString();
+        m_skinColor = pkg.ReadVector3();
+        m_hairColor = pkg.ReadVector3();
+        m_modelIndex = pkg.ReadInt();
         m_foods.Clear();
         n = pkg.ReadInt();
         for (int i = 0; i < n; i++)
@@ -1808,20 +1844,13 @@ public class Player : Humanoid
                 m_foods[m_foods.Count - 1].m_time = time;
             }
         }
-        SetGuardianPower(pkg.ReadString());
-        m_guardianPowerCooldown = pkg.ReadSingle();
-        m_beardItem = pkg.ReadString();
-        m_hairItem = pkg.ReadString();
-        m_skinColor = pkg.ReadVector3();
-        m_hairColor = pkg.ReadVector3();
-        m_modelIndex = pkg.ReadInt();
-        m_inventory.Load(pkg);
+        int skillVersion = pkg.ReadInt();
         n = pkg.ReadInt();
         for (int i = 0; i < n; i++)
         {
             Skills.SkillType type = (Skills.SkillType)pkg.ReadInt();
             float level = pkg.ReadSingle();
-            float accumulator = pkg.ReadSingle();
+            float accumulator = skillVersion >= 2 ? pkg.ReadSingle() : 0f;
             Skills.Skill skill = m_skills != null ? m_skills.GetSkill(type) : null;
             if (skill != null)
             {
@@ -1829,6 +1858,17 @@ public class Player : Humanoid
                 skill.m_accumulator = accumulator;
             }
         }
+        m_customData.Clear();
+        n = pkg.ReadInt();
+        for (int i = 0; i < n; i++)
+        {
+            string key = pkg.ReadString();
+            m_customData[key] = pkg.ReadString();
+        }
+        pkg.ReadSingle();
+        pkg.ReadSingle();
+        pkg.ReadSingle();
+        pkg.ReadByteArray();
         UpdateFood(0f, true);
         SetMaxHealth(maxHealth);
         SetHealth(health);

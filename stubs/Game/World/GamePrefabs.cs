@@ -189,7 +189,7 @@ public static class GamePrefabs
         switch (s.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.Material:
-                s.m_maxStackSize = 50;
+                s.m_maxStackSize = token == "coins" ? 999 : 50;
                 break;
             case ItemDrop.ItemData.ItemType.Consumable:
                 s.m_maxStackSize = 10;
