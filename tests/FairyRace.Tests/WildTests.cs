@@ -50,6 +50,62 @@ namespace FairyRace.Tests
             Assert.Contains("no GiantPoisonousSnake within 200 m", output);
         }
 
+        /// <summary>Job 30: a Kobold cut down with a sword swung on Mouse0 (held helpless by Paralyzed, so it neither
+        /// runs nor hits back) counts in the bestiary, and its loot drops (each drop has its chance, so one Kobold in fifty
+        /// drops nothing: up to three are slain).</summary>
+        [Fact]
+        public void AKoboldSlainWithASwordCountsInTheBestiaryAndDropsLoot()
+        {
+            Player me = Start.Host.LocalPlayer;
+            Vector3 from = me.transform.position;
+            int kills = FefBestiary.KillCount(me, "Kobold");
+            var before = Character.GetAllCharacters().ToList();
+            var drops = ItemDrop.s_instances.ToList();
+            var carried = me.GetInventory().GetAllItems().ToList();
+            int Loot() => me.GetInventory().NrOfItems() + ItemDrop.s_instances.Count(d => d != null && !drops.Contains(d));
+            int slain = 0;
+            try
+            {
+                m_game.Type("fef dev cmd equip SwordIron");
+                int loot = Loot();
+                for (; slain < 3 && Loot() == loot; slain++)
+                {
+                    m_game.Type("fef dev cmd spawn Kobold 3");
+                    Character kobold = Character.GetAllCharacters().Last();
+                    Assert.Contains("Paralyzed applied to Kobold", m_game.Type("fefcond paralyzed 60"));
+                    for (int i = 0; i < 20 && !kobold.IsDead(); i++)
+                    {
+                        // Each hit knocks it back: step up to a metre from it, then swing.
+                        Vector3 to = kobold.transform.position - me.transform.position;
+                        Vector3 at = me.transform.position + to.normalized * (to.magnitude - 1f);
+                        m_game.Type(FormattableString.Invariant($"!goto {at.x} {at.z}"));
+                        m_game.Type("!key Mouse0");
+                        m_game.Type("!wait 1.5");
+                    }
+                    Assert.True(kobold.IsDead());
+                }
+                Assert.Equal(kills + slain, FefBestiary.KillCount(me, "Kobold"));
+                Assert.True(Loot() > loot);
+            }
+            finally
+            {
+                foreach (Character c in Character.GetAllCharacters().Except(before).ToList())
+                {
+                    ZNetScene.instance.Destroy(c.gameObject);
+                }
+                foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d != null && !drops.Contains(d)).ToList())
+                {
+                    drop.GetComponent<ZNetView>().Destroy();
+                }
+                foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().Except(carried).ToList())
+                {
+                    me.UnequipItem(item, false);
+                    me.GetInventory().RemoveItem(item);
+                }
+                m_game.Type(FormattableString.Invariant($"!goto {from.x} {from.z}"));
+            }
+        }
+
         /// <summary>Job 34: an Aggressive companion (set in its window) picks up a kobold that comes near, on its own.</summary>
         [Fact]
         public void AnAggressiveCompanionPicksUpAFoeNearIt()

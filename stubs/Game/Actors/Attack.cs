@@ -237,7 +237,7 @@ public class Attack
         return hit;
     }
 
-    /// <summary>Hits each enemy within reach in front of the attacker.</summary>
+    /// <summary>Hits each enemy and each building piece within reach in front of the attacker.</summary>
     private void DoMeleeAttack()
     {
         Transform t = m_character.transform;
@@ -275,6 +275,19 @@ public class Attack
             }
             c.Damage(hit);
             hitAny = true;
+        }
+        foreach (WearNTear piece in UnityEngine.Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None))
+        {
+            Vector3 to = piece.transform.position - t.position;
+            Vector3 flat = new Vector3(to.x, 0f, to.z);
+            if (to.magnitude > m_attackRange + m_attackRayWidth || (m_attackType != AttackType.Area && flat.magnitude > 0.01f && Vector3.Angle(forward, flat) > Mathf.Max(m_attackAngle * 0.5f, 30f)))
+            {
+                continue;
+            }
+            HitData hit = MakeHit();
+            hit.m_point = piece.transform.position;
+            hit.m_dir = to.normalized;
+            piece.Damage(hit);
         }
         Player player = m_character as Player;
         if (hitAny && player != null)

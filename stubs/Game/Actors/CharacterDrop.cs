@@ -5,6 +5,7 @@ using UnityEngine;
 
 public class CharacterDrop : MonoBehaviour
 {
+    [Serializable]
     public class Drop
     {
         public GameObject m_prefab;

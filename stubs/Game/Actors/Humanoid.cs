@@ -519,6 +519,13 @@ public class Humanoid : Character
         {
             return;
         }
+        // From the hotbar the item is offered first to the thing ahead (a saddle to a tamed beast, food to a pet).
+        GameObject hover = !fromInventoryGui && this is Player ? ((Player)this).GetHoverInteractable() : null;
+        Interactable interactable = hover != null ? hover.GetComponentInParent<Interactable>() : null;
+        if (interactable != null && interactable.UseItem(this, item))
+        {
+            return;
+        }
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
         {
             Player player = this as Player;

@@ -495,12 +495,17 @@ public class Player : Humanoid
         {
             SetCrouch(!m_crouchToggled);
         }
+        if (InPlaceMode())
+        {
+            // A build tool's clicks place and open the build menu (UpdatePlacement, the Hud), they neither swing nor block.
+            attack = attackHold = secondaryAttack = block = blockHold = false;
+        }
         m_blocking = block || blockHold;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         bool drawn = weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw;
         if (drawn && attackHold)
         {
-            m_attackDrawTime = Mathf.Max(0f, m_attackDrawTime) + Time.fixedDeltaTime;
+            m_attackDrawTime = Mathf.Max(0f, m_attackDrawTime) + Time.deltaTime;
         }
         else if (drawn && m_attackHold && m_attackDrawTime > 0f)
         {

@@ -450,6 +450,14 @@ public static class GamePrefabs
         player.m_visual = visual;
         player.m_eye = eye.transform;
         player.m_head = bones["Head"];
+        go.AddComponent<PlayerController>();
+        // The fists, swung when nothing is wielded: an item prefab of its own, never in ObjectDB.
+        ItemDrop fists = New("PlayerUnarmed", false).AddComponent<ItemDrop>();
+        fists.m_itemData.m_shared.m_name = "$item_unarmed";
+        fists.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Hands;
+        fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
+        fists.m_itemData.m_shared.m_damages.m_blunt = 5f;
+        player.m_unarmedWeapon = fists;
         return go;
     }
 
