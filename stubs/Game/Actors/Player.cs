@@ -491,7 +491,7 @@ public class Player : Humanoid
         }
         m_moveDir = movedir.magnitude > 0.01f ? m_lookYaw * movedir : Vector3.zero;
         m_run = run || autoRun;
-        if (crouch)
+        if (crouch && !IsSwimming())
         {
             SetCrouch(!m_crouchToggled);
         }
