@@ -491,16 +491,21 @@ public class Player : Humanoid
         }
         m_moveDir = movedir.magnitude > 0.01f ? m_lookYaw * movedir : Vector3.zero;
         m_run = run || autoRun;
-        if (crouch)
+        if (crouch && !IsSwimming())
         {
             SetCrouch(!m_crouchToggled);
+        }
+        if (InPlaceMode())
+        {
+            // A build tool's clicks place and open the build menu (UpdatePlacement, the Hud), they neither swing nor block.
+            attack = attackHold = secondaryAttack = block = blockHold = false;
         }
         m_blocking = block || blockHold;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         bool drawn = weapon != null && weapon.m_shared.m_attack != null && weapon.m_shared.m_attack.m_bowDraw;
         if (drawn && attackHold)
         {
-            m_attackDrawTime = Mathf.Max(0f, m_attackDrawTime) + Time.fixedDeltaTime;
+            m_attackDrawTime = Mathf.Max(0f, m_attackDrawTime) + Time.deltaTime;
         }
         else if (drawn && m_attackHold && m_attackDrawTime > 0f)
         {
