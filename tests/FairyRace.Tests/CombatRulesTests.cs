@@ -13,9 +13,14 @@ namespace FairyRace.Tests
     [Collection("game")]
     public class CombatRulesTests
     {
+        private readonly StartedGame m_game;
+
         public CombatRulesTests(StartedGame game)
         {
+            m_game = game;
         }
+
+        private static Player Me => Start.Host.LocalPlayer;
 
         /// <summary>A creature of its own kind, so its cached 5e profile belongs to this test alone.</summary>
         private static Character Creature(string name, out FefProfile profile)
@@ -229,6 +234,58 @@ namespace FairyRace.Tests
             finally
             {
                 FefTurnBudget.Local = null;
+            }
+        }
+
+        /// <summary>Job 26: a Greydwarf spawned ahead walks up to the player on its turn of a fight and swings at them.</summary>
+        [Fact]
+        public void ACreatureMovesAndSwingsOnItsTurn()
+        {
+            m_game.Type("fef dev cmd spawn Greydwarf 6");
+            try
+            {
+                m_game.Type("fef combat start");
+                FefCombat.LastCreatureTurn = "";
+                // initiative is rolled for 2.5 s; the player's own turn is passed on
+                for (int i = 0; i < 30 && !FefCombat.LastCreatureTurn.Contains(": done after"); i++)
+                {
+                    m_game.Type(FefCombat.MyTurn ? "fef combat next" : "!wait 0.5");
+                }
+                Assert.Matches(@"^\$enemy_greydwarf: done after .*, moved [1-9]\d* ft, swings 1, attacks left 0", FefCombat.LastCreatureTurn);
+            }
+            finally
+            {
+                m_game.Type("fef combat end");
+                m_game.Type("fef dev cmd kill");
+                m_game.Type("fef revive me");
+                m_game.Type("fef heal me");
+            }
+        }
+
+        /// <summary>Job 11: the same 20 m drop leaves a gliding Fairy unhurt and downs a Human (flight ended, race changed in the air).</summary>
+        [Fact]
+        public void ATwentyMetreFallDownsAHumanButNotAGlidingFairy()
+        {
+            m_game.Type("race Fairy");
+            float hp = Me.GetHealth();
+            try
+            {
+                m_game.Type("!key F");
+                m_game.Type("!key Space 3.4");
+                m_game.Type("!key F");
+                m_game.Type("!wait 15");
+                Assert.True(Me.GetHealth() >= hp, Me.GetHealth() + " HP after the glide, " + hp + " before");
+                m_game.Type("!key F");
+                m_game.Type("!key Space 3.4");
+                m_game.Type("!key F");
+                m_game.Type("race Human");
+                Assert.Contains("You're down!", m_game.Type("!wait 4"));
+            }
+            finally
+            {
+                m_game.Type("fef revive me");
+                m_game.Type("fef heal me");
+                m_game.Type("race none");
             }
         }
 

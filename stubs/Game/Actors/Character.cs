@@ -816,7 +816,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     /// <summary>On the ground when the feet are at the ground's height there or the body rests on a floor, unless flying, swimming, attached or
-    /// in the air after a jump; a body on the ground slows to a stop.</summary>
+    /// in the air after a jump; a body on the ground slows to a stop. In the air it keeps the highest point, and a landing more than 4 m
+    /// below it deals fall damage, as the status effects leave it.</summary>
     public void UpdateGroundContact(float dt)
     {
         if (m_airTimer > 0f)
@@ -827,6 +828,22 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         bool grounded = !IsFlying() && !IsSwimming() && !IsAttached() && m_airTimer <= 0f && (transform.position.y <= ground + 0.1f || (m_body != null && m_body.useGravity && m_body.velocity.y == 0f));
         if (grounded)
         {
+            if (m_lastGroundTouch > 0f && m_maxAirAltitude - transform.position.y > 4f)
+            {
+                // a landing from more than 4 m hurts, growing to 100 at 20 m
+                float baseDamage = Mathf.Clamp01((m_maxAirAltitude - transform.position.y - 4f) / 16f) * 100f;
+                float damage = baseDamage;
+                m_seman.ModifyFallDamage(baseDamage, ref damage);
+                if (damage > 0f)
+                {
+                    HitData hit = new HitData();
+                    hit.m_damage.m_damage = damage;
+                    hit.m_point = transform.position;
+                    hit.m_dir = Vector3.up;
+                    hit.m_hitType = HitData.HitType.Fall;
+                    Damage(hit);
+                }
+            }
             m_lastGroundTouch = 0f;
             m_fallTimer = 0f;
             m_maxAirAltitude = transform.position.y;
@@ -838,6 +855,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         else
         {
             m_lastGroundTouch += dt;
+            m_maxAirAltitude = IsSwimming() || IsAttached() ? transform.position.y : Mathf.Max(m_maxAirAltitude, transform.position.y);
         }
     }
 

@@ -40,7 +40,7 @@ public class MonsterAI : BaseAI
         }
     }
 
-    /// <summary>Keeps the target, follows the follow target, else stands; attacks only when asked to.</summary>
+    /// <summary>Goes for the target it senses and swings when in reach, else eats, follows the follow target or stands.</summary>
     public override bool UpdateAI(float dt)
     {
         if (!base.UpdateAI(dt))
@@ -63,11 +63,19 @@ public class MonsterAI : BaseAI
         UpdateTarget(humanoid, dt, out canHear, out canSee);
         if (m_targetCreature != null && (canHear || canSee))
         {
-            if (humanoid != null)
+            ItemDrop.ItemData weapon = humanoid != null ? SelectBestAttack(humanoid, dt) : null;
+            Vector3 at = m_targetCreature.transform.position;
+            if (weapon != null && Vector3.Distance(at, transform.position) - m_targetCreature.GetRadius() > weapon.m_shared.m_aiAttackRange)
             {
-                SelectBestAttack(humanoid, dt);
+                MoveTo(dt, at, 0f, true);
+                return true;
             }
+            StopMoving();
             LookAt(m_targetCreature.GetCenterPoint());
+            if (weapon != null && IsLookingAt(at, weapon.m_shared.m_aiAttackMaxAngle, weapon.m_shared.m_aiInvertAngleCheck))
+            {
+                DoAttack(m_targetCreature, false);
+            }
             return true;
         }
         if (UpdateConsumeItem(dt))

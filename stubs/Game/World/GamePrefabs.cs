@@ -256,9 +256,9 @@ public static class GamePrefabs
         }
     }
 
-    /// <summary>"creature monster|animal [boss] [tame] [saddle:&lt;item&gt;] [&lt;trophy&gt;]": a Humanoid with MonsterAI, or a
-    /// Character with AnimalAI, with its visual and eye, and a CharacterDrop that drops its trophy. A saddle is a hidden
-    /// child that the saddle item puts on.</summary>
+    /// <summary>"creature monster|animal [boss] [tame] [saddle:&lt;item&gt;] [&lt;trophy&gt;]": a Humanoid with MonsterAI and its
+    /// melee attack item ("&lt;name&gt;_attack", a bite whose reach the AI closes to), or a Character with AnimalAI, with its
+    /// visual and eye, and a CharacterDrop that drops its trophy. A saddle is a hidden child that the saddle item puts on.</summary>
     private static void Creature(GameObject go, string[] f, string token, Dictionary<string, GameObject> byName)
     {
         bool monster = f[2] == "monster";
@@ -279,6 +279,12 @@ public static class GamePrefabs
             vis.m_visual = visual;
             c = go.AddComponent<Humanoid>();
             go.AddComponent<MonsterAI>();
+            GameObject attack = New(go.name + "_attack", true);
+            Item(attack, new[] { attack.name, "item", "OneHandedWeapon", "Unarmed" }, token + "_attack");
+            ItemDrop.ItemData.SharedData bite = attack.GetComponent<ItemDrop>().m_itemData.m_shared;
+            bite.m_attack.m_attackRayWidth = 0.3f;
+            bite.m_aiAttackRange = bite.m_attack.m_attackRange;
+            ((Humanoid)c).m_defaultItems = new[] { attack };
         }
         else
         {
