@@ -169,7 +169,8 @@ public class MonsterAI : BaseAI
         return false;
     }
 
-    /// <summary>Drops a dead or lost target and, with none, takes the nearest enemy it senses and is alerted.</summary>
+    /// <summary>Drops a dead target, or one not sensed for 30 s (and calms down), and, with none, takes the nearest enemy it senses
+    /// and is alerted.</summary>
     public void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
         m_updateTargetTimer -= dt;
@@ -198,6 +199,12 @@ public class MonsterAI : BaseAI
         else
         {
             m_timeSinceSensedTargetCreature += dt;
+            if (m_targetCreature != null && m_timeSinceSensedTargetCreature > 30f)
+            {
+                // lost for half a minute: it forgets the target and calms down
+                m_targetCreature = null;
+                SetAlerted(false);
+            }
         }
     }
 
