@@ -8,7 +8,7 @@ namespace FairyRace.Tests
 {
     /// <summary>
     /// Rules of groups C, D and H of ../shared/jobs.md that combat rests on: the dice (jobs 19 and 47), saves and
-    /// damage types (19), the turn budget (26) and round-gated heals.
+    /// damage types (19), the turn budget and a creature's turn (26), round-gated heals, and falls (11).
     /// </summary>
     [Collection("game")]
     public class CombatRulesTests
