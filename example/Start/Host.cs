@@ -107,7 +107,7 @@ namespace Start
 
         /// <summary>
         /// The player's own lines: key F [seconds], click label [#n], type field = value, screen,
-        /// wait seconds, goto x z, player name.
+        /// wait seconds, goto x z, goto name, player name.
         /// </summary>
         private static void Act(string line, List<string> own)
         {
@@ -155,12 +155,13 @@ namespace Start
                     RunFrames(Frames(rest));
                     return;
                 case "goto":
-                    if (w.Length < 3)
+                    if (w.Length == 3 && float.TryParse(w[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                        && float.TryParse(w[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
                     {
-                        own.Add("! goto x z");
+                        own.Add("! at " + Goto(x, z));
                         return;
                     }
-                    own.Add("! at " + Goto(Number(w[1]), Number(w[2])));
+                    own.Add(rest.Length > 0 ? GotoThing(rest) : "! goto x z, or goto name");
                     return;
                 case "look":
                     if (w.Length < 3)
@@ -176,7 +177,7 @@ namespace Start
                     own.Add("! " + AddPlayer(rest.Length > 0 ? rest : "Bob").GetPlayerName() + " is online beside you");
                     return;
                 default:
-                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, look right up, player name");
+                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, goto name, look right up, player name");
                     return;
             }
         }
@@ -280,7 +281,55 @@ namespace Start
             }
             lines.Add("[ui]");
             lines.AddRange(Texts().Select(g => Plain(Label(g))));
+            if (global::Console.IsVisible())
+            {
+                lines.Add("[console] " + global::Console.instance.m_input.text);
+            }
+            if (p != null)
+            {
+                lines.Add("[around]");
+                lines.AddRange(Hoverables().Select(b => (text: Hover(b), d: Vector3.Distance(b.transform.position, p.transform.position)))
+                    .Where(t => t.d <= 30f && t.text.Length > 0).OrderBy(t => t.d).Select(t => t.text + " - " + t.d.ToString("0.0", CultureInfo.InvariantCulture) + " m"));
+            }
             return lines;
+        }
+
+        /// <summary>The things in the world the player can hover: each active Hoverable but the player's own.</summary>
+        private static IEnumerable<MonoBehaviour> Hoverables()
+        {
+            return UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+                .Where(b => b is Hoverable && b.isActiveAndEnabled && b.gameObject != Player.m_localPlayer.gameObject);
+        }
+
+        /// <summary>A hoverable thing's hover text on one line, else its name.</summary>
+        private static string Hover(MonoBehaviour b)
+        {
+            string text = Plain(((Hoverable)b).GetHoverText());
+            return (text.Length > 0 ? text : Plain(((Hoverable)b).GetHoverName())).Replace("\n", " / ");
+        }
+
+        /// <summary>
+        /// Walks to the nearest hoverable thing whose name or hover text holds the word: stops two metres short of
+        /// it on the ground (as goto x z) and turns to face it, as walking up to it leaves the player.
+        /// </summary>
+        private static string GotoThing(string word)
+        {
+            Player p = Player.m_localPlayer;
+            MonoBehaviour thing = Hoverables()
+                .Where(b => (b.name + "\n" + Plain(((Hoverable)b).GetHoverName()) + "\n" + Hover(b)).Contains(word, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(b => Vector3.Distance(b.transform.position, p.transform.position)).FirstOrDefault();
+            if (thing == null)
+            {
+                return "! nothing called \"" + word + "\" in the world";
+            }
+            Vector3 away = Vector3.ProjectOnPlane(p.transform.position - thing.transform.position, Vector3.up);
+            Vector3 stand = thing.transform.position + (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.back) * 2f;
+            Vector3 at = Goto(stand.x, stand.z);
+            Vector3 look = Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up);
+            p.SetMouseLook(new Vector2(Vector3.SignedAngle(look, Vector3.ProjectOnPlane(thing.transform.position - at, Vector3.up), Vector3.up), 0f));
+            RunFrames(1);
+            return "! at " + at + ", " + Vector3.Distance(at, thing.transform.position).ToString("0.0", CultureInfo.InvariantCulture) + " m from "
+                + Plain(((Hoverable)thing).GetHoverName());
         }
 
         /// <summary>Moves the local player to (x, z) on the ground, as walking there would leave it.</summary>

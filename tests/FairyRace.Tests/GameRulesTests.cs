@@ -75,11 +75,22 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>Wizard's ruins need mountains, plains or mistlands, all within the retrofit's reach.</summary>
+        /// <summary>Job 32: wizard's ruins need mountains, plains or mistlands, all within the retrofit's reach; a druid grove it
+        /// placed is found, walked to and used.</summary>
         [Fact]
-        public void TheShrinesRetrofitPlacesAWizardsRuin()
+        public void TheShrinesRetrofitPlacesShrinesThePlayerWalksToAndUses()
         {
             Assert.Contains("FEF_WizardRuin +1 (1 now", m_game.Type("fef shrines retrofit 1"));
+            try
+            {
+                Assert.Contains("m from Druid Grove", m_game.Type("!goto Druid Grove"));
+                Assert.Contains("The grove's spirits favor you", m_game.Type("!key E"));
+            }
+            finally
+            {
+                Start.Host.LocalPlayer.GetSEMan().RemoveStatusEffect(FairyRace.FairyStatusEffects.GroveFavor);
+                m_game.Type("!goto 0 0");
+            }
         }
 
         /// <summary>A sea raid needs shallows: found beside the sea, not in the middle of the land.</summary>

@@ -173,12 +173,30 @@ namespace FairyRace.Tests
             InPlace("tw site=village", name => Assert.Matches(name + @" keeps: \d+ \w+", m_game.Type("fef pens")));
         }
 
-        /// <summary>Job 55: a crypt has an undercroft below it; elsewhere there is none.</summary>
+        /// <summary>Job 55: a crypt has an undercroft below it, down its trapdoor; the rune door there opens to its riddle's
+        /// answer said in chat, not to a wrong one. Elsewhere there is none.</summary>
         [Fact]
         public void ACryptHasAnUndercroft()
         {
             Assert.Contains("There's no undercroft here", m_game.Type("fef undercroft"));
-            InPlace("cr site=crypt", name => Assert.Matches("The undercroft of " + name + @": \d+ rooms\.", m_game.Type("fef undercroft")));
+            try
+            {
+                InPlace("cr site=crypt", name =>
+                {
+                    Assert.Matches("The undercroft of " + name + @": \d+ rooms\.", m_game.Type("fef undercroft"));
+                    m_game.Type("!goto Trapdoor");
+                    Assert.Contains("You climb down", m_game.Type("!key E"));
+                    Assert.Contains("m from Rune door", m_game.Type("!goto Rune door"));
+                    FefRuneDoor door = FefRuneDoor.Live.Single();
+                    m_game.Type("@anvil");
+                    Assert.False(door.Open);
+                    Assert.Contains("The runes flare and the door grinds open.", m_game.Type("@" + door.Riddle.A[0]));
+                });
+            }
+            finally
+            {
+                m_game.Type("fef heal me"); // the trap on the stairs and the guardian's blows
+            }
         }
 
         /// <summary>Builds a place from a seed and its locks, goes in, runs the check there, then comes back and removes it.</summary>

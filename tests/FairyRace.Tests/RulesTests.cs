@@ -346,6 +346,22 @@ namespace FairyRace.Tests
             Assert.Contains("unknown command \"nosuch\"", m_game.Type("fef nosuch"));
         }
 
+        /// <summary>Job 48: Tab in the console's input line completes a fef word from the plug-in's own list.</summary>
+        [Fact]
+        public void TabInTheConsoleCompletesAFefWord()
+        {
+            m_game.Type("!type Console = fef rac");
+            try
+            {
+                m_game.Type("!key Tab");
+                Assert.Contains("[console] fef race\n", m_game.Type("!screen"));
+            }
+            finally
+            {
+                m_game.Type("!type Console = ");
+            }
+        }
+
         /// <summary>Job 48 (rules): the DM's announcement, and an encounter budgeted for the party's level.</summary>
         [Fact]
         public void TheDmAnnouncesAndBudgetsAnEncounterForThePartysLevel()

@@ -1,15 +1,16 @@
 // Stand-in for the game, written for this plug-in: Console.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
-/// <summary>The game console: the host types lines with TryRunCommand and prints DrainOutput.</summary>
+/// <summary>The game console: the host types lines with TryRunCommand and prints DrainOutput; a line typed into
+/// its input field keeps it open, and Tab there completes the word being typed.</summary>
 public class Console : Terminal
 {
     public static Console instance;
 
     private static bool s_consoleEnabled = true;
-    private static bool s_visible;
 
     protected override void Awake()
     {
@@ -27,7 +28,16 @@ public class Console : Terminal
 
     public static bool IsVisible()
     {
-        return s_consoleEnabled && s_visible;
+        return s_consoleEnabled && instance != null && instance.m_input.text.Length > 0;
+    }
+
+    private void Update()
+    {
+        if (IsVisible() && Input.GetKeyDown(KeyCode.Tab))
+        {
+            string text = m_input.text;
+            tabCycle(text.Substring(text.LastIndexOf(' ') + 1), commands.Keys.ToList(), true);
+        }
     }
 
     public static void SetConsoleEnabled(bool enabled)

@@ -100,8 +100,8 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
-        // The inventory key opens and closes the window.
-        if (player != null && ZInput.GetButtonDown("Inventory"))
+        // The inventory key opens and closes the window, but not while a line is typed in the console.
+        if (player != null && ZInput.GetButtonDown("Inventory") && !Console.IsVisible())
         {
             if (m_visible) Hide(); else Show(null);
         }

@@ -122,7 +122,7 @@ public class Terminal : MonoBehaviour
 
     /// <summary>Tab: completes the word being typed with the next match; another Tab on the same line
     /// cycles to the match after it.</summary>
-    private void tabCycle(string word, List<string> options, bool usePrefix)
+    protected void tabCycle(string word, List<string> options, bool usePrefix)
     {
         if (m_input == null)
         {
