@@ -309,8 +309,8 @@ namespace Start
         }
 
         /// <summary>
-        /// Walks to the nearest hoverable thing whose name or hover text holds the word: stops two metres short of
-        /// it on the ground (as goto x z) and turns to face it, as walking up to it leaves the player.
+        /// Walks to the nearest hoverable thing whose name or hover text holds the word, coming at it the way the player
+        /// faces: stops on the ground (as goto x z) two metres short of it, with it straight ahead.
         /// </summary>
         private static string GotoThing(string word)
         {
@@ -322,12 +322,8 @@ namespace Start
             {
                 return "! nothing called \"" + word + "\" in the world";
             }
-            Vector3 away = Vector3.ProjectOnPlane(p.transform.position - thing.transform.position, Vector3.up);
-            Vector3 stand = thing.transform.position + (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.back) * 2f;
+            Vector3 stand = thing.transform.position - Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up).normalized * 2f;
             Vector3 at = Goto(stand.x, stand.z);
-            Vector3 look = Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up);
-            p.SetMouseLook(new Vector2(Vector3.SignedAngle(look, Vector3.ProjectOnPlane(thing.transform.position - at, Vector3.up), Vector3.up), 0f));
-            RunFrames(1);
             return "! at " + at + ", " + Vector3.Distance(at, thing.transform.position).ToString("0.0", CultureInfo.InvariantCulture) + " m from "
                 + Plain(((Hoverable)thing).GetHoverName());
         }
