@@ -10,9 +10,9 @@ namespace UnityEngine
     /// <summary>
     /// Immediate-mode GUI. Draws nothing: each control records what it would draw (kind, screen rect,
     /// text) for the frame. The engine calls OnGUI once a frame; frames alternate a Layout and a Repaint
-    /// event, and a frame with the host's click, typing or key press (HostClick/HostType/HostKey, or a
-    /// key or mouse button pressed through Input) runs that event instead.
-    /// Host calls: HostClick, HostType, HostKey, LastFrame, LastFrameText, WindowText.
+    /// event, and a frame with the host's click or typing (HostClick/HostType), or a key or mouse button
+    /// pressed through Input, runs that event instead.
+    /// Host calls: HostClick, HostType, LastFrame, WindowText.
     /// </summary>
     public class GUI
     {
@@ -41,7 +41,6 @@ namespace UnityEngine
         {
             Click,
             Type,
-            Key,
         }
 
         class HostInput
@@ -50,8 +49,6 @@ namespace UnityEngine
             public string target;
             public int skip;
             public string value;
-            public KeyCode key;
-            public char character;
             public bool done;
             public bool onPoint;
             public Vector2 point;
@@ -134,23 +131,14 @@ namespace UnityEngine
             {
                 // Layout comes before the next repaint, as in the engine after any input event.
                 s_layoutNext = true;
-                if (s_input.kind == InputKind.Key)
-                {
-                    e.type = EventType.KeyDown;
-                    e.keyCode = s_input.key;
-                    e.character = s_input.character;
-                }
-                else
-                {
-                    // A click, or a click into a text field before typing: the mouse goes to the
-                    // centre of the control last drawn with that text.
-                    e.type = EventType.MouseDown;
-                    Drawn d = Find(s_prev, s_input) ?? Find(s_lastRepaint, s_input);
-                    // A click on a label or box: the button or toggle under its centre answers.
-                    s_input.onPoint = d != null && s_input.kind == InputKind.Click && d.Kind != "Button" && d.Kind != "Toggle";
-                    if (d != null) s_input.point = d.Rect.center;
-                    e.mousePosition = d != null ? d.Rect.center : new Vector2(-1f, -1f);
-                }
+                // A click, or a click into a text field before typing: the mouse goes to the
+                // centre of the control last drawn with that text.
+                e.type = EventType.MouseDown;
+                Drawn d = Find(s_prev, s_input) ?? Find(s_lastRepaint, s_input);
+                // A click on a label or box: the button or toggle under its centre answers.
+                s_input.onPoint = d != null && s_input.kind == InputKind.Click && d.Kind != "Button" && d.Kind != "Toggle";
+                if (d != null) s_input.point = d.Rect.center;
+                e.mousePosition = d != null ? d.Rect.center : new Vector2(-1f, -1f);
             }
             if (e.type == EventType.Repaint) s_lastRepaint = s_frame;
             Event.current = e;
@@ -206,21 +194,9 @@ namespace UnityEngine
             s_queue.Enqueue(new HostInput { kind = InputKind.Type, target = controlText, value = value ?? "" });
         }
 
-        /// <summary>Queues a key press: the next frame runs a KeyDown event with this key.</summary>
-        public static void HostKey(KeyCode key, char character = '\0')
-        {
-            s_queue.Enqueue(new HostInput { kind = InputKind.Key, key = key, character = character });
-        }
-
         /// <summary>What the last Repaint frame drew, in drawing order. Reading after three frames
         /// from a host input shows its effect (input, Layout, Repaint).</summary>
         public static IReadOnlyList<Drawn> LastFrame => s_lastRepaint;
-
-        /// <summary>The texts of the last Repaint frame, one control a line (empty texts left out).</summary>
-        public static string LastFrameText()
-        {
-            return Join(s_lastRepaint);
-        }
 
         /// <summary>The texts of one window of the last Repaint frame: the window with this title, else
         /// the first window that drew a control with this text.</summary>
