@@ -437,10 +437,11 @@ public partial class FairyTraits : MonoBehaviour
             return;
         }
         // When a ritual finishes, the form picked before the ritual started is summoned without
-        // opening the picker again.
+        // opening the picker again, once the ritual's spend has used up the components.
         if (FefRitual.Completing)
         {
-            SummonFamiliar(_pendingFamiliarForm);
+            if (Spend(FairyAbility.FindFamiliar))
+                SummonFamiliar(_pendingFamiliarForm);
             return;
         }
 

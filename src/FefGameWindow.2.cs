@@ -60,7 +60,8 @@ namespace FairyRace
             float bd = range;
             foreach (FefGameTable t in All)
             {
-                if (t == null) continue;
+                // A table with no key (the build ghost's copy) is not a table to play at.
+                if (t == null || t.Key == null) continue;
                 float d = Vector3.Distance(t.transform.position, p.transform.position);
                 if (d < bd) { bd = d; best = t; }
             }

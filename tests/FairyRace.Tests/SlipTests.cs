@@ -232,6 +232,89 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>With costly components on, Find Familiar done as a ritual uses up its 10 coins when the ritual completes.</summary>
+        [Fact]
+        public void ARitualFindFamiliarUsesUpItsCoins()
+        {
+            Player me = Start.Host.LocalPlayer;
+            m_game.Type("class Wizard");
+            m_game.Type("fef config set SpellSystem Eitr");
+            m_game.Type("fef config set CostlyComponents true");
+            int coins = FefCostlyComponents.Have(me, "Coins");
+            m_game.Type("fef give me Coins 20");
+            try
+            {
+                me.GetComponent<FairyTraits>().CastAbilityDirect(FairyAbility.FindFamiliar);
+                Assert.Contains("You begin the ritual of Find Familiar", m_game.Type("!click flies high"));
+                Assert.Contains("A spirit raven answers your call!", m_game.Type("!wait 11"));
+                Assert.Equal(coins + 10, FefCostlyComponents.Have(me, "Coins"));
+            }
+            finally
+            {
+                FairyFamiliar.Set(me, false);
+                me.GetInventory().RemoveItem("$item_coins", FefCostlyComponents.Have(me, "Coins") - coins);
+                m_game.Type("fef config set CostlyComponents false");
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("class none");
+            }
+        }
+
+        /// <summary>With the Hammer still held after building a gaming table, `fef table reset` at it resets that table, not the build ghost's copy.</summary>
+        [Fact]
+        public void TableResetAtABuiltTableWithTheHammerHeld()
+        {
+            Player me = Start.Host.LocalPlayer;
+            m_game.Type("fef dev cmd equip Hammer");
+            ItemDrop.ItemData hammer = me.GetRightItem();
+            m_game.Type("fef give me FineWood 6");
+            m_game.Type("fef give me Wood 4");
+            m_game.Type("fef give me Coins 10");
+            try
+            {
+                m_game.Type("!key Mouse1");
+                m_game.Type("!click Gaming table");
+                m_game.Type("!key Mouse0");
+                m_game.Type("!key E");
+                Assert.StartsWith("1 table(s) reset.", m_game.Type("fef table reset"));
+            }
+            finally
+            {
+                foreach (FefGameTable t in FefGameTable.All.Where(t => t != null && t.Key != null && t.Key.StartsWith("built:")).ToList())
+                {
+                    ZNetScene.instance.Destroy(t.gameObject);
+                }
+                me.UnequipItem(hammer, false);
+                me.GetInventory().RemoveItem(hammer);
+                Start.Host.RunFrames(1);
+            }
+        }
+
+        /// <summary>A village's farmer at work swings a tool now and then, and `fef schedule` counts the swings.</summary>
+        [Fact]
+        public void AVillageFarmerAtWorkSwingsATool()
+        {
+            string key = System.Text.RegularExpressions.Regex.Match(m_game.Type("fef realm build tw site=village level=3"), @"Built realm (\d+):").Groups[1].Value;
+            try
+            {
+                m_game.Type("fef realm open " + key);
+                Start.Host.RunFrames(300);
+                int before = Swings(m_game.Type("fef schedule"));
+                m_game.Type("!wait 10");
+                Assert.True(Swings(m_game.Type("fef schedule")) > before);
+            }
+            finally
+            {
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(300);
+                m_game.Type("fef realm remove " + key);
+            }
+        }
+
+        private static int Swings(string schedule)
+        {
+            return int.Parse(System.Text.RegularExpressions.Regex.Match(schedule, @"tool swings (\d+)").Groups[1].Value);
+        }
+
         private static string Tab(string text)
         {
             var con = global::Console.instance;

@@ -414,7 +414,10 @@ public static class GamePrefabs
         go.AddComponent<CapsuleCollider>();
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
-        visual.AddComponent<Animator>();
+        // The player's controller; the Use trigger it declares is a parameter of every copy of the body.
+        Animator animator = visual.AddComponent<Animator>();
+        animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "player" };
+        animator.ResetTrigger("interact");
         var bones = new Dictionary<string, Transform> { { "", visual.transform } };
         foreach (string[] b in s_bones)
         {
