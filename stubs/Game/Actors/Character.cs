@@ -623,9 +623,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
+    /// <summary>Tamed as its ZDO says, so a creature marked tamed after it woke (a pen animal) is tame.</summary>
     public bool IsTamed()
     {
-        return m_isTamed;
+        ZDO zdo = GetZDO();
+        return zdo != null ? zdo.GetBool(ZDOVars.s_tamed, m_isTamed) : m_isTamed;
     }
 
     public void SetTamed(bool tamed)
