@@ -346,15 +346,18 @@ namespace FairyRace.Tests
             Assert.Contains("unknown command \"nosuch\"", m_game.Type("fef nosuch"));
         }
 
-        /// <summary>Job 48: Tab in the console's input line completes a fef word from the plug-in's own list.</summary>
+        /// <summary>Job 48: Tab in the console's input line completes a fef word from the plug-in's own list;
+        /// Return runs the line and empties the input (issue 34).</summary>
         [Fact]
-        public void TabInTheConsoleCompletesAFefWord()
+        public void TabInTheConsoleCompletesAFefWordAndReturnRunsIt()
         {
             m_game.Type("!type Console = fef rac");
             try
             {
                 m_game.Type("!key Tab");
                 Assert.Contains("[console] fef race\n", m_game.Type("!screen"));
+                Assert.Equal(m_game.Type("fef race").Trim(), m_game.Type("!key Return").Trim());
+                Assert.DoesNotContain("[console]", m_game.Type("!screen"));
             }
             finally
             {

@@ -5,7 +5,7 @@ using System.Linq;
 using UnityEngine;
 
 /// <summary>The game console: the host types lines with TryRunCommand and prints DrainOutput; a line typed into
-/// its input field keeps it open, and Tab there completes the word being typed.</summary>
+/// its input field keeps it open, Tab there completes the word being typed, and Return runs the line and clears it.</summary>
 public class Console : Terminal
 {
     public static Console instance;
@@ -37,6 +37,11 @@ public class Console : Terminal
         {
             string text = m_input.text;
             tabCycle(text.Substring(text.LastIndexOf(' ') + 1), commands.Keys.ToList(), true);
+        }
+        if (IsVisible() && Input.GetKeyDown(KeyCode.Return))
+        {
+            TryRunCommand(m_input.text);
+            m_input.text = "";
         }
     }
 
