@@ -106,7 +106,7 @@ namespace Start
         }
 
         /// <summary>
-        /// The player's own lines: key F [seconds], click label [#n], type field = value, screen,
+        /// The player's own lines: key F [seconds], click label [#n] (an inventory slot: click slot n), type field = value, screen,
         /// wait seconds, goto x z, goto name, player name.
         /// </summary>
         private static void Act(string line, List<string> own)
@@ -177,7 +177,7 @@ namespace Start
                     own.Add("! " + AddPlayer(rest.Length > 0 ? rest : "Bob").GetPlayerName() + " is online beside you");
                     return;
                 default:
-                    own.Add("! unknown: key F [seconds], click label [#n], type field = value, screen, wait seconds, goto x z, goto name, look right up, player name");
+                    own.Add("! unknown: key F [seconds], click label [#n] (an inventory slot: click slot n), type field = value, screen, wait seconds, goto x z, goto name, look right up, player name");
                     return;
             }
         }
@@ -198,13 +198,19 @@ namespace Start
             return Regex.Replace(text ?? "", "<[^>]+>", "").Trim();
         }
 
-        /// <summary>The active uGUI and TMP texts under active canvases, in hierarchy order.</summary>
-        private static IEnumerable<Graphic> Texts()
+        /// <summary>The active uGUI graphics under active canvases, in hierarchy order.</summary>
+        private static IEnumerable<Graphic> Graphics()
         {
             return UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)
                 .Where(c => c.isActiveAndEnabled && c.rootCanvas == c)
                 .SelectMany(c => c.GetComponentsInChildren<Graphic>())
-                .Where(g => g.isActiveAndEnabled && (g is Text || g is TMP_Text) && Plain(Label(g)).Length > 0);
+                .Where(g => g.isActiveAndEnabled);
+        }
+
+        /// <summary>The active uGUI and TMP texts under active canvases, in hierarchy order.</summary>
+        private static IEnumerable<Graphic> Texts()
+        {
+            return Graphics().Where(g => (g is Text || g is TMP_Text) && Plain(Label(g)).Length > 0);
         }
 
         private static string Label(Graphic g)
@@ -213,12 +219,12 @@ namespace Start
         }
 
         /// <summary>
-        /// Clicks the n-th uGUI text with this label as the pointer does (the nearest click handler at or
-        /// above it gets the click), else the n-th IMGUI button or toggle with it.
+        /// Clicks the n-th uGUI text with this label, or graphic with this name (an inventory slot: slot n), as the
+        /// pointer does (the nearest click handler at or above it gets the click), else the n-th IMGUI button or toggle with it.
         /// </summary>
         private static bool Click(string label, int n)
         {
-            foreach (Graphic g in Texts().Where(g => Plain(Label(g)) == label))
+            foreach (Graphic g in Texts().Where(g => Plain(Label(g)) == label).Concat(Graphics().Where(g => g.name == label)))
             {
                 for (Transform t = g.transform; t != null; t = t.parent)
                 {

@@ -28,5 +28,37 @@ namespace FairyRace.Tests
             m_game.Type("!key L");
             Assert.Contains("Feat picks:", feats);
         }
+
+        /// <summary>Issue 34: a given saddle lands in the bottom row; picked up in the inventory window and dropped
+        /// on the empty slot 3 it is in the hotbar, and key 3 saddles the tamed lox ahead.</summary>
+        [Fact]
+        public void AGivenSaddleDroppedOnHotbarSlot3SaddlesTheBeastAhead()
+        {
+            m_game.Type("fef give me SaddleLox");
+            try
+            {
+                m_game.Type("!key Tab");
+                m_game.Type("!click [item_saddlelox]");
+                m_game.Type("!click slot 3");
+                m_game.Type("!key Tab");
+                Assert.Contains("(2,0) SaddleLox x1", m_game.Type("fef testinv"));
+                m_game.Type("fef dev cmd spawn Lox 3");
+                UnityEngine.GameObject lox = FefDevLoop.LastSpawn;
+                lox.GetComponent<Tameable>().Tame();
+                m_game.Type("!key 3");
+                Assert.True(lox.GetComponent<ZNetView>().GetZDO().GetBool("HaveSaddle"));
+                Assert.DoesNotContain("SaddleLox", m_game.Type("fef testinv"));
+            }
+            finally
+            {
+                if (InventoryGui.IsVisible())
+                {
+                    m_game.Type("!key Tab");
+                }
+                m_game.Type("fef dev cmd kill");
+                Inventory inventory = Player.m_localPlayer.GetInventory();
+                inventory.RemoveItem(inventory.GetItem("SaddleLox", -1, true));
+            }
+        }
     }
 }
