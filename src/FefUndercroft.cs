@@ -114,6 +114,7 @@ namespace FairyRace
             if (p.m_body != null) { p.m_body.position = to; p.m_body.velocity = Vector3.zero; }
             p.transform.position = to;
             p.SetVelocity(Vector3.zero);
+            p.m_maxAirAltitude = to.y;
         }
 
         /// <summary>A tagged guardian died - mark the undercroft slain.</summary>

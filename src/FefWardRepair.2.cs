@@ -93,7 +93,9 @@ namespace FairyRace
             }
             s_runner = p;
             s_ward = ward;
-            s_run = p.StartCoroutine(Run(p, ward, todo));
+            Coroutine run = p.StartCoroutine(Run(p, ward, todo));
+            // A run with no pause left has already ended inside StartCoroutine and cleared the state.
+            if (s_runner != null) s_run = run;
             p.Message(MessageHud.MessageType.Center,
                 FefLoc.L("Repairing " + todo.Count + " piece" + (todo.Count == 1 ? "" : "s") + " inside the ward..."));
         }

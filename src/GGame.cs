@@ -126,7 +126,7 @@ namespace FairyRace
                 if (t.Humans > 0 && now >= t.NextAt && t.NextAt > 0f)
                 {
                     var why = StartHand(t);
-                    t.NextAt = why != null ? now + 4f : 0f;
+                    if (why != null) t.NextAt = now + 4f;
                 }
                 return;
             }

@@ -310,6 +310,88 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 55: down a crypt's trapdoor the player lands in the undercroft, not falls the 34 m to it.</summary>
+        [Fact]
+        public void TheCryptTrapdoorIsNoFall()
+        {
+            string key = System.Text.RegularExpressions.Regex.Match(m_game.Type("fef realm build cr site=crypt level=3"), @"Built realm (\d+):").Groups[1].Value;
+            m_game.Type("fef heal me");
+            try
+            {
+                m_game.Type("fef realm open " + key);
+                Start.Host.RunFrames(300);
+                m_game.Type("!goto Trapdoor");
+                Assert.DoesNotContain("You're down!", m_game.Type("!key E") + m_game.Type("!wait 1")); // the trap's darts alone leave the player up
+            }
+            finally
+            {
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(300);
+                m_game.Type("fef realm remove " + key);
+                m_game.Type("fef heal me");
+            }
+        }
+
+        /// <summary>Job 56: sat at a Blackjack table, the player is asked for a bet before the first hand is dealt.</summary>
+        [Fact]
+        public void TheFirstBlackjackHandWaitsForTheBet()
+        {
+            Player me = Start.Host.LocalPlayer;
+            string key = System.Text.RegularExpressions.Regex.Match(m_game.Type("fef tavern build dicehall"), @"Built realm (\d+)").Groups[1].Value;
+            try
+            {
+                m_game.Type("fef realm open " + key);
+                Start.Host.RunFrames(60);
+                m_game.Type("!goto card table");
+                m_game.Type("fef give me Coins 100");
+                m_game.Type("!key E");
+                m_game.Type("!click Game and stakes...");
+                m_game.Type("!click Blackjack");
+                m_game.Type("!click Set the table");
+                m_game.Type("!click Sit down");
+                m_game.Type("!wait 6");
+                Assert.Contains("(Button) Place bet", m_game.Type("!screen"));
+            }
+            finally
+            {
+                m_game.Type("fef table reset");
+                m_game.Type("!key Escape");
+                foreach (ItemDrop.ItemData i in me.GetInventory().GetAllItems().Where(FenringTalk.IsCoinStack).ToList())
+                {
+                    me.GetInventory().RemoveItem(i);
+                }
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(60);
+                m_game.Type("fef realm remove " + key);
+            }
+        }
+
+        /// <summary>Job 58: once the ward's one damaged piece is repaired, the run is over, so the next Shift + Use starts afresh.</summary>
+        [Fact]
+        public void AWardRepairOfOnePieceEnds()
+        {
+            Player me = Start.Host.LocalPlayer;
+            m_game.Type("fef dev cmd equip Hammer");
+            ItemDrop.ItemData hammer = me.GetRightItem();
+            var before = UnityEngine.Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None).ToList();
+            m_game.Type("!key Mouse1");
+            m_game.Type("!click [piece_guard_stone]");
+            m_game.Type("!key Mouse0");
+            me.UnequipItem(hammer, false);
+            me.GetInventory().RemoveItem(hammer);
+            PrivateArea ward = UnityEngine.Object.FindObjectsByType<PrivateArea>(FindObjectsSortMode.None).Except(before).Single(w => w.m_nview.IsValid());
+            try
+            {
+                ward.m_nview.GetZDO().Set(ZDOVars.s_health, 40f);
+                Assert.Contains("Ward repair done: 1 piece repaired.", m_game.Type("!key LeftShift+E"));
+                Assert.DoesNotContain("Ward repair stopped.", m_game.Type("!key LeftShift+E"));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(ward.gameObject);
+            }
+        }
+
         private static int Swings(string schedule)
         {
             return int.Parse(System.Text.RegularExpressions.Regex.Match(schedule, @"tool swings (\d+)").Groups[1].Value);
