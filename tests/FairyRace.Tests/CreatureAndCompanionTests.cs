@@ -129,6 +129,51 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>
+        /// Job 31 (riding): a tamed Giant Boar given its saddle from the hotbar is mounted with E on its seat; W rides it
+        /// forward with the player on it, and Mouse0 from the saddle is a saddle strike.
+        /// </summary>
+        [Fact]
+        public void ATamedBoarSaddledFromTheHotbarIsRidden()
+        {
+            Vector3 was = Me.transform.position;
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape"); // a pause menu another test left open takes the keys
+            }
+            m_game.Type("fef dev cmd spawn FEF_GiantBoar 3");
+            Tameable tame = FefDevLoop.LastSpawn.GetComponent<Tameable>();
+            m_game.Type("!look 0 40"); // up at the seat on its back
+            try
+            {
+                tame.Tame();
+                m_game.Type("fef give me FEF_GiantBoarSaddle");
+                ItemDrop.ItemData saddle = Me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FEF_GiantBoarSaddle");
+                Assert.True(Me.GetInventory().MoveItemToThis(Me.GetInventory(), saddle, 1, 0, 0));
+                m_game.Type("!goto Boar");
+                m_game.Type("!key 1");
+                Assert.True(tame.HaveSaddle());
+                FefMounted.TestRoll = 15;
+                m_game.Type("!key E");
+                Assert.True(Me.IsRiding());
+                Vector3 at = tame.transform.position;
+                m_game.Type("!key W 2");
+                Assert.True(Vector3.Distance(tame.transform.position, at) > 3f);
+                Assert.True(Vector3.Distance(Me.transform.position, tame.m_saddle.m_attachPoint.position) < 0.1f);
+                FefMounted.LastStrike = "";
+                m_game.Type("!key Mouse0");
+                Assert.NotEqual("", FefMounted.LastStrike);
+            }
+            finally
+            {
+                FefMounted.TestRoll = -1;
+                Me.StopDoodadControl();
+                m_game.Type("!look 0 -40");
+                m_game.Type("fef dev cmd kill");
+                GoBack(was);
+            }
+        }
+
         /// <summary>Job 29: the DM wakes the Tarrasque, once a world; it comes from out of reach.</summary>
         [Fact]
         public void TheTarrasqueWakesOnceAWorld()

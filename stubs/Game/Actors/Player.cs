@@ -482,12 +482,20 @@ public class Player : Humanoid
         return !IsDead() && !InCutscene() && !IsTeleporting();
     }
 
-    /// <summary>Takes one frame of input: movement, attacks, block, jump, crouch, run and dodge.</summary>
+    /// <summary>Takes one frame of input: movement, attacks, block, jump, crouch, run and dodge; riding, the seat takes the movement, run and block.</summary>
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         if (IsDead())
         {
             return;
+        }
+        Sadle sadle = m_doodadController as Sadle;
+        if (sadle != null)
+        {
+            // Riding: the movement, run and block go to the seat, which steers the mount.
+            sadle.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
+            movedir = Vector3.zero;
+            run = autoRun = block = blockHold = false;
         }
         m_moveDir = movedir.magnitude > 0.01f ? m_lookYaw * movedir : Vector3.zero;
         m_run = run || autoRun;
@@ -1540,19 +1548,30 @@ public class Player : Humanoid
         return best;
     }
 
-    /// <summary>The nearest active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres; never the placement ghost.</summary>
+    /// <summary>The active interactable ahead (within 45 degrees of the look direction, on the ground plane) and within five metres
+    /// whose own collider the look ray from the eyes hits first, else the nearest such; never the placement ghost.</summary>
     public GameObject GetHoverInteractable()
     {
         GameObject best = null;
         float bestDist = 5f;
+        bool bestSeen = false;
         Vector3 look = Vector3.ProjectOnPlane(m_lookDir, Vector3.up);
+        Ray ray = new Ray(GetEyePoint(), m_lookDir);
         foreach (MonoBehaviour b in FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
         {
             Vector3 to = b.transform.position - transform.position;
-            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && (m_placementGhost == null || !b.transform.IsChildOf(m_placementGhost.transform)) && to.magnitude < bestDist && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
+            if (b is Interactable && b.isActiveAndEnabled && b.gameObject != gameObject && (m_placementGhost == null || !b.transform.IsChildOf(m_placementGhost.transform)) && to.magnitude < 5f && Vector3.Angle(look, Vector3.ProjectOnPlane(to, Vector3.up)) < 45f)
             {
-                best = b.gameObject;
-                bestDist = to.magnitude;
+                Collider col = b.GetComponent<Collider>();
+                RaycastHit hit = default(RaycastHit);
+                bool seen = col != null && col.Raycast(ray, out hit, 5f);
+                float dist = seen ? hit.distance : to.magnitude;
+                if (seen && !bestSeen || seen == bestSeen && dist < bestDist)
+                {
+                    best = b.gameObject;
+                    bestDist = dist;
+                    bestSeen = seen;
+                }
             }
         }
         return best;
