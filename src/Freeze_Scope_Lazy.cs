@@ -58,8 +58,8 @@ namespace FairyRace
             ref bool block, ref bool blockHold, ref bool jump, ref bool crouch,
             ref bool run, ref bool autoRun, ref bool dodge)
         {
-            // Only the local player's input is cleared; other Player instances are left alone.
-            if (__instance != Player.m_localPlayer || !FefFreeze.LocalHeld) return;
+            // Only the local player's input is cleared (held, or paused by the DM); other Player instances are left alone.
+            if (__instance != Player.m_localPlayer || !FefFreeze.LocalHeld && !FefDm.Frozen) return;
             movedir = Vector3.zero;
             attack = attackHold = secondaryAttack = secondaryAttackHold = false;
             block = blockHold = jump = crouch = run = autoRun = dodge = false;

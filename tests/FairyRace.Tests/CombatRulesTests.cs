@@ -302,5 +302,27 @@ namespace FairyRace.Tests
             Assert.True(FefRoundHeal.OncePerRound(p, key));
             Assert.False(FefRoundHeal.OncePerRound(null, key));
         }
+
+        /// <summary>Job 27: a player the DM pauses doesn't walk with W until let go.</summary>
+        [Fact]
+        public void APlayerTheDmPausesDoesNotWalk()
+        {
+            m_game.Type("!goto 0 0");
+            Vector3 at = Me.transform.position;
+            try
+            {
+                m_game.Type("fef freeze me");
+                m_game.Type("!key W 1");
+                Assert.True(Vector3.Distance(at, Me.transform.position) < 0.5f, "walked to " + Me.transform.position + " while paused");
+                m_game.Type("fef unfreeze me");
+                m_game.Type("!key W 1");
+                Assert.True(Vector3.Distance(at, Me.transform.position) > 2f, "stood at " + Me.transform.position + " when let go");
+            }
+            finally
+            {
+                m_game.Type("fef unfreeze me");
+                m_game.Type("!goto 0 0");
+            }
+        }
     }
 }
