@@ -305,5 +305,27 @@ namespace FairyRace.Tests
                 m_game.Type("fef heal me");
             }
         }
+
+        /// <summary>Job 17: a familiar's form is clicked by the name shown on its cell in the Find Familiar picker.</summary>
+        [Fact]
+        public void AFamiliarFormIsPickedByItsName()
+        {
+            CloseMenus();
+            m_game.Type("class Wizard");
+            m_game.Type("fef config set SpellSystem Eitr");
+            try
+            {
+                Me.GetComponent<FairyTraits>().CastAbilityDirect(FairyAbility.FindFamiliar);
+                m_game.Type("!wait 0.1");
+                Assert.Contains("You begin the ritual of Find Familiar", m_game.Type("!click Rat"));
+                Assert.Contains("A spirit rat answers your call!", m_game.Type("!wait 11"));
+            }
+            finally
+            {
+                FairyFamiliar.Set(Me, false);
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("class none");
+            }
+        }
     }
 }

@@ -157,7 +157,7 @@ namespace UnityEngine
             foreach (Drawn d in frame)
             {
                 bool hit = input.kind == InputKind.Click
-                    ? (anyKind ? d.Kind != "Window" : d.Kind == "Button" || d.Kind == "Toggle") && Matches(d.Text, input.target)
+                    ? (anyKind ? d.Kind != "Window" : d.Kind == "Button" || d.Kind == "Toggle") && (Matches(d.Text, input.target) || anyKind && d.Text.Split('\n').Any(l => Matches(l, input.target)))
                     : (d.Kind == "TextField" || d.Kind == "TextArea" || d.Kind == "Slider")
                         && (d.Name == input.target || Matches(d.Text, input.target) || before != null && before.Kind == "Label" && Matches(before.Text, input.target));
                 if (hit && skip-- == 0) return d;
@@ -177,7 +177,7 @@ namespace UnityEngine
         /// <summary>Queues a click on the button or toggle drawn with this text (the n-th such control
         /// when several share it); the next frame runs it as a MouseDown event and that control answers
         /// true (a toggle flips). With no such button, the click goes to the centre of the n-th label or
-        /// box with the text, and the first button or toggle drawn there answers.
+        /// box with the text (or with it as one of its lines), and the first button or toggle drawn there answers.
         /// Returns whether the last frames drew such a control.</summary>
         public static bool HostClick(string text, int occurrence = 0)
         {
