@@ -73,5 +73,79 @@ namespace FairyRace.Tests
                 m_game.Type("fef realm remove " + realm);
             }
         }
+
+        /// <summary>Job 49: in the F9 window, a quest typed into the box its placeholder names is added by Add quest.</summary>
+        [Fact]
+        public void TheDmWindowAddsTheQuestTypedIntoItsBox()
+        {
+            string added = "";
+            try
+            {
+                m_game.Type("!key F9");
+                m_game.Type("!type New quest, e.g. Find the lost hammer = Find the bell");
+                added = Regex.Match(m_game.Type("!click Add quest"), @"Quest #(\d+) added: Find the bell").Groups[1].Value;
+                Assert.NotEqual("", added);
+            }
+            finally
+            {
+                m_game.Type("!key Escape");
+                if (Menu.IsVisible())
+                {
+                    m_game.Type("!key Escape");
+                }
+                if (added != "")
+                {
+                    m_game.Type("fef quest remove " + added);
+                }
+            }
+        }
+
+        /// <summary>Job 51: in the F10 talk window, Return sends the line typed to the DM, who answers.</summary>
+        [Fact]
+        public void ReturnInTheTalkWindowSendsTheLineToTheDm()
+        {
+            try
+            {
+                m_game.Type("!key F10");
+                m_game.Type("!type fef_dmtalk_input = look around");
+                Assert.Contains("Dungeon Master</color>: ", m_game.Type("!key Return"));
+            }
+            finally
+            {
+                m_game.Type("!key Escape");
+                if (Menu.IsVisible())
+                {
+                    m_game.Type("!key Escape");
+                }
+            }
+        }
+
+        /// <summary>Job 57: a trader's bounty board (E, Bounties) gives a gathering bounty that, turned in with the goods, pays its coins.</summary>
+        [Fact]
+        public void AGatheringBountyFromATraderPaysItsCoins()
+        {
+            Inventory inv = Start.Host.LocalPlayer.GetInventory();
+            var had = inv.GetAllItems().ToList();
+            m_game.Type("fef dev cmd spawn Haldor 2");
+            try
+            {
+                m_game.Type("!key E");
+                m_game.Type("!click Bounties (daily work)");
+                Match offer = Regex.Match(m_game.Type("!click Accept #3"), @"Bring (\d+) \[(item_\w+)\]");
+                Assert.True(offer.Success);
+                string prefab = ObjectDB.instance.m_items.First(i => i.GetComponent<ItemDrop>().m_itemData.m_shared.m_name == "$" + offer.Groups[2].Value).name;
+                m_game.Type("fef give me " + prefab + " " + offer.Groups[1].Value);
+                Assert.Matches(@"Bounty rewarded: \d+ coins", m_game.Type("!click Turn in"));
+            }
+            finally
+            {
+                m_game.Type("!key Escape");
+                foreach (ItemDrop.ItemData i in inv.GetAllItems().Except(had).ToList())
+                {
+                    inv.RemoveItem(i);
+                }
+                m_game.Type("fef dev cmd kill");
+            }
+        }
     }
 }

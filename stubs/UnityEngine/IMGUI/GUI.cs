@@ -265,17 +265,22 @@ namespace UnityEngine
         }
 
         /// <summary>The value the host typed into this field this frame, or null. The field is found by
-        /// its control name, its current text or the label drawn just before it.</summary>
+        /// its control name, its current text, the label drawn just before it or its placeholder.</summary>
         internal static string Typed(string current)
         {
             HostInput input = s_input;
             if (input == null || input.kind != InputKind.Type || input.done || !enabled) return null;
             Drawn before = s_frame.Count > 0 ? s_frame[s_frame.Count - 1] : null;
             bool named = s_nextName != null && s_nextName == input.target;
+            // A placeholder: a label the last repaint drew on this named field's rect, right after it.
+            named |= s_nextName != null && Enumerable.Range(1, Math.Max(0, s_lastRepaint.Count - 1)).Any(i => s_lastRepaint[i - 1].Name == s_nextName
+                && s_lastRepaint[i].Kind == "Label" && s_lastRepaint[i].Rect == s_lastRepaint[i - 1].Rect && Matches(s_lastRepaint[i].Text, input.target));
             if (!named && !Matches(current, input.target) && !(before != null && before.Kind == "Label" && Matches(before.Text, input.target)))
                 return null;
             input.done = true;
             if (s_nextName != null) s_focused = s_nextName;
+            // The click into the field gives it the keyboard.
+            GUIUtility.keyboardControl = 1;
             return input.value;
         }
 
@@ -451,6 +456,7 @@ namespace UnityEngine
         public static void FocusControl(string name)
         {
             s_focused = name ?? "";
+            GUIUtility.keyboardControl = s_focused.Length > 0 ? 1 : 0;
         }
     }
 }
