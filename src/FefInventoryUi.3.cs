@@ -2402,7 +2402,7 @@ namespace FairyRace
             _stat[2].text = FefLoc.L(Mathf.CeilToInt(p.GetMaxEitr()).ToString());
             _stat[3].text = FefLoc.L(Mathf.RoundToInt(p.GetBodyArmor()).ToString());
             int ac = 10;
-            try { ac = FifthEdCombat.ArmorClass(p); } catch { }
+            try { ac = FefArmor.AC(p); } catch { }
             _stat[4].text = FefLoc.L(ac.ToString());
         }
 

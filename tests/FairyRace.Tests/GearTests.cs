@@ -15,9 +15,11 @@ namespace FairyRace.Tests
     public class GearTests
     {
         private static readonly GearMat s_mat = new GearMat(Color.white);
+        private readonly StartedGame m_game;
 
         public GearTests(StartedGame game)
         {
+            m_game = game;
         }
 
         /// <summary>Job 1: a horn fitted on the head as FairyRaceLooks does builds a mesh whose curl bends the tip back.</summary>
@@ -177,6 +179,30 @@ namespace FairyRace.Tests
             double sum = 0;
             for (int i = 0; i < t.Length; i += 3) sum += Vector3.Dot(v[t[i]], Vector3.Cross(v[t[i + 1]], v[t[i + 2]]));
             return sum / 6.0;
+        }
+
+        /// <summary>Job 40: with a Cloak of Protection worn, the inventory's AC is the player's armour class, cloak
+        /// included, not the one a creature of the player's health would have.</summary>
+        [Fact]
+        public void TheInventoryShowsThePlayersArmourClassWithTheCloakWorn()
+        {
+            Player me = Start.Host.LocalPlayer;
+            try
+            {
+                m_game.Type("fef dev cmd equip FEF_SRD_CloakProtection");
+                Assert.Equal(1, FefArmor.ItemAcBonus(me));
+                m_game.Type("!key Tab");
+                Assert.Contains("\n" + FefArmor.AC(me) + "\nAC\n", m_game.Type("!screen"));
+            }
+            finally
+            {
+                m_game.Type("!key Tab");
+                foreach (ItemDrop.ItemData item in me.GetInventory().GetAllItems().FindAll(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FEF_SRD_CloakProtection"))
+                {
+                    me.UnequipItem(item, false);
+                    me.GetInventory().RemoveItem(item);
+                }
+            }
         }
 
         /// <summary>Edges, once vertices within a micrometre are joined, not matched by exactly one opposite edge.</summary>
