@@ -191,7 +191,11 @@ namespace FairyRace.Tests
             {
                 m_game.Type("fef dev cmd equip FEF_SRD_CloakProtection");
                 Assert.Equal(1, FefArmor.ItemAcBonus(me));
-                m_game.Type("!key Tab");
+                if (!InventoryGui.IsVisible())
+                {
+                    m_game.Type("!key Tab");
+                }
+                m_game.Type("!click Inventory");
                 Assert.Contains("\n" + FefArmor.AC(me) + "\nAC\n", m_game.Type("!screen"));
             }
             finally
@@ -202,6 +206,36 @@ namespace FairyRace.Tests
                     me.UnequipItem(item, false);
                     me.GetInventory().RemoveItem(item);
                 }
+            }
+        }
+
+        /// <summary>Job 33: the sahuagin of a sea raid, who fight with their claws (the unarmed strike), close to their
+        /// reach and roll to hit the player.</summary>
+        [Fact]
+        public void TheSahuaginOfASeaRaidComeToBlows()
+        {
+            Player me = Start.Host.LocalPlayer;
+            Vector3 from = me.transform.position;
+            var before = Character.GetAllCharacters().ToList();
+            try
+            {
+                m_game.Type("!goto 0 4900");
+                Assert.Contains("sahuagin climb out of the shallows", m_game.Type("fef sea raid"));
+                FefArmor.LastLine = null;
+                for (int i = 0; i < 20 && FefArmor.LastLine == null; i++)
+                {
+                    m_game.Type("!wait 0.5");
+                }
+                Assert.StartsWith("Sahuagin attacks: d20", FefArmor.LastLine);
+            }
+            finally
+            {
+                foreach (Character c in Character.GetAllCharacters().Except(before).ToList())
+                {
+                    ZNetScene.instance.Destroy(c.gameObject);
+                }
+                me.SetHealth(me.GetMaxHealth());
+                m_game.Type(FormattableString.Invariant($"!goto {from.x} {from.z}"));
             }
         }
 
