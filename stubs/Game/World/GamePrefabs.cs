@@ -471,7 +471,7 @@ public static class GamePrefabs
         fists.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Hands;
         fists.m_itemData.m_shared.m_skillType = Skills.SkillType.Unarmed;
         fists.m_itemData.m_shared.m_damages.m_blunt = 5f;
-        // a creature striking unarmed (a claw, a punch) closes to the fists' reach, as to a bite's
+        // A creature striking unarmed (a claw, a punch) closes to the fists' reach, as to a bite's.
         fists.m_itemData.m_shared.m_aiAttackRange = fists.m_itemData.m_shared.m_attack.m_attackRange;
         player.m_unarmedWeapon = fists;
         return go;

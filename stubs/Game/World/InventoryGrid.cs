@@ -44,7 +44,7 @@ public class InventoryGrid : MonoBehaviour
             InventoryElement element = go.GetComponent<InventoryElement>() ?? go.AddComponent<InventoryElement>();
             m_elements.Add(element);
             int index = m_elements.Count - 1;
-            go.name = "slot " + (index + 1); // numbered in reading order: the first row is the hotbar's 1 to 8
+            go.name = "slot " + (index + 1); // Numbered in reading order: the first row is the hotbar's 1 to 8.
             (go.GetComponent<Button>() ?? go.AddComponent<Button>()).onClick.AddListener(() => OnLeftClick(index));
         }
         // Each slot shows its item's name and stack as text, in place of the icon.
