@@ -131,7 +131,7 @@ namespace FairyRace.Tests
 
         /// <summary>
         /// Job 31 (riding): a tamed Giant Boar given its saddle from the hotbar is mounted with E on its seat; W rides it
-        /// forward with the player on it, and Mouse0 from the saddle is a saddle strike.
+        /// forward with the player on it, and Mouse0 from the saddle is a saddle strike; with a bow it gets the rider off.
         /// </summary>
         [Fact]
         public void ATamedBoarSaddledFromTheHotbarIsRidden()
@@ -163,11 +163,22 @@ namespace FairyRace.Tests
                 FefMounted.LastStrike = "";
                 m_game.Type("!key Mouse0");
                 Assert.NotEqual("", FefMounted.LastStrike);
+                Assert.True(Me.IsRiding());
+                m_game.Type("fef give me Bow 1");
+                m_game.Type("fef dev cmd equip Bow");
+                m_game.Type("!key Mouse0");
+                Assert.False(Me.IsRiding()); // job 28: a bow's attack is left to the game, which gets the rider off
             }
             finally
             {
                 FefMounted.TestRoll = -1;
                 Me.StopDoodadControl();
+                ItemDrop.ItemData bow = Me.GetInventory().GetItem("$item_bow", -1, false);
+                if (bow != null)
+                {
+                    Me.UnequipItem(bow, false);
+                    Me.GetInventory().RemoveItem(bow);
+                }
                 m_game.Type("!look 0 -40");
                 m_game.Type("fef dev cmd kill");
                 GoBack(was);

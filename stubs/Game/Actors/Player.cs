@@ -482,7 +482,7 @@ public class Player : Humanoid
         return !IsDead() && !InCutscene() && !IsTeleporting();
     }
 
-    /// <summary>Takes one frame of input: movement, attacks, block, jump, crouch, run and dodge; riding, the seat takes the movement, run and block.</summary>
+    /// <summary>Takes one frame of input: movement, attacks, block, jump, crouch, run and dodge; riding, the seat takes the movement, run and block, and an attack gets the rider off.</summary>
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
         if (IsDead())
@@ -490,7 +490,12 @@ public class Player : Humanoid
             return;
         }
         Sadle sadle = m_doodadController as Sadle;
-        if (sadle != null)
+        if (sadle != null && (attack || secondaryAttack))
+        {
+            // An attack that reaches the game while riding gets the rider off.
+            StopDoodadControl();
+        }
+        else if (sadle != null)
         {
             // Riding: the movement, run and block go to the seat, which steers the mount.
             sadle.ApplyControlls(movedir, m_lookDir, run, autoRun, blockHold);
