@@ -221,6 +221,7 @@ namespace FairyRace.Tests
             {
                 m_game.Type("!goto 0 4900");
                 Assert.Contains("sahuagin climb out of the shallows", m_game.Type("fef sea raid"));
+                m_game.Type("!goto Sahuagin"); // they climb out 25-60 m away, past their sight at times
                 FefArmor.LastLine = null;
                 for (int i = 0; i < 20 && FefArmor.LastLine == null; i++)
                 {
