@@ -95,7 +95,7 @@ namespace FairyRace
         static string English(string id)
         {
             if (id.StartsWith("Dragonborn", StringComparison.Ordinal) && id.Length > 10) return id.Substring(10) + " Dragonborn";
-            if (id.StartsWith("Half", StringComparison.Ordinal)) return "Half-" + id.Substring(4);
+            if (id.StartsWith("Half", StringComparison.Ordinal) && char.IsUpper(id[4])) return "Half-" + id.Substring(4);
             var sb = new StringBuilder();
             for (int i = 0; i < id.Length; i++)
             {

@@ -7,7 +7,7 @@ namespace FairyRace.Tests
 {
     /// <summary>
     /// Group A of ../shared/jobs.md (build and progression) where the other files leave a job or a mended
-    /// rule untested, as a player types it: jobs 3, 9 and 10.
+    /// rule untested, as a player types it: jobs 1, 3, 9 and 10.
     /// </summary>
     [Collection("game")]
     public class ProgressionTests
@@ -17,6 +17,24 @@ namespace FairyRace.Tests
         public ProgressionTests(StartedGame game)
         {
             m_game = game;
+        }
+
+        /// <summary>Job 1: the sheet's Race tab names the Halfling as it is spelled, not "Half-ling" as the Half-Elf.</summary>
+        [Fact]
+        public void TheRaceTabNamesTheHalfling()
+        {
+            m_game.Type("!key L");
+            try
+            {
+                m_game.Type("!click Race");
+                string races = m_game.Type("!screen");
+                Assert.Contains("Half-Elf", races);
+                Assert.DoesNotContain("Half-ling", races);
+            }
+            finally
+            {
+                m_game.Type("!click X");
+            }
         }
 
         /// <summary>Job 3: each level waiting for a class is offered to the main class at the level it reaches, not one past the waiting levels.</summary>
