@@ -231,7 +231,7 @@ namespace FairyRace
                 if (camp != null && (Has(t, @"what does .* want|why is .* doing|tell me about (the )?(villain|enemy|big bad)|motive|what drives")
                     || (knowsName && Regex.IsMatch(t, @"\b" + Regex.Escape(villain) + @"\b") && Has(t, @"who|why|what|tell"))))
                 { Villain(who, camp); return true; }
-                if (Has(t, @"reputation|how do (people|they|folk) see us|what are we (known|called)|what do people (think|say) (of|about) us|our name|are we famous"))
+                if (Has(t, @"reputation|how do (people|they|folk) see us|what are we (known|called)|what do people (think|say) (of|about) us|our name|are we famous|our standing"))
                 { Say(Standing()); Offer("What have we done so far?", "Who's behind all this?"); return true; }
                 // The item name drops its leading "the " before matching, so "the Shards" matches
                 // on "shards". If that name is empty, Contains("") is always true and every

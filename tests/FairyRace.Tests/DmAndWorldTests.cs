@@ -120,6 +120,24 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 51: the talk window's Our standing button gets the party's standing from the Director.</summary>
+        [Fact]
+        public void TheTalkWindowsOurStandingButtonTellsTheStanding()
+        {
+            m_game.Type("fef autodm start");
+            try
+            {
+                m_game.Type("!wait 3");
+                m_game.Type("!key F10");
+                Assert.Contains("Dungeon Master</color>: They call you ", m_game.Type("!click Our standing"));
+            }
+            finally
+            {
+                m_game.Type("!key F10");
+                m_game.Type("fef autodm stop");
+            }
+        }
+
         /// <summary>Job 57: a trader's bounty board (E, Bounties) gives a gathering bounty that, turned in with the goods, pays its coins.</summary>
         [Fact]
         public void AGatheringBountyFromATraderPaysItsCoins()
