@@ -456,8 +456,9 @@ namespace FairyRace
                 foreach (GTable t in System.Linq.Enumerable.ToList(Tables.Values))
                 {
                     if (!all && (near == null || near.Key != t.Key)) continue;
+                    // A live hand's stake goes back (a poker bet is also counted in InPot); a shown hand is already paid.
                     for (int i = 0; i < 6; i++)
-                        if (!t.S[i].Empty && !t.S[i].Npc) { t.S[i].Stack += t.S[i].Bet + t.S[i].Bet2 + t.S[i].InPot; StandUp(t, i, "is paid out by the DM"); }
+                        if (!t.S[i].Empty && !t.S[i].Npc) { if (t.Phase != "idle" && t.Phase != "show") t.S[i].Stack += Math.Max(t.S[i].Bet, t.S[i].InPot) + t.S[i].Bet2; StandUp(t, i, "is paid out by the DM"); }
                     Tables.Remove(t.Key);
                     n++;
                 }

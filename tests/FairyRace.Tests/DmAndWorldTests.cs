@@ -39,7 +39,7 @@ namespace FairyRace.Tests
             Assert.Contains(": The well runs red", second);
         }
 
-        /// <summary>Job 56: at a tavern's gaming table the Use key opens the game; sitting down brings the coins typed in from the purse to the table.</summary>
+        /// <summary>Job 56: at a tavern's gaming table the Use key opens the game; sitting down brings the coins typed in from the purse to the table; the DM's reset mid-hand pays back just those coins.</summary>
         [Fact]
         public void SittingAtATavernTableBringsTheCoinsTypedIn()
         {
@@ -59,6 +59,9 @@ namespace FairyRace.Tests
                 m_game.Type("!click Sit down");
                 Assert.Equal(70, FenringTalk.CountCoins(me));
                 Assert.Matches(@"dicehall.*, Player \d+", m_game.Type("fef table list"));
+                m_game.Type("!wait 5");
+                m_game.Type("fef table reset");
+                Assert.Equal(100, FenringTalk.CountCoins(me));
             }
             finally
             {
