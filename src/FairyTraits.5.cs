@@ -412,7 +412,8 @@ namespace FairyRace
 
         private bool CheckSpellUnlocked(FairyAbility ability, string displayName)
         {
-            if (SpellAccess.Knows(_player, ability)) return true;
+            // A free cast (a scroll read) needs no race or class.
+            if (FreeCastInProgress || SpellAccess.Knows(_player, ability)) return true;
             int level = SpellAccess.UnlockLevel(_player, ability);
             _player.Message(MessageHud.MessageType.Center,
                 level == int.MaxValue

@@ -118,6 +118,32 @@ namespace FairyRace.Tests
             Assert.DoesNotContain("source", m_game.Type("!wait 2.5"));
         }
 
+        /// <summary>Job 66's v107 scroll step: a Scroll of Faerie Fire on the hotbar is read by a Human Fighter, whose class has no Faerie Fire, and crumbles.</summary>
+        [Fact]
+        public void AnyoneReadsAScrollOfFaerieFire()
+        {
+            Player p = Start.Host.LocalPlayer;
+            string race = Race.Get(p), cls = PlayerClass.Get(p);
+            Race.Set(p, null);
+            PlayerClass.Set(p, "Fighter");
+            m_game.Type("fef give me FEF_Scroll_FaerieFire");
+            ItemDrop.ItemData scroll = p.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == "FEF_Scroll_FaerieFire");
+            scroll.m_gridPos = new Vector2i(0, 0);
+            m_game.Type("fef dev cmd spawn Boar 4");
+            try
+            {
+                Assert.Matches(@"Faerie Fire outlines (1 creature|0 creatures \(1 saved\))", m_game.Type("!key 1"));
+                Assert.False(p.GetInventory().ContainsItem(scroll));
+            }
+            finally
+            {
+                m_game.Type("fef dev cmd kill");
+                p.GetInventory().RemoveItem(scroll);
+                Race.Set(p, race);
+                PlayerClass.Set(p, cls);
+            }
+        }
+
         /// <summary>Job 59's link: the mod's row on the game's Controls screen opens its settings on the Hotkeys page.</summary>
         [Fact]
         public void TheControlsScreenLinkOpensTheHotkeysPage()
