@@ -21,7 +21,7 @@ namespace FairyRace
 
         public static void Init(ConfigFile cfg)
         {
-            On = cfg.Bind("Companions", "Grapple", true,
+            On = cfg.Bind("3 Companions", "Grapple", true,
                 "A companion stuck below you that can't find a way up throws a grappling hook and climbs to you " +
                 "(off: it waits for the catch-up teleport, as before).");
         }

@@ -144,6 +144,18 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 63: a settings file the plug-in wrote itself needs no migration on the next start, so no .old copy is made.</summary>
+        [Fact]
+        public void TheSecondStartKeepsNoOldCopyOfItsOwnSettings()
+        {
+            string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "fairyrace-cfg-" + System.Guid.NewGuid().ToString("N"));
+            StartedGame.RunStart(root, "fef config get Grapple");
+            StartedGame.RunStart(root, "fef config get Grapple");
+            bool old = System.IO.File.Exists(System.IO.Path.Combine(root, "BepInEx", "config", "alvovex.fifthedition.cfg.old"));
+            System.IO.Directory.Delete(root, true);
+            Assert.False(old);
+        }
+
         /// <summary>Job 59's link: the mod's row on the game's Controls screen opens its settings on the Hotkeys page.</summary>
         [Fact]
         public void TheControlsScreenLinkOpensTheHotkeysPage()
