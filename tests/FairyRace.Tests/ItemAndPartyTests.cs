@@ -75,6 +75,30 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 38: in the inventory (Tab) the bag docks under the grid, and a click on a row takes its stack out.</summary>
+        [Fact]
+        public void ARowClickedInTheBagOfHoldingTakesTheStackOut()
+        {
+            Give("FEF_BagOfHolding");
+            Give("Wood", 20);
+            try
+            {
+                m_game.Type("!key Tab");
+                m_game.Type("!click Put in everything");
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_wood"));
+                m_game.Type("!click [item_wood]");
+                Assert.Equal(20, Me.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(0, FairyBagOfHolding.Bag.CountItems("$item_wood"));
+            }
+            finally
+            {
+                FairyBagOfHolding.Close();
+                InventoryGui.instance.Hide();
+                FairyBagOfHolding.Bag.RemoveItem("$item_wood", 20);
+                TakeAway("FEF_BagOfHolding", "Wood");
+            }
+        }
+
         /// <summary>Job 38: the bag's stock counts toward crafting: at a workbench the hammer built, a recipe whose
         /// materials all lie in the bag is crafted from them.</summary>
         [Fact]

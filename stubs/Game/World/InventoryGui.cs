@@ -56,7 +56,12 @@ public class InventoryGui : MonoBehaviour
         // The inventory screen lies on a canvas, as the game's windows do.
         gameObject.AddComponent<Canvas>();
         m_inventoryRoot = NewRect("root", transform);
+        // The root spans the screen (an overlay canvas's units are screen pixels); the player's panel, sized to
+        // hold its 8x4 grid, lies centred on it.
+        m_inventoryRoot.sizeDelta = new Vector2(Screen.width, Screen.height);
+        m_inventoryRoot.anchoredPosition = m_inventoryRoot.sizeDelta / 2f;
         m_player = NewRect("Player", m_inventoryRoot);
+        m_player.sizeDelta = new Vector2(590f, 360f);
         m_container = NewRect("Container", m_inventoryRoot);
         m_crafting = NewRect("Crafting", m_inventoryRoot);
         m_recipeListRoot = NewRect("RecipeList", m_crafting);
@@ -85,7 +90,7 @@ public class InventoryGui : MonoBehaviour
     private static RectTransform NewRect(string name, Transform parent)
     {
         var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent);
+        go.transform.SetParent(parent, false);
         return go.GetComponent<RectTransform>();
     }
 
