@@ -203,6 +203,25 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 18: an Aesborn's second active, Radiant Awakening, lands on the hotbar and J wakes it.</summary>
+        [Fact]
+        public void TheAesbornSecondActiveFiresFromJ()
+        {
+            CloseMenus();
+            m_game.Type("race Aesborn");
+            m_game.Type("fef level set me 3");
+            try
+            {
+                m_game.Type("!wait 1.2");
+                Assert.Contains("Radiant Awakening!", m_game.Type("!key J"));
+            }
+            finally
+            {
+                m_game.Type("fef level reset me");
+                m_game.Type("race none");
+            }
+        }
+
         // ---- C. The 5e rules layer (jobs 19 to 23 are in RulesTests and CombatRulesTests) ----
 
         /// <summary>Job 21 (rules): the downed pose is held while down, and let go on getting up.</summary>
