@@ -118,7 +118,7 @@ namespace FairyRace
 
         // Each tile is named after its own ability. The names are worked out once per class, race and subclass,
         // since the strip draws all four tiles every frame.
-        private static readonly Regex ClassKeyRx = new Regex(@"\b([ZX]): (?:toggle |open the )?(.+?)(?: - | \(|\. |, once|$)");
+        private static readonly Regex ClassKeyRx = new Regex(@"\b([ZX])(?=(?: / [ZX])?: (?:toggle |open the )?(.+?)(?: - | \(|\. |, once|$))");
         private static readonly Regex RaceKeyRx = new Regex(@"(?:Active|Secondary) \(([HJ])[^)]*\): (.+?)(?: - | \(\d|\. |$)");
         private static readonly System.Collections.Generic.Dictionary<string, string> s_names =
             new System.Collections.Generic.Dictionary<string, string>();

@@ -121,6 +121,25 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 15: a Rogue's Cunning Action, written "Z / X", puts Dash on the hotbar's Z as well as Hide on X.</summary>
+        [Fact]
+        public void ARoguesDashFiresFromZ()
+        {
+            CloseMenus();
+            m_game.Type("class Rogue");
+            m_game.Type("fef level set me 3");
+            try
+            {
+                m_game.Type("!wait 1.2");
+                Assert.Contains("Cunning Action: Dash", m_game.Type("!key Z"));
+            }
+            finally
+            {
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
+
         /// <summary>Job 16: a Druid takes a form from the Wild Shape picker, with its health, and other players are told which.</summary>
         [Fact]
         public void AWildShapeFormIsTakenAndShared()
