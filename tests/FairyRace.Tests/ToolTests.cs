@@ -128,11 +128,13 @@ namespace FairyRace.Tests
             PlayerClass.Set(p, "Fighter");
             m_game.Type("fef give me FEF_Scroll_FaerieFire");
             ItemDrop.ItemData scroll = p.GetInventory().GetAllItems().First(i => i.m_dropPrefab?.name == "FEF_Scroll_FaerieFire");
-            scroll.m_gridPos = new Vector2i(0, 0);
+            int slot = Enumerable.Range(0, 8).First(x => p.GetInventory().GetItemAt(x, 0) == null); // a free hotbar slot
+            scroll.m_gridPos = new Vector2i(slot, 0);
             m_game.Type("fef dev cmd spawn Boar 4");
+            m_game.Type("fef freeze nearest Boar"); // a boar that charges and hits first can take the key's frame
             try
             {
-                Assert.Matches(@"Faerie Fire outlines (1 creature|0 creatures \(1 saved\))", m_game.Type("!key 1"));
+                Assert.Matches(@"Faerie Fire outlines (1 creature|0 creatures \(1 saved\))", m_game.Type("!key " + (slot + 1)));
                 Assert.False(p.GetInventory().ContainsItem(scroll));
             }
             finally
