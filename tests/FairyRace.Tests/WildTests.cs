@@ -67,6 +67,7 @@ namespace FairyRace.Tests
             try
             {
                 m_game.Type("fef dev cmd equip SwordIron");
+                m_game.Type("!look 0 -10");
                 int loot = Loot();
                 for (; slain < 3 && Loot() == loot; slain++)
                 {
@@ -102,6 +103,7 @@ namespace FairyRace.Tests
                     me.UnequipItem(item, false);
                     me.GetInventory().RemoveItem(item);
                 }
+                m_game.Type("!look 0 10");
                 m_game.Type(FormattableString.Invariant($"!goto {from.x} {from.z}"));
             }
         }
@@ -131,6 +133,47 @@ namespace FairyRace.Tests
                     ZNetScene.instance.Destroy(c.gameObject);
                 }
                 foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d != null && Vector3.Distance(d.transform.position, Start.Host.LocalPlayer.transform.position) < 6f).ToList())
+                {
+                    drop.GetComponent<ZNetView>().Destroy();
+                }
+            }
+        }
+
+        /// <summary>Job 37: a sword handed to a companion through its pack and worn from its window stays in its hand
+        /// through a fight (its AI's weapon pick goes through the game's EquipBestWeapon, which the plug-in skips for companions).</summary>
+        [Fact]
+        public void ACompanionKeepsTheSwordItWasGivenInAFight()
+        {
+            Player me = Start.Host.LocalPlayer;
+            string name = Regex.Match(m_game.Type("fef companion spawn male Human Fighter"), @"fef: (\w+) \(").Groups[1].Value;
+            FefHireling companion = FefHire.FindMine(me, name);
+            var before = Character.GetAllCharacters().ToList();
+            try
+            {
+                m_game.Type("fef give me SwordIron 1");
+                m_game.Type("!key E");
+                m_game.Type("!click Open their pack");
+                m_game.Type("!click [item_swordiron]");
+                m_game.Type("!click slot 8 #2");
+                m_game.Type("!key Tab");
+                m_game.Type("!key E");
+                m_game.Type("!click [item_swordiron]");
+                FefHirelingWindow.Close();
+                m_game.Type("fefmonster spawn Kobold");
+                for (int i = 0; i < 8; i++)
+                {
+                    m_game.Type("!wait 0.5");
+                    Assert.Equal("$item_swordiron", companion.Hum.GetCurrentWeapon()?.m_shared.m_name);
+                }
+            }
+            finally
+            {
+                m_game.Type("fef companion dismiss " + name);
+                foreach (Character c in Character.GetAllCharacters().Except(before).ToList())
+                {
+                    ZNetScene.instance.Destroy(c.gameObject);
+                }
+                foreach (ItemDrop drop in ItemDrop.s_instances.Where(d => d != null && Vector3.Distance(d.transform.position, me.transform.position) < 6f).ToList())
                 {
                     drop.GetComponent<ZNetView>().Destroy();
                 }

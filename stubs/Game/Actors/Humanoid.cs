@@ -435,22 +435,35 @@ public class Humanoid : Character
         }
     }
 
-    /// <summary>Equips the weapon in the inventory that deals the most damage.</summary>
+    /// <summary>Equips the weapon whose reach suits the distance to the target (one its AI may swing now).</summary>
     public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtBy, Character friend)
     {
+        MonsterAI ai = m_baseAI as MonsterAI;
+        float dist = targetCreature != null ? Vector3.Distance(targetCreature.transform.position, transform.position) - targetCreature.GetRadius() : 0f;
         ItemDrop.ItemData best = null;
-        float bestDamage = -1f;
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
         {
-            if (!item.IsWeapon())
+            if (!item.IsWeapon() || (ai != null && !ai.CanUseAttack(item)) || dist < item.m_shared.m_aiAttackRangeMin)
             {
                 continue;
             }
-            float damage = item.GetDamage().GetTotalDamage();
-            if (damage > bestDamage)
+            if (best == null)
             {
                 best = item;
-                bestDamage = damage;
+                continue;
+            }
+            bool inRange = dist <= item.m_shared.m_aiAttackRange;
+            bool bestInRange = dist <= best.m_shared.m_aiAttackRange;
+            if (inRange != bestInRange)
+            {
+                if (inRange)
+                {
+                    best = item;
+                }
+            }
+            else if (inRange ? item.m_shared.m_aiAttackRange < best.m_shared.m_aiAttackRange : item.m_shared.m_aiAttackRange > best.m_shared.m_aiAttackRange)
+            {
+                best = item;
             }
         }
         if (best != null && !IsItemEquiped(best))

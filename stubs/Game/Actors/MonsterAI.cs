@@ -273,49 +273,15 @@ public class MonsterAI : BaseAI
 
     // ---- fighting ----
 
-    /// <summary>Picks the weapon whose reach suits the distance to the target, and wears it.</summary>
+    /// <summary>Has the humanoid wear the weapon that suits its target, and returns the one in hand.</summary>
     public ItemDrop.ItemData SelectBestAttack(Humanoid humanoid, float dt)
     {
         if (humanoid == null)
         {
             return null;
         }
-        float dist = m_targetCreature != null ? Vector3.Distance(m_targetCreature.transform.position, transform.position) - m_targetCreature.GetRadius() : 0f;
-        ItemDrop.ItemData best = null;
-        foreach (ItemDrop.ItemData item in humanoid.GetInventory().GetAllItems())
-        {
-            if (!item.IsWeapon() || !CanUseAttack(item))
-            {
-                continue;
-            }
-            if (dist < item.m_shared.m_aiAttackRangeMin)
-            {
-                continue;
-            }
-            if (best == null)
-            {
-                best = item;
-                continue;
-            }
-            bool inRange = dist <= item.m_shared.m_aiAttackRange;
-            bool bestInRange = dist <= best.m_shared.m_aiAttackRange;
-            if (inRange != bestInRange)
-            {
-                if (inRange)
-                {
-                    best = item;
-                }
-            }
-            else if (inRange ? item.m_shared.m_aiAttackRange < best.m_shared.m_aiAttackRange : item.m_shared.m_aiAttackRange > best.m_shared.m_aiAttackRange)
-            {
-                best = item;
-            }
-        }
-        if (best != null && !humanoid.IsItemEquiped(best))
-        {
-            humanoid.EquipItem(best, true);
-        }
-        return best ?? humanoid.GetCurrentWeapon();
+        humanoid.EquipBestWeapon(m_targetCreature, m_targetStatic, null, null);
+        return humanoid.GetCurrentWeapon();
     }
 
     public bool CanUseAttack(ItemDrop.ItemData item)
