@@ -260,6 +260,10 @@ public class Player : Humanoid
         }
         UpdateTeleport(dt);
         UpdateActionQueue(dt);
+        if ((object)m_doodadController != null && m_doodadController == null)
+        {
+            StopDoodadControl(); // the seat is gone with its mount: the rider is off
+        }
         UpdateAttach();
         UpdatePlacement(TakeInput(), dt);
         // The hotbar buttons use the items of the inventory's first row.
