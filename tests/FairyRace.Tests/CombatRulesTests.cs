@@ -324,5 +324,59 @@ namespace FairyRace.Tests
                 m_game.Type("!goto 0 0");
             }
         }
+        /// <summary>Job 28: a shove that the tamed Lox fails slides it back the 2.9 m the forced move gives, once.</summary>
+        [Fact]
+        public void AShoveSlidesTheFoeOnceItsDistance()
+        {
+            m_game.Type("!goto 0 0");
+            m_game.Type("fef dev cmd spawn Lox 3");
+            m_game.Type("fef dev cmd saddle on");
+            m_game.Type("!look 0 -10");
+            Vector3 at = FefDevLoop.LastSpawn.transform.position;
+            FefSaves.TestFailAll = true;
+            try
+            {
+                Assert.Contains("You shove", m_game.Type("fef turn shove push"));
+                m_game.Type("!wait 1");
+                Vector3 moved = FefDevLoop.LastSpawn.transform.position - at;
+                Assert.InRange(new Vector2(moved.x, moved.z).magnitude, 2.6f, 3.2f);
+            }
+            finally
+            {
+                FefSaves.TestFailAll = false;
+                m_game.Type("!look 0 10");
+                m_game.Type("fef dev cmd kill");
+            }
+        }
+
+        /// <summary>Job 28: a rider whose mount is gone from under them lands on the ground.</summary>
+        [Fact]
+        public void ARiderFallsWhenTheMountIsGone()
+        {
+            m_game.Type("!goto 0 0");
+            m_game.Type("fef dev cmd spawn Lox 3");
+            m_game.Type("fef dev cmd saddle on");
+            m_game.Type("!wait 1");
+            FefMounted.TestRoll = 15;
+            try
+            {
+                m_game.Type("!goto Lox");
+                m_game.Type("!look 0 20");
+                m_game.Type("!key E");
+                m_game.Type("!wait 1");
+                Assert.True(Me.IsRiding());
+                m_game.Type("fef dev cmd kill");
+                m_game.Type("!wait 1");
+                Assert.False(Me.IsRiding());
+                Assert.Equal("Your mount goes down and you hit the ground.", FefMounted.Last);
+            }
+            finally
+            {
+                FefMounted.TestRoll = -1;
+                Me.StopDoodadControl();
+                m_game.Type("!look 0 -20");
+                m_game.Type("!goto 0 0");
+            }
+        }
     }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Its pose is its transform's. Each fixed step moves it by its velocity and gravity and stops it on the ground (Physics.groundHeight) or on a floor (Physics.FloorUnder).</summary>
+    /// <summary>Its pose is its transform's (a pose set on it is the transform's from the next step). Each fixed step moves it by its velocity and gravity and stops it on the ground (Physics.groundHeight) or on a floor (Physics.FloorUnder).</summary>
     public class Rigidbody : Component
     {
         private static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
@@ -22,6 +22,12 @@ namespace UnityEngine
             List<Bounds> floors = Physics.Floors();
             foreach (Rigidbody b in s_bodies.ToArray())
             {
+                if (b != null && b.m_moved)
+                {
+                    // A pose set on the body reaches its transform now, unless the transform was moved since (then the transform's wins).
+                    if (b.transform.position == b.m_movedFrom) b.transform.position = b.m_movedTo;
+                    b.m_moved = false;
+                }
                 if (b == null || b.isKinematic || !b.gameObject.activeInHierarchy) continue;
                 if (b.useGravity) b.linearVelocity += Physics.gravity * dt;
                 Vector3 pos = b.position + b.linearVelocity * dt;
@@ -32,7 +38,7 @@ namespace UnityEngine
                     pos.y = ground;
                     b.linearVelocity = new Vector3(b.linearVelocity.x, Mathf.Max(0f, b.linearVelocity.y), b.linearVelocity.z);
                 }
-                if (pos != b.position) b.position = pos;
+                if (pos != b.transform.position) b.transform.position = pos;
             }
         }
 
@@ -63,10 +69,14 @@ namespace UnityEngine
             set { linearDamping = value; }
         }
 
+        private bool m_moved;
+        private Vector3 m_movedFrom, m_movedTo;
+
+        /// <summary>The body's pose: set, it reaches the transform at the next physics step.</summary>
         public Vector3 position
         {
-            get { return transform.position; }
-            set { transform.position = value; }
+            get { return m_moved && transform.position == m_movedFrom ? m_movedTo : transform.position; }
+            set { m_moved = true; m_movedFrom = transform.position; m_movedTo = value; }
         }
 
         public Quaternion rotation
