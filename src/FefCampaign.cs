@@ -173,7 +173,8 @@ namespace FairyRace
                 case "DM": text = "DM: " + F(1); break;
                 case "NPC": text = F(1) + ": \"" + F(2) + "\""; break;
                 case "NOTE": text = F(1) + ": " + F(2); break;
-                case "QUEST": text = (F(1) == "add" ? "New quest #" : F(1) == "done" ? "Quest done #" : "Quest removed #") + F(2) + ": " + F(3); break;
+                // A realm job or a caravan guard's pay is one sentence, not act|id|text.
+                case "QUEST": text = f.Length < 4 ? F(1) : (F(1) == "add" ? "New quest #" : F(1) == "done" ? "Quest done #" : "Quest removed #") + F(2) + ": " + F(3); break;
                 case "CAMPAIGN": text = F(1); break;
                 case "REALM": text = F(1); break;
                 case "BRAWL": text = F(1); break;

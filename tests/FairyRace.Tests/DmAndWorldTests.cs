@@ -67,10 +67,46 @@ namespace FairyRace.Tests
             {
                 m_game.Type("fef table reset");
                 m_game.Type("!key Escape");
+                if (Menu.IsVisible())
+                {
+                    m_game.Type("!key Escape");
+                }
                 foreach (ItemDrop.ItemData i in me.GetInventory().GetAllItems().Where(FenringTalk.IsCoinStack).ToList())
                 {
                     me.GetInventory().RemoveItem(i);
                 }
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(60);
+                m_game.Type("fef realm remove " + realm);
+            }
+        }
+
+        /// <summary>Job 52: a job taken from a tavern keeper's quest board is a line of the campaign journal that names it.</summary>
+        [Fact]
+        public void AJobTakenFromTheQuestBoardIsInTheJournal()
+        {
+            string realm = Regex.Match(m_game.Type("fef tavern build dicehall"), @"Built realm (\d+)").Groups[1].Value;
+            string key = FefRealm.Records.Last().Key;
+            try
+            {
+                m_game.Type("fef realm open " + realm);
+                m_game.Type("!wait 3");
+                m_game.Type("!goto innkeeper");
+                m_game.Type("!key E");
+                m_game.Type("!click Quest board");
+                var jobs = Regex.Matches(m_game.Type("!screen"), @"\n(\w+:? [^\n]*?)  -  \d+ coins\n\(Button\) Take the job").Select(j => j.Groups[1].Value).ToList();
+                int pick = jobs.FindIndex(j => !j.StartsWith("Clear"));
+                m_game.Type("!click Take the job #" + (pick + 1));
+                Assert.EndsWith("takes the job: " + jobs[pick], m_game.Type("fef journal 1"));
+            }
+            finally
+            {
+                m_game.Type("!key Escape");
+                if (Menu.IsVisible())
+                {
+                    m_game.Type("!key Escape");
+                }
+                FefRealmPlus.QuestList.RemoveAll(q => q.Giver == key);
                 m_game.Type("fef realm leave");
                 Start.Host.RunFrames(60);
                 m_game.Type("fef realm remove " + realm);
