@@ -328,10 +328,12 @@ namespace Start
             {
                 return "! nothing called \"" + word + "\" in the world";
             }
-            Vector3 stand = thing.transform.position - Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up).normalized * 2f;
+            // taken before the walk: a thing reached may be gone after it (a chase's quarry is caught)
+            Vector3 there = thing.transform.position;
+            string name = Plain(((Hoverable)thing).GetHoverName());
+            Vector3 stand = there - Vector3.ProjectOnPlane(p.GetLookDir(), Vector3.up).normalized * 2f;
             Vector3 at = Goto(stand.x, stand.z);
-            return "! at " + at + ", " + Vector3.Distance(at, thing.transform.position).ToString("0.0", CultureInfo.InvariantCulture) + " m from "
-                + Plain(((Hoverable)thing).GetHoverName());
+            return "! at " + at + ", " + Vector3.Distance(at, there).ToString("0.0", CultureInfo.InvariantCulture) + " m from " + name;
         }
 
         /// <summary>Moves the local player to (x, z) on the ground, as walking there would leave it.</summary>

@@ -199,6 +199,27 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 55: a DM's chase runs in the place itself, and walking up to the quarry catches it.</summary>
+        [Fact]
+        public void AChaseIsWonByWalkingUpToTheQuarry()
+        {
+            InPlace("tw site=village", name =>
+            {
+                try
+                {
+                    Match run = Regex.Match(m_game.Type("fef scene chase"), @"\[center\] (.+) is getting away - after them!");
+                    Assert.True(run.Success);
+                    string caught = m_game.Type("!goto " + run.Groups[1].Value);
+                    Assert.Contains("[center] Got them!", caught);
+                    Assert.Contains(" m from " + run.Groups[1].Value, caught);
+                }
+                finally
+                {
+                    m_game.Type("fef scene stop");
+                }
+            });
+        }
+
         /// <summary>Builds a place from a seed and its locks, goes in, runs the check there, then comes back and removes it.</summary>
         private void InPlace(string seedAndLocks, Action<string> check)
         {
