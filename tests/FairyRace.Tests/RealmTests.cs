@@ -203,21 +203,31 @@ namespace FairyRace.Tests
         [Fact]
         public void AChaseIsWonByWalkingUpToTheQuarry()
         {
-            InPlace("tw site=village", name =>
+            // A campaign left by the automated DM's tests would send the DM's chase to its own chapter.
+            RCampaign running = FefRealmPlus.Campaign;
+            FefRealmPlus.Campaign = null;
+            try
             {
-                try
+                InPlace("tw site=village", name =>
                 {
-                    Match run = Regex.Match(m_game.Type("fef scene chase"), @"\[center\] (.+) is getting away - after them!");
-                    Assert.True(run.Success);
-                    string caught = m_game.Type("!goto " + run.Groups[1].Value);
-                    Assert.Contains("[center] Got them!", caught);
-                    Assert.Contains(" m from " + run.Groups[1].Value, caught);
-                }
-                finally
-                {
-                    m_game.Type("fef scene stop");
-                }
-            });
+                    try
+                    {
+                        Match run = Regex.Match(m_game.Type("fef scene chase"), @"\[center\] (.+) is getting away - after them!");
+                        Assert.True(run.Success);
+                        string caught = m_game.Type("!goto " + run.Groups[1].Value);
+                        Assert.Contains("[center] Got them!", caught);
+                        Assert.Contains(" m from " + run.Groups[1].Value, caught);
+                    }
+                    finally
+                    {
+                        m_game.Type("fef scene stop");
+                    }
+                });
+            }
+            finally
+            {
+                FefRealmPlus.Campaign = running;
+            }
         }
 
         /// <summary>Builds a place from a seed and its locks, goes in, runs the check there, then comes back and removes it.</summary>
