@@ -221,6 +221,30 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 41: the Sun Blade in hand takes its slayer bonus (x1.5 against the undead) on the game's Draugr as on the plug-in's zombie.</summary>
+        [Fact]
+        public void TheSunBladeSlaysADraugrAsAZombie()
+        {
+            List<ItemDrop.ItemData> before = Me.GetInventory().GetAllItems().ToList();
+            Assert.Contains("Given: Sun Blade.", m_game.Type("fef relic grant SunBlade 2"));
+            ItemDrop.ItemData blade = Me.GetInventory().GetAllItems().Except(before).Single();
+            try
+            {
+                Me.EquipItem(blade, false);
+                foreach (string foe in new[] { "FEF_Zombie", "Draugr" })
+                {
+                    m_game.Type("fef dev cmd spawn " + foe + " 3");
+                    Assert.True(FefSrdItems.SlayerMatches(FefAttune.Active(Me.GetCurrentWeapon()), FefDevLoop.LastSpawn.GetComponent<Character>()), foe);
+                }
+            }
+            finally
+            {
+                m_game.Type("fef dev cmd kill");
+                Me.UnequipItem(blade, false);
+                Me.GetInventory().RemoveItem(blade);
+            }
+        }
+
         /// <summary>Job 42: a magic item crafted under a tavern's roof takes its coins and a trophy and works its first day;
         /// the day is spent after that.</summary>
         [Fact]
@@ -250,6 +274,38 @@ namespace FairyRace.Tests
                 m_game.Type("fef realm leave");
                 Start.Host.RunFrames(300);
                 m_game.Type("fef realm remove " + key);
+            }
+        }
+
+        /// <summary>Job 42: an enchanted sword upgraded at a forge (the Upgrade tab, the sword, Craft) is a new sword of
+        /// quality 2 in the old one's slot, and keeps its enchantment.</summary>
+        [Fact]
+        public void AnUpgradedSwordKeepsItsEnchantmentInItsSlot()
+        {
+            m_game.Type("fef dev cmd equip FEF_ARM_Shortsword");
+            ItemDrop.ItemData sword = Me.GetRightItem();
+            Vector2i slot = sword.m_gridPos;
+            try
+            {
+                m_game.Type("fefitem enchant FlameTongue");
+                Give("Bronze", 3);
+                Give("Wood", 1);
+                Give("LeatherScraps", 1);
+                m_game.Type("fef dev cmd spawn forge 2");
+                m_game.Type("!key E");
+                m_game.Type("!click Upgrade");
+                m_game.Type("!click Shortsword #2");
+                m_game.Type("!click Craft");
+                ItemDrop.ItemData upgraded = Me.GetInventory().GetItemAt(slot.x, slot.y);
+                Assert.NotSame(sword, upgraded);
+                Assert.Equal(2, upgraded.m_quality);
+                Assert.Equal("FlameTongue", FefSrdItems.EnchOf(upgraded)?.Id);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                m_game.Type("fef dev cmd kill");
+                TakeAway("FEF_ARM_Shortsword", "Bronze", "Wood", "LeatherScraps");
             }
         }
 

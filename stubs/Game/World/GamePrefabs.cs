@@ -174,7 +174,8 @@ public static class GamePrefabs
     }
 
     /// <summary>"item &lt;ItemType&gt; [&lt;skill&gt;|food] [two]": an ItemDrop whose shared data has the name token, type, stack
-    /// size and weight, with a plain damage for weapons, an armour value for armour and a build table for tools.</summary>
+    /// size and weight, with a plain damage for weapons, an armour value for armour and a build table for tools; weapons,
+    /// shields and armour have the game's four quality levels.</summary>
     private static void Item(GameObject go, string[] f, string token)
     {
         go.AddComponent<Rigidbody>();
@@ -214,6 +215,7 @@ public static class GamePrefabs
             case ItemDrop.ItemData.ItemType.Legs:
             case ItemDrop.ItemData.ItemType.Shoulder:
                 s.m_armor = 5f;
+                s.m_maxQuality = 4;
                 break;
             case ItemDrop.ItemData.ItemType.Tool:
                 var table = new GameObject("_" + go.name + "PieceTable");
@@ -225,6 +227,7 @@ public static class GamePrefabs
         {
             s.m_skillType = (Skills.SkillType)Enum.Parse(typeof(Skills.SkillType), f[3]);
             s.m_useDurability = true;
+            s.m_maxQuality = 4;
             if (s.m_itemType == ItemDrop.ItemData.ItemType.Bow)
             {
                 s.m_ammoType = "arrows";
@@ -256,7 +259,7 @@ public static class GamePrefabs
         }
     }
 
-    /// <summary>"creature monster|animal [boss] [tame] [saddle:&lt;item&gt;] [&lt;trophy&gt;]": a Humanoid with MonsterAI and its
+    /// <summary>"creature monster|animal [boss] [undead] [tame] [saddle:&lt;item&gt;] [&lt;trophy&gt;]": a Humanoid with MonsterAI and its
     /// melee attack item ("&lt;name&gt;_attack", a bite whose reach the AI closes to), or a Character with AnimalAI, with its
     /// visual and eye, and a CharacterDrop that drops its trophy. A saddle is a hidden seat on its back, with its attach point, that the saddle item puts on.</summary>
     private static void Creature(GameObject go, string[] f, string token, Dictionary<string, GameObject> byName)
@@ -304,6 +307,9 @@ public static class GamePrefabs
                 case "boss":
                     c.m_boss = true;
                     c.m_faction = Character.Faction.Boss;
+                    break;
+                case "undead":
+                    c.m_faction = Character.Faction.Undead;
                     break;
                 case "tame":
                     go.AddComponent<Tameable>();

@@ -41,6 +41,7 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_info;
 
     private bool m_visible;
+    private bool m_upgradeTab;
 
     public bool IsSkillsPanelOpen => false;
 
@@ -82,6 +83,9 @@ public class InventoryGui : MonoBehaviour
         m_takeAllButton = NewRect("TakeAll", m_container).gameObject.AddComponent<Button>();
         m_tabCraft = NewRect("TabCraft", m_crafting).gameObject.AddComponent<Button>();
         m_tabUpgrade = NewRect("TabUpgrade", m_crafting).gameObject.AddComponent<Button>();
+        NewRect("Text", m_tabUpgrade.transform).gameObject.AddComponent<TextMeshProUGUI>().text = "Upgrade";
+        m_tabCraft.onClick.AddListener(() => OnTab(false));
+        m_tabUpgrade.onClick.AddListener(() => OnTab(true));
         m_inventoryGroup = m_player.gameObject.AddComponent<UIGroupHandler>();
         m_uiGroups = new[] { m_container.gameObject.AddComponent<UIGroupHandler>(), m_inventoryGroup, m_crafting.gameObject.AddComponent<UIGroupHandler>() };
         m_inventoryRoot.gameObject.SetActive(false);
@@ -155,6 +159,7 @@ public class InventoryGui : MonoBehaviour
         m_visible = true;
         m_inventoryRoot.gameObject.SetActive(true);
         SetActiveGroup(activeGroup, false);
+        m_upgradeTab = false;
         UpdateRecipeList(Player.m_localPlayer);
         if (container != null)
         {
@@ -290,8 +295,18 @@ public class InventoryGui : MonoBehaviour
         return item != null && item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability();
     }
 
+    /// <summary>The Craft and Upgrade tabs: each lists its recipes anew, none selected.</summary>
+    private void OnTab(bool upgrade)
+    {
+        m_upgradeTab = upgrade;
+        m_craftRecipe = null;
+        m_craftUpgradeItem = null;
+        UpdateRecipeList(Player.m_localPlayer);
+    }
+
     /// <summary>Crafts (or upgrades) m_craftRecipe when the player has what it needs: the resources are taken
-    /// and the item is added, m_multiCraftAmount times when multi-crafting.</summary>
+    /// and the item is added, m_multiCraftAmount times when multi-crafting. An upgrade takes the old item out and
+    /// puts a new one, a quality higher, in its slot.</summary>
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || player == null)
@@ -309,8 +324,12 @@ public class InventoryGui : MonoBehaviour
             player.ConsumeResources(m_craftRecipe.m_resources, quality, -1, 1);
             if (m_craftUpgradeItem != null)
             {
-                m_craftUpgradeItem.m_quality = quality;
-                m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
+                Vector2i pos = m_craftUpgradeItem.m_gridPos;
+                player.UnequipItem(m_craftUpgradeItem);
+                player.GetInventory().RemoveItem(m_craftUpgradeItem);
+                player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, 1, quality, m_craftUpgradeItem.m_variant, player.GetPlayerID(), player.GetPlayerName(), pos);
+                m_craftUpgradeItem = null;
+                UpdateRecipeList(player);
                 return;
             }
             player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject.name, m_craftRecipe.m_amount, quality, 0, player.GetPlayerID(), player.GetPlayerName());
@@ -322,7 +341,8 @@ public class InventoryGui : MonoBehaviour
         return player.NoCostCheat() || player.HaveRequirementItems(recipe, false, quality);
     }
 
-    /// <summary>Lists the recipes the player knows and can make where they stand, each selected by a click.</summary>
+    /// <summary>Lists the recipes the player knows and can make where they stand, each selected by a click; on the
+    /// Upgrade tab, the carried items those recipes make that are below their top quality instead.</summary>
     private void UpdateRecipeList(Player player)
     {
         foreach (Transform element in m_recipeListRoot)
@@ -334,7 +354,18 @@ public class InventoryGui : MonoBehaviour
         player?.GetAvailableRecipes(ref recipes);
         foreach (Recipe recipe in recipes)
         {
-            AddRecipeToList(player, recipe, null, HaveRequirements(player, recipe, 1));
+            if (!m_upgradeTab)
+            {
+                AddRecipeToList(player, recipe, null, HaveRequirements(player, recipe, 1));
+                continue;
+            }
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+            {
+                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                {
+                    AddRecipeToList(player, recipe, item, HaveRequirements(player, recipe, item.m_quality + 1));
+                }
+            }
         }
     }
 
@@ -342,7 +373,7 @@ public class InventoryGui : MonoBehaviour
     {
         var element = NewRect(recipe.name, m_recipeListRoot);
         element.gameObject.AddComponent<TextMeshProUGUI>().text = Localization.instance.Localize(recipe.m_item != null ? recipe.m_item.m_itemData.m_shared.m_name : recipe.name);
-        element.gameObject.AddComponent<Button>().onClick.AddListener(() => m_craftRecipe = recipe);
+        element.gameObject.AddComponent<Button>().onClick.AddListener(() => { m_craftRecipe = recipe; m_craftUpgradeItem = item; });
     }
 
     /// <summary>Shows one requirement of a recipe; false when the element has nothing to show.</summary>
