@@ -37,6 +37,8 @@ namespace FairyRace
             // for going down; every other character falls through to the game's normal death
             // check.
             if (!(__instance is Player p) || p != Player.m_localPlayer || p.IsDead() || p.GetHealth() > 0f) return true;
+            // A shaped player's lethal hit only reverts the form (the Wild Shape patch on OnDeath).
+            if (p.GetComponent<WildShapeVisual>()?.Active == true) return true;
             var d = p.GetComponent<FifthEdDowned>();
             // Returning false skips the original CheckDeath, so the player survives at zero
             // health. If the component is missing or TryGoDown refuses, true lets the game kill

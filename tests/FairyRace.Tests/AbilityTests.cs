@@ -159,9 +159,16 @@ namespace FairyRace.Tests
                 Assert.True(Me.GetMaxHealth() > health);
                 Assert.Contains("You return to your normal form.", m_game.Type("!key Z"));
                 Assert.Equal("", Me.m_nview.GetZDO().GetString(WildShapeSync.SpeciesHash, ""));
+                // A lethal hit in a form, death saves on, only reverts it: not down, the form's effect gone.
+                m_game.Type("!key Z");
+                m_game.Type("!click Wolf");
+                Assert.Contains("reverted to your normal form", m_game.Type("fef dev cmd plkill") + m_game.Type("!wait 0.2"));
+                Assert.False(FifthEdDowned.IsDowned(Me) || Me.IsDead());
+                Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "SE_WildShapeForm_wolf");
             }
             finally
             {
+                m_game.Type("fef revive me");
                 m_game.Type("wildshapetest off");
                 m_game.Type("fefunlock reset-wildshape");
                 m_game.Type("fef level reset me");

@@ -47,6 +47,10 @@ public class MonsterAI : BaseAI
         {
             return false;
         }
+        if (m_character.HaveRider())
+        {
+            return true; // a rider in the saddle steers it (Sadle.ApplyControlls)
+        }
         m_timeSinceHurt += dt;
         ZDO zdo = GetZDO();
         if (zdo != null)

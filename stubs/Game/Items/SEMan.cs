@@ -76,6 +76,7 @@ public class SEMan
 
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
     {
+        se = se != null ? GetStatusEffect(se.NameHash()) : null; // the listed copy of the same effect
         if (se == null || !m_statusEffects.Remove(se))
         {
             return false;
