@@ -171,7 +171,7 @@ namespace FairyRace
                 case "LOOT": text = F(1) + " dropped " + F(2); break;
                 case "PARTY": text = F(1); break;
                 case "DM": text = "DM: " + F(1); break;
-                case "NPC": text = F(1) + ": \"" + F(2) + "\""; break;
+                case "NPC": text = F(1) + ": " + (F(2).Contains("\"") ? F(2) : "\"" + F(2) + "\""); break;
                 case "NOTE": text = F(1) + ": " + F(2); break;
                 // A realm job or a caravan guard's pay is one sentence, not act|id|text.
                 case "QUEST": text = f.Length < 4 ? F(1) : (F(1) == "add" ? "New quest #" : F(1) == "done" ? "Quest done #" : "Quest removed #") + F(2) + ": " + F(3); break;

@@ -2773,15 +2773,9 @@ namespace FairyRace
             WhoCmd("combat remove", "Take someone out of the fight (the creature or player stays where it is and is no longer held).", (e, rest) =>
             {
                 bool wasCurrent = e == Current;
-                int pos = Order.IndexOf(e);
-                Order.Remove(e);
-                if (pos < Index)
-                {
-                    Index--;
-                }
+                e.Gone = true;
                 if (wasCurrent)
                 {
-                    Index--; // ServerNext steps forward onto the one now standing on pos
                     return ServerNext(e.Name + " leaves the fight. ");
                 }
                 Broadcast();

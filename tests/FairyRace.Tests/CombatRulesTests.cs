@@ -262,6 +262,30 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 26: a Greydwarf the DM takes out of the fight with fef combat remove stays out (the 2 s join scan doesn't bring it back) while the other fights on.</summary>
+        [Fact]
+        public void ACreatureTakenOutOfTheFightStaysOut()
+        {
+            m_game.Type("fef spawn me Greydwarf 2");
+            try
+            {
+                m_game.Type("fef combat start");
+                m_game.Type("!wait 2");
+                string n = Regex.Match(m_game.Type("fef combat list"), @"#(\d+) +\d+  \[enemy greydwarf\]").Groups[1].Value;
+                Assert.Contains("leaves the fight", m_game.Type("fef combat remove #" + n));
+                m_game.Type("!wait 3");
+                string list = m_game.Type("fef combat list");
+                Assert.Single(Regex.Matches(list, @"greydwarf\](?! - out)"));
+            }
+            finally
+            {
+                m_game.Type("fef combat end");
+                m_game.Type("fef despawn");
+                m_game.Type("fef revive me");
+                m_game.Type("fef heal me");
+            }
+        }
+
         /// <summary>Job 11: the same 20 m drop leaves a gliding Fairy unhurt and downs a Human (flight ended, race changed in the air).</summary>
         [Fact]
         public void ATwentyMetreFallDownsAHumanButNotAGlidingFairy()

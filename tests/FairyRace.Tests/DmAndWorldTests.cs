@@ -81,7 +81,7 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>Job 52: a job taken from a tavern keeper's quest board is a line of the campaign journal that names it.</summary>
+        /// <summary>Job 52: the keeper's greeting is in the campaign journal in one pair of quotes; a job taken from the quest board is a line that names it.</summary>
         [Fact]
         public void AJobTakenFromTheQuestBoardIsInTheJournal()
         {
@@ -93,6 +93,7 @@ namespace FairyRace.Tests
                 m_game.Type("!wait 3");
                 m_game.Type("!goto innkeeper");
                 m_game.Type("!key E");
+                Assert.Matches(": \"Welcome to [^\"]*\"$", m_game.Type("fef journal 1"));
                 m_game.Type("!click Quest board");
                 var jobs = Regex.Matches(m_game.Type("!screen"), @"\n(\w+:? [^\n]*?)  -  \d+ coins\n\(Button\) Take the job").Select(j => j.Groups[1].Value).ToList();
                 int pick = jobs.FindIndex(j => !j.StartsWith("Clear"));
