@@ -172,6 +172,25 @@ namespace FairyRace
         }
     }
 
+    [HarmonyPatch(typeof(Player), nameof(Player.GetTotalFoodValue))]
+    public static class Character_MaxHealth_FairyClasses_Patch
+    {
+        static void Postfix(Player __instance, ref float hp)
+        {
+            if (PlayerClass.Get(__instance) == "Runesmith") hp += 20f;
+        }
+    }
+
+    [HarmonyPatch(typeof(Player), nameof(Player.UseStamina))]
+    public static class Player_UseStamina_FairyClasses_Patch
+    {
+        static void Prefix(Player __instance, ref float v)
+        {
+            // Only positive costs shrink by 10%; zero and negative values pass through unchanged.
+            if (PlayerClass.Get(__instance) == "Runesmith" && v > 0f) v *= 0.9f;
+        }
+    }
+
     // Monks get Unarmored Movement: bonus move speed while wearing no chest armor
     [HarmonyPatch(typeof(Player), nameof(Player.GetEquipmentMovementModifier))]
     public static class Humanoid_MovementModifier_FairyClasses_Patch

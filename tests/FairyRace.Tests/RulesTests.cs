@@ -88,14 +88,21 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>Job 8: the level-up panel sums up what the levels gave and offers the improvement.</summary>
+        /// <summary>Job 8: the level-up panel sums up what the levels gave, names the new feature and offers the improvement.</summary>
         [Fact]
         public void TheLevelUpPanelSumsUpTheNewLevel()
         {
-            m_game.Type("class Fighter");
-            m_game.Type("fef level set me 5");
+            m_game.Type("class Barbarian");
+            m_game.Type("fef level set me 2");
             try
             {
+                m_game.Type("levelup");
+                Assert.Contains("New: Reckless Attack", GUI.WindowText("Level 2!"));
+                Assert.True(GUI.HostClick("Continue"));
+                Start.Host.RunFrames(3);
+                m_game.Type("fef level reset me");
+                m_game.Type("class Fighter");
+                m_game.Type("fef level set me 5");
                 m_game.Type("levelup");
                 Assert.True(FefLevelUp.IsOpen);
                 string panel = GUI.WindowText("Level 5!");
