@@ -72,6 +72,33 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 6: an Acolyte takes Eikthyr's power at its boss stone (E); the power key (F) starts it, and it is
+        /// ready again in 0.8 of the power's cooldown.</summary>
+        [Fact]
+        public void AnAcolytesForsakenPowerReturnsSooner()
+        {
+            Player me = Start.Host.LocalPlayer;
+            m_game.Type("fef background set me Acolyte");
+            m_game.Type("fef dev cmd spawn BossStone_Eikthyr 2");
+            try
+            {
+                Assert.Contains("Forsaken power: GP_Eikthyr", m_game.Type("!key E"));
+                Assert.Contains("GP_Eikthyr is on; ready again in " + (0.8f * me.m_guardianSE.m_cooldown).ToString("0") + " s", m_game.Type("!key F"));
+                Assert.NotNull(me.GetSEMan().GetStatusEffect(me.m_guardianSE.NameHash()));
+            }
+            finally
+            {
+                if (me.m_guardianSE != null)
+                {
+                    me.GetSEMan().RemoveStatusEffect(me.m_guardianSE.NameHash(), true);
+                }
+                me.m_guardianPowerCooldown = 0f;
+                me.SetGuardianPower("");
+                m_game.Type("fef dev cmd kill");
+                m_game.Type("fef background reset me");
+            }
+        }
+
         /// <summary>Job 7: the level set gives the feat picks and spell tier of that level.</summary>
         [Fact]
         public void ALevelSetGivesItsFeatPicksAndSpellTier()

@@ -15,7 +15,7 @@ public class ObjectDB : MonoBehaviour
     public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
     public Dictionary<int, TerrainOp> m_terrainOpsByHash = new Dictionary<int, TerrainOp>();
 
-    /// <summary>The game's item prefabs are loaded first, as the game loads its content.</summary>
+    /// <summary>The game's item prefabs and Forsaken powers are loaded first, as the game loads its content.</summary>
     public void Awake()
     {
         instance = this;
@@ -24,6 +24,13 @@ public class ObjectDB : MonoBehaviour
             if (!m_items.Contains(item))
             {
                 m_items.Add(item);
+            }
+        }
+        foreach (StatusEffect power in GamePrefabs.Powers)
+        {
+            if (!m_StatusEffects.Contains(power))
+            {
+                m_StatusEffects.Add(power);
             }
         }
         UpdateRegisters();

@@ -161,10 +161,32 @@ public static class GamePrefabs
             case "projectile":
                 go.AddComponent<Projectile>().m_damage.m_fire = 10f;
                 break;
+            case "bossstone":
+                go.AddComponent<BossStone>();
+                go.AddComponent<ItemStand>().m_guardianPower = Power(arg);
+                break;
             default:
                 throw new InvalidDataException("GamePrefabs.txt: " + name + " has an unknown kind " + kind);
         }
         return go;
+    }
+
+    private static readonly List<StatusEffect> s_powers = new List<StatusEffect>();
+
+    /// <summary>The Forsaken powers the boss stones give, for ObjectDB.</summary>
+    public static List<StatusEffect> Powers { get { Load(); return s_powers; } }
+
+    /// <summary>A boss stone's Forsaken power: a placeholder status effect of that name, on for 300 s and ready again 1200 s
+    /// after it starts.</summary>
+    private static StatusEffect Power(string name)
+    {
+        StatusEffect se = ScriptableObject.CreateInstance<StatusEffect>();
+        se.name = name;
+        se.m_name = name;
+        se.m_ttl = 300f;
+        se.m_cooldown = 1200f;
+        s_powers.Add(se);
+        return se;
     }
 
     private static GameObject Find(Dictionary<string, GameObject> byName, string name)

@@ -16,6 +16,7 @@ public class ZInput : MonoBehaviour
         { "Block", KeyCode.Mouse1 },
         { "Use", KeyCode.E },
         { "Hide", KeyCode.R },
+        { "GPower", KeyCode.F },
         { "Jump", KeyCode.Space },
         { "Crouch", KeyCode.LeftControl },
         { "Run", KeyCode.LeftShift },
