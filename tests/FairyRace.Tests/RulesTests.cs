@@ -78,6 +78,10 @@ namespace FairyRace.Tests
         public void AnAcolytesForsakenPowerReturnsSooner()
         {
             Player me = Start.Host.LocalPlayer;
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape"); // a pause menu another test left open takes the keys
+            }
             m_game.Type("fef background set me Acolyte");
             m_game.Type("fef dev cmd spawn BossStone_Eikthyr 2");
             try
