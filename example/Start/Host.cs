@@ -20,7 +20,8 @@ namespace Start
         /// <summary>Frames run after each typed line, so Update loops, coroutines and OnGUI get their turn.</summary>
         public const int FramesPerLine = 10;
 
-        public static Player LocalPlayer { get; private set; }
+        /// <summary>The game's local player (a new one after a respawn).</summary>
+        public static Player LocalPlayer => Player.m_localPlayer;
 
         /// <summary>
         /// Points the data folders at root, loads Jotunn and then FairyRacePlugin onto the loader's
@@ -42,7 +43,7 @@ namespace Start
             new GameObject("_ZNetScene").AddComponent<ZNetScene>();
             new GameObject("_Game").AddComponent<Game>();
             RunFrames(2);
-            LocalPlayer = Game.instance.SpawnPlayer(new Vector3(0f, ZoneSystem.s_groundHeight, 0f));
+            Game.instance.SpawnPlayer(new Vector3(0f, ZoneSystem.s_groundHeight, 0f));
             RunFrames(FramesPerLine);
         }
 
@@ -342,6 +343,13 @@ namespace Start
             Player p = Player.m_localPlayer;
             Vector3 to = new Vector3(x, 0f, z);
             to.y = Mathf.Max(ZoneSystem.instance.GetGroundHeight(to), ZoneSystem.instance.m_waterLevel - p.m_swimDepth);
+            foreach (RaycastHit hit in Physics.RaycastAll(new Vector3(x, p.transform.position.y + 1f, z), Vector3.down, float.PositiveInfinity, -1, QueryTriggerInteraction.Ignore))
+            {
+                if (hit.collider.attachedRigidbody == null && hit.collider.gameObject.layer != LayerMask.NameToLayer("terrain"))
+                {
+                    to.y = Mathf.Max(to.y, hit.point.y); // a solid box under the spot (a realm's floor over the sea): on its top, as the physics stops a body
+                }
+            }
             if (p.transform.position.y > to.y + 100f)
             {
                 to.y = p.transform.position.y + 0.5f; // in a realm high above the land: walk on its own ground

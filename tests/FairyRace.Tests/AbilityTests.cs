@@ -296,6 +296,38 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 21: a real death leaves the player's tombstone with what they carried, and they stand again about 10 s later at full health.</summary>
+        [Fact]
+        public void ARealDeathLeavesATombstoneAndThePlayerRespawns()
+        {
+            CloseMenus();
+            m_game.Type("fef config set DeathSaves false");
+            m_game.Type("fef give me Wood 5");
+            try
+            {
+                Assert.Contains("dead True", m_game.Type("fef dev cmd plkill"));
+                Assert.True(Me.IsDead());
+                Assert.Contains("[piece_player_tombstone]", m_game.Type("!screen"));
+                m_game.Type("!wait 10");
+                Assert.False(Me.IsDead());
+                Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+                m_game.Type("!goto Player_tombstone");
+                m_game.Type("!key E");
+                Assert.Contains("[item_wood] 5", m_game.Type("!screen"));
+            }
+            finally
+            {
+                CloseMenus();
+                foreach (TombStone grave in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Where(t => t.GetOwnerName() == Me.GetPlayerName()))
+                {
+                    Me.GetInventory().MoveAll(grave.GetComponent<Container>().GetInventory());
+                    ZNetScene.instance.Destroy(grave.gameObject);
+                }
+                Me.GetInventory().RemoveItem("$item_wood", 5);
+                m_game.Type("fef config set DeathSaves true");
+            }
+        }
+
         /// <summary>Job 24: T locks the enemy in front, Faerie Fire (J) outlines it, and the lock clears once it is gone.</summary>
         [Fact]
         public void TheTargetLockTakesTheEnemyInFrontAndFaerieFireOutlinesIt()

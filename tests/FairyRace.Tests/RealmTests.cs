@@ -230,6 +230,61 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>Job 55: a tavern's clear job sends the player to a castle over the sea; walked up to, its creature is
+        /// fought on the castle's floor, its death counts for the job, and the cleared castle is claimed.</summary>
+        [Fact]
+        public void ATavernsClearJobIsDoneByItsKillAndTheCastleClaimed()
+        {
+            var before = FefRealm.Records.Select(r => r.Key).ToList();
+            string held = FefStronghold.Realm;
+            try
+            {
+                m_game.Type("fef realm open " + Built(m_game.Type("fef tavern build inn2")));
+                string tavern = FefRealm.Records.Last().Key;
+                m_game.Type("!wait 3");
+                m_game.Type("!goto innkeeper");
+                m_game.Type("!key E");
+                m_game.Type("!click Quest board");
+                // The board rolls its jobs by the day and the tavern's key: each is made a castle to clear, as the board's own self-test does.
+                foreach (RQuest q in FefRealmPlus.QuestList.Where(q => q.Giver == tavern && q.Status == "open"))
+                {
+                    q.Type = "clear";
+                    q.Target = "castle";
+                    q.Title = "Clear the trouble";
+                    q.Count = 1;
+                }
+                m_game.Type("!click Take the job #1");
+                m_game.Type("!click Go there (free)");
+                m_game.Type("!wait 4");
+                Player me = Start.Host.LocalPlayer;
+                Character foe = Character.GetAllCharacters().Where(c => !c.IsPlayer() && BaseAI.IsEnemy(me, c))
+                    .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position)).First();
+                m_game.Type("!goto " + foe.GetHoverName());
+                Assert.InRange(me.transform.position.y, foe.transform.position.y - 0.5f, foe.transform.position.y + 0.5f);
+                m_game.Type("fef dev cmd cpoke 100000");
+                m_game.Type("!wait 1");
+                Assert.Matches(@"Clear .+ \(1/1\) - done", m_game.Type("fef quest jobs"));
+                Assert.Contains(" is yours.", m_game.Type("fef stronghold claim"));
+            }
+            finally
+            {
+                m_game.Type("!key Escape");
+                if (Menu.IsVisible())
+                {
+                    m_game.Type("!key Escape");
+                }
+                FefRealmPlus.Send("set|" + FefStronghold.Key + "|realm|" + (held == "" ? "0" : held));
+                m_game.Type("fef realm leave");
+                Start.Host.RunFrames(300);
+                foreach (RealmRecord r in FefRealm.Records.Where(r => !before.Contains(r.Key)).ToList())
+                {
+                    FefRealmPlus.QuestList.RemoveAll(q => q.Giver == r.Key);
+                    m_game.Type("fef realm remove " + r.Key);
+                }
+            }
+            Assert.Contains("You are not in a realm.", m_game.Type("fef realm here"));
+        }
+
         /// <summary>Builds a place from a seed and its locks, goes in, runs the check there, then comes back and removes it.</summary>
         private void InPlace(string seedAndLocks, Action<string> check)
         {

@@ -388,7 +388,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         }
     }
 
-    /// <summary>Takes the hit's total damage off the health, then checks for death.</summary>
+    /// <summary>Takes the hit's total damage off the health; the death is the per-frame check's.</summary>
     public virtual void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
         if (hit == null || IsDead() || !IsOwner())
@@ -401,7 +401,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
             m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         }
         SetHealth(GetHealth() - total);
-        CheckDeath();
     }
 
     public void CheckDeath()

@@ -1721,9 +1721,16 @@ public class Player : Humanoid
         return m_teleporting;
     }
 
+    /// <summary>The local player leaves what it carries in its tombstone and respawns 10 s later.</summary>
     public override void OnDeath()
     {
         UnequipDeathDropItems();
+        if (this == m_localPlayer && m_inventory.NrOfItems() > 0)
+        {
+            GameObject grave = Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), GetCenterPoint(), transform.rotation);
+            grave.GetComponent<Container>().GetInventory().MoveInventoryToGrave(m_inventory);
+            grave.GetComponent<TombStone>().Setup(GetPlayerName(), GetPlayerID());
+        }
         base.OnDeath();
         if (m_skills != null)
         {
@@ -1731,6 +1738,10 @@ public class Player : Humanoid
         }
         m_foods.Clear();
         UpdateFood(0f, true);
+        if (this == m_localPlayer)
+        {
+            Game.instance.RequestRespawn(10f, true);
+        }
     }
 
     protected override void RemoveAfterDeath()

@@ -1,5 +1,6 @@
 // Stand-in for the game, written for this plug-in: Game.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -122,15 +123,27 @@ public class Game : MonoBehaviour
         }
     }
 
+    /// <summary>After the delay the local player is saved, taken away and spawned again; after a death at full health.</summary>
     public void RequestRespawn(float delay, bool afterDeath = false)
     {
+        StartCoroutine(Respawn(delay, afterDeath));
+    }
+
+    private IEnumerator Respawn(float delay, bool afterDeath)
+    {
+        yield return new WaitForSeconds(delay);
         Player player = Player.m_localPlayer;
         Vector3 point = m_playerProfile.HaveCustomSpawnPoint() ? m_playerProfile.GetCustomSpawnPoint() : m_playerProfile.GetHomePoint();
         if (player != null && ZNetScene.instance != null)
         {
+            SavePlayerProfile(false);
             ZNetScene.instance.Destroy(player.gameObject);
         }
-        SpawnPlayer(point);
+        player = SpawnPlayer(point);
+        if (afterDeath)
+        {
+            player.SetHealth(player.GetMaxHealth());
+        }
     }
 
     public float GetDifficultyDamageScaleEnemy(Vector3 position)
