@@ -283,7 +283,7 @@ public static class GamePrefabs
 
     /// <summary>"creature monster|animal [boss] [undead] [tame] [saddle:&lt;item&gt;] [&lt;trophy&gt;]": a Humanoid with MonsterAI and its
     /// melee attack item ("&lt;name&gt;_attack", a bite whose reach the AI closes to), or a Character with AnimalAI, with its
-    /// visual and eye, and a CharacterDrop that drops its trophy. A saddle is a hidden seat on its back, with its attach point, that the saddle item puts on.</summary>
+    /// visual and eye, and a CharacterDrop that drops its trophy. A saddle is a hidden seat on its back, with its attach point, that the saddle item puts on; a beast so ridden weighs 50, so blows barely push it.</summary>
     private static void Creature(GameObject go, string[] f, string token, Dictionary<string, GameObject> byName)
     {
         bool monster = f[2] == "monster";
@@ -348,6 +348,7 @@ public static class GamePrefabs
                         seat.m_attachPoint = new GameObject("AttachPoint").transform;
                         seat.m_attachPoint.SetParent(saddle.transform, false);
                         saddle.SetActive(false);
+                        go.GetComponent<Rigidbody>().mass = 50f;
                         go.GetComponent<Tameable>().m_saddle = seat;
                         go.GetComponent<Tameable>().m_saddleItem = Find(byName, f[i].Substring(7))?.GetComponent<ItemDrop>();
                         break;
