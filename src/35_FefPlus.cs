@@ -176,6 +176,7 @@ namespace FairyRace
                 if (domain == "Life" || domain == "Tempest" || domain == "BattleDomain" || domain == "WildDomain")
                     r = FefArmor.ArmorKind.Heavy;
             }
+            if (cls == "Bard" && domain == "Skald") r = Max(r, FefArmor.ArmorKind.Medium); // College of the Skald: medium armour
             // Highland dwarves are raised to at least medium.
             if (race == "HighlandDwarf") r = Max(r, FefArmor.ArmorKind.Medium);
             if (lightFeat) r = Max(r, FefArmor.ArmorKind.Light);

@@ -134,7 +134,7 @@ namespace FairyRace
 
         public static bool ProtectedFromEvil(Player p)
         {
-            return FefSpellData.BuffOn(p, FairyAbility.ProtectionFromEvilAndGood);
+            return FefSpellData.BuffOn(p, FairyAbility.ProtectionFromEvilAndGood) || FefSubclassLadder.PurityOfSpirit(p);
         }
 
         public static bool NearShrine(Player p)

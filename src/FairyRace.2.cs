@@ -143,6 +143,8 @@ namespace FairyRace {
             if (fxE != null && fxE.ShieldActive) { ac += 5; if (why != null) why.Add("Shield spell +5"); }
             if (FefSpellData.ShieldOfFaithOn(p)) { ac += 2; if (why != null) why.Add("Shield of Faith +2"); }
             if (FefSpellData.HasteOn(p))         { ac += 2; if (why != null) why.Add("Haste +2"); }
+            int md = FefSubclassLadder.AcBonus(p);   // Multiattack Defense: +4 for 6 s after a creature hits you
+            if (md > 0) { ac += md; if (why != null) why.Add("Multiattack Defense +" + md); }
 
             int magic = ItemAcBonus(p);
             if (magic != 0) { ac += magic; if (why != null) why.Add("magic items " + FifthEd.Signed(magic)); }

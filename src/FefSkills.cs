@@ -236,7 +236,8 @@ namespace FairyRace
                 || RaceSkills(Race.Get(p)).Contains(s)
                 || (s == Skill.Perception && FeatsExtra.Has(p, FairyFeat.Observant))
                 || FefFeats120.SkilledPicks(p).Contains(s)
-                || KnowledgeExpert(p, s);
+                || KnowledgeExpert(p, s)
+                || FefSubclassLadder.LoreSkills(p).Contains(s) || FefSubclassLadder.KnowledgeOfTheAges(p);
         }
 
         // Expertise doubles the proficiency bonus. A character has a number of
@@ -358,6 +359,7 @@ namespace FairyRace
                 roll = UnityEngine.Random.Range(1, 21); // Lucky: reroll a natural 1
             if (ReliableTalent(p) && Proficient(p, s) && roll < 10) roll = 10; // can't roll below 10
             int total = Bonus(p, s) + guidance + FefSubclassCapstones.CheckBonus(p);
+            if (FefSubclassLadder.KnowledgeOfTheAges(p)) FefSubclassLadder.SpendKnowledge(); // Knowledge of the Ages lasts one check
             // A Barbarian's STR check can't come out below their Strength score.
             int floor = FefClassFeatures20.StrengthCheckFloor(p, AbilityOf(s), roll + total);
             bool ok = floor >= dc;

@@ -462,7 +462,7 @@ namespace FairyRace
         // Protection from Evil and Good: blocks entering attacks from those types.
         public static bool ProtectedFrom(Player p, Character attacker)
         {
-            if (!On(p, FairyAbility.ProtectionFromEvilAndGood) || attacker == null) return false;
+            if (!FefAlignment.ProtectedFromEvil(p) || attacker == null) return false;
             var t = FefCreatures.Of(attacker).Type;
             return t == CreatureType.Aberration || t == CreatureType.Celestial || t == CreatureType.Elemental
                 || t == CreatureType.Fey || t == CreatureType.Fiend || t == CreatureType.Undead;

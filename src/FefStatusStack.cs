@@ -267,8 +267,8 @@ namespace FairyRace
                 else if ((k == Cond.Charmed || k == Cond.Frightened) && FairyCombat.CurrentSpell.HasValue && Subclass.Is(Player.m_localPlayer, "Enchantment"))
                     seconds *= 1.5f;
             }
-            // The local player's own spell protections can keep a condition off.
-            else if (target is Player tp && tp == Player.m_localPlayer && FefSpellHooks.CondImmune(tp, k)) return false;
+            // The local player's own spell protections and subclass immunities can keep a condition off.
+            else if (target is Player tp && tp == Player.m_localPlayer && (FefSpellHooks.CondImmune(tp, k) || FefSubclassLadder.CondImmune(tp, k))) return false;
             var sem = target.GetSEMan();
             if (sem == null) return false;
             // At least 0.1 second, since SetLevel only takes durations above 0.05 as new.

@@ -108,5 +108,79 @@ namespace FairyRace.Tests
                 m_game.Type("race none");
             }
         }
+
+        /// <summary>Subclass rules the ladder holds reach the game: Mindless Rage, a Lore Bard's bonus skills, a Skald's medium armour
+        /// (Heavy Armor Training's prerequisite), Knowledge of the Ages for one check, Multiattack Defense on the sheet's AC, Purity
+        /// of Spirit against an undead's attack.</summary>
+        [Fact]
+        public void SubclassLadderRulesReachTheGame()
+        {
+            Player me = Start.Host.LocalPlayer;
+            var data = me.m_customData;
+            var keep = new Dictionary<string, string>(data);
+            try
+            {
+                m_game.Type("class Barbarian");
+                m_game.Type("fef subclass set me Berserker");
+                m_game.Type("fef level set me 6");
+                m_game.Type("!wait 1");
+                Assert.Contains("Rage!", m_game.Type("!key Z"));
+                Assert.Contains("Player is immune.", m_game.Type("fefcond frightened 5 self"));
+                m_game.Type("!wait 1");
+                m_game.Type("!key Z");
+
+                m_game.Type("class Bard");
+                m_game.Type("fef subclass set me Lore");
+                m_game.Type("fef level set me 3");
+                int history = 10 + FifthEd.Mod(me, Abil.INT) + FifthEd.ProficiencyBonus(me);
+                Assert.Contains("passive History " + history + ".", m_game.Type("fef passive me History"));
+                m_game.Type("fef subclass set me Skald");
+                m_game.Type("fef level set me 4");
+                m_game.Type("!key L");
+                m_game.Type("!click Feats");
+                string heavy = m_game.Type("!click Heavy Armor Training") + m_game.Type("!screen");
+                m_game.Type("!click X");
+                Assert.Contains("Take this feat", heavy);
+                Assert.DoesNotContain("You do not meet the prerequisite.", heavy);
+
+                m_game.Type("class Cleric");
+                m_game.Type("fef subclass set me LoreDomain");
+                m_game.Type("fef level set me 2");
+                string plain = m_game.Type("fef passive me Athletics");
+                m_game.Type("!key LeftShift+G");
+                Assert.Contains("Knowledge of the Ages: proficiency", m_game.Type("!key G"));
+                Assert.NotEqual(plain, m_game.Type("fef passive me Athletics"));
+                m_game.Type("fef check me Athletics 5");
+                Assert.Equal(plain, m_game.Type("fef passive me Athletics"));
+
+                m_game.Type("class Ranger");
+                m_game.Type("fef subclass set me Hunter");
+                m_game.Type("fef level set me 7");
+                FefSubclassLadder.CreatureHitYou(me, null); // what a creature's hit tells the ladder
+                m_game.Type("!key L");
+                Assert.Contains("Multiattack Defense +4", m_game.Type("!screen"));
+                m_game.Type("!click X");
+
+                m_game.Type("class Paladin");
+                m_game.Type("fef subclass set me Devotion");
+                m_game.Type("fef level set me 15");
+                m_game.Type("fef spawn me Skeleton");
+                FefArmor.LastLine = null;
+                for (int i = 0; i < 20 && FefArmor.LastLine == null; i++)
+                {
+                    m_game.Type("!wait 0.5");
+                }
+                Assert.Contains("protection from evil and good", FefArmor.LastLine);
+            }
+            finally
+            {
+                m_game.Type("fef despawn");
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
     }
 }
