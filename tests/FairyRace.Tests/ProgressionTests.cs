@@ -118,6 +118,10 @@ namespace FairyRace.Tests
             Player me = Start.Host.LocalPlayer;
             var data = me.m_customData;
             var keep = new Dictionary<string, string>(data);
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape"); // the pause menu holds the keys back
+            }
             try
             {
                 m_game.Type("class Barbarian");
