@@ -290,6 +290,7 @@ namespace FairyRace {
                 if (FefSubclasses120.NegateHit(p, attacker)) { hit.m_damage.Modify(0f); hit.m_pushForce = 0f; hit.m_staggerMultiplier = 0f; if (DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Immune, p.GetTopPoint(), "Warded!", true); return; }
                 FefArmor.MonsterAttack(p, attacker, hit);
                 FefSpellHooks.AfterMonsterAttack(p, attacker, hit);
+                FefClassExtras.VictimResist(p, hit);
                 FefReactions.OnPlayerHit(p, attacker, hit);
             } catch (Exception e) { Jotunn.Logger.LogWarning("FefPlayerHit: " + e.Message); }
         }

@@ -446,6 +446,7 @@ namespace FairyRace
             if (FefVisuals.HasMark(attacker, "cursed")) hit.m_damage.Modify(0.75f);
             if (FefVisuals.HasMark(attacker, "slowed")) hit.m_damage.Modify(0.8f);
             if (FefVisuals.HasMark(attacker, "disarmed")) hit.m_damage.Modify(0.7f);
+            FefRealmBuffs.OnMonsterAttack(p, attacker, hit);
             if (On(p, FairyAbility.FireShield) && !hit.m_ranged
                 && Vector3.Distance(attacker.transform.position, p.transform.position) < 4f)
             {
