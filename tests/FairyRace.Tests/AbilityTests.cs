@@ -404,5 +404,54 @@ namespace FairyRace.Tests
                 m_game.Type("class none");
             }
         }
+
+        /// <summary>Job 15: a Light cleric's Warding Flare halves a creature's hit, and only one hit a round: the next one lands whole.</summary>
+        [Fact]
+        public void WardingFlareHalvesACreaturesHit()
+        {
+            CloseMenus();
+            ClearCreatures();
+            m_game.Type("class Cleric");
+            m_game.Type("fef level set me 3");
+            m_game.Type("fef subclass set me Light");
+            try
+            {
+                // Max health settles on the game's one-second timer.
+                m_game.Type("!wait 1.2");
+                m_game.Type("fef heal me");
+                m_game.Type("fef dev cmd spawn Greydwarf 1");
+                // Each hit's health loss over the part its attack roll lets through (a glancing miss, a critical hit).
+                float flared = 0f, whole = 0f;
+                for (int i = 0; i < 300 && (flared == 0f || whole == 0f); i++)
+                {
+                    float hp = Me.GetHealth();
+                    string said = m_game.Type("!wait 0.1");
+                    if (Me.GetHealth() >= hp)
+                    {
+                        continue;
+                    }
+                    string roll = FefDiceLog.Lines.Last(l => l.Contains(" attacks: "));
+                    float part = roll.EndsWith("critical hit") ? FefArmor.MonsterCritMultiplier.Value : roll.EndsWith("(glancing)") ? FefArmor.GlancingDamage.Value : 1f;
+                    if (said.Contains("Reaction: Warding Flare! (half damage)"))
+                    {
+                        flared = (hp - Me.GetHealth()) / part;
+                    }
+                    else
+                    {
+                        whole = (hp - Me.GetHealth()) / part;
+                    }
+                    m_game.Type("fef heal me");
+                }
+                Assert.True(whole > 0f);
+                Assert.Equal(whole / 2f, flared, 1);
+            }
+            finally
+            {
+                ClearCreatures();
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+            }
+        }
     }
 }
