@@ -130,7 +130,8 @@ namespace FairyRace
             // added bonuses would bind into the false branch and vanish for the local player.
             return (p == Player.m_localPlayer ? FefTransmuter.SaveBonus(p, a) : 0)
                  + FefClassFeatures20.SaveBonus(p, a)
-                 + FefSubclassLadder.SaveProfBonus(p, a);
+                 + FefSubclassLadder.SaveProfBonus(p, a)
+                 + FefRunesmith.SoulSaveBonus(p);
         }
 
         public static void Commands()

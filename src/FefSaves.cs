@@ -142,11 +142,29 @@ namespace FairyRace
                 if (FefExhaustion.Level(p) >= 3) adv--;
                 bool mad = a == Abil.WIS && FefMadness.WisDisadvantage(p);
                 if (mad) adv--;
+                if (FefSubclassLadder.SaveAdvantage(p)) adv++; // Zealous Presence
+                if ((cond == Cond.Charmed || cond == Cond.Frightened) && FefAuras.CountercharmNear(p)) adv++; // Countercharm
+                if (cond == Cond.Petrified && FefCreatureFoods.PetrifyAdvantage(p)) adv++; // the Cockatrice Pie
                 int bonus = FifthEd.SaveBonus(p, a);
                 int roll = FifthEdCombat.RollD20(System.Math.Sign(adv), out int other);
-                ok = roll + bonus >= dc;
-                line = save + " " + roll + (adv != 0 ? "/" + other : "") + FifthEd.Signed(bonus) + " = " + (roll + bonus) + " vs DC " + dc
+                int total = roll + bonus;
+                ok = total >= dc;
+                line = save + " " + roll + (adv != 0 ? "/" + other : "") + FifthEd.Signed(bonus) + " = " + total + " vs DC " + dc
                     + (mad ? " (madness: disadvantage)" : "");
+                // On a miss: a portent die, Fanatical Focus's reroll, Dark One's Own Luck, Flash of Genius.
+                int portent = ok ? 0 : FefSubclassLadder.UsePortent(p, bonus, dc);
+                if (portent > 0) { ok = true; line += ", Portent " + portent + FifthEd.Signed(bonus) + " = " + (portent + bonus); }
+                if (!ok && FefSubclassLadder.FanaticalFocus(p))
+                {
+                    int again = UnityEngine.Random.Range(1, 21);
+                    total = again + bonus;
+                    ok = total >= dc;
+                    line += ", Fanatical Focus " + again + FifthEd.Signed(bonus) + " = " + total;
+                }
+                int luck = ok ? 0 : FefSubclassLadder.DarkLuck(p, dc - total);
+                if (luck > 0) { total += luck; ok = total >= dc; line += ", Dark One's Own Luck +" + luck + " = " + total; }
+                int flash = ok ? 0 : FefRunesmith.FlashOfGenius(p, dc - total);
+                if (flash > 0) { total += flash; ok = total >= dc; line += ", Flash of Genius +" + flash + " = " + total; }
                 // Inspiration (on a miss): spend it for a fresh d20.
                 if (!ok && normal && FefDm.UseInspiration(p, FifthEd.AbilNames[(int)a] + " save"))
                 {

@@ -950,8 +950,9 @@ namespace FairyRace
         public static bool MartialCondImmune(Player p, Cond k)
         {
             // Charm immunity comes from your own Aura of Devotion (Devotion 7 or more) or, through
-            // FefAuras, from a Devotion aura near you.
-            return k == Cond.Charmed && (DevotionRadius(p) > 0f || FefAuras.DevotionNear(p));
+            // FefAuras, from a Devotion aura near you; fear immunity from an Aura of Courage near you.
+            return (k == Cond.Charmed && (DevotionRadius(p) > 0f || FefAuras.DevotionNear(p)))
+                || (k == Cond.Frightened && FefAuras.CourageNear(p));
         }
 
         public static bool MartialAdvantage(Player p, Character target)

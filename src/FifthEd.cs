@@ -481,7 +481,7 @@ namespace FairyRace
 
         public static int SaveBonus(Player p, Abil a)
         {
-            return Mod(p, a) + (System.Linq.Enumerable.Contains(SaveProficiencies(PlayerClass.Get(p)), a) ? ProficiencyBonus(p) : 0) + FefClassExtras.SaveBonus(p, a);
+            return Mod(p, a) + (System.Linq.Enumerable.Contains(SaveProficiencies(PlayerClass.Get(p)), a) ? ProficiencyBonus(p) : 0) + FefClassExtras.SaveBonus(p, a) + FefAuras.ProtectionBonus(p);
         }
 
         public static Abil CastingAbility(Player p)
