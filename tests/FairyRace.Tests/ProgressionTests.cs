@@ -186,5 +186,150 @@ namespace FairyRace.Tests
                 foreach (var kv in keep) data[kv.Key] = kv.Value;
             }
         }
+
+        /// <summary>Issue 48: the rules a player's saving throw leaves out reach the save as typed: Countercharm,
+        /// Zealous Presence, Fanatical Focus, Dark One's Own Luck, Flash of Genius, Soul of Artifice, Portent, the
+        /// Aura of Protection and the Aura of Courage.</summary>
+        [Fact]
+        public void SaveRulesReachTheGame()
+        {
+            Player me = Start.Host.LocalPlayer;
+            var data = me.m_customData;
+            var keep = new Dictionary<string, string>(data);
+            bool woke = ZoneSystem.instance.GetGlobalKey(FefEpicBosses.Woke);
+            ItemDrop.ItemData sword = null;
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape"); // the pause menu holds the keys back
+            }
+            try
+            {
+                m_game.Type("class Bard");
+                m_game.Type("fef level set me 6");
+                m_game.Type("!wait 3");
+                m_game.Type("fef spawn me Quasit"); // its Frightful Presence asks a WIS save
+                string fear = "";
+                for (int i = 0; i < 10 && !fear.Contains("save (Frightened)"); i++)
+                {
+                    fear += m_game.Type("!wait 1");
+                }
+                m_game.Type("fef despawn");
+                Assert.Matches(@"WIS save \(Frightened\) \d+/\d+", fear);
+
+                m_game.Type("class Barbarian");
+                m_game.Type("fef subclass set me Fervent");
+                m_game.Type("fef level set me 10");
+                m_game.Type("!wait 1");
+                for (int i = 0; i < 10 && !m_game.Type("!key LeftShift+G").Contains("Class feature: Zealous Presence"); i++)
+                {
+                }
+                Assert.Contains("Zealous Presence!", m_game.Type("!key G"));
+                Assert.Matches(@"WIS save \(DM\) \d+/\d+", m_game.Type("fef save me WIS 15"));
+                Assert.Contains("Rage!", m_game.Type("!key Z"));
+                Assert.Contains(", Fanatical Focus ", m_game.Type("fef save me WIS 40"));
+                m_game.Type("!wait 1");
+                m_game.Type("!key Z");
+
+                m_game.Type("class Warlock");
+                m_game.Type("fef subclass set me Fiend");
+                m_game.Type("fef level set me 6");
+                string luck = "";
+                for (int i = 0; i < 30 && !luck.Contains(", Dark One's Own Luck +"); i++)
+                {
+                    luck = m_game.Type("fef save me WIS 15");
+                }
+                Assert.Contains(", Dark One's Own Luck +", luck);
+
+                m_game.Type("class Runesmith");
+                m_game.Type("fef level set me 7");
+                int dc = Mathf.Clamp(10 + FifthEd.SaveBonus(me, Abil.INT), 1, 40);
+                string flash = "";
+                for (int i = 0; i < 60 && !flash.Contains(", Flash of Genius +"); i++)
+                {
+                    flash = m_game.Type("fef save me INT " + dc);
+                }
+                Assert.Contains(", Flash of Genius +", flash);
+
+                m_game.Type("fef level set me 20");
+                m_game.Type("fef give me SwordIron 1");
+                sword = me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "SwordIron");
+                me.EquipItem(sword, false);
+                int plain = SaveBonusIn(m_game.Type("fef save me CHA 40"));
+                m_game.Type("fefitem enchant FlameTongue"); // a magic item worn
+                Assert.Equal(plain + 1, SaveBonusIn(m_game.Type("fef save me CHA 40")));
+
+                m_game.Type("class Wizard");
+                m_game.Type("fef subclass set me Divination");
+                m_game.Type("fef level set me 2");
+                string portent = null;
+                int before = 0, after = 0;
+                for (int day = 0; day < 15 && portent == null; day++)
+                {
+                    m_game.Type("fef time dawn"); // a new day's dice
+                    before = PortentToday();
+                    for (int i = 0; i < 5 && portent == null; i++)
+                    {
+                        string save = m_game.Type("fef save me STR 15");
+                        if (save.Contains(", Portent "))
+                        {
+                            portent = save;
+                        }
+                    }
+                    after = PortentToday();
+                }
+                Assert.Contains("- success", portent);
+                Assert.Equal(before - 1, after);
+
+                m_game.Type("class Paladin");
+                m_game.Type("fef level set me 5");
+                m_game.Type("!wait 3");
+                int five = SaveBonusIn(m_game.Type("fef save me WIS 15"));
+                m_game.Type("fef level set me 6");
+                m_game.Type("!wait 3"); // the aura is published every 2 s
+                Assert.Equal(five + Mathf.Max(1, FifthEd.Mod(me, Abil.CHA)), SaveBonusIn(m_game.Type("fef save me WIS 15")));
+                m_game.Type("fef level set me 10");
+                m_game.Type("!wait 3");
+                Assert.Contains("Player is immune.", m_game.Type("fefcond frightened 5 self"));
+            }
+            finally
+            {
+                if (sword != null)
+                {
+                    me.UnequipItem(sword, false);
+                    me.GetInventory().RemoveItem(sword);
+                }
+                if (!woke && FefEpicBosses.LastTarrasque != null)
+                {
+                    FefEpicBosses.LastTarrasque.GetComponent<ZNetView>().Destroy(); // level 20 woke it
+                }
+                if (!woke)
+                {
+                    ZoneSystem.instance.RemoveGlobalKey(FefEpicBosses.Woke);
+                }
+                m_game.Type("fef despawn");
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+                m_game.Type("!wait 3"); // the auras published again
+            }
+        }
+
+        /// <summary>The bonus in a save line, "WIS save (DM) 12+5 = 17 vs DC 15".</summary>
+        private static int SaveBonusIn(string line)
+        {
+            return int.Parse(System.Text.RegularExpressions.Regex.Match(line, @"\(DM\) \d+(?:/\d+)?([+-]\d+) =").Groups[1].Value);
+        }
+
+        /// <summary>How many portent dice the sheet's Portent row lists for today.</summary>
+        private int PortentToday()
+        {
+            m_game.Type("!key L");
+            string sheet = m_game.Type("!screen");
+            m_game.Type("!click X");
+            var today = System.Text.RegularExpressions.Regex.Match(sheet, @"today: ([\d, ]*)").Groups[1].Value.Trim();
+            return today.Length == 0 ? 0 : today.Split(',').Length;
+        }
     }
 }
