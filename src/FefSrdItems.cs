@@ -224,7 +224,7 @@ namespace FairyRace
                     sh.m_itemType = ItemDrop.ItemData.ItemType.Consumable;
                     sh.m_food = d.Food; sh.m_foodStamina = d.FoodStamina; sh.m_foodEitr = d.FoodEitr;
                     sh.m_foodBurnTime = d.FoodBurn; sh.m_foodRegen = d.FoodRegen;
-                    sh.m_consumeStatusEffect = null; sh.m_maxStackSize = 20; sh.m_weight = 0.5f;
+                    sh.m_consumeStatusEffect = se; sh.m_maxStackSize = 20; sh.m_weight = 0.5f;
                     break;
                 case SrdKind.Worn:
                     sh.m_equipStatusEffect = se; sh.m_maxQuality = 1;

@@ -108,7 +108,7 @@ namespace FairyRace
                 // Only the affected local player rolls. Remote copies just run the timer.
                 if (m_character is Player p && p == Player.m_localPlayer)
                 {
-                    Cond? cond = FefCreatures.TryCond(Label, out var cv) ? (Cond?)cv : null;
+                    Cond? cond = FefCreatures.TryCond(name.Replace("SE_FefMon", ""), out var cv) ? (Cond?)cv : null;
                     bool ok = FefSaves.PlayerSave(p, SaveAbil, _dc, false, Label, out string info, cond);
                     // Pushing m_time past m_ttl ends the effect on this update, so a resisted
                     // effect applies nothing.
