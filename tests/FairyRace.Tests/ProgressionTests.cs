@@ -204,6 +204,19 @@ namespace FairyRace.Tests
             }
             try
             {
+                m_game.Type("fef give me FEF_SRD_CockatricePie 1");
+                me.m_foods.Clear(); // room to eat
+                Assert.True(me.ConsumeItem(me.GetInventory(), me.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "FEF_SRD_CockatricePie"), false));
+                m_game.Type("fef spawn me Cockatrice"); // its bite asks a CON save against petrification
+                string stone = "";
+                for (int i = 0; i < 30 && !stone.Contains("save (Petrifying)"); i++)
+                {
+                    stone += m_game.Type("!wait 1");
+                }
+                m_game.Type("fef despawn");
+                me.GetSEMan().RemoveStatusEffect(FefMonsterSE.Hash(FefMonsterSE.Petrified), true);
+                Assert.Matches(@"CON save \(Petrifying\) \d+/\d+", stone);
+
                 m_game.Type("class Bard");
                 m_game.Type("fef level set me 6");
                 m_game.Type("!wait 3");
