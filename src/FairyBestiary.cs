@@ -211,6 +211,7 @@ namespace FairyRace {
                     z.Set(PowerKey, power * 1.2f);
                     FefSummonUpkeep.SetHealthMult(c, 1.3f);
                 }
+                if (kind == KindConjured) FefFeedback2.ApplyToConjured(c, p, z);
                 MakeFriendly(c, p);
                 FairySpellFx.Flash(c.GetCenterPoint(), SummonColor(kind), 4f, 0.8f);
                 list.Add(c);

@@ -395,6 +395,21 @@ namespace FairyRace
         }
     }
 
+    // A swim-speed race (and Deft Explorer's Roving) swims faster: the swim speed is raised
+    // while the game reads it, then put back.
+    [HarmonyPatch(typeof(Character), "UpdateSwimming")]
+    public static class Character_UpdateSwimming_FefRaceBody_Patch
+    {
+        static void Prefix(Character __instance, out float __state)
+        {
+            __state = __instance.m_swimSpeed;
+            if (__instance is Player p)
+                __instance.m_swimSpeed *= 1f + FefRaceBody.SwimSpeedBonus(Race.Get(p)) + FefOptionalFeatures.RovingSwim(p);
+        }
+
+        static void Postfix(Character __instance, float __state) => __instance.m_swimSpeed = __state;
+    }
+
     // Damage modifiers: natural-weapon races' unarmed strikes gain their extra die;
     // sunlight-sensitive attackers deal 70% damage when the attack rolls are off.
     [HarmonyPatch(typeof(Character), nameof(Character.Damage), new Type[] { typeof(HitData) })]

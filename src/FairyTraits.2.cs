@@ -573,7 +573,7 @@ namespace FairyRace
         {
             // Mass heals check first that someone in range is hurt, so casting never costs
             // anything when everyone is at full health.
-            if (!AnyoneHurt(20f)) { Say("Everyone nearby is already at full health."); return; }
+            if (!AnyoneHurt(20f) && !FefFeedback2.AnyMinionHurt(_player, 20f)) { Say("Everyone nearby is already at full health."); return; }
             if (!Spend(FairyAbility.MassHealingWord)) return;
             // Every player within range is healed, full health or not, including the caster.
             foreach (var p in Player.GetAllPlayers())
@@ -584,6 +584,7 @@ namespace FairyRace
                     FairySpellFx.Flash(p.GetCenterPoint(), new Color(0.5f, 1f, 0.6f), 2.5f, 0.6f);
                 }
             }
+            FefFeedback2.HealMinions(_player, 20f, 25f * LevelScale(), new Color(0.5f, 1f, 0.6f), 2.5f, 0.6f);
             Say("Words of restoration ring out!");
         }
 
@@ -640,7 +641,7 @@ namespace FairyRace
 
         void CastMassCureWounds()
         {
-            if (!AnyoneHurt(15f)) { Say("Everyone nearby is already at full health."); return; }
+            if (!AnyoneHurt(15f) && !FefFeedback2.AnyMinionHurt(_player, 15f)) { Say("Everyone nearby is already at full health."); return; }
             if (!Spend(FairyAbility.MassCureWounds)) return;
             foreach (var p in Player.GetAllPlayers())
             {
@@ -650,6 +651,7 @@ namespace FairyRace
                     FairySpellFx.Flash(p.GetCenterPoint(), new Color(0.5f, 1f, 0.6f), 3f, 0.8f);
                 }
             }
+            FefFeedback2.HealMinions(_player, 15f, 45f * LevelScale(), new Color(0.5f, 1f, 0.6f), 3f, 0.8f);
             Say("A wave of healing energy washes out!");
         }
     }

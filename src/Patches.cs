@@ -155,7 +155,7 @@ namespace FairyRace
 
     /// <summary>
     /// Racial stamina perks: Harefolk use 20% less stamina, Tidekin use
-    /// none while swimming.
+    /// none while swimming, other swim-speed races half.
     /// </summary>
     [HarmonyPatch(typeof(Player), "UseStamina")]
     public static class Player_UseStamina_RacesExtra_Patch
@@ -182,6 +182,12 @@ namespace FairyRace
                 // The cost is zeroed rather than the call skipped, so vanilla UseStamina still
                 // runs, with 0.
                 v = 0f;
+            }
+
+            if (__instance.IsSwimming())
+            {
+                // A swim-speed race pays half of a swimming cost of 10: 5.
+                v *= 1f - FefRaceBody.SwimStaminaSaving(race);
             }
         }
     }
