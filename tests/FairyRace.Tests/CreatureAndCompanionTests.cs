@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -300,6 +301,116 @@ namespace FairyRace.Tests
             {
                 FefHirelingWindow.Close();
                 Dismiss(name);
+            }
+        }
+
+        /// <summary>Issue 49: a swim-speed race and a roving ranger swim faster (the race for less stamina), a conjured
+        /// summon's health follows Spellcasting, and mass heals reach a hurt summon.</summary>
+        [Fact]
+        public void SummonAndSwimRulesReachTheGame()
+        {
+            var data = Me.m_customData;
+            var keep = new Dictionary<string, string>(data);
+            Vector3 at = Me.transform.position;
+            Skills.Skill casting = Me.GetSkills().GetSkill(FefSpellcastingSkill.Type);
+            float skill = casting.m_level;
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape"); // the pause menu holds the keys back
+            }
+            void Later()
+            {
+                m_game.Type("!wait 2.5"); // Session Zero opens on its own once a class is picked
+                if (FefSessionZero.IsOpen) m_game.Type("!click Later");
+            }
+            float[] Swim() // metres and stamina of 5 s swimming forward
+            {
+                m_game.Type("!goto 0 5200");
+                m_game.Type("!wait 1");
+                m_game.Type("fef heal me");
+                float z = Me.transform.position.z, stamina = Me.GetStamina();
+                m_game.Type("!key W 5");
+                return new[] { Me.transform.position.z - z, stamina - Me.GetStamina() };
+            }
+            int Hp() => int.Parse(Regex.Match(m_game.Type("fef summons list"), @"(\d+)/\d+ hp").Groups[1].Value);
+            try
+            {
+                m_game.Type("race Human");
+                float[] human = Swim();
+                m_game.Type("race Triton");
+                float[] triton = Swim();
+                Assert.True(triton[0] > human[0] + 2f, "Triton " + triton[0] + " m, Human " + human[0] + " m");
+                Assert.True(triton[1] < human[1] - 5f, "Triton " + triton[1] + " stamina, Human " + human[1]);
+
+                m_game.Type("race Human");
+                m_game.Type("fef config set OptionalClassFeatures true");
+                m_game.Type("class Ranger");
+                m_game.Type("fef level set me 6");
+                Later();
+                Assert.True(Swim()[0] > human[0] + 2f, "Roving does not swim faster");
+
+                GoBack(new Vector3(300f, 0f, 0f));
+                m_game.Type("class Druid");
+                m_game.Type("fef level set me 5");
+                m_game.Type("fef config set SpellSystem Eitr");
+                Later();
+                m_game.Type("!look 0 -30");
+                var hp = new List<int>();
+                foreach (float level in new[] { 0f, 50f })
+                {
+                    casting.m_level = level;
+                    FefEitrCasting.Fill(Me);
+                    m_game.Type("!key LeftControl+O");
+                    m_game.Type("!key 3");
+                    m_game.Type("!key LeftControl+O");
+                    m_game.Type("!key O");
+                    m_game.Type("!key P");
+                    m_game.Type("!click 2 x CR 1");
+                    m_game.Type("!wait 5");
+                    hp.Add(Hp());
+                    m_game.Type("fef summons dismiss");
+                }
+                Assert.True(hp[1] > hp[0], "summon health " + hp[0] + " at skill 0, " + hp[1] + " at 50");
+
+                m_game.Type("class Cleric");
+                m_game.Type("fef level set me 9");
+                FefEitrCasting.Fill(Me);
+                m_game.Type("!key LeftControl+O");
+                m_game.Type("!key 3");
+                m_game.Type("!key LeftControl+O");
+                Assert.Contains("A skeleton claws its way up", m_game.Type("!key P"));
+                m_game.Type("!wait 1");
+                int full = Hp();
+                foreach (string[] spell in new[] { new[] { "3", "6", "Words of restoration ring out!" }, new[] { "5", "3", "A wave of healing energy washes out!" } })
+                {
+                    m_game.Type("fef dev cmd cpoke 20");
+                    m_game.Type("fef heal me");
+                    Assert.True(Hp() < full);
+                    FefEitrCasting.Fill(Me);
+                    m_game.Type("!key LeftControl+O");
+                    m_game.Type("!key " + spell[0]);
+                    m_game.Type("!key LeftControl+O");
+                    for (int i = 0; i < int.Parse(spell[1]); i++)
+                    {
+                        m_game.Type("!key O");
+                    }
+                    Assert.Contains(spell[2], m_game.Type("!key P"));
+                    Assert.Equal(full, Hp());
+                }
+            }
+            finally
+            {
+                casting.m_level = skill;
+                m_game.Type("fef summons dismiss");
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("fef config set OptionalClassFeatures false");
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                m_game.Type("race Human");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+                GoBack(at);
             }
         }
     }
