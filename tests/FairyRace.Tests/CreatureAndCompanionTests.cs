@@ -366,7 +366,7 @@ namespace FairyRace.Tests
                     m_game.Type("!key O");
                     m_game.Type("!key P");
                     m_game.Type("!click 2 x CR 1");
-                    m_game.Type("!wait 5");
+                    m_game.Type("!wait 7.5"); // the 4 s call, then a round of the pets' level scaling (2 s)
                     hp.Add(Hp());
                     m_game.Type("fef summons dismiss");
                 }
