@@ -379,7 +379,7 @@ namespace FairyRace.Tests
                 m_game.Type("!key 3");
                 m_game.Type("!key LeftControl+O");
                 Assert.Contains("A skeleton claws its way up", m_game.Type("!key P"));
-                m_game.Type("!wait 1");
+                m_game.Type("!wait 2.5"); // the pets' level scaling
                 int full = Hp();
                 foreach (string[] spell in new[] { new[] { "3", "6", "Words of restoration ring out!" }, new[] { "5", "3", "A wave of healing energy washes out!" } })
                 {
