@@ -358,10 +358,11 @@ namespace FairyRace
             bool stopped = true;
             int need = 10 + cr;
             // A slot at or above the spell's level stops it outright; a lower slot needs a
-            // casting-ability check against 10 + spell level, with half proficiency added.
+            // casting-ability check against 10 + spell level, with half proficiency added (and
+            // Improved Abjuration's proficiency).
             if (cr > slot)
             {
-                stopped = FefSkills.AbilityCheck(p, FifthEd.CastingAbility(p), FifthEd.ProficiencyBonus(p) / 2, need, "Counterspell", out _);
+                stopped = FefSkills.AbilityCheck(p, FifthEd.CastingAbility(p), FifthEd.ProficiencyBonus(p) / 2 + FefSubclassLadder.AbjurationCheckBonus(p), need, "Counterspell", out _);
             }
             if (stopped)
             {

@@ -101,10 +101,18 @@ namespace FairyRace
                 int adv = 0;
                 if (magic && p != null && p.MagicResistance) adv++;
                 if (a == Abil.DEX && FefCond.Has(c, Cond.Restrained)) adv--;
-                int bonus = p != null ? p.SaveBonus(a) : 0;
+                if (FefSubclassLadder.CoronaDisadvantage(c)) adv--;
+                if (FefSubclassLadder.EldritchStruck(c, magic)) adv--;
+                if (FefSubclassLadder.MagicalAmbush(magic)) adv--;
+                int bonus = (p != null ? p.SaveBonus(a) : 0) - FefSubclassLadder.BendPenalty(c);
                 int roll = FifthEdCombat.RollD20(System.Math.Sign(adv), out int other);
                 ok = roll + bonus >= dc;
                 line = save + " " + roll + (adv != 0 ? "/" + other : "") + FifthEd.Signed(bonus) + " = " + (roll + bonus) + " vs DC " + dc;
+            }
+            if (c != null && !ok && !TestFailAll && FefLegendary.TryUseResistance(c))
+            {
+                line += ", Legendary Resistance: succeeds instead";
+                ok = true;
             }
             Record(c, ok, line);
             return ok;

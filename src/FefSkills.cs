@@ -339,6 +339,7 @@ namespace FairyRace
             if (FefSpellData.BuffOn(p, FairyAbility.EnhanceAbility)) advantage += 1;
             if ((s == Skill.Deception || s == Skill.Performance) && FeatsExtra.Has(p, FairyFeat.SilverTongue)) advantage += 1;
             if ((s == Skill.History || s == Skill.Arcana) && FeatsExtra.Has(p, FairyFeat.Polyglot)) advantage += 1;
+            advantage += FefSubclassLadder.CheckAdvantage(p, s);
             // Guidance (cantrip): +1d4 once, added to the check before it is rolled.
             int guidance = 0;
             if (FefSpellData.BuffOn(p, FairyAbility.Guidance))
@@ -366,6 +367,15 @@ namespace FairyRace
             // The second d20 is shown only when a roll had advantage or disadvantage. On a
             // straight roll, "other" is not printed.
             line = $"{Name(s)} {roll}{(advantage != 0 ? "/" + other : "")}{FifthEd.Signed(total)} = {floor} vs DC {dc}";
+            // Flash of Genius (INT), else Dark One's Own Luck (a d10), on a check that falls short.
+            int flash = ok ? 0 : FefRunesmith.FlashOfGenius(p, dc - floor);
+            int luck = ok || flash > 0 ? 0 : FefSubclassLadder.DarkLuck(p, dc - floor);
+            if (flash + luck > 0)
+            {
+                floor += flash + luck;
+                ok = floor >= dc;
+                line += flash > 0 ? $", Flash of Genius +{flash} = {floor}" : $", Dark One's Own Luck +{luck} = {floor}";
+            }
             // Inspiration (on a miss): spend it to take a fresh d20.
             if (!ok && FefDm.UseInspiration(p, Name(s) + " check"))
             {

@@ -285,8 +285,8 @@ namespace FairyRace
             {
                 bool tools=FefSkills.ThievesToolsProficient(p);
                 // Proficiency bonus applies only with thieves' tools and is doubled with Sleight
-                // of Hand expertise.
-                int tb=tools ? FifthEd.ProficiencyBonus(p)*(FefSkills.Expertise(p).Contains(Skill.SleightOfHand)?2:1) : 0;
+                // of Hand expertise or a Runesmith's Tool Expertise.
+                int tb=tools ? FifthEd.ProficiencyBonus(p)*(FefSkills.Expertise(p).Contains(Skill.SleightOfHand)?2:FefRunesmith.ToolMultiplier(p)) : 0;
                 ok=FefSkills.AbilityCheck(p,Abil.DEX,tb,dc,"Picking the lock"+(tools?" (thieves' tools)":" (no thieves' tools proficiency)"),out _,tools?0:-1);
             }
             // s_nextTry is static, so the wait applies to every chest, not just this one: 6 s
