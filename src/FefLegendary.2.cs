@@ -210,9 +210,11 @@ namespace FairyRace
                 h.m_attacker = bossId;
                 h.m_staggerMultiplier = 1.5f;
                 // The boss already paid this check - don't let the player's
-                // autoroller reroll it.
+                // autoroller reroll it. Lowered after this one Damage call, which never reaches the
+                // roll that lowers it, so the player's next spell or swing still rolls.
                 FefSkipRoll.Next = true;
                 me.Damage(h);
+                FefSkipRoll.Next = false;
             }
             // The condition is applied even when damage is 0, so pure-status actions work through
             // the same path.

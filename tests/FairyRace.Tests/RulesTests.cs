@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -436,6 +437,125 @@ namespace FairyRace.Tests
                 m_game.Type("fef quest remove " + id);
             }
             Assert.DoesNotContain("Find the silver ring", m_game.Type("fef quest list"));
+        }
+
+        /// <summary>Issue 48: the creature saves' subclass rules, Legendary Resistance, and the check rules
+        /// (Eagle's advantage, Flash of Genius, Dark One's Own Luck, Tool Expertise, Improved Abjuration) reach the rolls.</summary>
+        [Fact]
+        public void CreatureSaveAndCheckRulesReachTheGame()
+        {
+            Player me = Start.Host.LocalPlayer;
+            var data = me.m_customData;
+            var keep = new Dictionary<string, string>(data);
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape"); // the pause menu holds the keys back
+            }
+            Character Spawned(string name) => Character.GetAllCharacters().Find(c => !c.IsPlayer() && c.name.StartsWith(name));
+            string Save(Character c) // a magic DEX save, as a spell asks it
+            {
+                FefSaves.Creature(c, Abil.DEX, 10, true, "test", out string line);
+                return line;
+            }
+            try
+            {
+                m_game.Type("class Barbarian");
+                m_game.Type("fef subclass set me EagleSpirit");
+                m_game.Type("fef level set me 6");
+                Assert.Matches(@"Perception \d+/\d+", m_game.Type("fef check me Perception 15"));
+
+                m_game.Type("class Warlock");
+                m_game.Type("fef subclass set me Fiend");
+                m_game.Type("fef level set me 6");
+                string luck = "";
+                for (int i = 0; i < 40 && !luck.Contains("Dark One's Own Luck +"); i++)
+                {
+                    luck = m_game.Type("fef check me Athletics 20");
+                }
+                Assert.Contains("Dark One's Own Luck +", luck);
+
+                m_game.Type("class Runesmith");
+                m_game.Type("fef level set me 7");
+                m_game.Type("fef abilities set me int 20");
+                string flash = "";
+                for (int i = 0; i < 80 && !flash.Contains("Flash of Genius +"); i++)
+                {
+                    flash = m_game.Type("fef check me History 20");
+                }
+                Assert.Contains("Flash of Genius +", flash);
+                m_game.Type("fef config set LockedChestChance 100");
+                m_game.Type("fef dev cmd spawn TreasureChest_meadows 2");
+                int tools = FifthEd.Mod(me, Abil.DEX) + 2 * FifthEd.ProficiencyBonus(me);
+                Assert.Matches(@"DEX check \d+\+" + tools + " ", m_game.Type("!key E"));
+                m_game.Type("fef dev cmd kill");
+
+                m_game.Type("class Wizard");
+                m_game.Type("fef subclass set me Abjuration");
+                m_game.Type("fef level set me 10");
+                m_game.Type("fef dev cmd spawn GoblinKing 6");
+                int abjure = FifthEd.Mod(me, FifthEd.CastingAbility(me)) + FifthEd.ProficiencyBonus(me) / 2 + FifthEd.ProficiencyBonus(me);
+                FefReactions.TryCounterspell(Spawned("GoblinKing")); // what the king's cast asks
+                Assert.Matches(@"check \d+\+" + abjure + " = .* - Counterspell", FefDiceLog.Lines.Last());
+
+                m_game.Type("fef dev cmd spawn Greydwarf 3");
+                Character grey = Spawned("Greydwarf");
+                m_game.Type("class Cleric");
+                m_game.Type("fef subclass set me Light");
+                m_game.Type("fef level set me 17");
+                FairyCombat.CurrentSpell = FairyAbility.SacredFlame;
+                try
+                {
+                    Assert.Matches(@"test\) \d+/\d+", Save(grey));
+                }
+                finally
+                {
+                    FairyCombat.CurrentSpell = null;
+                }
+
+                m_game.Type("class Fighter");
+                m_game.Type("fef subclass set me Spellblade");
+                m_game.Type("fef level set me 10");
+                var sword = new HitData { m_skill = Skills.SkillType.Swords };
+                sword.m_damage.m_slash = 1f;
+                FefSubclassLadder.Attacker(me, grey, sword); // what a sword hit tells the ladder
+                Assert.Matches(@"test\) \d+/\d+", Save(grey));
+
+                m_game.Type("class Rogue");
+                m_game.Type("fef subclass set me Spellthief");
+                m_game.Type("fef level set me 9");
+                m_game.Type("fefcond invisible 30 self");
+                Assert.Matches(@"test\) \d+/\d+", Save(grey));
+                FefCond.Remove(me, Cond.Invisible);
+
+                m_game.Type("class Sorcerer");
+                m_game.Type("fef subclass set me ChaosSorcery");
+                m_game.Type("fef level set me 6");
+                m_game.Type("fef dev cmd spawn Greydwarf 2");
+                for (int i = 0; i < 10 && !m_game.Type("!key LeftShift+G").Contains("Bend Luck"); i++) { }
+                Assert.Contains("Bend Luck: ", m_game.Type("!key G"));
+                Assert.Matches(@"STR save \(Shove .*\) \d+-[1-4] = ", m_game.Type("fef turn shove"));
+
+                m_game.Type("fef dev cmd spawn Eikthyr 3");
+                Character eikthyr = Spawned("Eikthyr");
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.True(FefSaves.Creature(eikthyr, Abil.DEX, 99, true, "Sacred Flame", out string line));
+                    Assert.EndsWith("vs DC 99, Legendary Resistance: succeeds instead", line);
+                }
+                Assert.False(FefSaves.Creature(eikthyr, Abil.DEX, 99, true, "Sacred Flame", out string fourth));
+                Assert.EndsWith("vs DC 99", fourth);
+            }
+            finally
+            {
+                FefCond.Remove(me, Cond.Invisible);
+                m_game.Type("fef config set LockedChestChance 40");
+                m_game.Type("fef despawn");
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
         }
     }
 }
