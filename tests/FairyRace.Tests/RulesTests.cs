@@ -487,15 +487,30 @@ namespace FairyRace.Tests
                 m_game.Type("fef dev cmd spawn TreasureChest_meadows 2");
                 int tools = FifthEd.Mod(me, Abil.DEX) + 2 * FifthEd.ProficiencyBonus(me);
                 Assert.Matches(@"DEX check \d+\+" + tools + " ", m_game.Type("!key E"));
+                if (InventoryGui.IsVisible())
+                {
+                    m_game.Type("!key Tab"); // a picked lock opens the chest
+                }
                 m_game.Type("fef dev cmd kill");
+
+                m_game.Type("class Sorcerer");
+                m_game.Type("fef subclass set me ChaosSorcery");
+                m_game.Type("fef level set me 6");
+                m_game.Type("fef dev cmd spawn Greydwarf 2");
+                for (int i = 0; i < 10 && !m_game.Type("!key LeftShift+G").Contains("Bend Luck"); i++) { }
+                Assert.Contains("Bend Luck: ", m_game.Type("!key G"));
+                Assert.Matches(@"STR save \(Shove .*\) \d+-[1-4] = ", m_game.Type("fef turn shove"));
 
                 m_game.Type("class Wizard");
                 m_game.Type("fef subclass set me Abjuration");
+                m_game.Type("fef config set SpellSystem Eitr");
                 m_game.Type("fef level set me 10");
-                m_game.Type("fef dev cmd spawn GoblinKing 6");
+                m_game.Type("fef dev cmd spawn Charred_Mage 6");
+                m_game.Type("!wait 1.2");
+                FefEitrCasting.Fill(me);
                 int abjure = FifthEd.Mod(me, FifthEd.CastingAbility(me)) + FifthEd.ProficiencyBonus(me) / 2 + FifthEd.ProficiencyBonus(me);
-                FefReactions.TryCounterspell(Spawned("GoblinKing")); // what the king's cast asks
-                Assert.Matches(@"check \d+\+" + abjure + " = .* - Counterspell", FefDiceLog.Lines.Last());
+                FefReactions.TryCounterspell(Spawned("Charred_Mage")); // what the mage's cast asks
+                Assert.Matches(@"check \d+\+" + abjure + " = .* - Counterspell", FefDiceLog.Lines.Last(l => l.EndsWith("- Counterspell")));
 
                 m_game.Type("fef dev cmd spawn Greydwarf 3");
                 Character grey = Spawned("Greydwarf");
@@ -527,14 +542,6 @@ namespace FairyRace.Tests
                 Assert.Matches(@"test\) \d+/\d+", Save(grey));
                 FefCond.Remove(me, Cond.Invisible);
 
-                m_game.Type("class Sorcerer");
-                m_game.Type("fef subclass set me ChaosSorcery");
-                m_game.Type("fef level set me 6");
-                m_game.Type("fef dev cmd spawn Greydwarf 2");
-                for (int i = 0; i < 10 && !m_game.Type("!key LeftShift+G").Contains("Bend Luck"); i++) { }
-                Assert.Contains("Bend Luck: ", m_game.Type("!key G"));
-                Assert.Matches(@"STR save \(Shove .*\) \d+-[1-4] = ", m_game.Type("fef turn shove"));
-
                 m_game.Type("fef dev cmd spawn Eikthyr 3");
                 Character eikthyr = Spawned("Eikthyr");
                 for (int i = 0; i < 3; i++)
@@ -549,6 +556,7 @@ namespace FairyRace.Tests
             {
                 FefCond.Remove(me, Cond.Invisible);
                 m_game.Type("fef config set LockedChestChance 40");
+                m_game.Type("fef config set SpellSystem PlayerChoice");
                 m_game.Type("fef despawn");
                 m_game.Type("fef heal me");
                 m_game.Type("fef level reset me");
