@@ -557,7 +557,7 @@ namespace FairyRace.Tests
                 FefCond.Remove(me, Cond.Invisible);
                 m_game.Type("fef config set LockedChestChance 40");
                 m_game.Type("fef config set SpellSystem PlayerChoice");
-                m_game.Type("fef despawn");
+                m_game.Type("fef dev cmd kill"); // the last spawned creature; each spawn removed the one before
                 m_game.Type("fef heal me");
                 m_game.Type("fef level reset me");
                 m_game.Type("class none");
