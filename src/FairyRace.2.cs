@@ -145,6 +145,8 @@ namespace FairyRace {
             if (FefSpellData.HasteOn(p))         { ac += 2; if (why != null) why.Add("Haste +2"); }
             int md = FefSubclassLadder.AcBonus(p);   // Multiattack Defense: +4 for 6 s after a creature hits you
             if (md > 0) { ac += md; if (why != null) why.Add("Multiattack Defense +" + md); }
+            int arc = FefSubclassLadder.ArcaneAc(p);   // Fortified Position +2, Elixir of Resilience +1
+            if (arc > 0) { ac += arc; if (why != null) why.Add("Fortified Position / Elixir of Resilience +" + arc); }
 
             int magic = ItemAcBonus(p);
             if (magic != 0) { ac += magic; if (why != null) why.Add("magic items " + FifthEd.Signed(magic)); }

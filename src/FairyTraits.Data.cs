@@ -71,13 +71,16 @@ namespace FairyRace
             FefVisuals.CastPose(_player, a);
             if (sd.Concentration)
                 StartDataConcentration(a, sd.Duration * (FefClassFeatures.ArmedMeta == "Extended" ? 2f : 1f));
+            // Split Enchantment: a single-target enchantment also takes the nearest second creature.
+            Character second = sd.Shape == TargetShape.Single ? FefSubclassLadder.SplitTarget(_player, a, target) : null;
+            foreach (Character t in second != null ? new[] { target, second } : new[] { target })
             try
             {
                 // ApiCast wins over Custom, and Custom over the generic shell; exactly one of the
                 // three runs.
-                if (sd.ApiCast != null) sd.ApiCast(_player, sd, target, point);
-                else if (sd.Custom) DataCustom(sd, target, point);
-                else DataDefault(sd, target, point);
+                if (sd.ApiCast != null) sd.ApiCast(_player, sd, t, point);
+                else if (sd.Custom) DataCustom(sd, t, point);
+                else DataDefault(sd, t, point);
             }
             catch (Exception e) { Jotunn.Logger.LogWarning("Spell " + sd.Key + ": " + e); }
             return true;
@@ -132,8 +135,8 @@ namespace FairyRace
             if (dmg > 0 && sd.Damage != Dmg5.None)
             {
                 // On a save: half damage if HalfOnSave, otherwise a cantrip takes the
-                // CantripSaveDamage share and a leveled spell takes nothing.
-                float d = saved ? (sd.HalfOnSave ? dmg * 0.5f : sd.Level == 0 ? dmg * FefSaves.CantripSaveDamage.Value : 0f) : dmg;
+                // CantripSaveDamage share (at least half with Potent Cantrip) and a leveled spell takes nothing.
+                float d = saved ? (sd.HalfOnSave ? dmg * 0.5f : sd.Level == 0 ? dmg * FefSubclassLadder.CantripSaveShare(_player, FefSaves.CantripSaveDamage.Value) : 0f) : dmg;
                 // Non-attack spells set FefSkipRoll.Next so the hit skips its attack roll; the
                 // flag is cleared right after so later hits roll normally.
                 if (d > 0) { if (!sd.SpellAttack) FefSkipRoll.Next = true; Hit(c, FefDamage.Make(sd.Damage, d)); FefSkipRoll.Next = false; }

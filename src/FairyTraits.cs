@@ -412,9 +412,10 @@ public partial class FairyTraits : MonoBehaviour
 
     internal void ConcentrationCheck(float damage)
     {
-        // Hits under 8 damage never force a save. The DC comes from the house rules and a failed
-        // CON save ends concentration with a message.
-        if (!Concentrating.HasValue || damage < 8f)
+        // Hits under 8 damage never force a save, nor does a conjuration held with Focused
+        // Conjuration. The DC comes from the house rules and a failed CON save ends concentration
+        // with a message.
+        if (!Concentrating.HasValue || damage < 8f || FefSubclassLadder.FocusedConjuration(_player, Concentrating.Value))
             return;
 
         int dc = FefHouseRules.ConcentrationDc(damage);

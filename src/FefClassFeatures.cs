@@ -785,6 +785,7 @@ public static class FefClassFeatures
         if (FefVisuals.HasMark(target, "distracted")) { adv = true; why?.Add("distracted"); }
         if (Hiding(p)) { adv = true; why?.Add("hidden"); }
         if (FefSubclassLadder.MartialAdvantage(p, target)) { adv = true; why?.Add("vow of enmity"); }
+        if (FefSubclassLadder.AttackAdvantage(p, out string blessed)) { adv = true; why?.Add(blessed); }
         // This line runs on every roll, so a stored Tides of Chaos is used up even when a line
         // above already gave advantage.
         if (FefBuffs.Consume(p, "TidesOfChaos")) { adv = true; why?.Add("tides of chaos"); }

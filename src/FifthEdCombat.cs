@@ -192,8 +192,9 @@ namespace FairyRace
                     if (FefSaves.SpellSave(target, save.Value))
                     {
                         bool cantrip = SpellAccess.SpellLevel(casting.Value) == 0;
-                        // A successful save: cantrips take the configured share, leveled spells half.
-                        hit.m_damage.Modify(cantrip ? FefSaves.CantripSaveDamage.Value : 0.5f);
+                        // A successful save: cantrips take the configured share (at least half with
+                        // Potent Cantrip), leveled spells half.
+                        hit.m_damage.Modify(cantrip ? FefSubclassLadder.CantripSaveShare(p, FefSaves.CantripSaveDamage.Value) : 0.5f);
                         FefDamage.MarkSaved(hit);
                     }
                     LastRollText = FefSaves.LastLine;
@@ -245,6 +246,7 @@ namespace FairyRace
                 if (!casting.HasValue && FefClassFeatures.TryPrecision(p, total, ac, out int pBoost)) { hitOk = true; extra = "precision +" + pBoost; }
                 else if (FefSubclasses120.TryGuidedStrike(p, total, ac)) { hitOk = true; extra = "guided strike"; }
             }
+            if (!hitOk && FefSubclassLadder.StalkersFlurry(p, bonus, ac, out int again)) { hitOk = true; extra = "stalker's flurry " + again; }
             string weaponNote = null;
             if (!casting.HasValue)
             {

@@ -402,5 +402,204 @@ namespace FairyRace.Tests
                 m_game.Type("!goto 0 0");
             }
         }
+
+        /// <summary>
+        /// Job 15: Empowered armed on the Features tab is paid for by the next cast (one sorcery point) and used up
+        /// by it; armed with no points left it doesn't apply.
+        /// </summary>
+        [Fact]
+        public void MetamagicIsSpentOnceAndCleared()
+        {
+            var data = Me.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape");
+            }
+            try
+            {
+                m_game.Type("class Sorcerer");
+                m_game.Type("fef level set me 3");
+                m_game.Type("fef config set SpellSystem Eitr");
+                m_game.Type("!wait 1.2");
+                m_game.Type("!key L");
+                m_game.Type("!click Features");
+                m_game.Type("!click Metamagic: Empowered");
+                m_game.Type("!click Select feature");
+                m_game.Type("!click X");
+                int left = FifthEd.ResourceLeft(Me, "SorceryPoints");
+                Assert.True(left >= 2, "sorcery points " + left);
+                Assert.Contains("Metamagic: Empowered on your next spell.", m_game.Type("!key G"));
+                Assert.Contains("A mote of fire streaks out!", m_game.Type("!key Z"));
+                Assert.Equal(left - 1, FifthEd.ResourceLeft(Me, "SorceryPoints"));
+                m_game.Type("!wait 5");
+                Assert.Contains("A mote of fire streaks out!", m_game.Type("!key Z"));
+                Assert.Equal(left - 1, FifthEd.ResourceLeft(Me, "SorceryPoints"));
+                for (int i = 0; i < 6 && FifthEd.ResourceLeft(Me, "SorceryPoints") > 0; i++)
+                {
+                    Assert.Contains("Metamagic: Empowered on your next spell.", m_game.Type("!key G")); // not "cleared": the cast used it up
+                    m_game.Type("!wait 5");
+                    m_game.Type("!key Z");
+                }
+                Assert.Equal(0, FifthEd.ResourceLeft(Me, "SorceryPoints"));
+                Assert.Contains("Metamagic: Empowered on your next spell.", m_game.Type("!key G"));
+                m_game.Type("!wait 5");
+                Assert.Contains("Not enough sorcery points.", m_game.Type("!key Z"));
+                Assert.Null(FefClassFeatures.ArmedMeta);
+            }
+            finally
+            {
+                FefClassFeatures.ClearMeta();
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>Presses O until the spellbook's pick (after a jump to the spell's level) is the spell.</summary>
+        private void Pick(FairyAbility spell, int level)
+        {
+            m_game.Type("!key LeftControl+O");
+            m_game.Type("!key " + level);
+            m_game.Type("!key LeftControl+O");
+            for (int i = 0; i < 40 && Me.GetComponent<FairyTraits>().SelectedSpellForHud != spell; i++)
+            {
+                m_game.Type("!key O");
+            }
+            Assert.Equal(spell, Me.GetComponent<FairyTraits>().SelectedSpellForHud);
+        }
+
+        /// <summary>
+        /// Issue 49: the subclass ladder's attack, AC and spell rules in play, one row each: Zealous Presence gives
+        /// advantage, Stalker's Flurry rolls a miss again, Elixir of Resilience adds AC, Potent Cantrip deals half on
+        /// a save, Split Enchantment takes a second creature, Focused Conjuration keeps concentration through a hit.
+        /// </summary>
+        [Fact]
+        public void AttackAndSpellRulesReachTheGame()
+        {
+            var data = Me.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape");
+            }
+            FefProfile gob = null;
+            int wis = 0;
+            try
+            {
+                m_game.Type("!goto 0 0");
+                m_game.Type("class Barbarian");
+                m_game.Type("fef subclass set me Fervent");
+                m_game.Type("fef level set me 10");
+                m_game.Type("!key L");
+                m_game.Type("!click Features");
+                m_game.Type("!click Zealous Presence");
+                m_game.Type("!click Select feature");
+                m_game.Type("!click X");
+                m_game.Type("fef dev cmd spawn Greydwarf 2");
+                m_game.Type("!goto Greydwarf");
+                Assert.Contains("Zealous Presence!", m_game.Type("!key G"));
+                m_game.Type("!key Mouse0");
+                m_game.Type("!wait 1");
+                Assert.Contains("(advantage: zealous presence)", FefDiceLog.Lines.Last(l => l.Contains("  Attack d20")));
+
+                m_game.Type("class Ranger");
+                m_game.Type("fef subclass set me NightWarden");
+                m_game.Type("fef level set me 11");
+                m_game.Type("fef abilities set me DEX 16"); // scores set: Session Zero doesn't open over the fight
+                DamageText.instance.m_shown.Clear();
+                for (int i = 0; i < 100 && !DamageText.instance.m_shown.Any(t => t.Contains("stalker's flurry")); i++)
+                {
+                    m_game.Type("fef heal me");
+                    m_game.Type("!goto Greydwarf");
+                    m_game.Type("!key Mouse0");
+                    m_game.Type("!wait 1");
+                }
+                Assert.True(DamageText.instance.m_shown.Any(t => t.StartsWith("Bonus: Hit - stalker's flurry ")),
+                    string.Join("; ", FefDiceLog.Lines.Where(l => l.Contains("  Attack d20")).TakeLast(30)) + " | " + string.Join("; ", DamageText.instance.m_shown.TakeLast(30)));
+                m_game.Type("fef dev cmd kill");
+
+                m_game.Type("class Runesmith");
+                m_game.Type("fef subclass set me Alchemist");
+                m_game.Type("fef level set me 3");
+                m_game.Type("!key L");
+                m_game.Type("!click Features");
+                m_game.Type("!click Experimental Elixir");
+                m_game.Type("!click Select feature");
+                m_game.Type("!click X");
+                FefSubclassLadder.TestElixir = 2; // resilience
+                m_game.Type("!key G");
+                m_game.Type("!key L");
+                Assert.Contains("Elixir of Resilience +1", m_game.Type("!screen"));
+                m_game.Type("!click X");
+
+                m_game.Type("class Wizard");
+                m_game.Type("fef config set SpellSystem Eitr");
+                m_game.Type("fef subclass set me Evocation");
+                m_game.Type("fef level set me 6");
+                m_game.Type("fef dev cmd spawn Greydwarf 2");
+                m_game.Type("!goto Greydwarf");
+                Character target = FefDevLoop.LastSpawn.GetComponent<Character>();
+                gob = FefCreatures.Of(target);
+                wis = gob.Mods[(int)Abil.WIS];
+                gob.Mods[(int)Abil.WIS] = 50; // it makes every WIS save
+                m_game.Type("!wait 1.2");
+                FefEitrCasting.Fill(Me);
+                Pick(FairyAbility.DeathKnell, 0);
+                m_game.Type("!goto Greydwarf");
+                float before = target.GetHealth();
+                m_game.Type("!key P");
+                m_game.Type("!wait 0.5");
+                Assert.True(target.GetHealth() < before, "a made save took all of Toll the Dead's damage");
+                gob.Mods[(int)Abil.WIS] = wis;
+                gob = null;
+                m_game.Type("fef dev cmd kill");
+
+                m_game.Type("fef subclass set me Enchantment");
+                m_game.Type("fef level set me 10");
+                m_game.Type("fef spawn me Greydwarf 2");
+                m_game.Type("!goto Greydwarf");
+                FefSaves.TestFailAll = true;
+                m_game.Type("!wait 1.2");
+                FefEitrCasting.Fill(Me);
+                Pick(FairyAbility.HideousLaughter, 1);
+                m_game.Type("!goto Greydwarf");
+                string laughter = m_game.Type("!key P");
+                Assert.True(2 ==  Character.GetAllCharacters().Count(c => !c.IsPlayer() && FefCond.Has(c, Cond.Incapacitated)), laughter);
+                FefSaves.TestFailAll = false;
+                m_game.Type("fef despawn");
+
+                m_game.Type("fef subclass set me Conjuration");
+                m_game.Type("fef config set ConcentrationDivisor 1");
+                FefEitrCasting.Fill(Me);
+                Pick(FairyAbility.FogCloud, 1);
+                m_game.Type("!look 0 -25");
+                m_game.Type("!key P");
+                Assert.Equal(FairyAbility.FogCloud, Me.GetComponent<FairyTraits>().Concentrating);
+                Me.Damage(new HitData { m_damage = { m_blunt = 40f }, m_point = Me.GetCenterPoint() }); // a hit no save can meet
+                m_game.Type("!wait 0.5");
+                Assert.Equal(FairyAbility.FogCloud, Me.GetComponent<FairyTraits>().Concentrating);
+            }
+            finally
+            {
+                if (gob != null) gob.Mods[(int)Abil.WIS] = wis;
+                FefSaves.TestFailAll = false;
+                FefSubclassLadder.TestElixir = -1;
+                FefBuffs.Remove(Me, FefSubclassLadder.ResilienceKey);
+                Me.GetComponent<FairyTraits>().EndConcentrationByChoice();
+                m_game.Type("!look 0 25");
+                m_game.Type("fef config reset ConcentrationDivisor");
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("fef dev cmd kill");
+                m_game.Type("fef despawn");
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
     }
 }
