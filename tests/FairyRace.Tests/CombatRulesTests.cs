@@ -416,9 +416,14 @@ namespace FairyRace.Tests
             {
                 m_game.Type("!key Escape");
             }
+            if (FefSessionZero.IsOpen)
+            {
+                m_game.Type("!click Later");
+            }
             try
             {
                 m_game.Type("class Sorcerer");
+                m_game.Type("fef abilities set me DEX 16"); // scores of its own: Session Zero doesn't open over the keys
                 m_game.Type("fef level set me 3");
                 m_game.Type("fef config set SpellSystem Eitr");
                 m_game.Type("!wait 1.2");
@@ -485,12 +490,17 @@ namespace FairyRace.Tests
             {
                 m_game.Type("!key Escape");
             }
+            if (FefSessionZero.IsOpen)
+            {
+                m_game.Type("!click Later");
+            }
             FefProfile gob = null;
             int wis = 0;
             try
             {
                 m_game.Type("!goto 0 0");
                 m_game.Type("class Barbarian");
+                m_game.Type("fef abilities set me DEX 16"); // scores of its own: Session Zero doesn't open over the keys
                 m_game.Type("fef subclass set me Fervent");
                 m_game.Type("fef level set me 10");
                 m_game.Type("!key L");
@@ -508,7 +518,6 @@ namespace FairyRace.Tests
                 m_game.Type("class Ranger");
                 m_game.Type("fef subclass set me NightWarden");
                 m_game.Type("fef level set me 11");
-                m_game.Type("fef abilities set me DEX 16"); // scores set: Session Zero doesn't open over the fight
                 DamageText.instance.m_shown.Clear();
                 for (int i = 0; i < 100 && !DamageText.instance.m_shown.Any(t => t.Contains("stalker's flurry")); i++)
                 {
@@ -518,7 +527,7 @@ namespace FairyRace.Tests
                     m_game.Type("!wait 1");
                 }
                 Assert.True(DamageText.instance.m_shown.Any(t => t.StartsWith("Bonus: Hit - stalker's flurry ")),
-                    string.Join("; ", FefDiceLog.Lines.Where(l => l.Contains("  Attack d20")).TakeLast(30)) + " | " + string.Join("; ", DamageText.instance.m_shown.TakeLast(30)));
+                    string.Join("; ", FefDiceLog.Lines.Where(l => l.Contains("  Attack d20")).TakeLast(20)));
                 m_game.Type("fef dev cmd kill");
 
                 m_game.Type("class Runesmith");
@@ -566,8 +575,8 @@ namespace FairyRace.Tests
                 FefEitrCasting.Fill(Me);
                 Pick(FairyAbility.HideousLaughter, 1);
                 m_game.Type("!goto Greydwarf");
-                string laughter = m_game.Type("!key P");
-                Assert.True(2 ==  Character.GetAllCharacters().Count(c => !c.IsPlayer() && FefCond.Has(c, Cond.Incapacitated)), laughter);
+                m_game.Type("!key P");
+                Assert.Equal(2, Character.GetAllCharacters().Count(c => !c.IsPlayer() && FefCond.Has(c, Cond.Incapacitated)));
                 FefSaves.TestFailAll = false;
                 m_game.Type("fef despawn");
 
@@ -595,6 +604,7 @@ namespace FairyRace.Tests
                 m_game.Type("fef dev cmd kill");
                 m_game.Type("fef despawn");
                 m_game.Type("fef heal me");
+                m_game.Type("!goto 0 0");
                 m_game.Type("fef level reset me");
                 m_game.Type("class none");
                 data.Clear();
