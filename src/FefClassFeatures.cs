@@ -490,7 +490,7 @@ public static class FefClassFeatures
 
     private static bool ArmMeta(Player p, string m)
     {
-        // Picking the armed option again clears it. Nothing is spent here: the cast pays (FefMetamagic_Cast_Patch).
+        // Picking the armed option again clears it. Nothing is spent here: the cast pays (FefSpellcasting_Cast_Patch).
         ArmedMeta = ArmedMeta == m ? null : m;
         p.Message(MessageHud.MessageType.Center, FefLoc.L(ArmedMeta == null ? "Metamagic cleared." : $"Metamagic: {m} on your next spell."));
         return true;
@@ -1450,27 +1450,5 @@ public static class FefClassFeatures
             GUILayout.EndHorizontal();
         }
         GUILayout.Label(FefLoc.L("There: +15% speed, stamina recovers faster, and you can't be slowed by the ground."), small);
-    }
-}
-
-// Metamagic is paid for by the cast it is armed for: too few sorcery points and the option
-// doesn't apply; a cast that went through spends its cost, and the option is used up.
-[HarmonyLib.HarmonyPatch(typeof(FairyTraits), nameof(FairyTraits.CastByAbility))]
-public static class FefMetamagic_Cast_Patch
-{
-    static void Prefix(FairyTraits __instance, FairyAbility ability)
-    {
-        var p = __instance.GetComponent<Player>();
-        if (p != Player.m_localPlayer || FefClassFeatures.ArmedMeta == null) return;
-        if (FifthEd.ResourceLeft(p, "SorceryPoints") < FefClassFeatures.MetaCost(FefClassFeatures.ArmedMeta, ability))
-        { p.Message(MessageHud.MessageType.TopLeft, FefLoc.L("Not enough sorcery points.")); FefClassFeatures.ClearMeta(); }
-    }
-
-    static void Postfix(FairyTraits __instance, FairyAbility ability)
-    {
-        var p = __instance.GetComponent<Player>();
-        if (p != Player.m_localPlayer || FefClassFeatures.ArmedMeta == null || !__instance.LastCastSpent) return;
-        FifthEd.TrySpendResource(p, "SorceryPoints", FefClassFeatures.MetaCost(FefClassFeatures.ArmedMeta, ability));
-        FefClassFeatures.ClearMeta();
     }
 }

@@ -398,10 +398,12 @@ namespace FairyRace
                 // is false, so nothing is charged.
                 return false;
             }
+            // Armed metamagic the points can't pay for doesn't apply to this cast.
+            if (FefClassFeatures.ArmedMeta != null && FifthEd.ResourceLeft(p, "SorceryPoints") < FefClassFeatures.MetaCost(FefClassFeatures.ArmedMeta, ability)) { p.Message(MessageHud.MessageType.TopLeft, FefLoc.L("Not enough sorcery points.")); FefClassFeatures.ClearMeta(); }
             __state.Ran = true;
             return true;
         }
-        static Exception Finalizer(FairyTraits __instance, Exception __exception, State __state)
+        static Exception Finalizer(FairyTraits __instance, FairyAbility ability, Exception __exception, State __state)
         {
             if (!__state.Counted) return __exception;
             // Depth is lowered before the outer and Ran checks, so a blocked or inner cast still
@@ -420,6 +422,8 @@ namespace FairyRace
                     LastPaid = __state.Cost;
                     if (FefSpellcastingSkill.Type != Skills.SkillType.None)
                         p.RaiseSkill(FefSpellcastingSkill.Type, 1f);
+                    // The cast pays for the armed metamagic with sorcery points, and the option is used up.
+                    if (FefClassFeatures.ArmedMeta != null) { FifthEd.TrySpendResource(p, "SorceryPoints", FefClassFeatures.MetaCost(FefClassFeatures.ArmedMeta, ability)); FefClassFeatures.ClearMeta(); }
                 }
             }
             catch (Exception e) { Jotunn.Logger.LogWarning("Spell stamina: " + e.Message); }
