@@ -518,6 +518,9 @@ namespace FairyRace.Tests
                 m_game.Type("class Ranger");
                 m_game.Type("fef subclass set me NightWarden");
                 m_game.Type("fef level set me 11");
+                Character tough = FefDevLoop.LastSpawn.GetComponent<Character>();
+                tough.SetMaxHealth(100000f); // AC 19, so swings miss, and it outlasts them
+                tough.SetHealth(100000f);
                 DamageText.instance.m_shown.Clear();
                 for (int i = 0; i < 100 && !DamageText.instance.m_shown.Any(t => t.Contains("stalker's flurry")); i++)
                 {
