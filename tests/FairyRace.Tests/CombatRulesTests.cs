@@ -386,9 +386,9 @@ namespace FairyRace.Tests
             {
                 m_game.Type("!goto Lox");
                 m_game.Type("!look 0 20");
-                m_game.Type("!key E");
-                m_game.Type("!wait 1");
-                Assert.True(Me.IsRiding());
+                string dbg = m_game.Type("!key E");
+                dbg += m_game.Type("!wait 1") + m_game.Type("!screen");
+                Assert.True(Me.IsRiding(), dbg);
                 m_game.Type("fef dev cmd kill");
                 m_game.Type("!wait 1");
                 Assert.False(Me.IsRiding());
@@ -578,8 +578,8 @@ namespace FairyRace.Tests
                 FefEitrCasting.Fill(Me);
                 Pick(FairyAbility.HideousLaughter, 1);
                 m_game.Type("!goto Greydwarf");
-                m_game.Type("!key P");
-                Assert.Equal(2, Character.GetAllCharacters().Count(c => !c.IsPlayer() && FefCond.Has(c, Cond.Incapacitated)));
+                string laugh = m_game.Type("!key P");
+                Assert.True(Character.GetAllCharacters().Count(c => !c.IsPlayer() && FefCond.Has(c, Cond.Incapacitated)) == 2, laugh + m_game.Type("!screen"));
                 FefSaves.TestFailAll = false;
                 m_game.Type("fef despawn");
 

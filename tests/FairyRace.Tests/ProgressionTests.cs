@@ -215,6 +215,7 @@ namespace FairyRace.Tests
                 }
                 m_game.Type("fef despawn");
                 me.GetSEMan().RemoveStatusEffect(FefMonsterSE.Hash(FefMonsterSE.Petrified), true);
+                m_game.Type("fef heal me"); // bitten down, no aura is published
                 Assert.Matches(@"CON save \(Petrifying\) \d+/\d+", stone);
 
                 m_game.Type("class Bard");
