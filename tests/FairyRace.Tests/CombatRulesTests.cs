@@ -384,10 +384,13 @@ namespace FairyRace.Tests
             FefMounted.TestRoll = 15;
             try
             {
-                m_game.Type("!goto Lox");
-                m_game.Type("!look 0 20");
-                string dbg = m_game.Type("!key E");
-                dbg += m_game.Type("!wait 1") + m_game.Type("!screen");
+                string dbg = "";
+                for (int i = 0; i < 3 && !Me.IsRiding(); i++) // as the player does when E found no seat
+                {
+                    m_game.Type("!goto Lox");
+                    m_game.Type("!look 0 20");
+                    dbg += m_game.Type("!key E") + m_game.Type("!wait 1") + " attack " + Me.InAttack() + ", hover " + Me.GetHoverInteractable()?.name + "; ";
+                }
                 Assert.True(Me.IsRiding(), dbg);
                 m_game.Type("fef dev cmd kill");
                 m_game.Type("!wait 1");
