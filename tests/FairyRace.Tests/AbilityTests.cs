@@ -88,6 +88,7 @@ namespace FairyRace.Tests
                 m_game.Type("!wait 1.2");
                 int slot = Array.IndexOf(FefHotbar.Layout(Me), "F:FeyBlink");
                 Assert.Equal(6, slot);
+                m_game.Type("!look 0 " + Me.m_lookPitch.ToString(System.Globalization.CultureInfo.InvariantCulture)); // a level view: the blink goes its full 8 m
                 Vector3 before = Me.transform.position;
                 Assert.Contains("You wink out and back in", m_game.Type("!key " + FefHotbar.KeyLabel(slot)));
                 Assert.InRange(Vector3.Distance(before, Me.transform.position), 6f, 9f);
