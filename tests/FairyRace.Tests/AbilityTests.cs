@@ -54,6 +54,7 @@ namespace FairyRace.Tests
             m_game.Type("fef config set SpellSystem Eitr");
             try
             {
+                m_game.Type("!look 0 " + Me.m_lookPitch.ToString(System.Globalization.CultureInfo.InvariantCulture)); // a level view: the cone reaches the kobold
                 m_game.Type("fefmonster spawn Kobold");
                 // The pool's maximum follows the class within a second; it is full as after a long rest.
                 m_game.Type("!wait 1.2");

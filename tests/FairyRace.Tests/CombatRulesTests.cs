@@ -604,7 +604,7 @@ namespace FairyRace.Tests
                 FefSubclassLadder.TestElixir = -1;
                 FefBuffs.Remove(Me, FefSubclassLadder.ResilienceKey);
                 Me.GetComponent<FairyTraits>().EndConcentrationByChoice();
-                m_game.Type("!look 0 25");
+                m_game.Type("!look 0 " + Me.m_lookPitch.ToString(System.Globalization.CultureInfo.InvariantCulture)); // a level view, wherever the test stopped
                 m_game.Type("fef config reset ConcentrationDivisor");
                 m_game.Type("fef config set SpellSystem PlayerChoice");
                 m_game.Type("fef dev cmd kill");

@@ -202,6 +202,8 @@ namespace FairyRace.Tests
             {
                 m_game.Type("!key Escape"); // the pause menu holds the keys back
             }
+            Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject)); // no foe left by another test
+            m_game.Type("fef heal me");
             try
             {
                 m_game.Type("fef give me FEF_SRD_CockatricePie 1");
@@ -212,6 +214,7 @@ namespace FairyRace.Tests
                 for (int i = 0; i < 30 && !stone.Contains("save (Petrifying)"); i++)
                 {
                     stone += m_game.Type("!wait 1");
+                    m_game.Type("fef heal me"); // a downed player bitten again dies, and the test's player with them
                 }
                 m_game.Type("fef despawn");
                 me.GetSEMan().RemoveStatusEffect(FefMonsterSE.Hash(FefMonsterSE.Petrified), true);
@@ -226,6 +229,7 @@ namespace FairyRace.Tests
                 for (int i = 0; i < 10 && !fear.Contains("save (Frightened)"); i++)
                 {
                     fear += m_game.Type("!wait 1");
+                    m_game.Type("fef heal me");
                 }
                 m_game.Type("fef despawn");
                 Assert.Matches(@"WIS save \(Frightened\) \d+/\d+", fear);
@@ -271,6 +275,10 @@ namespace FairyRace.Tests
                 int plain = SaveBonusIn(m_game.Type("fef save me CHA 40"));
                 m_game.Type("fefitem enchant FlameTongue"); // a magic item worn
                 Assert.Equal(plain + 1, SaveBonusIn(m_game.Type("fef save me CHA 40")));
+                if (!woke && FefEpicBosses.LastTarrasque != null)
+                {
+                    FefEpicBosses.LastTarrasque.GetComponent<ZNetView>().Destroy(); // level 20 woke it 80 m off, and it comes
+                }
 
                 m_game.Type("class Wizard");
                 m_game.Type("fef subclass set me Divination");
