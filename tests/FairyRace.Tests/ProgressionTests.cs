@@ -335,6 +335,7 @@ namespace FairyRace.Tests
                 data.Clear();
                 foreach (var kv in keep) data[kv.Key] = kv.Value;
                 m_game.Type("!wait 3"); // the auras published again
+                m_game.Type("fefcond exhaustion 0"); // the portent row's days without a long rest may have tired the player
             }
         }
 
