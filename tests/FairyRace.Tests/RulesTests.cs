@@ -451,7 +451,8 @@ namespace FairyRace.Tests
             {
                 m_game.Type("!key Escape"); // the pause menu holds the keys back
             }
-            Character Spawned(string name) => Character.GetAllCharacters().Find(c => !c.IsPlayer() && c.name.StartsWith(name));
+            Character Spawned(string name) => Character.GetAllCharacters().Where(c => !c.IsPlayer() && c.name.StartsWith(name))
+                .OrderBy(c => Vector3.Distance(c.transform.position, me.transform.position)).First(); // not one another test left far off
             string Save(Character c) // a magic DEX save, as a spell asks it
             {
                 FefSaves.Creature(c, Abil.DEX, 10, true, "test", out string line);
@@ -509,6 +510,7 @@ namespace FairyRace.Tests
                 m_game.Type("!wait 1.2");
                 FefEitrCasting.Fill(me);
                 int abjure = FifthEd.Mod(me, FifthEd.CastingAbility(me)) + FifthEd.ProficiencyBonus(me) / 2 + FifthEd.ProficiencyBonus(me);
+                FefReactions.ResetForTest(); // a Shield the mage's attack took holds the reaction for a round
                 FefReactions.TryCounterspell(Spawned("Charred_Mage")); // what the mage's cast asks
                 Assert.Matches(@"check \d+\+" + abjure + " = .* - Counterspell", FefDiceLog.Lines.Last(l => l.EndsWith("- Counterspell")));
 
