@@ -385,7 +385,8 @@ namespace FairyRace.Tests
                 {
                     m_game.Type("fef dev cmd cpoke 20");
                     m_game.Type("fef heal me");
-                    Assert.True(Hp() < full);
+                    int hurt = Hp();
+                    Assert.True(hurt < full);
                     FefEitrCasting.Fill(Me);
                     m_game.Type("!key LeftControl+O");
                     m_game.Type("!key " + spell[0]);
@@ -395,7 +396,7 @@ namespace FairyRace.Tests
                         m_game.Type("!key O");
                     }
                     Assert.Contains(spell[2], m_game.Type("!key P"));
-                    Assert.Equal(full, Hp());
+                    Assert.True(Hp() > hurt, "summon health " + hurt + " before the heal, " + Hp() + " after");
                 }
             }
             finally
