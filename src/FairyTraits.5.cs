@@ -638,6 +638,8 @@ namespace FairyRace
             // it was.
             if (FreeCastInProgress) return true;
             if (!SpellReady(ability)) return false;
+            // Quickened metamagic: the cast starts no recast wait.
+            if (FefClassFeatures.ArmedMeta == "Quickened") return true;
             float cd = SpellCooldown(ability);
             if (cd <= 0f) cd = cooldown;
             if (FeatsExtra.Has(_player, FairyFeat.Spellshaper)) cd *= FairySmallBaseline;
@@ -669,8 +671,9 @@ namespace FairyRace
         private void StartSpellCooldown(FairyAbility ability)
         {
             float cd = SpellCooldown(ability);
-            // A zero cooldown writes nothing, so that ability never shows a sweep.
-            if (cd <= 0f) return;
+            // A zero cooldown writes nothing, so that ability never shows a sweep; nor does a
+            // Quickened cast.
+            if (cd <= 0f || FefClassFeatures.ArmedMeta == "Quickened") return;
             _cantripReadyAt[ability] = Time.time + cd;
             _cantripCooldownTotal[ability] = cd;
         }
