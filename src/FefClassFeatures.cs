@@ -453,7 +453,9 @@ public static class FefClassFeatures
 
     // ---- Sorcerer: metamagic (arms the next spell cast) --------------------------------
     public static string ArmedMeta { get; private set; }
-    public static void ClearMeta() => ArmedMeta = null;
+    // Set once Heightened has given its disadvantage to the first save of the cast (FefSaves.Creature).
+    public static bool HeightenedUsed;
+    public static void ClearMeta() { ArmedMeta = null; HeightenedUsed = false; }
 
     public static readonly string[] Metamagics = { "Empowered", "Extended", "Heightened", "Quickened", "Distant", "Twinned", "Subtle", "Careful" };
 
@@ -491,7 +493,7 @@ public static class FefClassFeatures
     private static bool ArmMeta(Player p, string m)
     {
         // Picking the armed option again clears it. Nothing is spent here: the cast pays (FefSpellcasting_Cast_Patch).
-        ArmedMeta = ArmedMeta == m ? null : m;
+        ArmedMeta = ArmedMeta == m ? null : m; HeightenedUsed = false;
         p.Message(MessageHud.MessageType.Center, FefLoc.L(ArmedMeta == null ? "Metamagic cleared." : $"Metamagic: {m} on your next spell."));
         return true;
     }

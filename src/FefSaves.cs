@@ -102,6 +102,8 @@ namespace FairyRace
                 if (magic && p != null && p.MagicResistance) adv++;
                 if (a == Abil.DEX && FefCond.Has(c, Cond.Restrained)) adv--;
                 if (FefSubclassLadder.CoronaDisadvantage(c)) adv--;
+                // Heightened metamagic: only the first creature's save against the armed cast.
+                if (magic && FefClassFeatures.ArmedMeta == "Heightened" && !FefClassFeatures.HeightenedUsed && FefSpellcastingSkill.s_depth > 0) { FefClassFeatures.HeightenedUsed = true; adv--; }
                 if (FefSubclassLadder.EldritchStruck(c, magic)) adv--;
                 if (FefSubclassLadder.MagicalAmbush(magic)) adv--;
                 int bonus = (p != null ? p.SaveBonus(a) : 0) - FefSubclassLadder.BendPenalty(c);
