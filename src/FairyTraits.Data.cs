@@ -71,8 +71,11 @@ namespace FairyRace
             FefVisuals.CastPose(_player, a);
             if (sd.Concentration)
                 StartDataConcentration(a, sd.Duration * (FefClassFeatures.ArmedMeta == "Extended" ? 2f : 1f));
-            // Split Enchantment: a single-target enchantment also takes the nearest second creature.
-            Character second = sd.Shape == TargetShape.Single ? FefSubclassLadder.SplitTarget(_player, a, target) : null;
+            // Split Enchantment: a single-target enchantment also takes the nearest second creature;
+            // Twinned takes the creature nearest the first target, within 9 m, for any single-target spell.
+            Character second = sd.Shape != TargetShape.Single ? null : FefClassFeatures.ArmedMeta == "Twinned" && target != null
+                ? SubclassMechanics.EnemiesNear(target.transform.position, 9f, target).OrderBy(c => Vector3.Distance(c.transform.position, target.transform.position)).FirstOrDefault()
+                : FefSubclassLadder.SplitTarget(_player, a, target);
             foreach (Character t in second != null ? new[] { target, second } : new[] { target })
             try
             {
@@ -93,6 +96,7 @@ namespace FairyRace
             if (Concentrating.HasValue && Concentrating.Value != a) EndConcentration(false);
             FefSpellData.StartConcentration(a, seconds);
             Concentrating = a;
+            CarefulConcentration = FefClassFeatures.ArmedMeta == "Careful";
         }
 
         // Shows the timed buff visual for a sustained effect.

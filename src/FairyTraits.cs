@@ -267,6 +267,8 @@ public partial class FairyTraits : MonoBehaviour
     // ---------------- concentration ----------------
 
     public FairyAbility? Concentrating { get; private set; }
+    // The held concentration was cast with Careful metamagic: advantage on its concentration saves.
+    internal bool CarefulConcentration;
 
     /// <summary>
     /// True while the spell's own effect still runs; summon spells count as active while any of
@@ -382,6 +384,7 @@ public partial class FairyTraits : MonoBehaviour
         if (Concentrating.HasValue && Concentrating.Value != cast)
             EndConcentration(false);
         Concentrating = cast;
+        CarefulConcentration = FefClassFeatures.ArmedMeta == "Careful";
     }
 
     internal bool IsConcentrationSpellActive(FairyAbility ability)
