@@ -331,7 +331,8 @@ namespace FairyRace
                 // Beams fan out around the player's up axis: 0°, then -7° and 7°, then -14°.
                 var aim = Quaternion.AngleAxis(EldritchBlastBeamAngles[i], _player.transform.up) * dir;
                 FairySpellProjectile.Spawn(origin, aim, speed, lifetime, 0.3f, 0.25f, color,
-                    new HitData.DamageTypes { m_blunt = 18f * LevelScale() }, _player,
+                    // Agonizing Blast: each beam adds the CHA modifier twice
+                    new HitData.DamageTypes { m_blunt = 18f * LevelScale() + (FefClassFeatures.HasInvocation(_player, "AgonizingBlast") ? FifthEd.Mod(_player, Abil.CHA) * 2f : 0f) }, _player,
                     target => PushRigidbody(target, _player.transform.position, 25f, 7f),
                     200f, 3f, "eldritchblast");
             }

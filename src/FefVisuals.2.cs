@@ -284,7 +284,7 @@ namespace FairyRace
     [HarmonyPatch(typeof(FairySpellProjectile), "Spawn")]
     public static class FefLock_Projectile_Patch
     {
-        static void Prefix(ref Vector3 position, ref Vector3 direction, ref float lifetime, Character attacker)
+        static void Prefix(ref Vector3 position, ref Vector3 direction, ref float lifetime, ref HitData.DamageTypes damage, Character attacker)
         {
             var lp = Player.m_localPlayer;
             // Only the local player's projectiles are changed.
@@ -296,6 +296,8 @@ namespace FairyRace
             if (FefClassFeatures.ArmedMeta == "Distant") lifetime *= 2f;
             // Eldritch Spear: Eldritch Blast reaches farther
             if (FairyCombat.CurrentSpell == FairyAbility.EldritchBlast && FefClassFeatures.HasInvocation(lp, "EldritchSpear")) lifetime *= 2.5f;
+            // Empowered: a quarter more damage (data spells already add it to theirs)
+            if (FefClassFeatures.ArmedMeta == "Empowered" && !(FairyCombat.CurrentSpell is FairyAbility cast && FefSpellData.TryGet(cast, out _))) damage.Modify(1.25f);
         }
     }
 
