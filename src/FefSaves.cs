@@ -155,6 +155,7 @@ namespace FairyRace
                 if (FefSubclassLadder.SaveAdvantage(p)) adv++; // Zealous Presence
                 if ((cond == Cond.Charmed || cond == Cond.Frightened) && FefAuras.CountercharmNear(p)) adv++; // Countercharm
                 if (cond == Cond.Petrified && FefCreatureFoods.PetrifyAdvantage(p)) adv++; // the Cockatrice Pie
+                if (label == "concentration" && p.GetComponent<FairyTraits>()?.CarefulConcentration == true) adv++; // Careful metamagic
                 int bonus = FifthEd.SaveBonus(p, a);
                 int roll = FifthEdCombat.RollD20(System.Math.Sign(adv), out int other);
                 int total = roll + bonus;

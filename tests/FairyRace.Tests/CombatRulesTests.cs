@@ -466,6 +466,152 @@ namespace FairyRace.Tests
             }
         }
 
+        /// <summary>
+        /// Each metamagic option a sorcerer 17 arms does what its text says, and Agonizing Blast adds to each beam.
+        /// </summary>
+        [Fact]
+        public void MetamagicOptionsAndAgonizingBlastReachTheGame()
+        {
+            var data = Me.m_customData;
+            var keep = new System.Collections.Generic.Dictionary<string, string>(data);
+            if (Menu.IsVisible())
+            {
+                m_game.Type("!key Escape");
+            }
+            if (FefSessionZero.IsOpen)
+            {
+                m_game.Type("!click Later");
+            }
+            try
+            {
+                Me.GetComponent<FairyTraits>().ResetSpellCooldownForTest(FairyAbility.FireBolt); // a wait left by another test
+                m_game.Type("!goto 0 0");
+                m_game.Type("class Sorcerer");
+                m_game.Type("fef abilities set me DEX 16"); // scores of its own: Session Zero doesn't open over the keys
+                m_game.Type("fef level set me 17"); // 17 points pay every row
+                m_game.Type("fef config set SpellSystem Eitr");
+                m_game.Type("fef config set ConcentrationDivisor 1");
+                m_game.Type("!wait 1.2");
+
+                Arm("Quickened");
+                Assert.Contains("A mote of fire streaks out!", m_game.Type("!key Z"));
+                m_game.Type("!wait 0.3");
+                Assert.Contains("A mote of fire streaks out!", m_game.Type("!key Z"));
+                m_game.Type("!wait 0.3");
+                Assert.Contains("Fire Bolt is recharging", m_game.Type("!key Z"));
+                Pick(FairyAbility.MageArmor, 1); // a levelled spell
+                Arm("Quickened");
+                m_game.Type("!key P");
+                m_game.Type("!wait 0.3");
+                Assert.DoesNotContain("is recharging", m_game.Type("!key P"));
+
+                m_game.Type("!wait 5"); // the bolts burn out
+                m_game.Type("!key Z");
+                float plain = Bolt().m_fire;
+                m_game.Type("!wait 5");
+                Arm("Empowered");
+                m_game.Type("!key Z");
+                Assert.Equal(plain * 1.25f, Bolt().m_fire, 3);
+
+                var before = Character.GetAllCharacters().ToList();
+                m_game.Type("fef spawn me Greydwarf 2");
+                var two = Character.GetAllCharacters().Except(before).ToList();
+                two[1].transform.position = two[0].transform.position + Vector3.right * 3f;
+                FefEitrCasting.Fill(Me);
+                Pick(FairyAbility.Blight, 4);
+                m_game.Type("!goto Greydwarf");
+                Arm("Twinned");
+                m_game.Type("!key P");
+                m_game.Type("!wait 0.5");
+                Assert.True(two.All(c => c.IsDead() || c.GetHealth() < c.GetMaxHealth()), "one Greydwarf is unhurt");
+                m_game.Type("fef despawn");
+
+                m_game.Type("!key L"); // Heightened and Careful in place of Twinned
+                m_game.Type("!click Features");
+                m_game.Type("!click More class choices");
+                m_game.Type("!click Open the choices list");
+                m_game.Type("!click * Twinned");
+                m_game.Type("!click Heightened");
+                m_game.Type("!click Careful");
+                m_game.Type("!click X");
+                m_game.Type("fef dev cmd spawn Greydwarf 2");
+                FefEitrCasting.Fill(Me);
+                Pick(FairyAbility.HoldPerson, 2);
+                Arm("Heightened");
+                m_game.Type("!goto Greydwarf");
+                m_game.Type("!key P");
+                Assert.Matches(@" WIS save \(HoldPerson\) \d+/\d+[+-]", FefDiceLog.Lines.Last(l => l.Contains(" WIS save ")));
+                m_game.Type("fef dev cmd kill");
+
+                m_game.Type("fef heal me");
+                Pick(FairyAbility.FogCloud, 1);
+                m_game.Type("!look 0 -25");
+                Arm("Careful");
+                m_game.Type("!key P");
+                Assert.Equal(FairyAbility.FogCloud, Me.GetComponent<FairyTraits>().Concentrating);
+                Me.Damage(new HitData { m_damage = { m_blunt = 40f }, m_point = Me.GetCenterPoint() });
+                m_game.Type("!wait 0.5");
+                Assert.Matches(@"\(concentration\) \d+/\d+[+-]", FefDiceLog.Lines.Last(l => l.Contains("CON save (concentration)")));
+                Pick(FairyAbility.Blur, 2); // a concentration spell of its own code, cast without Careful: one die
+                m_game.Type("!key P");
+                Assert.Equal(FairyAbility.Blur, Me.GetComponent<FairyTraits>().Concentrating);
+                m_game.Type("fef heal me");
+                Me.Damage(new HitData { m_damage = { m_blunt = 40f }, m_point = Me.GetCenterPoint() });
+                m_game.Type("!wait 0.5");
+                Assert.Matches(@"\(concentration\) \d+[+-]", FefDiceLog.Lines.Last(l => l.Contains("CON save (concentration)")));
+
+                m_game.Type("!look 0 25");
+                m_game.Type("class Warlock");
+                m_game.Type("fef abilities set me CHA 18"); // +4
+                m_game.Type("fef level set me 2"); // one beam
+                m_game.Type("!wait 5");
+                Assert.True(FefClassFeatures.HasInvocation(Me, "AgonizingBlast")); // a default pick
+                Assert.Contains("Eldritch Blast!", m_game.Type("!key Z"));
+                float with = Bolt().m_blunt;
+                m_game.Type("!key L");
+                m_game.Type("!click Features");
+                m_game.Type("!click More class choices");
+                m_game.Type("!click Open the choices list");
+                m_game.Type("!click * Agonizing Blast");
+                m_game.Type("!click X");
+                m_game.Type("!wait 8");
+                Assert.Contains("Eldritch Blast!", m_game.Type("!key Z"));
+                Assert.Equal(Bolt().m_blunt + 2 * 4, with, 3);
+            }
+            finally
+            {
+                FefClassFeatures.ClearMeta();
+                Me.GetComponent<FairyTraits>().EndConcentrationByChoice();
+                Me.GetComponent<FairyTraits>().ResetSpellCooldownForTest(FairyAbility.FireBolt);
+                m_game.Type("!look 0 " + Me.m_lookPitch.ToString(System.Globalization.CultureInfo.InvariantCulture)); // a level view, wherever the test stopped
+                m_game.Type("!wait 1.5"); // the last bolt burns out
+                m_game.Type("fef despawn");
+                m_game.Type("fef config reset ConcentrationDivisor");
+                m_game.Type("fef config set SpellSystem PlayerChoice");
+                m_game.Type("fef heal me");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                data.Clear();
+                foreach (var kv in keep) data[kv.Key] = kv.Value;
+            }
+        }
+
+        /// <summary>Arms a metamagic option: picked in the Journal's Features, then G.</summary>
+        private void Arm(string option)
+        {
+            m_game.Type("!key L");
+            m_game.Type("!click Features");
+            m_game.Type("!click Metamagic: " + option);
+            m_game.Type("!click Select feature");
+            m_game.Type("!click X");
+            Assert.Contains("Metamagic: " + option + " on your next spell.", m_game.Type("!key G"));
+        }
+
+        /// <summary>The damage the one spell bolt in flight was spawned with.</summary>
+        private static HitData.DamageTypes Bolt()
+            => (HitData.DamageTypes)typeof(FairySpellProjectile).GetField("_damage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(UnityEngine.Object.FindObjectsOfType<FairySpellProjectile>().Single());
+
         /// <summary>Presses O until the spellbook's pick (after a jump to the spell's level) is the spell.</summary>
         private void Pick(FairyAbility spell, int level)
         {
