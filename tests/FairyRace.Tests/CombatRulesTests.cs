@@ -485,7 +485,9 @@ namespace FairyRace.Tests
             try
             {
                 Me.GetComponent<FairyTraits>().ResetSpellCooldownForTest(FairyAbility.FireBolt); // a wait left by another test
+                Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject)); // nothing for a bolt to hit
                 m_game.Type("!goto 0 0");
+                m_game.Type("!look 0 " + (Me.m_lookPitch + 60f).ToString(System.Globalization.CultureInfo.InvariantCulture)); // up, so a bolt flies its full time
                 m_game.Type("class Sorcerer");
                 m_game.Type("fef abilities set me DEX 16"); // scores of its own: Session Zero doesn't open over the keys
                 m_game.Type("fef level set me 17"); // 17 points pay every row
@@ -506,12 +508,13 @@ namespace FairyRace.Tests
                 Assert.DoesNotContain("is recharging", m_game.Type("!key P"));
 
                 m_game.Type("!wait 5"); // the bolts burn out
-                m_game.Type("!key Z");
+                Assert.Contains("A mote of fire streaks out!", m_game.Type("!key Z"));
                 float plain = Bolt().m_fire;
                 m_game.Type("!wait 5");
                 Arm("Empowered");
                 m_game.Type("!key Z");
                 Assert.Equal(plain * 1.25f, Bolt().m_fire, 3);
+                m_game.Type("!look 0 -60");
 
                 var before = Character.GetAllCharacters().ToList();
                 m_game.Type("fef spawn me Greydwarf 2");
@@ -560,7 +563,7 @@ namespace FairyRace.Tests
                 m_game.Type("!wait 0.5");
                 Assert.Matches(@"\(concentration\) \d+[+-]", FefDiceLog.Lines.Last(l => l.Contains("CON save (concentration)")));
 
-                m_game.Type("!look 0 25");
+                m_game.Type("!look 0 85");
                 m_game.Type("class Warlock");
                 m_game.Type("fef abilities set me CHA 18"); // +4
                 m_game.Type("fef level set me 2"); // one beam
