@@ -493,7 +493,7 @@ public static class FefClassFeatures
     private static bool ArmMeta(Player p, string m)
     {
         // Picking the armed option again clears it. Nothing is spent here: the cast pays (FefSpellcasting_Cast_Patch).
-        ArmedMeta = ArmedMeta == m ? null : m; HeightenedUsed = false;
+        ArmedMeta = ArmedMeta == m ? null : m;
         p.Message(MessageHud.MessageType.Center, FefLoc.L(ArmedMeta == null ? "Metamagic cleared." : $"Metamagic: {m} on your next spell."));
         return true;
     }
