@@ -63,6 +63,8 @@ namespace FairyRace.Tests
             Inventory inv = p.GetInventory();
             inv.AddItem("CarrotSeeds", 5, 1, 0, 0L, "", false, false);
             var before = Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).ToList();
+            Vector3 at = p.transform.position;
+            m_game.Type("!goto 300 -300"); // a spot no other test builds or plants on
             try
             {
                 Assert.Contains("[top-left] Planting grid 2 x 1", m_game.Type("!key RightArrow"));
@@ -80,6 +82,7 @@ namespace FairyRace.Tests
                 FefPlantGrid.SetSize(p, 1, 1);
                 FairyBackgrounds.Set(p, background);
                 PutAway(cultivator);
+                m_game.Type(System.FormattableString.Invariant($"!goto {at.x} {at.z}"));
             }
         }
 
