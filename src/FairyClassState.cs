@@ -323,7 +323,8 @@ namespace FairyRace
         {
             var origin = _player.GetEyePoint() + _player.GetLookDir() * 3f;
             var dir = _player.GetLookDir();
-            float speed = 30f, lifetime = 0.8f;
+            // Eldritch Spear: the beams fly 2.5 times as long
+            float speed = 30f, lifetime = FefClassFeatures.HasInvocation(_player, "EldritchSpear") ? 0.8f * 2.5f : 0.8f;
             var color = new Color(0.6f, 0.2f, 0.85f);
             int beams = EldritchBlastBeamCount();
             for (int i = 0; i < beams; i++)

@@ -292,8 +292,9 @@ namespace FairyRace
             Character lockc = FefVisualsHud.Locked;
             if (lockc != null && !lockc.IsDead() && Vector3.Distance(lockc.transform.position, lp.transform.position) < 40f)
                 direction = (lockc.GetCenterPoint() - position).normalized;
-            // Both lifetime boosts stack: 2 x 2.5 = 5 times as long.
+            // The lifetime boosts stack: Distant, Far Caster and Eldritch Spear give 2 x 2 x 2.5 = 10 times as long.
             if (FefClassFeatures.ArmedMeta == "Distant") lifetime *= 2f;
+            if (FeatsExtra.Has(lp, FairyFeat.FarCaster)) lifetime *= 2f;
             // Eldritch Spear: Eldritch Blast reaches farther
             if (FairyCombat.CurrentSpell == FairyAbility.EldritchBlast && FefClassFeatures.HasInvocation(lp, "EldritchSpear")) lifetime *= 2.5f;
             // Empowered: a quarter more damage (data spells already add it to theirs)
