@@ -187,6 +187,7 @@ namespace FairyRace
             // Has is false for any non-local player, so only the local player's total food value
             // gets the +15.
             if (FefBuffs.Has(__instance, "FiendishVigor")) hp += 15f;
+            if (FefBuffs.Has(__instance, "WarChief")) hp += 15f;
         }
     }
 

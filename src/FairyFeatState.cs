@@ -186,10 +186,12 @@ public class FairyFeatState : MonoBehaviour
         Active.Add(feat); Save(); return true;
     }
 
-    /// <summary>Called on a long rest: restores the free Fey-Touched use.</summary>
+    /// <summary>Called on a short or long rest: restores the free Fey-Touched use.</summary>
     public void OnLongRest()
     {
         _feyTouchedSpentThisRest = false;
+        // War Chief: +15 max health for 10 minutes after a rest, read beside Fiendish Vigor's
+        if (Has(FairyFeat.WarChief)) FefBuffs.Add(_player, "WarChief", 600f);
     }
 
     void Update()
@@ -658,6 +660,10 @@ public static class Character_Damage_FairyFeats_Patch
         Player victimPlayer = __instance as Player;
         if (victimPlayer != null)
             ApplyVictimFeats(victimPlayer, ref hit);
+
+        // Seasoned Rider: the mount the local player rides takes 30% less
+        if (__instance == FefMounted.MountOf(Player.m_localPlayer) && Player.m_localPlayer.GetComponent<FairyFeatState>()?.Has(FairyFeat.SeasonedRider) == true)
+            ScaleAll(ref hit.m_damage, 0.7f);
     }
 
     private static void ApplyAttackerFeats(Player attacker, Character target, ref HitData hit)
@@ -723,6 +729,10 @@ public static class Character_Damage_FairyFeats_Patch
         // Shield Bearer
         if (feats.Has(FairyFeat.ShieldBearer) && victim.IsBlocking())
             ScaleAll(ref hit.m_damage, 0.8f);
+
+        // Witch Hunter: a spell's hit (a magic skill's, or a spellcaster's) does 30% less
+        if (feats.Has(FairyFeat.WitchHunter) && (hit.m_skill == Skills.SkillType.ElementalMagic || hit.m_skill == Skills.SkillType.BloodMagic || FefReactions.IsSpellcaster(hit.GetAttacker())))
+            ScaleAll(ref hit.m_damage, 0.7f);
     }
 
     private static void ScaleAll(ref HitData.DamageTypes dmg, float mult)

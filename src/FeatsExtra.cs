@@ -55,13 +55,13 @@ namespace FairyRace
                 case FairyFeat.Spellshaper: return "Spell cooldowns are 30% shorter.";
                 case FairyFeat.FortunesFavored: return "Lucky: now and then a failed roll is rolled again.";
                 case FairyFeat.Healer: return "Stabilising a downed ally always succeeds.";
-                case FairyFeat.WitchHunter: return "Mage slayer: spellcasters take more damage from you and struggle to concentrate near you.";
+                case FairyFeat.WitchHunter: return "Mage slayer: spells and spellcasters' hits deal you 30% less damage.";
                 case FairyFeat.ShieldwallGuard: return "Sentinel: enemies you hit stop in their tracks.";
                 case FairyFeat.ShadowWalker: return "Skulker: creatures notice you 25% later while you sneak.";
                 case FairyFeat.MeadHallBrawler: return "Tavern brawler: unarmed and improvised hits deal more damage.";
                 case FairyFeat.Venomcrafter: return "Poisoner: your poison damage ignores resistance.";
                 case FairyFeat.Cleaver: return "Slasher: slashing hits slow the target.";
-                case FairyFeat.WarChief: return "Inspiring leader: rallying words give allies temporary health.";
+                case FairyFeat.WarChief: return "Inspiring leader: after a short or long rest you rally, +15 max health for 10 minutes.";
                 case FairyFeat.Chef: return "+25 max stamina.";
                 case FairyFeat.BatteringRush: return "Charger: an attack at the end of a sprint hits harder and knocks back.";
                 case FairyFeat.SeasonedRider: return "Mounted combatant: your mount takes less damage while you ride it.";
