@@ -156,6 +156,7 @@ namespace FairyRace
                 if ((cond == Cond.Charmed || cond == Cond.Frightened) && FefAuras.CountercharmNear(p)) adv++; // Countercharm
                 if (cond == Cond.Petrified && FefCreatureFoods.PetrifyAdvantage(p)) adv++; // the Cockatrice Pie
                 if (label == "concentration" && p.GetComponent<FairyTraits>()?.CarefulConcentration == true) adv++; // Careful metamagic
+                if (label == "concentration" && FeatsExtra.Has(p, FairyFeat.BattleMage)) adv++; // Battle Mage (War caster)
                 int bonus = FifthEd.SaveBonus(p, a);
                 int roll = FifthEdCombat.RollD20(System.Math.Sign(adv), out int other);
                 int total = roll + bonus;
@@ -176,6 +177,16 @@ namespace FairyRace
                 if (luck > 0) { total += luck; ok = total >= dc; line += ", Dark One's Own Luck +" + luck + " = " + total; }
                 int flash = ok ? 0 : FefRunesmith.FlashOfGenius(p, dc - total);
                 if (flash > 0) { total += flash; ok = total >= dc; line += ", Flash of Genius +" + flash + " = " + total; }
+                // Fortune's Favored (on a miss): a fresh d20, then a minute's wait.
+                FairyFeatsExtraState fx = p.GetComponent<FairyFeatsExtraState>();
+                if (!ok && FeatsExtra.Has(p, FairyFeat.FortunesFavored) && Time.time >= fx.LuckyReadyAt)
+                {
+                    fx.LuckyReadyAt = Time.time + 60f;
+                    int lucky = UnityEngine.Random.Range(1, 21);
+                    total = lucky + bonus;
+                    ok = total >= dc;
+                    line += ", Fortune's Favored " + lucky + FifthEd.Signed(bonus) + " = " + total;
+                }
                 // Inspiration (on a miss): spend it for a fresh d20.
                 if (!ok && normal && FefDm.UseInspiration(p, FifthEd.AbilNames[(int)a] + " save"))
                 {
