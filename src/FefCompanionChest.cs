@@ -500,7 +500,7 @@ namespace FairyRace
                 LogWarning("Companion's Chest: taking it down on dismissal: " + ex.Message); }
 
             var box = StoreOf(h);
-            if (box == null || box.NrOfItems() == 0) return 0;
+            if (box == null || box.NrOfItems() == 0) { Forget(h.Id); return 0; }
             int moved = 0;
             var local = Player.m_localPlayer;
             if (local != null && local.GetPlayerID() == h.OwnerId && FairyBagOfHolding.Bag != null)
@@ -538,6 +538,7 @@ namespace FairyRace
                 {
                     LogWarning("Companion's Chest: no grave marker for " + h.Name +
                         "'s chest - its contents stay on the companion");
+                    Forget(h.Id);
                     return 0;
                 }
                 var inv = graveBox.GetInventory();
@@ -551,8 +552,18 @@ namespace FairyRace
                 try { grave.GetComponent<TombStone>()?.Setup(FefHire.ChestNameFor(h.Name), h.OwnerId); } catch { }
                 FefBagPersist.FlushNow(box);
             }
+            Forget(h.Id);
             Moved += moved;
             return moved;
+        }
+
+        /// <summary>Drop a dismissed companion's store, so nothing tries to save it once their ZDO is gone.</summary>
+        static void Forget(ZDOID who)
+        {
+            if (!s_stores.TryGetValue(who, out var st)) return;
+            FefBagPersist.Unregister(st.Box);
+            Facades.Remove(st.Facade);
+            s_stores.Remove(who);
         }
 
         /// <summary>Remove the companion's placed chest and forget its id. If it was paid for,

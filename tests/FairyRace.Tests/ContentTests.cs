@@ -69,6 +69,14 @@ namespace FairyRace.Tests
             Match joined = Regex.Match(m_game.Type("fef companion spawn female WoodElf Wizard"), @"fef: (\S+) \(Wood Elf Wizard");
             Assert.True(joined.Success);
             string name = joined.Groups[1].Value;
+            int OutOfReachLines()
+            {
+                using (var r = new System.IO.StreamReader(new System.IO.FileStream(System.IO.Path.Combine(m_game.Root, "BepInEx", "LogOutput.log"), System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite)))
+                {
+                    return Regex.Matches(r.ReadToEnd(), "the companion went out of reach before its chest could be saved").Count;
+                }
+            }
+            int unsaved = OutOfReachLines();
             try
             {
                 Assert.Matches(name + @" - Wood Elf Wizard \(School of Evocation\), level 1", m_game.Type("fef companion list"));
@@ -78,6 +86,9 @@ namespace FairyRace.Tests
                 m_game.Type("fef companion dismiss " + name);
             }
             Assert.DoesNotContain(name + " - ", m_game.Type("fef companion list"));
+            // Once gone, their chest is no longer saved: no "out of reach" warning follows, frame after frame.
+            m_game.Type("!wait 1");
+            Assert.Equal(unsaved, OutOfReachLines());
         }
 
         [Fact]
