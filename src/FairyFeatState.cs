@@ -642,6 +642,8 @@ public static class Player_Load_Feats_Patch
 
 /// <summary>Combat: Savage Attacker (+10% dmg), Skewerer pierce +10%, Power Attack (+50% weapon
 /// dmg), Grappler (+25% on staggered), Alert (+50% against unalerted), Bone-Breaker forced push,
+/// Shieldwall Guard stagger, Mead-Hall Brawler (+25% unarmed), Cleaver slow on slashing hits,
+/// Battering Rush (+25% and a push while running),
 /// Ironclad (−3 flat phys when heavy armor), Durable (−2 flat), Barrow-Delver (−30% unattributed),
 /// Shield Bearer (−20% when blocking).</summary>
 [HarmonyPatch(typeof(Character), nameof(Character.Damage), new System.Type[] { typeof(HitData) })]
@@ -701,6 +703,23 @@ public static class Character_Damage_FairyFeats_Patch
                 Vector3 push = (target.transform.position - attacker.transform.position).normalized * 6f + Vector3.up * 2f;
                 FefForcedMove.Push(rb, push);
             }
+        }
+
+        if (feats.Has(FairyFeat.ShieldwallGuard))
+            target.Stagger(hit.m_dir);
+
+        if (feats.Has(FairyFeat.MeadHallBrawler) && hit.m_skill == Skills.SkillType.Unarmed)
+            ScaleAll(ref hit.m_damage, 1.25f);
+
+        if (feats.Has(FairyFeat.Cleaver) && hit.m_damage.m_slash > 0f)
+            target.GetSEMan()?.AddStatusEffect("SE_FairyFrostSlow".GetStableHashCode(), true);
+
+        if (feats.Has(FairyFeat.BatteringRush) && attacker.IsRunning())
+        {
+            ScaleAll(ref hit.m_damage, 1.25f);
+            Rigidbody rb = target.GetComponent<Rigidbody>();
+            if (rb != null)
+                FefForcedMove.Push(rb, (target.transform.position - attacker.transform.position).normalized * 6f + Vector3.up * 2f);
         }
     }
 
