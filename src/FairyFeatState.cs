@@ -665,6 +665,15 @@ public static class Character_Damage_FairyFeats_Patch
         FairyFeatState feats = attacker.GetComponent<FairyFeatState>();
         if (feats == null) return;
 
+        // Venomcrafter: poison ignores resistance. Element-Bound: a spell's configured element does.
+        bool bound = feats.Has(FairyFeat.ElementBound) && FairyCombat.CurrentSpell.HasValue;
+        FairyResistType element = FairyRacePlugin.ElementBoundType.Value;
+        if (feats.Has(FairyFeat.Venomcrafter) || (bound && element == FairyResistType.Poison))
+            IgnoreResistance(ref hit.m_damage.m_poison, target, HitData.DamageType.Poison);
+        if (bound && element == FairyResistType.Fire) IgnoreResistance(ref hit.m_damage.m_fire, target, HitData.DamageType.Fire);
+        if (bound && element == FairyResistType.Frost) IgnoreResistance(ref hit.m_damage.m_frost, target, HitData.DamageType.Frost);
+        if (bound && element == FairyResistType.Lightning) IgnoreResistance(ref hit.m_damage.m_lightning, target, HitData.DamageType.Lightning);
+
         if (feats.Has(FairyFeat.SavageAttacker))
             ScaleAll(ref hit.m_damage, 1.10f);
 
@@ -748,6 +757,18 @@ public static class Character_Damage_FairyFeats_Patch
         dmg.m_blunt = Mathf.Max(0f, dmg.m_blunt - flat);
         dmg.m_slash = Mathf.Max(0f, dmg.m_slash - flat);
         dmg.m_pierce = Mathf.Max(0f, dmg.m_pierce - flat);
+    }
+
+    private static void IgnoreResistance(ref float dmg, Character target, HitData.DamageType type)
+    {
+        // Raised by the inverse of the target's resistant factor, so the game's resistance later
+        // leaves it in full. Immune stays immune; weakness is left as it is.
+        switch (target.GetDamageModifiers().GetModifier(type))
+        {
+            case HitData.DamageModifier.SlightlyResistant: dmg /= 0.75f; break;
+            case HitData.DamageModifier.Resistant:         dmg /= 0.5f;  break;
+            case HitData.DamageModifier.VeryResistant:     dmg /= 0.25f; break;
+        }
     }
 }
 

@@ -42,6 +42,7 @@ namespace FairyRace
         public static ConfigEntry<KeyboardShortcut> CharacterSheetKey;
 
         public static ConfigEntry<FairyResistType> ResilientType;
+        public static ConfigEntry<FairyResistType> ElementBoundType;
 
         public static ConfigEntry<KeyboardShortcut> ClassPrimaryKey;
         public static ConfigEntry<KeyboardShortcut> ClassSecondaryKey;
@@ -167,6 +168,8 @@ namespace FairyRace
                 AdminOnly("Which damage type the Resilient feat grants an extra resistance tier against " +
                           "(requires Resilient). Change requires reloading/relogging to re-apply the status " +
                           "effect's modified behavior, not just a restart of the game."));
+            ElementBoundType = Config.Bind("2 Classes", "ElementBoundType", FairyResistType.Fire,
+                AdminOnly("Which element the Element-Bound feat's spells ignore resistance to (requires Element-Bound)."));
 
             FefHotbar.Init(Config);
             FefItemHotkeys.Init(Config);
