@@ -645,9 +645,9 @@ public static class Player_Load_Feats_Patch
 /// <summary>Combat: Savage Attacker (+10% dmg), Skewerer pierce +10%, Power Attack (+50% weapon
 /// dmg), Grappler (+25% on staggered), Alert (+50% against unalerted), Bone-Breaker forced push,
 /// Shieldwall Guard stagger, Mead-Hall Brawler (+25% unarmed), Cleaver slow on slashing hits,
-/// Battering Rush (+25% and a push while running),
+/// Battering Rush (+25% and a push while running), Venomcrafter and Element-Bound (resistance ignored),
 /// Ironclad (−3 flat phys when heavy armor), Durable (−2 flat), Barrow-Delver (−30% unattributed),
-/// Shield Bearer (−20% when blocking).</summary>
+/// Shield Bearer (−20% when blocking), Witch Hunter (−30% from spells), Seasoned Rider (mount −30%).</summary>
 [HarmonyPatch(typeof(Character), nameof(Character.Damage), new System.Type[] { typeof(HitData) })]
 public static class Character_Damage_FairyFeats_Patch
 {

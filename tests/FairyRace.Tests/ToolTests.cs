@@ -69,7 +69,10 @@ namespace FairyRace.Tests
             {
                 Assert.Contains("[top-left] Planting grid 2 x 1", m_game.Type("!key RightArrow"));
                 Assert.Contains("[top-left] Planting grid 3 x 1", m_game.Type("!key RightArrow"));
-                Assert.Contains("[top-left] Planted 3 ", m_game.Type("!key Mouse0"));
+                string click = m_game.Type("!key Mouse0");
+                Piece ghost = p.m_placementGhost != null ? p.m_placementGhost.GetComponent<Piece>() : null;
+                Assert.True(click.Contains("[top-left] Planted 3 "), click + " | status " + p.m_placementStatus + ", can't act " + FefDownedLock.CantAct(p)
+                    + ", why not " + (ghost != null ? FefPlantGrid.WhyNot(ghost, p.m_placementGhost.transform.position, FefPlantGrid.Step(ghost)) : "no ghost") + ", at " + p.transform.position);
                 Assert.Equal(2, inv.CountItems("$item_carrotseeds"));
             }
             finally
