@@ -22,10 +22,10 @@ namespace FairyRace.Tests
         /// <summary>
         /// A row a feat: Battle Mage's concentration save rolls two dice; Fortune's Favored rolls a failed save again,
         /// then waits; Element-Bound's spell and Venomcrafter's poison reach a resistant Shambling Mound in full; Far
-        /// Caster's Fire Bolt and Eldritch Spear's beam fly farther; Shieldwall Guard's swing stops a Greydwarf;
+        /// Caster's Fire Bolt and Eldritch Spear's beam fly farther; Shieldwall Guard's hit stops a Greydwarf;
         /// Mead-Hall Brawler's fists hit harder; Cleaver's slash slows; Battering Rush's hit while running hits
         /// harder and pushes; Witch Hunter takes less from a Charred Mage; Seasoned Rider's Lox takes less; War
-        /// Chief's rest gives +15 max health.
+        /// Chief's short rest gives +15 max health.
         /// </summary>
         [Fact]
         public void EachPassiveFeatDoesWhatItsTextSays()
@@ -35,7 +35,6 @@ namespace FairyRace.Tests
             var fx = Me.GetComponent<FairyFeatsExtraState>();
             var traits = Me.GetComponent<FairyTraits>();
             string bound = FairyRacePlugin.ElementBoundType.Value.ToString();
-            double clock = ZNet.instance.GetTimeSeconds();
             var mine = new List<GameObject>();
             if (Menu.IsVisible())
             {
@@ -49,6 +48,7 @@ namespace FairyRace.Tests
             {
                 fx.LuckyReadyAt = 0f; // a wait left by another test
                 traits.ResetSpellCooldownForTest(FairyAbility.FireBolt);
+                traits.ResetSpellCooldownForTest(FairyAbility.FogCloud); // the metamagic test casts it too
                 Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
                 m_game.Type("!goto -300 300"); // a spot no other test uses
                 m_game.Type("fef uninspire me");
@@ -63,8 +63,8 @@ namespace FairyRace.Tests
                 Assert.Contains("BattleMage granted", m_game.Type("feat BattleMage on"));
                 Pick(FairyAbility.FogCloud, 1);
                 m_game.Type("!look 0 -25");
-                m_game.Type("!key P");
-                Assert.Equal(FairyAbility.FogCloud, traits.Concentrating);
+                string cast = m_game.Type("!key P");
+                Assert.True(traits.Concentrating == FairyAbility.FogCloud, cast);
                 Me.Damage(new HitData { m_damage = { m_blunt = 40f }, m_point = Me.GetCenterPoint() });
                 m_game.Type("!wait 0.5");
                 Assert.Matches(@"\(concentration\) \d+/\d+[+-]", FefDiceLog.Lines.Last(l => l.Contains("CON save (concentration)")));
@@ -136,17 +136,14 @@ namespace FairyRace.Tests
                 m_game.Type("!wait 2.5"); // the beam burns out
                 m_game.Type("class none");
 
-                // Shieldwall Guard: a swing stops a Greydwarf (with health enough to take no stagger from damage).
+                // Shieldwall Guard: a hit stops a Greydwarf (with health enough to take no stagger from damage).
+                m_game.Type("!goto -700 300"); // clear ground for the push
                 m_game.Type("fef dev cmd spawn Greydwarf 1");
                 Character gd = FefDevLoop.LastSpawn.GetComponent<Character>();
                 gd.SetMaxHealth(100000f);
                 gd.SetHealth(100000f);
                 m_game.Type("feat ShieldwallGuard on");
-                m_game.Type("!goto Greydwarf");
-                m_game.Type("!key W 0.15"); // a step into the fists' reach
-                m_game.Type("!key Mouse0");
-                m_game.Type("!wait 0.3");
-                Assert.True(gd.GetHealth() < 100000f, "the swing missed");
+                Hit(gd, Skills.SkillType.Unarmed);
                 Assert.True(gd.IsStaggering(), "Shieldwall Guard's hit didn't stop it");
                 m_game.Type("feat ShieldwallGuard off");
                 m_game.Type("!wait 1.2");
@@ -211,15 +208,14 @@ namespace FairyRace.Tests
                 Assert.Equal(plain * 0.7f, Drop(lox, null), 3);
                 Me.StopDoodadControl();
 
-                // War Chief: a night in a bed gives +15 max health.
-                ZNet.instance.SetNetTime(clock + 10 * EnvMan.instance.m_dayLengthSec); // a day no other test slept on
+                // War Chief: a short rest by a fire gives +15 max health.
                 float max = Me.GetMaxHealth();
                 m_game.Type("feat WarChief on");
-                m_game.Type("fef dev cmd spawn bed 2");
+                m_game.Type("fef config set ShortRestSeconds 3");
+                m_game.Type("fef dev cmd spawn fire_pit 2");
                 mine.Add(FefDevLoop.LastSpawn);
-                m_game.Type("fef time night");
-                Assert.Contains("Long rest", m_game.Type("!key E"));
-                m_game.Type("!wait 1");
+                Assert.Contains("Short rest finished", m_game.Type("/sit") + m_game.Type("!wait 4"));
+                m_game.Type("/wave");
                 Assert.Matches(@"health \d+/" + (max + 15) + ",", m_game.Type("fef info me"));
             }
             finally
@@ -237,7 +233,7 @@ namespace FairyRace.Tests
                 m_game.Type("fef unfreeze nearest ShamblingMound");
                 Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
                 mine.FindAll(go => go != null).ForEach(go => ZNetScene.instance.Destroy(go));
-                ZNet.instance.SetNetTime(clock);
+                m_game.Type("fef config reset ShortRestSeconds");
                 m_game.Type("feat none");
                 m_game.Type("fef config set ElementBoundType " + bound);
                 m_game.Type("fef config set Combat.DiceRolls true");
