@@ -524,9 +524,8 @@ namespace FairyRace.Tests
                 Pick(FairyAbility.Blight, 4);
                 m_game.Type("!goto Greydwarf");
                 Arm("Twinned");
-                m_game.Type("!key P");
-                m_game.Type("!wait 0.5");
-                Assert.True(two.All(c => c.IsDead() || c.GetHealth() < c.GetMaxHealth()), "one Greydwarf is unhurt");
+                string twinned = m_game.Type("!key P") + m_game.Type("!wait 0.5");
+                Assert.True(two.All(c => c.IsDead() || c.GetHealth() < c.GetMaxHealth()), "one Greydwarf is unhurt: " + twinned + string.Join(", ", Character.GetAllCharacters().Select(c => c.m_name + " " + c.GetHealth() + " at " + c.transform.position)));
                 m_game.Type("fef despawn");
 
                 m_game.Type("!key L"); // Heightened and Careful in place of Twinned
