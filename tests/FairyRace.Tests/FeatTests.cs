@@ -25,7 +25,7 @@ namespace FairyRace.Tests
         /// Caster's Fire Bolt and Eldritch Spear's beam fly farther; Shieldwall Guard's hit stops a Greydwarf;
         /// Mead-Hall Brawler's fists hit harder; Cleaver's slash slows; Battering Rush's hit while running hits
         /// harder and pushes; Witch Hunter takes less from a Charred Mage; Seasoned Rider's Lox takes less; War
-        /// Chief's short rest gives +15 max health.
+        /// Chief's night in a bed gives +15 max health.
         /// </summary>
         [Fact]
         public void EachPassiveFeatDoesWhatItsTextSays()
@@ -35,6 +35,7 @@ namespace FairyRace.Tests
             var fx = Me.GetComponent<FairyFeatsExtraState>();
             var traits = Me.GetComponent<FairyTraits>();
             string bound = FairyRacePlugin.ElementBoundType.Value.ToString();
+            double clock = ZNet.instance.GetTimeSeconds();
             var mine = new List<GameObject>();
             if (Menu.IsVisible())
             {
@@ -144,6 +145,7 @@ namespace FairyRace.Tests
                 Character gd = FefDevLoop.LastSpawn.GetComponent<Character>();
                 gd.SetMaxHealth(100000f);
                 gd.SetHealth(100000f);
+                m_game.Type("fef freeze nearest Greydwarf"); // its blows don't down the player between the rows
                 m_game.Type("feat ShieldwallGuard on");
                 Hit(gd, Skills.SkillType.Unarmed);
                 Assert.True(gd.IsStaggering(), "Shieldwall Guard's hit didn't stop it");
@@ -208,14 +210,15 @@ namespace FairyRace.Tests
                 Assert.Equal(plain * 0.7f, Drop(lox, null), 3);
                 Me.StopDoodadControl();
 
-                // War Chief: a short rest by a fire gives +15 max health.
+                // War Chief: a night in a bed gives +15 max health.
+                ZNet.instance.SetNetTime(clock + 10 * EnvMan.instance.m_dayLengthSec); // a day no other test slept on
                 float max = Me.GetMaxHealth();
                 m_game.Type("feat WarChief on");
-                m_game.Type("fef config set ShortRestSeconds 3");
-                m_game.Type("fef dev cmd spawn fire_pit 2");
+                m_game.Type("fef dev cmd spawn bed 2");
                 mine.Add(FefDevLoop.LastSpawn);
-                Assert.Contains("Short rest finished", m_game.Type("/sit") + m_game.Type("!wait 4"));
-                m_game.Type("/wave");
+                m_game.Type("fef time night");
+                Assert.Contains("Long rest", m_game.Type("!key E"));
+                m_game.Type("!wait 1");
                 Assert.Matches(@"health \d+/" + (max + 15) + ",", m_game.Type("fef info me"));
             }
             finally
@@ -231,9 +234,10 @@ namespace FairyRace.Tests
                 Level();
                 m_game.Type("!wait 2.5"); // the last bolt burns out
                 m_game.Type("fef unfreeze nearest ShamblingMound");
+                m_game.Type("fef unfreeze nearest Greydwarf");
                 Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject));
                 mine.FindAll(go => go != null).ForEach(go => ZNetScene.instance.Destroy(go));
-                m_game.Type("fef config reset ShortRestSeconds");
+                ZNet.instance.SetNetTime(clock);
                 m_game.Type("feat none");
                 m_game.Type("fef config set ElementBoundType " + bound);
                 m_game.Type("fef config set Combat.DiceRolls true");
