@@ -49,7 +49,7 @@ namespace FairyRace
             Bet b = new Bet
             {
                 Peer = sender, Who = f[2], On = f[3], Amount = amount,
-                Hand = t.Hand + (t.Phase == "idle" || t.Phase == "show" ? 1 : 0)
+                Hand = t.Hand + 1
             };
             if (!s_bets.TryGetValue(t.Key, out List<Bet> l))
             {
