@@ -377,6 +377,7 @@ namespace FairyRace
             Loading = false;
             S.CopyFrom(new FefBagStore());
             SharedPrefabs.Clear();
+            ResolveCursor = 0;
             _recOf.Clear();
             _all = null;
             S.StackSum = 0;
