@@ -331,11 +331,13 @@ namespace FairyRace
             if (!fairy)
                 return;
 
-            // The eye glow is attached once per fairy period. Without this flag a new Light would
-            // be added every frame.
+            // The ears, eye glow and tail are attached once per fairy period. Without this flag a
+            // new Light would be added every frame.
             if (_appearanceApplied) return;
 
+            AttachEars();
             AttachEyeGlow();
+            AttachTail();
             _appearanceApplied = true;
         }
 
