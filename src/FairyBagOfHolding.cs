@@ -415,8 +415,9 @@ namespace FairyRace
         {
             // A CapStacks of 0 means no cap. With a cap of 40, 38 stacks used, and an item needing
             // 3 more, 41 > 40, so the whole item goes to the player's own bag instead.
-            if (box.IsChest && box.CapStacks > 0
-                && box.S.StackSum + box.StacksIfAdded(item) > box.CapStacks)
+            bool capFull = box.IsChest && box.CapStacks > 0
+                && box.S.StackSum + box.StacksIfAdded(item) > box.CapStacks;
+            if (capFull)
             {
                 if (PutInOwnBag(item))
                 {
@@ -424,12 +425,12 @@ namespace FairyRace
                     if (p == null) return;
                     p.Message(MessageHud.MessageType.TopLeft,
                         FefLoc.L("The chest is full (" + box.CapStacks + " stacks): the rest went into your Bag of Holding."));
+                    return;
                 }
-                return;
             }
-            // Only the cap check above redirects to the own bag. Any other refusal falls back to
-            // the inventory, then to the ground.
-            if (!box.AddItem(item))
+            // Only the cap check above redirects to the own bag. A refusal by the own bag or the
+            // box falls back to the inventory, then to the ground.
+            if (capFull || !box.AddItem(item))
             {
                 // The box refused it (for instance it is already at its cap):
                 // put it back in the player's inventory rather than dropping it.
