@@ -68,8 +68,10 @@ namespace FairyRace
             __state = __instance.IsConcentrationSpellActive(ability);
         }
 
-        static void Postfix(FairyTraits __instance, FairyAbility ability, bool __state)
+        static void Postfix(FairyTraits __instance, FairyAbility ability, bool __state, bool __runOriginal)
         {
+            // A toggle-off skips the cast itself, so there is nothing to report.
+            if (!__runOriginal) return;
             __instance.AfterCast(ability, __state);
         }
     }
