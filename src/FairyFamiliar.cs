@@ -21,6 +21,7 @@ namespace FairyRace
         private Animator _anim;
         private readonly List<Minimap.PinData> _pins = new List<Minimap.PinData>();
         private string _builtForm;
+        private string _requestedForm;
         private float _phase, _nextCheck, _nextScout, _sweepUntil;
         private Vector3 _sweepPoint;
         private Vector3 _lastPos;
@@ -141,7 +142,7 @@ namespace FairyRace
                 string wantedForm = GetForm(_player);
                 // A form change destroys the current model so the build below creates the new one
                 // in the same check.
-                if (wanted && _model != null && _builtForm != wantedForm)
+                if (wanted && _model != null && _requestedForm != wantedForm)
                 {
                     Destroy(_model); // switched form: the new companion takes the old one's place
                     _model = null;
@@ -270,6 +271,7 @@ namespace FairyRace
             // Set before the spawn so a failed spawn still counts as built and isn't retried every
             // half second.
             _builtForm = form;
+            _requestedForm = form;
             _anim = null;
             FormDef def = FormOf(form);
             if (def.Prefab != null)
