@@ -473,8 +473,7 @@ public class FairyFeatState : MonoBehaviour
         if (target == null) { _player.Message(MessageHud.MessageType.Center, FefLoc.L("$fairy_telepathic_alone")); return; }
 
         _telepathicReadyAt = Time.time + 3f;
-        if (Chat.instance != null)
-            Chat.instance.SendText(Talker.Type.Whisper, $"(telepathic) {_player.GetPlayerName()} reaches into your mind.");
+        target.Message(MessageHud.MessageType.Center, $"(telepathic) {_player.GetPlayerName()} reaches into your mind.");
         _player.Message(MessageHud.MessageType.Center, FefLoc.L("$fairy_telepathic_sent"));
     }
 
