@@ -146,7 +146,8 @@ public static class FefOwlbear
             string ln = t.name.ToLowerInvariant();
             // Exact bone names are tried first; the loose "contains head" pass skips renderers and
             // the holder itself.
-            if (ln == "head" || ln.EndsWith(":head") || ln.EndsWith("_head") || ln.EndsWith(".head"))
+            if ((ln == "head" || ln.EndsWith(":head") || ln.EndsWith("_head") || ln.EndsWith(".head"))
+                && t.name != "pelmezo_owl_head")
                 return t;
         }
         foreach (var t in visual.GetComponentsInChildren<Transform>(true))
