@@ -390,10 +390,10 @@ namespace FairyRace
         // ---- Skyfolk: Talon Strike (lurch + jab) ----
         private void CastTalonStrike()
         {
-            // Tilting the look 0.5 down before normalising aims the lurch slightly toward the
-            // ground.
+            // The lurch starts at the feet, so on the ground it runs level along the look
+            // direction to stay above the ground; in the air it dives 0.5 down.
             Vector3 lookDown = _player.GetLookDir() + Vector3.down * 0.5f;
-            LurchTowardTarget(lookDown.normalized, 4f);
+            LurchTowardTarget(_player.IsOnGround() ? FlatLook() : lookDown.normalized, 4f);
             MeleeBurst(new HitData.DamageTypes { m_slash = 20f * LevelScale() },
                 120f, 2f, 15f, 4f, "$fairy_race_talon_strike");
         }
@@ -402,7 +402,7 @@ namespace FairyRace
         private void CastGlidePounce()
         {
             Vector3 lookDown = _player.GetLookDir() + Vector3.down * 0.6f;
-            LurchTowardTarget(lookDown.normalized, 4f);
+            LurchTowardTarget(_player.IsOnGround() ? FlatLook() : lookDown.normalized, 4f);
             MeleeBurst(new HitData.DamageTypes { m_pierce = 22f * LevelScale() },
                 150f, 2.5f, 18f, 5f, "$fairy_race_glide_pounce");
         }
