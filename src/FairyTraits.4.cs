@@ -42,7 +42,7 @@ namespace FairyRace
             {
                 // The first pass only checks whether anything needs repair, so the "nothing"
                 // message appears without starting the cooldown.
-                if (item.m_durability >= item.m_shared.m_maxDurability) continue;
+                if (item.m_durability >= item.GetMaxDurability()) continue;
                 anyDamaged = true;
                 break;
             }
@@ -57,8 +57,8 @@ namespace FairyRace
             int repaired = 0;
             foreach (ItemDrop.ItemData item in inv.GetEquippedItems())
             {
-                if (item.m_durability >= item.m_shared.m_maxDurability) continue;
-                item.m_durability = item.m_shared.m_maxDurability;
+                if (item.m_durability >= item.GetMaxDurability()) continue;
+                item.m_durability = item.GetMaxDurability();
                 repaired++;
             }
             _player.Message(MessageHud.MessageType.Center, FefLoc.L(repaired > 0 ? "$fairy_spell_mending_cast" : "$fairy_spell_mending_nothing"));
