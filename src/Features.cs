@@ -110,18 +110,22 @@ namespace FairyRace
                 // share each relaxed group's mean, so co-located vertices never split
                 var gsum = new Dictionary<int, Vector3>();
                 var gcnt = new Dictionary<int, int>();
+                var gmoved = new HashSet<int>();
                 for (int i = 0; i < n; i++)
                     if (moved[i] || d[i].sqrMagnitude > 0f)
                     {
+                        if (moved[i]) gmoved.Add(grp[i]);
                         Vector3 s; gsum.TryGetValue(grp[i], out s); gsum[grp[i]] = s + d[i];
                         int c; gcnt.TryGetValue(grp[i], out c); gcnt[grp[i]] = c + 1;
                     }
                 for (int i = 0; i < n; i++)
                 {
                     int c;
-                    // Only moved vertices take the group mean, and moved stays set across passes.
-                    if (moved[i] && gcnt.TryGetValue(grp[i], out c) && c > 1)
-                        d[i] = gsum[grp[i]] / c;
+                    // Every unpinned vertex of a group with a moved member takes the group mean and
+                    // is marked moved; moved stays set across passes.
+                    if ((pin != null && pin[i]) || (pin2 != null && pin2[i])) continue;
+                    if (gmoved.Contains(grp[i]) && gcnt.TryGetValue(grp[i], out c))
+                    { d[i] = gsum[grp[i]] / c; moved[i] = true; }
                 }
             }
 
