@@ -332,6 +332,8 @@ namespace FairyRace
                         bm.Cabochon(rp, new Vector3(Mathf.Cos(ang), 0.3f, Mathf.Sin(ang)).normalized,
                             0.006f * k, 0.006f * k, 0.004f * k, Brass, 6);
                     }
+                    Put(d, b, side + "ForeArm", "chest", gm);
+                    Put(d, b, side + "Arm", "chest", bm);
                 }
                 return;
             }
