@@ -232,9 +232,9 @@ namespace FairyRace
                 chestBand *= 1.15f;
                 float topY0 = chestBand / 1.15f;
                 // RR gives the top's radius factor from a height: 0.9 + OathRecurve at y = 0.55 *
-                // topY0, and OathRecurve at y = topY0. The Max keeps Pow's base from going
-                // negative above the top.
-                Func<float, float> RR = y => 0.9f * Mathf.Pow( Mathf.Max( 0f, 1f - ( y - topY0 * 0.55f ) / ( topY0 * 0.45f ) ), 0.8f ) + OathRecurve;
+                // topY0, and OathRecurve at y = topY0. The clamp keeps Pow's base from going
+                // negative above the top or past 1 below the shoulder.
+                Func<float, float> RR = y => 0.9f * Mathf.Pow( Mathf.Clamp01( 1f - ( y - topY0 * 0.55f ) / ( topY0 * 0.45f ) ), 0.8f ) + OathRecurve;
                 // a point on the helm's surface at a height and angle, lifted off it
                 Func<float, float, float, Vector3> onDome = ( y, ang, lift ) => hc + new Vector3(
                     Mathf.Cos( ang ) * ex * s * RR( y ), y, Mathf.Sin( ang ) * ez * s * 1.05f * RR( y ) ) +
