@@ -424,7 +424,7 @@ namespace FairyRace
                 // Tint multiplies the RGB after conversion, so Steel shifts the colour slightly
                 // toward blue.
                 n.r *= m.Tint.r; n.g *= m.Tint.g; n.b *= m.Tint.b;
-                n.a = c.a;
+                n.a = c.a / 255f;
                 px[i] = n;
             }
         }
