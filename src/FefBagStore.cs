@@ -500,6 +500,7 @@ namespace FairyRace
         {
             var st = new FefBagStore();
             int chunkTotal;
+            bool shifted = false;
             using (var mh = Gunz(header))
             using (var r = new System.IO.BinaryReader(mh, System.Text.Encoding.UTF8))
             {
@@ -529,7 +530,7 @@ namespace FairyRace
             {
                 string xml = chunk(c);
                 // A missing chunk is skipped, and the records after it move up to fill its place.
-                if (string.IsNullOrEmpty(xml)) continue;
+                if (string.IsNullOrEmpty(xml)) { shifted = true; continue; }
                 using (var ms = Gunz(xml))
                 using (var rd = new System.IO.BinaryReader(ms, System.Text.Encoding.UTF8))
                 {
@@ -549,7 +550,7 @@ namespace FairyRace
                     for (int i = 0; i < n; i++) recs[i].Custom = StrAt(strs, RV(rd));
                     for (int i = 0; i < n; i++)
                     {
-                        if (recs[i].Prefab < 0 || recs[i].Prefab >= st.Info.Count) continue; // torn chunk, header hadn't landed
+                        if (recs[i].Prefab < 0 || recs[i].Prefab >= st.Info.Count) { shifted = true; continue; } // torn chunk, header hadn't landed
                         var rec = recs[i];
                         // Ids are not saved, so they are assigned fresh in load order.
                         rec.Id = st._nextId++;
@@ -571,8 +572,9 @@ namespace FairyRace
             // adding to it: grow each list ONCE now rather than in the middle of a user's first gather.
             st._dirtyHeader = false;
             // Nothing loaded is pending a write, including the header that PrefabIndex marked
-            // dirty.
+            // dirty, unless records moved to other chunks; then everything is rewritten.
             st._dirtyChunks.Clear();
+            if (shifted) st.MarkAllDirty();
             return st;
         }
         // A count of entries that each take at least one byte cannot exceed the bytes left.
@@ -630,8 +632,9 @@ namespace FairyRace
             }
             Recs = o.Recs; _idIndex = o._idIndex; _nextId = o._nextId;
             Rev = o.Rev; LoadedRev = o.LoadedRev;
-            // The copied state counts as matching its save.
-            _dirtyHeader = false; _dirtyChunks.Clear();
+            // The copied state counts as matching its save, unless the source was marked for a
+            // rewrite (a load whose records moved to other chunks).
+            _dirtyHeader = o._dirtyHeader; _dirtyChunks.Clear(); _dirtyChunks.UnionWith(o._dirtyChunks);
             Version++; PrefabVersion++;
             // Raises Reset, not Changed, so listeners rebuild rather than patch.
             var ev = Reset; if (ev != null) ev();
