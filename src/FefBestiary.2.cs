@@ -633,7 +633,13 @@ namespace FairyRace
                 return;
             }
             // The routed call goes to the owner's peer, which applies the effect to its own local
-            // player.
+            // player, so only a player target is routed; any other character is handed to its
+            // SEMan, which forwards the effect to the owner.
+            if (!(target is Player))
+            {
+                ApplyEffectLocal(target, hash, dc, source);
+                return;
+            }
             ZRoutedRpc.instance.InvokeRoutedRPC(nview.GetZDO().GetOwner(), RpcEffect, hash, dc, source ?? "");
         }
 
