@@ -707,8 +707,9 @@ namespace FairyRace
             // owner.
             if (zn.IsOwner()) { ApplyEffectLocal(target, hash, dc, source); return; }
             // The RPC names a peer, not a character. The receiving process applies the effect to
-            // its own local player, so a remote target reached this way is taken to be that peer's
-            // player.
+            // its own local player, so only a player target is routed this way; any other
+            // character is handed to its SEMan, which forwards the effect to the owner.
+            if (!(target is Player)) { ApplyEffectLocal(target, hash, dc, source); return; }
             ZRoutedRpc.instance.InvokeRoutedRPC(zn.GetZDO().GetOwner(), RpcEffect, hash, dc, source ?? "");
         }
         private static void OnRpcEffect(long sender, int hash, int dc, string source)
