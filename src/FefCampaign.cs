@@ -41,6 +41,7 @@ namespace FairyRace
 
         private static string s_dir;
         private static List<Quest> s_serverQuests;
+        private static string s_serverQuestsKey;
         private static bool s_printNext;
         private static float s_nextAutoRefresh;
 
@@ -92,8 +93,10 @@ namespace FairyRace
 
         private static List<Quest> ServerQuests()
         {
-            if (s_serverQuests != null) return s_serverQuests;
+            string key = Key();
+            if (s_serverQuests != null && s_serverQuestsKey == key) return s_serverQuests;
             s_serverQuests = new List<Quest>();
+            s_serverQuestsKey = key;
             try
             {
                 if (File.Exists(QuestPath))
