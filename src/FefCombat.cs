@@ -2413,6 +2413,16 @@ namespace FairyRace
                     {
                         FefTurnBudget.Local = f;
                     }
+                    ZDOID fid;
+                    if (!cur.IsPlayer && FefFreeze.TryId(cur.Key.Substring(2), out fid) && ZNetScene.instance != null)
+                    {
+                        GameObject fgo = ZNetScene.instance.FindInstance(fid);
+                        Character fc = fgo != null ? fgo.GetComponent<Character>() : null;
+                        if (fc != null)
+                        {
+                            FefTurnBudget.Creatures[fid] = FefTurnBudget.NewFor(fc);
+                        }
+                    }
                     break;
                 }
             }
