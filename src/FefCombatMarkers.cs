@@ -139,6 +139,7 @@ namespace FairyRace {
             lr.material = s_mat;
             lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             lr.receiveShadows = false;
+            lr.enabled = false;
             // Ring radius is the creature radius plus 0.35, clamped to 0.6..4; e.g. radius 0.5
             // gives 0.85, radius 5 gives 4.
             float rad = Mathf.Clamp(c.GetRadius() + 0.35f, 0.6f, 4f);
