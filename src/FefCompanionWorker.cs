@@ -3400,7 +3400,7 @@ namespace FairyRace
                 case "ferment":
                     if (InPack(t.Item) > 0)
                     {
-                        nv.InvokeRPC("RPC_AddItem", t.Item.GetStableHashCode(), false);
+                        nv.InvokeRPC("RPC_AddItem", t.Item);
                         Inv.RemoveItem(FefJobs.SharedName(t.Item), 1);
                         Fed++;
                     }
