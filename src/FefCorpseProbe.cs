@@ -71,6 +71,9 @@ namespace FairyRace
                     // Nor is a creature's, such as one standing under or against the corpse.
                     if(h.collider.GetComponentInParent<Character>() != null)
                         continue;
+                    // Nor is anything over half a metre above the root, such as a roof, ledge or canopy.
+                    if(h.point.y > r.transform.position.y + 0.5f)
+                        continue;
                     // RaycastAll returns hits in no set order, so the highest one is kept.
                     if(h.point.y <= floorY)
                         continue;
