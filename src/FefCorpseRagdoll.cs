@@ -1562,6 +1562,8 @@ namespace FairyRace
                 {
                     if (rb == null) continue;
                     rb.useGravity = false;
+                    // A frozen body is made dynamic again so the set velocity can move it.
+                    rb.isKinematic = false;
                     // Colliders off so the bodies pass through the ground; gravity off so only the
                     // set velocity moves them.
                     foreach (Collider w in rb.GetComponentsInChildren<Collider>(true)) w.enabled = false;
