@@ -717,9 +717,10 @@ namespace FairyRace
                 else
                 {
                     srcBone = new int[bv.Length];
+                    Segs ownSegs = Segments(rb, rootW2L);
                     for (int i = 0; i < bv.Length; i++)
                     {
-                        srcBone[i] = Nearest(segs, cand[i], out _);
+                        srcBone[i] = Nearest(ownSegs, cand[i], out _);
                     }
                 }
                 if (bn != null && bn.Length == bv.Length)
