@@ -271,7 +271,7 @@ namespace FairyRace
                     Remove(comp != null ? comp.gameObject : null, "drop");
                 foreach (var c in Character.GetAllCharacters().ToList())
                     if (c != null && !c.IsPlayer() && c.IsDead()) Remove(c.gameObject, "dead");
-                // FX: systems on living characters or under a camera are left alone.
+                // FX: systems on living characters, built pieces or under a camera are left alone.
                 foreach (var ps in UnityEngine.Object.FindObjectsOfType<ParticleSystem>())
                 {
                     if (ps == null) continue;
@@ -279,6 +279,7 @@ namespace FairyRace
                     var go = ps.transform.root.gameObject;
                     if (go.GetComponent<Character>() != null && !go.GetComponent<Character>().IsDead()) continue;
                     if (go.GetComponentInChildren<Camera>(true) != null) continue;
+                    if (go.GetComponent<Piece>() != null) continue;
                     // Each distinct FX name is counted under its own kind.
                     Remove(go, "fx " + go.name.Replace("(Clone)", ""));
                 }
