@@ -89,6 +89,7 @@ namespace FairyRace
             var pv = new List<Vector3>(); var pt = new List<Vector2>(); var pn = new List<Vector3>();
             var idx = new List<int>();
             var cache = new Dictionary<string, int>();
+            var srcIdx = new List<int>();
             var inv = System.Globalization.CultureInfo.InvariantCulture;
             int lineNo = 0;
             foreach (var raw in File.ReadLines(path))
@@ -112,7 +113,8 @@ namespace FairyRace
                             int r;
                             // The cache key is the raw face token, so an identical token reuses
                             // one vertex. Output vertices follow the order of first appearance in
-                            // the faces, not the order of the v lines. That order is what a
+                            // the faces until parsing ends. They are then put back in v-line order
+                            // when each v line yields exactly one vertex. That order is what a
                             // skinned swap relies on to line up bone weights.
                             if (!cache.TryGetValue(t[k], out r))
                             {
@@ -125,6 +127,7 @@ namespace FairyRace
                                 if (iv < 0 || iv >= v.Count) { err = "line " + lineNo + ": bad vertex index " + t[k]; return null; }
                                 r = pv.Count;
                                 pv.Add(v[iv]);
+                                srcIdx.Add(iv);
                                 pt.Add(it >= 0 && it < vt.Count ? vt[it] : Vector2.zero);
                                 pn.Add(i_n >= 0 && i_n < vn.Count ? vn[i_n] : Vector3.zero);
                                 cache[t[k]] = r;
@@ -139,6 +142,14 @@ namespace FairyRace
                 }
             }
             if (pv.Count == 0 || idx.Count == 0) { err = "no faces in " + Path.GetFileName(path); return null; }
+            if (pv.Count == v.Count && srcIdx.Distinct().Count() == srcIdx.Count)
+            {
+                // Each v line became exactly one vertex, so keep the v-line order.
+                var ov = new Vector3[pv.Count]; var ot = new Vector2[pv.Count]; var on = new Vector3[pv.Count];
+                for (int i = 0; i < pv.Count; i++) { ov[srcIdx[i]] = pv[i]; ot[srcIdx[i]] = pt[i]; on[srcIdx[i]] = pn[i]; }
+                pv = new List<Vector3>(ov); pt = new List<Vector2>(ot); pn = new List<Vector3>(on);
+                for (int i = 0; i < idx.Count; i++) idx[i] = srcIdx[idx[i]];
+            }
             var m = new Mesh();
             // 16-bit indices top out at 65535, so larger meshes switch to 32-bit indices.
             if (pv.Count > 65000) m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
