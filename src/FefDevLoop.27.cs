@@ -122,7 +122,7 @@ namespace FairyRace
                 // Small skinned meshes are skipped even if they reference the hand. The first
                 // large match in hierarchy order is used.
                 if (s == null || s.sharedMesh == null || s.sharedMesh.vertexCount <= 3000) continue;
-                if (!s.bones.Any(e2 => e2 != null && e2.name == "Hand" + side)) continue;
+                if (!s.bones.Any(e2 => e2 != null && e2.name == side + "Hand")) continue;
                 owner_mesh = s;
                 break;
             }
