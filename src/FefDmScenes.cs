@@ -793,7 +793,7 @@ namespace FairyRace
                 case "interrogation":
                     // A timed-out fate question passes i = -1, which falls to the default of
                     // leaving the captive tied up.
-                    if (s.Fate) Fate(s, null, 0);
+                    if (s.Fate) Fate(s, null, -1);
                     else { Say("The captive's eyes drift to the door. Time is running out - decide what to do with them."); FateOffer(s); }
                     break;
                 case "puzzle": PuzzleGiveUp(s); break;
