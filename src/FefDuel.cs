@@ -191,10 +191,9 @@ public static class FefDuel
     {
         Character a = hit == null ? null : hit.GetAttacker();
         if (a == null || !Duelling(a, target)) return;
-        // Damage() applies the target's received-rate multiplier itself between this prefix and ApplyDamage, so the
+        // The target's received-rate multiplier is already applied by the time ApplyDamage runs, so the
         // finishing blow is estimated in the same damage it will actually resolve as.
-        float rate = target.IsPlayer() ? Game.m_localDamgeTakenRate : Game.instance.GetDifficultyDamageScaleEnemy(target.transform.position) * Game.m_playerDamageRate;
-        float dmg = hit.GetTotalDamage() * rate, hp = target.GetHealth() - 1f;
+        float dmg = hit.GetTotalDamage(), hp = target.GetHealth() - 1f;
         if (dmg < hp) return;
         hit.ApplyModifier(hp <= 0f || dmg <= 0f ? 0f : hp / dmg);
         Yields++;
