@@ -283,7 +283,7 @@ namespace FairyRace
 
             // Terrain avoidance: look a little ahead along the horizontal velocity
             // and climb if the ground there comes within the clearance.
-            if (!down && ZoneSystem.instance != null)
+            if (!down && stamina > 1f && ZoneSystem.instance != null)
             {
                 Vector3 vel = rb.velocity;
                 vel.y = 0f;
