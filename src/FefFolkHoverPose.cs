@@ -210,7 +210,7 @@ namespace FairyRace
                 {
                     float y0 = toe.Key.position.y;
                     foot.Key.rotation = Quaternion.AngleAxis(-HoverToeDeg, side) * fr;
-                    if (toe.Key.position.y > y0)
+                    if (toe.Key.position.y < y0)
                         foot.Key.rotation = Quaternion.AngleAxis(HoverToeDeg, side) * fr;
                 }
             }
