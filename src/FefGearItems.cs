@@ -1577,7 +1577,7 @@ namespace FairyRace
             {
                 var pts = new List<Vector3>();
                 pts.Add(new Vector3(side * 0.030f * k, -0.10f * k, sink - 0.010f * k));
-                for (int i = 0; i <= 2; i++)
+                for (int i = 0; i <= 6; i++)
                 {
                     float t = i / 6f, x = side * Mathf.Lerp(0.06f, 0.10f, Mathf.Sin(t * Mathf.PI)) * k;
                     float hy = Mathf.Lerp(-0.04f, -0.20f, t) * k + Mathf.Sin(t * Mathf.PI) * 0.06f * k;
