@@ -249,11 +249,12 @@ namespace FairyRace
             float Rout = 0f;
             // The ring finger is tried first, then the middle finger. FitInfo reflects the last
             // attempt.
-            if (FitFinger(b, "RightHandRing1", out frame, out Rout) || FitFinger(b, "RightHandMiddle1", out frame, out Rout))
+            bool ringFit = FitFinger(b, "RightHandRing1", out frame, out Rout);
+            if (ringFit || FitFinger(b, "RightHandMiddle1", out frame, out Rout))
             {
-                // The bone follows which finger has surface points, and falls back to the hand
+                // The bone follows which finger was fitted, and falls back to the hand
                 // bone when that bone is absent.
-                bone = b.BoneSurf.ContainsKey("RightHandRing1") ? "RightHandRing1" : "RightHandMiddle1";
+                bone = ringFit ? "RightHandRing1" : "RightHandMiddle1";
                 if (!b.Has(bone)) bone = "RightHand";
                 fitFinger = null;
             }
