@@ -39,10 +39,13 @@ namespace FairyRace {
           // Lines with fewer than eight fields are skipped; extra fields past the eighth are read
           // but ignored.
           if (p.Length < 8 || p[0].StartsWith("#")) continue;
-          // One bad number throws, which ends the loop; kinds already read stay, later lines are
-          // lost, and only a warning is logged.
-          var f = p.Skip(1).Select(x => float.Parse(x, CultureInfo.InvariantCulture))
-            .ToArray();
+          // A line with a bad number is skipped with a warning; the other lines still load.
+          var f = new float[p.Length - 1];
+          bool ok = true;
+          for (int i = 1; i < p.Length && ok; i++)
+            ok = float.TryParse(p[i], NumberStyles.Float | NumberStyles.AllowThousands,
+              CultureInfo.InvariantCulture, out f[i - 1]);
+          if (!ok) { Jotunn.Logger.LogWarning("Gear tune: bad number in line: " + line); continue; }
           s_t[p[0]] = new T {
             Pos = new Vector3(f[0], f[1], f[2]),
             Rot = new Vector3(f[3], f[4], f[5]),
