@@ -852,7 +852,12 @@ namespace FairyRace
                     }
                     outp.Add("  " + inst.Realm.Seed + " slot " + proto.realmSlot + ": " + hold.Info);
                 }
-                finally { hold?.Release(); st.End(); }
+                finally
+                {
+                    hold?.Release();
+                    if (EnvMan.instance != null) EnvMan.instance.SetForceEnvironment("");
+                    st.End();
+                }
             }
             // The test realms are removed again after the last line.
             foreach (var old in FefRealm.Records.ToList())
