@@ -75,6 +75,7 @@ namespace FairyRace
             public Quaternion[] Bind;
             public float Look;
             public float Snap;
+            public bool Rising;
         }
 
         /// <summary>
@@ -201,10 +202,13 @@ namespace FairyRace
         public void TriggerSnap()
         {
             // Snap must be above zero for the ramp branch to engage, and m_forced keeps the driver
-            // attacking until LateUpdate sees every run at full.
+            // attacking until LateUpdate sees every run has reached full.
             m_forced = true;
             foreach (var r in m_runs)
+            {
                 r.Snap = Mathf.Max(r.Snap, 0.001f);
+                r.Rising = true;
+            }
         }
 
         public string Describe() =>
@@ -247,8 +251,8 @@ namespace FairyRace
             }
 
             bool attacking = (m_char != null && m_char.InAttack()) || m_forced;
-            // Tested against Snap from the previous frame, before this frame's ramp.
-            if (m_forced && m_runs.All(r => r.Snap >= 1f))
+            // Tested against the ramp state from the previous frame, before this frame's ramp.
+            if (m_forced && m_runs.All(r => !r.Rising))
                 m_forced = false;
             // Rising edge only, so the snap is started once per attack rather than every frame of
             // it.
@@ -262,13 +266,20 @@ namespace FairyRace
                 // not depend on frame rate: lookSpeed 4 at 60 fps closes about 6.4% per frame.
                 rn.Look = Mathf.Lerp(rn.Look, Mathf.Clamp(turn, -c.lookDeg, c.lookDeg), 1f - Mathf.Exp(-c.lookSpeed * dt));
 
-                if (edge) rn.Snap = Mathf.Max(rn.Snap, 0.001f);
-                // The ramp runs only while Snap is above zero and below full. On reaching 1 it
+                if (edge)
+                {
+                    rn.Snap = Mathf.Max(rn.Snap, 0.001f);
+                    rn.Rising = true;
+                }
+                // The ramp runs only while Snap is above zero and still rising. On reaching 1 it
                 // falls to the release branch, even mid-attack. With snapIn 0.12 and snapOut 0.5
                 // it fills in 0.12 s and empties in 0.5 s, and the 0.01 s floor keeps the division
                 // finite.
-                if (attacking && rn.Snap > 0f && rn.Snap < 1f)
+                if (attacking && rn.Rising && rn.Snap > 0f)
+                {
                     rn.Snap = Mathf.Min(1f, rn.Snap + dt / Mathf.Max(c.snapIn, .01f));
+                    rn.Rising = rn.Snap < 1f;
+                }
                 else
                     rn.Snap = Mathf.Max(0f, rn.Snap - dt / Mathf.Max(c.snapOut, .01f));
 
