@@ -53,7 +53,7 @@ namespace FairyRace
                 for (int i = 0; i < 10; i++) for (int j = 0; j < 9; j++)
                 {
                     // The inner sheet winds the other way so each sheet faces out.
-                    if (side == 0) m.Quad(mat, g[i, j], g[i + 1, j], g[i + 1, j + 1], g[i, j + 1]);
+                    if ((side == 0) == (sd > 0)) m.Quad(mat, g[i, j], g[i + 1, j], g[i + 1, j + 1], g[i, j + 1]);
                     else m.Quad(mat, g[i, j], g[i, j + 1], g[i + 1, j + 1], g[i + 1, j]);
                 }
             }
