@@ -183,6 +183,7 @@ namespace FairyRace
         public static string Last;
         public static int Changes;
         public static bool ActiveAfter;
+        static readonly Dictionary<Player, KeyValuePair<MonoBehaviour, Coroutine>> s_reverts = new Dictionary<Player, KeyValuePair<MonoBehaviour, Coroutine>>();
         public static bool Holds(Player p) { return p != null && FefBuffs.Has(p, "Shapechange"); }
         public static void Take(Player p, string species, float seconds, FairyTraits traits)
         {
@@ -196,7 +197,9 @@ namespace FairyRace
             Last = species; Changes++;
             // The revert runs on the caster's FairyTraits, so it stops if that component is
             // destroyed.
-            traits.StartCoroutine(Revert(p, v, seconds));
+            KeyValuePair<MonoBehaviour, Coroutine> prev;
+            if (s_reverts.TryGetValue(p, out prev) && prev.Key != null && prev.Value != null) prev.Key.StopCoroutine(prev.Value);
+            s_reverts[p] = new KeyValuePair<MonoBehaviour, Coroutine>(traits, traits.StartCoroutine(Revert(p, v, seconds)));
         }
         static IEnumerator Revert(Player p, WildShapeVisual v, float seconds)
         {
