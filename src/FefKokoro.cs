@@ -424,6 +424,8 @@ namespace FairyRace
         // One ONNX Run for a whole token sequence (pad added internally), one float[] of samples out.
         public float[] Run(List<long> ids, string voice, float speed)
         {
+            lock (m_lock)
+            {
             // An empty id list returns no audio without running the model.
             if (!Ready || ids.Count == 0) return new float[0];
             // Sequences are truncated to 508 ids, so text beyond that is silently not spoken.
@@ -456,6 +458,7 @@ namespace FairyRace
                 }
             }
             return new float[0];
+            }
         }
 
         // A plain Invoke with fewer args than parameters fails, so pad out whatever's missing
