@@ -64,6 +64,8 @@ namespace FairyRace
         static int Day() => EnvMan.instance != null ? EnvMan.instance.GetDay() : 0;
 
         private static readonly System.Collections.Generic.Dictionary<ZDOID, int> s_pending = new System.Collections.Generic.Dictionary<ZDOID, int>();
+        // Day and replicated used count seen when the first pending use was recorded.
+        private static readonly System.Collections.Generic.Dictionary<ZDOID, Vector2Int> s_pendingBase = new System.Collections.Generic.Dictionary<ZDOID, Vector2Int>();
 
         /// <summary>Resistances still usable today (pending rolls count as spent).</summary>
         public static int ResistancesLeft(Character c)
@@ -73,14 +75,17 @@ namespace FairyRace
             // A stored count only applies when its day stamp matches today; on a new day the count
             // reads as 0, so the 3 uses reset without any explicit clear.
             int used = z.GetInt(ZResDay, -1) == Day() ? z.GetInt(ZResUsed, 0) : 0;
-            s_pending.TryGetValue(z.m_uid, out int pend);
+            int pend = 0;
+            if (s_pending.TryGetValue(z.m_uid, out int p) && s_pendingBase.TryGetValue(z.m_uid, out Vector2Int b) && b.x == Day())
+                pend = Mathf.Max(0, b.y + p - used);
+            if (pend == 0) { s_pending.Remove(z.m_uid); s_pendingBase.Remove(z.m_uid); }
             // Example: 1 used on the ZDO plus 1 pending on a non-owner leaves 3 - 1 - 1 = 1.
             // Clamped at 0 so a stale pending count can never report a negative budget.
             return Mathf.Max(0, 3 - used - pend);
         }
 
         /// <summary>Forget the locally counted resistances still waiting on the boss's owner.</summary>
-        public static void ClearPending() { s_pending.Clear(); }
+        public static void ClearPending() { s_pending.Clear(); s_pendingBase.Clear(); }
 
         /// <summary>Mark one legendary resistance used (locally applied immediately, and
         /// counted locally as pending so two same-frame rolls cannot both read the same count).</summary>
@@ -96,10 +101,14 @@ namespace FairyRace
                 // write replicates back; without it, two saves in the same frame would both see
                 // the same remaining count.
                 int cur = s_pending.TryGetValue(id, out int v) ? v : 0;
+                if (cur == 0)
+                {
+                    ZDO bz = nv.GetZDO();
+                    s_pendingBase[id] = new Vector2Int(Day(), bz.GetInt(ZResDay, -1) == Day() ? bz.GetInt(ZResUsed, 0) : 0);
+                }
                 s_pending[id] = cur + 1;
                 // The owner applies the increment through UseResLocal; this machine's pending
-                // entry stays until ClearPending, so it keeps counting against ResistancesLeft
-                // alongside the replicated value.
+                // entry only counts the uses the replicated value does not yet show.
                 ZRoutedRpc.instance?.InvokeRoutedRPC(nv.GetZDO().GetOwner(), RpcUseRes, id);
             }
             FefVisuals.Burst(c.GetCenterPoint(), Dmg5.Radiant, 3f, true);
