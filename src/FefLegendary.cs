@@ -16,6 +16,7 @@ namespace FairyRace
         public const string RpcHit = "FEF_LegHit", RpcUseRes = "FEF_LegRes";
 
         private static readonly Dictionary<ZDOID, int> s_pending = new Dictionary<ZDOID, int>();
+        private static readonly Dictionary<ZDOID, int> s_pendingBase = new Dictionary<ZDOID, int>();
         private static GameObject s_manager;
 
         public static void Init(ConfigFile cfg)
@@ -55,6 +56,17 @@ namespace FairyRace
             var z = c.m_nview.GetZDO();
             int used = z.GetInt(ZResDay, -1) == Day() ? z.GetInt(ZResUsed, 0) : 0;
             s_pending.TryGetValue(z.m_uid, out int pend);
+            if (pend > 0 && s_pendingBase.TryGetValue(z.m_uid, out int seen))
+            {
+                if (used < seen) seen = 0;
+                int done = UnityEngine.Mathf.Min(pend, used - seen);
+                if (done > 0)
+                {
+                    pend -= done;
+                    s_pending[z.m_uid] = pend;
+                    s_pendingBase[z.m_uid] = seen + done;
+                }
+            }
             return UnityEngine.Mathf.Max(0, 3 - used - pend);
         }
 
@@ -66,6 +78,9 @@ namespace FairyRace
                 UseResLocal(c);
             else
             {
+                var rz = nv.GetZDO();
+                if (!s_pending.TryGetValue(rz.m_uid, out int cur) || cur <= 0)
+                    s_pendingBase[rz.m_uid] = rz.GetInt(ZResDay, -1) == Day() ? rz.GetInt(ZResUsed, 0) : 0;
                 s_pending[nv.GetZDO().m_uid] = s_pending.TryGetValue(nv.GetZDO().m_uid, out int p) ? p + 1 : 1;
                 ZRoutedRpc.instance?.InvokeRoutedRPC(nv.GetZDO().GetOwner(), RpcUseRes, nv.GetZDO().m_uid);
             }
@@ -90,7 +105,7 @@ namespace FairyRace
             if (c != null && c.m_nview != null && c.m_nview.IsOwner()) UseResLocal(c);
         }
 
-        public static void ClearPending() => s_pending.Clear();
+        public static void ClearPending() { s_pending.Clear(); s_pendingBase.Clear(); }
 
         // A discrete attack on a player: the target saves and takes the damage; a failed
         // save may add a condition. The hit is sent to whoever owns the player.
