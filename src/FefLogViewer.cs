@@ -567,7 +567,7 @@ namespace FairyRace
                 // twice.
                 if (s_installed) return;
                 s_installed = true;
-                Logger.Listeners.Add(new MemoryLog());
+                global::BepInEx.Logging.Logger.Listeners.Add(new MemoryLog());
             }
             private static bool s_installed;
 
