@@ -252,6 +252,7 @@ namespace FairyRace
                 }
 
             // 3: a trophy at 5% where there is none; a boss base lends none.
+            bool droppedNothing = !cd.m_drops.Any(x => x.m_prefab != null);
             bool hadTrophy = cd.m_drops.Any(x => x.m_prefab != null && x.m_prefab.name.StartsWith("Trophy"));
             if (!hadTrophy)
             {
@@ -280,7 +281,7 @@ namespace FairyRace
             }
 
             // 4: something to show for a kill.
-            if (!cd.m_drops.Any(x => x.m_prefab != null))
+            if (droppedNothing)
             {
                 GameObject hide = Item(BySort["hide"][Mathf.Clamp(tier, 1, 7) - 1]);
                 if (hide != null) { cd.m_drops.Add(new CharacterDrop.Drop { m_prefab = hide, m_amountMin = 1, m_amountMax = 2, m_chance = 0.80f, m_levelMultiplier = true }); log.Add("+ " + hide.name + " (it dropped nothing)"); }
