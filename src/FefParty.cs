@@ -613,6 +613,8 @@ namespace FairyRace
             catch (Exception e)
             {
                 Jotunn.Logger.LogWarning("PartyBag: read failed: " + e.Message);
+                Recs.Clear();
+                s_loaded = false; // try the file again next time; never save over it from a partial read
             }
         }
 
