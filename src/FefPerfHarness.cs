@@ -210,14 +210,14 @@ namespace FairyRace
       s.Breaches = 0;
       var n = Array.IndexOf(Ids, s.Id) + 1;
       var ms = ModMs(s);
-      if (n is 1 or 2 or 8) Line(ms <= 1.0, "mod time " + F(ms, "0.000") + " ms/frame <= 1.0");
-      if (n is 3 or 5 or 7) Line(ms <= 2.5, "mod time " + F(ms, "0.000") + " ms/frame <= 2.5");
+      if (n is 1 or 2 or 8) Line(ms >= 0 && ms <= 1.0, "mod time " + F(ms, "0.000") + " ms/frame <= 1.0");
+      if (n is 3 or 5 or 7) Line(ms >= 0 && ms <= 2.5, "mod time " + F(ms, "0.000") + " ms/frame <= 2.5");
       if (n >= 1 && n <= 8) {
         var h = ModHitches(s);
         Line(h == 0, "hitches over 50 ms caused by the mod: " + h + " (0 allowed)" + (h > 0 ? " - " +
           string.Join("; ", s.Prof.Hitches.Where(x => x.ByMod).Take(3).Select(x => x.Cause).ToArray()) : ""));
         var kb = ModKb(s);
-        Line(kb < 40, "mod allocations " + F(kb, "0.0") + " KB/frame < 40");
+        Line(kb >= 0 && kb < 40, "mod allocations " + F(kb, "0.0") + " KB/frame < 40");
       }
       s.Budget.Add("n/a  memory vs vanilla (< 1.5 GB total, < 1.0 GB graphics): needs the vanilla run");
       if (n == 9) s.Budget.Add("n/a  load vs vanilla (menu < +10 s, world < +5 s): needs the vanilla run");
