@@ -173,8 +173,8 @@ namespace FairyRace
             int lvl = PlayerLevel.Level(p);
             int n = second ? SecondLevels(p) : MainLevels(p);
             // If not yet reached, one more class level is needed per missing level; e.g. level 6
-            // with 3 second-class levels and an unlock at 5 gives 9.
-            return n >= classUnlock ? Mathf.Min(lvl, classUnlock) : lvl + 1 + (classUnlock - n);
+            // with 3 second-class levels and an unlock at 5 gives 8.
+            return n >= classUnlock ? Mathf.Min(lvl, classUnlock) : lvl + (classUnlock - n);
         }
 
         public static void Commands()
