@@ -50,7 +50,7 @@ namespace FairyRace
                                 float u = j / (float)N * turns;
                                 // The two strands are half a turn apart. u stops at .95, so the
                                 // strands end short of the tip.
-                                float ang = u * 15f + s * Mathf.PI, rr = waveFn(u) * .97f;
+                                float ang = u * 15f + s * Mathf.PI, rr = Mathf.Lerp(r0, .0014f, Mathf.Pow(u, .85f)) * .97f;
                                 var axisP = AtPts(pts, u);
                                 helix.Add(axisP + V(0, Mathf.Cos(ang), Mathf.Sin(ang)) * rr);
                             }
