@@ -310,7 +310,7 @@ namespace FairyRace
                             // on the puff's surface.
                             pts.Add(Vector3.Scale(d.normalized, ep));
                         }
-                        m.Path(pts, _ => (1f - _) * r * 0.1f + 0.5f, star, 6, true, 0.18f);
+                        m.Path(pts, _ => ((1f - _) + 0.5f) * r * 0.1f, star, 6, true, 0.18f);
                     }
                     m.Pop();
                     return true;
