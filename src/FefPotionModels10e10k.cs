@@ -147,9 +147,9 @@ public static partial class FefPotionModels
         {
             var nut=new GearMat(Cc(0.7f,0.46f,0.18f),0,0.8f,0.1f,null); var cupm=new GearMat(Cc(0.4f,0.3f,0.15f),0,0.3f,0,"scale"); var green=new GearMat(Cc(0.3f,0.65f,0.2f),0,0.5f,0.2f,null);
             // Radius is 0.0008 at u=0 and u=1 and peaks near 0.0218 where u^0.62 is 0.5 (u about
-            // 0.33); for u in 0..1 the sine stays non-negative, so the fractional power never gets
+            // 0.33); the sine is clamped at zero, so the fractional power never gets
             // a negative base.
-            m.Revolve(new Vector3(0,0,0),u=>0.0008f+0.021f*Mathf.Pow(Mathf.Sin(Mathf.PI*Mathf.Pow(u,0.62f)),0.75f),0,0.052f,32,20,nut);
+            m.Revolve(new Vector3(0,0,0),u=>0.0008f+0.021f*Mathf.Pow(Mathf.Max(0f,Mathf.Sin(Mathf.PI*Mathf.Pow(u,0.62f))),0.75f),0,0.052f,32,20,nut);
             m.Ball(new Vector3(0,0.0015f,0),0.0036f,new GearMat(Cc(1,0.8f,0.4f),0,0.6f,0.9f,null),8);
             m.Ellipsoid(new Vector3(0,0.030f,0),Vector3.right*0.0245f,Vector3.up*0.020f,Vector3.forward*0.0245f,cupm,20,0,Mathf.PI/2,10,0,Mathf.PI*2,false);
             m.Tube(new Vector3(0,0.048f,0),new Vector3(0.002f,0.062f,0),0.0028f,0.002f,cupm,8,true);
