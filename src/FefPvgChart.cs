@@ -483,13 +483,14 @@ namespace FairyRace
                     t.localScale = new Vector3(0.55f, 0.55f, 0.01f);
                     // i 0 and 1 keep the creature textures, and i 1 then drops the normal map. i 2
                     // swaps the albedo for linear 0.5 but keeps the normal map.
-                    Material m = Clone(Color.white * Mathf.LinearToGammaSpace(0.5f), keepTex: i <= 1);
+                    float flatG = Mathf.LinearToGammaSpace(0.5f);
+                    Material m = Clone(Color.white * flatG, keepTex: i <= 1);
                     if (i == 1) DropNormal(m);
                     t.GetComponent<Renderer>().sharedMaterial = m;
                     UnityEngine.Object.Destroy(t.GetComponent<Collider>());
                     t.gameObject.layer = layer;
                     patches.Add("{\"board\":\"std\",\"kind\":\"stdtex\",\"name\":\"" + texNames[i] + "\""
-                        + ",\"srgb\":[0.5,0.5,0.5],\"center\":" + V(t.position)
+                        + ",\"srgb\":" + (i == 2 ? "[" + N(flatG) + "," + N(flatG) + "," + N(flatG) + "]" : "null") + ",\"center\":" + V(t.position)
                         + ",\"normal\":" + V(tilt) + ",\"size\":0.55}");
                 }
                 yield return null;
@@ -529,11 +530,13 @@ namespace FairyRace
                     + ",\"patches\":[" + string.Join(",", patches.ToArray()) + "]}";
 
                 //(4) scene cubemap dump (skybox only) plus the sky and reflection settings
+                GameObject capGo = null;
+                RenderTexture rt = null;
                 try
                 {
                     // The culling mask of 0 means this temporary camera draws only the skybox,
                     // seen from o.
-                    var capGo = new GameObject("FEF_SkyCap");
+                    capGo = new GameObject("FEF_SkyCap");
                     var cap = capGo.AddComponent<Camera>();
                     cap.clearFlags = CameraClearFlags.Skybox;
                     cap.cullingMask = 0;
@@ -544,7 +547,7 @@ namespace FairyRace
                     const int RES = 128;
                     // The half-float formats keep values above 1 that an 8-bit target would clip.
                     Cubemap cm = new Cubemap(RES, TextureFormat.RGBAHalf, false);
-                    var rt = new RenderTexture(RES, RES, 24, RenderTextureFormat.ARGBHalf);
+                    rt = new RenderTexture(RES, RES, 24, RenderTextureFormat.ARGBHalf);
                     rt.dimension = UnityEngine.Rendering.TextureDimension.Cube;
                     rt.useMipMap = false;
                     rt.Create();
@@ -619,6 +622,9 @@ namespace FairyRace
                     // Quotes become apostrophes, newlines spaces and backslashes slashes, so the
                     // message stays a valid JSON string. A failing write is ignored.
                     try { File.WriteAllText(Path.Combine(FefDevLoop.PhotoDir, tname + "_sky.json"), "{\"ok\":false,\"error\":\"" + (e.GetType().Name + ": " + e.Message).Replace("\"", "'").Replace(Environment.NewLine, " ").Replace("\\", "/") + "\"}", new UTF8Encoding(false)); } catch { }
+                    RenderTexture.active = null;
+                    if (rt != null) UnityEngine.Object.Destroy(rt);
+                    if (capGo != null) UnityEngine.Object.Destroy(capGo);
                 }
                 File.WriteAllText(Path.Combine(FefDevLoop.PhotoDir, tname + ".json"), json, new UTF8Encoding(false));
                 res.Add("ok chart std board -> " + tname + ".jpg (" + patches.Count + " patches, material " + sm0.shader.name + " of " + src.name + ")");
