@@ -447,6 +447,10 @@ namespace FairyRace
             // m_sqApplied cleared, so SqRestore is not run against the new mesh.
             if (m_sqMesh != null && m_sqMesh != mesh)
             {
+                if (m_sqApplied && m_sqOrig != null)
+                {
+                    try { m_sqMesh.vertices = m_sqOrig; } catch (Exception) { }
+                }
                 m_sqMesh = null; m_sqOrig = null; m_sqApplied = false; m_sqKey = "";
             }
             if (gearOn)
