@@ -138,9 +138,9 @@ namespace FairyRace
                     if (cand < -0.02f)
                     {
                         // cand and the target offset are both negative, so the ratio is positive.
-                        // Example: tRear - cr.z = -0.12, cand = -0.10 gives 1.2, kept within
+                        // Example: tRear - (cr.z - rowZ) = -0.12, cand = -0.10 gives 1.2, kept within
                         // 0.6..1.6 times the current depth scale.
-                        float sc = Mathf.Clamp((tRear - cr.z) / cand, 0.6f * sc3.z, 1.6f * sc3.z);
+                        float sc = Mathf.Clamp((tRear - (cr.z - rowZ)) / cand, 0.6f * sc3.z, 1.6f * sc3.z);
                         log += $"depth {P(sc3.z)}->{P(sc)} (skin rear {P(skinRear)}, helmet rear inner v {P(hzMidR)}) ";
                         sc3.z = sc; changed = true;
                     }
