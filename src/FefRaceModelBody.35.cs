@@ -112,10 +112,10 @@ namespace FairyRace
                 // Weights on bones without an offset are dropped, not renormalised. Example: 0.6
                 // on a bone moved (0, 0.1, 0) plus 0.4 on a bone with no offset gives a shift of
                 // (0, 0.06, 0).
-                if (w.weight0 > 0f && ok[w.boneIndex0]) sum += offs[w.boneIndex0] * w.weight0;
-                if (w.weight1 > 0f && ok[w.boneIndex1]) sum += offs[w.boneIndex1] * w.weight1;
-                if (w.weight2 > 0f && ok[w.boneIndex2]) sum += offs[w.boneIndex2] * w.weight2;
-                if (w.weight3 > 0f && ok[w.boneIndex3]) sum += offs[w.boneIndex3] * w.weight3;
+                if (w.weight0 > 0f && w.boneIndex0 < ok.Length && ok[w.boneIndex0]) sum += offs[w.boneIndex0] * w.weight0;
+                if (w.weight1 > 0f && w.boneIndex1 < ok.Length && ok[w.boneIndex1]) sum += offs[w.boneIndex1] * w.weight1;
+                if (w.weight2 > 0f && w.boneIndex2 < ok.Length && ok[w.boneIndex2]) sum += offs[w.boneIndex2] * w.weight2;
+                if (w.weight3 > 0f && w.boneIndex3 < ok.Length && ok[w.boneIndex3]) sum += offs[w.boneIndex3] * w.weight3;
                 shift[vi] = sum;
             }
             // The skirt hang: hip, spine and thigh vertices below the hips are pulled up by how much
