@@ -330,8 +330,14 @@ namespace FairyRace
                           "position (count)\n");
                 // Largest groups come first, capped at 80 lines.
                 foreach (KeyValuePair<string, int[]> e in cnt.OrderByDescending(x => x.Value[0])
-                    .Where(x => x.Key.StartsWith("Spine") || x.Key.EndsWith("Shoulder") ||
-                                x.Key.EndsWith("Arm") || x.Key == "Neck" || x.Key == "Hips" || x.Value[0] < 0)
+                    .Where(x =>
+                    {
+                        int cut = x.Key.LastIndexOf(" bare/", StringComparison.Ordinal);
+                        if (cut < 0) cut = x.Key.LastIndexOf(" painted ", StringComparison.Ordinal);
+                        string bn = cut < 0 ? x.Key : x.Key.Substring(0, cut);
+                        return bn.StartsWith("Spine") || bn.EndsWith("Shoulder") ||
+                               bn.EndsWith("Arm") || bn == "Neck" || bn == "Hips" || x.Value[0] < 0;
+                    })
                     .Take(80))
                     sb.Append("  ").Append(e.Key).Append(": ").Append(e.Value[0]).Append('\n');
             }
