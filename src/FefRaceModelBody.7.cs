@@ -32,7 +32,7 @@ namespace FairyRace
 					RaceModel.CoverPaintKeep ? "k" : "",
 					RaceModel.CoverPaintDenseCm.ToString(),
 					RaceModel.CoverPassInward ? "p" : "",
-					RaceModel.CoverBridge ? ("b" + RaceModel.CoverBridgeW) : "",
+					RaceModel.CoverBridge ? ("b" + RaceModel.CoverBridgeW + "/" + RaceModel.CoverBridgeDrop) : "",
 					RaceModel.CoverWeb ? ("w" + RaceModel.CoverWebSide + "/" + RaceModel.CoverWebDrop) : "",
 					RaceModel.FitFor(FitSw.SkirtMask, FitKeyNow) ? "S" : "",
 					"|",
