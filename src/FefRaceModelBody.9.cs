@@ -86,11 +86,11 @@ namespace FairyRace
             // A full hide pass runs right after a build, every 8 frames, or when the hair or beard
             // instance changes; between passes only renderers already hidden are switched off
             // again.
-            if (m_hideFrame == 0 || Time.frameCount - m_hideFrame >= 8 || m_hideHair != m_vis.m_hairItemInstance || m_hideBeard != m_vis.m_beardItemInstance)
+            if (m_hideFrame == 0 || Time.frameCount - m_hideFrame >= 8 || m_hideHair != (m_vis != null ? m_vis.m_hairItemInstance : null) || m_hideBeard != (m_vis != null ? m_vis.m_beardItemInstance : null))
             {
                 m_hideFrame = Time.frameCount;
-                m_hideHair = m_vis.m_hairItemInstance;
-                m_hideBeard = m_vis.m_beardItemInstance;
+                m_hideHair = m_vis != null ? m_vis.m_hairItemInstance : null;
+                m_hideBeard = m_vis != null ? m_vis.m_beardItemInstance : null;
                 Hide(body!);
             }
             else
@@ -178,7 +178,7 @@ namespace FairyRace
                         if (pieceBones[i] == null || bodyBones[i] == null || pieceBones[i].name != bodyBones[i].name)
                         {
                             RaceModel.Problem = piece.name + ": bone " + i + " is " + (pieceBones[i] != null ? pieceBones[i].name : "-") + ", the body's " + (bodyBones[i] != null ? bodyBones[i].name : "-") + " (re-run the rigdump and rebuild)";
-                            return;
+                            throw new InvalidOperationException(RaceModel.Problem);
                         }
                     }
                 }
@@ -194,7 +194,7 @@ namespace FairyRace
 
                 if (RaceOverride != null && !NameBind(pieceBones, bound, count))
                 {
-                    return;
+                    throw new InvalidOperationException(RaceModel.Problem);
                 }
 
                 for (int i = count; i < pieceBones.Length; i++)
@@ -256,7 +256,7 @@ namespace FairyRace
                 HideCreatureRenderers();
             }
 
-            foreach (GameObject item in new[] { m_vis.m_hairItemInstance, m_vis.m_beardItemInstance })
+            foreach (GameObject item in new[] { m_vis != null ? m_vis.m_hairItemInstance : null, m_vis != null ? m_vis.m_beardItemInstance : null })
             {
                 if (item != null)
                 {
