@@ -175,11 +175,11 @@ namespace FairyRace
                         var delta = root - go;
                         // a buried root is pulled out at most 4 cm; a root standing out is pushed
                         // in at most 1.5 cm, except for the volumes that keep their anchor
-                        delta = delta < 0f
-                            ? Mathf.Max(delta, -0.04f)
+                        delta = delta > 0f
+                            ? Mathf.Min(delta, 0.04f)
                             : (p.Kind == "muzzle" || p.Kind == "beak" || p.Kind == "tail" ||
                                 p.Kind == "trunk" ? 0f
-                                : Mathf.Min(delta, 0.015f));
+                                : Mathf.Max(delta, -0.015f));
                         // Same half-millimetre dead band as on the head.
                         if (Mathf.Abs(delta) > 0.0005f)
                         {
