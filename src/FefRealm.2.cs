@@ -166,6 +166,7 @@ namespace FairyRace
                 if (pen.Count > 0)
                 {
                     m["due"] = S(Now + 600);             // ask again in ten minutes
+                    m["phase"] = "wait";                 // players may walk back in meanwhile: evacuate again
                     m["blocked"] = pen.Count.ToString(CultureInfo.InvariantCulture);
                     FefRealmPlus.Dirty();
                     return LastResult = pen.Count + " player-built piece(s) stand on these places (" +
@@ -174,7 +175,7 @@ namespace FairyRace
             }
             // A fight in turns delays both passes by 30 seconds, even when forced.
             if (FefCombat.Active && realms.Contains(FefCombat.Realm))
-            { m["due"] = S(Now + 30); FefRealmPlus.Dirty(); return LastResult = "A fight in turns is going on there - the cleanup waits for it."; }
+            { m["due"] = S(Now + 30); m["phase"] = "wait"; FefRealmPlus.Dirty(); return LastResult = "A fight in turns is going on there - the cleanup waits for it."; }
             // The second pass starts only once the first has marked the phase; a fresh start
             // always evacuates first.
             if (m.TryGetValue("phase", out var ph) && ph == "evacuated")
