@@ -791,6 +791,8 @@ namespace FairyRace
                         continue;
                     }
                     Logger.LogInfo("Realm Forge: " + r.Name + (land ? " sat on land" : " sat in the Deep North / Ashlands look") + " at slot " + rec.Slot + "; moved to slot " + slot + ".");
+                    System.Collections.IDictionary objects = AccessTools.Field(typeof(ZDOMan), "m_objectsByID")?.GetValue(ZDOMan.instance) as System.Collections.IDictionary;
+                    List<byte[]> held = objects != null && ZNetScene.instance != null ? ChestContents(objects, rec.Key) : new List<byte[]>();
                     DestroyFurniture(rec.Key);
                     rec.Slot = slot;
                     rec.Furnished = false;
@@ -804,6 +806,10 @@ namespace FairyRace
                     catch (Exception e)
                     {
                         Logger.LogWarning("Realm Forge: furnishing " + r.Name + ": " + e.Message);
+                    }
+                    if (held.Count > 0)
+                    {
+                        RestoreChestContents(objects, rec.Key, held);
                     }
                     any = true;
                 }
