@@ -37,7 +37,7 @@ namespace FairyRace
                 else
                 {
                     if (!round && !((s.Module == "tower" || s.Module == "tower_small") && s.Key > 0)) continue;
-                    bool heavy = L.Site.Kind == "castle" || L.Site.Kind == "town";
+                    bool heavy = L.Site?.Kind == "castle" || L.Site?.Kind == "town";
                     if (round && s.Module != "tower" && s.Module != "tower_small") heavy = true;
                     var w = Tpl(heavy ? "stone_wall_2x1" : K.Wall, K.Wall, "woodwall");
                     float span = w != null ? Mathf.Max(1f, Mathf.Max(w.G.size.x, w.G.size.z)) : 2f;
