@@ -297,7 +297,7 @@ namespace FairyRace
                 float gy = Mathf.Min(inst.Ground(p.x, p.z), inst.Ground(q.x, q.z));
                 // Segments that cross a doorway are left out. The clearance grows with the wall
                 // piece's smaller footprint side.
-                if (CrossesDoorway(inst, p, q, SettleRigidDrop + 0.5f * Mathf.Max(DoorLaneIn, Mathf.Min(wall.G.size.x, wall.G.size.z)), 2.5f)) continue;
+                if (CrossesDoorway(inst, p, q, SettleRigidDrop + 0.5f * Mathf.Max(DoorLaneIn, wall != null ? Mathf.Min(wall.G.size.x, wall.G.size.z) : 0f), 2.5f)) continue;
                 WallLine(g.transform, wall, inst.Anchor + p + Vector3.up * gy, inst.Anchor + q + Vector3.up * gy, (float)w.H, w.Broken ? 0.55f : 1f, rng, true);
             }
         }
