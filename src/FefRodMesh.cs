@@ -245,7 +245,7 @@ namespace FairyRace {
                 }
                 for (int i = 0; i < seg; i++) {
                     int j = start + i * 2;
-                    T[sub].AddRange(new[] { j, j + 1, j + 2, j + 1, j + 3, j + 2 });
+                    T[sub].AddRange(new[] { j, j + 2, j + 1, j + 1, j + 2, j + 3 });
                 }
                 Cap(a, -n, r0, u, w, sub, seg);
                 Cap(b, n, r1, u, w, sub, seg);
