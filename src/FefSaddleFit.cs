@@ -592,12 +592,14 @@ namespace FairyRace
             var right = new List<(int, int, int, int)>();
             // t -1 is the back edge and t +1 the front edge.
             for (int i = 0; i <= ns; i++) {
-                back.Add((i, 0, i, 1));
+                // Back runs with falling i and front with rising i, so each wall winds the same way
+                // round the sheet as the top.
+                back.Add((ns - i, 0, ns - i, 1));
                 front.Add((i, nt, i, nt - 1));
             }
             for (int j = 0; j <= nt; j++) {
                 left.Add((0, j, 1, j));
-                right.Add((ns, j, ns - 1, j));
+                right.Add((ns, nt - j, ns - 1, nt - j));
             }
             Wall(back);
             Wall(front);
