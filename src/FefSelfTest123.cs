@@ -607,11 +607,14 @@ namespace FairyRace
 
             // ---- Spellcasting ----------------------------------------------
             string clsS = PlayerClass.Get(player);
+            float skLevel0 = -1f, skAcc0 = 0f;
 
             yield return Step("v123 spellcasting: skill registered", () =>
             {
                 E(FefSpellcastingSkill.Type != 0, "Spellcasting skill not registered");
                 Skills.Skill sk = player.GetSkills().GetSkill(FefSpellcastingSkill.Type);
+                skLevel0 = sk.m_level;
+                skAcc0 = sk.m_accumulator;
 
                 sk.m_level = 0f;
                 // The stamina factor must be 1 at skill 0 and 0.5 at skill 100. The level is set
@@ -690,6 +693,12 @@ namespace FairyRace
             {
                 FairyAdventurersLog.Close();
                 SetBg(player, bg0);
+                if (skLevel0 >= 0f)
+                {
+                    Skills.Skill skS = player.GetSkills().GetSkill(FefSpellcastingSkill.Type);
+                    skS.m_level = skLevel0;
+                    skS.m_accumulator = skAcc0;
+                }
 
                 if (knife != null && inv.ContainsItem(knife)) inv.RemoveItem(knife);
                 // The parked items go back into the inventory.
@@ -1089,11 +1098,13 @@ namespace FairyRace
                 Vector3 shortStand = field;
                 Vector3 origin123 = Vector3.zero;
                 int bagBefore = 0;
+                int bagSeeds0 = 0;
                 HashSet<Plant> bagSet = new HashSet<Plant>();
 
                 yield return Step("grid seeds in the bag: aim", () =>
                 {
                     Log("  cleared " + ClearTestCarrots(field, 45f) + " carrots for a fresh strip");
+                    bagSeeds0 = FairyBagOfHolding.RawCount(FairyBagOfHolding.Bag, "$item_carrotseeds", -1, true);
                     foreach (ItemDrop.ItemData it in inv.GetAllItems()
                         .Where(i => i.m_shared.m_name == "$item_carrotseeds").ToList())
                         FairyBagOfHolding.Deposit(it, -1);
@@ -1412,6 +1423,8 @@ namespace FairyRace
                     int extra = inv.CountItems(name) - seeds0;
                     if (extra > 0) inv.RemoveItem(name, extra);
                     else if (extra < 0) inv.AddItem(ObjectDB.instance.GetItemPrefab("CarrotSeeds"), -extra);
+                    int bagShort = bagSeeds0 - FairyBagOfHolding.RawCount(FairyBagOfHolding.Bag, name, -1, true);
+                    if (bagShort > 0) FairyBagOfHolding.Bag.AddItem(ObjectDB.instance.GetItemPrefab("CarrotSeeds"), bagShort);
 
                     foreach (ItemDrop.ItemData it in parked) inv.AddItem(it);
 
