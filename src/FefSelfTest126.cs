@@ -202,6 +202,8 @@ namespace FairyRace
 
                     // Two Tabs after "fef level set me " cycle on to the second number.
                     con.m_input.text = "fef level set me ";
+                    con.m_input.caretPosition = con.m_input.text.Length;
+                    con.m_tabCaretPosition = -1;
                     cycle.Invoke(con, new object[] { "level", nix, false });
                     cycle.Invoke(con, new object[] { "level", nix, false });
                     E(con.m_input.text == "fef level set me 2", "two Tabs gave " + con.m_input.text);
