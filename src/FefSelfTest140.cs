@@ -385,6 +385,8 @@ namespace FairyRace
 
             yield return Step("v140 dancers, strollers and a bonfire", () =>
             {
+                try
+                {
                 Log("  strollers " + FefLife2.Strollers + ", dancers " + FefLife2.Dancers + ", sfx " + FefLife2.LastSfx
                     + "; ambiance " + FefRealm.InstanceAt(player.transform.position)?.Realm.Amb?.Id
                     + "; townsfolk: " + FefLife2.WhyText + "; notices " + UnityEngine.Object.FindObjectsOfType<FefFolkNotice>().Length);
@@ -418,11 +420,15 @@ namespace FairyRace
                 FefWorld2.OnChapter(camp, player);
                 Log("  " + FefWorld2.LastAct);
                 E(FefWorld2.LastAct.StartsWith("Act II"), "the first third didn't turn the act");
+                }
+                finally
+                {
                 // The act keys are removed so the test act does not stay on the character.
                 foreach (string k in player.m_customData.Keys.Where(k => k.StartsWith("fef_act_")).ToList())
                     player.m_customData.Remove(k);
                 // The live campaign is put back before the next step.
                 FefRealmPlus.Campaign = savedCamp;
+                }
                 Log("  " + FefWorld2.Split(player));
                 // Lifts the player 30 m for the 45 s wait that follows.
                 player.transform.position += Vector3.up * 30f;
@@ -685,6 +691,7 @@ namespace FairyRace
             Dictionary<string, string> savedChoices = FefRealmPlus.Memory.TryGetValue("_campaign", out var sc)
                 ? new Dictionary<string, string>(sc) : null;
             string town = null, friendFac = null;
+            int friendBefore = 0;
             RCampaign camp = null;
 
             yield return Step("v140 doom clock", () =>
@@ -756,7 +763,8 @@ namespace FairyRace
                 FefRealmPlus.SetFlag(town, "lieutenant", "test");
                 friendFac = FefRep.FactionsIn(FefRep.RealmOf(town)).FirstOrDefault();
                 // Raising a faction present in the town to +2 should make its banners fly; the arc
-                // clean up sends -2 to undo this.
+                // clean up puts back the standing read here.
+                if (friendFac != null) friendBefore = FefRep.Standing(friendFac);
                 if (friendFac != null) FefRep.Send("fac|" + friendFac + "|2");
                 FefWorld2.FactionFlags = 0;
                 FefWorld2.PostersPlaced = 0;
@@ -961,8 +969,9 @@ namespace FairyRace
             yield return Step("v140 arc clean up", () =>
             {
                 if (town != null) Fef("realm remove " + town, Log);
-                // Takes back the +2 given to the friendly faction when the town was built.
-                if (friendFac != null) FefRep.Send("fac|" + friendFac + "|-2");
+                // Puts the friendly faction back at the standing it had before the town was built.
+                if (friendFac != null && FefRep.Standing(friendFac) != friendBefore)
+                    FefRep.Send("fac|" + friendFac + "|" + (friendBefore - FefRep.Standing(friendFac)));
                 FefRealmPlus.Campaign = saved;
                 // Only the made-up chapter keys are removed here; the test town was already
                 // removed above.
@@ -1618,6 +1627,8 @@ namespace FairyRace
             {
                 // Round robin is the loot rule under which reserved drops apply.
                 FefLoot.Rule.Value = FefLootMode.RoundRobin;
+                try
+                {
                 GameObject prefab = ZNetScene.instance.GetPrefab("Resin");
                 drop = UnityEngine.Object.Instantiate(prefab, player.transform.position + player.transform.forward * 1.5f + Vector3.up * 0.3f, Quaternion.identity);
                 ItemDrop it = drop.GetComponent<ItemDrop>();
@@ -1629,10 +1640,21 @@ namespace FairyRace
                 FefLoot.Tick(player);
                 // A tick must turn auto-pickup off on a drop reserved for someone else.
                 E(!it.m_autoPickup, "auto-pickup still pulls it");
+                }
+                catch
+                {
+                    ZNetView nv = drop != null ? drop.GetComponent<ZNetView>() : null;
+                    if (nv != null && nv.IsValid()) nv.Destroy();
+                    drop = null;
+                    FefLoot.Rule.Value = oldRule;
+                    throw;
+                }
             }, 0.5f);
 
             yield return Step("v140 a drop set aside for you", () =>
             {
+                try
+                {
                 ItemDrop it = drop.GetComponent<ItemDrop>();
                 // Reserving it for the player must unblock it and turn auto-pickup back on.
                 FefLoot.Reserve(it, player.GetPlayerName());
@@ -1644,13 +1666,17 @@ namespace FairyRace
                 // Under free-for-all, a player's death must hand out nothing.
                 E(FefLoot.OnDeath(player) == null, "a player's death handed out loot");
                 Fef("party loot", Log);
+                }
+                finally
+                {
 
-                ZNetView nv = drop.GetComponent<ZNetView>();
+                ZNetView nv = drop != null ? drop.GetComponent<ZNetView>() : null;
                 // The drop is destroyed through its network view, and only when that view is
                 // valid.
                 if (nv != null && nv.IsValid()) nv.Destroy();
                 drop = null;
                 FefLoot.Rule.Value = oldRule;
+                }
             }, 0.2f);
 
             yield return Step("v140 journeys: rations and the road (dry run)", () =>
