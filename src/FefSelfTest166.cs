@@ -101,6 +101,8 @@ namespace FairyRace
             // only when it is positive.
             int questId = 0;
             RCampaign camp = null;
+            // The player's own campaign, set aside while the Director's test campaign runs.
+            RCampaign realCamp = null;
             // This collects the hub and chapter realms the Director builds, so clean-up can remove
             // each one by key.
             var realmKeys = new List<string>();
@@ -541,8 +543,10 @@ namespace FairyRace
                 FefAutoDm.Brain.Value = "Director";
                 FefAutoDm.Narrate.Value = true;
                 FefAutoDm.AutoTravel.Value = false;
-                // Any running DM or existing campaign is cleared first, so the start below has to
-                // build a fresh one.
+                // A campaign in progress from real play is set aside for the clean up to put back.
+                // A running DM or any campaign is cleared first, so the start below has to build a
+                // fresh one.
+                if (FefRealmPlus.Campaign != null && FefRealmPlus.Campaign.Seed != "selftest autodm") realCamp = FefRealmPlus.Campaign;
                 if (FefAutoDm.Running) Fef("autodm stop", Log);
                 if (FefRealmPlus.Campaign != null) Fef("campaign remove", Log);
 
@@ -635,6 +639,7 @@ namespace FairyRace
                 // The campaign is removed only if it is this test's campaign, matched by its seed.
                 if (FefRealmPlus.Campaign != null && FefRealmPlus.Campaign.Seed == "selftest autodm")
                     Fef("campaign remove", Log);
+                if (realCamp != null && FefRealmPlus.Campaign == null) { FefRealmPlus.Campaign = realCamp; FefRealmPlus.Dirty(); }
                 foreach (string key in realmKeys.Where(k => !string.IsNullOrEmpty(k)).Distinct())
                     Fef("realm remove " + key, Log);
                 // Catch the Director's quests by their titles too, in case the build left any behind.
