@@ -36,6 +36,15 @@ public static class FefSelfTest167
         var featsOn0 = new Dictionary<FairyFeat, bool>();
         foreach (var f in new[] { FairyFeat.ParryingBlade, FairyFeat.SilverTongue, FairyFeat.Polyglot })
             featsOn0[f] = feats != null && feats.Owns(f);
+        // A check that throws puts the saved class, subclass and feats back before the test ends.
+        System.Action restore = () =>
+        {
+            PlayerClass.Set(player, cls0);
+            Subclass.Set(player, sub0);
+            foreach (var kv in featsOn0) feats?.SetActive(kv.Key, kv.Value);
+        };
+        var step0 = Step;
+        Step = (name, check, wait) => step0(name, () => { try { check(); } catch { restore(); throw; } }, wait);
 
         yield return Step("v167 Spiritual Weapon, Animate Dead, Revivify, Raise Dead, Teleportation Circle exist", () =>
         {
