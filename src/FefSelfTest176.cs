@@ -530,7 +530,7 @@ namespace FairyRace
                 foreach (string k in realmKeys.Where(k => !string.IsNullOrEmpty(k)).Distinct()) Fef("realm remove " + k, Log);
                 // Only open quests made by the test are removed: lead quests, this player's
                 // personal quests and those titled after a test chapter.
-                foreach (var q in FefCampaign.Quests.Where(x => !x.Done && (x.Text.StartsWith("Lead - ") || x.Text.StartsWith("Personal - " + me) || (camp != null && camp.Chapters.Any(ch => x.Text.StartsWith(ch.Title)))))
+                foreach (var q in FefCampaign.Quests.Skip(questsBefore).Where(x => !x.Done && (x.Text.StartsWith("Lead - ") || x.Text.StartsWith("Personal - " + me) || (camp != null && camp.Chapters.Any(ch => x.Text.StartsWith(ch.Title)))))
                     .ToList())
                     Fef("quest remove " + q.Id, Log);
                 foreach (string k in new[] { "_tale", "_campaign", "_rep" })
