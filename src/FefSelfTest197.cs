@@ -389,6 +389,8 @@ namespace FairyRace
             int coins0 = FenringTalk.CountCoins(player);
             int book0 = 0;
             FairyAbility scrollSpell = FairyAbility.MagicMissile;
+            // The starting scroll count lets the tidy step remove only the scrolls this test added.
+            int scrolls0 = player.GetInventory().GetAllItems().Where(i => FairyMagicItems.ScrollSpell(i) == scrollSpell).Sum(i => i.m_stack);
             // Without slots there is no spellbook, so every (e) step returns early.
             bool copySkip = !slots;
             yield return Step("v197 (e) level 3 Wizard with a Magic Missile scroll and the coins", () =>
@@ -401,6 +403,7 @@ namespace FairyRace
                 cd["fef_spellpick"] = "1"; FefSpellPrep.CheckLevel(player, true);
                 E(!FefSpellPrep.BookAll(player).Contains(scrollSpell), "Magic Missile already in the spellbook");
                 Aside(3);
+                scrolls0 = player.GetInventory().GetAllItems().Where(i => FairyMagicItems.ScrollSpell(i) == scrollSpell).Sum(i => i.m_stack);
                 // A null result means the scroll couldn't be added. The rest of (e) is then
                 // skipped instead of failing.
                 var scroll = player.GetInventory().AddItem(FairyMagicItems.ScrollPrefab(scrollSpell), 1, 1, 0, 0L, "", false, false);
@@ -414,6 +417,7 @@ namespace FairyRace
             yield return Step("v197 (e) open Spells", () => { if (!copySkip) FefRibbon.Go("spells"); }, 0.8f);
             yield return Step("v197 (e) the copy list", () =>
             {
+                try {
                 if (copySkip) return;
                 // The first call only reads the toggle's label. A null label means the toggle
                 // isn't shown, and the context is logged before the check fails.
@@ -431,10 +435,12 @@ namespace FairyRace
                 E(FairyCharacterSheetPanel.SelfTestRowsShown().Count == 0, "spell rows still shown while copying");
                 E(FairyCharacterSheetPanel.ScrollCopyOpen, "ScrollCopyOpen says no");
                 LayoutClean("Spells (copy scrolls)", Log);
+                } catch { ReturnAside(); throw; }
             }, 0.1f);
             foreach (var o in Shot("spells_copy_scrolls")) yield return o;
             yield return Step("v197 (e) copy it", () =>
             {
+                try {
                 if (copySkip) return;
                 int coins = FenringTalk.CountCoins(player);
                 int scrolls = player.GetInventory().GetAllItems().Where(i => FairyMagicItems.ScrollSpell(i) == scrollSpell).Sum(i => i.m_stack);
@@ -452,11 +458,18 @@ namespace FairyRace
                 // The toggle is clicked again so the copy list isn't left open for the sections
                 // that follow.
                 FairyCharacterSheetPanel.SelfTestClickCopyToggle();   // close what remains open
+                } catch { ReturnAside(); throw; }
             }, 0.1f);
             yield return Step("v197 (e) tidy the bag", () =>
             {
+                int extraScrolls = player.GetInventory().GetAllItems().Where(i => FairyMagicItems.ScrollSpell(i) == scrollSpell).Sum(i => i.m_stack) - scrolls0;
                 foreach (var s in player.GetInventory().GetAllItems().Where(i => FairyMagicItems.ScrollSpell(i) == scrollSpell).ToList())
-                    player.GetInventory().RemoveItem(s);
+                {
+                    if (extraScrolls <= 0) break;
+                    int n = Math.Min(extraScrolls, s.m_stack);
+                    player.GetInventory().RemoveItem(s, n);
+                    extraScrolls -= n;
+                }
                 // Any coins above the starting count are spent. If the copy already used up the
                 // added coins, `refund` is 0 and nothing is taken.
                 int refund = FenringTalk.CountCoins(player) - coins0;
