@@ -171,13 +171,14 @@ namespace FairyRace
                     E(ObjectDB.instance.GetItemPrefab(item) != null, "no " + item);
                 if (InventoryGui.IsVisible()) gui.Hide();
                 // Auto pickup is turned off for the test, so nothing picked up from the ground can
-                // fill the freed cells. It is put back to its first value in clean up.
+                // fill the freed cells. It is put back to its first value in clean up, or on a skip.
                 Player.m_enableAutoPickup = false;
                 // free a few cells of your own for the move checks.
                 SetAsideForBag(4);
                 if (FreeCells(PlayerInv()) < 3)
                 {
                     skip = true;
+                    Player.m_enableAutoPickup = autoPickup0;
                     Restore(new ItemDrop.ItemData[0]);
                     Log("  couldn't free 3 slots in your inventory for the move checks (skipped)");
                     return;
