@@ -297,7 +297,15 @@ public static class FefSelfTest221
                 // The first matching prefix picks the rebuild hint, in the order shown. Wands are
                 // checked after runes and rings.
                 itemRows.Add("| ![" + id + "](" + id + ".jpg) | " + (it?.Name ?? id) + " | " + (wand ? "KayKit Character Pack: Adventurers (wand) - **CC0**" : "Quaternius, Ultimate RPG Items Pack - **CC0**") + " | " + (it == null ? "-" : it.Id.StartsWith("Potion") || it.Id.StartsWith("Elixir") || it.Id.StartsWith("Oil") ? "FefPotionModels already builds flasks in code - fold these into it" : it.Id.StartsWith("Rune") ? "a flat stone tablet (FefGearMesh box, bevelled) with the rune glyph as a decal" : it.Id.StartsWith("Ring") ? "a torus with a set stone (FefGearMesh lathe)" : wand ? "a lathe-turned shaft with a crystal tip" : "FefGearMesh primitives (lathe / extrude) in the item's colours") + " |");
-                UnityEngine.Object.Destroy(go);
+                ZNetView? nv = go.GetComponent<ZNetView>();
+                if (nv != null && nv.IsValid())
+                {
+                    ZNetScene.instance.Destroy(go);
+                }
+                else
+                {
+                    UnityEngine.Object.Destroy(go);
+                }
             }
         }, 0.5f);
         yield return Step("v221 the review", () =>
