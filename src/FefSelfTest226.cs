@@ -41,8 +41,8 @@ namespace FairyRace {
             var had = keys.Where(k => BossCredit.Has(player, k)).ToList();
             string seenBefore = CD.Get(player, "fef_ms_seen");
             // Start the XP below the level-13 threshold.
-            if (FefXp.Xp(player) >= FefXp.Threshold[13]) FefXp.SetXp(player, FefXp.Threshold[12]);
             int xpBefore = FefXp.Xp(player);
+            if (FefXp.Xp(player) >= FefXp.Threshold[13]) FefXp.SetXp(player, FefXp.Threshold[12]);
 
             yield return Step("v226 the cap is 20", () => {
                 PlayerLevel.Cap.Value = 20;
@@ -462,9 +462,9 @@ namespace FairyRace {
 
             // ---- Cleanup ----
             yield return Step("v226 cleanup", () => {
-                // Keys held before the test are left granted; only keys the test added are
+                // Keys held before the test are granted again; only keys the test added are
                 // revoked.
-                foreach (var k in keys) if (!had.Contains(k)) BossCredit.Revoke(player, k);
+                foreach (var k in keys) { if (!had.Contains(k)) BossCredit.Revoke(player, k); else BossCredit.Grant(player, k); }
                 CD.Set(player, "fef_ms_seen", seenBefore);
                 // XP is restored after the credits, since every step above has changed the level
                 // directly.
