@@ -205,6 +205,7 @@ public static class FefSelfTest270Worn
         int model0 = vis.m_modelIndex;
         var kept = new List<ItemDrop.ItemData>();
         ItemDrop.ItemData tabard = null;
+        ItemDrop.ItemData freed = null;
         // The time-of-day debug state is recorded here so restore can put it back.
         bool dbg0 = EnvMan.instance != null && EnvMan.instance.m_debugTimeOfDay;
         float t0 = EnvMan.instance != null ? EnvMan.instance.m_debugTime : 0.5f;
@@ -252,7 +253,7 @@ public static class FefSelfTest270Worn
             E(tab != null, "no test item (prefab or ArmorRagsChest missing)");
             var inv = player.GetInventory();
             // free a slot when the inventory is full
-            if (!inv.CanAddItem(tab, 1)) { var last = inv.GetAllItems().LastOrDefault(i => !i.m_equipped && i.m_dropPrefab != null); if (last != null) inv.RemoveItem(last); }
+            if (!inv.CanAddItem(tab, 1)) { var last = inv.GetAllItems().LastOrDefault(i => !i.m_equipped && i.m_dropPrefab != null); if (last != null) { inv.RemoveItem(last); freed = last; } }
             tabard = inv.AddItem(tab.name, 1, 1, 0, 0, "", false, false);
             E(tabard != null, "couldn't put the test tabard in the inventory");
             E(player.EquipItem(tabard, false), "couldn't equip the test tabard");
@@ -286,6 +287,7 @@ public static class FefSelfTest270Worn
         yield return Step("rigdump worn: restore", () =>
         {
             if (tabard != null) { player.UnequipItem(tabard, false); player.GetInventory().RemoveItem(tabard); }
+            if (freed != null) { player.GetInventory().AddItem(freed); freed = null; }
             WornSkin.ForgetItem(Asset);
             vis.SetModel(model0);
             Race.Set(player, before);
