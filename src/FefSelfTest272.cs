@@ -202,7 +202,7 @@ namespace FairyRace
             {
                 MeshRenderer r = f.GetComponent<MeshRenderer>();
                 LookPart owner = spec.Parts.FirstOrDefault(x =>
-                    f.sharedMesh.name.StartsWith("racepart_model_" + x.Model)
+                    (!string.IsNullOrEmpty(x.Model) && f.sharedMesh.name.StartsWith("racepart_model_" + x.Model))
                     || (!string.IsNullOrEmpty(x.ModelF) && f.sharedMesh.name.StartsWith("racepart_model_" + x.ModelF)));
                 if (owner != null && owner.Mat == "body")
                 {
@@ -330,7 +330,7 @@ namespace FairyRace
                         + (b.center - player.transform.position).ToString("F2") + " from the feet, nearest skin "
                         + (dist * 100f).ToString("0.00") + " cm (" + near.Length + " skin points near it)");
                     LookPart pspec = spec.Parts.FirstOrDefault(x =>
-                        f.sharedMesh.name.StartsWith("racepart_model_" + x.Model)
+                        (!string.IsNullOrEmpty(x.Model) && f.sharedMesh.name.StartsWith("racepart_model_" + x.Model))
                         || (!string.IsNullOrEmpty(x.ModelF) && f.sharedMesh.name.StartsWith("racepart_model_" + x.ModelF)));
                     // Body parts get 2.5 cm and head parts 1 cm, both scaled by the Visual scale.
                     // For example, 0.025 × 0.8 = 0.02 m.
