@@ -109,7 +109,7 @@ namespace FairyRace
                 E(SaveSystem.TryGetSaveByName(lower, SaveDataType.Character, out ch) && !ch.IsDeleted, "no character " + lower);
                 E(FileSourceHelper.IsLocal(ch.PrimaryFile.m_source),
                     "the character is " + ch.PrimaryFile.m_source + ", not Local");
-                PlayerProfile p = new PlayerProfile(Temp.ToLowerInvariant(), FileHelpers.FileSource.Legacy);
+                PlayerProfile p = new PlayerProfile(Temp.ToLowerInvariant(), ch.PrimaryFile.m_source);
                 E(p.Load(), "it doesn't load");
                 E(p.GetName() == Temp, "its name is " + p.GetName());
                 E(SaveSystem.GetAllPlayerProfiles().Any(delegate(PlayerProfile x) { return x.GetName() == Temp; }),
