@@ -168,8 +168,9 @@ namespace FairyRace
                         }
                         case "FoldingBoat":
                         {
+                            HashSet<Ship> existing = new HashSet<Ship>(UnityEngine.Object.FindObjectsOfType<Ship>());
                             ItemDrop.ItemData it = Use(id);
-                            Ship raft = UnityEngine.Object.FindObjectsOfType<Ship>().FirstOrDefault(s => s.name.StartsWith("Raft"));
+                            Ship raft = UnityEngine.Object.FindObjectsOfType<Ship>().FirstOrDefault(s => s.name.StartsWith("Raft") && !existing.Contains(s));
                             E(raft != null, "no raft placed");
                             // The raft is added to the spawned list so cleanup removes it.
                             spawned.Add(raft.gameObject);
