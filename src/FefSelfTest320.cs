@@ -90,7 +90,7 @@ namespace FairyRace
                 box.name = "v320_human_post";
                 // If the human was never measured, 1.85 m stands in for the post height.
                 float h = humanH > 0f ? humanH : 1.85f;
-                box.transform.localScale = new Vector3(0.30f, h * 0.5f, 0.30f);
+                box.transform.localScale = new Vector3(0.30f, h, 0.30f);
                 var v = p.GetComponent<VisEquipment>();
                 var body = v != null ? v.m_bodyModel : null;
                 Vector3 feet = tr.position;
