@@ -110,7 +110,7 @@ namespace FairyRace
                     var on = player.GetComponentsInChildren<Transform>(true).Where(t => t.name.StartsWith("RaceLook_") && t.gameObject.activeInHierarchy)
                         .Select(t => t.name.Substring("RaceLook_".Length).Replace("_R", "")).ToList();
                     Log("  " + race + ": on the body [" + string.Join(", ", on.Distinct().ToArray()) + "]");
-                    E(NoKit.Contains(race) || on.Contains("plate"), race + ": the head kit isn't on the character");
+                    E(NoKit.Contains(race) || RaceLooks.Get(race).Parts.Any(p => p.Bone == "Head" && !string.IsNullOrEmpty(p.Model) && p.Model.StartsWith("PT") && p.Kind != "ear" && on.Contains(p.Kind)), race + ": the head kit isn't on the character");
                     if (!NoEar.Contains(race)) E(on.Contains("ear"), race + ": the cut-out ears aren't on the character");
                     var look = RaceLooks.Get(race);
                     if (Kept.TryGetValue(r, out var keptKinds))
