@@ -264,7 +264,7 @@ namespace FairyRace
                 Log("  inWater " + anim.GetBool("inWater") + ", onGround " + anim.GetBool("onGround")
                     + ", ch.InWater " + ch.InWater() + ", y " + go.transform.position.y.ToString("0.0"));
                 E(Top(anim) == "Idle", "standing still plays " + Top(anim));
-                float h = FefCreatureModels.YExtent(go);
+                float h = FefCreatureModels.WorldHeight(go);
                 // height detail
                 var tv = go.transform.Find("Visual");
                 var rb = default(Bounds); bool rgot = false;
