@@ -56,9 +56,11 @@ namespace FairyRace
             GameObject boar = null, loot = null, berry = null;
             string lootName = "none";
             // The force-delete passes run only with RoundProtected off. The value saved here is
-            // restored in the last step.
+            // restored in the last step, and again when the scope ends however it ends.
             bool roundProtected0 = FefScopeReset.RoundProtected;
             FefScopeReset.RoundProtected = false;
+            try
+            {
 
             yield return Step("cleanslate2: the test character, a snapshot", () =>
             {
@@ -210,6 +212,11 @@ namespace FairyRace
                 // Puts back the RoundProtected value captured before the test.
                 FefScopeReset.RoundProtected = roundProtected0;
             }, 0.1f);
+            }
+            finally
+            {
+                FefScopeReset.RoundProtected = roundProtected0;
+            }
         }
     }
 }
