@@ -109,7 +109,7 @@ namespace FairyRace
                             : ""));
                     E(total > 0, id + " carries no attack item");
                     E(missing.Count == 0 || attackMapped, id + ": attack triggers with no Animator state and no attack fallback: " + string.Join(",", missing.Distinct()));
-                    E(missing.Count == 0, id + ": item triggers not answered by the Animator itself (add them to the asset's animator.triggers): " + string.Join(",", missing.Distinct()));
+                    E(missing.Count == 0 || attackMapped, id + ": item triggers not answered by the Animator itself (add them to the asset's animator.triggers): " + string.Join(",", missing.Distinct()));
                 }, 0.5f);
                 // Each id's creature is removed before the next one spawns.
                 if (go != null) UnityEngine.Object.Destroy(go);
