@@ -162,9 +162,8 @@ namespace FairyRace
                 }
                 yield return Step.Invoke(id + ": attack animation is not the flint knife's", () =>
                 {
-                    // The four built-in ids pass whatever their animation. Any other id fails when
-                    // its animation starts with knife_stab.
-                    E(!anim.StartsWith("knife_stab", StringComparison.Ordinal) || id == "Tarrasque" || id == "PitFiend" || id == "Balor" || id.Equals("Harpy", StringComparison.OrdinalIgnoreCase),
+                    // Any id fails when its animation starts with knife_stab.
+                    E(!anim.StartsWith("knife_stab", StringComparison.Ordinal),
                         id + " attacks with '" + anim + "' (the knife stab), not the unarmed attack");
                 }, 0.1f);
                 yield return Step.Invoke(id + ": closed to its attack's reach and the player took damage", () =>
