@@ -142,7 +142,7 @@ namespace FairyRace
                 float tGround = Time.time;
                 // Waits up to 8 s for the clip table and goes on even if it never loads; the next
                 // step reports that case.
-                while (Time.time - tGround < 8f &&
+                while (go != null && Time.time - tGround < 8f &&
                     (go.GetComponent<FefFolkFlyClips>() == null || !go.GetComponent<FefFolkFlyClips>().Loaded)) yield return null;
                 var baseOff = new Dictionary<Transform, Vector3>();
                 looks = go != null ? go.GetComponent<FairyRaceLooks>() : null;
