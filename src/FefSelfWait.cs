@@ -43,10 +43,9 @@ namespace FairyRace
         public string Name, Align, Purpose, Bane, Quirk, Talk, Senses;
         public int Int, Wis, Cha;
         /// <summary>
-        /// Integer division truncates toward zero: Cha 15 gives 2, but Cha 9 gives (9 - 10) / 2 =
-        /// 0, not -1.
+        /// The result rounds down: Cha 15 gives 2, and Cha 9 gives -1.
         /// </summary>
-        public int ChaMod { get { return (Cha - 10) / 2; } }
+        public int ChaMod { get { return (int)Math.Floor((Cha - 10) / 2.0); } }
 
         public string Encode()
         {
