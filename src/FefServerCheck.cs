@@ -36,8 +36,8 @@ namespace FairyRace
         public const string RpcFix = "FEF_ServerCheckFix";   // server -> client: reset your bad character data
 
         /// <summary>
-        /// Ids are never removed, so a player is auto-checked once per server run; a rejoin or a
-        /// fixed character is not looked at again by this path.
+        /// Ids are only removed when the check kicks a player, so a kicked player is checked again
+        /// on rejoin; otherwise a rejoin or a fixed character is not looked at again by this path.
         /// </summary>
         static readonly HashSet<long> s_checked = new HashSet<long>();       // player ids the auto-check has looked at
         /// <summary>
@@ -208,10 +208,12 @@ namespace FairyRace
             // With no ZNet every character is treated as the host's, so kick falls through to a
             // local fix.
             bool isHost = p == Player.m_localPlayer || net == null || owner == ZNet.GetUID();
+            if (!isHost && owner == 0) return "Character check: no connection found for " + who + ".";
             string what;
             if (mode == "kick" && !isHost)
             {
                 // GetPeer may return null for an owner of 0 or a peer that already left.
+                s_checked.Remove(p.GetPlayerID());
                 ZNetPeer peer = net.GetPeer(owner);
                 if (peer == null) return "Character check: no connection found for " + who + " to kick.";
                 net.InternalKick(peer);
@@ -292,8 +294,8 @@ namespace FairyRace
                     try { FefCampaign.Log("SERVER", note); } catch { }
                     continue;
                 }
-                // Add returns false for an id already seen, so each player is checked at most
-                // once.
+                // Add returns false for an id already seen, so each player is checked once
+                // (again after a kick).
                 if (!s_checked.Add(id)) continue; // already looked at this player
                 if (Problems(p).Count == 0) continue;
                 string line = "Character check: " + Line(p);
