@@ -663,12 +663,13 @@ namespace FairyRace
             // A half-typed value lives in s_text until it is set or matches the stored value
             // again. Without it, IMGUI would redraw the stored text each frame.
             if (!s_text.TryGetValue(key, out pending)) pending = serialized;
+            bool shown = pending != serialized;
             GUILayout.BeginHorizontal();
             pending = FefImgui.TextField(pending, 0f, null, 500);
             bool dirty = pending != serialized;
-            // The && means the Set button is drawn only while the text differs from the stored
-            // value.
-            if (dirty && (GUILayout.Button(FefLoc.L("Set"), FefSettingsWidgets.Btn, GUILayout.Width(60f), GUILayout.Height(30f)) | FefPadGui.Layout()))
+            // The && means the Set button is drawn only while the text, as it stood before this
+            // event, differs from the stored value.
+            if (shown && (GUILayout.Button(FefLoc.L("Set"), FefSettingsWidgets.Btn, GUILayout.Width(60f), GUILayout.Height(30f)) | FefPadGui.Layout()))
             { Apply(e, pending); s_text.Remove(key); }
             else if (dirty) s_text[key] = pending;   // keep a half-typed value across frames
             else s_text.Remove(key);
