@@ -106,13 +106,26 @@ namespace FairyRace
         {
             string value = FefRealmPlus.Get(key, "side" + i) ?? "";
             int colon = value.IndexOf(':');
-            return colon < 0 ? value : value.Substring(0, colon);
+            string state = colon < 0 ? value : value.Substring(0, colon);
+            string[] pending;
+            if (Pending.TryGetValue(key + "|side" + i, out pending))
+            {
+                // A state sent but not yet echoed back stands in until memory changes.
+                if (pending[0] == state) return pending[1];
+                Pending.Remove(key + "|side" + i);
+            }
+            return state;
         }
+
+        private static readonly Dictionary<string, string[]> Pending = new Dictionary<string, string[]>();
 
         public static void SetState(string key, int i, string state, string kind)
         {
             // The kind rides along after the colon so the journal text can name the site without
             // rebuilding the layout.
+            string value = FefRealmPlus.Get(key, "side" + i) ?? "";
+            int colon = value.IndexOf(':');
+            Pending[key + "|side" + i] = new string[] { colon < 0 ? value : value.Substring(0, colon), state };
             FefRealmPlus.Send("set|" + key + "|side" + i + "|" + state + ":" + kind);
         }
 
