@@ -40,6 +40,7 @@ namespace FairyRace
         /// the limit is passed.
         /// </summary>
         static readonly Dictionary<int, Shot> s_shots = new Dictionary<int, Shot>();
+        static readonly Queue<int> s_order = new Queue<int>();
 
         public static bool IsMachine(GameObject go)
             => go != null && (go.GetComponentInParent<Turret>() != null
@@ -73,10 +74,11 @@ namespace FairyRace
             bool commanded = Commanded(from);
             // A Siegesmith close to the firing point adds the command bonus once, at the time of
             // firing. A commanded ballista rolls +8.
+            if (!s_shots.ContainsKey(pr.GetInstanceID())) s_order.Enqueue(pr.GetInstanceID());
             s_shots[pr.GetInstanceID()] = new Shot { Kind = kind, Bonus = bonus + (commanded ? CommandBonus : 0), Commanded = commanded, From = from };
-            // Drops the first key the enumeration yields, so a hit that lands after many later
+            // Drops the oldest registered shot, so a hit that lands after many later
             // shots may find no shot and fall back to normal rules.
-            if (s_shots.Count > 200) s_shots.Remove(s_shots.Keys.First());
+            if (s_shots.Count > 200) s_shots.Remove(s_order.Dequeue());
         }
 
         public static Shot ShotOf(Projectile pr)
