@@ -276,6 +276,7 @@ namespace FairyRace
             // Stale entries that are no longer proficient are dropped here and are not written
             // back after the toggle.
             var l = ParseList(p, ExpertiseKey).Where(k => Proficient(p, k)).ToList();
+            if (l.Count == 0) l = Expertise(p);
             if (l.Contains(s)) l.Remove(s);
             else if (l.Count < max) l.Add(s);
             else return false;
