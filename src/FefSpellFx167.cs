@@ -371,11 +371,11 @@ namespace FairyRace
                 // at 10.
                 _vel[i] += (target - pos).normalized * 4f * dt;
                 if (_vel[i].magnitude > 10f) _vel[i] = _vel[i].normalized * 10f;
-                if (!_underRoof) _vel[i] += pv * dt; // hold station indoors; follow the player outdoors
+                Vector3 follow = _underRoof ? Vector3.zero : pv; // hold station indoors; follow the player outdoors
                 // A 10% damping per frame keeps the lights from orbiting forever; because it is
                 // per frame, it damps harder at a high frame rate.
                 _vel[i] -= _vel[i] * .1f;
-                li.transform.position = pos + _vel[i] * dt;
+                li.transform.position = pos + (_vel[i] + follow) * dt;
                 li.transform.rotation *= Quaternion.Euler(1f, 0f, 0.5321f);
             }
         }
