@@ -159,7 +159,7 @@ namespace FairyRace
             I.Add(Worn("BeltStormGiant", "Belt of Storm Giant Strength", "Your Strength becomes 29. (Utility slot.)", UtilityBase, 7, "legendary",
                 s => { s.m_addMaxCarryWeight = ClairvoyanceMapRadius; s.m_mods = Mods((HitData.DamageType.Lightning, HitData.DamageModifier.Resistant)); }, Mage, 1, "Crystal:6,Eitr:10,BlackMetal:6")); I[I.Count - 1].SetsScore[Abil.STR] = 29;
             I.Add(Worn("BeltDwarvenkind", "Belt of Dwarvenkind", "Your Constitution rises by 2 (to at most 20), and poison bothers you less. (Utility slot.)", UtilityBase, 4, "rare",
-                s => { s.m_mods = Mods((HitData.DamageType.Poison, HitData.DamageModifier.Resistant)); }, Forge, 3, "Silver:4,Iron:4,Obsidian:6")); I[I.Count - 1].SetsScore[Abil.CON] = 18;
+                s => { s.m_mods = Mods((HitData.DamageType.Poison, HitData.DamageModifier.Resistant)); }, Forge, 3, "Silver:4,Iron:4,Obsidian:6")); I[I.Count - 1].AddsScore[Abil.CON] = 2;
             I.Add(Worn("GauntletsOgrePower", "Gauntlets of Ogre Power", "Your Strength becomes 19 while you wear them. (Utility slot.)", UtilityBase, 2, "uncommon",
                 s => { s.m_addMaxCarryWeight = 50f; }, Forge, 1, "TrollHide:4,FEF_SRD_OrcTusk:4")); I[I.Count - 1].SetsScore[Abil.STR] = 19;
             I.Add(Worn("BootsSpeed", "Boots of Speed", "Click the heels and run like the wind: +30% movement speed. (Feet slot: wear them with a belt or ring.)", UtilityBase, 5, "rare",
