@@ -105,9 +105,11 @@ namespace FairyRace
             int gold = FefRep.I(FefRealmPlus.Get(Key, "gold"));
             if (gold <= 0) return (note != null ? note + " " : "") + "The treasury is empty.";
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
-            if (prefab != null) p.GetInventory().AddItem(prefab, gold);
-            // Coins are added before the treasury is zeroed. If there is no Coins prefab, the gold
-            // is still cleared.
+            if (prefab == null || !p.GetInventory().CanAddItem(prefab, gold))
+                return (note != null ? note + " " : "") + "You can't carry the treasury right now.";
+            p.GetInventory().AddItem(prefab, gold);
+            // Coins are added before the treasury is zeroed. If they can't be carried, the gold
+            // stays in the treasury.
             FefRealmPlus.Send("set|" + Key + "|gold|0");
             return (note != null ? note + " " : "") + "You take " + gold + " coins from the treasury.";
         }
