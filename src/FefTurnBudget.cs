@@ -120,9 +120,10 @@ namespace FairyRace
         public static Cost SpellCost(FairyAbility a)
         {
             var key = a.ToString();
-            // Spells are matched by enum name, case-insensitive. Anything not in BonusSpells costs
-            // the Action.
+            // Spells are matched by enum name, case-insensitive. Anything not in BonusSpells or
+            // ReactionSpells costs the Action.
             if (BonusSpells.Contains(key)) return Cost.Bonus;
+            if (ReactionSpells.Contains(key)) return Cost.Reaction;
             return Cost.Action;
         }
 
