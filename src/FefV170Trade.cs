@@ -199,12 +199,13 @@ namespace FairyRace
             RealmRecord rec = FefRealm.Records.FirstOrDefault(x => x.Key == key);
             Realm r = rec != null ? FefRep.RealmOfCached(key) : null;
             FefRealmBuild.Instance inst = rec == null ? null : FefRealm.Find(key) ?? (r != null ? FefRealmBuild.MakeInstance(key, r, rec.Slot) : null);
+            if (r == null && inst != null) r = inst.Realm;
             int tier = rec != null ? FefRealmPlus.TierOf(rec.Level) : 1;
             Ambush a = new Ambush { Kind = kind, Tag = tag, Realm = key, Who = who, Peer = peer, Until = Time.time + 480f, Coins = Mathf.RoundToInt(25f * Mathf.Pow(tier, 1.3f) + 15f) };
 
             int near1 = Mathf.Max(1, FefV170World.PlayerPositions().Count(p => inst != null && inst.Contains(p, 1.15f)));
             int n = kind == "caravan" ? Mathf.Clamp(1 + near1, 2, 5) : (kind == "camp" ? 2 : 1);
-            GameObject prefab = inst != null && (!FefCombat.Active || !FefCombat.InFight(near)) ? Pick(r, kind) : null;
+            GameObject prefab = inst != null && r != null && (!FefCombat.Active || !FefCombat.InFight(near)) ? Pick(r, kind) : null;
             if (prefab != null)
             {
                 for (int i = 0; i < n; i++)
