@@ -450,7 +450,9 @@ namespace FairyRace
                         for (int j = 0; j < ring; j++)
                         {
                             int v00 = baseV + i * (ring + 1) + j, v10 = v00 + ring + 1, v11 = v10 + 1, v01 = v00 + 1;
-                            m.Quad(sub, v00, v10, v11, v01);
+                            // The +z skin reverses the winding so both skins face outward.
+                            if (side < 0) m.Quad(sub, v00, v10, v11, v01);
+                            else m.Quad(sub, v00, v01, v11, v10);
                         }
                 }
                 // a raised cord along the membrane's trailing edge
