@@ -170,15 +170,16 @@ namespace FairyRace
         }
 
         string _key;
+        bool _holdsBuild;
 
         IEnumerator BuildFrames(bool spread)
         {
             while (spread && s_building.Contains(_key)) yield return null;
             if (!s_frames.TryGetValue(_key, out var fr) || fr[0][Steps] == null)
             {
-                // The finally clears the building mark even if WingBody throws or the coroutine is
-                // stopped.
-                s_building.Add(_key);
+                // The finally clears the building mark even if WingBody throws; OnDisable clears it
+                // if the coroutine is stopped.
+                s_building.Add(_key); _holdsBuild = true;
                 try
                 {
                     fr = new List<Vector3>[][] { new List<Vector3>[Steps + 1], new List<Vector3>[Steps + 1] };
@@ -192,7 +193,7 @@ namespace FairyRace
                     }
                     s_frames[_key] = fr;
                 }
-                finally { s_building.Remove(_key); }
+                finally { s_building.Remove(_key); _holdsBuild = false; }
             }
             Use(fr);
         }
@@ -268,6 +269,17 @@ namespace FairyRace
             // Left wing mirrors the rotation across the X axis.
             if (Side < 0) { delta = Mirror(delta); fold = Mirror(fold); }
             _follow.Local = Matrix4x4.Rotate(Quaternion.Inverse(fold) * delta);
+        }
+
+        void OnEnable()
+        {
+            if (_key != null && !Built) StartCoroutine(BuildFrames(true));
+        }
+
+        void OnDisable()
+        {
+            StopAllCoroutines();
+            if (_holdsBuild) { s_building.Remove(_key); _holdsBuild = false; }
         }
 
         void OnDestroy()
