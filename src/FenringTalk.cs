@@ -1189,7 +1189,8 @@ namespace FairyRace
             {
                 if (_apMode)
                 {
-                    CloseAppearanceEditing();
+                    CancelAppearance();
+                    return;
                 }
                 CloseDialog();
                 return;
