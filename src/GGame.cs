@@ -379,9 +379,9 @@ namespace FairyRace
                     int minTo = t.CurrentBet + t.MinRaise;
                     if (verb != "allin")
                     {
-                        // Reaching or passing the stack always turns a bet into an all-in, and
-                        // this check comes before the minimum-raise and cap checks.
-                        if (target - s.Bet >= s.Stack) target = s.Bet + s.Stack;  // going all in is always allowed
+                        // Reaching or passing the stack turns a bet into an all-in held under the
+                        // cap, and this check comes before the minimum-raise and cap checks.
+                        if (target - s.Bet >= s.Stack) target = t.MaxBet > 0 ? Math.Min(s.Bet + s.Stack, t.CurrentBet + cap) : s.Bet + s.Stack;  // going all in is always allowed, under the cap
                         else if (target < minTo) return "The smallest raise is to " + minTo + ".";
                         else if (target - t.CurrentBet > cap) return "Raises are capped at " + cap + " here.";
                     }
