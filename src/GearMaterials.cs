@@ -43,7 +43,7 @@ namespace FairyRace
                 if (m.HasProperty(slot)) m.SetTexture(slot, null);
             // A normal map is set only when the texture has relief; every other texture keeps the
             // detail slots cleared above.
-            if (g.Tex != null && m.HasProperty("_BumpMap") && FefSurface.HasBump(g.Tex))
+            if (g.Tex != null && !g.Plain && m.HasProperty("_BumpMap") && FefSurface.HasBump(g.Tex))
             {
                 var nrm = FefSurface.Normal(g.Tex);
                 if (nrm != null) { m.SetTexture("_BumpMap", nrm); m.EnableKeyword("_NORMALMAP"); if (m.HasProperty("_BumpScale")) m.SetFloat("_BumpScale", 1f); }
