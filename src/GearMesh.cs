@@ -512,6 +512,7 @@ namespace FairyRace
                 if (ccw) { Tri(s, cTop, ct[j], ct[i]); if (doubleSided) Tri(s, cBot, cb[i], cb[j]); }
                 else { Tri(s, cTop, ct[i], ct[j]); if (doubleSided) Tri(s, cBot, cb[j], cb[i]); }
                 Vector3 A = W(outline[i]), B = W(outline[j]);
+                A += (W(ctr) - A) * pull; B += (W(ctr) - B) * pull;
                 // The wall normal is flipped for clockwise outlines so the walls always face
                 // outward.
                 Vector3 en = Vector3.Cross(n0, B - A); if (!ccw) en = -en;
