@@ -345,6 +345,8 @@ namespace FairyRace
         private void FitFromBounds(GameObject h)
         {
             var t = h.transform;
+            // The bounds and pivot are read at the helmet's base transform; FitHelmet applies the fit after.
+            t.localScale = m_helmetScale; t.localPosition = m_helmetPos;
             var have = false; var b = new Bounds();
             foreach (var r in h.GetComponentsInChildren<Renderer>(true))
             {
