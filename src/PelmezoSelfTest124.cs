@@ -151,6 +151,7 @@ namespace FairyRace
             // ---- Stage B: the markers and replanting on them -------------------
 
             ItemDrop.ItemData cultivator = null;
+            ItemDrop.ItemData spare = null;
             List<Pickable> picked = new List<Pickable>();
             GameObject resetOp = null;
             Vector3 hoedAt = Vector3.zero;
@@ -238,7 +239,7 @@ namespace FairyRace
                 {
                     // Only an unequipped item is ever removed. If every item is equipped, no slot
                     // is freed and the AddItem check below reports it.
-                    ItemDrop.ItemData spare = inv.GetAllItems()
+                    spare = inv.GetAllItems()
                         .FirstOrDefault(x => !x.m_equipped);
                     if (spare != null)
                     {
@@ -323,6 +324,11 @@ namespace FairyRace
             {
                 player.UnequipItem(cultivator, false);
                 inv.RemoveItem(cultivator);
+                if (spare != null)
+                {
+                    inv.AddItem(spare);
+                    spare = null;
+                }
                 // Ticking right after the cultivator goes away makes the marker removal happen now
                 // instead of on a later update.
                 PelmezoRegrowMarkers.Tick(player);
