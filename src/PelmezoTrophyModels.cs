@@ -376,7 +376,8 @@ public static class FefTrophyModels
             1f / Mathf.Max(0.001f, re.y),
             1f / Mathf.Max(0.001f, re.z)) * extraScale;
         // The attach point's offset is backed out as well.
-        go.transform.localPosition = Vector3.Scale(go.transform.localScale,
+        go.transform.localPosition = Vector3.Scale(new Vector3(1f / Mathf.Max(0.001f, re.x),
+                1f / Mathf.Max(0.001f, re.y), 1f / Mathf.Max(0.001f, re.z)),
             Quaternion.Inverse(attach.localRotation) * -attach.localPosition);
         LastFrame += " | " + ((UnityEngine.Object)prefab).name + " attach rot " + attach.localRotation.eulerAngles.ToString("F1")
             + " pos " + attach.localPosition.ToString("F3") + " scale " + attach.localScale.ToString("F2")
