@@ -200,8 +200,8 @@ public static class PlayerAppearanceCustom
     public static Color? TryGetPartColor(Player player, string kind)
     {
         if (string.IsNullOrEmpty(kind)) return null;
-        // A live part color is returned before any stored value for this kind.
-        if (_livePartColors.TryGetValue(kind, out var live)) return live;
+        // For the local player, a live part color is returned before any stored value for this kind.
+        if (Live(player) && _livePartColors.TryGetValue(kind, out var live)) return live;
         return ReadColor(player, PartKeyPrefix + kind, PartHash(kind));
     }
 
