@@ -308,8 +308,9 @@ namespace FairyRace
             {
                 ++n;
                 string t = line.Trim();
-                // A '#' anywhere in a line starts a comment.
+                // A '#' anywhere in a line starts a comment, except one right after '=' (a hex colour).
                 int hash = t.IndexOf('#');
+                while (hash > 0 && t[hash - 1] == '=') hash = t.IndexOf('#', hash + 1);
                 if (hash >= 0) t = t.Substring(0, hash).Trim();
                 if (t.Length == 0) continue;
                 try
