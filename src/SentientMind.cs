@@ -16,10 +16,10 @@ namespace FairyRace
         public string Senses;
         public int Int, Wis, Cha;
         /// <summary>
-        /// Integer division truncates toward zero, so Cha 7 gives 0 where the tabletop table gives
-        /// -1; Cha 14 gives 2.
+        /// Rounds down as the tabletop table does, so Cha 9 gives -1 and Cha 7 gives -2;
+        /// Cha 14 gives 2.
         /// </summary>
-        public int ChaMod { get { return (Cha - 10) / 2; } }
+        public int ChaMod { get { return (int)Math.Floor((Cha - 10) / 2.0); } }
 
         /// <summary>
         /// The order of the fields here is the order Decode reads. Talk and Senses are not stored;
