@@ -66,7 +66,7 @@ public static class FefSentient
     public static int Mood(ItemDrop.ItemData? it)
     {
         if (it == null || !it.m_customData.TryGetValue(MoodKey, out var s)) return 0;
-        return int.TryParse(s, out var m) ? m : 0;
+        return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var m) ? m : 0;
     }
 
     public static void SetMood(ItemDrop.ItemData? it, int m)
