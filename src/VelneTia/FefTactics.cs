@@ -89,9 +89,9 @@ public static class FefTactics
                 // its score by 5, so with two already there it is 10 lower.
                 return -5f * near; // one already on it, add another
             case FefTactic.Brute:
-                // A lower score is better here: a target at full health scores -4, one nearly dead
-                // about 0.
-                return -t.GetHealthPercentage() * 4f; // finish rather than spread
+                // A lower score is better here: a target at full health scores 0, one nearly dead
+                // about -4.
+                return (t.GetHealthPercentage() - 1f) * 4f; // finish rather than spread
             case FefTactic.Cunning:
                 return IsCaster(t) ? -10f : 0f; // take the caster out first
             case FefTactic.Archer:
