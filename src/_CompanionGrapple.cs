@@ -18,6 +18,17 @@ namespace FairyRace
         private static readonly HashSet<FefHireling> s_riding = new HashSet<FefHireling>();
         private static readonly Dictionary<FefHireling, float> s_next = new Dictionary<FefHireling, float>();
         private static readonly Dictionary<FefHireling, (float dist, float since, int fails)> s_best = new Dictionary<FefHireling, (float, float, int)>();
+        // The ride runs on its own host so it keeps running, and its finally block still runs, if the companion is destroyed.
+        private sealed class RideHost : MonoBehaviour { }
+        private static RideHost s_host;
+        private static RideHost Host
+        {
+            get
+            {
+                if (s_host == null) { var go = new GameObject("FEF_GrappleHost"); Object.DontDestroyOnLoad(go); s_host = go.AddComponent<RideHost>(); }
+                return s_host;
+            }
+        }
 
         public static void Init(ConfigFile cfg)
         {
@@ -99,7 +110,7 @@ namespace FairyRace
             h.Nav.At = h.transform.position;
             h.Nav.Note("no way up - grappled " + (far.Value.y - h.transform.position.y).ToString("0.0") + " m up to you");
             Jotunn.Logger.LogInfo($"Companions: {h.Name} throws a grappling hook ({Vector3.Distance(h.transform.position, far.Value):0} m) up to {hirer.GetPlayerName()}");
-            h.StartCoroutine(Ride(h, far.Value));
+            Host.StartCoroutine(Ride(h, far.Value));
             return true;
         }
 
