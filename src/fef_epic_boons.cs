@@ -119,12 +119,13 @@ namespace FairyRace
         {
             // Only the resource is checked here; it is spent only after the rest of the recall
             // succeeds.
-            if (!FifthEd.TrySpendResource(p, RecallRes, 1, false))
+            if (FifthEd.ResourceLeft(p, RecallRes) < 1)
             {
                 p.Message(MessageHud.MessageType.Center, FefLoc.L("Spell Recall is spent until your next long rest."));
                 return false;
             }
             bool gave = FifthEd.RegainSlot(p, 4);
+            if (gave) FifthEd.TrySpendResource(p, RecallRes, 1, true);
             p.Message(MessageHud.MessageType.Center, FefLoc.L(gave ? "Spell Recall: a spell slot comes back to you."
                                                                    : "Spell Recall: no spent slot of 4th level or lower."));
             return gave;
