@@ -82,7 +82,11 @@ namespace FairyRace
             Put(p, null);
             var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(j.Prefab) : null;
             if (prefab == null) return "fef: the " + j.Name + " is finished, but " + j.Prefab + " doesn't exist any more.";
-            p.GetInventory().AddItem(prefab, 1);
+            if (!p.GetInventory().AddItem(prefab, 1))
+            {
+                Put(p, j);
+                return "fef: the " + j.Name + " is finished, but your inventory is full. Make room and run fef downtime craft again.";
+            }
             Finished++;
             p.Message(MessageHud.MessageType.Center, FefLoc.L("You finish the " + j.Name + "!"));
             return "Finished: " + j.Name + ".";
