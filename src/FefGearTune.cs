@@ -51,10 +51,19 @@ namespace FairyRace
                     {
                         continue;
                     }
-                    // Every token after the kind is parsed. One non-numeric token throws and ends
-                    // loading, and entries read before that line are kept.
-                    float[] v = p.Skip(1).Select(x => float.Parse(x,
-                        CultureInfo.InvariantCulture)).ToArray();
+                    // Every token after the kind is parsed. A line with a non-numeric token is
+                    // skipped with a warning; the other lines still load.
+                    float[] v;
+                    try
+                    {
+                        v = p.Skip(1).Select(x => float.Parse(x,
+                            CultureInfo.InvariantCulture)).ToArray();
+                    }
+                    catch (FormatException)
+                    {
+                        Jotunn.Logger.LogWarning("Gear tune: bad number in line: " + line);
+                        continue;
+                    }
                     s_t[p[0]] = new T { Pos = new Vector3(v[0], v[1], v[2]),
                         Rot = new Vector3(v[3], v[4], v[5]), Scale = v[6] };
                 }
