@@ -223,9 +223,9 @@ namespace FairyRace
             if (classUnlock >= 999) return classUnlock;
             int level = PlayerLevel.Level(p);
             // A locked effect is pushed past the character's level by the missing class levels.
-            // Example: level 6, own 3, table 5 gives 6+1+2 = 9. Once unlocked, the result never
+            // Example: level 6, own 3, table 5 gives 6+2 = 8. Once unlocked, the result never
             // exceeds the character's level.
-            if (own < classUnlock) return level + 1 + (classUnlock - own);
+            if (own < classUnlock) return level + (classUnlock - own);
             return Mathf.Min(level, classUnlock);
         }
 
