@@ -644,11 +644,14 @@ namespace FairyRace
                         + " at slot " + rec.Slot + "; moved to slot " + fresh + ".");
                     // Old furniture is destroyed before the slot changes, while the record's key
                     // still finds the pieces at the old place.
+                    var dict = HarmonyLib.AccessTools.Field(typeof(ZDOMan), "m_objectsByID")?.GetValue(ZDOMan.instance) as IDictionary;
+                    var held = dict != null && ZNetScene.instance != null ? ChestContents(dict, rec.Key) : new List<byte[]>();
                     DestroyFurniture(rec.Key);
                     rec.Slot = fresh;
                     rec.Furnished = false;
                     try { Furnish(rec, r); rec.Furnished = true; }
                     catch (Exception e) { Jotunn.Logger.LogWarning("Realm Forge: furnishing " + r.Name + ": " + e.Message); }
+                    if (held.Count > 0) RestoreChestContents(dict, rec.Key, held);
                     moved = true;
                 }
                 catch (Exception e) { Jotunn.Logger.LogWarning("Realm Forge: relocate " + rec.Key + ": " + e.Message); }
