@@ -765,10 +765,11 @@ namespace FairyRace
             // Unconfirmed text lives in s_text keyed by section and key, so it survives frames
             // until Set writes it or it matches the stored value again.
             if (!s_text.TryGetValue(ek, out string buf)) buf = raw;
+            bool shown = buf != raw;   // as before this event, so layout and input draw the same controls
             GUILayout.BeginHorizontal();
             buf = FefImgui.TextField(buf, 0f, null, 500);
             bool changed = buf != raw;
-            if (changed && (GUILayout.Button(FefLoc.L("Set"), FefSettingsWidgets.Btn, GUILayout.Width(60), GUILayout.Height(30)) | FefPadGui.Layout()))
+            if (shown && (GUILayout.Button(FefLoc.L("Set"), FefSettingsWidgets.Btn, GUILayout.Width(60), GUILayout.Height(30)) | FefPadGui.Layout()))
             {
                 Apply(e, buf);
                 s_text.Remove(ek);
