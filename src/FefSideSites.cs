@@ -100,9 +100,15 @@ namespace FairyRace {
             // A missing entry gives "". A value without a colon is returned whole.
             string s = FefRealmPlus.Get(key, "side" + i) ?? "";
             int p = s.IndexOf(':');
-            return p < 0 ? s : s.Substring(0, p);
+            s = p < 0 ? s : s.Substring(0, p);
+            // A state sent but not yet echoed back stands in until memory changes.
+            if (Pending.TryGetValue(key + "|side" + i, out string[] sent)) { if (sent[0] == s) return sent[1]; Pending.Remove(key + "|side" + i); }
+            return s;
         }
+        private static readonly Dictionary<string, string[]> Pending = new Dictionary<string, string[]>();
         public static void SetState(string key, int i, string state, string kind) {
+            string s = FefRealmPlus.Get(key, "side" + i) ?? "";
+            Pending[key + "|side" + i] = new[] { s.IndexOf(':') < 0 ? s : s.Substring(0, s.IndexOf(':')), state };
             // The kind follows the colon so the journal can name a site without rebuilding it.
             FefRealmPlus.Send("set|" + key + "|side" + i + "|" + state + ":" + kind);
         }
