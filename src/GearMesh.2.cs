@@ -440,6 +440,7 @@ namespace FairyRace
                 { Tri(s, cu, up[i], up[j]); Tri(s, cl, lo[j], lo[i]); }
                 // side edge
                 Vector3 p = W(outline[i]), q = W(outline[j]);
+                if (bevel) { p += (W(c2) - p) * 0.06f; q += (W(c2) - q) * 0.06f; }
                 // The side normal is perpendicular to the edge within the plate plane; it is
                 // negated for clockwise outlines so it still points outward.
                 Vector3 side = Vector3.Cross(nf, q - p);
