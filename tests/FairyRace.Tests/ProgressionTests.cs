@@ -19,6 +19,8 @@ namespace FairyRace.Tests
             m_game = game;
         }
 
+        private static Player Me => Start.Host.LocalPlayer;
+
         /// <summary>Job 1: the sheet's Race tab names the Halfling as it is spelled, not "Half-ling" as the Half-Elf.</summary>
         [Fact]
         public void TheRaceTabNamesTheHalfling()
@@ -353,6 +355,27 @@ namespace FairyRace.Tests
             m_game.Type("!click X");
             var today = System.Text.RegularExpressions.Regex.Match(sheet, @"today: ([\d, ]*)").Groups[1].Value.Trim();
             return today.Length == 0 ? 0 : today.Split(',').Length;
+        }
+
+        /// <summary>Job 19: a Rogue who never chose expertise and takes one of the two default skills off keeps the other.</summary>
+        [Fact]
+        public void TakingOffADefaultExpertiseKeepsTheOther()
+        {
+            var keep = new Dictionary<string, string>(Me.m_customData);
+            try
+            {
+                PlayerClass.Set(Me, "Rogue");
+                FefSkills.ClearPicks(Me);
+                List<Skill> defaults = FefSkills.Expertise(Me);
+                Assert.Equal(2, defaults.Count);
+                Assert.True(FefSkills.ToggleExpertise(Me, defaults[0]));
+                Assert.Equal(new[] { defaults[1] }, FefSkills.Expertise(Me));
+            }
+            finally
+            {
+                Me.m_customData.Clear();
+                foreach (var kv in keep) Me.m_customData[kv.Key] = kv.Value;
+            }
         }
     }
 }
