@@ -628,7 +628,7 @@ namespace FairyRace.Tests
         }
 
         /// <summary>
-        /// Issue 49: the subclass ladder's attack, AC and spell rules in play, one row each: Zealous Presence gives
+        /// The subclass ladder's attack, AC and spell rules in play, one row each: Zealous Presence gives
         /// advantage, Stalker's Flurry rolls a miss again, Elixir of Resilience adds AC, Potent Cantrip deals half on
         /// a save, Split Enchantment takes a second creature, Focused Conjuration keeps concentration through a hit.
         /// </summary>

@@ -304,7 +304,7 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>Issue 49: a swim-speed race and a roving ranger swim faster (the race for less stamina), a conjured
+        /// <summary>A swim-speed race and a roving ranger swim faster (the race for less stamina), a conjured
         /// summon's health follows Spellcasting, and mass heals reach a hurt summon.</summary>
         [Fact]
         public void SummonAndSwimRulesReachTheGame()

@@ -29,7 +29,7 @@ namespace FairyRace.Tests
             Assert.Contains("Feat picks:", feats);
         }
 
-        /// <summary>Issue 34: a given saddle lands in the bottom row; picked up in the inventory window and dropped
+        /// <summary>A given saddle lands in the bottom row; picked up in the inventory window and dropped
         /// on the empty slot 3 it is in the hotbar, and key 3 saddles the tamed lox ahead.</summary>
         [Fact]
         public void AGivenSaddleDroppedOnHotbarSlot3SaddlesTheBeastAhead()

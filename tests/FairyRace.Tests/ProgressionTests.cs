@@ -189,7 +189,7 @@ namespace FairyRace.Tests
             }
         }
 
-        /// <summary>Issue 48: the rules a player's saving throw leaves out reach the save as typed: Countercharm,
+        /// <summary>The rules a player's saving throw leaves out reach the save as typed: Countercharm,
         /// Zealous Presence, Fanatical Focus, Dark One's Own Luck, Flash of Genius, Soul of Artifice, Portent, the
         /// Aura of Protection and the Aura of Courage.</summary>
         [Fact]

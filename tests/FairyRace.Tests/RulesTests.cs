@@ -386,7 +386,7 @@ namespace FairyRace.Tests
         }
 
         /// <summary>Job 48: Tab in the console's input line completes a fef word from the plug-in's own list;
-        /// Return runs the line and empties the input (issue 34).</summary>
+        /// Return runs the line and empties the input.</summary>
         [Fact]
         public void TabInTheConsoleCompletesAFefWordAndReturnRunsIt()
         {
@@ -439,7 +439,7 @@ namespace FairyRace.Tests
             Assert.DoesNotContain("Find the silver ring", m_game.Type("fef quest list"));
         }
 
-        /// <summary>Issue 48: the creature saves' subclass rules, Legendary Resistance, and the check rules
+        /// <summary>The creature saves' subclass rules, Legendary Resistance, and the check rules
         /// (Eagle's advantage, Flash of Genius, Dark One's Own Luck, Tool Expertise, Improved Abjuration) reach the rolls.</summary>
         [Fact]
         public void CreatureSaveAndCheckRulesReachTheGame()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FairyRace.Tests
 {
-    /// <summary>Jobs a new user runs from the start, each resting on a rule that was slipped (issue 22).</summary>
+    /// <summary>Jobs a new user runs from the start, each resting on a rule that was slipped.</summary>
     [Collection("game")]
     public class SlipTests
     {
