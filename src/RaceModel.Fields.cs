@@ -7,7 +7,7 @@ namespace FairyRace
     public static partial class RaceModel
     {
         // The tuning switches, tables and diagnostics of the race bodies. The static constructor
-        // (RaceModel.4.cs) gives each its starting value; Last* fields hold the text or count of the
+        // (RaceModel.StaticTables.cs) gives each its starting value; Last* fields hold the text or count of the
         // latest run for the dev readouts.
         public static bool HideArmour;
         public static bool TrisMap;
