@@ -290,6 +290,7 @@ namespace FairyRace.Tests
                 for (int day = 0; day < 15 && portent == null; day++)
                 {
                     m_game.Type("fef time dawn"); // a new day's dice
+                    me.m_customData["fef_exh_day"] = EnvMan.instance.GetDay().ToString(); // the day's save for going without a long rest is done, so it spends no die
                     before = PortentToday();
                     for (int i = 0; i < 5 && portent == null; i++)
                     {
