@@ -206,6 +206,7 @@ namespace FairyRace.Tests
             }
             Character.GetAllCharacters().FindAll(c => !c.IsPlayer()).ForEach(c => ZNetScene.instance.Destroy(c.gameObject)); // no foe left by another test
             m_game.Type("fef heal me");
+            me.m_customData["fef_exh_day"] = EnvMan.instance.GetDay().ToString(); // no save for going without a long rest spends a die or a use today
             try
             {
                 m_game.Type("fef give me FEF_SRD_CockatricePie 1");
@@ -290,7 +291,7 @@ namespace FairyRace.Tests
                 for (int day = 0; day < 15 && portent == null; day++)
                 {
                     m_game.Type("fef time dawn"); // a new day's dice
-                    me.m_customData["fef_exh_day"] = EnvMan.instance.GetDay().ToString(); // the day's save for going without a long rest is done, so it spends no die
+                    me.m_customData["fef_exh_day"] = EnvMan.instance.GetDay().ToString(); // nor on the new day
                     before = PortentToday();
                     for (int i = 0; i < 5 && portent == null; i++)
                     {
