@@ -331,9 +331,10 @@ namespace FairyRace
                     // Vertical speed 0 to 4 maps to 0.8x to 1.4x playback; climbing at 2 plays at
                     // 1.1x.
                     float climb = Mathf.Clamp01(v.y / 4f);
-                    m_t += dt * Mathf.Lerp(0.8f, 1.4f, climb);
+                    float step = dt * Mathf.Lerp(0.8f, 1.4f, climb);
+                    m_t += step;
                     float len = Mathf.Max(0.05f, m_flap.length);
-                    float p0 = Mathf.Repeat(m_t - dt, len), p1 = Mathf.Repeat(m_t, len);
+                    float p0 = Mathf.Repeat(m_t - step, len), p1 = Mathf.Repeat(m_t, len);
                     // Order matters: the glide clip is sampled first only to read the leg
                     // rotations, the flap clip then overwrites the whole rig, and the legs are put
                     // back on top of it.
