@@ -172,7 +172,8 @@ namespace FairyRace
         }
 
         // Makes a glide pose from the flap clip: samples it where the wingtips are
-        // further apart than anywhere else it goes and keeps that pose.
+        // further apart than anywhere else it goes (its start when the rig has no
+        // wingtip bones) and keeps that pose.
         private void CaptureGlideFromFlap()
         {
             float widest = -1f, at = 0f;
@@ -182,7 +183,7 @@ namespace FairyRace
             {
                 float t = m_flap.length * i / 24f;
                 Sample(m_flap, t);
-                float span = Vector3.Distance(m_hl.position, m_hr.position);
+                float span = m_hl != null && m_hr != null ? Vector3.Distance(m_hl.position, m_hr.position) : 0f;
                 if (span > widest) { widest = span; at = t; }
             }
             // Resampling at the widest point leaves the rig in that pose so it can be copied.
@@ -296,7 +297,7 @@ namespace FairyRace
 
             if (air)
             {
-                if (!m_captured && m_glide == null && m_hl != null && m_hr != null)
+                if (!m_captured && m_glide == null)
                 {
                     CaptureGlideFromFlap();
                     m_captured = true;
