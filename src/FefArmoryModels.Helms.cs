@@ -319,7 +319,8 @@ namespace FairyRace
                     tail.Add( hc + new Vector3( 0f, chestBand - 0.01f * k + Mathf.Sin( v * Mathf.PI ) * 0.05f * k - v * 0.05f * k,
                                                 Mathf.Lerp( ez * 0.5f, -ez * 1.5f, v ) ) );
                 }
-                m.Path( tail, v => 0.5f * k, fur, 8, true, 0.5f );
+                // Thickest mid-plume; the clamp leaves the front end a little width.
+                m.Path( tail, v => 0.025f * k * Mathf.Sin( Mathf.Clamp( v, 0.05f, 1f ) * Mathf.PI ), fur, 8, true, 0.5f );
             }
         }
         /// <summary>
