@@ -298,12 +298,12 @@ namespace FairyRace
                 int guards = FefRealmNpc.All.Count(n => n != null && Vector3.Distance(n.transform.position, __instance.transform.position) < 12f);
                 if (guards == 0) return true;
                 if (Time.time - s_last < 3f) return true; // dragging many items = one theft
-                s_last = Time.time;
 
                 int dc = LastDc = 10 + 2 * guards + at.Realm.Level / 3;
                 string how;
                 if (FefSkills.Check(p, Skill.SleightOfHand, dc, "Lifting the lid unseen", out how))
                 {
+                    s_last = Time.time; // only a lid lifted unseen starts the window: a caught hand opened nothing
                     FefRep.LastCrime = "unseen (" + how + ")";
                     p.Message(MessageHud.MessageType.TopLeft, FefLoc.L("Nobody notices (" + how + ")."));
                     return true;
