@@ -42,13 +42,15 @@ namespace FairyRace
             }
             GTable t = FefGames.Get(f[1]);
             int amount = GTable.Int(f[4]);
-            if (t == null || amount <= 0)
+            // the bettor is whoever sent the line: a peer's own name, never the one the line claims
+            string who = sender == FefGames.MyUid ? f[2] : ZNet.instance != null ? ZNet.instance.GetPeer(sender)?.m_playerName : null;
+            if (t == null || amount <= 0 || string.IsNullOrEmpty(who))
             {
                 return true;
             }
             Bet b = new Bet
             {
-                Peer = sender, Who = f[2], On = f[3], Amount = amount,
+                Peer = sender, Who = who, On = f[3], Amount = amount,
                 Hand = t.Hand + 1
             };
             if (!s_bets.TryGetValue(t.Key, out List<Bet> l))
