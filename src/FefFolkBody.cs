@@ -437,8 +437,7 @@ namespace FairyRace
                 }
             }
             // Flight is applied after the unarmed strike is copied. Copy sets m_aiWhenFlying to
-            // false, and for the "switch" mode ApplyFly turns it back on; swapping these two steps
-            // would undo that.
+            // false, and ApplyFly turns it back on; swapping these two steps would undo that.
             if (l.Fly.Length > 0) ApplyFly(prefab, h, oldBase, l.Fly, l);
 
             h.m_name = "$" + d.Token;
@@ -480,10 +479,10 @@ namespace FairyRace
             if (gated)
             {
                 if (prefab.GetComponent<FefFolkSwitchFlight>() == null) prefab.AddComponent<FefFolkSwitchFlight>();
-                var us = hum.m_unarmedWeapon?.m_itemData?.m_shared;
-                // Only in switch mode may the unarmed strike be used while airborne.
-                if (us != null) us.m_aiWhenFlying = true;
             }
+            var us = hum.m_unarmedWeapon?.m_itemData?.m_shared;
+            // In every fly mode the unarmed strike may be used while airborne.
+            if (us != null) us.m_aiWhenFlying = true;
             if (ai == null) return;
             ai.m_randomFly = false;
             ai.m_flyAltitudeMin = FlyLowMin;
