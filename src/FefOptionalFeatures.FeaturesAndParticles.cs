@@ -146,7 +146,8 @@ namespace FairyRace
 
         public static bool Harness(Player p)
         {
-            // Channel Divinity is spent before it is known whether a slot can be regained.
+            // Channel Divinity is spent before it is known whether a slot can be regained, and
+            // given back when none is.
             if (!FifthEd.TrySpendResource(p, "ChannelDivinity", 1))
             {
                 p.Message(MessageHud.MessageType.Center, FefLoc.L("No Channel Divinity left - rest first."));
@@ -156,6 +157,10 @@ namespace FairyRace
             if (done)
             {
                 Harnessed++;
+            }
+            else
+            {
+                FefClassFeatures20.Give(p, "ChannelDivinity", 1);
             }
             p.Message(MessageHud.MessageType.Center, FefLoc.L(done
                 ? "Harness Divine Power: divine power floods back - a spell slot returns."
