@@ -114,6 +114,7 @@ namespace FairyRace
             // 5 or 6 gives 3.
             bool regained = FifthEd.RegainSlot(p, HarnessLevel(p));
             if (regained) Harnessed++;
+            else FefClassFeatures20.Give(p, "ChannelDivinity", 1);   // no slot to regain: the charge comes back
             p.Message(MessageHud.MessageType.Center, FefLoc.L(regained
                 ? "Harness Divine Power: divine power floods back - a spell slot returns."
                 : "Harness Divine Power: you have no spent slot to regain."));
