@@ -131,7 +131,7 @@ namespace FairyRace
             // less stamina" while swimming.
             var chowder=Dish("SeafarersChowder","Seafarer's Chowder","Smoked plesiosaur and seared shark stewed with onion and turnips. Sailors swear by it: for 10 minutes swimming costs you a quarter less stamina.",5,70f,22f,1800f,4f,"FEF_SRD_PlesiosaurSmoked:1,FEF_SRD_SharkSeared:1,Onion:2,Turnip:2",4,"SerpentStew","CookedMeat"); chowder.Ttl=600f; chowder.Stats=s=>{s.m_swimStaminaUseModifier=-0.25f;}; L.Add(chowder);
             L.Add(Dish("BoarStew","Boar and Carrot Stew","Giant boar roast stewed with carrots and mushrooms. A Black Forest favourite.",2,45f,15f,1500f,3f,"FEF_SRD_BoarRoast:1,Carrot:2,Mushroom:2",1,"DeerStew","CookedMeat"));
-            var pie=Dish("CockatricePie","Cockatrice Pie","Roast drumstick baked with blueberries and honey. Eat it and for 10 minutes you have advantage on saves against being turned to stone.",2,ClairvoyanceSenseRange,18f,1500f,3f,"FEF_SRD_DrumstickRoast:1,Blueberries:4,Honey:1",1,"LoxPie","CookedMeat"); pie.Ttl=600f; pie.Stats=s=>{}; L.Add(pie);
+            var pie=Dish("CockatricePie","Cockatrice Pie","Roast drumstick baked with blueberries and honey. Eat it and for 10 minutes you have advantage on saves against being turned to stone.",2,40f,18f,1500f,3f,"FEF_SRD_DrumstickRoast:1,Blueberries:4,Honey:1",1,"LoxPie","CookedMeat"); pie.Ttl=600f; pie.Stats=s=>{}; L.Add(pie);
             L.Add(Dish("FrogLegStew","Frog-leg Stew","Fried frog legs stewed with turnips and mushrooms. Better than it sounds.",3,55f,18f,1500f,3f,"FEF_SRD_FrogLegsFried:1,Turnip:3,Mushroom:2",2,"TurnipStew","DeerStew","CookedMeat"));
             // The stats delegate is left empty here. The 600-second effect only carries the "Cold"
             // immunity.
