@@ -548,5 +548,39 @@ namespace FairyRace.Tests
                 m_game.Type("race none");
             }
         }
+
+        /// <summary>Job 23: a cleric with no spent slot who harnesses divine power keeps the Channel Divinity for Turn Undead.</summary>
+        [Fact]
+        public void HarnessWithNoSpentSlotKeepsTheChannelDivinity()
+        {
+            m_game.Type("fef config set OptionalClassFeatures true");
+            m_game.Type("class Cleric");
+            m_game.Type("fef level set me 3");
+            m_game.Type("!wait 2.5"); // Session Zero opens on its own once a class is picked
+            if (FefSessionZero.IsOpen)
+            {
+                m_game.Type("!click Later");
+            }
+            try
+            {
+                FifthEd.LongRest(Me);
+                for (int i = 0; i < 6 && FefClassFeatures.Selected(Me)?.Id != "HarnessDivinePower"; i++)
+                {
+                    m_game.Type("!key LeftShift+G");
+                }
+                Assert.Contains("you have no spent slot to regain", m_game.Type("!key G"));
+                Assert.Equal(1, FifthEd.ResourceLeft(Me, "ChannelDivinity"));
+                m_game.Type("!wait 1");
+                m_game.Type("!key LeftShift+G");
+                Assert.Contains("Turn Undead!", m_game.Type("!key G"));
+            }
+            finally
+            {
+                m_game.Type("fef config set OptionalClassFeatures false");
+                m_game.Type("fef level reset me");
+                m_game.Type("class none");
+                FifthEd.LongRest(Me);
+            }
+        }
     }
 }

@@ -179,5 +179,29 @@ namespace FairyRace.Tests
                 }
             }
         }
+
+        /// <summary>Job 30: an Imp always flies and has only its strike; spawned beside the player, it hits them.</summary>
+        [Fact]
+        public void AnImpThatAlwaysFliesAttacksWithItsStrike()
+        {
+            var before = Character.GetAllCharacters().ToList();
+            m_game.Type("fef heal me");
+            m_game.Type("fefmonster spawn Imp 1 1");
+            Character imp = Character.GetAllCharacters().Except(before).Single();
+            try
+            {
+                Assert.True(imp.IsFlying());
+                for (int i = 0; i < 16 && Start.Host.LocalPlayer.GetHealth() >= Start.Host.LocalPlayer.GetMaxHealth(); i++)
+                {
+                    m_game.Type("!wait 0.5");
+                }
+                Assert.True(Start.Host.LocalPlayer.GetHealth() < Start.Host.LocalPlayer.GetMaxHealth(), "the Imp never attacked");
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(imp.gameObject);
+                m_game.Type("fef heal me");
+            }
+        }
     }
 }
