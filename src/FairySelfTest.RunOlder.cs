@@ -39,10 +39,32 @@ namespace FairyRace
             // through OnUnityLog. The handler is removed again only at the end of this method.
             _unityErrors.Clear();
             Application.logMessageReceived += OnUnityLog;
-            // pass and fail are never incremented in this method, so the summary reports the
-            // values they start with here.
+            // Step counts each step into pass or fail and lists each failure, for the summary.
             int pass = 0, fail = 0;
             List<string> failures = new List<string>();
+            // Runs one step: PASS or FAIL with the reason, and any Unity errors it raised, then
+            // waits before the next step.
+            IEnumerator Step(string name, Action action, float wait)
+            {
+                int errors = _unityErrors.Count;
+                try
+                {
+                    action();
+                    pass++;
+                    Log("PASS " + name);
+                }
+                catch (Exception e)
+                {
+                    fail++;
+                    failures.Add(name + ": " + e.Message);
+                    Log("FAIL " + name + ": " + e.Message);
+                }
+                if (_unityErrors.Count > errors)
+                {
+                    Log("  unity errors during " + name + ": " + string.Join(" | ", _unityErrors.Skip(errors).ToArray()));
+                }
+                yield return new WaitForSeconds(wait);
+            }
             // Identity snapshot, written back in the restore block at the end. Stages may change
             // race, class and subclass freely, because only the values taken here come back.
             string raceBefore = Race.Get(player);
