@@ -349,6 +349,7 @@ namespace FairyRace
                 if (bg0 == null) FairyBackgrounds.Set(player, null);
                 if (dei0 == null) FairyDeities.Set(player, null);
                 if (al0 != null) FefAlignment.Set(player, al0, true);
+                else { CD.Set(player, FefAlignment.Key, null); CD.Mirror(player, FefAlignment.Key, null); }
             }, 0.2f);
         }
         /// <summary>
