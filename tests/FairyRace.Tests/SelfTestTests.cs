@@ -88,5 +88,32 @@ namespace FairyRace.Tests
             Assert.Contains("\ndone 1 commands, 0 failed", ran);
             Assert.Contains("\ndone 1 commands, 1 failed", m_game.Type("fef dev cmd nosuch"));
         }
+
+        /// <summary>uipick2 picks Neutral Good for its pages; a character that never chose an alignment has none afterwards.</summary>
+        [Fact]
+        public void TheUipick2SelftestLeavesACharacterWithNoAlignmentWithoutOne()
+        {
+            string had = Start.Host.LocalPlayer.m_customData.TryGetValue(FefAlignment.Key, out string a) ? a : null;
+            Start.Host.LocalPlayer.m_customData.Remove(FefAlignment.Key);
+            try
+            {
+                m_game.Type("selftest uipick2");
+                for (int i = 0; i < 6000 && FairySelfTest.Running; i += 10)
+                {
+                    Start.Host.RunFrames(10);
+                }
+                Assert.False(FairySelfTest.Running, "selftest still running");
+                Assert.Contains("PASS uipick2: everything put back", FairySelfTest.Lines);
+                Assert.False(FefAlignment.HasChosen(Start.Host.LocalPlayer), "the character kept the alignment " + FefAlignment.Get(Start.Host.LocalPlayer));
+                Assert.Contains("alignment U", m_game.Type("fef info me"));
+            }
+            finally
+            {
+                if (had != null)
+                {
+                    FefAlignment.Set(Start.Host.LocalPlayer, had, true);
+                }
+            }
+        }
     }
 }
