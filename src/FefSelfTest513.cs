@@ -128,15 +128,22 @@ namespace FairyRace
             }, 0.9f);
             yield return Step("uipick: greyed with a reason", delegate
             {
-                int rows, total; string card; bool on; string primary, why, status; int pn; float mn; int buttons;
-                E(FairyCharacterSheetPanel.SelfTestLd(1, out rows, out total, out card, out on, out primary, out why, out status, out pn, out mn, out buttons), "page not up");
-                Log("  primary on " + on + "; why '" + why + "'; status '" + status + "'");
-                E(!on, "the primary button is on with no picks left");
-                E(why.Length > 0, "no reason beside the greyed button");
-                FairyFeatState st = player.GetComponent<FairyFeatState>();
-                // Cleared first so that, after the restore, only the saved feats are active.
-                foreach (FairyFeat f in st.Active.ToArray()) st.SetActive(f, false);
-                foreach (FairyFeat f in s_featsBefore) st.SetActive(f, true);
+                try
+                {
+                    int rows, total; string card; bool on; string primary, why, status; int pn; float mn; int buttons;
+                    E(FairyCharacterSheetPanel.SelfTestLd(1, out rows, out total, out card, out on, out primary, out why, out status, out pn, out mn, out buttons), "page not up");
+                    Log("  primary on " + on + "; why '" + why + "'; status '" + status + "'");
+                    E(!on, "the primary button is on with no picks left");
+                    E(why.Length > 0, "no reason beside the greyed button");
+                }
+                finally
+                {
+                    // Put back however the checks above end.
+                    FairyFeatState st = player.GetComponent<FairyFeatState>();
+                    // Cleared first so that, after the restore, only the saved feats are active.
+                    foreach (FairyFeat f in st.Active.ToArray()) st.SetActive(f, false);
+                    foreach (FairyFeat f in s_featsBefore) st.SetActive(f, true);
+                }
             }, 0.1f);
 
             // Race, Class and Subclass on the same page.
