@@ -66,8 +66,8 @@ namespace FairyRace
             Dictionary<string, string> savedRep = FefRealmPlus.Memory.TryGetValue("_rep", out var srp)
                 ? new Dictionary<string, string>(srp) : null;
             // Read before any step runs, so the clean up step can put back the alignment that was
-            // there before the drift test.
-            string oldAlign = FefAlignment.Get(player);
+            // there before the drift test. Null when none was ever chosen.
+            string oldAlign = FefAlignment.HasChosen(player) ? FefAlignment.Get(player) : null;
 
             yield return Step("v140 faction standing", () =>
             {
@@ -161,9 +161,10 @@ namespace FairyRace
                     if (FefRealmPlus.Memory.TryGetValue(r.Key, out var d)) d.Remove("crime");
                 // Marks the memory as changed after the edits above.
                 FefRealmPlus.Dirty();
-                // Only restores when an alignment was read at the start; an empty or null one is
-                // left as the drift test set it.
+                // Puts back the alignment read at the start; with none chosen then, the drift
+                // test's one is cleared, so the first choice stays free.
                 if (!string.IsNullOrEmpty(oldAlign)) FefAlignment.Set(player, oldAlign, true);
+                else { CD.Set(player, FefAlignment.Key, null); CD.Mirror(player, FefAlignment.Key, null); }
             }, 0.2f);
         }
 
