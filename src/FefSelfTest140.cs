@@ -1742,14 +1742,21 @@ namespace FairyRace
             }, 0.1f);
 
             string apiSkill = null, apiRealm = null;
+            // Kept so the steps can take them off again: the skill ones once the check has run,
+            // the realm one in the doors clean up.
+            Action<Player, string, int, bool, string> onSkill = (p, sk, dc, ok, line) => apiSkill = sk + " " + dc + " " + ok;
+            Action<Player, string, int, bool, string> onBroken = (p, sk, dc, ok, line) => throw new System.Exception("a broken mod handler");
+            Action<Player, string, string> onRealm = (p, key, name) => apiRealm = name;
             yield return Step("v140 API events", () =>
             {
-                FefApiEvents.SkillChecked += (p, sk, dc, ok, line) => apiSkill = sk + " " + dc + " " + ok;
+                FefApiEvents.SkillChecked += onSkill;
                 // A broken handler must not stop the rest.
-                FefApiEvents.SkillChecked += (p, sk, dc, ok, line) => throw new System.Exception("a broken mod handler");
-                FefApiEvents.RealmEntered += (p, key, name) => apiRealm = name;
+                FefApiEvents.SkillChecked += onBroken;
+                FefApiEvents.RealmEntered += onRealm;
                 // The check must reach the first handler even though the second one throws.
                 FefSkills.Check(player, Skill.Athletics, 10, "API test", out _, 0, true);
+                FefApiEvents.SkillChecked -= onSkill;
+                FefApiEvents.SkillChecked -= onBroken;
                 Log("  SkillChecked: " + apiSkill + "; you: " + FefApiEvents.RaceOf(player) + " " + FefApiEvents.ClassOf(player)
                     + " " + FefApiEvents.LevelOf(player) + ", STR " + FefApiEvents.ScoreOf(player, "str"));
                 // The captured text must start with the skill and DC that were passed in.
@@ -1798,7 +1805,7 @@ namespace FairyRace
                 Fef("realm leave", Log);
             }, 12f);
 
-            yield return Step("v140 doors: clean up", () => { if (vil != null) Fef("realm remove " + vil, Log); }, 0.5f);
+            yield return Step("v140 doors: clean up", () => { FefApiEvents.RealmEntered -= onRealm; if (vil != null) Fef("realm remove " + vil, Log); }, 0.5f);
 
             string dusk = null;
             int ev0 = 0;
