@@ -88,8 +88,9 @@ namespace FairyRace
             float t0 = Time.time;
             // Samples the blend every frame for the table's blend time plus 0.5 s. mid is set only
             // by a sample strictly between 0.05 and 0.95, so a blend that jumps from 0 to 1 in one
-            // frame fails; seen keeps the last sample.
-            while (Time.time - t0 < body.WingTableNow.Blend + 0.5f)
+            // frame fails; seen keeps the last sample. A body or wing table that never showed is not
+            // sampled, so the checks fail and the scope still reaches its restore.
+            while (body != null && body.WingTableNow != null && Time.time - t0 < body.WingTableNow.Blend + 0.5f)
             {
                 float b = body.WingBlend;
                 if (b > 0.05f && b < 0.95f) mid = true;
@@ -173,7 +174,7 @@ namespace FairyRace
             // Starts at 2 so that if the loop never samples, the landing check still fails (2 is
             // not below 0.001).
             seen = 2f;
-            while (Time.time - t0 < body.WingTableNow.Blend + 0.5f)
+            while (body != null && body.WingTableNow != null && Time.time - t0 < body.WingTableNow.Blend + 0.5f)
             {
                 seen = body.WingBlend;
                 yield return null;
