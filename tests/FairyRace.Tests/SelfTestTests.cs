@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace FairyRace.Tests
@@ -113,6 +114,72 @@ namespace FairyRace.Tests
                 {
                     FefAlignment.Set(Start.Host.LocalPlayer, had, true);
                 }
+            }
+        }
+
+        /// <summary>Runs frames until the self-test has logged a line for the step; returns that line.</summary>
+        private static string RunUntilStep(string step)
+        {
+            for (int i = 0; i < 3000; i++)
+            {
+                string line = FairySelfTest.Lines.LastOrDefault(l => l.EndsWith(step) || l.Contains(step + ": "));
+                if (line != null) return line;
+                Start.Host.RunFrames(1);
+            }
+            Assert.Fail("no line for " + step);
+            return null;
+        }
+
+        /// <summary>
+        /// The sheet closed (L) while uipick has every pick used up: the greyed check fails, and that step still
+        /// puts the character's own feats back, not the ones the test switched on.
+        /// </summary>
+        [Fact]
+        public void UipickPutsTheFeatsBackInTheStepWhoseCheckFails()
+        {
+            FairyFeatState st = Start.Host.LocalPlayer.GetComponent<FairyFeatState>();
+            bool hadTough = st.Owns(FairyFeat.Tough);
+            m_game.Type("feat Tough on");
+            try
+            {
+                FairyFeat[] mine = st.Active.OrderBy(f => f).ToArray();
+                m_game.Type("selftest uipick");
+                Assert.StartsWith("PASS", RunUntilStep("uipick: picks used up: the primary button is greyed with a reason"));
+                m_game.Type("!key L");
+                Assert.StartsWith("FAIL uipick: greyed with a reason: page not up", RunUntilStep("uipick: greyed with a reason"));
+                Assert.Equal(mine, st.Active.OrderBy(f => f).ToArray());
+                Assert.StartsWith("PASS", RunUntilStep("uipick: class and level put back"));
+                FinishSelftest();
+            }
+            finally
+            {
+                if (!hadTough) m_game.Type("feat Tough off");
+                m_game.Type("!wait 2"); // the restored character's health settles before the next test
+            }
+        }
+
+        /// <summary>
+        /// racewings on a build whose Owlkin body does not show: its steps fail, and the run still reaches its
+        /// restore, so the body the character had and the wings' own open/fold come back.
+        /// </summary>
+        [Fact]
+        public void RacewingsWithNoOwlkinBodyStillPutsTheBodyAndWingsBack()
+        {
+            VisEquipment vis = Start.Host.LocalPlayer.GetComponent<VisEquipment>();
+            int model0 = vis.m_modelIndex;
+            Start.Host.LocalPlayer.SetPlayerModel(1);
+            try
+            {
+                m_game.Type("selftest racewings");
+                FinishSelftest();
+                Assert.Contains("PASS racewings: restore", FairySelfTest.Lines);
+                Assert.Equal(1, vis.m_modelIndex);
+                Assert.Equal(-1, RaceModel.WingForce);
+            }
+            finally
+            {
+                Start.Host.LocalPlayer.SetPlayerModel(model0);
+                m_game.Type("!wait 2"); // the restored character's health settles before the next test
             }
         }
     }
