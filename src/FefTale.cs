@@ -305,7 +305,7 @@ namespace FairyRace
         public static Spine SpineAt(string realm) { var c = FefRealmPlus.Campaign; var i = ChapterOf(c, realm); return i >= 0 ? SpineOf(c, i) : null; }
 
         // stages: 0 arrived, 1 hooked (a lead has spoken), 2 on the trail (the clue found / the errand done), 3 confronted, 4 resolved
-        public static int Stage(string realm) { return GI(realm, ""); }
+        public static int Stage(string realm) { return GI(realm, "tl_st"); }
         public static readonly string[] StageNames = { "arrived", "hooked", "on the trail", "confronted", "resolved" };
 
         /// <summary>Advance a place's stage (only forward). Server-side.</summary>
@@ -319,9 +319,9 @@ namespace FairyRace
         private static void ServerStage(string realm, int n, string how, string who)
         {
             var c = FefRealmPlus.Campaign; var ci = ChapterOf(c, realm); if (ci < 0) return;
-            var cur = GI(realm, ""); if (n <= cur || n > 4) return;
+            var cur = GI(realm, "tl_st"); if (n <= cur || n > 4) return;
             // stages do not skip: a clue that turns up early still means the hook was heard
-            if (n >= 2 && cur < 1) { ServerStage(realm, 1, how, who); cur = GI(realm, ""); if (n <= cur) return; }
+            if (n >= 2 && cur < 1) { ServerStage(realm, 1, how, who); cur = GI(realm, "tl_st"); if (n <= cur) return; }
             var sp = SpineOf(c, ci);
             ServerSet(realm, "tl_st", n.ToString(CultureInfo.InvariantCulture));
             if (!string.IsNullOrEmpty(how)) ServerSet(realm, "tl_how" + n, how);
@@ -353,7 +353,7 @@ namespace FairyRace
         /// <summary>The chapter's lead as a campaign quest. Empty text finishes it.</summary>
         public static void LeadQuest(string realm, string text)
         {
-            var i = GI(realm, "");
+            var i = GI(realm, "tl_q");
             if (i > 0) { try { FefCampaign.ServerQuest("done", i.ToString(CultureInfo.InvariantCulture)); } catch { } }
             if (string.IsNullOrEmpty(text)) { ServerSet(realm, "tl_q", "0"); return; }
             var r = "";
