@@ -442,7 +442,7 @@ namespace FairyRace
         // The session ended without a wrap-up (autodm stop): still give the credits.
         internal static void OnStop()
         {
-            if (s_wrapped || s_start < 0f || (Openers != null && !Openers.Value)) { s_start = -1f; return; }
+            if (s_wrapped || s_start < 0f || (Openers != null && !Openers.Value)) { s_start = -1f; s_voteUntil = -1f; s_stopAfterVote = false; return; }
             s_wrapped = true;
             string aw = AwardsText(); LastAwards = aw;
             if (Awards().Count > 0) { FefAutoDm.Announce(aw); FefTale.Journal("CAMPAIGN", aw); }
