@@ -555,7 +555,7 @@ namespace FairyRace
 
         // Destroys every object near the player that has a Destructible or a ZNetView,
         // except the game, the player, the valkyrie, locations, dungeons and their rooms,
-        // route stones, the start temple and boss stones.
+        // route stones, the snapshot's companions and tamed animals, the start temple and boss stones.
         public static int ForceDelete(Player p)
         {
             // Checks Allowed itself, so a direct call on another character does nothing.
@@ -577,6 +577,9 @@ namespace FairyRace
                 if (go.GetComponentInParent<Room>() != null) continue;
                 if (go.GetComponentInParent<Vegvisir>() != null) continue;
                 if (go.GetComponentInParent<DungeonGenerator>() != null) continue;
+                // Companions, hirelings and tamed animals of the round's snapshot are kept.
+                Character ch = go.GetComponentInParent<Character>();
+                if (ch != null && s_snap != null && ch.m_nview != null && ch.m_nview.IsValid() && s_snap.Friends.Contains(ch.m_nview.GetZDO().m_uid)) continue;
                 string path = Utils.GetPath(go.transform);
                 // Matched by name anywhere in the transform path, so children of these objects are
                 // kept too.
