@@ -219,5 +219,52 @@ namespace FairyRace.Tests
             Assert.Equal(30, t.S[0].Stack);
             Assert.Equal(20, t.CurrentBet);
         }
+
+        /// <summary>Job 52: a chapter's stage is kept, so the next stage adds one lead quest and finishes the one before.</summary>
+        [Fact]
+        public void AChaptersStageIsKeptAndTheNextOneFinishesTheLeadBefore()
+        {
+            m_game.Type("fef autodm start");
+            try
+            {
+                m_game.Type("fef tale stage 1");
+                Assert.Matches(@"\[now\] Chapter \d+: [^\n]* - hooked", m_game.Type("fef tale"));
+                string trail = m_game.Type("fef tale stage 2");
+                Assert.Single(Regex.Matches(trail, "New quest: Lead"));
+                Assert.Contains("Quest complete: Lead", trail);
+                Assert.Matches(@"\[now\] Chapter \d+: [^\n]* - on the trail", m_game.Type("fef tale"));
+            }
+            finally
+            {
+                m_game.Type("fef tale stage 0");
+                m_game.Type("fef autodm stop");
+            }
+        }
+
+        /// <summary>Job 50: the DM stopped while the table votes ends that vote; the next session neither finishes it nor stops itself.</summary>
+        [Fact]
+        public void AVoteCutShortByTheDmsStopDoesNotEndTheNextSession()
+        {
+            m_game.Type("!player Bob");
+            try
+            {
+                m_game.Type("fef autodm start");
+                m_game.Type("fef autodm wrapup");
+                m_game.Type("!wait 20");
+                Assert.True(FefDmPersona.Voting);
+                m_game.Type("fef autodm stop");
+                Assert.False(FefDmPersona.Voting);
+                m_game.Type("fef autodm start");
+                m_game.Type("!wait 70"); // past the old vote's minute and the stop that followed it
+                Assert.Contains("Auto DM: running", m_game.Type("fef autodm status"));
+            }
+            finally
+            {
+                m_game.Type("fef autodm stop");
+                Player bob = Player.GetAllPlayers().Find(p => p != Start.Host.LocalPlayer && p.GetPlayerName() == "Bob");
+                ZNet.instance.InternalKick(ZNet.instance.GetPeers().Find(p => p.m_playerName == "Bob"));
+                ZNetScene.instance.Destroy(bob.gameObject);
+            }
+        }
     }
 }

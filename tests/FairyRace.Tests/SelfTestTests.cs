@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace FairyRace.Tests
@@ -15,6 +16,8 @@ namespace FairyRace.Tests
         {
             m_game = game;
         }
+
+        private static Player Me => Start.Host.LocalPlayer;
 
         /// <summary>Runs frames until the run and its restore are done; returns what the console printed meanwhile.</summary>
         private static string FinishSelftest()
@@ -180,6 +183,40 @@ namespace FairyRace.Tests
             {
                 Start.Host.LocalPlayer.SetPlayerModel(model0);
                 m_game.Type("!wait 2"); // the restored character's health settles before the next test
+            }
+        }
+
+        /// <summary>Job 66: the force-delete between scopes keeps the tamed animal the round started with and clears a new one.</summary>
+        [Fact]
+        public void TheForceDeleteKeepsTheRoundsTamedAnimal()
+        {
+            PlayerProfile profile = Game.instance.GetPlayerProfile();
+            string name = profile.GetName();
+            string flag = Path.Combine(BepInEx.Paths.BepInExRootPath, "fef-autoselftest.txt");
+            Vector3 was = Me.transform.position;
+            GameObject kept = null, late = null;
+            try
+            {
+                profile.SetName(FefTestInventory.TestCharacter);
+                File.WriteAllText(flag, "cleanslate2");
+                m_game.Type("!goto 3000 -3000"); // away from what other tests place
+                kept = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Me.transform.position + Me.transform.right * 3f, Quaternion.identity);
+                kept.GetComponent<Tameable>().Tame();
+                Assert.Contains("1 companions/tamed nearby", FefScopeReset.Snapshot(Me));
+                late = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Me.transform.position - Me.transform.right * 3f, Quaternion.identity);
+                late.GetComponent<Tameable>().Tame();
+                FefScopeReset.ForceDelete(Me);
+                Start.Host.RunFrames(2);
+                Assert.True(kept != null && kept.GetComponent<ZNetView>().IsValid());
+                Assert.True(late == null || !late.GetComponent<ZNetView>().IsValid());
+            }
+            finally
+            {
+                if (kept != null) kept.GetComponent<ZNetView>().Destroy();
+                profile.SetName(name);
+                File.Delete(flag);
+                FefScopeReset.Snapshot(Me); // refused now: drops the snapshot
+                m_game.Type("!goto " + was.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + was.z.ToString(System.Globalization.CultureInfo.InvariantCulture));
             }
         }
     }
