@@ -200,9 +200,10 @@ namespace FairyRace.Tests
                 profile.SetName(FefTestInventory.TestCharacter);
                 File.WriteAllText(flag, "cleanslate2");
                 m_game.Type("!goto 3000 -3000"); // away from what other tests place
+                string friends = System.Text.RegularExpressions.Regex.Match(FefScopeReset.Snapshot(Me), @"(\d+) companions/tamed").Groups[1].Value;
                 kept = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Me.transform.position + Me.transform.right * 3f, Quaternion.identity);
                 kept.GetComponent<Tameable>().Tame();
-                Assert.Contains("1 companions/tamed nearby", FefScopeReset.Snapshot(Me));
+                Assert.Contains(int.Parse(friends) + 1 + " companions/tamed nearby", FefScopeReset.Snapshot(Me)); // those of earlier tests count too
                 late = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Me.transform.position - Me.transform.right * 3f, Quaternion.identity);
                 late.GetComponent<Tameable>().Tame();
                 FefScopeReset.ForceDelete(Me);
