@@ -24,6 +24,9 @@ namespace FairyRace.Tests
             File.WriteAllText(Path.Combine(Root, "BepInEx", "config", "alvovex.fifthedition.cfg"), "[3 Bestiary]\nNaturalSpawns = false\n");
             Start.Host.Boot(Root);
             Type("devcommands");
+            // The shared character has had its first turn: the once-a-session Session Zero prompt would otherwise open
+            // over whichever test first holds a class when it polls, and take that test's keys.
+            FefSessionZero.ShownThisSession = true;
         }
 
         /// <summary>Types a line into the game's console and returns what was printed, as one text.</summary>

@@ -130,8 +130,6 @@ namespace FairyRace.Tests
         {
             Player p = Start.Host.LocalPlayer;
             string race = Race.Get(p), cls = PlayerClass.Get(p);
-            bool shown = FefSessionZero.ShownThisSession;
-            FefSessionZero.ShownThisSession = true; // the first-turn Session Zero a class brings would take the key
             Race.Set(p, null);
             PlayerClass.Set(p, "Fighter");
             m_game.Type("fef give me FEF_Scroll_FaerieFire");
@@ -151,7 +149,6 @@ namespace FairyRace.Tests
                 p.GetInventory().RemoveItem(scroll);
                 Race.Set(p, race);
                 PlayerClass.Set(p, cls);
-                FefSessionZero.ShownThisSession = shown;
             }
         }
 
