@@ -39,32 +39,11 @@ namespace FairyRace
             // through OnUnityLog. The handler is removed again only at the end of this method.
             _unityErrors.Clear();
             Application.logMessageReceived += OnUnityLog;
-            // Step counts each step into pass or fail and lists each failure, for the summary.
-            int pass = 0, fail = 0;
+            // Step is the built runner's Session.Step: it counts each step into pass or fail and
+            // lists each failure, for the summary.
             List<string> failures = new List<string>();
-            // Runs one step: PASS or FAIL with the reason, and any Unity errors it raised, then
-            // waits before the next step.
-            IEnumerator Step(string name, Action action, float wait)
-            {
-                int errors = _unityErrors.Count;
-                try
-                {
-                    action();
-                    pass++;
-                    Log("PASS " + name);
-                }
-                catch (Exception e)
-                {
-                    fail++;
-                    failures.Add(name + ": " + e.Message);
-                    Log("FAIL " + name + ": " + e.Message);
-                }
-                if (_unityErrors.Count > errors)
-                {
-                    Log("  unity errors during " + name + ": " + string.Join(" | ", _unityErrors.Skip(errors).ToArray()));
-                }
-                yield return new WaitForSeconds(wait);
-            }
+            var session = new Session { player = player, failures = failures };
+            IEnumerator Step(string name, Action action, float wait) => session.Step(name, action, wait);
             // Identity snapshot, written back in the restore block at the end. Stages may change
             // race, class and subclass freely, because only the values taken here come back.
             string raceBefore = Race.Get(player);
@@ -1496,7 +1475,7 @@ namespace FairyRace
             // The summary counts pass, fail and spells that hit nothing, then names each spell
             // with no effect and lists each failure on its own line.
             sb.AppendFormat("selftest done: {0} passed, {1} failed, {2} damaging spells hit nothing.",
-                pass, fail, noEffect);
+                session.pass, session.fail, noEffect);
             if (noEffectNames.Count > 0)
             {
                 sb.Append(" (" + string.Join(", ", noEffectNames) + ")");
